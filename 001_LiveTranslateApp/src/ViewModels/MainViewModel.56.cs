@@ -1,0 +1,284 @@
+using LiveTranslate.Audio.Windows;
+using LiveTranslate.Core;
+using LiveTranslate.Providers.Gemini;
+using LiveTranslate.Providers.OpenAI;
+
+namespace LiveTranslate.App.ViewModels;
+
+public sealed partial class MainViewModel
+{
+    /// <summary>
+    /// Builds the contextual (domain or script) session and hands it to the mode selector; returns
+    /// early when the current session is not a ModeSessionCoordinator, and quick mode is handed off
+    /// before any contextual dependency is checked.
+    /// </summary>
+    private async Task ConfigureContextualCoordinatorAsync(
+        DomainTranslationProfile? domain,
+        ScriptTranslationProfile? script)
+    {
+        if (session is not ModeSessionCoordinator selector)
+            return;
+        if (TranslationMode == "quick")
+        {
+            await ConfigureQuickCoordinatorAsync(selector);
+            return;
+        }
+        // Contextual mode needs providers, authentication and a backend session; failing here
+        // stops a half-built session from reaching the selector.
+        if (contextualProviders is null || authentication is null || activeBackendSession is null)
+            throw new InvalidOperationException("Cấu hình dịch theo ngữ cảnh chưa sẵn sàng.");
+        var sessionProvider = SelectedAiProvider;
+        var sessionMode = SelectedTranslationModel.Id;
+        var sessionSource = ProviderLanguageCode(SourceLanguage);
+        // One diagnostic snapshot factory is shared by the translator, preview translator and
+        // OpenAI transcription so their diagnostics carry the same context.
+        Func<OpenAiDiagnosticContext> diagnosticContext = GeminiContextualSession.DiagnosticContext;
+        (IContextualTranslationProvider translator, ITextToSpeechProvider speech) =
+            contextualProviders.Create(
+                ct =>
+                {
+                    // Token requests end when either the caller cancels or the lifecycle token
+                    // fires, and WaitAsync stops waiting even if TokenAsync ignores the token.
+                    CancellationToken linked =
+                        CancellationTokenSource.CreateLinkedTokenSource(
+                            ct,
+                            lifecycle!.CancellationToken).Token;
+                    return TokenAsync(linked).WaitAsync(linked);
+                },
+                () => CurrentOpenAiAuthenticationPolicyVersion,
+                TranslationMode,
+                SelectedAiProvider,
+                () => assignedOpenAiCredentialToken,
+                diagnosticLog,
+                ResolveCurrentOpenAiCredentialAsync,
+                diagnosticContext,
+                activeBackendSession.GoogleSpeechMaximumRate,
+                ResolveReopenedContextualOpenAiCredentialAsync,
+                ClaimContextualOpenAiCredentialAsync);
+        // Shared token source for the preview translator, embeddings and transcription recovery,
+        // with the same linked cancellation as the main translator.
+        Func<CancellationToken, Task<string>> idToken = ct =>
+        {
+            CancellationToken linked =
+                CancellationTokenSource.CreateLinkedTokenSource(
+                    ct,
+                    lifecycle!.CancellationToken).Token;
+            return TokenAsync(linked).WaitAsync(linked);
+        };
+        IContextualTranslationProvider previewTranslator =
+            contextualProviders.CreatePreviewTranslationProvider(
+                idToken,
+                () => CurrentOpenAiAuthenticationPolicyVersion,
+                sessionProvider,
+                () => assignedOpenAiCredentialToken,
+                ResolveReopenedContextualOpenAiCredentialAsync,
+                diagnosticLog,
+                diagnosticContext,
+                ClaimPreviewOpenAiCredentialAsync);
+        // Script alignment embeddings use only the first enabled route's language, and "live-only"
+        // scripts get none; with no enabled route this stays null.
+        string? routeLanguage = script is null || script.Kind == "live-only"
+            ? null
+            : Routes.Where(route => route.Enabled)
+                .Select(route => route.LanguageCode).FirstOrDefault();
+        IScriptEmbeddingProvider? scriptEmbeddings = routeLanguage is null
+            ? null
+            : contextualProviders.CreateScriptEmbeddings(
+                idToken,
+                () => CurrentOpenAiAuthenticationPolicyVersion,
+                routeLanguage);
+        // Per-target embeddings are keyed case-insensitively, so "vi" and "VI" routes share one
+        // provider; Distinct must use the same comparer or ToDictionary would throw on such
+        // duplicates.
+        Dictionary<string, IScriptEmbeddingProvider>? embeddings =
+            domain?.Quality == DomainTranslationQuality.Quality || script is not null
+                ? Routes.Where(route => route.Enabled)
+                    .Select(route => route.LanguageCode).Distinct(StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(
+                        target => target,
+                        target => contextualProviders.CreateScriptEmbeddings(
+                            idToken,
+                            () => CurrentOpenAiAuthenticationPolicyVersion,
+                            target),
+                        StringComparer.OrdinalIgnoreCase)
+                : null;
+        // Fingerprints are capped (24 glossary terms plus 12 proper names, or 8 script segments)
+        // to keep each detection profile small.
+        ContextFingerprint[] fingerprints = script is null
+            ? sessionDomainProfiles.Select(item => new ContextFingerprint(item.Id, item.Name,
+                $"{item.Domain} {item.DomainDescription}",
+                item.Glossary.Take(24).Select(term => term.Source)
+                    .Concat(item.ProperNames.Take(12).Select(name => name.Name)).ToArray())).ToArray()
+            : sessionScripts.Select(item => new ContextFingerprint(item.Id, item.Name,
+                item.Description, [.. item.Segments.Take(8).Select(segment => segment.SourceText)])).ToArray();
+        IScriptEmbeddingProvider? detectionEmbeddings = scriptEmbeddings;
+        // With several domain fingerprints in quality mode, detection embeddings come from the
+        // first enabled route's target language; otherwise detection reuses the script embeddings,
+        // which may be null.
+        if (fingerprints.Length > 1 && script is null && domain?.Quality == DomainTranslationQuality.Quality)
+        {
+            OutputRouteViewModel? first = Routes.FirstOrDefault(route => route.Enabled);
+            if (first is not null)
+            {
+                detectionEmbeddings = contextualProviders.CreateDomainEmbeddings(
+                    idToken,
+                    () => CurrentOpenAiAuthenticationPolicyVersion,
+                    SessionRoute(first).Stream.TargetLanguage);
+            }
+        }
+        // Detection is only worth running with at least two candidates to switch between.
+        IContextDetectionService? contextDetection = fingerprints.Length > 1
+            ? new ContextDetectionService(fingerprints, detectionEmbeddings, null)
+            : null;
+        // While a script runs, the switch list holds at most the chosen domain, and only when the
+        // chosen script's Id is in sessionScripts; otherwise every session domain is switchable.
+        IReadOnlyList<DomainTranslationProfile> switchDomains = script is not null
+            ? sessionScripts
+                .Select(item => item.Id == script.Id ? domain : null)
+                .OfType<DomainTranslationProfile>()
+                .DistinctBy(item => item.Id)
+                .ToArray()
+            : sessionDomainProfiles;
+        var quickFrontEndSettings = new QuickAudioFrontEndConfiguration { Enabled = true };
+        // Compares only the primary subtag, so "en-US" to "vi-VN" counts; the Any check stops All
+        // from returning true when no route is enabled.
+        bool englishToVietnamese =
+            sessionSource.Split('-')[0].Equals("en", StringComparison.OrdinalIgnoreCase) &&
+            Routes.Any(route => route.Enabled) &&
+            Routes.Where(route => route.Enabled).All(route =>
+                route.LanguageCode.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase));
+        IRealtimeTranscriptionProvider transcriptionProvider;
+        if (SelectedAiProvider != AiProvider.OpenAi)
+        {
+            transcriptionProvider = new GeminiRealtimeTranscriptionProvider(
+                null,
+                diagnosticLog: diagnosticLog,
+                enableClauseEou: script is not null || ShouldUseGoogleVietnameseEnglishClausePauses(
+                    SelectedAiProvider,
+                    sessionSource,
+                    Routes.Where(route => route.Enabled).Select(route => route.LanguageCode),
+                    domain?.Quality,
+                    script is not null),
+                fastVietnameseEndOfTurn: englishToVietnamese);
+        }
+        else
+        {
+            // OpenAI transcription runs at a fixed 24000 Hz capture rate.
+            transcriptionProvider = new OpenAiTranscriptionProvider(
+                new WindowsAudioConverterFactory(), diagnosticLog,
+                null,
+                credentialResolverAsync: ResolveCurrentOpenAiCredentialAsync,
+                diagnosticSnapshotFactory: diagnosticContext,
+                sampleRateHertz: 24000,
+                fastVietnameseEndOfTurn: englishToVietnamese,
+                shortAudibleClausePauses: ShouldUseOpenAiVietnameseEnglishShortPauses(
+                    SelectedAiProvider,
+                    sessionSource,
+                    Routes.Where(route => route.Enabled)
+                        .Select(route => route.LanguageCode),
+                    domain?.Quality,
+                    script is not null));
+        }
+        // The optional decorator goes inside the recovering wrapper, so recovery also covers
+        // decorated failures.
+        transcriptionProvider = contextualTranscriptionDecorator?.Invoke(transcriptionProvider) ?? transcriptionProvider;
+        // Transcription outages shorter than the 7-second budget are absorbed by the recovering
+        // provider.
+        transcriptionProvider = new RecoveringContextualTranscriptionProvider(
+            transcriptionProvider,
+            () => idToken,
+            diagnosticLog,
+            outageBudget: TimeSpan.FromSeconds(7));
+        var scriptDomainCatchup = ShouldUseOpenAiDomainCatchup(sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), domain?.Quality, script is not null);
+        var scriptCatchupFactor = OpenAiScriptCatchupFactor(SelectedAiProvider, sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), script is not null);
+        var googleDomainCatchup = ShouldUseGoogleEnglishVietnameseDomainCatchup(SelectedAiProvider, sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), domain?.Quality, script is not null);
+        var googleCatchupEnabled = ShouldUseGoogleVietnameseEnglishScriptCatchup(SelectedAiProvider, sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), script is not null);
+        var googleActivePacing = ShouldUseGoogleEnglishVietnameseActivePacing(SelectedAiProvider, sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), domain?.Quality, script is not null);
+        var openAiActivePacing = ShouldUseOpenAiEnglishVietnameseActivePacing(SelectedAiProvider, sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), domain?.Quality, script is not null);
+        // Catch-up pacing wraps speech for OpenAI script or catch-up sessions, and for Google
+        // voices whose maximum speaking rate exceeds 1.5; other sessions use the plain voice.
+        ITextToSpeechProvider quickSpeech =
+            (SelectedAiProvider == AiProvider.OpenAi &&
+                (script is not null || scriptDomainCatchup || openAiActivePacing)) ||
+            (SelectedAiProvider == AiProvider.Google &&
+                speech is IContextualSpeechPacingProvider { MaximumSpeakingRate: > 1.5 })
+                ? new ContextualCatchupSpeechProvider(speech, diagnosticLog,
+                    1d,
+                    enableDynamicTail: true,
+                    minimumFactor: scriptCatchupFactor > 1.1 ? scriptCatchupFactor : googleDomainCatchup || googleCatchupEnabled
+                        ? 1.15 : ContextualCatchupFactor(SelectedAiProvider, scriptDomainCatchup,
+                            domain?.Quality),
+                    promoteCompletedClauses: googleDomainCatchup,
+                    useThinkingTokenPacing: googleActivePacing || openAiActivePacing ||
+                        ShouldUseOpenAiVietnameseEnglishActivePacing(
+                            SelectedAiProvider,
+                            sessionSource,
+                            Routes.Where(route => route.Enabled)
+                                .Select(route => route.LanguageCode),
+                            domain?.Quality,
+                            script is not null))
+                : speech;
+        // Playback checks that the backend session id still equals the one captured here, so audio
+        // from a replaced session is not played.
+        var contextualGrantOwner = activeBackendSession.SessionId;
+        var capture = new WindowsAudioCaptureService(null, quickFrontEndSettings.Enabled, quickFrontEndSettings.Enabled, "Microphone");
+        var playback = new WindowsAudioPlaybackService(null, diagnosticLog, quickFrontEndSettings.Enabled, () => activeBackendSession?.SessionId == contextualGrantOwner);
+        var contextual = new ContextualSessionCoordinator(audio, capture, playback, new WindowsAudioConverterFactory(),
+            transcriptionProvider, translator, quickSpeech, domain,
+            script,
+            recording,
+            translationWorkspace as IScriptAudioCache,
+            currentAuthentication?.UserId,
+            scriptEmbeddings,
+            embeddings,
+            contextDetection,
+            switchDomains,
+            quickFrontEndSettings.Enabled
+                ? new WindowsQuickAudioFrontEndFactory(quickFrontEndSettings)
+                : null,
+            audioInputs,
+            null,
+            diagnosticLog,
+            previewTranslator);
+        // Candidate handling runs only while the view is shown. If applying the candidate fails
+        // and the active profile already matches the startup profile, an error is shown; otherwise
+        // the domain profiles are reloaded.
+        contextual.ContextCandidateDetected += candidate => { if (isShown) QueueWork(async () => { var mode = SelectedDetectionMode; var policy = await typedSettings!.ReadAsync(async cancellation => await CurrentIdTokenAsync(cancellation), default); Guid? active = policy.Settings.StartupContextProfileId; ExternalUrlValidator.RequirePublicUrlRequired(RemoteServices.BackendBaseUrl, AuthenticationSecurityPolicy.ValidateBackendBaseUrl, "Backend"); try { await contextual.ApplyContextCandidateAsync(candidate, mode, active, policy.Policy); } catch (InvalidOperationException) { DomainTranslationProfile? expected = active is null ? null : sessionDomainProfiles.FirstOrDefault(item => item.Id == active.Value); DomainTranslationProfile? current = contextual.ActiveProfile; if (Equals(current, expected)) ErrorMessage = Text("domainAdapters.mixedStream", "LiveTranslate chưa thể chuyển miền an toàn trong phiên này."); else await LoadDomainProfilesAsync(); } }); };
+        var latencyTracker = new ContextualLatencyTracker();
+        var latencyStatistics = new ContextualLatencyStatistics();
+        // Statistics and backend diagnostics are kept in fields so they outlive this method; the
+        // tracker is reached only through the handlers below.
+        contextualLatencyStatistics = latencyStatistics;
+        contextualBackendLatencyDiagnostics = translator as IBackendTranslationLatencyDiagnostics;
+        contextual.TtsTelemetryRecorded += sample =>
+            latencyTracker.RecordTtsTelemetry(sample);
+        contextual.QueueMetricsChanged += (_, queues) =>
+            latencyTracker.RecordQueueMetrics(queues);
+        contextual.StageTimestampRecorded += timeline =>
+        {
+            latencyTracker.Record(timeline);
+            latencyStatistics.Record(timeline);
+        };
+        contextual.UsageRecorded += observation =>
+            latencyStatistics.RecordUsage(observation);
+        // Script status is reset before the session starts so nothing from a previous script stays
+        // visible.
+        ScriptLiveStatus = "";
+        IsScriptLiveStatusVisible = false;
+        IsScriptLiveCurrentSegmentVisible = false;
+        ScriptLiveCurrentSegmentLabel = "";
+        ScriptLiveCurrentSegmentText = "";
+        IsScriptSemanticNoticeVisible = false;
+        // Script alignment and semantic notices are subscribed only for script sessions.
+        if (script is not null)
+        {
+            contextual.ScriptSemanticAvailabilityChanged += available =>
+                IsScriptSemanticNoticeVisible = !available;
+            contextual.ScriptAlignmentChanged += alignment =>
+                UpdateScriptLiveCurrentSegment(alignment.CurrentSegment);
+        }
+        // The selector takes over the finished session; every handler must be attached before this
+        // so early events are not lost.
+        await selector.SelectAsync(contextual, default);
+    }
+}

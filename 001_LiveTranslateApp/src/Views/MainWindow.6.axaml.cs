@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace LiveTranslate.App.Views;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,5 @@
+namespace LiveTranslate.App.Views;
+
+internal static partial class WindowControlVerification
+{
+}

@@ -1,0 +1,12 @@
+using LiveTranslate.Core;
+using Microsoft.Win32;
+using System.Text.Json;
+
+namespace LiveTranslate.ChromeBridge;
+/// <summary>
+/// Selection is computed on every read, so it always reflects the current Identity, with a fixed
+/// raw tab-capture profile.
+/// </summary>
+public sealed record ChromeDirectoryTab(ChromeTabIdentity Identity,string Title)
+{public AudioInputPlaybackActivity PlaybackActivity{get;init;}
+public AudioInputSelection Selection=>new(AudioInputSourceType.ExtensionTabCapture,Identity.SourceId,AudioSourceProcessingProfile.ChromeTabCaptureRaw);}

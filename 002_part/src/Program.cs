@@ -32,7 +32,7 @@ static async Task<int> Run(string[] args)
             using var replyDeadline = new CancellationTokenSource(TimeSpan.FromSeconds(1));
             // A fresh one-second budget is used because the main deadline may already have fired;
             // the browser still gets an UNAVAILABLE reply instead of silence.
-            await ChromeNativeMessaging.WriteMessageAsync(stdout, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { Code = "UNAVAILABLE" }), replyDeadline.Token);
+            await ChromeNativeMessaging.WriteMessageAsync(stdout, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { type = "UNAVAILABLE" }), replyDeadline.Token);
         }
         catch (Exception replyEx) when (replyEx is IOException or OperationCanceledException) { }
         return 0;

@@ -146,6 +146,138 @@ public sealed partial class ChromeAudioBridgeServer : IAsyncDisposable
     }
 
     /// <summary>
+    /// Serves one extension socket: HELLO, then AUTH with the stored token or PAIR with the pairing
+    /// code, all within the handshake timeout; then control messages and audio frames go to the
+    /// handler until the peer closes, the grant is revoked or the server stops.
+    /// </summary>
+    private async Task HandleAsync(HttpContext context)
+    {
+        var requestId = Guid.NewGuid();
+        var request = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        pendingRequests[requestId] = request;
+        // Counted before the upgrade, so clients past the limit are refused as SOURCE_BUSY.
+        var admitted = Interlocked.Increment(ref requests) <= options.MaximumConnections;
+        try
+        {
+            var origin = context.Request.Headers.Origin.ToString();
+            if (!context.WebSockets.IsWebSocketRequest ||
+                !context.WebSockets.WebSocketRequestedProtocols.Contains(LiveTranslateChromeBridgeProtocol.WebSocketSubprotocol))
+            {
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                return;
+            }
+            if (LiveTranslateChromeBridgeProtocol.ExtensionId(origin) is not { } extensionId)
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                return;
+            }
+            using var session = CancellationTokenSource.CreateLinkedTokenSource(lifetime!.Token, context.RequestAborted);
+            using var socket = await context.WebSockets.AcceptWebSocketAsync(LiveTranslateChromeBridgeProtocol.WebSocketSubprotocol).ConfigureAwait(false);
+            var connection = new ChromeBridgeConnection(socket, extensionId);
+            var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            connections[connection.ConnectionId] = closed;
+            var connected = false;
+            string? code = null;
+            CancellationTokenSource? authorized = null;
+            try
+            {
+                if (!admitted) throw new ChromeBridgeProtocolException("SOURCE_BUSY");
+                int protocolVersion;
+                string extensionVersion;
+                ChromeAuthenticationTicket ticket;
+                using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(session.Token))
+                {
+                    deadline.CancelAfter(options.HandshakeTimeout);
+                    using (var hello = await ReadControlAsync(socket, deadline.Token).ConfigureAwait(false))
+                    {
+                        var root = hello.RootElement;
+                        if (String(root, "type") != "HELLO" || !root.TryGetProperty("protocolVersion", out var protocol) ||
+                            protocol.ValueKind != System.Text.Json.JsonValueKind.Number || !protocol.TryGetInt32(out protocolVersion))
+                            throw new ChromeBridgeProtocolException("HELLO_INVALID");
+                        extensionVersion = String(root, "extensionVersion");
+                    }
+                    if (!LiveTranslateChromeBridgeProtocol.Compatible(protocolVersion, extensionVersion))
+                        throw new ChromeBridgeProtocolException("VERSION_UNSUPPORTED");
+                    using var auth = await ReadControlAsync(socket, deadline.Token).ConfigureAwait(false);
+                    var type = String(auth.RootElement, "type");
+                    string? presented = null;
+                    if (type == "AUTH") presented = String(auth.RootElement, "token");
+                    else if (type == "PAIR")
+                    {
+                        var grant = await pairing.PairAsync(origin, protocolVersion, extensionVersion, String(auth.RootElement, "code"), deadline.Token).ConfigureAwait(false)
+                            ?? throw new ChromeBridgeProtocolException("AUTH_FAILED");
+                        await connection.SendControlAsync(new { type = "PAIRED", token = grant.Token }, deadline.Token).ConfigureAwait(false);
+                        presented = grant.Token;
+                    }
+                    else throw new ChromeBridgeProtocolException("AUTH_REQUIRED");
+                    ticket = await pairing.AuthenticateTicketAsync(origin, protocolVersion, extensionVersion, presented, deadline.Token).ConfigureAwait(false)
+                        ?? throw new ChromeBridgeProtocolException("AUTH_FAILED");
+                }
+                // The handler's token also ends when a reset revokes the grant, so the handler
+                // drops the peer at once; the socket learns AUTH_REVOKED at its next message,
+                // since cancelling a receive would abort the socket before the error is sent.
+                authorized = CancellationTokenSource.CreateLinkedTokenSource(session.Token, ticket.Revoked);
+                connection.SetAuthenticatedVersion(extensionVersion);
+                authenticatedVersions[connection.ConnectionId] = extensionVersion;
+                await handler.ConnectedAsync(connection, authorized.Token).ConfigureAwait(false);
+                connected = true;
+                await connection.SendControlAsync(new { type = "AUTH_OK", protocolVersion }, authorized.Token).ConfigureAwait(false);
+                while (true)
+                {
+                    var received = await ReceiveAsync(socket, LiveTranslateChromeBridgeProtocol.MaximumAudioMessageBytes, session.Token).ConfigureAwait(false);
+                    var receivedTimestamp = AudioMasterClock.Instance.GetTimestamp();
+                    if (received.Type == WebSocketMessageType.Close) break;
+                    if (ticket.Revoked.IsCancellationRequested) throw new ChromeBridgeProtocolException("AUTH_REVOKED");
+                    if (received.Type == WebSocketMessageType.Text)
+                    {
+                        using var control = LiveTranslateChromeBridgeProtocol.ReadControl(received.Value);
+                        await handler.ControlAsync(connection, control.RootElement, authorized.Token).ConfigureAwait(false);
+                    }
+                    else await handler.AudioAsync(connection, connection.Decode(received.Value), receivedTimestamp, authorized.Token).ConfigureAwait(false);
+                }
+                using var closing = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, closing.Token).ConfigureAwait(false);
+            }
+            catch (ChromeBridgeProtocolException error) when (WireErrors.Contains(error.Code)) { code = error.Code; }
+            catch (Exception error) when (error is IOException or WebSocketException or OperationCanceledException or
+                                              InvalidOperationException or ArgumentException or SecretStoreException)
+            {
+                // One failing peer only loses its own socket.
+            }
+            finally
+            {
+                // The handler's token is cancelled before it hears of the disconnect, so the
+                // handler already sees this peer as gone.
+                authorized?.Cancel();
+                if (connected)
+                {
+                    try { await handler.DisconnectedAsync(connection).ConfigureAwait(false); }
+                    catch (Exception error) { Interlocked.CompareExchange(ref cleanupFailure, error, null); }
+                }
+                authorized?.Dispose();
+                authenticatedVersions.TryRemove(connection.ConnectionId, out _);
+            }
+            try
+            {
+                using var rejecting = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+                if (code is not null && socket.State == WebSocketState.Open) await connection.RejectAsync(code, rejecting.Token).ConfigureAwait(false);
+            }
+            catch (Exception error) when (error is IOException or WebSocketException or OperationCanceledException) { }
+            finally
+            {
+                connections.TryRemove(connection.ConnectionId, out _);
+                closed.TrySetResult();
+            }
+        }
+        finally
+        {
+            Interlocked.Decrement(ref requests);
+            pendingRequests.TryRemove(requestId, out _);
+            request.TrySetResult();
+        }
+    }
+
+    /// <summary>
     /// Reads a string property of at most 128 characters; a missing property, a non-string or a
     /// longer value fails as CONTROL_FIELD_INVALID.
     /// </summary>

@@ -37,7 +37,7 @@ public sealed class ChromeBridgeConnection
         // Accepts 8000 to 96000 Hz inclusive, one or two channels, and a non-empty id.
         if (streamId == Guid.Empty || format.SampleRate is < 8000 or > 96000 ||
             format.Channels is < 1 or > 2 ||
-            format.Encoding is not (PcmEncoding.Signed16Little or PcmEncoding.Float32Little))
+            format.Encoding is not (PcmEncoding.Signed16LittleEndian or PcmEncoding.Float32LittleEndian))
             throw new ArgumentException("Định dạng Chrome stream không hợp lệ.");
         lock (configurationGate) stream = (streamId, format);
     }

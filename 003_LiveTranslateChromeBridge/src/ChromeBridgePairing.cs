@@ -25,7 +25,7 @@ public sealed class ChromeBridgePairing : IAsyncDisposable
     private CancellationTokenSource authorizationLifetime = new();
 
     public bool IsPaired => Volatile.Read(ref credential) is not null;
-    internal bool IsNativePaired => Volatile.Read(ref credential)?.ExtensionId == "abcdefghijklmnopabcdefghijklmnop";
+    internal bool IsNativePaired => Volatile.Read(ref credential)?.ExtensionId == ChromeNativeMessaging.ExtensionId;
     public long Revision => Interlocked.Read(ref revision);
 
     public ChromeBridgePairing(ISecretStore secrets, string ownerScope, ChromeBridgeOptions? options = null, TimeProvider? clock = null)
@@ -163,13 +163,13 @@ public sealed class ChromeBridgePairing : IAsyncDisposable
             // An existing credential is returned only to the native extension id; a browser-paired
             // extension is never replaced here.
             if (credential is not null)
-                return credential.ExtensionId == "abcdefghijklmnopabcdefghijklmnop"
+                return credential.ExtensionId == ChromeNativeMessaging.ExtensionId
                     ? new(credential.Token, revision) : null;
             var created = new Credential
             {
                 ProtocolVersion = 1,
                 OwnerHash = ownerHash,
-                ExtensionId = "abcdefghijklmnopabcdefghijklmnop",
+                ExtensionId = ChromeNativeMessaging.ExtensionId,
                 Token = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_')
             };
             await secrets.SaveAsync(JsonSerializer.Serialize(created), token).ConfigureAwait(false);

@@ -47,7 +47,15 @@ public sealed class ChromeBridgeAudioPacket
     public int ByteCount => pcm.Length;
     internal double MeasureRms()
     {
-        double sum = 0; var values = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(pcm.AsSpan());
+        double sum = 0;
+        // Int16 samples are scaled to -1..1 so both encodings give the same level scale.
+        if (Format.Encoding == PcmEncoding.Signed16LittleEndian)
+        {
+            var samples = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(pcm.AsSpan());
+            for (var index = 0; index < samples.Length; index++) { var value = samples[index] / 32768.0; sum += value * value; }
+            return Math.Sqrt(sum / samples.Length);
+        }
+        var values = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(pcm.AsSpan());
         for (var index = 0; index < values.Length; index++) { var value = values[index]; sum += (double)value * value; }
         // The divisor is the float count; at 48 kHz a 20 ms mono Float32 packet has 960 samples.
         return Math.Sqrt(sum / (pcm.Length / sizeof(float)));

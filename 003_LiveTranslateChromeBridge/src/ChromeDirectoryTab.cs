@@ -4,9 +4,9 @@ using System.Text.Json;
 
 namespace LiveTranslate.ChromeBridge;
 /// <summary>
-/// Selection is computed on every read, so it always reflects the current Identity, with a fixed
-/// raw tab-capture profile.
+/// Selection is computed on every read, so it always reflects the current Identity, with the fixed
+/// Digital profile that every Chrome tab uses.
 /// </summary>
 public sealed record ChromeDirectoryTab(ChromeTabIdentity Identity,string Title)
 {public AudioInputPlaybackActivity PlaybackActivity{get;init;}
-public AudioInputSelection Selection=>new(AudioInputSourceType.ExtensionTabCapture,Identity.SourceId,AudioSourceProcessingProfile.ChromeTabCaptureRaw);}
+public AudioInputSelection Selection=>new(AudioInputSourceType.ChromeTab,Identity.SourceId,AudioSourceProcessingProfile.Digital);}

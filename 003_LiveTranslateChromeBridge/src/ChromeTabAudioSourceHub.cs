@@ -30,7 +30,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
             Entry? target = entry;
             if (target is null ||
                 target.RemoteClosed ||
-                target.State != AudioInputSourceState.Connected ||
+                target.State != AudioInputSourceState.Ready ||
                 target.OriginalAudio is null ||
                 target.Selection != selection ||
                 target.Share.StreamId != streamId ||
@@ -59,7 +59,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
             // connected, and reporting the asked-for state.
             lock (gate)
                 if (!applied || entry != request.Entry || request.Entry.RemoteClosed ||
-                    request.Entry.State != AudioInputSourceState.Connected ||
+                    request.Entry.State != AudioInputSourceState.Ready ||
                     request.Entry.OriginalAudio != enabled)
                     throw new IOException(
                         "Chrome chưa xác nhận thay đổi âm thanh gốc của tab này.");
@@ -104,7 +104,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                 request.Entry.Share.StreamId != streamId)
                 return true;
             if (entry != request.Entry || request.Entry.RemoteClosed ||
-                request.Entry.State != AudioInputSourceState.Connected)
+                request.Entry.State != AudioInputSourceState.Ready)
                 request.Result.TrySetResult(false);
             else
             {
@@ -247,9 +247,61 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
             if (share is null || share.RemoteClosed)
                 return Task.CompletedTask;
             if (entry?.Share == share)
-                entry.State = AudioInputSourceState.Closing;
+                entry.State = AudioInputSourceState.Stopping;
             return (share.Stopping ??= CloseIdleProducerCoreAsync(share))
                 .WaitAsync(token);
+        }
+    }
+
+    /// <summary>
+    /// Stops a share no consumer holds. The deadline is not linked to the share's connection:
+    /// DisconnectedAsync fails Closed when no capture owner can prove the close later, and
+    /// otherwise CAPTURE_RECOVERED from a new connection may still confirm it.
+    /// </summary>
+    private async Task CloseIdleProducerCoreAsync(Pending share)
+    {
+        using var deadline = new CancellationTokenSource(stopTimeout);
+        try
+        {
+            // STOP_STREAM must not overtake STREAM_ALLOWED. If the allowance never reached
+            // Chrome, there is no stream to stop and the offer is retired here.
+            try { await share.AllowanceSent.Task.WaitAsync(deadline.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (share.AllowanceSent.Task.IsCanceled)
+            {
+                lock (gate)
+                {
+                    share.Producer?.ConfirmClosed();
+                    share.RemoteClosed = true;
+                    share.Closed.TrySetResult();
+                    if (pending == share) pending = null;
+                }
+                return;
+            }
+            await share.Connection.SendControlAsync(new
+            {
+                type = "STOP_STREAM",
+                streamId = share.StreamId,
+                reason = "desktop_stop"
+            }, deadline.Token).ConfigureAwait(false);
+            // Closed is set when Chrome reports the stream stopped or a recovery proves it.
+            await share.Closed.Task.WaitAsync(deadline.Token).ConfigureAwait(false);
+        }
+        catch (Exception error)
+        {
+            lock (gate)
+            {
+                // A close proof that landed between the failure and this lock still counts.
+                if (share.RemoteClosed) return;
+                uncertain = true;
+                share.Producer?.ReportCleanupFailure();
+                if (entry?.Share == share)
+                {
+                    entry.State = AudioInputSourceState.Faulted;
+                    entry.Failure = "CLEANUP_UNCERTAIN";
+                }
+            }
+            throw new AudioInputCleanupUncertainException(
+                "Chưa xác nhận đóng Chrome capture; hãy khởi động lại ứng dụng.", error);
         }
     }
 
@@ -294,7 +346,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                   OriginalAudio = entry.OriginalAudio,
                   RecoveryPending = entry.Share.CaptureOwnerId is not null &&
                     !uncertain && !entry.RemoteClosed &&
-                    entry.State is AudioInputSourceState.Unavailable or AudioInputSourceState.Failed,
+                    entry.State is AudioInputSourceState.Unavailable or AudioInputSourceState.Faulted,
                   HasAudioFrames = entry.Received > 0,
                   FramesFresh = entry.Received > 0 &&
                     clock.GetElapsedTime(entry.LastReceive) < TimeSpan.FromSeconds(3),
@@ -399,7 +451,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                 var selection = new AudioInputSelection(
                     AudioInputSourceType.ChromeTab,
                     identity.SourceId,
-                    AudioSourceProcessingProfile.SystemAudio);
+                    AudioSourceProcessingProfile.Digital);
                 // A requestId marks a desktop-initiated start. Its presence therefore overrides a
                 // userInitiated flag.
                 bool userInitiated = control.TryGetProperty("userInitiated", out var popupValue) &&
@@ -492,8 +544,8 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                     throw new ChromeBridgeProtocolException("STREAM_CONFIG_INVALID");
                 PcmEncoding encoding = Integer(format, "encoding") switch
                 {
-                    1 => PcmEncoding.Int16,
-                    2 => PcmEncoding.Float32,
+                    1 => PcmEncoding.Float32LittleEndian,
+                    2 => PcmEncoding.Signed16LittleEndian,
                     _ => throw new ChromeBridgeProtocolException("STREAM_CONFIG_INVALID")
                 };
                 var configuredFormat = new PcmFormat(
@@ -520,8 +572,8 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                     connection.ConfigureStream(streamId, configuredFormat);
                     entry = new(share, configuredFormat)
                     { State = sharingClosed || share.Stopping is not null
-                        ? AudioInputSourceState.Closing
-                        : AudioInputSourceState.Connected };
+                        ? AudioInputSourceState.Stopping
+                        : AudioInputSourceState.Ready };
                     pending = null;
                 }
                 await connection.SendControlAsync(new
@@ -705,7 +757,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                     // because this runs under the lock.
                     if (contextState is not "running" || !trackLive)
                     {
-                        current.State = AudioInputSourceState.Failed;
+                        current.State = AudioInputSourceState.Faulted;
                         current.Failure = "CAPTURE_NOT_RUNNING";
                         Capture? capture = active;
                         if (capture is not null && ReferenceEquals(capture.Entry, current))
@@ -741,7 +793,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                 throw new ChromeBridgeProtocolException("AUDIO_FORMAT_INVALID");
             // Packets for an entry that is closing, failed or unavailable are dropped without
             // counting them.
-            if (current.State is not (AudioInputSourceState.Connected or AudioInputSourceState.Listening))
+            if (current.State is not (AudioInputSourceState.Ready or AudioInputSourceState.Active))
                 return Task.CompletedTask;
             // Stale or duplicate packets are counted as reordered and dropped without advancing
             // any cursor. A packet is stale when its sequence is not after the last one, its
@@ -829,17 +881,18 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                 receivedTimestamp,
                 packet.SourceSampleIndex - capture.FirstSample.Value,
                 new AudioCaptureObservation(
-                    AudioTimestampSource.PlatformCapture,
-                    ExpectedSourceSampleIndex: null,
-                    Discontinuity: discontinuity),
+                    AudioTimestampSource.Callback,
+                    DeviceSamplePosition: null,
+                    Discontinuity: discontinuity,
+                    TimestampError: false),
                 new AudioSourceFrameMetadata(
                     current.Selection.SourceId,
                     current.Selection.Type,
-                    current.Selection.SourceProcessingProfile,
+                    current.Selection.Profile,
                     current.CaptureIdentity,
-                    SourceFrameSequence: packet.Sequence,
-                    SourceCaptureTimestampSeconds: packet.BrowserTimestampSeconds,
-                    BridgeReceivedMonotonicTimestampTicks: receivedTimestamp));
+                    BrowserSequence: packet.Sequence,
+                    BrowserTimestampSeconds: packet.BrowserTimestampSeconds,
+                    DesktopReceiveTimestamp: receivedTimestamp));
             capture.Fanout.Publish(frame);
         }
         return Task.CompletedTask;
@@ -879,7 +932,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
             if (current is not null && ReferenceEquals(current.Share.Connection, connection))
             {
                 // The entry stays for display, but only as unavailable or failed.
-                current.State = uncertain ? AudioInputSourceState.Failed : AudioInputSourceState.Unavailable;
+                current.State = uncertain ? AudioInputSourceState.Faulted : AudioInputSourceState.Unavailable;
                 current.Failure = uncertain ? "CLEANUP_UNCERTAIN" : "EXTENSION_DISCONNECTED";
                 if (current.Share.Stopping is not null &&
                     current.Share.CaptureOwnerId is null &&
@@ -969,7 +1022,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
         bool available = !sharingClosed && !uncertain &&
             tabCaptureRequest is null &&
             matching is
-                { State: AudioInputSourceState.Connected or AudioInputSourceState.Listening } &&
+                { State: AudioInputSourceState.Ready or AudioInputSourceState.Active } &&
             !matching.Share.Token.IsCancellationRequested;
         // When the selection is not capturing yet but is listed, it is described as selectable and
         // not ready, so the app can request a capture.
@@ -1007,7 +1060,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
             // descriptor, so a descriptor from an earlier share with a different stream id is
             // refused.
             if (sharingClosed || uncertain || tabCaptureRequest is not null || active is not null ||
-                completedCapture is not null || entry is not { State: AudioInputSourceState.Connected } ||
+                completedCapture is not null || entry is not { State: AudioInputSourceState.Ready } ||
                 entry.Selection != descriptor.Selection ||
                 entry.CaptureIdentity != descriptor.CaptureIdentity ||
                 entry.Share.Token.IsCancellationRequested)
@@ -1015,7 +1068,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
             // active is claimed under the lock before CONSUMER_STARTED is sent, so a concurrent
             // open fails fast. A failed send disposes the capture, which also stops the stream.
             active = opened = new(this, entry, generation, queueDuration);
-            entry.State = AudioInputSourceState.Listening;
+            entry.State = AudioInputSourceState.Active;
         }
         try
         {
@@ -1072,7 +1125,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
         {
             if (capture.Finished) return;
             capture.StopRequested = true;
-            capture.Entry.State = AudioInputSourceState.Closing;
+            capture.Entry.State = AudioInputSourceState.Stopping;
         }
         // The deadline is linked to the share connection's token, so a dropped connection also
         // ends the wait.
@@ -1100,7 +1153,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                 // not escalated into the restart-required state.
                 if (capture.Entry.RemoteClosed && capture.Finished) return;
                 uncertain = true;
-                capture.Entry.State = AudioInputSourceState.Failed;
+                capture.Entry.State = AudioInputSourceState.Faulted;
                 capture.Entry.Failure = "CLEANUP_UNCERTAIN";
                 capture.Entry.Share.Producer?.ReportCleanupFailure();
                 capture.Fanout.Dispose();
@@ -1335,7 +1388,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
                 // requested tab and is connected. If a cancel was already requested, READY is
                 // swallowed so that the cancel path resolves the request.
                 if (!previousStreamMatches || entry is not { RemoteClosed: false,
-                        State: AudioInputSourceState.Connected })
+                        State: AudioInputSourceState.Ready })
                     throw new ChromeBridgeProtocolException("STREAM_NOT_CONFIGURED");
                 if (request!.CancelRequested) return true;
                 request.Result.TrySetResult(status);
@@ -1664,7 +1717,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
             Share = share;
             Format = format;
             Title = string.IsNullOrWhiteSpace(share.Title) ? "Tab Chrome" : share.Title;
-            State = AudioInputSourceState.Connected;
+            State = AudioInputSourceState.Ready;
             PreviousSequence = -1;
             BridgeLatency = new();
             ClockSkew = new();
@@ -1691,7 +1744,7 @@ public sealed partial class ChromeTabAudioSourceHub : IChromeBridgeSessionHandle
         public AudioInputSelection Selection => new(
             AudioInputSourceType.ChromeTab,
             Share.Tab.SourceId,
-            AudioSourceProcessingProfile.SystemAudio);
+            AudioSourceProcessingProfile.Digital);
         public long ClientBuffered;
         public long ClientDropped;
         public readonly ChromeBridgeLatencyMeasurements BridgeLatency;

@@ -22,7 +22,7 @@ public static class LiveTranslateChromeBridgeProtocol
     {
         if (message.Length < AudioHeaderBytes || message.Length > MaximumAudioMessageBytes) throw new ChromeBridgeProtocolException("AUDIO_SIZE_INVALID");
         if (BinaryPrimitives.ReadUInt32LittleEndian(message) != AudioMagic || message[4] != 1) throw new ChromeBridgeProtocolException("AUDIO_PROTOCOL_INVALID");
-        var encoding = message[5] switch { 1 => PcmEncoding.Float32, 2 => PcmEncoding.Int16, _ => throw new ChromeBridgeProtocolException("AUDIO_ENCODING_INVALID") };
+        var encoding = message[5] switch { 1 => PcmEncoding.Float32LittleEndian, 2 => PcmEncoding.Signed16LittleEndian, _ => throw new ChromeBridgeProtocolException("AUDIO_ENCODING_INVALID") };
         var channels = BinaryPrimitives.ReadUInt16LittleEndian(message[6..]);
         var sampleRate = BinaryPrimitives.ReadUInt32LittleEndian(message[8..]);
         var count = BinaryPrimitives.ReadUInt32LittleEndian(message[12..]);
@@ -41,7 +41,7 @@ public static class LiveTranslateChromeBridgeProtocol
             sampleIndex > long.MaxValue - count || message.Length != AudioHeaderBytes + (long)count * format.BlockAlign)
             throw new ChromeBridgeProtocolException("AUDIO_FORMAT_INVALID");
         var data = message[AudioHeaderBytes..];
-        if (encoding == PcmEncoding.Float32)
+        if (encoding == PcmEncoding.Float32LittleEndian)
             for (var index = 0; index < data.Length; index += 4)
                 if (!float.IsFinite(BinaryPrimitives.ReadSingleLittleEndian(data[index..]))) throw new ChromeBridgeProtocolException("AUDIO_NONFINITE");
         return new(streamId, sequence, sampleIndex, browserTimestamp, format, checked((int)count), data.ToArray());

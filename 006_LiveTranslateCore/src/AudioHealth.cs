@@ -1,54 +1,6 @@
 namespace LiveTranslate.Core;
 
 /// <summary>
-/// Values other than Unknown are only ever set by code outside these types; Unknown is the default
-/// an observation carries until a state is assigned.
-/// </summary>
-public enum AudioHealthState
-{
-    Unknown,
-    Connecting,
-    Silent,
-    Waiting,
-    Healthy,
-    BufferedOrBehind,
-    ApplicationUnderrun,
-    Glitched,
-    ClockDrift,
-    Stopped
-}
-
-public enum AudioHealthCause
-{
-    NotConnected,
-    Silence,
-    ClockWarmingUp,
-    RendererWaitingForClock,
-    InputClockDrift,
-    OutputClockDrift,
-    InputClockReset,
-    OutputClockReset,
-    ApplicationUnderrun,
-    Glitch,
-    NoActivePlayback,
-    BufferedTranslation,
-    ActiveTransfer,
-    ProviderAudioStarved,
-    ThreadDelay,
-    IntentionalSilence,
-    TransientWhilePlaybackIsWarm,
-    ProviderRecovery
-}
-
-public enum AudioHealthCategory
-{
-    Good,
-    Normal,
-    Action,
-    Warming
-}
-
-/// <summary>
 /// EndpointId stays null when the issue is not tied to one output device, and Estimated defaults to
 /// false.
 /// </summary>

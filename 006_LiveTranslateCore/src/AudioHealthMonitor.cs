@@ -59,10 +59,10 @@ public sealed class AudioHealthMonitor
     private bool ChromeCaptureFailed(AudioHealthObservation value)
     {
         var chrome=value.ChromeSource;
-        // && binds tighter than ||. A remote close, Failed or Terminated counts without fresh
+        // && binds tighter than ||. A remote close, Faulted or Disconnected counts without fresh
         // client data, while a dead track or a non-running audio context counts only when the
         // client report is fresh.
-        return chrome is not null&&(chrome.RemoteCaptureClosed||chrome.State is AudioInputSourceState.Failed or AudioInputSourceState.Terminated||ChromeFresh(value)&&(chrome.TrackLive==false||chrome.AudioContextState is "suspended" or "interrupted" or "closed"));
+        return chrome is not null&&(chrome.RemoteCaptureClosed||chrome.State is AudioInputSourceState.Faulted or AudioInputSourceState.Disconnected||ChromeFresh(value)&&(chrome.TrackLive==false||chrome.AudioContextState is "suspended" or "interrupted" or "closed"));
     }
     private ChromeAudioSourceHealthSnapshot? ObserveChrome(AudioHealthObservation value)
     {
@@ -114,7 +114,7 @@ public sealed class AudioHealthMonitor
         void Add(AudioHealthCause cause,AudioHealthCategory category,AudioHealthState state,string message,string? endpoint=null,bool estimate=false)=>result.Add(new(cause,category,state,message,endpoint,estimate));
         var microphone=MicrophoneWording(value);
         ClassifyChrome(value,result);
-        if(!InputConnected(value))Add(microphone?AudioHealthCause.MicrophoneDisconnected:AudioHealthCause.InputSourceDisconnected,AudioHealthCategory.Input,AudioHealthState.Critical,microphone?"Microphone đã ngắt kết nối.":"Nguồn âm thanh đã ngắt kết nối.");
+        if(!InputConnected(value))Add(microphone?AudioHealthCause.MicrophoneDisconnected:AudioHealthCause.SourceDisconnected,AudioHealthCategory.Input,AudioHealthState.Critical,microphone?"Microphone đã ngắt kết nối.":"Nguồn âm thanh đã ngắt kết nối.");
         if(ExclusionMissing(value))Add(AudioHealthCause.SystemSelfOutputNotExcluded,AudioHealthCategory.Input,AudioHealthState.Critical,"Chưa bảo đảm loại trừ âm thanh ZenleLor khỏi nguồn hệ thống; phải dừng nguồn này.");
         if(value.CaptureStopped)Add(AudioHealthCause.CaptureStopped,AudioHealthCategory.Input,AudioHealthState.Critical,microphone?"Luồng thu microphone đã dừng ngoài yêu cầu.":"Luồng thu nguồn âm thanh đã dừng ngoài yêu cầu.");
         if(value.PipelineFailed)Add(AudioHealthCause.AudioPipelineFailed,AudioHealthCategory.Input,AudioHealthState.Critical,"Luồng xử lý âm thanh gặp lỗi.");
@@ -201,7 +201,7 @@ public sealed class AudioHealthMonitor
                 ContextualAudioFailureStage.Speech=>AudioHealthCause.ContextualSpeechFailed,
                 _=>AudioHealthCause.ContextualOutputFailed
             };
-            var category=failure.Stage==ContextualAudioFailureStage.Output?AudioHealthCategory.Output:AudioHealthCategory.Translation;
+            var category=failure.Stage==ContextualAudioFailureStage.Output?AudioHealthCategory.Output:AudioHealthCategory.Transport;
             var message=failure.Stage switch
             {
                 ContextualAudioFailureStage.Translation=>"Một bản dịch văn bản chưa hoàn tất; các bản dịch khác vẫn tiếp tục.",
@@ -315,6 +315,103 @@ public sealed class AudioHealthMonitor
             return output with{Reconnects=reconnects,QueueWindow=trend};
         }).ToArray();
     }
+    /// <summary>
+    /// Records one observation and returns the current snapshot. While the state, issues, warm-up,
+    /// source freshness and events are unchanged and PublicationInterval has not passed since the
+    /// last publication, the published instance is returned again, so callers can compare by
+    /// reference. Otherwise a new snapshot is built and published.
+    /// </summary>
+    public AudioHealthSnapshot Observe(AudioHealthObservation value)
+    {
+        Validate(value);
+        var now=value.Timestamp;
+        if(firstTimestamp<0)firstTimestamp=now;
+        previousTimestamp=now;
+        // A different selection or capture identity is a new source, so the Chrome stream and
+        // generation fixed by the old source's first snapshot no longer apply.
+        if(observedSource is {} known&&(value.Source is null||known.Selection!=value.Source.Selection||known.CaptureIdentity!=value.Source.CaptureIdentity))
+        {observedChromeStream=null;observedChromeGeneration=null;chromeLosses.Clear();previousChrome=null;previousFreshChromeProducerDrops=null;}
+        observedSource=value.Source;
+        // Snapshots from another stream or generation are dropped here, so every later check sees
+        // only the accepted one.
+        value=value with{ChromeSource=ObserveChrome(value)};
+        // The counters are cumulative; only the increase is stored, and a counter that goes back
+        // down gives 0 and becomes the new baseline.
+        var drops=Math.Max(0,value.CaptureDroppedFrames-previousDrops);previousDrops=value.CaptureDroppedFrames;
+        var gaps=Math.Max(0,value.CaptureDiscontinuities-previousGaps);previousGaps=value.CaptureDiscontinuities;
+        var transportDrops=0L;if(value.Transport is {} transport){transportDrops=Math.Max(0,transport.DroppedPackets-previousTransportDrops);previousTransportDrops=transport.DroppedPackets;}
+        // While the input is disconnected or stopped the stream has a hole. It is counted as one
+        // gap when capture runs again, so the discontinuity warning outlasts the recovery by one
+        // Window.
+        if(!InputConnected(value)||value.CaptureStopped)captureGapPending=true;
+        else if(captureGapPending){gaps++;captureGapPending=false;}
+        // The AecWarmup clock starts when the reference becomes expected and restarts with a new
+        // reference epoch; a reference that is not expected is cold.
+        if(!value.RenderReferenceExpected||value.ReferenceEpoch!=referenceEpoch)referenceStartedAt=-1;
+        if(value.RenderReferenceExpected&&referenceStartedAt<0)referenceStartedAt=now;
+        referenceEpoch=value.ReferenceEpoch;
+        history.Enqueue(new(now,value.Duration,value.InputSignal,drops,gaps,transportDrops,value.ExpectedReferenceSamples,value.CoveredReferenceSamples,value.ReferenceEpoch));
+        while(history.Count>configuration.MaximumObservations||(history.TryPeek(out var oldest)&&Seconds(now-oldest.Timestamp)>configuration.Window.TotalSeconds))history.Dequeue();
+        // A reported coverage ratio wins. Otherwise coverage is summed over the retained points of
+        // the current epoch, and stays null when no reference samples were expected.
+        long expected=0,covered=0;foreach(var point in history)if(point.ReferenceEpoch==value.ReferenceEpoch){expected+=point.ExpectedReference;covered+=point.CoveredReference;}
+        var coverage=value.ReferenceCoverageRatio??(expected>0?(double)covered/expected:null);
+        var outputs=ObserveQueues(outputLatency.Observe(value.Outputs?.ToArray()??[],now),now);
+        value=value with{Outputs=outputs,ReferenceCoverageRatio=coverage};
+        var input=AggregateSignal();
+        // One issue per cause and endpoint, keeping the most severe, so RecordIssueTransitions
+        // never sees a duplicate key.
+        var observed=Classify(value,input).GroupBy(issue=>(issue.Cause,issue.EndpointId)).ToDictionary(group=>group.Key,group=>group.MaxBy(issue=>Rank(issue.State))!);
+        foreach(var key in observed.Keys)if(!conditions.ContainsKey(key))conditions[key]=new();
+        foreach(var (key,condition) in conditions.ToArray())
+        {
+            // Hysteresis: a change of state is first a candidate and takes effect only after it has
+            // held for the matching time. A new or worsening Critical waits CriticalHold, a new
+            // Warning waits WarningHold, and clearing or easing an active issue waits RecoveryHold.
+            var desired=observed.GetValueOrDefault(key);
+            if(desired?.State==condition.Active?.State){condition.Active=desired;condition.Candidate=null;condition.HasCandidate=false;}
+            else
+            {
+                if(!condition.HasCandidate||condition.Candidate?.State!=desired?.State){condition.HasCandidate=true;condition.CandidateSince=now;}
+                condition.Candidate=desired;
+                var hold=desired is null||Rank(desired.State)<Rank(condition.Active?.State??AudioHealthState.Good)?configuration.RecoveryHold:desired.State==AudioHealthState.Critical?configuration.CriticalHold:configuration.WarningHold;
+                if(Seconds(now-condition.CandidateSince)>=hold.TotalSeconds){condition.Active=desired;condition.Candidate=null;condition.HasCandidate=false;}
+            }
+            if(condition.Active is null&&!condition.HasCandidate)conditions.Remove(key);
+        }
+        var active=conditions.Values.Where(condition=>condition.Active is not null).Select(condition=>condition.Active!).OrderByDescending(issue=>Rank(issue.State)).ThenBy(issue=>issue.Category).ThenBy(issue=>issue.Cause).ThenBy(issue=>issue.EndpointId,StringComparer.Ordinal).ToArray();
+        RecordIssueTransitions(now,active);
+        // During Warmup every state reads Unknown, except Critical, which is never hidden.
+        var warmingUp=Seconds(now-firstTimestamp)<configuration.Warmup.TotalSeconds;
+        AudioHealthState StateOf(IEnumerable<AudioHealthIssue> issues,bool hasData=true)
+        {
+            var worst=issues.Select(issue=>issue.State).DefaultIfEmpty(hasData?AudioHealthState.Good:AudioHealthState.Unknown).MaxBy(Rank);
+            return warmingUp&&worst!=AudioHealthState.Critical?AudioHealthState.Unknown:worst;
+        }
+        AudioHealthCategorySnapshot Category(AudioHealthCategory category,bool hasData)
+        {
+            var issues=active.Where(issue=>issue.Category==category).ToArray();
+            return new(StateOf(issues,hasData),hasData||issues.Length>0,issues);
+        }
+        var chromeKnown=ChromeInputKnown(value);
+        var inputCategory=Category(AudioHealthCategory.Input,input is not null&&chromeKnown);
+        var echoCategory=EchoApplicable(value)?Category(AudioHealthCategory.Echo,value.AecAvailable is not null||value.RenderReferenceExpected||value.ResidualEchoCorrelation is not null):new(AudioHealthState.NotApplicable,false,[]);
+        var outputCategory=Category(AudioHealthCategory.Output,outputs.Length>0);
+        var transportCategory=Category(AudioHealthCategory.Transport,value.Transport is not null);
+        var state=StateOf(active);
+        // Mandatory: any Critical input issue, or a required output that is disconnected.
+        var mandatory=active.Any(issue=>issue.State==AudioHealthState.Critical&&(issue.Category==AudioHealthCategory.Input||issue.Cause==AudioHealthCause.OutputDisconnected&&outputs.Any(output=>output.EndpointId==issue.EndpointId&&output.Required)));
+        outputs=outputs.Select(output=>output with{HealthState=StateOf(active.Where(issue=>issue.Category==AudioHealthCategory.Output&&issue.EndpointId==output.EndpointId))}).ToArray();
+        static bool Same(AudioHealthCategorySnapshot left,AudioHealthCategorySnapshot right)=>left.State==right.State&&left.HasData==right.HasData;
+        if(published is {} last&&Seconds(now-last.Timestamp)<configuration.PublicationInterval.TotalSeconds&&last.State==state&&last.WarmingUp==warmingUp&&last.HasMandatoryDeviceFailure==mandatory
+            &&last.Issues.SequenceEqual(active)&&Same(last.Input,inputCategory)&&Same(last.Echo,echoCategory)&&Same(last.Output,outputCategory)&&Same(last.Transport,transportCategory)
+            &&last.Outputs.Select(output=>(output.EndpointId,output.Connected,output.HealthState)).SequenceEqual(outputs.Select(output=>(output.EndpointId,output.Connected,output.HealthState)))
+            &&last.Source==value.Source&&ChromeInputKnown(last)==chromeKnown&&ChromeFresh(last)==ChromeFresh(value)&&last.ChromeServerReceiveFresh==ChromeReceiveFresh(value)&&last.ChromeSource?.RemoteCaptureClosed==value.ChromeSource?.RemoteCaptureClosed
+            &&ReferenceEquals(last.RecentEvents?.LastOrDefault(),events.LastOrDefault()))return last;
+        var echo=new AudioEchoHealthMetrics(value.AecAvailable,value.RenderReferenceExpected,coverage,value.ResidualEchoCorrelation,value.ResidualEchoEstimateReliable);
+        return published=new(now,state,warmingUp,mandatory,input,inputCategory,echoCategory,outputCategory,transportCategory,active,outputs,value.Transport??new(false,TimeSpan.Zero,0,ConnectionKnown:false),echo,events.ToArray(),value.Source,value.ChromeSource,ChromeFresh(value),ChromeReceiveFresh(value));
+    }
+    private static int Rank(AudioHealthState state)=>state switch{AudioHealthState.Critical=>2,AudioHealthState.Warning=>1,_=>0};
     public void ResetTransient()
     {
         history.Clear();conditions.Clear();lastIssues.Clear();queueHistory.Clear();clockOffsetBands.Clear();outputLatency.Reset();chromeLosses.Clear();previousChrome=null;previousFreshChromeProducerDrops=null;

@@ -96,8 +96,8 @@ public sealed class AudioInputRouter
         var current = capture is { TimestampError: false }
             && (capture.TimestampSource is AudioTimestampSource.DeviceQpc
                 || (capture.TimestampSource is AudioTimestampSource.ProcessLoopbackQpc
-                    && source?.Selection.Type is AudioInputSourceType.Process
-                        or AudioInputSourceType.ProcessTree));
+                    && source?.Selection.Type is AudioInputSourceType.ApplicationLoopback
+                        or AudioInputSourceType.SystemLoopback));
         if (!current || native.MonotonicTimestamp < 0
             || processingCompletedTimestamp < native.MonotonicTimestamp)
             return null;
@@ -283,8 +283,8 @@ public sealed class AudioInputRouter
             // capture is unavailable on this system, and as IOException otherwise.
             if (!captureStartup)
                 return inner;
-            return snapshot.Source.Selection.Type is AudioInputSourceType.Process
-                    or AudioInputSourceType.ProcessTree
+            return snapshot.Source.Selection.Type is AudioInputSourceType.ApplicationLoopback
+                    or AudioInputSourceType.SystemLoopback
                 && !GetTypeAvailability(snapshot.Source.Selection.Type).Available
                     ? new AudioInputUnsupportedException(
                         snapshot.Source.Selection.Type, message, inner)

@@ -24,11 +24,9 @@ public sealed record AudioInputSelection(
         if (Type == AudioInputSourceType.Microphone &&
             Profile != AudioSourceProcessingProfile.Microphone)
             throw new ArgumentException("Nguồn microphone phải dùng profile Microphone.");
-        // SystemLoopback is not listed here, so it passes with either profile once the general
-        // checks succeed.
-        if (Type is AudioInputSourceType.AllSystemDesktop
-            or AudioInputSourceType.Application
-            or AudioInputSourceType.BrowserLoopback &&
+        if (Type is AudioInputSourceType.SystemLoopback
+            or AudioInputSourceType.ApplicationLoopback
+            or AudioInputSourceType.ChromeTab &&
             Profile != AudioSourceProcessingProfile.Digital)
             throw new ArgumentException("Nguồn âm thanh số phải dùng profile Digital.");
     }

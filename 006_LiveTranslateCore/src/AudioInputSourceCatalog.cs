@@ -39,7 +39,7 @@ public sealed class CaptureDeviceAudioInputCatalog : IAudioInputSourceCatalog
     }
 
     public bool Supports(AudioInputSourceType type) =>
-        type is AudioInputSourceType.RealInputDevice or AudioInputSourceType.PhysicalInput;
+        type is AudioInputSourceType.PhysicalInputDevice;
 
     public AudioInputSourceDescriptor Describe(AudioInputSelection selection)
     {
@@ -59,7 +59,7 @@ public sealed class CaptureDeviceAudioInputCatalog : IAudioInputSourceCatalog
             selection,
             endpoint?.Name ?? "Thiết bị đầu vào không khả dụng",
             new AudioInputSourceCapabilities(available, available, false, false, available ? null : "Thiết bị đầu vào đã chọn không khả dụng."),
-            SourceId: selection.SourceId);
+            CaptureIdentity: selection.SourceId);
     }
 
     /// <summary>

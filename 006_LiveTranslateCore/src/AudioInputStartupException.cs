@@ -14,6 +14,19 @@ public sealed class AudioInputStartupException : IOException
     public bool SessionCleanupUncertain { get; }
     public bool SourceUnsupported { get; }
     public bool SourceFormatUnsupported { get; }
+
+    public AudioInputStartupException(AudioInputSourceType sourceType, string sourceDisplayName,
+        Exception innerException, bool sessionCleanupUncertain)
+        : base($"Không thể bắt đầu nguồn âm thanh {sourceDisplayName}.", innerException)
+    {
+        SourceType = sourceType;
+        SourceDisplayName = sourceDisplayName;
+        SessionCleanupUncertain = sessionCleanupUncertain;
+        SourceUnsupported = innerException is AudioInputUnsupportedException
+            or AudioInputStartupException { SourceUnsupported: true };
+        SourceFormatUnsupported = innerException is AudioInputFormatUnsupportedException
+            or AudioInputStartupException { SourceFormatUnsupported: true };
+    }
 }
 
 /// <summary>The current source/build cannot provide a Phase 03 exact-format frame.</summary>

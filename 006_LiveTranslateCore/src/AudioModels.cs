@@ -176,7 +176,7 @@ public sealed class AudioFrame
         {
             // Dividing 16-bit PCM by 32768 maps it to [-1, 1). For example, -32768 gives exactly
             // -1.0 and 32767 gives about 0.99997.
-            double value = Format.Encoding == AudioSampleEncoding.SignedPcm16
+            double value = Format.Encoding == PcmEncoding.Signed16LittleEndian
                 ? System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(index, 2)) / 32768.0
                 : System.Buffers.Binary.BinaryPrimitives.ReadSingleLittleEndian(bytes.AsSpan(index, 4));
             // A non-finite float is counted in the fourth metric and kept out of peak, energy and
@@ -201,7 +201,7 @@ public sealed class AudioFrame
         double peak = 0;
         for (var index = 0; index < bytes.Length; index += Format.BytesPerSample)
         {
-            var value = Format.Encoding == AudioSampleEncoding.SignedPcm16
+            var value = Format.Encoding == PcmEncoding.Signed16LittleEndian
                 ? System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(index, 2)) / 32768.0
                 : System.Buffers.Binary.BinaryPrimitives.ReadSingleLittleEndian(bytes.AsSpan(index, 4));
             // Peak is capped at 1 here, so an out-of-range float cannot report more than full
@@ -217,7 +217,7 @@ public sealed class AudioFrame
         double squared = 0; var count = 0;
         for (var index = 0; index < bytes.Length; index += Format.BytesPerSample)
         {
-            var value = Format.Encoding == AudioSampleEncoding.SignedPcm16
+            var value = Format.Encoding == PcmEncoding.Signed16LittleEndian
                 ? System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(index, 2)) / 32768.0
                 : System.Buffers.Binary.BinaryPrimitives.ReadSingleLittleEndian(bytes.AsSpan(index, 4));
             if (!double.IsFinite(value)) continue;

@@ -15,7 +15,7 @@ public sealed class AudioRouteQueue
     private readonly Queue<AudioFrame> frames = new();
     private TaskCompletionSource changed = NewSignal();
     private long bytes, ticks, discontinuities, droppedFrames;
-    private AudioQueueState state = AudioQueueState.Open;
+    private AudioQueueState state = AudioQueueState.Active;
     private bool producerCompleted;
     private long writeEpoch;
     private int capacityWaiters;
@@ -54,7 +54,7 @@ public sealed class AudioRouteQueue
     {
         lock (gate)
         {
-            if (state != AudioQueueState.Open) { droppedFrames++; return false; }
+            if (state != AudioQueueState.Active) { droppedFrames++; return false; }
             // Compares against remaining room instead of adding to the totals, so a huge frame
             // cannot overflow the long arithmetic. Either limit alone counts as full.
             if (frame.ByteCount > maxBytes - bytes || frame.Duration.Ticks > maxTicks - ticks)
@@ -121,7 +121,7 @@ public sealed class AudioRouteQueue
             {
                 // A producer from an older epoch or a route no longer open gets false, so it stops
                 // instead of waiting forever.
-                if (writeEpoch != expectedEpoch || state != AudioQueueState.Open)
+                if (writeEpoch != expectedEpoch || state != AudioQueueState.Active)
                     return false;
                 // An oversized frame would wait forever for room that can never exist, so it is
                 // dropped at once.
@@ -179,7 +179,7 @@ public sealed class AudioRouteQueue
                 }
                 // Null means end of stream: Backlogged, Draining with nothing left, or Closed all
                 // end the read.
-                if (state != AudioQueueState.Open) return null;
+                if (state != AudioQueueState.Active) return null;
                 waitFor = changed.Task;
             }
             await waitFor.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -206,7 +206,7 @@ public sealed class AudioRouteQueue
     internal void Complete()
     {
         // Only an Open route can complete. Queued frames stay readable while Draining.
-        lock (gate) { if (state != AudioQueueState.Open) return; producerCompleted = true; state = frames.Count == 0 ? AudioQueueState.Closed : AudioQueueState.Draining; Wake(); }
+        lock (gate) { if (state != AudioQueueState.Active) return; producerCompleted = true; state = frames.Count == 0 ? AudioQueueState.Closed : AudioQueueState.Draining; Wake(); }
     }
 
 }

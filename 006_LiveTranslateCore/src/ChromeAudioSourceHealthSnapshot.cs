@@ -63,7 +63,7 @@ namespace LiveTranslate.Core
             Enum.IsDefined(State) &&
             Format.SampleRate is >= 8000 and <= 96000 &&
             Format.Channels is >= 1 and <= 2 &&
-            Format.Encoding is (PcmEncoding.S16 or PcmEncoding.F32) &&
+            Format.Encoding is (PcmEncoding.Signed16LittleEndian or PcmEncoding.Float32LittleEndian) &&
             ReceivedFrames >= 0 &&
             IdleDiscardedFrames >= 0 &&
             ReorderedFrames >= 0 &&

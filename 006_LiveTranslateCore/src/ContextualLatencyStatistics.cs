@@ -4,6 +4,16 @@ using System.Linq;
 
 namespace LiveTranslate.Core;
 
+public sealed record ContextualLatencyDistribution(
+    string TargetLanguage,
+    Guid? RouteId,
+    string Metric,
+    int Observations,
+    double P50Ms,
+    double P95Ms,
+    double MaximumMs,
+    ContextualSegmentMetadata Context);
+
 public sealed record BackendTranslationLatencyDistribution(
     string SessionId,
     ContextualLatencyDistribution Distribution);

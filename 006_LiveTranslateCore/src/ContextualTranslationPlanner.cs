@@ -58,10 +58,10 @@ public sealed class ContextualTranslationPlanner(
                 plans.Add(new(target, null, null));
                 continue;
             }
-            // Prepared text is only reused on an Exact route and only when it is not blank. Any
+            // Prepared text is only reused on a Prepared route and only when it is not blank. Any
             // other case falls through to a contextual request.
             if (
-                match?.Route is ScriptTranslationRoute.Exact
+                match?.Route is ScriptTranslationRoute.Prepared
                 && (match.Segment?.PreparedTranslations.TryGetValue(target, out var prepared) ?? false)
                 && !string.IsNullOrWhiteSpace(prepared.Text)
             )
@@ -210,7 +210,7 @@ public sealed class ContextualTranslationPlanner(
                                 // True only without a script, at Standard quality, and when the
                                 // domain has any glossary entry for this target or any names or
                                 // protected terms. These need not occur in this sentence.
-                                Quality: DomainTranslationQuality.Standard
+                                Quality: DomainTranslationQuality.Default
                             }
                             && (
                                 domain.Glossary.Any(item => System.String.Equals(
@@ -221,7 +221,7 @@ public sealed class ContextualTranslationPlanner(
                                 || domain.ProperNames.Count > 0
                                 || domain.DoNotTranslate.Count > 0
                             ),
-                        DomainId: domain?.Id,
+                        ProfileId: domain?.Id,
                         DomainDescription: script?.TranslationDetails(domain)
                             ?? domain?.DomainDescription ?? "",
                         CorrectionHints: TranslationCorrections.BuildHints(
@@ -246,10 +246,10 @@ public sealed class ContextualTranslationPlanner(
         ScriptAlignmentResult? match
     )
     {
-        // No segment, NoMatch or WarnOnly means no script context.
+        // No segment, LiveOffScript or WarnOnly means no script context.
         if (
             match?.Segment is not { } segment
-            || match.Route is ScriptTranslationRoute.NoMatch
+            || match.Route is ScriptTranslationRoute.LiveOffScript
                 or ScriptTranslationRoute.WarnOnly
         )
             return "";

@@ -618,8 +618,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
             var sourceText = work.SourceText;
             // Only exact script phrases bypass translation; the script reference text is returned
             // as the phrase text.
-            if (script?.Kind == "movie-script" &&
-                segment?.Reference.Contains(sourceText.Trim()) == true)
+            if (work.Plan.PreparedText is { } reference)
             {
                 // The packaged script contains this phrase. Do not send the same
                 // text through a remote LLM and then have it asserted against the
@@ -629,8 +628,8 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 ReportStage(work, worker.Target, "translation_done");
                 yield return new PreparedTranslation(
                     work,
-                    sourceText,
-                    segment.Reference
+                    reference,
+                    reference
                         .Split(
                             '\n',
                             StringSplitOptions.TrimEntries |
@@ -642,74 +641,40 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                     SuppressAudio: false);
                 continue;
             }
+            // A WarnOnly plan carries neither prepared text nor a request, so nothing is sent for
+            // translation.
+            if (work.Plan.LiveRequest is not { } planned)
+            {
+                Interlocked.Decrement(ref worker.OutstandingWork);
+                continue;
+            }
             var semantic = work.SemanticRetriever;
-            if (domain?.ExcludedSemanticSourceLanguages.Contains(sourceLanguage) == true)
+            if (domain?.ExcludedSemanticSourceLanguages.Contains(
+                    sourceLanguage,
+                    StringComparer.OrdinalIgnoreCase) == true)
                 semantic = null;
-            // Retrieval is called on a possibly null domain, so GetReferencesAsync is an extension
-            // that must accept null.
-            var retrieval = await domain.GetReferencesAsync(
-                sourceText,
-                worker.Target,
-                cancellationToken,
-                semantic).ConfigureAwait(false);
+            // Semantic references exist only for high-accuracy domains with embeddings; otherwise
+            // the planned examples stand alone.
+            var references = semantic is null
+                ? Array.Empty<ContextualExample>()
+                : await semantic.RetrieveAsync(
+                    sourceText,
+                    domain?.HighAccuracySettings?.MaxRelevantExamples ?? 5,
+                    cancellationToken).ConfigureAwait(false);
             ReportStage(work, worker.Target, "retrieval_done");
 
-            // A glossary term is included when its source appears in the phrase or it matches any
-            // retrieved reference.
-            var glossary = (domain?.Glossary ??
-                    Array.Empty<DomainTerm>())
-                .Where(term => sourceText.Contains(
-                        term.SourceTerm,
-                        StringComparison.OrdinalIgnoreCase) ||
-                    retrieval.References.Any(reference => reference.Contains(
-                        term.TargetForTarget(worker.Target),
-                        StringComparison.OrdinalIgnoreCase) ||
-                        term.SourceTerm.Contains(
-                            reference,
-                            StringComparison.OrdinalIgnoreCase)))
-                .ToArray();
-            var request = new ContextualTranslationRequest(
-                sourceText,
-                sourceLanguage,
-                worker.Target,
-                domain?.Id,
-                (script?.Kind == "movie-script" ? "" : domain?.SystemInstruction ?? "") +
-                    (script?.Kind == "movie-script" ? "" : script?.SystemInstruction ?? ""),
-                string.Join("\n",
-                    (script?.Kind == "movie-script" || domain is null
-                        ? Array.Empty<DomainTerm>()
-                        : domain.SelectedDomainTerms(worker.Target)).Select(term => $"{term.SourceTerm} => {term.TargetForTarget(worker.Target)}")),
-                glossary,
-                retrieval.References.Select((text, index) =>
-                {
-                    // The longest preserved text wins between the segment's and the script's.
-                    var preserved = new[]
-                    {
-                        segment?.Preserved,
-                        script is null ? null : script.Preserved ?? segment?.Reference
-                    }.OrderByDescending(value => value?.Length ?? 0)
-                    .FirstOrDefault();
-                    return new ContextualReferenceFact(
-                        $"[Reference translation {(char)('A' + index)}]",
-                        text,
-                        retrieval.Confidence,
-                        preserved);
-                }).ToArray(),
-                DomainReferencesRequired:
-                    script?.Kind != "movie-script" &&
-                    retrieval.DomainPolicyRequiresReferences(
-                        domain,
-                        sourceText) != false,
-                recentContext: worker.RecentContext(),
-                recentExamples: worker.RecentExamples(),
-                ScriptTranslated: script?.Kind == "movie-script" &&
-                    segment is not null,
-                ExactTextRequired: segment is not null,
-                PreserveReferenceFormatting: segment is not null,
-                FinalSessionSettings: script?.Settings.ToDictionary(
-                    pair => pair.Key,
-                    pair => pair.Value,
-                    StringComparer.Ordinal));
+            // A different profile or script, or a switch between domain and script answers, starts
+            // a fresh target memory.
+            worker.UseRecentContextFor(domain?.Id, script?.Id, domain is not null && script is null);
+            var request = planned with
+            {
+                Examples = planned.Examples
+                    .Concat(references)
+                    .DistinctBy(example => (example.Source, example.Target))
+                    .ToArray(),
+                RecentConversationContext = worker.RecentContext(),
+                RecentExamples = worker.RecentExamples()
+            };
             ReportStage(work, worker.Target, "translation_start");
             string text;
             try
@@ -752,13 +717,11 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
             // Validation runs only for domain phrases without a script.
             while (domain is not null && script is null)
             {
-                var (validation, metric) = domain.ValidateWithUsage(
-                    sourceText,
+                var validation = DomainTranslationValidation.Check(
+                    request,
                     text,
-                    retrieval.References,
-                    worker.Target,
-                    script: false);
-                validationCount += metric?.EventCount ?? 0;
+                    domain.HighAccuracySettings);
+                validationCount++;
                 ObserveValidation(work.Id, request, text, validation, correctionCount > 0);
                 if (validation.Passed) break;
                 validationFailureCount++;
@@ -768,7 +731,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 if (domain.ValidationPolicy == DomainValidationPolicy.WarningOnly)
                 {
                     yield return new PreparedTranslation(
-                        work, text, retrieval.References.Count, validationCount,
+                        work, text, references.Count, validationCount,
                         validationFailureCount, correctionCount, true);
                     text = "";
                     break;
@@ -782,23 +745,16 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 // Runner owns the one bounded correction retry.
                 text = await TranslateWithOneRetryAsync(
                     request with {
-                        Correction = ContextualCorrection.FromValidation(
-                            validation.Feedback) },
+                        PriorTranslation = text,
+                        ValidationFeedback = validation.Feedback },
                     work, worker.Target, budgetToken).ConfigureAwait(false);
-                metric = domain.ValidateWithUsage(
-                    sourceText,
-                    text,
-                    retrieval.References,
-                    worker.Target,
-                    script: false).Usage;
-                validationCount += metric?.EventCount ?? 0;
+                validationCount++;
                 // The corrected text is validated once more; a second failure fails the phrase
                 // with the first feedback.
-                if (!domain.Validate(
-                        sourceText,
+                if (!DomainTranslationValidation.Check(
+                        request,
                         text,
-                        retrieval.References,
-                        worker.Target).Passed)
+                        domain.HighAccuracySettings).Passed)
                     throw new InvalidOperationException(validation.Feedback ?? "Validation thất bại.");
             }
             // Empty translations never enter recent memory or synthesis.
@@ -807,7 +763,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
             yield return new PreparedTranslation(
                 work with { Domain = domain, Script = script },
                 text,
-                retrieval.References.Count,
+                references.Count,
                 validationCount,
                 validationFailureCount,
                 correctionCount,
@@ -846,27 +802,33 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
             catch { }
         }
 
-        var cacheScope = new ScriptCacheScope(
-            userId,
-            work.Domain?.Id.ToString(),
-            work.Script?.Id.ToString());
         var segment = work.ScriptSegmentId is { } scriptSegmentId
             ? work.Script?.Segments.FirstOrDefault(item => item.Id == scriptSegmentId)
             : null;
-        // Cache lookup needs a script, a preflight-capable speech provider, a cache and a resolved
-        // segment.
-        var cacheKey = work.Script is { } script &&
-            speech as ITextToSpeechPreflight is { } preflight &&
-            audioCache is not null && segment is not null
-            ? new ScriptAudioCacheKey(
-                cacheScope.Revision, script.Id,
-                script.PackagedSha256 ?? script.PackageSha256,
-                script.Settings, segment.Sha256, work.Plan.TargetLanguage, segment.Speaker,
-                preflight.Identity)
+        // Cache lookup needs a script, a cache, a user and a resolved segment whose prepared
+        // translation is the text being spoken; the speech provider names the candidate keys.
+        var cacheKeys = work.Script is { } script &&
+            audioCache is not null && userId is not null && segment is not null &&
+            segment.PreparedTranslations.TryGetValue(work.Plan.TargetLanguage, out var prepared) &&
+            prepared.Text == text
+            ? ScriptPreparedAudioCache.Candidates(
+                script.Id, segment.Id, work.Plan.TargetLanguage, prepared,
+                speech.ForPreparedAudio(script.PreparedAudioTtsQuality, script.AudioSpeechStyle),
+                script.VoiceForTarget(work.Plan.TargetLanguage))
             : null;
-        ScriptCachedAudio? cachedAudio = null;
+        byte[]? cachedAudio = null;
         try
         {
+            // The text is published before any audio decision, so a phrase skipped for audio is
+            // still shown.
+            await worker.Output.Writer.WriteAsync(
+                new ContextualTextEvent(
+                    work.Plan.TargetLanguage,
+                    work.Id,
+                    work.SourceText,
+                    text,
+                    work.Plan.PreparedText is not null),
+                cancellationToken).ConfigureAwait(false);
             // A target already behind its live deadline must not replay late cache audio.
             if (SkipSupersededUnstarted(
                 work,
@@ -875,18 +837,14 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
             {
                 return;
             }
-            var cueText = segment is { Kind: "cue" } &&
-                work.Script?.CueSegmentation != null;
-            var cadenceText = segment?.Reference ?? text;
-            // Cadence records suppressed, cue and non-script phrases; other script segments are
-            // left out.
-            if (suppressAudio || cueText || work.ScriptSegmentId is null)
+            // Cadence records suppressed and non-script phrases; script segments are left out.
+            if (suppressAudio || work.ScriptSegmentId is null)
             {
-                worker.SpeechCadence.Record(
-                    work.Plan.TargetLanguage,
-                    cadenceText);
+                worker.SpeechCadence.ObserveFinal(
+                    work.SourceTiming?.FinalAt ?? work.EnqueuedAt,
+                    work.SourceTiming?.FirstTranscriptAt);
             }
-            if (!suppressAudio && cacheKey is not null)
+            if (!suppressAudio && cacheKeys is not null)
             {
                 // A target that has already fallen behind must not spend another cached
                 // replay on an obsolete phrase while fresh audio waits behind it.
@@ -895,8 +853,10 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 {
                     return;
                 }
-                cachedAudio = await audioCache!.TryGetCachedAudioAsync(cacheKey, cancellationToken)
-                    .ConfigureAwait(false);
+                // The first candidate key that holds audio wins.
+                cachedAudio = cacheKeys
+                    .Select(key => audioCache!.TryRead(userId!, key))
+                    .FirstOrDefault(pcm => pcm is { Length: > 0 });
             }
             // Fresh synthesis is skipped for obsolete phrases only when an age limit is
             // configured.
@@ -916,16 +876,14 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 try
                 {
                     var firstAudioFrame = true;
-                    await foreach (var pcm in speech.SynthesizeStreamAsync(
-                        text,
-                        work.Plan.TargetLanguage,
-                        synthesisToken,
-                        ReportTelemetry,
-                        null,
-                        new SpeechProviderSession(
-                            GenerationId: work.Id.ToString(),
-                            SegmentId: work.Id.ToString(),
-                            TargetLanguage: work.Plan.TargetLanguage)).ConfigureAwait(false))
+                    await foreach (var pcm in speech.SynthesizeAsync(
+                        new TtsSynthesisRequest(
+                            text,
+                            work.Plan.TargetLanguage,
+                            speech.ResolveVoice(work.Script?.VoiceForTarget(work.Plan.TargetLanguage)),
+                            work.Id,
+                            ReportTelemetry),
+                        synthesisToken).ConfigureAwait(false))
                     {
                         if (firstAudioFrame && pcm.Length > 0)
                         {
@@ -944,7 +902,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                             new ContextualAudioEvent(
                                 work.Plan.TargetLanguage,
                                 work.Id,
-                                pcm),
+                                pcm.ToArray()),
                             cancellationToken);
                     }
                 }
@@ -956,73 +914,37 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
             }
             else
             {
-                long bytes;
-                await using (var stream = audioCache!.OpenAudioStream(
-                    cachedAudio,
-                    cancellationToken))
-                {
-                    // Stream bounded source pages; retain an incomplete cache tail only after success.
-                    bytes = await PcmPlayback.StreamWithReadAheadAsync(
-                        stream,
-                        cachedAudio.Manifest.Format,
-                        pcm =>
-                        {
-                            // An empty page marks first audio from cache and is not written to
-                            // output.
-                            if (pcm.Length == 0)
-                            {
-                                ReportStage(work, worker.Target, "tts_first_audio");
-                                ReportStage(
-                                    work,
-                                    worker.Target,
-                                    "tts_first_audio_ready");
-                                return Task.CompletedTask;
-                            }
-                            return suppressAudio
-                                ? Task.CompletedTask
-                                : WriteAudioAsync(
-                                    worker,
-                                    new ContextualAudioEvent(work.Plan.TargetLanguage,
-                                        work.Id, pcm),
-                                    cancellationToken);
-                        },
-                        cancellationToken).ConfigureAwait(false);
-                }
-                // The cache tail is retained only after the whole replay succeeded.
-                await audioCache.RetainQueuedTailAsync(
-                    cachedAudio,
-                    cancellationToken).ConfigureAwait(false);
-                UsageRecorded?.Invoke(new ContextualUsageEvent(UsageKinds.ScriptAudio,
-                    $"audio/{ScriptFiles.AudioExtension(cachedAudio.Manifest.Format)}",
-                    SemanticTier.ScriptSegment, "movie-cache", work.Plan.TargetLanguage,
-                    work.Domain?.Id, work.Script?.Id,
-                    Metrics:
-                    [
-                        new ContextualUsageMetric("cacheHit", 1),
-                        new ContextualUsageMetric(
-                            "cachedBytesReplayed",
-                            bytes)
-                    ]));
+                // The cached segment is replayed whole; first audio is reported before it is
+                // written to output.
+                ReportStage(work, worker.Target, "tts_first_audio");
+                ReportStage(
+                    work,
+                    worker.Target,
+                    "tts_first_audio_ready");
+                if (!suppressAudio)
+                    await WriteAudioAsync(
+                        worker,
+                        new ContextualAudioEvent(work.Plan.TargetLanguage,
+                            work.Id, cachedAudio),
+                        cancellationToken);
             }
-            var tier = work.Domain?.Quality == DomainTranslationQuality.HighAccuracy
-                ? SemanticTier.HighAccuracy
-                : SemanticTier.Default;
-            if (validationCount > 0)
-                UsageRecorded?.Invoke(new ContextualUsageEvent(UsageKinds.Validation, "text/plain",
-                    tier, "rule", worker.Target, work.Domain?.Id, work.Script?.Id,
-                    Metrics: [new ContextualUsageMetric("validationCalls", validationCount)]));
-            if (referenceCount > 0)
-                UsageRecorded?.Invoke(new ContextualUsageEvent(UsageKinds.Retrieval, "text/plain",
-                    tier, "local", worker.Target, work.Domain?.Id, work.Script?.Id,
-                    Metrics: [new ContextualUsageMetric("retrievedReferences", referenceCount)]));
-            if (correctionCount > 0)
-                UsageRecorded?.Invoke(new ContextualUsageEvent(UsageKinds.Correction, "text/plain",
-                    tier, "controlled-retry", worker.Target, work.Domain?.Id, work.Script?.Id,
-                    Metrics: [new ContextualUsageMetric("correctionPasses", correctionCount)]));
-            if (validationFailureCount > 0)
-                UsageRecorded?.Invoke(new ContextualUsageEvent(UsageKinds.Validation, "text/plain",
-                    tier, "controlled-retry", worker.Target, work.Domain?.Id, work.Script?.Id,
-                    Metrics: [new ContextualUsageMetric("validationFailures", validationFailureCount)]));
+            try
+            {
+                UsageRecorded?.Invoke(new ContextualUsageEvent(
+                    work.Id,
+                    work.Script is not null ? "script" : "domain",
+                    work.Plan.TargetLanguage,
+                    work.Domain?.Quality ?? DomainTranslationQuality.Default,
+                    work.SourceText.Length,
+                    text.Length,
+                    referenceCount,
+                    validationFailureCount,
+                    correctionCount,
+                    cachedAudio is null ? text.Length : 0,
+                    validationCount,
+                    SourceLanguage: sourceLanguage));
+            }
+            catch { }
             // Cached replays do not report write and translator completion stages.
             if (cachedAudio is null)
             {
@@ -1032,7 +954,9 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
         }
         finally
         {
-            cachedAudio?.Dispose();
+            // The phrase's audio ends here on every path, so routes can mark its last read.
+            worker.Output.Writer.TryWrite(
+                new ContextualAudioCompleted(work.Plan.TargetLanguage, work.Id));
         }
     }
 

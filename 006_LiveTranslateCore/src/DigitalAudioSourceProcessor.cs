@@ -44,7 +44,7 @@ public sealed class DigitalAudioSourceProcessor : IAudioSourceProcessor, IDispos
         // Frames longer than one second of native samples, lacking metadata or with an Unknown
         // profile are rejected.
         if (native.Format != nativeFormat || native.SampleCount > nativeFormat.SampleRate ||
-            native.SourceMetadata is null || native.SourceMetadata.ProcessingProfile == AudioProcessingProfile.Unknown)
+            native.SourceMetadata is null || !Enum.IsDefined(native.SourceMetadata.ProcessingProfile))
             throw new IOException("Digital processor yêu cầu frame đúng format/profile và source metadata.");
         var metadata = native.SourceMetadata;
         // The first accepted frame fixes the stream identity and the starting sample positions.

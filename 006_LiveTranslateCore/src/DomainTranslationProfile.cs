@@ -44,4 +44,20 @@ public sealed record DomainTranslationProfile(
     /// User-confirmed weightings per translation error category.
     /// </summary>
     IReadOnlyList<TranslationCorrectionPreference>? CorrectionPreferences = null
-);
+)
+{
+    /// <summary>
+    /// Source languages whose phrases get no semantic reference retrieval.
+    /// </summary>
+    public IReadOnlyList<string> ExcludedSemanticSourceLanguages { get; init; } = [];
+
+    /// <summary>
+    /// Bounds the correction retry by the phrase's remaining time budget.
+    /// </summary>
+    public bool ThreeSecondTimeoutRetry { get; init; }
+
+    /// <summary>
+    /// What a live phrase that fails validation does: one correction retry by default.
+    /// </summary>
+    public DomainValidationPolicy ValidationPolicy { get; init; } = DomainValidationPolicy.RetryOnceThenReference;
+}

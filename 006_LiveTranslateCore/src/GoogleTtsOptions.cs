@@ -42,7 +42,7 @@ public sealed record GoogleTtsOptions(GoogleTtsProviderVersion Version = GoogleT
     /// <summary>
     /// The CloudV1 identity omits model and style, so all CloudV1 settings share cached audio.
     /// </summary>
-    public string CacheIdentity => Version == GoogleTtsProviderVersion.CloudV1
+    public string CacheIdentity => Version == GoogleTtsProviderVersion.Legacy
         ? "google-cloud-tts-v1"
         : $"google-gemini-tts/{CacheVersion}/{Model}/{Style}";
     public ScriptAudioCacheKey CacheKey(Guid scriptId, Guid segmentId, string language,
@@ -58,13 +58,13 @@ public sealed record GoogleTtsOptions(GoogleTtsProviderVersion Version = GoogleT
     public static GoogleTtsOptions FromEnvironment() => new(
         string.Equals(Environment.GetEnvironmentVariable("LIVE_TRANSLATE_GOOGLE_TTS_VERSION"),
             "Gemini38", StringComparison.OrdinalIgnoreCase)
-            ? GoogleTtsProviderVersion.Gemini38 : GoogleTtsProviderVersion.CloudV1,
+            ? GoogleTtsProviderVersion.Gemini38 : GoogleTtsProviderVersion.Legacy,
         GoogleTtsQuality.Realtime,
         TtsSpeechStyle.Professional);
     public string ResolveVoice(string voiceId)
     {
         // CloudV1 accepts any voice id as given and substitutes "default" only for null.
-        if (Version == GoogleTtsProviderVersion.CloudV1) return voiceId ?? "default";
+        if (Version == GoogleTtsProviderVersion.Legacy) return voiceId ?? "default";
         // Gemini38 maps an empty or "default" voice to Kore, and rejects voice ids outside the
         // prebuilt list, which is compared with case-sensitive matching.
         if (string.IsNullOrWhiteSpace(voiceId) || voiceId == "default") return "Kore";

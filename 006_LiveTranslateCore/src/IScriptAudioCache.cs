@@ -1,5 +1,23 @@
 namespace LiveTranslate.Core;
 
+/// <summary>
+/// Identifies one prepared script segment's audio: the translation it speaks and everything about
+/// the voice that would change the sound. Model, Style and CacheVersion stay empty for providers
+/// whose identity already covers them.
+/// </summary>
+public sealed record ScriptAudioCacheKey(
+    Guid ScriptId,
+    Guid SegmentId,
+    string TargetLanguage,
+    string Translation,
+    int TranslationVersion,
+    string VoiceId,
+    string ProviderId,
+    PcmFormat Format,
+    string? Model = null,
+    string? Style = null,
+    int CacheVersion = 0);
+
 public interface IScriptAudioCache
 {
     /// <summary>

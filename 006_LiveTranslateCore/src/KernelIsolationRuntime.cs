@@ -298,7 +298,7 @@ public sealed class PcmFramePacketizer : IAudioFrameConverter
         if (discontinuity && capture is null)
         {
             capture = new AudioCaptureObservation(
-                AudioTimestampSource.SampleClock,
+                AudioTimestampSource.Callback,
                 null,
                 true,
                 false,

@@ -381,8 +381,8 @@ public sealed partial class LocalTerminologyCandidateExtractor : ITerminologyCan
                 type,
                 occurrences,
                 confidence,
-                ReasonCode: null,
-                SuggestedValidatedValue: type == default ? null : surface,
+                SuggestedTranslation: null,
+                SuggestedCanonicalForm: type == default ? null : surface,
                 contexts.ToArray(),
                 pages.Order().ToArray(),
                 variants.Order(StringComparer.Ordinal).ToArray());

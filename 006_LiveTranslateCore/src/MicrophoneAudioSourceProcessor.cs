@@ -33,7 +33,7 @@ public sealed class MicrophoneAudioSourceProcessor : IAudioSourceProcessor, IDis
         this.nativeFormat = nativeFormat;
         OutputFormat = outputFormat;
         this.frontEnd = frontEnd;
-        converter = converters.Create(nativeFormat, outputFormat, maximumFrameSamples: 100);
+        converter = converters.Create(nativeFormat, outputFormat, chunkMilliseconds: 100);
     }
 
     public CanonicalAudioBatch Process(AudioFrame native)
@@ -43,7 +43,7 @@ public sealed class MicrophoneAudioSourceProcessor : IAudioSourceProcessor, IDis
         {
             throw new InvalidOperationException("Microphone source processor đã kết thúc.");
         }
-        if (native.Format != nativeFormat || native.SourceMetadata is not { ProcessingProfile: AudioProcessingProfile.MicrophoneBaseline })
+        if (native.Format != nativeFormat || native.SourceMetadata is not { ProcessingProfile: AudioSourceProcessingProfile.Microphone })
         {
             throw new IOException("Microphone processor nhận sai format hoặc profile.");
         }
@@ -58,7 +58,7 @@ public sealed class MicrophoneAudioSourceProcessor : IAudioSourceProcessor, IDis
             {
                 // A fresh converter drops resampler state carried over from before the gap, so
                 // output does not blend audio across it.
-                converter = converters.Create(nativeFormat, OutputFormat, maximumFrameSamples: 100);
+                converter = converters.Create(nativeFormat, OutputFormat, chunkMilliseconds: 100);
             }
             // The baseline restarts at the native position scaled to the output rate; for example,
             // sample 96000 at 48 kHz maps to 32000 at 16 kHz. Int128 keeps the product from

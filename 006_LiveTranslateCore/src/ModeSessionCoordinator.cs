@@ -71,8 +71,8 @@ public sealed class ModeSessionCoordinator : ISessionCoordinator, IAsyncDisposab
         {
             // Switching is allowed only while stopped or idle. Any in-flight state would leave the
             // audio graph owned by a coordinator that no longer receives commands.
-            if (active.State is SessionState.Starting or SessionState.Running
-                or SessionState.Pausing or SessionState.Resuming
+            if (active.State is SessionState.Validating or SessionState.Connecting or SessionState.Running
+                or SessionState.Pausing
                 or SessionState.Reconnecting or SessionState.Stopping)
             {
                 throw new InvalidOperationException("Không thể đổi model trong phiên đang chạy.");

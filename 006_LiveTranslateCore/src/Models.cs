@@ -78,9 +78,9 @@ public sealed record RecordingAudioSourceMetadata(
         {
             AudioInputSourceType.Microphone =>
                 ProcessingProfile == AudioSourceProcessingProfile.Microphone,
-            AudioInputSourceType.ProcessLoopback or
-            AudioInputSourceType.ProcessExcludedLoopback or
-            AudioInputSourceType.SystemAudio =>
+            AudioInputSourceType.ApplicationLoopback or
+            AudioInputSourceType.SystemLoopback or
+            AudioInputSourceType.ChromeTab =>
                 ProcessingProfile == AudioSourceProcessingProfile.Digital,
             _ => true,
         };

@@ -113,7 +113,7 @@ public sealed class RenderReferenceBus
             for(int channel=0;channel<format.Channels;channel++)
             {
                 int offset=(frame*format.Channels+channel)*format.BytesPerSample;
-                float sample=format.Encoding==PcmEncoding.Int16
+                float sample=format.Encoding==PcmEncoding.Signed16LittleEndian
                     ? BinaryPrimitives.ReadInt16LittleEndian(pcm.Slice(offset,2))*(1f/32768)
                     : BinaryPrimitives.ReadSingleLittleEndian(pcm.Slice(offset,4));
                 // Float PCM may hold NaN or infinity. One such sample rejects the whole block,

@@ -137,7 +137,7 @@ public sealed class RenderReferenceInbox
         var format = block.Format;
         if (format.SampleRate is < 8000 or > 96000 ||
             format.Channels is < 1 or > 2 ||
-            format.Encoding is not (PcmEncoding.SignedInt16 or PcmEncoding.Float32) || block.Pcm.IsEmpty ||
+            format.Encoding is not (PcmEncoding.Signed16LittleEndian or PcmEncoding.Float32LittleEndian) || block.Pcm.IsEmpty ||
             block.Pcm.Length % format.BlockAlign != 0)
         {
             Interlocked.Increment(ref endpoint.Dropped);

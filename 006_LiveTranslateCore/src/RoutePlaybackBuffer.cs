@@ -128,7 +128,7 @@ public sealed class RoutePlaybackBuffer
                 // the whole buffer instead of waiting forever for space that
                 // can never exist.
                 if (state is PlaybackBufferState.Draining or PlaybackBufferState.Stopped
-                    or PlaybackBufferState.Faulted
+                    or PlaybackBufferState.Backlogged
                     || frame.StreamId != streamId || frame.Generation != generation
                     || frame.Format != Format || frame.Sequence <= lastSequence
                     || frame.ByteCount > capacity || frame.ByteCount <= capacity - queued)
@@ -253,7 +253,7 @@ public sealed class RoutePlaybackBuffer
     {
         lock (gate)
             if (state is PlaybackBufferState.Draining or PlaybackBufferState.Stopped
-                    or PlaybackBufferState.Faulted
+                    or PlaybackBufferState.Backlogged
                 || pcm.IsEmpty || pcm.Length % Format.BlockAlign != 0 || pcm.Length > capacity - queued
                 || chunks.Any(static chunk => chunk.TestTone))
                 return false;
@@ -306,9 +306,9 @@ public sealed class RoutePlaybackBuffer
             readCalls++;
             lastReadAt = Stopwatch.GetTimestamp();
             peakAfterGain = 0;
-            if (state is PlaybackBufferState.Stopped or PlaybackBufferState.Faulted)
+            if (state is PlaybackBufferState.Stopped or PlaybackBufferState.Backlogged)
                 return 0;
-            if (state == PlaybackBufferState.Idle)
+            if (state == PlaybackBufferState.Buffering)
             {
                 // A whole segment may be shorter than the prebuffer. Once the
                 // segment at the head has been completed, start playback
@@ -449,7 +449,7 @@ public sealed class RoutePlaybackBuffer
         }
         var multiplier = volume / 100f;
         for (var offset = 0; offset < pcm.Length; offset += Format.BytesPerSample)
-            if (Format.Encoding == AudioEncoding.Int16LittlePcm)
+            if (Format.Encoding == PcmEncoding.Signed16LittleEndian)
             {
                 // Volume is at most 100, so scaling never exceeds the short range.
                 var value = (short)Math.Round(
@@ -478,7 +478,7 @@ public sealed class RoutePlaybackBuffer
     }
 
     public void Drain()
-    { lock (gate) if (state is PlaybackBufferState.Idle or PlaybackBufferState.Playing)
+    { lock (gate) if (state is PlaybackBufferState.Buffering or PlaybackBufferState.Playing)
             state = PlaybackBufferState.Draining; }
     public void Abort()
     { lock (gate) { Clear(); state = PlaybackBufferState.Stopped; } }

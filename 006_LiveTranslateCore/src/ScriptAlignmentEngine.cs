@@ -92,7 +92,7 @@ public sealed partial class ScriptAlignmentEngine {
             // utterances within 30 seconds, and then reuses the current segment as context.
             var brief = position >= 0 && offScriptUtterances <= 2 &&
                 offScriptSince is { } since && timeProvider.GetUtcNow() - since <= TimeSpan.FromSeconds(30);
-            return new ScriptAlignmentResult(state, script.OffScriptBehavior == "warn-only" ? ScriptTranslationRoute.WarningOnly : brief ? ScriptTranslationRoute.LiveBrief : ScriptTranslationRoute.LiveOffScript,
+            return new ScriptAlignmentResult(state, script.OffScriptBehavior == "warn-only" ? ScriptTranslationRoute.WarnOnly : brief ? ScriptTranslationRoute.LiveOffScriptContextual : ScriptTranslationRoute.LiveOffScript,
                 brief ? script.Segments[position] : null, bestScore, false, inPlayer);
         }
         // Returning from off script requires the recovery threshold instead of the high-confidence
@@ -110,9 +110,9 @@ public sealed partial class ScriptAlignmentEngine {
         // ResumeScript is called.
         if (needsHighConfidence && !script.AutomaticRecovery) {
             state = ScriptAlignmentState.OffScript;
-            return new ScriptAlignmentResult(state, script.OffScriptBehavior == "warn-only" ? ScriptTranslationRoute.WarningOnly : ScriptTranslationRoute.LiveOffScript, best, bestScore, false, script.OffScriptBehavior != "translate");
+            return new ScriptAlignmentResult(state, script.OffScriptBehavior == "warn-only" ? ScriptTranslationRoute.WarnOnly : ScriptTranslationRoute.LiveOffScript, best, bestScore, false, script.OffScriptBehavior != "translate");
         }
-        state = needsHighConfidence ? ScriptAlignmentState.Recovered : ScriptAlignmentState.Matched;
+        state = needsHighConfidence ? ScriptAlignmentState.Recovering : ScriptAlignmentState.Matched;
         offScriptSince = null;
         offScriptUtterances = 0;
         // Position advances to the span end, so a multi-segment literal match skips past every
@@ -123,7 +123,7 @@ public sealed partial class ScriptAlignmentEngine {
         // match, with equivalent wording and unchanged dynamic values.
         var exact = state == ScriptAlignmentState.Matched && script.Kind == "fixed";
         exact &= (literal is null || literal.Start == literal.End) && Equivalent(spokenText, best.SourceText) && !dynamicValueChanged;
-        return new ScriptAlignmentResult(state, exact ? ScriptTranslationRoute.ExactStatic : ScriptTranslationRoute.ScriptDynamicPlusAi, best, bestScore, dynamicValueChanged, false);
+        return new ScriptAlignmentResult(state, exact ? ScriptTranslationRoute.Prepared : ScriptTranslationRoute.LiveWithScriptContext, best, bestScore, dynamicValueChanged, false);
     }
     private LiteralSpan? FindLiteralSpan(string spokenText) {
         var key = LiteralKey(spokenText);

@@ -95,7 +95,7 @@ public sealed class ScriptTranslationPreparationService(IDiagnosticLog? diagnost
                         workerToken.ThrowIfCancellationRequested();
                         completed++;
                         if (translationFailed) failed++;
-                        updated[index] = segment with { PreparedTranslations = new(translations, StringComparer.OrdinalIgnoreCase) };
+                        updated[index] = segment with { PreparedTranslations = new Dictionary<string, ScriptPreparedTranslation>(translations, StringComparer.OrdinalIgnoreCase) };
                         if (checkpoint is not null)
                             await checkpoint(script with { Segments = updated.ToArray(), UpdatedAt = DateTimeOffset.UtcNow, PreparedContextVersion = contextVersion }).ConfigureAwait(false);
                         progress?.Invoke(new(completed, work, failed));

@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.ExceptionServices;
-using LiveTranslate.Core.Diagnostics;
 
 namespace LiveTranslate.Core;
 
@@ -123,7 +122,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
             if (reservation is not null) discovery = reservation.RefreshCaptureForResume();
             if (!inputs.IsCurrent(discovery)) throw new InvalidOperationException("Nguồn âm thanh đã thay đổi; hãy kiểm tra lại.");
             var source = SessionPreflight.CheckSource(inputs.Describe(discovery.Source.Selection), devices.Enumerate(), routes,
-                new ProviderReadiness(true, provider.SupportedTargets));
+                new ProviderReadiness(true, provider.SupportedTargets), false, false);
             if (!source.CanStart) throw new InvalidOperationException(string.Join("\n", source.Issues.Select(i => i.Message)));
             // Every enabled route must target exactly this provider, environment and model, with
             // an empty options fingerprint. Any mismatch stops the start before anything is
@@ -814,7 +813,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                     // timing.
                     var timingSnapshot = nativeOwned ? nativeTiming!.Timing :
                         nativeTiming is not null ? null : render?.Timing;
-                    var active = snapshot is { State: PlaybackBufferState.Queued or PlaybackBufferState.Waiting or PlaybackBufferState.Draining };
+                    var active = snapshot is { State: PlaybackBufferState.Buffering or PlaybackBufferState.Playing or PlaybackBufferState.Draining };
                     // Timing is dropped when the buffer is idle, when the timestamp is negative or
                     // in the future, or when it is a full health window or more old. For example,
                     // with a 2 s window, a sample taken 2.1 s ago is ignored. It is also dropped
@@ -969,9 +968,9 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                 // Samples are interleaved, so the offset is (frame × channels + channel) × bytes
                 // per sample.
                 var offset = (frame * format.Channels + channel) * format.BytesPerSample;
-                // Any encoding other than Int16LittleEndian is written as 32-bit little-endian
+                // Any encoding other than Signed16LittleEndian is written as 32-bit little-endian
                 // float.
-                if (format.Encoding == PcmEncoding.Int16LittleEndian)
+                if (format.Encoding == PcmEncoding.Signed16LittleEndian)
                     BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(offset), (short)Math.Round(value * short.MaxValue));
                 else
                     BinaryPrimitives.WriteSingleLittleEndian(pcm.AsSpan(offset), (float)value);

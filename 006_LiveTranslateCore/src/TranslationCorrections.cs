@@ -299,15 +299,15 @@ public sealed record TranslationModeCapabilities(string Mode, bool UsesTranscrip
     };
 
     /// <summary>
-    /// Only Google and Anthropic providers are accepted, and only for a recognized mode.
+    /// Only Google and OpenAI providers are accepted, and only for a recognized mode.
     /// </summary>
     public bool SupportsProvider(AiProvider provider) =>
-        TranslationModes.IsValid(Mode) && provider is AiProvider.Google or AiProvider.Anthropic;
+        TranslationModes.IsValid(Mode) && provider is AiProvider.Google or AiProvider.OpenAI;
 
     public bool SupportsSource(AudioInputSourceType source) =>
         TranslationModes.IsValid(Mode)
-        && source is AudioInputSourceType.Microphone or AudioInputSourceType.FileImport
-            or AudioInputSourceType.File or AudioInputSourceType.Url or AudioInputSourceType.Stream;
+        && source is AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice
+            or AudioInputSourceType.ApplicationLoopback or AudioInputSourceType.SystemLoopback or AudioInputSourceType.ChromeTab;
 }
 
 public static class TranslationModes

@@ -144,7 +144,7 @@ public sealed class TranslationStreamWorker
     public bool HasDeliveredAudio => Volatile.Read(ref deliveredAudio) != 0;
     public bool HasHealthyPlayback => outputs.Values.Any(sink =>
         !sink.Completion.IsCompleted &&
-        sink.Buffer.Snapshot.State is PlaybackBufferState.Ready or
+        sink.Buffer.Snapshot.State is PlaybackBufferState.Buffering or
             PlaybackBufferState.Playing or PlaybackBufferState.Buffering);
     public event Action<Guid, RouteState>? RouteStateChanged;
     public event Action? LiveCatchUpRequested;
@@ -311,7 +311,7 @@ public sealed class TranslationStreamWorker
                 ? outputs.Values.Where(sink =>
                     !sink.Completion.IsCompleted &&
                     sink.Buffer.Snapshot is { } snapshot &&
-                    snapshot.State is PlaybackBufferState.Ready
+                    snapshot.State is PlaybackBufferState.Buffering
                         or PlaybackBufferState.Playing &&
                     snapshot.QueuedDuration > TimeSpan.Zero &&
                     snapshot.QueuedDuration <= TimeSpan.FromSeconds(1))

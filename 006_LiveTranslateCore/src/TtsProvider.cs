@@ -87,12 +87,4 @@ public sealed record TtsStreamStart(
     int Channels = 1,
     string Encoding = "PCM16LE");
 
-public enum TtsStreamFrameKind
-{
-    Start,
-    Audio,
-    End,
-    Error,
-}
-
 public sealed record TtsStreamFrame(TtsStreamFrameKind Kind, byte[]? Payload);

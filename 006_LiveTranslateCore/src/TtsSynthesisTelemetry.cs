@@ -69,7 +69,7 @@ public sealed record TtsSynthesisTelemetry(
                     { errorType = "format"; throw new InvalidDataException("Invalid TTS PCM."); }
                     last = Stopwatch.GetTimestamp(); first ??= last; total += e.Current.Length;
                     var fmt = provider.OutputFormat;
-                    if (fmt.Encoding == PcmEncoding.Signed16BitLittleEndian)
+                    if (fmt.Encoding == PcmEncoding.Signed16LittleEndian)
                     {
                         var span = e.Current.Span;
                         for (var offset = 0; offset < span.Length; offset += fmt.BlockAlign)

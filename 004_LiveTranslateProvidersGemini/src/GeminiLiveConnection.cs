@@ -128,7 +128,7 @@ public sealed class GeminiLiveConnection : IAsyncDisposable
             // Validation is checked against the last sequence that was actually sent. It starts at
             // -1, so the first frame can use sequence 0.
             var audio = protocol.ValidateAudioFrame(frame, lastInputSequence);
-            var message = GeminiTranslationProtocol.CreateAudioMessage(audio);
+            var message = GeminiTranslationProtocol.CreateAudioInput(audio);
             await SafeSendAsync(message, linked.Token).ConfigureAwait(false);
             // Updated only after a successful send, so a failed frame never advances the sequence.
             lastInputSequence = frame.Sequence;

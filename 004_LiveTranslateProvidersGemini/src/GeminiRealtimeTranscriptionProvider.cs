@@ -24,10 +24,9 @@ public sealed class GeminiRealtimeTranscriptionProvider : IRealtimeTranscription
         _preferClausePauses = preferClausePauses;
         _preferEnglishClausePauses = preferEnglishClausePauses;
         Capabilities = new TranscriptionProviderCapabilities(
-            SupportsExplicitEndOfAudio: true,
-            MinimumCommitAudioMs: 1000,
-            MinimumClearAudioMs: 160,
-            SupportsSessionResumption: false);
+            SupportsCustomVocabulary: true,
+            MaxCustomVocabularyItems: GeminiTranscriptionProtocol.MaximumCustomVocabularyItems,
+            MaxCustomVocabularyItemLength: GeminiTranscriptionProtocol.MaximumCustomVocabularyItemLength);
     }
 
     public PcmFormat InputFormat => GeminiTranscriptionProtocol.InputFormat;
@@ -84,8 +83,8 @@ public sealed class GeminiRealtimeTranscriptionProvider : IRealtimeTranscription
         /// A placeholder detector with every option off. OpenAsync replaces it with one built from
         /// the setup.
         /// </summary>
-        private GeminiTranscriptionTurnDetector _turnDetector = new(smoothEarlyTurns: false, clausePauseEnabled: false,
-            customVocabulary: null, englishClausePause: false);
+        private GeminiTranscriptionTurnDetector _turnDetector = new(preferShortRecognizedTurns: false, preferClausePauses: false,
+            protectedVocabulary: null, englishClauseGuards: false);
 
         public GeminiTranscriptionConnection(
             Func<IGeminiSocket> socketFactory,
@@ -206,46 +205,25 @@ public sealed class GeminiRealtimeTranscriptionProvider : IRealtimeTranscription
                 ObjectDisposedException.ThrowIf(Volatile.Read(in _disposed) != 0, this);
                 ThrowIfCleanupFailed();
                 var socket = Current();
-                // Only sequence numbers from 1 to long.MaxValue count as timed; zero, negatives or
-                // a missing value give null.
-                ulong? sequence = frame.SequenceNumber is > 0 and <= long.MaxValue
-                    ? checked((ulong)frame.SequenceNumber.Value)
-                    : null;
-                bool firstTimedFrameAfterGap = sequence.HasValue
-                    && _previousInputSequence >= 0
-                    && (long)sequence.Value != checked(_previousInputSequence + 1);
+                // Only sequence numbers from 1 up count as timed; zero gives null.
+                long? sequence = frame.Sequence > 0 ? frame.Sequence : null;
                 // Frames with a sequence number set the counter directly. Frames without one
-                // advance it by one, starting at 0. A gap is only flagged between two numbered
-                // frames, for example 7 then 9.
+                // advance it by one, starting at 0.
                 _previousInputSequence = sequence.HasValue
-                    ? (long)sequence.Value
+                    ? sequence.Value
                     : _previousInputSequence < 0 ? 0 : _previousInputSequence + 1;
-                byte[] message = GeminiTranscriptionProtocol.CreateAudioFrame(frame, sequence);
-                int inputRate = GeminiTranscriptionProtocol.InputFormat.SampleRate;
-                var turn = _turnDetector.ObserveAudio(message, inputRate, firstTimedFrameAfterGap);
+                byte[] message = GeminiTranscriptionProtocol.CreateAudioInput(frame);
+                var boundary = _turnDetector.ObserveAudio(frame, out var turn, ObserveTurns());
                 await socket.SendAsync(message, linked.Token);
                 if (ObserveTurns() && turn is { } turnObservation) LogPause(turnObservation, _previousInputSequence);
-                // The turn detector may ask for synthetic silence after a frame. Each silence
-                // chunk is sent, counted as one more input frame and observed again, until the
-                // detector stops asking or the counter would overflow.
-                while (turn?.OutboundSilence is { } silence)
-                {
-                    await socket.SendAsync(silence, linked.Token);
-                    if (_previousInputSequence == long.MaxValue) break;
-                    ++_previousInputSequence;
-                    turn = _turnDetector.ObserveAudio(silence, inputRate);
-                    if (ObserveTurns() && turn is { } silenceObservation) LogPause(silenceObservation, _previousInputSequence);
-                }
-                // Once the detector has seen as much audio as it allows, the stream is asked to
-                // end. This happens at most once per accepted request, because RecordEndRequest
-                // stores the result.
-                if (_turnDetector.ObservationLimitReached
-                    && _turnDetector.TryRequestAudioEnd(inputRate, out var acceptedObservedEnd))
+                // Once the detector closes a turn locally, the stream is asked to end so the
+                // service finalizes it. The detector resets at the boundary, so this happens once
+                // per turn.
+                if (boundary)
                 {
                     // Current() is read again instead of reusing the earlier socket variable, so
-                    // the end request goes to whatever socket is live after the sends above.
+                    // the end request goes to whatever socket is live after the send above.
                     await Current().SendAsync(GeminiTranscriptionProtocol.CreateAudioStreamEnd(), linked.Token);
-                    _turnDetector.RecordEndRequest(acceptedObservedEnd);
                 }
                 linked.Token.ThrowIfCancellationRequested();
             }
@@ -381,41 +359,22 @@ public sealed class GeminiRealtimeTranscriptionProvider : IRealtimeTranscription
                     }
                     catch (OperationCanceledException) when (token.IsCancellationRequested) { yield break; }
                     catch (ObjectDisposedException) when (Volatile.Read(in _disposed) != 0) { yield break; }
-                    throw;
                 }
                 foreach (var message in incoming)
                 {
-                    if (message is GeminiTranscriptionPartial partial)
+                    if (message is GeminiTranscriptionText text)
                     {
-                        _turnDetector.ObservePartial(partial.Text);
-                        var turnChanged = _turnDetector.RecordTurnChange(partial.Text);
-                        yield return new TranscriptionUpdate(
-                            TranscriptionUpdateKind.Partial, partial.Text, turnChanged);
+                        // A final also closes the detector's turn, or settles a turn it already
+                        // closed locally.
+                        _turnDetector.ObserveTranscript(text.Text, text.IsFinal);
+                        yield return new TranscriptionUpdate(text.Text, text.IsFinal);
                     }
-                    else if (message is GeminiTranscriptionFinal final)
-                    {
-                        _turnDetector.Reset();
-                        yield return new TranscriptionUpdate(TranscriptionUpdateKind.Final, final.Text);
-                    }
-                    else if (message is GeminiTranscriptionSpeechStarted speechStarted)
-                    {
-                        _turnDetector.ObserveSpeech(speechStarted.SpeechMs);
-                    }
-                    else if (message is GeminiTranscriptionOutboundAudio outbound)
-                    {
-                        var turnChanged = _turnDetector.RecordOutboundSend(
-                            outbound.SampleCount, outbound.SampleRate);
-                        yield return new TranscriptionUpdate(
-                            TranscriptionUpdateKind.OutboundAudio, SampleCount: outbound.SampleCount,
-                            SampleRate: outbound.SampleRate, TurnChanged: turnChanged, SendCompleted: true);
-                    }
-                    else if (message is GeminiTranscriptionResumption resumption)
+                    else if (message is GeminiTranscriptionResumeHandle resumption)
                     {
                         _resumeHandle = resumption.Handle;
                     }
-                    else if (message is GeminiTranscriptionGoAway goAway)
+                    else if (message is GeminiTranscriptionGoAway)
                     {
-                        if (goAway.Handle is not null) _resumeHandle = goAway.Handle;
                         try
                         {
                             await ReconnectAsync(observed, token);

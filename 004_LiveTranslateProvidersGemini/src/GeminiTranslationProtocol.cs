@@ -15,8 +15,8 @@ public sealed class GeminiTranslationProtocol(Guid streamId, AudioGeneration gen
     public const string Endpoint = "wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContent";
     public const string ConstrainedEndpoint = "wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContentConstrained";
     public const int MaximumMessageBytes = 2 * 1024 * 1024;
-    public static PcmFormat InputFormat { get; } = new(16_000, 1, PcmEncoding.SignedInt16LittleEndian);
-    public static PcmFormat OutputFormat { get; } = new(24_000, 1, PcmEncoding.SignedInt16LittleEndian);
+    public static PcmFormat InputFormat { get; } = new(16_000, 1, PcmEncoding.Signed16LittleEndian);
+    public static PcmFormat OutputFormat { get; } = new(24_000, 1, PcmEncoding.Signed16LittleEndian);
     public static IReadOnlySet<string> SupportedTargets { get; } = SupportedLanguageCatalog.All
         .Select(static language => language.Code)
         .ToFrozenSet(StringComparer.OrdinalIgnoreCase);
@@ -115,10 +115,10 @@ public sealed class GeminiTranslationProtocol(Guid streamId, AudioGeneration gen
     {
         try
         {
-            // The metadata delegate runs only when verbose logging is on, so dictionaries are not
+            // The metadata delegate runs only when debug logging is on, so dictionaries are not
             // built when diagnostics are off.
-            if (diagnosticLog?.IsEnabled(DiagnosticLogLevel.Verbose) != true) return;
-            diagnosticLog.Write(DiagnosticLogLevel.Verbose, name, metadata());
+            if (diagnosticLog?.IsEnabled(DiagnosticLogLevel.Debug) != true) return;
+            diagnosticLog.Write(DiagnosticLogLevel.Debug, name, metadata());
         }
         catch { /* Diagnostics must never affect realtime processing. */ }
     }
@@ -190,6 +190,87 @@ public sealed class GeminiTranslationProtocol(Guid streamId, AudioGeneration gen
 
     public static byte[] CreateAudioStreamEnd() =>
         JsonSerializer.SerializeToUtf8Bytes(new { realtimeInput = new { audioStreamEnd = true } });
+
+    /// <summary>
+    /// An input frame must carry a sequence above the last one sent, so a replayed or reordered
+    /// frame never reaches the service. The format is checked by CreateAudioInput.
+    /// </summary>
+    public AudioFrame ValidateAudioFrame(AudioFrame frame, long lastSequence)
+    {
+        ArgumentNullException.ThrowIfNull(frame);
+        if (frame.Sequence <= lastSequence)
+            throw new ArgumentException("Frame gửi Gemini không đúng thứ tự.", nameof(frame));
+        return frame;
+    }
+
+    /// <summary>
+    /// Decodes one server message into events. Output audio is stamped with this stream's identity,
+    /// and its sequence and sample counters continue across every connection sharing this instance.
+    /// </summary>
+    public IReadOnlyList<GeminiEvent> Parse(ReadOnlyMemory<byte> message, long monotonicTimestamp)
+    {
+        if (message.Length > MaximumMessageBytes) throw new GeminiProtocolException("Thông điệp Gemini vượt giới hạn kích thước.");
+        try
+        {
+            using var document = JsonDocument.Parse(message, new JsonDocumentOptions { MaxDepth = 32 });
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) throw new GeminiProtocolException("Thông điệp Gemini không hợp lệ.");
+            // An error reply yields only the error event; a missing or non-integer code gives null.
+            if (root.TryGetProperty("error", out var error))
+                return [new GeminiRemoteError(error.TryGetProperty("code", out var code) && code.TryGetInt32(out var value) ? value : null)];
+            var events = new List<GeminiEvent>();
+            if (root.TryGetProperty("setupComplete", out _)) events.Add(new GeminiSetupComplete());
+            if (root.TryGetProperty("serverContent", out var content))
+            {
+                ObserveTranscriptFields(content);
+                ObserveOutputBoundary(content);
+                // The interruption comes first: audio in the same message already belongs to the
+                // new turn.
+                if (content.TryGetProperty("interrupted", out var interrupted) && interrupted.GetBoolean())
+                    events.Add(new GeminiInterrupted());
+                if (content.TryGetProperty("modelTurn", out var turn) && turn.TryGetProperty("parts", out var parts))
+                {
+                    foreach (var part in parts.EnumerateArray())
+                    {
+                        if (!part.TryGetProperty("inlineData", out var inline) ||
+                            !inline.TryGetProperty("mimeType", out var mime) || mime.GetString()?.StartsWith("audio/pcm", StringComparison.OrdinalIgnoreCase) != true ||
+                            !inline.TryGetProperty("data", out var data)) continue;
+                        var pcm = data.GetBytesFromBase64();
+                        if (pcm.Length > 0) events.Add(new GeminiAudio(CreateOutputFrame(pcm, monotonicTimestamp)));
+                    }
+                }
+                ReadTranscript(content, "inputTranscription", true, events);
+                ReadTranscript(content, "outputTranscription", false, events);
+            }
+            // An absent resumable counts as true, as in the transcription protocol.
+            if (root.TryGetProperty("sessionResumptionUpdate", out var update))
+            {
+                var handle = update.TryGetProperty("newHandle", out var next) ? next.GetString() : null;
+                if (handle?.Length > 4096) throw new GeminiProtocolException("Session resume handle vượt giới hạn.");
+                events.Add(new GeminiSessionResumptionUpdate(!update.TryGetProperty("resumable", out var resumable) || resumable.GetBoolean(), handle));
+            }
+            // A timeLeft that is absent or not a valid duration gives null.
+            if (root.TryGetProperty("goAway", out var goAway))
+                events.Add(new GeminiGoAway(goAway.TryGetProperty("timeLeft", out var left) && left.GetString() is { } text && TryParseDuration(text, out var duration) ? duration : null));
+            return events;
+        }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException or FormatException)
+        {
+            throw new GeminiProtocolException("Không đọc được thông điệp Gemini.");
+        }
+    }
+
+    private AudioFrame CreateOutputFrame(byte[] pcm, long monotonicTimestamp)
+    {
+        if (pcm.Length % OutputFormat.BlockAlign != 0) throw new GeminiProtocolException("Âm thanh Gemini không trọn mẫu.");
+        lock (sequenceGate)
+        {
+            var frame = new AudioFrame(streamId, generation, sequence, monotonicTimestamp, sampleIndex, OutputFormat, pcm);
+            sequence++;
+            sampleIndex += frame.SampleCount;
+            return frame;
+        }
+    }
 
     private static bool TryParseDuration(string value, out TimeSpan duration)
     {

@@ -52,7 +52,7 @@ public sealed class GeminiTranslationProvider : ITranslationProvider
         // The started, succeeded and failed entries share provider, streamId and both generation
         // fields, so one attempt can be matched across them.
         log.Write(
-            DiagnosticLogLevel.Info,
+            DiagnosticLogLevel.Information,
             "provider.connect_started",
             new Dictionary<string, object?>
             {
@@ -78,7 +78,7 @@ public sealed class GeminiTranslationProvider : ITranslationProvider
                     log: log)
                 .ConfigureAwait(false);
             log.Write(
-                DiagnosticLogLevel.Info,
+                DiagnosticLogLevel.Information,
                 "provider.connect_succeeded",
                 new Dictionary<string, object?>
                 {

@@ -218,7 +218,7 @@ public sealed partial class OpenAiContextualTextProvider(
         var started = Stopwatch.GetTimestamp();
         active.Log("provider.contextual_text_started",
                 DiagnosticLogLevel.Information,
-                new()
+                new Dictionary<string, object?>
                 {
                     ["correctionHintCharacters"]
                         = request.CorrectionHints?.Length ?? 0,
@@ -235,11 +235,11 @@ public sealed partial class OpenAiContextualTextProvider(
                     attempts[0].Nonce),
                 token)
             .ConfigureAwait(false);
-        // The hedge fires after 2.5 s only for a plain fast domain request with no prepared
-        // script, prior draft or feedback; every other request hedges after 1 s.
+        // The hedge fires after 2.5 s only for a plain default-quality domain request with no
+        // prepared script, prior draft or feedback; every other request hedges after 1 s.
         Task? hedge = Task.Delay(TimeSpan.FromSeconds(
                 request.Mode == "domain"
-                && request.Quality == DomainTranslationQuality.Fast
+                && request.Quality == DomainTranslationQuality.Default
                 && !request.PreparedScript
                 && string.IsNullOrWhiteSpace(request.PriorTranslation)
                 && string.IsNullOrWhiteSpace(request.ValidationFeedback)
@@ -275,7 +275,7 @@ public sealed partial class OpenAiContextualTextProvider(
             silence = null;
             active.Log("provider.contextual_text_first_text",
                 DiagnosticLogLevel.Information,
-                new() { ["elapsedMs"]
+                new Dictionary<string, object?> { ["elapsedMs"]
                     = Stopwatch.GetElapsedTime(started, owner.FirstText)
                         .TotalMilliseconds });
             // Dependent instructions may start at visible model text.
@@ -325,7 +325,7 @@ public sealed partial class OpenAiContextualTextProvider(
             }
         }
         void LogRace(string name, string? reason)
-            => active.Log(name, DiagnosticLogLevel.Information, new()
+            => active.Log(name, DiagnosticLogLevel.Information, new Dictionary<string, object?>
             {
                 ["elapsedMs"] = Stopwatch.GetElapsedTime(started)
                     .TotalMilliseconds,
@@ -336,7 +336,7 @@ public sealed partial class OpenAiContextualTextProvider(
                         : null,
             });
         void LogAttemptCancel(string name, TextAttempt attempt, string phase)
-            => active.Log(name, DiagnosticLogLevel.Information, new()
+            => active.Log(name, DiagnosticLogLevel.Information, new Dictionary<string, object?>
             {
                 ["elapsedMs"] = Stopwatch.GetElapsedTime(started)
                     .TotalMilliseconds,
@@ -374,7 +374,7 @@ public sealed partial class OpenAiContextualTextProvider(
                     token.ThrowIfCancellationRequested();
                     active.Log("provider.contextual_text_silence_timeout",
                         DiagnosticLogLevel.Information,
-                        new() { ["elapsedMs"] =
+                        new Dictionary<string, object?> { ["elapsedMs"] =
                             Stopwatch.GetElapsedTime(started).TotalMilliseconds });
                     throw new IOException(
                         "Live Script text channel made no progress; reconnect before retrying.");
@@ -487,7 +487,7 @@ public sealed partial class OpenAiContextualTextProvider(
                                 active.Log(
                                     "provider.contextual_text_hedge_selected",
                                     DiagnosticLogLevel.Information,
-                                    new()
+                                    new Dictionary<string, object?>
                                     {
                                         ["attempt"] = attempts.IndexOf(owner) + 1,
                                     });
@@ -597,7 +597,7 @@ public sealed partial class OpenAiContextualTextProvider(
             {
                 active.Log("provider.contextual_text_completed",
                     DiagnosticLogLevel.Information,
-                    new()
+                    new Dictionary<string, object?>
                     {
                         ["elapsedMs"] = Stopwatch.GetElapsedTime(started)
                             .TotalMilliseconds,

@@ -118,7 +118,7 @@ internal sealed class OpenAiConnection(IOpenAiSocket socket, IDiagnosticLog log,
             await SendAsync(setup, deadline.Token).ConfigureAwait(false);
             using var updated = await ReadAsync(deadline.Token).ConfigureAwait(false);
             if (Type(updated) != "session.updated") throw new IOException("OpenAI không xác nhận cấu hình phiên.");
-            Log("provider.connection_ready", measurements: new Dictionary<string, object?> { ["setupMs"] = Stopwatch.GetElapsedTime(started).TotalMilliseconds });
+            Log("provider.connection_ready", properties: new Dictionary<string, object?> { ["setupMs"] = Stopwatch.GetElapsedTime(started).TotalMilliseconds });
         }
         catch (Exception error)
         {
@@ -169,8 +169,8 @@ internal sealed class OpenAiConnection(IOpenAiSocket socket, IDiagnosticLog log,
 
     public void Log(
         string name,
-        DiagnosticLogLevel level = DiagnosticLogLevel.Info,
-        IReadOnlyDictionary<string, object?>? measurements = null)
+        DiagnosticLogLevel level = DiagnosticLogLevel.Information,
+        IReadOnlyDictionary<string, object?>? properties = null)
     {
         var metadata = new Dictionary<string, object?>
         {
@@ -185,9 +185,9 @@ internal sealed class OpenAiConnection(IOpenAiSocket socket, IDiagnosticLog log,
         };
         // Only these two known purposes are logged; any other value is left out.
         if (textChannelPurpose is "final" or "preview") metadata["textChannelPurpose"] = textChannelPurpose;
-        if (measurements is not null)
-            foreach (var measurement in measurements)
-                metadata[measurement.Key] = measurement.Value;
+        if (properties is not null)
+            foreach (var property in properties)
+                metadata[property.Key] = property.Value;
         log.Write(level, name, metadata);
     }
 

@@ -188,7 +188,7 @@ public sealed class OpenAiSpeechProvider : ITextToSpeechProvider, IAsyncDisposab
             ? probe : TimeSpan.FromMilliseconds(1750);
     }
 
-    public PcmFormat OutputFormat { get; } = new(24_000, 1);
+    public PcmFormat OutputFormat { get; } = new(24_000, 1, PcmEncoding.Signed16LittleEndian);
 
     /// <summary>
     /// Channels that never attempted a connection are skipped. The result is ordered by language so
@@ -238,7 +238,7 @@ public sealed class OpenAiSpeechProvider : ITextToSpeechProvider, IAsyncDisposab
         Guid segmentId, string language, ScriptPreparedTranslation translation) =>
         new(scriptId, segmentId, language, translation.Text, translation.Version,
             "marin", "openai-realtime-speech-v1",
-            new PcmFormat(24_000, 1),
+            new PcmFormat(24_000, 1, PcmEncoding.Signed16LittleEndian),
             AiProviderModelMapping.OpenAI.Speech, "verbatim", 1);
 
     public double MaximumSpeakingRate => 1.5;

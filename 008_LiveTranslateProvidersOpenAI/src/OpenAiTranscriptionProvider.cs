@@ -41,7 +41,7 @@ catch(Exception failure){if(reopen){lock(metrics)metrics.Failed++;LogReopen(conn
 // The short Vietnamese pause applies only when the provider option, the setup preference and a
 // "vi" primary language subtag are all present.
 bool shortVietnamesePauses=preferShortVietnamesePauses&&setup.PreferShortRecognizedTurns&&setup.SourceLanguage.Split('-')[0].Equals("vi",StringComparison.OrdinalIgnoreCase);
-connection.Log("provider.transcription_hints_configured",values:new Dictionary<string,object?>{["keywordCount"]=keywords.Length,["promptCharacters"]=prompt.Length,["shortVietnamesePauseMs"]=shortVietnamesePauses?300:0});
+connection.Log("provider.transcription_hints_configured",properties:new Dictionary<string,object?>{["keywordCount"]=keywords.Length,["promptCharacters"]=prompt.Length,["shortVietnamesePauseMs"]=shortVietnamesePauses?300:0});
 return new TranscriptionSession(connection,converter,new(keywords),setup.PreferShortRecognizedTurns,preferNaturalEnglishTurns&&setup.SourceLanguage.Split('-')[0].Equals("en",StringComparison.OrdinalIgnoreCase),shortVietnamesePauses);}
 static void LogReopen(OpenAiConnection connection,ReopenMetrics metrics,string name,string?failure=null){lock(metrics)connection.Log(name,failure is null?DiagnosticLogLevel.Information:DiagnosticLogLevel.Warning,new Dictionary<string,object?>{["reconnectAttempts"]=metrics.Attempts,["reconnectConnectionsEstablished"]=metrics.Established,["reconnectConnectionsFailed"]=metrics.Failed,["scope"]=ReconnectScope,["endpoint"]="/v1/realtime",["failureKind"]=failure});}
 sealed class ReopenMetrics{public long Opens;public long Attempts;public long Established;public long Failed;}
@@ -94,7 +94,7 @@ async Task CommitAsync(CancellationToken token,bool final=false){if(turnMillisec
  // turn's accounting in place.
  long bytes=turnPcmBytes;double duration=turnMilliseconds;double voiced=voicedMilliseconds;double silence=silenceMilliseconds;turnPcmBytes=0;turnBoundaryPending=false;progressBoundaryPending=false;turnMilliseconds=silenceMilliseconds=voicedMilliseconds=0;sawSpeech=false;
  // Logging failures are swallowed so diagnostics cannot fail an already-sent commit.
- try{connection.Log("provider.transcription_turn_committed",values:new Dictionary<string,object?>{["sttTurnPcmBytes"]=bytes,["sttTurnDurationMs"]=duration,["sttCommitNumber"]=commitNumber,["sttFinalCommit"]=final?1:0,["sttTurnVoicedMs"]=voiced,["sttTrailingSilenceMs"]=silence});}catch{}}
+ try{connection.Log("provider.transcription_turn_committed",properties:new Dictionary<string,object?>{["sttTurnPcmBytes"]=bytes,["sttTurnDurationMs"]=duration,["sttCommitNumber"]=commitNumber,["sttFinalCommit"]=final?1:0,["sttTurnVoicedMs"]=voiced,["sttTrailingSilenceMs"]=silence});}catch{}}
 /// <summary>Allows one explicit boundary at the next shorter pause for audio already containing speech.</summary>
 /// <param name="token">Cancellation or timeout token for this operation.</param>
 /// <returns>True when the boundary was requested.</returns>
@@ -152,12 +152,12 @@ public async IAsyncEnumerable<TranscriptionUpdate>ReadUpdatesAsync([EnumeratorCa
    // A repeated commit for the same item is counted only once. ready is set when this commit
    // becomes the head, so its pending partial can surface.
    if(type=="input_audio_buffer.committed"){if(seenItems.Add(item)){acknowledged++;commits.Enqueue(item);ready=commits.Count==1;}
-    connection.Log("provider.transcription_acknowledged",values:new Dictionary<string,object?>{["pendingTurns"]=commits.Count});}
+    connection.Log("provider.transcription_acknowledged",properties:new Dictionary<string,object?>{["pendingTurns"]=commits.Count});}
    else if(type=="conversation.item.input_audio_transcription.delta"&&!completed.ContainsKey(item)){var updated=partials.GetValueOrDefault(item)+ReadString(envelope,"delta",16000);
     if(updated.Length>16000)throw new InvalidDataException("OpenAI trả lượt nói vượt giới hạn.");partials[item]=updated;itemId=item;}
    else if(type=="conversation.item.input_audio_transcription.completed"){var transcript=ReadString(envelope,"transcript",16000);
-    if(completed.TryAdd(item,transcript)){connection.Log("provider.transcription_completed_received",values:new Dictionary<string,object?>{["characters"]=transcript.Length,["empty"]=string.IsNullOrWhiteSpace(transcript),["pendingTurns"]=commits.Count});
-     var usage=OpenAiUsageMetadata.Read(envelope);if(usage.Count>0)connection.Log("provider.usage",values:usage);}
+    if(completed.TryAdd(item,transcript)){connection.Log("provider.transcription_completed_received",properties:new Dictionary<string,object?>{["characters"]=transcript.Length,["empty"]=string.IsNullOrWhiteSpace(transcript),["pendingTurns"]=commits.Count});
+     var usage=OpenAiUsageMetadata.Read(envelope);if(usage.Count>0)connection.Log("provider.usage",properties:usage);}
     partials.Remove(item);}}
   else if(type is "conversation.item.input_audio_transcription.failed")throw new IOException("OpenAI không nhận dạng được lượt nói này.");
   // Each map is capped at 64 entries. A server that falls this far behind is treated as a failure
@@ -169,8 +169,8 @@ public async IAsyncEnumerable<TranscriptionUpdate>ReadUpdatesAsync([EnumeratorCa
    // Up to 128 recent delivered ids are remembered. Once the oldest is evicted, a very late event
    // for it would be processed again.
    commits.Dequeue();seenItems.Remove(completedCommit);partials.Remove(completedCommit);contiguousItems.Add(completedCommit);contiguousOrder.Enqueue(completedCommit);if(contiguousOrder.Count>128)contiguousItems.Remove(contiguousOrder.Dequeue());ready=true;
-   var formatted=codeFormatter.Format(finalTranscript,out int formatChanges);if(formatChanges>0)connection.Log("provider.transcription_code_format_normalized",values:new Dictionary<string,object?>{["formatChanges"]=formatChanges});
-   connection.Log("provider.transcription_final_delivered",values:new Dictionary<string,object?>{["characters"]=formatted.Length,["empty"]=string.IsNullOrWhiteSpace(formatted),["pendingTurns"]=commits.Count});delivered++;yield return new TranscriptionUpdate(formatted,true,completedCommit);}
+   var formatted=codeFormatter.Format(finalTranscript,out int formatChanges);if(formatChanges>0)connection.Log("provider.transcription_code_format_normalized",properties:new Dictionary<string,object?>{["formatChanges"]=formatChanges});
+   connection.Log("provider.transcription_final_delivered",properties:new Dictionary<string,object?>{["characters"]=formatted.Length,["empty"]=string.IsNullOrWhiteSpace(formatted),["pendingTurns"]=commits.Count});delivered++;yield return new TranscriptionUpdate(formatted,true,completedCommit);}
   // Only the head turn's partial is shown. It is shown when the head just changed or when this
   // event updated it.
   if(commits.TryPeek(out var current)&&(ready||current==itemId)&&partials.TryGetValue(current,out var partial)&&partial.Length>0){yield return new TranscriptionUpdate(codeFormatter.Format(partial,out _),false,current);continue;}

@@ -24,8 +24,8 @@ public sealed class OpenAiTranslationProvider : ITranslationProvider
         (converterFactory, diagnosticLog, createSocket, refreshCredentialAsync, createDiagnosticContext) = (converters, diagnostics, socketFactory, refreshCredential, diagnosticContext);
         // Only 16000 or 24000 Hz input is accepted; output is always 24000 Hz mono 16-bit.
         if (inputSampleRate is not (16000 or 24000)) throw new ArgumentOutOfRangeException(nameof(inputSampleRate));
-        InputFormat = new PcmFormat(inputSampleRate, 1, PcmEncoding.SignedSixteenBitLittleEndian);
-        OutputFormat = new PcmFormat(24000, 1, PcmEncoding.SignedSixteenBitLittleEndian);
+        InputFormat = new PcmFormat(inputSampleRate, 1, PcmEncoding.Signed16LittleEndian);
+        OutputFormat = new PcmFormat(24000, 1, PcmEncoding.Signed16LittleEndian);
     }
 
     public string Id => "openai";
@@ -355,8 +355,8 @@ public sealed class OpenAiTranslationProvider : ITranslationProvider
                     connection.Lifetime.ThrowIfCancellationRequested();
                     token.ThrowIfCancellationRequested();
                     yield return new TranslationTranscript(
-                        OriginalLanguage: type == "session.input_transcript.delta",
-                        Delta: delta.GetString()!,
+                        IsSource: type == "session.input_transcript.delta",
+                        Text: delta.GetString()!,
                         LanguageCode: type == "session.input_transcript.delta" ? null : target);
                 }
             }

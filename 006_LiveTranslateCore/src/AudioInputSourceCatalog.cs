@@ -39,7 +39,7 @@ public sealed class CaptureDeviceAudioInputCatalog : IAudioInputSourceCatalog
     }
 
     public bool Supports(AudioInputSourceType type) =>
-        type is AudioInputSourceType.PhysicalInputDevice;
+        type is AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice;
 
     public AudioInputSourceDescriptor Describe(AudioInputSelection selection)
     {

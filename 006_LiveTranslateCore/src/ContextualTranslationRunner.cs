@@ -625,7 +625,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 // text that was already supplied. Subtitle timing remains script-owned.
                 ReportStage(work, worker.Target, "translation_start");
                 ReportStage(work, worker.Target, "translation_first_text");
-                ReportStage(work, worker.Target, "translation_done");
+                ReportStage(work, worker.Target, "translation_received");
                 yield return new PreparedTranslation(
                     work,
                     reference,
@@ -697,6 +697,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 Interlocked.Decrement(ref worker.OutstandingWork);
                 continue;
             }
+            ReportStage(work, worker.Target, "translation_received");
 
             var validationCount = 0;
             var validationFailureCount = 0;
@@ -868,7 +869,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
             {
                 return;
             }
-            ReportStage(work, worker.Target, "synth_start");
+            ReportStage(work, worker.Target, "tts_request_start");
             if (cachedAudio is null)
             {
                 // Active synthesis count feeds queue snapshots and is always restored in finally.
@@ -910,7 +911,7 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 {
                     Interlocked.Decrement(ref worker.ActiveTts);
                 }
-                ReportStage(work, worker.Target, "synth_done");
+                ReportStage(work, worker.Target, "tts_generation_completed");
             }
             else
             {

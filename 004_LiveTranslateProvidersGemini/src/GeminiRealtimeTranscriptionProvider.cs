@@ -348,18 +348,9 @@ public sealed class GeminiRealtimeTranscriptionProvider : IRealtimeTranscription
                     catch (ObjectDisposedException) when (Volatile.Read(in _disposed) != 0) { yield break; }
                     throw;
                 }
-                // An empty batch is treated like a lost link and triggers a reconnect against the
-                // socket that was read.
-                if (incoming.Count == 0)
-                {
-                    try
-                    {
-                        await ReconnectAsync(observed, token);
-                        continue;
-                    }
-                    catch (OperationCanceledException) when (token.IsCancellationRequested) { yield break; }
-                    catch (ObjectDisposedException) when (Volatile.Read(in _disposed) != 0) { yield break; }
-                }
+                // A message without transcription events (turnComplete, usage) leaves the link as
+                // it is; only a failed read, a remote error or a GoAway replaces it.
+                if (incoming.Count == 0) continue;
                 foreach (var message in incoming)
                 {
                     if (message is GeminiTranscriptionText text)

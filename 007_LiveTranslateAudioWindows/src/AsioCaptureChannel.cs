@@ -107,7 +107,7 @@ internal sealed class AsioCaptureChannel : IWaveIn
             }
         var clocked = new ClockedWaveInEventArgs(
             bytes, bytes.Length, null, Stopwatch.GetTimestamp(), false, false,
-            AudioTimestampSource.Unavailable, null);
+            AudioTimestampSource.Callback, null);
         if (!queue.Writer.TryWrite(clocked))
         {
             Interlocked.Add(ref pendingSamples, -frames);

@@ -139,7 +139,7 @@ internal sealed class AsioDeviceManager : IDisposable
     private IAsioDuplexDriver CreateDriver(string name)
     {
         try { return create(name); }
-        catch (AsioCleanupUncertainException error) { poisonedDrivers[name] = error; throw; }
+        catch (AudioInputCleanupUncertainException error) { poisonedDrivers[name] = error; throw; }
     }
 
     public AsioCaptureChannel OpenCapture(AsioChannelEndpoint endpoint) => Invoke(() =>

@@ -114,7 +114,7 @@ sealed class ClockedWasapiCapture : IWaveIn, IAudioCaptureProcessingSource
                         // before returning, because the next packet overwrites it.
                         DataAvailable?.Invoke(this, new ClockedWaveInEventArgs(buffer, count, positionFrames,
                             timestamp, flags.HasFlag(AudioClientBufferFlags.DataDiscontinuity), timestampError,
-                            source: Core.AudioTimestampSource.WasapiQpc));
+                            source: Core.AudioTimestampSource.DeviceQpc));
                     }
                     finally { capture.ReleaseBuffer(frames); }
                 }

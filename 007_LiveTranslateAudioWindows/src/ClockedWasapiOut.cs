@@ -51,10 +51,10 @@ sealed class ClockedWasapiOut : IWavePlayer, IRenderObservationSource, IAudioThr
         OutputWaveFormat = waveProvider.WaveFormat;
         // Only 16-bit PCM and 32-bit float are accepted, because these are the only encodings
         // PcmFormat is built for here.
-        var encoding = OutputWaveFormat.Encoding == WaveFormatEncoding.PCM && OutputWaveFormat.BitsPerSample == 16
-            ? Core.PcmEncoding.Int16
+        var encoding = OutputWaveFormat.Encoding == WaveFormatEncoding.Pcm && OutputWaveFormat.BitsPerSample == 16
+            ? Core.PcmEncoding.Signed16LittleEndian
             : OutputWaveFormat.Encoding == WaveFormatEncoding.IeeeFloat && OutputWaveFormat.BitsPerSample == 32
-                ? Core.PcmEncoding.Float32
+                ? Core.PcmEncoding.Float32LittleEndian
                 : throw new NotSupportedException("Unsupported render PCM format.");
         pcmFormat = new(OutputWaveFormat.SampleRate, OutputWaveFormat.Channels, encoding);
         pcmFormat.Validate();

@@ -35,7 +35,7 @@ public sealed class ContextualCatchupSpeechProvider : ITextToSpeechProvider, ICo
     /// Time-stretching runs only at rates of 1.5 and above, and only for 24 kHz mono 16-bit PCM;
     /// any other format passes through unmodified.
     /// </summary>
-    private bool Stretch => speakingRate >= 1.5 && inner.OutputFormat == new PcmFormat(24000, 1, PcmEncoding.Pcm16);
+    private bool Stretch => speakingRate >= 1.5 && inner.OutputFormat == new PcmFormat(24000, 1, PcmEncoding.Signed16LittleEndian);
     public PcmFormat OutputFormat => inner.OutputFormat;
     public IReadOnlyList<SessionProviderReconnectSnapshot> ReconnectSnapshots => inner.ReconnectSnapshots;
     /// <summary>
@@ -143,7 +143,7 @@ public sealed class ContextualCatchupSpeechProvider : ITextToSpeechProvider, ICo
                 try {
                     // Logging failures are swallowed so that diagnostics can never replace an
                     // exception already leaving the enumeration.
-                    diagnostics?.Write(DiagnosticLogLevel.Info, "contextual.speech_catchup", new Dictionary<string, object?> {
+                    diagnostics?.Write(DiagnosticLogLevel.Information, "contextual.speech_catchup", new Dictionary<string, object?> {
                         ["targetLanguage"] = targetLanguage, ["inputAudioBytes"] = input,
                         ["outputAudioBytes"] = output, ["catchupFactor"] = factor,
                         ["completed"] = completed, ["algorithm"] = "SoundFlow.WSOLA/1.4.0"

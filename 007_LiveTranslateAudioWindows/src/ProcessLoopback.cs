@@ -380,7 +380,7 @@ internal sealed class ProcessLoopbackWaveIn : NAudio.Wave.IWaveIn
                     // before returning.
                     DataAvailable?.Invoke(this, new ClockedWaveInEventArgs(
                         buffer, packet.Bytes, null, timestamp, packet.Discontinuity, fallback,
-                        Core.AudioTimestampSource.WasapiQpcPosition, packet.DevicePosition));
+                        Core.AudioTimestampSource.ProcessLoopbackQpc, packet.DevicePosition));
                 }
             }
         }

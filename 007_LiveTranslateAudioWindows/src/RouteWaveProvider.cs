@@ -15,9 +15,9 @@ public sealed class RouteWaveProvider : IWaveProvider
     {
         Buffer = buffer;
         PcmFormat format = buffer.Format;
-        // Float32Le gets an IEEE float format; every other encoding is presented to NAudio as
+        // Float32LittleEndian gets an IEEE float format; every other encoding is presented to NAudio as
         // 16-bit PCM at the same rate and channel count.
-        WaveFormat = format.Encoding == PcmEncoding.Float32Le
+        WaveFormat = format.Encoding == PcmEncoding.Float32LittleEndian
             ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
             : new WaveFormat(format.SampleRate, 16, format.Channels);
     }

@@ -53,8 +53,8 @@ public sealed class StreamingPcmConverter : IAudioFrameConverter
         preserveFloatHeadroom = bandLimitedDigital;
         // Band-limited Int16 sources scale positive samples by 2^15 as well.
         preservePcm16Scale = bandLimitedDigital &&
-            inputFormat.Encoding == PcmEncoding.Int16Le;
-        outputFormat = new PcmFormat(outputRate, 1, PcmEncoding.Int16Le);
+            inputFormat.Encoding == PcmEncoding.Signed16LittleEndian;
+        outputFormat = new PcmFormat(outputRate, 1, PcmEncoding.Signed16LittleEndian);
         // 16000 Hz at 100 ms gives 1600 samples per chunk, so pending holds 3200 bytes of s16le.
         chunkSamples = outputRate * chunkMilliseconds / 1_000;
         pending = new byte[chunkSamples * 2];
@@ -113,7 +113,7 @@ public sealed class StreamingPcmConverter : IAudioFrameConverter
             for (int channel = 0; channel < inputFormat.Channels; channel++)
             {
                 int at = (i * inputFormat.Channels + channel) * inputFormat.BytesPerSample;
-                float sample = inputFormat.Encoding == PcmEncoding.Float32Le
+                float sample = inputFormat.Encoding == PcmEncoding.Float32LittleEndian
                     ? BinaryPrimitives.ReadSingleLittleEndian(sourcePcm.AsSpan(at))
                     : BinaryPrimitives.ReadInt16LittleEndian(sourcePcm.AsSpan(at)) / 32768f;
                 // Non-finite samples count as silence; without headroom, each channel is clamped

@@ -17,6 +17,6 @@ public interface IWindowsApplicationAudioDiscovery
 {IReadOnlyList<WindowsAudioApplication>Enumerate();WindowsAudioApplication? Find(string sourceId);
   bool IsRelatedToCurrentProcess(uint processId);
   /// <summary>
-  /// Implementations that cannot read system playback state report it as unavailable.
+  /// Implementations that cannot read system playback state report it as unknown.
   /// </summary>
-  AudioInputPlaybackActivity ReadSystemPlaybackActivity()=>AudioInputPlaybackActivity.Unavailable;}
+  AudioInputPlaybackActivity ReadSystemPlaybackActivity()=>AudioInputPlaybackActivity.Unknown;}

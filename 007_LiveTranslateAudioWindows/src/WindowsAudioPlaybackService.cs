@@ -50,7 +50,7 @@ public sealed class WindowsAudioPlaybackService : IAudioPlaybackService, IAudioR
                 {
                 }
             }
-            log.Write(error is null ? DiagnosticLogLevel.Info : DiagnosticLogLevel.Warning, name, fields);
+            log.Write(error is null ? DiagnosticLogLevel.Information : DiagnosticLogLevel.Warning, name, fields);
         }
         catch
         {
@@ -222,7 +222,7 @@ public sealed class WindowsAudioPlaybackService : IAudioPlaybackService, IAudioR
                 // cleanup in finally.
                 Exception? stopError = await stopped.Task.WaitAsync(TimeSpan.FromSeconds(3)).ConfigureAwait(false);
                 if (stopError is not null) { throw new IOException("Thiết bị phát đã ngắt hoặc gặp lỗi.", stopError); }
-                if (buffer.Snapshot.State == PlaybackBufferState.Faulted) { throw new IOException("Đầu ra không theo kịp; đã xóa hàng đợi và dừng nhánh phát."); }
+                if (buffer.Snapshot.State == PlaybackBufferState.Backlogged) { throw new IOException("Đầu ra không theo kịp; đã xóa hàng đợi và dừng nhánh phát."); }
                 // A stop that was not requested and that the buffer did not reach by itself
                 // through Stopped counts as an unexpected device stop.
                 if (!abort.Task.IsCompleted && buffer.Snapshot.State != PlaybackBufferState.Stopped) { throw new IOException("Thiết bị phát dừng ngoài yêu cầu."); }

@@ -71,7 +71,7 @@ public sealed partial class WindowsProcessLoopbackCatalog : IAudioInputSourceCat
     }
 
     public bool Supports(AudioInputSourceType type) =>
-        type is AudioInputSourceType.WindowsApplicationOutput or AudioInputSourceType.WindowsSystemOutputExceptOwnApp;
+        type is AudioInputSourceType.ApplicationLoopback or AudioInputSourceType.SystemLoopback;
 
     public AudioInputSourceTypeAvailability GetTypeAvailability(AudioInputSourceType type)
     {
@@ -79,7 +79,7 @@ public sealed partial class WindowsProcessLoopbackCatalog : IAudioInputSourceCat
         return Capability.Supported ? new(true) : new(false, UnsupportedReason(type));
     }
 
-    private static string UnsupportedReason(AudioInputSourceType type) => type == AudioInputSourceType.WindowsSystemOutputExceptOwnApp
+    private static string UnsupportedReason(AudioInputSourceType type) => type == AudioInputSourceType.SystemLoopback
         ? "Không thể loại âm thanh ZenleLor khỏi nguồn hệ thống trên Windows hiện tại."
         : "Tính năng này không được Windows hiện tại hỗ trợ.";
 
@@ -104,7 +104,7 @@ public sealed partial class WindowsProcessLoopbackCatalog : IAudioInputSourceCat
 
     private static string SourceLabel(AudioInputSourceDescriptor descriptor) => descriptor.Selection.Type switch
     {
-        AudioInputSourceType.WindowsSystemOutputExceptOwnApp => "Nguồn âm thanh hệ thống",
+        AudioInputSourceType.SystemLoopback => "Nguồn âm thanh hệ thống",
         _ => "Nguồn âm thanh ứng dụng “" + descriptor.DisplayName + "”"
     };
 
@@ -118,22 +118,22 @@ public sealed partial class WindowsProcessLoopbackCatalog : IAudioInputSourceCat
     /// </summary>
     public IReadOnlyList<AudioInputSourceDescriptor> Discover(AudioInputSourceType type) => type switch
     {
-        AudioInputSourceType.WindowsSystemOutputExceptOwnApp => [Describe(
-            new AudioInputSelection(type, SystemSourceId, AudioSourceProcessingProfile.ApplicationAudio)) with
+        AudioInputSourceType.SystemLoopback => [Describe(
+            new AudioInputSelection(type, SystemSourceId, AudioSourceProcessingProfile.Digital)) with
         {
             PlaybackActivity = Capability.Supported ? applications.ReadSystemPlaybackActivity() : AudioInputPlaybackActivity.Unknown
         }],
-        AudioInputSourceType.WindowsApplicationOutput when !Capability.Supported =>
+        AudioInputSourceType.ApplicationLoopback when !Capability.Supported =>
         [
             new(
-                new(type, "unavailable-application", AudioSourceProcessingProfile.ApplicationAudio),
+                new(type, "unavailable-application", AudioSourceProcessingProfile.Digital),
                 "Âm thanh ứng dụng không được hỗ trợ",
                 new(false, false, false, false, UnsupportedReason(type)),
                 "unavailable")
         ],
-        AudioInputSourceType.WindowsApplicationOutput => EnumerateApplications()
+        AudioInputSourceType.ApplicationLoopback => EnumerateApplications()
             .Select(application => Describe(
-                new AudioInputSelection(type, application.SourceId, AudioSourceProcessingProfile.ApplicationAudio)))
+                new AudioInputSelection(type, application.SourceId, AudioSourceProcessingProfile.Digital)))
             .ToArray(),
         _ => throw new ArgumentException("Đây không phải nguồn Windows loopback.")
     };
@@ -149,17 +149,17 @@ public sealed partial class WindowsProcessLoopbackCatalog : IAudioInputSourceCat
         // application is looked up only when supported; a missing or stale id yields null.
         var target = selection.Type switch
         {
-            AudioInputSourceType.WindowsSystemOutputExceptOwnApp when selection.SourceId != SystemSourceId => null,
-            AudioInputSourceType.WindowsSystemOutputExceptOwnApp => currentProcess,
-            AudioInputSourceType.WindowsApplicationOutput when capability.Supported => applications.Find(selection.SourceId),
+            AudioInputSourceType.SystemLoopback when selection.SourceId != SystemSourceId => null,
+            AudioInputSourceType.SystemLoopback => currentProcess,
+            AudioInputSourceType.ApplicationLoopback when capability.Supported => applications.Find(selection.SourceId),
             _ => null
         };
-        if (selection.Type == AudioInputSourceType.WindowsSystemOutputExceptOwnApp && target is null)
+        if (selection.Type == AudioInputSourceType.SystemLoopback && target is null)
             reason = "Nguồn âm thanh hệ thống không hợp lệ.";
 
-        if (target is null && capability.Supported && selection.Type == AudioInputSourceType.WindowsApplicationOutput)
+        if (target is null && capability.Supported && selection.Type == AudioInputSourceType.ApplicationLoopback)
             reason = "Ứng dụng đã đóng hoặc khởi động lại. Hãy chọn lại nguồn âm thanh.";
-        else if (target is not null && capability.Supported && selection.Type == AudioInputSourceType.WindowsApplicationOutput)
+        else if (target is not null && capability.Supported && selection.Type == AudioInputSourceType.ApplicationLoopback)
         {
             // If the process-tree check throws, the source is blocked rather than allowed, so this
             // app's own audio can never be chosen as the capture target.
@@ -179,28 +179,28 @@ public sealed partial class WindowsProcessLoopbackCatalog : IAudioInputSourceCat
         bool supported = capability.Supported && target is not null;
         // The system identity is built from this process's source id, so a descriptor made by an
         // earlier run of the app no longer matches after a restart.
-        string identity = selection.Type == AudioInputSourceType.WindowsSystemOutputExceptOwnApp
+        string identity = selection.Type == AudioInputSourceType.SystemLoopback
             ? "exclude:" + currentProcess.SourceId
             : selection.SourceId;
         return new(
             selection,
-            selection.Type == AudioInputSourceType.WindowsApplicationOutput
+            selection.Type == AudioInputSourceType.ApplicationLoopback
                 ? target?.DisplayName ?? "Ứng dụng không khả dụng"
                 : "Âm thanh hệ thống",
             supported
-                ? new(true, true, false, selection.Type == AudioInputSourceType.WindowsSystemOutputExceptOwnApp)
+                ? new(true, true, false, selection.Type == AudioInputSourceType.SystemLoopback)
                 : new(false, false, false, false, reason ?? "Tính năng này không được Windows hiện tại hỗ trợ."),
             identity,
-            selection.Type == AudioInputSourceType.WindowsApplicationOutput ? target?.ExecutablePath : null)
+            selection.Type == AudioInputSourceType.ApplicationLoopback ? target?.ExecutablePath : null)
         {
             PlaybackActivity = !supported
                 ? AudioInputPlaybackActivity.Unknown
-                : selection.Type == AudioInputSourceType.WindowsSystemOutputExceptOwnApp
+                : selection.Type == AudioInputSourceType.SystemLoopback
                     ? AudioInputPlaybackActivity.Unknown
                     : target?.IsPlayingAudio switch
                     {
-                        true => AudioInputPlaybackActivity.Active,
-                        false => AudioInputPlaybackActivity.Inactive,
+                        true => AudioInputPlaybackActivity.Playing,
+                        false => AudioInputPlaybackActivity.Silent,
                         null => AudioInputPlaybackActivity.Unknown
                     }
         };
@@ -227,7 +227,7 @@ public sealed partial class WindowsProcessLoopbackCatalog : IAudioInputSourceCat
             var current = catalog.Describe(descriptor.Selection);
             if (current.CaptureIdentity != descriptor.CaptureIdentity || !current.Capabilities.CanStart(current.Selection.Type))
                 throw new IOException(SourceLabel(descriptor) + " đã đóng hoặc thay đổi. Hãy chọn lại nguồn.");
-            bool system = descriptor.Selection.Type == AudioInputSourceType.WindowsSystemOutputExceptOwnApp;
+            bool system = descriptor.Selection.Type == AudioInputSourceType.SystemLoopback;
             // The application is looked up again because Describe resolves the target but does not
             // return it; if it has just exited, the start fails here.
             var target = system
@@ -270,7 +270,7 @@ internal interface IProcessLoopbackClient : IDisposable
     void SetEventHandle(IntPtr handle);
     void Start();
     void Stop();
-    ProcessLoopbackPacket ReadPacket(byte[] destination);
+    ProcessLoopbackPacket? ReadPacket(byte[] destination);
 }
 
 internal interface IAudioThreadSchedulingSource

@@ -42,7 +42,7 @@ public sealed class BackendContextualProviderFactory
         if (!Enum.IsDefined(provider)) throw new ArgumentOutOfRangeException(nameof(provider));
         IContextualTranslationProvider translationProvider = provider switch
         {
-            AiProvider.OpenAi => new OpenAiContextualTextProvider(
+            AiProvider.OpenAI => new OpenAiContextualTextProvider(
                 credential,
                 log,
                 null,
@@ -120,7 +120,7 @@ public sealed class BackendContextualProviderFactory
         Func<CancellationToken, Task<string>> idToken,
         Func<string> sessionId,
         string mode,
-        AiProvider provider = AiProvider.Gemini,
+        AiProvider provider = AiProvider.Google,
         Func<string> providerCredential = null,
         IDiagnosticLog log = null,
         Func<CancellationToken, Task<string>> refreshCredential = null,
@@ -139,7 +139,7 @@ public sealed class BackendContextualProviderFactory
             log);
         // The OpenAI credential is needed only on the OpenAI path. Its null check runs inside that
         // branch, so other providers accept a null credential.
-        IContextualTranslationProvider translation = provider == AiProvider.OpenAi
+        IContextualTranslationProvider translation = provider == AiProvider.OpenAI
             ? new OpenAiContextualTranslationRouter(
                 backendTranslation,
                 new OpenAiContextualTextProvider(
@@ -154,7 +154,7 @@ public sealed class BackendContextualProviderFactory
             : backendTranslation;
         // The backend translation provider is built for every provider, while speech comes from
         // OpenAI or from CreateSpeechProvider.
-        ITextToSpeechProvider speech = provider == AiProvider.OpenAi
+        ITextToSpeechProvider speech = provider == AiProvider.OpenAI
             ? new OpenAiSpeechProvider(
                 providerCredential ?? throw new ArgumentException("Thiếu credential phiên OpenAI."),
                 log,
@@ -164,7 +164,7 @@ public sealed class BackendContextualProviderFactory
                 null,
                 reconnectCredential,
                 claimCredential,
-                useMultilingualSessionAudio:
+                sameChannelPreAudioRetry:
                     mode is "domain" or "domain-high-accuracy" or "script")
             : CreateSpeechProvider(idToken, sessionId, mode, maximumRate: googleSpeechMaximumRate);
         return (translation, speech);
@@ -181,7 +181,7 @@ public sealed class BackendContextualProviderFactory
         var effectiveConfiguration = configuration ?? SpeechOptions;
         // The Gemini TTS version ignores maximumRate, so pacing applies only to the contextual
         // speech provider.
-        if (effectiveConfiguration.Version == GoogleTtsProviderVersion.Gemini31FlashTts)
+        if (effectiveConfiguration.Version == GoogleTtsProviderVersion.Gemini38)
         {
             return new BackendGeminiSpeechProvider(
                 _http,
@@ -197,7 +197,7 @@ public sealed class BackendContextualProviderFactory
             idToken,
             sessionId,
             mode,
-            maximumSpeedRate: maximumRate.HasValue && ContextualSpeechPacing.IsValid(maximumRate.Value, 1.75)
+            maximumSpeakingRate: maximumRate.HasValue && ContextualSpeechPacing.IsValid(maximumRate.Value, 1.75)
                 ? maximumRate.Value
                 : 1.25);
     }
@@ -301,11 +301,11 @@ public sealed class BackendScriptEmbeddingProvider : IScriptEmbeddingProvider
         });
         using var response = await _http.SendAsync(message, cancellationToken);
         // 401 and 403 both map to an authentication error with their own code, separate from other
-        // HTTP failures.
+        // HTTP failures; only the 401 code is retried with a fresh token.
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             throw new AuthenticationException(
-                "SEMANTIC_FORBIDDEN",
+                response.StatusCode == HttpStatusCode.Unauthorized ? "SEMANTIC_UNAUTHENTICATED" : "SEMANTIC_FORBIDDEN",
                 "Không có quyền phân tích ngữ nghĩa kịch bản.");
         }
         if (!response.IsSuccessStatusCode)

@@ -25,7 +25,7 @@ public sealed class BackendContextualSpeechProvider(
 
     public double MaximumSpeakingRate => maximumSpeakingRate;
 
-    public PcmFormat OutputFormat { get; } = new(24_000, 1, PcmEncoding.SignedInt16LittleEndian);
+    public PcmFormat OutputFormat { get; } = new(24_000, 1, PcmEncoding.Signed16LittleEndian);
 
     /// <summary>
     /// The pace joins the cache key only when it differs from 1, so normal-speed entries keep the

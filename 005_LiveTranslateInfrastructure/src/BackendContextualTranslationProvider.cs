@@ -29,7 +29,7 @@ public sealed class BackendContextualTranslationProvider(
     /// <summary>Select a provider/quality-specific delay without altering ordinary routing.</summary>
     public TimeSpan? GetSlowRequestHedgeDelay(ContextualTranslationRequest request) =>
         provider == AiProvider.Google && request.Mode == "script" ? TimeSpan.FromSeconds(1) :
-        provider == AiProvider.Google && request.Mode == "domain" && request.Quality == DomainTranslationQuality.Improved &&
+        provider == AiProvider.Google && request.Mode == "domain" && request.Quality == DomainTranslationQuality.HighAccuracy &&
             request.SourceLanguage.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase) &&
             request.TargetLanguage.Split('-')[0].Equals("en", StringComparison.OrdinalIgnoreCase) ? TimeSpan.FromSeconds(1) :
         provider == AiProvider.Google && request.Mode == "domain" &&
@@ -94,11 +94,11 @@ public sealed class BackendContextualTranslationProvider(
         if (!Enum.IsDefined(provider)) throw new ArgumentOutOfRangeException(nameof(provider));
         var owner = sessionId(); var requestId = Guid.NewGuid();
         void Event(string name, string? failure = null, int? status = null) => (log ?? NullDiagnosticLog.Instance).Write(
-            failure is null ? DiagnosticLogLevel.Info : DiagnosticLogLevel.Warning, name, new Dictionary<string, object?> {
+            failure is null ? DiagnosticLogLevel.Information : DiagnosticLogLevel.Warning, name, new Dictionary<string, object?> {
                 ["provider"] = AiProviders.Id(provider), ["requestId"] = requestId, ["sessionId"] = owner, ["mode"] = request.Mode,
                 ["quality"] = request.Quality.ToString(), ["configuredTextModel"] = provider == AiProvider.OpenAI
                     ? AiProviderModelMapping.OpenAI.Text : request.Mode == "script" ? "gemini-3.5-flash"
-                    : request.Quality == DomainTranslationQuality.Improved ? "general/translation-llm-adaptive" : "general/translation-llm",
+                    : request.Quality == DomainTranslationQuality.HighAccuracy ? "general/translation-llm-adaptive" : "general/translation-llm",
                 ["sourceLanguage"] = request.SourceLanguage, ["targetLanguage"] = request.TargetLanguage,
                 ["failureKind"] = failure, ["httpStatus"] = status });
         Event("contextual.translation_requested");
@@ -211,7 +211,7 @@ public sealed class BackendContextualTranslationProvider(
             result = null;
             await using var responseStream = await response.Content.ReadAsStreamAsync(requestToken);
             await foreach (var frame in ContextualTextStreamProtocol.ReadAsync(responseStream, requestToken))
-                if (frame.Kind == ContextualTextFrameKind.Text)
+                if (frame.Kind == ContextualTextFrameKind.FirstText)
                 {
                     // This is overwritten on every text frame, so it ends as the time of the last
                     // text frame, while firstTextReceived is also invoked once per text frame
@@ -219,7 +219,7 @@ public sealed class BackendContextualTranslationProvider(
                     clientFirstTextMs = Stopwatch.GetElapsedTime(requestTimestamp).TotalMilliseconds;
                     firstTextReceived(Stopwatch.GetTimestamp());
                 }
-                else if (frame.Kind == ContextualTextFrameKind.Result)
+                else if (frame.Kind == ContextualTextFrameKind.Complete)
                     result = JsonSerializer.Deserialize<TranslationResult>(frame.Payload, new JsonSerializerOptions(JsonSerializerDefaults.Web));
                 else
                 {
@@ -252,7 +252,7 @@ public sealed class BackendContextualTranslationProvider(
             double.IsFinite(firstTextDelta) && firstTextDelta is >= 0 and <= 600_000)
         {
             var distribution = this.ObserveBackendTiming(owner, requestId, request, firstTextDelta);
-            (log ?? NullDiagnosticLog.Instance).Write(DiagnosticLogLevel.Info, "contextual.backend_first_text_timing",
+            (log ?? NullDiagnosticLog.Instance).Write(DiagnosticLogLevel.Information, "contextual.backend_first_text_timing",
                     new Dictionary<string, object?>
                     {
                         ["provider"] = AiProviders.Id(provider),

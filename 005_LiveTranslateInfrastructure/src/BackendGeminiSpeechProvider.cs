@@ -21,9 +21,10 @@ public sealed class BackendGeminiSpeechProvider(HttpClient http, FirebaseClientO
     public TimeSpan? SynthesisTimeout => timeouts.Overall;
     public TtsProviderCapabilities Capabilities => options.Capabilities;
     /// <summary>
-    /// A retained prepared-cache name is exposed only for standard quality with the default style.
+    /// A retained prepared-cache name is exposed only for the default realtime quality with the
+    /// default professional style.
     /// </summary>
-    public string? RetainedPreparedCacheProvider => options.Quality == GoogleTtsQuality.Standard && options.Style == TtsSpeechStyle.Default ? "google-cloud-tts-v1" : null;
+    public string? RetainedPreparedCacheProvider => options.Quality == GoogleTtsQuality.Realtime && options.Style == TtsSpeechStyle.Professional ? "google-cloud-tts-v1" : null;
     public string ResolveVoice(string? voiceId)
         => options.ResolveVoice(voiceId);
 
@@ -85,11 +86,11 @@ public sealed class BackendGeminiSpeechProvider(HttpClient http, FirebaseClientO
         {
             var type = response.StatusCode switch
             {
-                HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => TtsFailureKind.Authentication,
-                HttpStatusCode.TooManyRequests => TtsFailureKind.Quota,
+                HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => TtsFailureKind.Auth,
+                HttpStatusCode.TooManyRequests => TtsFailureKind.RateLimit,
                 HttpStatusCode.RequestTimeout or HttpStatusCode.GatewayTimeout => TtsFailureKind.Timeout,
                 HttpStatusCode.ServiceUnavailable => TtsFailureKind.Unavailable,
-                _ => TtsFailureKind.Unknown
+                _ => TtsFailureKind.Provider
             };
             throw new TtsSynthesisException(type, "Server không tạo được giọng nói. Hãy kiểm tra quyền phiên và cấu hình giọng đọc.");
         }
@@ -101,12 +102,12 @@ public sealed class BackendGeminiSpeechProvider(HttpClient http, FirebaseClientO
         long audioBytes = 0;
         await foreach (var frame in TtsStreamProtocol.ReadAsync(stream, linked.Token, timeouts.Overall, timeouts.NextAudio))
         {
-            // Nothing may follow End; any further frame means the server and client disagree about
+            // Nothing may follow Complete; any further frame means the server and client disagree about
             // where the segment stopped.
             if (completed) throw new InvalidDataException("Server trả thêm dữ liệu sau khi kết thúc audio.");
-            // Once statistics have arrived, only End or an error code may follow, so the
+            // Once statistics have arrived, only Complete or an error code may follow, so the
             // statistics can never describe a partial stream that is still growing.
-            if (statisticsReceived && frame.Kind is not (TtsStreamFrameKind.End or TtsStreamFrameKind.ErrorCode))
+            if (statisticsReceived && frame.Kind is not (TtsStreamFrameKind.Complete or TtsStreamFrameKind.Error))
                 throw new InvalidDataException("Server trả thêm audio sau thống kê kết thúc.");
             switch (frame.Kind)
             {
@@ -133,8 +134,8 @@ public sealed class BackendGeminiSpeechProvider(HttpClient http, FirebaseClientO
                     if (audioBytes > 8 * 1024 * 1024) throw new InvalidDataException("Audio vượt giới hạn của một đoạn.");
                     // Strips the sequence prefix, so the caller receives only sample bytes.
                     yield return frame.Payload.AsMemory(4); break;
-                case TtsStreamFrameKind.End:
-                    // End payload is 12 bytes: the int32 count of audio frames sent, then the
+                case TtsStreamFrameKind.Complete:
+                    // Complete payload is 12 bytes: the int32 count of audio frames sent, then the
                     // int64 total of sample bytes. Both must match what was received, e.g. 3
                     // frames of 4,804 bytes give sequence 3 and 14,400 bytes.
                     if (!started || audioBytes == 0 || frame.Payload.Length != 12 ||
@@ -154,24 +155,24 @@ public sealed class BackendGeminiSpeechProvider(HttpClient http, FirebaseClientO
                     statisticsReceived = true;
                     reportStatistics?.Invoke(statistics);
                     break;
-                case TtsStreamFrameKind.ErrorCode:
+                case TtsStreamFrameKind.Error:
                     var type = Encoding.UTF8.GetString(frame.Payload) switch
                     {
-                        "TTS_AUTH" => TtsFailureKind.Authentication,
-                        "TTS_QUOTA" => TtsFailureKind.Quota,
-                        "TTS_FORMAT" => TtsFailureKind.UnsupportedFormat,
+                        "TTS_AUTH" => TtsFailureKind.Auth,
+                        "TTS_QUOTA" => TtsFailureKind.RateLimit,
+                        "TTS_FORMAT" => TtsFailureKind.Format,
                         "TTS_TIMEOUT" => TtsFailureKind.Timeout,
                         "TTS_NETWORK" or "TTS_STREAM_INTERRUPTED" => TtsFailureKind.Network,
-                        "TTS_REJECTED" => TtsFailureKind.Empty,
+                        "TTS_REJECTED" => TtsFailureKind.Rejected,
                         "TTS_UNAVAILABLE" => TtsFailureKind.Unavailable,
-                        _ => TtsFailureKind.Unknown
+                        _ => TtsFailureKind.Provider
                     };
                     // A server error frame ends only this segment; the message tells the user that
                     // later sentences still continue.
                     throw new TtsSynthesisException(type, "Server đã ngắt tạo giọng nói cho đoạn này; câu tiếp theo vẫn được xử lý.");
             }
         }
-        // A stream that closes without an End frame counts as truncated, even if audio was already
+        // A stream that closes without a Complete frame counts as truncated, even if audio was already
         // yielded.
         if (!completed) throw new EndOfStreamException("Audio bị ngắt trước khi hoàn tất.");
     }

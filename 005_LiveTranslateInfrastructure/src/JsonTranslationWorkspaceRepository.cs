@@ -65,7 +65,7 @@ public sealed class JsonTranslationWorkspaceRepository : ITranslationWorkspaceRe
 
     public IReadOnlyList<DomainTranslationProfile> LoadDomainProfiles(
         string userId,
-        DomainTranslationQuality quality = DomainTranslationQuality.Standard)
+        DomainTranslationQuality quality = DomainTranslationQuality.Default)
     {
         using var lease = AcquireAccount(userId);
         MigrateLegacyHighAccuracyProfiles(userId);
@@ -96,13 +96,13 @@ public sealed class JsonTranslationWorkspaceRepository : ITranslationWorkspaceRe
     public void DeleteDomainProfile(
         string userId,
         Guid profileId,
-        DomainTranslationQuality quality = DomainTranslationQuality.Standard)
+        DomainTranslationQuality quality = DomainTranslationQuality.Default)
         => DeleteDomainProfileAndUnlinkScripts(userId, profileId, quality);
 
     public void DeleteDomainProfileAndUnlinkScripts(
         string userId,
         Guid profileId,
-        DomainTranslationQuality quality = DomainTranslationQuality.Standard)
+        DomainTranslationQuality quality = DomainTranslationQuality.Default)
     {
         using var lease = AcquireAccount(userId);
         MigrateLegacyHighAccuracyProfiles(userId);
@@ -120,7 +120,7 @@ public sealed class JsonTranslationWorkspaceRepository : ITranslationWorkspaceRe
     static string DomainFolder(DomainTranslationQuality quality)
         => quality switch
         {
-            DomainTranslationQuality.Standard => "domain",
+            DomainTranslationQuality.Default => "domain",
             DomainTranslationQuality.HighAccuracy => "domain-high-accuracy",
             _ => throw new ArgumentOutOfRangeException(nameof(quality))
         };
@@ -840,7 +840,7 @@ public sealed class JsonTranslationWorkspaceRepository : ITranslationWorkspaceRe
     /// </summary>
     bool IsDeletedDomain(string userId, Guid id)
     {
-        if (File.Exists(ProfilePath(userId, DomainFolder(DomainTranslationQuality.Standard), id))
+        if (File.Exists(ProfilePath(userId, DomainFolder(DomainTranslationQuality.Default), id))
             || File.Exists(ProfilePath(userId, DomainFolder(DomainTranslationQuality.HighAccuracy), id)))
             return false;
         var complete = DeletionFolder(userId, true);

@@ -49,7 +49,7 @@ public static class PartialWaveRecovery
         var rate = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(24));
         if (channels is < 1 or > 2 || rate is < 8000 or > 384000)
             throw new InvalidDataException("Invalid PCM format.");
-        var format = new PcmFormat((int)rate, channels, PcmEncoding.Pcm16);
+        var format = new PcmFormat((int)rate, channels, PcmEncoding.Signed16LittleEndian);
         // BlockAlign and byte rate are rederived from channels and rate, so a header that
         // disagrees with itself is rejected rather than trusted.
         if (BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(32)) != format.BlockAlign ||

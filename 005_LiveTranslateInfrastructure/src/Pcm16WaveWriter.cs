@@ -33,7 +33,7 @@ public sealed class Pcm16WaveWriter : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(stream);
         ArgumentNullException.ThrowIfNull(format);
         format.Validate();
-        if (format.Encoding != PcmEncoding.Pcm16 || format.Channels > 2)
+        if (format.Encoding != PcmEncoding.Signed16LittleEndian || format.Channels > 2)
             throw new NotSupportedException("WAV recording accepts mono/stereo PCM16 only.");
         // The header is written at offset zero and later rewritten in place, which needs an empty,
         // seekable stream.

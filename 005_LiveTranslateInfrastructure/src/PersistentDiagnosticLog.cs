@@ -60,7 +60,7 @@ var entry=new Entry(DateTimeOffset.UtcNow,Environment.CurrentManagedThreadId,lev
 if(!queue.Writer.TryWrite(entry)&&Interlocked.Increment(ref droppedEntries)==1)NotifyHealth();
 }
 private async Task WriteLoopAsync(){
-StreamWriter? output=null;string? activePath=null;DateOnly activeDate=default;int sequence=0,entriesSinceFlush=0;var lastFlush=Stopwatch.StartNew();
+StreamWriter? output=null;string? activePath=null;DateOnly activeDate=default;int sequence=0,entriesSinceFlush=0;long activeBytes=0;var lastFlush=Stopwatch.StartNew();
 try{
 // A root that is a reparse point stops the writer and marks it failed.
 Directory.CreateDirectory(root);if((File.GetAttributes(root)&FileAttributes.ReparsePoint)!=0)throw new IOException("Diagnostic log root is a reparse point.");
@@ -72,18 +72,19 @@ while(true){
 if(output!=null&&!pendingRead.IsCompleted&&await Task.WhenAny(pendingRead,Task.Delay(TimeSpan.FromSeconds(1))).ConfigureAwait(false)!=pendingRead){await output.FlushAsync().ConfigureAwait(false);entriesSinceFlush=0;lastFlush.Restart();continue;}
 if(!await pendingRead.ConfigureAwait(false))break;
 while(queue.Reader.TryRead(out var entry)){
-var date=DateOnly.FromDateTime(entry.Timestamp.LocalDateTime);var line=Serialize(entry);
+var date=DateOnly.FromDateTime(entry.Timestamp.LocalDateTime);var line=Serialize(entry);var lineBytes=Encoding.UTF8.GetByteCount(line)+2;
 // Roll to a new file when none is open, when the local date of the entry changes, or when the line
 // plus two bytes for the newline would pass the size limit. For example, with the 10,485,760
-// default and 10,485,700 bytes already written, a 100-byte line starts a new file.
-if(output==null||date!=activeDate||output.BaseStream.Length+Encoding.UTF8.GetByteCount(line)+2>maximumFileBytes){
+// default and 10,485,700 bytes already written, a 100-byte line starts a new file. The bytes are
+// counted here rather than read from the stream, whose length lags the writer's buffered text.
+if(output==null||date!=activeDate||activeBytes+lineBytes>maximumFileBytes){
 // The old file is flushed and closed before it is compressed, because Compress reads it from disk.
 // Pruning after each rollover keeps the archive budget enforced during long runs.
 if(output!=null){await output.FlushAsync().ConfigureAwait(false);output.Dispose();Compress(activePath!);PruneArchives();}
 // The sequence grows with every file this process opens, keeping names distinct within one second.
-activeDate=date;activePath=CreatePath(entry.Timestamp,sequence++);output=new StreamWriter(openOutput(activePath),new UTF8Encoding(false));entriesSinceFlush=0;lastFlush.Restart();
+activeDate=date;activePath=CreatePath(entry.Timestamp,sequence++);output=new StreamWriter(openOutput(activePath),new UTF8Encoding(false));activeBytes=0;entriesSinceFlush=0;lastFlush.Restart();
 }
-await output.WriteLineAsync(line).ConfigureAwait(false);if(entry.Level>=DiagnosticLogLevel.Warning||++entriesSinceFlush>=50||lastFlush.Elapsed>=TimeSpan.FromSeconds(1)){await output.FlushAsync().ConfigureAwait(false);entriesSinceFlush=0;lastFlush.Restart();}
+await output.WriteLineAsync(line).ConfigureAwait(false);activeBytes+=lineBytes;if(entry.Level>=DiagnosticLogLevel.Warning||++entriesSinceFlush>=50||lastFlush.Elapsed>=TimeSpan.FromSeconds(1)){await output.FlushAsync().ConfigureAwait(false);entriesSinceFlush=0;lastFlush.Restart();}
 }
 pendingRead=queue.Reader.WaitToReadAsync().AsTask();
 }

@@ -67,7 +67,7 @@ public sealed class RecordingQueueWorker : IAsyncDisposable
                 // Hitting a limit ends the recording for good: later frames are refused and the
                 // queued ones are dropped instead of written.
                 accepting = false;
-                requestedEnd = RecordingEndReason.MaxSize;
+                requestedEnd = RecordingEndReason.Overflow;
                 queue.Clear();
                 Wake();
                 return false;
@@ -93,7 +93,7 @@ public sealed class RecordingQueueWorker : IAsyncDisposable
                 return cleanupRetry;
             }
             accepting = false;
-            if (!drain) requestedEnd ??= RecordingEndReason.Cancelled;
+            if (!drain) requestedEnd ??= RecordingEndReason.Aborted;
             if (!drain)
             {
                 queue.Clear();
@@ -152,8 +152,8 @@ public sealed class RecordingQueueWorker : IAsyncDisposable
                 catch (Exception)
                 {
                     // A write that throws after an end was requested reports that end, not
-                    // SinkFailed, since the throw is usually the cancellation itself.
-                    lock (gate) reason = requestedEnd ?? RecordingEndReason.SinkFailed; break;
+                    // WriteFailed, since the throw is usually the cancellation itself.
+                    lock (gate) reason = requestedEnd ?? RecordingEndReason.WriteFailed; break;
                 }
                 frames++; bytes += frame!.ByteCount;
                 // Release the frame's share of the limits only after it is written, so the bounds
@@ -168,7 +168,7 @@ public sealed class RecordingQueueWorker : IAsyncDisposable
                 }
                 catch (Exception)
                 {
-                    lock (gate) reason = requestedEnd ?? RecordingEndReason.SinkFailed;
+                    lock (gate) reason = requestedEnd ?? RecordingEndReason.WriteFailed;
                 }
             }
         }
@@ -187,7 +187,7 @@ public sealed class RecordingQueueWorker : IAsyncDisposable
         }
         catch (Exception)
         {
-            if (reason == RecordingEndReason.Completed) reason = RecordingEndReason.Faulted;
+            if (reason == RecordingEndReason.Completed) reason = RecordingEndReason.CleanupFailed;
         }
         while (true)
         {
@@ -201,8 +201,8 @@ public sealed class RecordingQueueWorker : IAsyncDisposable
                 if (callbacks is null or { IsCompleted: true })
                 {
                     // An end requested by a limit or an abort outranks the reason found by the
-                    // drain, so a write that failed from cancellation still reports Cancelled or
-                    // MaxSize.
+                    // drain, so a write that failed from cancellation still reports Aborted or
+                    // Overflow.
                     if (requestedEnd is { } requested) reason = requested;
                     finished = true;
                     break;

@@ -89,7 +89,7 @@ public sealed class SessionRecordingController : ISessionRecordingController, IA
             // Only signed-integer PCM with one or two channels is accepted, matching the wave
             // sinks.
             if (stream.StreamId == Guid.Empty || stream.Generation.Session < 0 || stream.Generation.Stream < 0 ||
-                stream.Format.Encoding != PcmSampleEncoding.SignedInteger || stream.Format.Channels is < 1 or > 2)
+                stream.Format.Encoding != PcmEncoding.Signed16LittleEndian || stream.Format.Channels is < 1 or > 2)
             {
                 throw new ArgumentException("Recording requires valid PCM16 mono/stereo streams.", nameof(selectedStreams));
             }
@@ -252,7 +252,7 @@ public sealed class SessionRecordingController : ISessionRecordingController, IA
             // reason Completed; Result would throw if a worker did not finish successfully, so the
             // manifest write is skipped then.
             await WriteManifestAsync(job,
-                job.StartFailed == 0 && !tracks.Any(track => track.Worker.Completion.Result.Reason != RecordingStopReason.Completed)
+                job.StartFailed == 0 && !tracks.Any(track => track.Worker.Completion.Result.Reason != RecordingEndReason.Completed)
                     ? "Completed" : "Interrupted",
                 CancellationToken.None).ConfigureAwait(false);
             // Stopping is cleared only after the final manifest is written; on failure it stays

@@ -265,8 +265,10 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                 // RuntimeReady is set under EndGate so EndGraphAsync decides between draining and
                 // cancelling against a consistent view.
                 lock (graph.EndGate) graph.RuntimeReady = true;
-                // A stop that arrived during startup wins, and Running is not announced.
-                if (graph.StopRequested == 0 && !graph.Cancellation.IsCancellationRequested)
+                // A stop that arrived during startup wins, and Running is not announced; neither is
+                // it over a route failure a worker already reported while starting.
+                if (graph.StopRequested == 0 && !graph.Cancellation.IsCancellationRequested &&
+                    State == SessionState.Connecting)
                     SetState(graph, SessionState.Running, "Đang gửi âm thanh đến dịch vụ AI.");
             }
             catch (Exception error)

@@ -4,6 +4,8 @@ namespace LiveTranslate.Tests.Core;
 
 public class DomainValidationAndTerminologyTests
 {
+    private static readonly DomainHighAccuracySettings AllChecks = new();
+
     private static ContextualTranslationRequest Request(string source, string sourceLanguage = "vi",
         string targetLanguage = "en", string mode = "domain",
         DomainTranslationQuality quality = DomainTranslationQuality.HighAccuracy) =>
@@ -18,9 +20,9 @@ public class DomainValidationAndTerminologyTests
         var request = Request("Lô hàng SKU-2041 giao ngày 05/03/2024, giá 1,5 triệu đồng, dùng vận đơn của Minh Phát.");
 
         var faithful = DomainTranslationValidation.Check(request,
-            "Shipment SKU-2041 is delivered on 5 March 2024 at 1.5 million VND, using the bill of lading of Minh Phat Co.", null);
+            "Shipment SKU-2041 is delivered on 5 March 2024 at 1.5 million VND, using the bill of lading of Minh Phat Co.", AllChecks);
         var altered = DomainTranslationValidation.Check(request,
-            "Shipment SKU-2014 is delivered on 6 March 2024 at 1.5 million USD, using the waybill of Minh Company.", null);
+            "Shipment SKU-2014 is delivered on 6 March 2024 at 1.5 million USD, using the waybill of Minh Company.", AllChecks);
 
         Assert.True(faithful.Passed, faithful.Feedback);
         Assert.Equal(new HashSet<string>
@@ -28,10 +30,10 @@ public class DomainValidationAndTerminologyTests
             "Thiếu hoặc đổi số", "Bản dịch thêm số", "Mã sản phẩm thay đổi", "Ngày hoặc thời gian thay đổi",
             "Số tiền thay đổi hoặc đơn vị tiền tệ thay đổi", "Thiếu thuật ngữ", "Tên riêng bị thay đổi",
         }, altered.Issues.Select(issue => issue.Split(':')[0]).ToHashSet());
-        Assert.True(DomainTranslationValidation.Check(request with { Mode = "quick" }, "anything", null).Passed);
+        Assert.True(DomainTranslationValidation.Check(request with { Mode = "quick" }, "anything", AllChecks).Passed);
         Assert.Equal(new[] { "Thiếu hoặc đổi số: 2041", "Mã sản phẩm thay đổi: SKU-2041" },
             DomainTranslationValidation.Check(request with { Quality = DomainTranslationQuality.Default },
-                "Shipment SKU-2014 on 5 March 2024 at 1.5 million USD, the waybill of Minh Company.", null).Issues);
+                "Shipment SKU-2014 on 5 March 2024 at 1.5 million USD, the waybill of Minh Company.", AllChecks).Issues);
     }
 
     [Theory]
@@ -44,7 +46,7 @@ public class DomainValidationAndTerminologyTests
         string targetLanguage, string translated, bool passes)
     {
         var request = Request(source, sourceLanguage, targetLanguage, quality: DomainTranslationQuality.Default);
-        var result = DomainTranslationValidation.Check(request, translated, null);
+        var result = DomainTranslationValidation.Check(request, translated, AllChecks);
         Assert.True(passes == result.Passed, result.Feedback);
     }
 

@@ -58,7 +58,7 @@ public class InputRoutingTests
         return (router, captures.Last!, router.CreateOutput(lease, new PassThroughConverters(), Pcm16k));
     }
 
-    [Theory]
+    [Theory(Timeout = 10_000)]
     [InlineData(AudioSourceProcessingProfile.Microphone)]
     [InlineData(AudioSourceProcessingProfile.Digital)]
     public async Task Selected_source_flows_through_the_processor_to_the_canonical_stream_and_releases_on_dispose(
@@ -80,7 +80,7 @@ public class InputRoutingTests
         Assert.False(router.HasCaptureOwner);
     }
 
-    [Fact]
+    [Fact(Timeout = 10_000)]
     public async Task An_open_capture_blocks_reselection_and_a_second_capture_until_disposed()
     {
         var (router, _, output) = await Open(AudioSourceProcessingProfile.Digital);
@@ -93,7 +93,7 @@ public class InputRoutingTests
         Assert.True(router.Select(snapshot.Source.Selection).Revision > snapshot.Revision);
     }
 
-    [Theory]
+    [Theory(Timeout = 10_000)]
     [InlineData(AudioSourceProcessingProfile.Microphone)]
     [InlineData(AudioSourceProcessingProfile.Digital)]
     public async Task A_sample_gap_is_reported_and_output_positions_restart_at_the_gap(AudioSourceProcessingProfile profile)

@@ -1,7 +1,7 @@
 namespace LiveTranslate.Core;
 
 /// <summary>
-/// One-based columns in a user-selected glossary CSV.
+/// Zero-based columns in a user-selected glossary CSV.
 /// </summary>
 /// <param name="Type">Optional role; missing means <c>Any</c>.</param>
 /// <param name="Note">Optional example or scope note.</param>

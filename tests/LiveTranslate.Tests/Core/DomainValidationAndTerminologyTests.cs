@@ -39,6 +39,7 @@ public class DomainValidationAndTerminologyTests
     [Theory]
     [InlineData("vi", "Tăng 12%", "en", "Up 12 percent", true)]
     [InlineData("vi", "Ngày 05/03/2024", "en", "On March 5, 2024", true)]
+    [InlineData("vi", "Ngày 05/03/2024", "en", "On 03/05/2024", true)]
     [InlineData("en", "We ship two million three thousand five units", "vi", "Chúng tôi giao 2.003.005 đơn vị", true)]
     [InlineData("vi", "Giao 15 thùng", "en", "Deliver 50 boxes", false)]
     [InlineData("vi", "Ngày 05/03/2024", "en", "On 3 May 2024", false)]

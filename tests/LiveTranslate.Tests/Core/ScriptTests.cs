@@ -10,7 +10,7 @@ public class ScriptTests
     [
         "Good morning everyone and welcome to our annual meeting.",
         "Today we will review the results of the third quarter.",
-        "Our revenue grew by 12 percent compared to last year.",
+        "Our revenue grew by 12.5 percent compared to last year.",
         "Thank you all for your attention and support.",
     ];
 
@@ -58,13 +58,13 @@ public class ScriptTests
     }
 
     [Fact]
-    public void A_changed_number_matches_the_segment_but_never_reuses_its_prepared_text()
+    public void A_moved_decimal_point_matches_the_segment_but_never_reuses_its_prepared_text()
     {
         var engine = Engine();
         engine.MatchFinal(Lines[0]);
         engine.MatchFinal(Lines[1]);
 
-        var result = engine.MatchFinal("Our revenue grew by 15 percent compared to last year.");
+        var result = engine.MatchFinal("Our revenue grew by 1.25 percent compared to last year.");
 
         Assert.Equal((ScriptAlignmentState.Matched, LiveWithScriptContext, true, 2),
             (result.State, result.Route, result.DynamicValuesDiffer, engine.Position));

@@ -44,20 +44,20 @@ public class StreamProtocolTests
     }
 
     [Theory]
-    [InlineData(true, new byte[] { 9, 4, 0, 0, 0, 1, 2, 3, 4 })]                 // unknown kind
-    [InlineData(true, new byte[] { 1, 0x88, 0x13, 0, 0 })]                       // 5000-byte metadata frame
-    [InlineData(true, new byte[] { 2, 0xFF, 0xFF, 0xFF, 0xFF })]                 // negative length
-    [InlineData(true, new byte[] { 2, 8, 0, 0, 0, 1, 2, 3 })]                    // truncated audio
-    [InlineData(false, new byte[] { 1, 1, 0, 0, 0, 2 })]                         // unsupported version
-    [InlineData(false, new byte[] { 1, 1, 0, 0, 0, 1, 1, 1, 0, 0, 0, 1 })]       // second first-text
-    [InlineData(false, new byte[] { 1, 2, 0, 0, 0, 1, 1 })]                      // first-text longer than one byte
-    [InlineData(false, new byte[] { 1, 1, 0, 0, 0, 1 })]                         // ends before the response
-    public async Task Readers_refuse_malformed_or_truncated_frames(bool tts, byte[] bytes)
+    [InlineData(true, new byte[] { 9, 4, 0, 0, 0, 1, 2, 3, 4 }, false)]               // unknown kind
+    [InlineData(true, new byte[] { 1, 0x88, 0x13, 0, 0 }, false)]                     // 5000-byte metadata frame
+    [InlineData(true, new byte[] { 2, 0xFF, 0xFF, 0xFF, 0xFF }, false)]               // negative length
+    [InlineData(true, new byte[] { 2, 8, 0, 0, 0, 1, 2, 3 }, true)]                   // truncated audio
+    [InlineData(false, new byte[] { 1, 1, 0, 0, 0, 2 }, false)]                       // unsupported version
+    [InlineData(false, new byte[] { 1, 1, 0, 0, 0, 1, 1, 1, 0, 0, 0, 1 }, false)]     // second first-text
+    [InlineData(false, new byte[] { 1, 2, 0, 0, 0, 1, 1 }, false)]                    // first-text longer than one byte
+    [InlineData(false, new byte[] { 1, 1, 0, 0, 0, 1 }, true)]                        // ends before the response
+    public async Task Readers_refuse_malformed_or_truncated_frames(bool tts, byte[] bytes, bool truncated)
     {
         using var stream = new MemoryStream(bytes);
         var error = await Record.ExceptionAsync(() => tts
             ? (Task)Collect(TtsStreamProtocol.ReadAsync(stream, default))
             : Collect(ContextualTextStreamProtocol.ReadAsync(stream, default)));
-        Assert.True(error is InvalidDataException or EndOfStreamException, error?.ToString());
+        Assert.IsType(truncated ? typeof(EndOfStreamException) : typeof(InvalidDataException), error);
     }
 }

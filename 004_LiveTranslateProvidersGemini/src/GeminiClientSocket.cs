@@ -15,7 +15,7 @@ public sealed class GeminiClientSocket(string targetLanguage):IGeminiSocket{priv
 /// to the standard endpoint as key. The value is URI-escaped so reserved characters cannot split
 /// the query.
 /// </summary>
-public static Uri BuildEndpoint(string credential,string targetLanguage){var resolved=GeminiClientCredential.Resolve(credential,targetLanguage);return new Uri((resolved.Kind is GeminiCredentialKind.EphemeralToken?"wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContentConstrained?access_token=":"wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContent?key=")+Uri.EscapeDataString(resolved.Value));}
+public static Uri BuildEndpoint(string credential,string targetLanguage){var resolved=GeminiClientCredential.Resolve(credential,targetLanguage);return new Uri((resolved.Kind is GeminiCredentialKind.EphemeralToken?GeminiTranslationProtocol.ConstrainedEndpoint+"?access_token=":GeminiTranslationProtocol.Endpoint+"?key=")+Uri.EscapeDataString(resolved.Value));}
 /// <summary>
 /// Cancellation is rethrown bound to the caller's token, and every other connect failure becomes
 /// one IOException, so callers never see the raw socket exception or the endpoint URI carrying the

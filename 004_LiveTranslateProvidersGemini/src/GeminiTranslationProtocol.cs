@@ -12,8 +12,8 @@ public sealed class GeminiTranslationProtocol(Guid streamId, AudioGeneration gen
     private long sequence;
     private long sampleIndex;
     public const string Model = "gemini-3.5-live-translate-preview";
-    public const string Endpoint = "wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContent";
-    public const string ConstrainedEndpoint = "wss://generativelanguage.googleapis.com/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContentConstrained";
+    public static string Endpoint => ServiceEndpoints.GeminiLive + "/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContent";
+    public static string ConstrainedEndpoint => ServiceEndpoints.GeminiLive + "/ws/google.ai.generativelanguage.v1beta.GenerativeService.BidiGenerateContentConstrained";
     public const int MaximumMessageBytes = 2 * 1024 * 1024;
     public static PcmFormat InputFormat { get; } = new(16_000, 1, PcmEncoding.Signed16LittleEndian);
     public static PcmFormat OutputFormat { get; } = new(24_000, 1, PcmEncoding.Signed16LittleEndian);

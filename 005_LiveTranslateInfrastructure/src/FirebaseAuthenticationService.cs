@@ -79,7 +79,7 @@ public sealed partial class FirebaseAuthenticationService : IAuthenticationServi
             {
                 // The username is mapped onto the internal domain, so the user never needs to own
                 // a real mailbox.
-                using var response = await _http.PostAsJsonAsync($"https://identitytoolkit.googleapis.com/v1/accounts:signInWithPassword?key={Uri.EscapeDataString(_options.ApiKey)}", new { email = normalized + "@" + _options.InternalAuthDomain, password, returnSecureToken = true }, token);
+                using var response = await _http.PostAsJsonAsync($"{ServiceEndpoints.SignIn}/v1/accounts:signInWithPassword?key={Uri.EscapeDataString(_options.ApiKey)}", new { email = normalized + "@" + _options.InternalAuthDomain, password, returnSecureToken = true }, token);
                 return await ReadAuthResponse(response, token).ConfigureAwait(false);
             }, cancellationToken).ConfigureAwait(false);
             var state = new AuthenticationState(ToSession(normalized, payload), payload.RefreshToken, remember);
@@ -177,7 +177,7 @@ public sealed partial class FirebaseAuthenticationService : IAuthenticationServi
             payload = await RequestAsync(version, async token =>
             {
                 using var body = new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = refreshToken });
-                using var response = await _http.PostAsync($"https://securetoken.googleapis.com/v1/token?key={Uri.EscapeDataString(_options.ApiKey)}", body, token);
+                using var response = await _http.PostAsync($"{ServiceEndpoints.TokenRefresh}/v1/token?key={Uri.EscapeDataString(_options.ApiKey)}", body, token);
                 if (!response.IsSuccessStatusCode) throw new AuthenticationException("AUTH_EXPIRED", "Phiên đăng nhập đã hết hạn. Vui lòng đăng nhập lại.");
                 return await response.Content.ReadFromJsonAsync<RefreshResponse>(token) ?? throw new AuthenticationException("AUTH_INVALID", "Firebase không trả về phiên đăng nhập.");
             }, cancellationToken).ConfigureAwait(false);

@@ -1,3 +1,4 @@
+using LiveTranslate.Core;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -123,8 +124,8 @@ public sealed class RecordingUploadClient
         if (!ticket.AlreadyUploaded &&
             (ticket.SessionUri is null ||
              !Uri.TryCreate(ticket.SessionUri, UriKind.Absolute, out var serverUri) ||
-             serverUri.Scheme != Uri.UriSchemeHttps ||
-             serverUri.Host != "storage.googleapis.com" ||
+             serverUri.Scheme != new Uri(ServiceEndpoints.Storage).Scheme ||
+             serverUri.Authority != new Uri(ServiceEndpoints.Storage).Authority ||
              !serverUri.AbsolutePath.StartsWith("/upload/storage/v1/b/", StringComparison.Ordinal)))
             throw new InvalidDataException("Máy chủ trả về URL tải lên không hợp lệ.");
         return ticket;
@@ -208,12 +209,13 @@ public sealed class RecordingUploadClient
         IProgress<long>? progress,
         CancellationToken token)
     {
-        // Refuses any session URI that is not HTTPS on storage.googleapis.com under
+        // Refuses any session URI that is not on the storage root (HTTPS storage.googleapis.com
+        // unless the settings point elsewhere) under
         // /upload/storage/v1/b/, the same rule StartAsync applies, so the file bytes only go to
         // that upload endpoint even when the caller passes a stored or reused URI.
         if (!Uri.TryCreate(sessionUri, UriKind.Absolute, out var target) ||
-            target.Scheme != Uri.UriSchemeHttps ||
-            target.Host != "storage.googleapis.com" ||
+            target.Scheme != new Uri(ServiceEndpoints.Storage).Scheme ||
+            target.Authority != new Uri(ServiceEndpoints.Storage).Authority ||
             !target.AbsolutePath.StartsWith("/upload/storage/v1/b/", StringComparison.Ordinal))
         {
             throw new InvalidDataException("URL tải lên không hợp lệ.");

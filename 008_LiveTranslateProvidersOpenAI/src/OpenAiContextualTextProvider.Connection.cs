@@ -102,7 +102,7 @@ public sealed partial class OpenAiContextualTextProvider
         // The session only carries out-of-band text responses; each response.create brings its own
         // instructions and input.
         await slot.Connection.OpenAsync(
-                new Uri("wss://api.openai.com/v1/realtime?model="
+                new Uri(ServiceEndpoints.OpenAiRealtime + "/v1/realtime?model="
                     + AiProviderModelMapping.OpenAiContextualRealtimeText),
                 material,
                 new

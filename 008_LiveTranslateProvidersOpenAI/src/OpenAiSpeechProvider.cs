@@ -351,7 +351,7 @@ public sealed class OpenAiSpeechProvider : ITextToSpeechProvider, IAsyncDisposab
         try
         {
             await channel.Connection.OpenAsync(
-                new Uri($"wss://api.openai.com/v1/realtime?model={TtsModel}"), material,
+                new Uri($"{ServiceEndpoints.OpenAiRealtime}/v1/realtime?model={TtsModel}"), material,
                 new OpenAiRealtime.SessionUpdate("session.update", new(
                     "realtime", ["audio"], Instructions,
                     [], new(new(null), new(ResolveVoice(voiceId),

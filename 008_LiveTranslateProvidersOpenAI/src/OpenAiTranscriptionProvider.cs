@@ -35,7 +35,7 @@ var metrics=reopenMetrics.GetOrAdd(setup.SourceLanguage,_=>new());
 // The first open for a language key is not a reconnect. Each later open counts as an attempt.
 bool reopen;lock(metrics){reopen=metrics.Opens++>0;if(reopen)metrics.Attempts++;}
 if(reopen)LogReopen(connection,metrics,"provider.transcription_reconnect_attempt");
-try{await connection.OpenAsync(new("wss://api.openai.com/v1/realtime"),resolvedCredential,update,token);
+try{await connection.OpenAsync(new(ServiceEndpoints.OpenAiRealtime+"/v1/realtime"),resolvedCredential,update,token);
 if(reopen){lock(metrics)metrics.Established++;LogReopen(connection,metrics,"provider.transcription_reconnect_connected");}}
 catch(Exception failure){if(reopen){lock(metrics)metrics.Failed++;LogReopen(connection,metrics,"provider.transcription_reconnect_failed",failure is OperationCanceledException?"cancelled_or_timeout":"connection");}throw;}
 // The short Vietnamese pause applies only when the provider option, the setup preference and a

@@ -71,7 +71,7 @@ public sealed class OpenAiTranslationProvider : ITranslationProvider
         // The session.update sent on open selects the target language in its wire form and the
         // input transcription model.
         await connection.OpenAsync(
-            new Uri("wss://api.openai.com/v1/realtime/translations?model=" + Model),
+            new Uri(ServiceEndpoints.OpenAiRealtime + "/v1/realtime/translations?model=" + Model),
             resolved,
             new
             {

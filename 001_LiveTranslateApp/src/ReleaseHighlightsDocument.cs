@@ -26,3 +26,6 @@ public sealed record ReleaseHighlightsDocument(
             && !string.IsNullOrWhiteSpace(item.Description)
             && item.Description.Length <= 600);
 }
+
+/// <summary>One entry of the release notes; Icon is one of the names IsValid accepts.</summary>
+public sealed record ReleaseHighlight(string Icon, string Title, string Description);

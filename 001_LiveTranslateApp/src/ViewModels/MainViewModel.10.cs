@@ -358,11 +358,11 @@ public sealed partial class MainViewModel : ViewModelBase
 		// The failure alert is raised at most once per recording, because
 		// recordingFailureAlertShown is reset only when a start begins; any track ending with a
 		// reason other than CompletedWithoutLoss counts.
-		if (status.Tracks.Any(track => track.Result is { } result && result.Reason != WaveFinalizationReason.CompletedWithoutLoss) && !recordingFailureAlertShown)
+		if (status.Tracks.Any(track => track.Result is { } result && result.Reason != RecordingEndReason.Completed) && !recordingFailureAlertShown)
 		{
 			recordingFailureAlertShown = true;
 			diagnosticLog.Write(DiagnosticLogLevel.Error, "recording.track_failed", new Dictionary<string, object?> {
-				["failedTrackCount"] = status.Tracks.Count(track => track.Result is { } result && result.Reason != WaveFinalizationReason.CompletedWithoutLoss),
+				["failedTrackCount"] = status.Tracks.Count(track => track.Result is { } result && result.Reason != RecordingEndReason.Completed),
 				["trackCount"] = status.Tracks.Count
 			});
 			ShowErrorAlert("Bản ghi chưa hoàn chỉnh", [
@@ -378,7 +378,7 @@ public sealed partial class MainViewModel : ViewModelBase
 				? "Đang hoàn tất tệp WAV. Chưa xác nhận đóng xong."
 				: status.Tracks.Count == 0
 					? RecordingMessage
-				: status.Tracks.All(static track => track.Result?.Reason == WaveFinalizationReason.CompletedWithoutLoss)
+				: status.Tracks.All(static track => track.Result?.Reason == RecordingEndReason.Completed)
 					? $"Đã hoàn tất WAV: {status.DirectoryPath}"
 					: string.Empty;
 		// With no remaining work the poll loop is ended here. A recording that ended by itself (no

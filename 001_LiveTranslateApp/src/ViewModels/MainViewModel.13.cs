@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Services;
 using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;
 namespace LiveTranslate.App.ViewModels;

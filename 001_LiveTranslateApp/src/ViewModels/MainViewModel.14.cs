@@ -2,8 +2,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Localization;
-using LiveTranslate.App.Theming;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
 using LiveTranslate.Audio.Windows;

@@ -12,10 +12,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LiveTranslate.Audio.Windows;
 using LiveTranslate.ChromeBridge;
-using LiveTranslate.App.Capabilities;
-using LiveTranslate.App.Localization;
-using LiveTranslate.App.Services;
-using LiveTranslate.App.Windows;
 using LiveTranslate.Core;
 using LiveTranslate.Security.Windows;
 

@@ -5,7 +5,6 @@ using LiveTranslate.Core;
 using LiveTranslate.Providers.Gemini;
 using LiveTranslate.Providers.OpenAI;
 using LiveTranslate.Security.Windows;
-using LiveTranslate.App.Services;
 using NAudio.Wave;
 
 namespace LiveTranslate.App.ViewModels;

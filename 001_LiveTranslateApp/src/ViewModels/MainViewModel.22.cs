@@ -14,7 +14,6 @@ using Avalonia.Data;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Services;
 using LiveTranslate.Audio.Windows;
 using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;

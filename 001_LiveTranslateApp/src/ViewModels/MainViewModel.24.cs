@@ -15,7 +15,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Launching;
 using LiveTranslate.Audio.Windows;
 using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;

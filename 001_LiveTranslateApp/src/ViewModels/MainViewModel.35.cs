@@ -1,13 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.Core.Automation;
-using LiveTranslate.Core.Configuration;
-using LiveTranslate.Core.Diagnostics;
-using LiveTranslate.Core.Licensing;
-using LiveTranslate.Core.Session;
-using LiveTranslate.Core.Transcription;
-using LiveTranslate.Infrastructure.Security;
-using LiveTranslate.Infrastructure.UsageTracking;
 
 namespace LiveTranslate.App.ViewModels;
 

@@ -6,7 +6,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Services;
 using LiveTranslate.Audio.Windows;
 using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;

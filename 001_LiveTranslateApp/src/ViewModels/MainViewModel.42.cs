@@ -1,13 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.Core.Audio;
-using LiveTranslate.Core.Credentials;
-using LiveTranslate.Core.History;
-using LiveTranslate.Core.Models;
-using LiveTranslate.Core.Pipeline;
-using LiveTranslate.Core.Providers;
-using LiveTranslate.Core.Security.Credentials;
-using LiveTranslate.Infrastructure.Logging;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;

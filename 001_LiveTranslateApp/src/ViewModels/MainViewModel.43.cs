@@ -5,22 +5,8 @@ using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Localization;
-using LiveTranslate.App.Models;
-using LiveTranslate.App.Services;
-using LiveTranslate.App.Settings;
 using LiveTranslate.App.Views;
 using LiveTranslate.Core;
-using LiveTranslate.Core.Auth;
-using LiveTranslate.Core.Billing;
-using LiveTranslate.Core.Extensions;
-using LiveTranslate.Core.Latency;
-using LiveTranslate.Core.Providers;
-using LiveTranslate.Core.Transcript;
-using LiveTranslate.Core.Transcription;
-using LiveTranslate.Core.Translation;
-using LiveTranslate.Core.Web;
-using LiveTranslate.Infrastructure.Diagnostics;
 using LiveTranslate.Providers.Gemini;
 using LiveTranslate.Providers.OpenAI;
 
@@ -112,6 +98,14 @@ public sealed partial class MainViewModel : ViewModelBase
     public partial bool HasCloudRecordingArchives { get; set; }
 
     [ObservableProperty] public partial string CloudRecordingsMessage { get; set; } = string.Empty;
+
+    /// <summary>The cloud list and its empty state show only once loading has finished.</summary>
+    public bool ShowCloudList => !IsCloudRecordingsLoading && HasCloudRecordingArchives;
+
+    public bool ShowCloudEmptyState => !IsCloudRecordingsLoading && !HasCloudRecordingArchives;
+
+    /// <summary>The status message of the open cloud list; hidden while the full loading state shows.</summary>
+    public bool ShowCloudRecordingsMessage => IsCloudRecordingsOpen && !IsCloudRecordingsLoading;
 
     /// <summary>
     /// The recording list summary text reflects whether the cached cloud list is unverified, so it

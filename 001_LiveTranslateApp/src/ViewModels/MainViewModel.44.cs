@@ -1,7 +1,6 @@
 using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Services;
 using LiveTranslate.Infrastructure;
 using LiveTranslate.Core;
 

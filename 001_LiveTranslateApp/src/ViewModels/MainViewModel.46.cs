@@ -7,16 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.Core.Audio;
-using LiveTranslate.Core.Configuration;
-using LiveTranslate.Core.Diagnostics;
-using LiveTranslate.Core.Preparation;
-using LiveTranslate.Core.Providers;
-using LiveTranslate.Core.Relay;
-using LiveTranslate.Core.Sessions;
-using LiveTranslate.Core.Work;
 using LiveTranslate.Providers.OpenAI;
-using LiveTranslate.Security.Windows.Sensitive;
 
 namespace LiveTranslate.App.ViewModels;
 

@@ -20,9 +20,6 @@ namespace LiveTranslate.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    private DomainTranslationMemoryEntry? selectedDomainMemory;
-
     partial void OnSelectedDomainMemoryChanged(DomainTranslationMemoryEntry? value)
     {
         OnPropertyChanged(nameof(DomainMemoryActionLabel));
@@ -35,9 +32,6 @@ public sealed partial class MainViewModel : ViewModelBase
         DomainNewMemoryLanguage = value.TargetLanguage;
         DomainNewMemoryOrigin = value.OriginDisplay;
     }
-
-    [ObservableProperty]
-    private bool isDomainRenameOpen;
 
     /// <summary>
     /// Advances a token for every closed rename panel so an in-flight async rename
@@ -414,75 +408,5 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         RefreshSearchCount();
         RefreshLiveTimeline();
-    }
-
-    [RelayCommand]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Delegates only to the covered asynchronous updater.")]
-    private Task CheckForUpdatesManuallyAsync() => CheckForUpdatesAsync(true);
-
-    [RelayCommand]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Browser launching is verified by end-to-end screen smoke tests.")]
-    private void OpenUpdate()
-    {
-        // Does nothing when no update or release link is known.
-        if (AvailableUpdate?.ReleaseUrl is not Uri url)
-            return;
-        // UseShellExecute lets the OS open the URL in the default browser.
-        Process.Start(new ProcessStartInfo
-        {
-            FileName = url.ToString(),
-            UseShellExecute = true
-        });
-    }
-
-    [RelayCommand]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Tiny state reset; neutral card rendering is covered by screen smoke tests.")]
-    private void CloseUpdate() => IsUpdateCardVisible = false;
-
-    [RelayCommand]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Immutable status formatting is covered; end-to-end file replacement is manual.")]
-    private Task DownloadAndInstallUpdateAsync() => DownloadAndInstallUpdateCoreAsync();
-
-    [RelayCommand]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Popup presentation and backing data formatting are verified separately.")]
-    private void OpenAudioDiagnostics()
-    {
-        RefreshAudioHealthReport();
-        IsAudioDiagnosticsOpen = true;
-    }
-
-    [RelayCommand]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Atomic guards protect the data; synchronous route creation path is covered.")]
-    private void CloseAudioDiagnostics() => IsAudioDiagnosticsOpen = false;
-
-    [RelayCommand(CanExecute = nameof(CanRecheckAudioHealth))]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Direct wrapper around the covered synchronous refresh method.")]
-    private void RecheckAudioHealth() => RefreshAudioHealthReport();
-
-    [RelayCommand]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification = "Clipboard integration is verified separately; state ordering is covered.")]
-    private async Task CopyAudioDiagnostics()
-    {
-        // Builds the report on first use so copying works before the diagnostics panel has been
-        // opened.
-        if (AudioHealthReport is null)
-            RefreshAudioHealthReport();
-        if (AudioHealthReport is not { } report)
-            return;
-        var copied = false;
-        // The clipboard is reached only through the classic desktop main window. With no window,
-        // failure feedback is shown instead of an exception.
-        if (Avalonia.Application.Current?.ApplicationLifetime is
-                IClassicDesktopStyleApplicationLifetime { MainWindow.Clipboard: { } clipboard })
-        {
-            await clipboard.SetTextAsync(AudioDiagnosticsPresentationFormatter.BuildPlainText(report));
-            copied = true;
-        }
-        // The feedback and the accepted flag are set only after the await, so they reflect the
-        // result of the copy.
-        AudioDiagnosticsCopyFeedback = copied
-            ? "Đã sao chép báo cáo kết nối vào clipboard."
-            : "Không thể mở clipboard của Windows.";
-        AudioDiagnosticsCopyAccepted = copied;
     }
 }

@@ -5,6 +5,32 @@ namespace LiveTranslate.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
+    // State the helpers below take by reference: the request, autosave, snapshot and cloud-list
+    // values they compare against the view-model's current ones.
+    private struct FreeServerOneSegmentRequestScope
+    {
+        internal string expectedSessionId;
+    }
+
+    private struct AutosaveOwner
+    {
+        internal CancellationTokenSource cancellation;
+        internal long version;
+        internal string? uid;
+    }
+
+    private struct HealthSnapshotBuilder
+    {
+        internal System.Text.StringBuilder text;
+    }
+
+    private struct CloudLibraryLoad
+    {
+        internal CancellationTokenSource cancellation;
+        internal long generation;
+        internal string? sessionUserId;
+    }
+
     /// <summary>
     /// Any change of session id, provider or translation mode since the request began ends the
     /// quick Server 1 segment with an exception rather than sending it on a different session.
@@ -251,7 +277,6 @@ public sealed partial class MainViewModel : ViewModelBase
         => !load.cancellation.IsCancellationRequested && load.generation == cloudLibraryGeneration && ReferenceEquals(cloudRecordingsCancellation, load.cancellation) &&
             IsCloudRecordingsOpen && IsRecordingsModalOpen && currentAuthentication?.UserId == load.sessionUserId;
     private SettingsLoadResult LoadStartupSettings() => settings.Load();
-    private sealed partial record ConfigurationWrite(ApplicationSettings Snapshot, bool ShowStatus, long Version, string UserId);
     private bool ShowsRecordingReviewOutputControl(AudioEndpoint device) => device.Id == rememberedRecordingReviewOutputEndpointId;
     private bool CanEditScript(string target) => !target.Equals(ScriptCorrectionSourceLanguage, StringComparison.OrdinalIgnoreCase);
     private bool CanCorrectParallelSource(string target) => !target.Equals(ScriptCorrectionSourceLanguage, StringComparison.OrdinalIgnoreCase);

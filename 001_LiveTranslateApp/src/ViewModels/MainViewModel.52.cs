@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Infrastructure;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
 using Avalonia;

@@ -6,10 +6,8 @@ using CommunityToolkit.Mvvm.Input;
 using LiveTranslate.Core;
 using Core = LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
-using LiveTranslate.Audio.Abstractions;
 using LiveTranslate.Providers.OpenAI;
 using LiveTranslate.Providers.Gemini;
-using LiveTranslate.App.ChromeBridge;
 
 
 namespace LiveTranslate.App.ViewModels;

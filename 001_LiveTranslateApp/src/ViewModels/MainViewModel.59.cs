@@ -8,6 +8,9 @@ namespace LiveTranslate.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
+    [RelayCommand(CanExecute = nameof(CanPauseResume))]
+    private Task PauseResume() => ToggleRecordingPauseAsync();
+
     private async Task ToggleRecordingPauseAsync()
     {
         if (!CanPauseResume()) return;

@@ -21,10 +21,8 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Services;
 using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;
-using LiveTranslate.Infrastructure.Security;
 
 
 namespace LiveTranslate.App.ViewModels;

@@ -18,8 +18,6 @@ using LiveTranslate.Providers.OpenAI;
 using LiveTranslate.Audio.Windows;
 using LiveTranslate.Security.Windows;
 using LiveTranslate.ChromeBridge;
-using LiveTranslate.App.Models;
-using LiveTranslate.App.Services;
 
 namespace LiveTranslate.App.ViewModels;
 

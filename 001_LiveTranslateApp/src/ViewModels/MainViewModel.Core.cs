@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveTranslate.App.Services;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
 using LiveTranslate.Providers.Gemini;
@@ -287,7 +286,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         }
 
                         SessionStateLabel = "Đang tạo audio trước";
-                        ScriptAudioPreparationProgress audio = await Task.Run(
+                        ScriptPreparationProgress audio = await Task.Run(
                             () => session.PrepareScriptAudioAsync(prepared, providers.Speech,
                                 preparationCancellation.Token));
                         preparationCancellation.Token.ThrowIfCancellationRequested();

@@ -5,152 +5,47 @@ namespace LiveTranslate.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public TranscriptStreamItem SelectedTranscriptStream
-    {
-        get => selectedTranscriptStream;
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<TranscriptStreamItem>.Default.Equals(selectedTranscriptStream, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.SelectedTranscriptStream);
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.LiveTargetHeading);
-                selectedTranscriptStream = value;
-                OnSelectedTranscriptStreamChanged(value);
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.SelectedTranscriptStream);
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.LiveTargetHeading);
-            }
-        }
-    }
+    // Backing fields of the observable properties whose expanded copies stood here; the toolkit
+    // generates the properties (with these notifications) from them.
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [global::CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(LiveTargetHeading))]
+    private TranscriptStreamItem? selectedTranscriptStream;
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public string TranscriptSourceLanguage
-    {
-        get => transcriptSourceLanguage;
-        [global::System.Diagnostics.CodeAnalysis.MemberNotNull("transcriptSourceLanguage")]
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<string?>.Default.Equals(transcriptSourceLanguage, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.TranscriptSourceLanguage);
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.LiveSourceHeading);
-                transcriptSourceLanguage = value;
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.TranscriptSourceLanguage);
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.LiveSourceHeading);
-            }
-        }
-    }
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [global::CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(LiveSourceHeading))]
+    private string transcriptSourceLanguage = "";
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public string TranscriptStartedAtLabel
-    {
-        get => transcriptStartedAtLabel;
-        [global::System.Diagnostics.CodeAnalysis.MemberNotNull("transcriptStartedAtLabel")]
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<string?>.Default.Equals(transcriptStartedAtLabel, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.TranscriptStartedAtLabel);
-                transcriptStartedAtLabel = value;
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.TranscriptStartedAtLabel);
-            }
-        }
-    }
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    private string transcriptStartedAtLabel = "";
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public int TranscriptSourceSegmentCount
-    {
-        get => transcriptSourceSegmentCount;
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<int>.Default.Equals(transcriptSourceSegmentCount, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.TranscriptSourceSegmentCount);
-                transcriptSourceSegmentCount = value;
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.TranscriptSourceSegmentCount);
-            }
-        }
-    }
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    private int transcriptSourceSegmentCount;
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public int TranscriptSearchResultCount
-    {
-        get => transcriptSearchResultCount;
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<int>.Default.Equals(transcriptSearchResultCount, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.TranscriptSearchResultCount);
-                transcriptSearchResultCount = value;
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.TranscriptSearchResultCount);
-            }
-        }
-    }
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    private int transcriptSearchResultCount;
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public bool IsWaveRecoveryBusy
-    {
-        get => isWaveRecoveryBusy;
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<bool>.Default.Equals(isWaveRecoveryBusy, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.IsWaveRecoveryBusy);
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.NeedsRecordingShutdown);
-                isWaveRecoveryBusy = value;
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.IsWaveRecoveryBusy);
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.NeedsRecordingShutdown);
-                ((global::CommunityToolkit.Mvvm.Input.IRelayCommand)RecoverWaveCommand).NotifyCanExecuteChanged();
-                CancelWaveRecoveryCommand.NotifyCanExecuteChanged();
-            }
-        }
-    }
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [global::CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(NeedsRecordingShutdown))]
+    [global::CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(RecoverWaveCommand))]
+    [global::CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(CancelWaveRecoveryCommand))]
+    private bool isWaveRecoveryBusy;
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public string WaveRecoveryMessage
-    {
-        get => waveRecoveryMessage;
-        [global::System.Diagnostics.CodeAnalysis.MemberNotNull("waveRecoveryMessage")]
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<string?>.Default.Equals(waveRecoveryMessage, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.WaveRecoveryMessage);
-                waveRecoveryMessage = value;
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.WaveRecoveryMessage);
-            }
-        }
-    }
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    private string waveRecoveryMessage = "";
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public string WorkspaceLoadWarning
-    {
-        get => workspaceLoadWarning;
-        [global::System.Diagnostics.CodeAnalysis.MemberNotNull("workspaceLoadWarning")]
-        set
-        {
-            if (!global::System.Collections.Generic.EqualityComparer<string?>.Default.Equals(workspaceLoadWarning, value))
-            {
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.WorkspaceLoadWarning);
-                OnPropertyChanging(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangingArgs.HasWorkspaceLoadWarning);
-                workspaceLoadWarning = value;
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.WorkspaceLoadWarning);
-                OnPropertyChanged(global::CommunityToolkit.Mvvm.ComponentModel.__Internals.__KnownINotifyPropertyChangedArgs.HasWorkspaceLoadWarning);
-            }
-        }
-    }
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [global::CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(HasWorkspaceLoadWarning))]
+    private string workspaceLoadWarning = "";
+
+    // The two observable properties whose change handlers follow.
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    private global::LiveTranslate.Core.AiProvider selectedAiProvider;
+
+    [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    private global::LiveTranslate.App.AppRelease? selectedUpdateCandidate;
 
     /// <summary>Executes the logic for when <see cref="SelectedAiProvider"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedAiProviderChanged(global::LiveTranslate.Core.AiProvider value)
+    partial void OnSelectedAiProviderChanged(global::LiveTranslate.Core.AiProvider value)
     {
         // Reentry guard: the revert below assigns SelectedAiProvider again, which calls this
         // handler a second time; without this early return that nested call would be checked again
@@ -212,8 +107,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedUpdateCandidate"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedUpdateCandidateChanged(global::LiveTranslate.App.Services.AppRelease? oldValue, global::LiveTranslate.App.Services.AppRelease? newValue)
+    partial void OnSelectedUpdateCandidateChanged(global::LiveTranslate.App.AppRelease? oldValue, global::LiveTranslate.App.AppRelease? newValue)
     {
         // A new selection is refused while an update is downloading, while it is queued to install
         // on exit, or when the release is not in UpdateCandidates. Null is always accepted and
@@ -243,15 +137,13 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="AudioDiagnosticsActionStatus"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnAudioDiagnosticsActionStatusChanged(string value)
+    partial void OnAudioDiagnosticsActionStatusChanged(string value)
     {
         OnPropertyChanged(nameof(HasAudioDiagnosticsActionStatus));
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedAudioInputGroup"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedAudioInputGroupChanged(AudioInputGroupOption? value)
+    partial void OnSelectedAudioInputGroupChanged(AudioInputGroupOption? value)
     {
         // Leaving the Chrome tab group, including a null group, cancels any extension download and
         // closes the Chrome guide, so neither stays active for a different source.
@@ -273,8 +165,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DraftAudioInputChoice"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDraftAudioInputChoiceChanged(AudioInputChoice? oldValue, AudioInputChoice? newValue)
+    partial void OnDraftAudioInputChoiceChanged(AudioInputChoice? oldValue, AudioInputChoice? newValue)
     {
         // A Chrome tab that is available but cannot be selected (the tab has not shared its audio)
         // is refused only when it is a current choice in the open Chrome chooser.
@@ -298,23 +189,20 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="AudioInputChooserMessage"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnAudioInputChooserMessageChanged(string value)
+    partial void OnAudioInputChooserMessageChanged(string value)
     {
         OnPropertyChanged(nameof(ChooserNotice));
         OnPropertyChanged(nameof(HasChooserNotice));
     }
 
     /// <summary>Executes the logic for when <see cref="IsChromeExtensionDownloading"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsChromeExtensionDownloadingChanged(bool value)
+    partial void OnIsChromeExtensionDownloadingChanged(bool value)
     {
         OnPropertyChanged(nameof(ChromeExtensionDownloadLabel));
     }
 
     /// <summary>Executes the logic for when <see cref="IsChromeChooserGuideOpen"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsChromeChooserGuideOpenChanged(bool value)
+    partial void OnIsChromeChooserGuideOpenChanged(bool value)
     {
         if (value)
         {
@@ -323,8 +211,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="IsLoginVisible"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsLoginVisibleChanged(bool value)
+    partial void OnIsLoginVisibleChanged(bool value)
     {
         // Showing the login screen closes the release highlights and resets the do-not-show-again
         // choice.
@@ -354,24 +241,21 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="IsPaidStartBusy"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsPaidStartBusyChanged(bool value)
+    partial void OnIsPaidStartBusyChanged(bool value)
     {
         OnPropertyChanged(nameof(IsStartRequestBusy));
         OnPropertyChanged(nameof(CanChangeAudioInputSource));
     }
 
     /// <summary>Executes the logic for when <see cref="IsDeviceTestStartBusy"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDeviceTestStartBusyChanged(bool value)
+    partial void OnIsDeviceTestStartBusyChanged(bool value)
     {
         OnPropertyChanged(nameof(IsStartRequestBusy));
         OnPropertyChanged(nameof(CanChangeAudioInputSource));
     }
 
     /// <summary>Executes the logic for when <see cref="DomainReviewFilter"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainReviewFilterChanged(string value)
+    partial void OnDomainReviewFilterChanged(string value)
     {
         RefreshDomainReview();
         OnPropertyChanged(nameof(IsDomainReviewAllFilter));
@@ -382,43 +266,37 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DomainReviewSearch"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainReviewSearchChanged(string value)
+    partial void OnDomainReviewSearchChanged(string value)
     {
         RefreshDomainReview();
     }
 
     /// <summary>Executes the logic for when <see cref="IsDomainReviewCompact"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDomainReviewCompactChanged(bool value)
+    partial void OnIsDomainReviewCompactChanged(bool value)
     {
         RefreshDomainReviewLayout();
     }
 
     /// <summary>Executes the logic for when <see cref="DomainAnalysisPageCount"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainAnalysisPageCountChanged(int? value)
+    partial void OnDomainAnalysisPageCountChanged(int? value)
     {
         OnPropertyChanged(nameof(DomainAnalysisFileCaption));
     }
 
     /// <summary>Executes the logic for when <see cref="DomainContextRow"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainContextRowChanged(DomainCandidateReviewRow? value)
+    partial void OnDomainContextRowChanged(DomainCandidateReviewRow? value)
     {
         RefreshDomainContext();
     }
 
     /// <summary>Executes the logic for when <see cref="DomainContextIndex"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainContextIndexChanged(int value)
+    partial void OnDomainContextIndexChanged(int value)
     {
         RefreshDomainContext();
     }
 
     /// <summary>Executes the logic for when <see cref="IsDomainConfigurationOpen"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnIsDomainConfigurationOpenChanged(bool value)
+    partial void OnIsDomainConfigurationOpenChanged(bool value)
     {
         // Opening the configuration needs no work; all cleanup happens on close.
         if (value)
@@ -445,8 +323,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedDomainSection"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDomainSectionChanged(int value)
+    partial void OnSelectedDomainSectionChanged(int value)
     {
         OnPropertyChanged(nameof(IsDomainGeneralSection));
         OnPropertyChanged(nameof(IsDomainCorrectionsSection));
@@ -456,8 +333,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DomainGlossarySearch"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainGlossarySearchChanged(string value)
+    partial void OnDomainGlossarySearchChanged(string value)
     {
         // A new search or language filter resets the glossary to page 1; page-number changes only
         // refresh the view.
@@ -466,23 +342,20 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DomainGlossaryLanguageFilter"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainGlossaryLanguageFilterChanged(string value)
+    partial void OnDomainGlossaryLanguageFilterChanged(string value)
     {
         DomainGlossaryPage = 1;
         RefreshDomainGlossaryView();
     }
 
     /// <summary>Executes the logic for when <see cref="DomainGlossaryPage"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainGlossaryPageChanged(int value)
+    partial void OnDomainGlossaryPageChanged(int value)
     {
         RefreshDomainGlossaryView();
     }
 
     /// <summary>Executes the logic for when <see cref="DomainMemorySearch"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainMemorySearchChanged(string value)
+    partial void OnDomainMemorySearchChanged(string value)
     {
         DomainMemoryPage = 1;
         // Any delayed search already scheduled is cancelled and disposed before a new one is
@@ -501,37 +374,32 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DomainMemoryLanguageFilter"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainMemoryLanguageFilterChanged(string value)
+    partial void OnDomainMemoryLanguageFilterChanged(string value)
     {
         DomainMemoryPage = 1;
         RefreshDomainMemoryView();
     }
 
     /// <summary>Executes the logic for when <see cref="DomainMemoryPage"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainMemoryPageChanged(int value)
+    partial void OnDomainMemoryPageChanged(int value)
     {
         RefreshDomainMemoryView();
     }
 
     /// <summary>Executes the logic for when <see cref="DomainAnalysisFileName"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainAnalysisFileNameChanged(string value)
+    partial void OnDomainAnalysisFileNameChanged(string value)
     {
         OnPropertyChanged(nameof(DomainAnalysisFileCaption));
     }
 
     /// <summary>Executes the logic for when <see cref="HasDomainAnalysisCandidates"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnHasDomainAnalysisCandidatesChanged(bool value)
+    partial void OnHasDomainAnalysisCandidatesChanged(bool value)
     {
         RefreshDomainReviewLayout();
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedDomainProfile"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDomainProfileChanged(global::LiveTranslate.Core.DomainTranslationProfile? value)
+    partial void OnSelectedDomainProfileChanged(global::LiveTranslate.Core.DomainTranslationProfile? value)
     {
         // Edit state is refreshed first, so the profile edit state is refreshed even when the
         // change is then reverted below.
@@ -647,29 +515,25 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DomainProfileName"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainProfileNameChanged(string value)
+    partial void OnDomainProfileNameChanged(string value)
     {
         DomainNameError = "";
     }
 
     /// <summary>Executes the logic for when <see cref="DomainCategory"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainCategoryChanged(string value)
+    partial void OnDomainCategoryChanged(string value)
     {
         DomainDescriptionError = "";
     }
 
     /// <summary>Executes the logic for when <see cref="DomainDescription"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainDescriptionChanged(string value)
+    partial void OnDomainDescriptionChanged(string value)
     {
         DomainDescriptionError = "";
     }
 
     /// <summary>Executes the logic for when <see cref="DomainDefaultTargetLanguage"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainDefaultTargetLanguageChanged(string value)
+    partial void OnDomainDefaultTargetLanguageChanged(string value)
     {
         // A new default target language also becomes the preset for new glossary and memory
         // entries, which overwrites any language picked for them earlier.
@@ -678,8 +542,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DomainNewTargetLanguage"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainNewTargetLanguageChanged(string value)
+    partial void OnDomainNewTargetLanguageChanged(string value)
     {
         // Every review row's status is recalculated, because each depends on the target language
         // chosen for new entries.
@@ -690,15 +553,13 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="DomainSourceLanguage"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnDomainSourceLanguageChanged(string value)
+    partial void OnDomainSourceLanguageChanged(string value)
     {
         DomainSourceLanguageError = "";
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedDomainGlossaryEntry"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDomainGlossaryEntryChanged(global::LiveTranslate.Core.DomainGlossaryEntry? value)
+    partial void OnSelectedDomainGlossaryEntryChanged(global::LiveTranslate.Core.DomainGlossaryEntry? value)
     {
         OnPropertyChanged(nameof(DomainGlossaryActionLabel));
         OnPropertyChanged(nameof(DomainGlossaryEditorTitle));
@@ -715,8 +576,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedDomainProperName"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDomainProperNameChanged(global::LiveTranslate.Core.DomainProperName? value)
+    partial void OnSelectedDomainProperNameChanged(global::LiveTranslate.Core.DomainProperName? value)
     {
         OnPropertyChanged(nameof(DomainProperNameActionLabel));
         OnPropertyChanged(nameof(DomainProperNameEditorTitle));
@@ -730,8 +590,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedDomainDoNotTranslate"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDomainDoNotTranslateChanged(string value)
+    partial void OnSelectedDomainDoNotTranslateChanged(string value)
     {
         OnPropertyChanged(nameof(DomainDoNotTranslateEditorTitle));
         // A null selection keeps the current editor text.
@@ -742,8 +601,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>Executes the logic for when <see cref="SelectedDomainVocabulary"/> is changed.</summary>
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "8.4.0.0")]
-    private void OnSelectedDomainVocabularyChanged(string value)
+    partial void OnSelectedDomainVocabularyChanged(string value)
     {
         OnPropertyChanged(nameof(DomainVocabularyEditorTitle));
         if (value is not null)

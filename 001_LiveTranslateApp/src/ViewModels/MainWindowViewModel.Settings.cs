@@ -10,11 +10,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using LiveTranslate.Core;
-using LiveTranslate.Core.Configuration;
-using LiveTranslate.Core.Cloud;
-using LiveTranslate.Infrastructure.Configuration;
-using LiveTranslate.Infrastructure.Recording;
-using LiveTranslate.Infrastructure.Security;
 
 using LiveTranslate.Providers.OpenAI;
 using System.Text.Json;

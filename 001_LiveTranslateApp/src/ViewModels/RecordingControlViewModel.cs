@@ -4,8 +4,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LiveTranslate.Core;
-using LiveTranslate.Core.Pipeline;
-using LiveTranslate.Core.Sessions;
 using LiveTranslate.Providers.OpenAI;
 using System.Linq;
 

@@ -15,8 +15,6 @@ public partial class AudioDiagnosticsView : UserControl
     private static readonly IBrush MutedBrush = new ImmutableSolidColorBrush(0xFF576D8D);
     private static readonly IBrush WarningBrush = new ImmutableSolidColorBrush(0xFFA56808);
 
-    public AudioDiagnosticsView() => InitializeComponent();
-
     /// <summary>
     /// One template instance is shared by every stream card. Each call builds a fresh control tree,
     /// and all bindings are by path, so the cards take their values from whatever DataContext each

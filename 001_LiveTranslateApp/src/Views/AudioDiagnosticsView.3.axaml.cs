@@ -10,11 +10,6 @@ namespace LiveTranslate.App.Views;
 
 public partial class AudioDiagnosticsView : UserControl
 {
-    public AudioDiagnosticsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one diagnostics row as a plain control tree whose bindings resolve against the row's
     /// data context, so the same builder serves every event item. Bound names (Time, IconKind,

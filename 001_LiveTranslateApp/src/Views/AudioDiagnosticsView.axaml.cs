@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml;
-using LiveTranslate.App.Services;
 using LiveTranslate.App.ViewModels;
 
 namespace LiveTranslate.App.Views;
@@ -48,9 +47,9 @@ public partial class AudioDiagnosticsView : UserControl
             };
             // Bindings are by path name, resolved against the row's data context, so renaming
             // these properties on AudioHealthMetricRow silently breaks them.
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
-            // The description is bound on both label and value so hovering either column shows it.
-            label.Bind(ToolTip.TipProperty, new Binding("Description"));
+            label.Bind(TextBlock.TextProperty, new Binding("Name"));
+            // The detail is bound on both label and value so hovering either column shows it.
+            label.Bind(ToolTip.TipProperty, new Binding("Detail"));
             grid.Children.Add(label);
 
             var value = new TextBlock
@@ -60,7 +59,7 @@ public partial class AudioDiagnosticsView : UserControl
             // Without this the value would stack over the label in column 0.
             Grid.SetColumn(value, 1);
             value.Bind(TextBlock.TextProperty, new Binding("Value"));
-            value.Bind(ToolTip.TipProperty, new Binding("Description"));
+            value.Bind(ToolTip.TipProperty, new Binding("Detail"));
             grid.Children.Add(value);
 
             return grid;

@@ -137,14 +137,13 @@ internal static class AudioSourceSelectionCapture
         // Exercise the actual state endpoints with representative rows.
         var chooserStates = Enum.GetValues<ChromeChooserState>();
         // Walks every ChromeChooserState. Rows and the snapshot are built so the model should
-        // derive exactly that state: no row for Unavailable and ConnectedNoSharedTab, audio frames
-        // only for SharedWithAudio and PipelineStalled, and a non-zero level only for
-        // SharedWithAudio.
+        // derive exactly that state: no row for Disconnected and ConnectedNoSharedTab, audio frames
+        // only for Ready and Silent, and a non-zero level only for Ready.
         foreach (var state in chooserStates)
         {
             foreach (var choice in model.AudioInputChoices) choice.Dispose();
             model.AudioInputChoices.Clear();
-            var shared = state is not (ChromeChooserState.Unavailable or ChromeChooserState.ConnectedNoSharedTab);
+            var shared = state is not (ChromeChooserState.Disconnected or ChromeChooserState.ConnectedNoSharedTab);
             var source = state == ChromeChooserState.CaptureError
                 ? AudioInputSourceState.CaptureError
                 : AudioInputSourceState.Shared;
@@ -162,18 +161,18 @@ internal static class AudioSourceSelectionCapture
                     ? new ChromeSharePresentationSnapshot("Giải pháp dịch hội thoại realtime", "1.0.27", source, false)
                     {
                         SourceId = fixtureSelection.SourceId,
-                        HasAudioFrames = state is ChromeChooserState.SharedWithAudio or ChromeChooserState.PipelineStalled,
+                        HasAudioFrames = state is ChromeChooserState.Ready or ChromeChooserState.Silent,
                         FramesFresh = true,
                         AudioObservationAgeMs = 2_000,
-                        Level = state == ChromeChooserState.SharedWithAudio ? .05 : 0,
-                        LastAudibleAgeMs = state == ChromeChooserState.SharedWithAudio ? 0 : default(double?)
+                        Level = state == ChromeChooserState.Ready ? .05 : 0,
+                        LastAudibleAgeMs = state == ChromeChooserState.Ready ? 0 : default(double?)
                     }
                     : null,
-                expectedVersion: state == ChromeChooserState.Unavailable ? null : "1.0.27",
+                expectedVersion: state == ChromeChooserState.Disconnected ? null : "1.0.27",
                 onboardingIncomplete: false);
             // Extra unshared rows that cannot capture are added after the draft candidate, so
             // FirstOrDefault on CanSelect still picks the shared row.
-            if (state is ChromeChooserState.SharedWithoutAudio or ChromeChooserState.PipelineStalled)
+            if (state is ChromeChooserState.PendingMediaClock or ChromeChooserState.Silent)
             {
                 model.AudioInputChoices.Add(new AudioInputChoice(new AudioInputSourceDescriptor(
                     new AudioInputSelection(AudioInputSourceType.ChromeTab, "qa-meet", AudioSourceProcessingProfile.CleanMusic),

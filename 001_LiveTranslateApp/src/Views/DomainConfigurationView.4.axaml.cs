@@ -6,11 +6,6 @@ namespace LiveTranslate.App.Views;
 
 public partial class DomainConfigurationView : UserControl
 {
-    public DomainConfigurationView()
-    {
-        InitializeComponent();
-    }
-
     internal static Control BuildExcludedTermRow()
     {
         return BuildTermRow("Sửa từ không dịch", "Xóa từ không dịch", "EditExcludedTermCommand", "DeleteExcludedTermCommand");

@@ -7,11 +7,6 @@ namespace LiveTranslate.App.Views;
 
 public partial class HomeView : UserControl
 {
-    public HomeView()
-    {
-        InitializeComponent();
-    }
-
     private static UniformGrid CreateRoutePanel()
     {
         var panel = new UniformGrid();

@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     /// The translation box binds two-way, so edits typed into it are written back through the
     /// binding. The value line's visibility comes from its own binding rather than a fixed setting.
     /// </summary>
-    private static Border BuildSegmentCard(SegmentTranslationViewModel segment)
+    private static Border BuildSegmentCard(ScriptTranslationRow segment)
     {
         // Only the bottom edge has a border, so stacked cards read as a list with one divider line
         // between them. The two equal star columns give the source text and the translation the

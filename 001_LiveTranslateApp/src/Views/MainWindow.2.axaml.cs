@@ -1,13 +1,11 @@
 using System.ComponentModel;
 using LiveTranslate.App.Controls;
-using LiveTranslate.App.Diagnostics;
 using LiveTranslate.App.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using LiveTranslate.Core.Profiles;
 
 namespace LiveTranslate.App.Views;
 
@@ -341,9 +339,8 @@ public partial class MainWindow : Window
             // sheet has been made visible.
             Dispatcher.UIThread.Post(() =>
             {
-                var viewer = this.FindControl<TranscriptReview>("TranscriptViewer");
                 if (observedModel?.IsTranscriptModalOpen == true)
-                    viewer?.FocusPrimaryControl();
+                    FocusTranscriptModal();
                 else if (focusBeforeTranscript is { } control
                     && control.IsEffectivelyVisible
                     && control.IsEffectivelyEnabled)

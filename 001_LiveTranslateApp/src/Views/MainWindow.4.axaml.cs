@@ -563,6 +563,13 @@ public partial class MainWindow : Window
 
     bool IsDomainConfigurationSurface(Visual item) => ReferenceEquals(item, DomainConfigurationModal);
 
+    /// <summary>The script view and its sidebar that AssertLiveScriptSection looks into.</summary>
+    private struct ScriptSectionState
+    {
+        internal Control scriptSidebar;
+        internal Control scriptView;
+    }
+
     static void AssertLiveScriptSection(string section, ref ScriptSectionState state)
     {
         // The tab names depend on layout. For example, section "Notes" resolves to ScriptNotesTab

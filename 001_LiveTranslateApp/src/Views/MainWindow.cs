@@ -21,7 +21,7 @@ namespace LiveTranslate.App.Views
         /// <summary>
         /// Clicks a domain tab with a simulated mouse press and release and checks the resulting state.
         /// </summary>
-        private async Task ClickDomainTabAsync(MainWindowViewModel vm, string buttonName, int section)
+        private async Task ClickDomainTabAsync(MainViewModel vm, string buttonName, int section)
         {
             var buttons = DomainConfigurationModal.GetVisualDescendants().OfType<Button>();
             // Single throws if no button or more than one button has this name, so each tab name
@@ -99,7 +99,7 @@ namespace LiveTranslate.App.Views
         /// <summary>
         /// Focuses a domain tab, presses the space key on it and checks the resulting state.
         /// </summary>
-        private async Task PressDomainTabAsync(MainWindowViewModel vm, string buttonName, int section)
+        private async Task PressDomainTabAsync(MainViewModel vm, string buttonName, int section)
         {
             var buttons = DomainConfigurationModal.GetVisualDescendants().OfType<Button>();
             var button = buttons.Single(item => item.Name == buttonName);

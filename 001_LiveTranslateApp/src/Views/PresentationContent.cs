@@ -3,8 +3,6 @@ using LiveTranslate.Core;
 
 namespace LiveTranslate.App.Views;
 
-sealed record PresentationHistoryEntry(TimeSpan? Timestamp, string Text);
-
 sealed record PresentationCaptionHistoryEntry(
     TimeSpan? Timestamp,
     string Text,

@@ -8,18 +8,12 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using LiveTranslate.App.Controls;
-using LiveTranslate.Core.Utilities;
 using System;
 
 namespace LiveTranslate.App.Views;
 
 public partial class RecordingListContentView : UserControl
 {
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Color.Parse throws on a string it cannot parse. Every call creates a new brush.
     /// </summary>

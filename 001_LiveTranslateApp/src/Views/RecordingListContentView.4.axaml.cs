@@ -12,7 +12,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml;
 using LiveTranslate.App.Controls;
 using LiveTranslate.App.ViewModels;
-using LiveTranslate.Core.Models;
 
 namespace LiveTranslate.App.Views;
 
@@ -34,11 +33,6 @@ public partial class RecordingListContentView : UserControl
     /// <summary>Mẫu hàng cho một phiên ghi trên cloud.</summary>
     internal static readonly FuncDataTemplate<object> CloudRecordingRowTemplate =
         new((_, _) => BuildCloudRecordingRow(), supportsRecycling: true);
-
-    public RecordingListContentView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     /// <summary>
     /// Bấm vào hàng = mở hộp xem lại. Chỉ áp dụng ở máy (ngữ cảnh cá nhân): ở ngữ cảnh

@@ -17,85 +17,11 @@ public partial class ScriptConfigurationView : UserControl
 {
     private string _editorHostRect = "";
 
-    /// <summary>
-    /// Replaces the template's toolbar row and configures the editor row. It throws if row_23 is
-    /// not a WrapPanel or row_24 is not a TextBox, so the template must keep those types.
-    /// </summary>
-    public ScriptConfigurationView()
-    {
-        GridHost row23 = FindRow("row_23");
-        if (row23.Element is not WrapPanel toolbarWrap)
-        {
-            throw new InvalidOperationException("ScriptConfigurationView template element 'row_23' was not found or is not WrapPanel.");
-        }
-
-        Button openButton = CreateToolbarButton("ScriptOpenButton", ViewModelText.Get("VM_ui_text_53188760"), "secondary");
-        openButton.Click += OpenButton_Click;
-
-        Button saveButton = CreateToolbarButton("ScriptSaveButton", ViewModelText.Get("VM_ui_text_f84e09f4"), "accent");
-        saveButton.Click += SaveButton_OverrideClick;
-
-        Button resetButton = CreateToolbarButton("ScriptResetButton", ViewModelText.Get("VM_ui_text_68618d8c"), "secondary");
-        resetButton.Click += ResetButton_Click;
-
-        Button openFolderButton = CreateToolbarButton("ScriptOpenFolderButton", ViewModelText.Get("VM_ui_text_01c35bed"), "secondary");
-        openFolderButton.Click += OpenFolderButton_Click;
-
-        Button copyPathButton = CreateToolbarButton("ScriptCopyPathButton", ViewModelText.Get("VM_ui_text_20099bba"), "secondary");
-        copyPathButton.Click += CopyPathButton_Click;
-
-        // Clearing drops whatever the template put in the row. The add order sets the on-screen
-        // order, so save comes last even though it is created second.
-        toolbarWrap.Children.Clear();
-        toolbarWrap.Children.Add(openButton);
-        toolbarWrap.Children.Add(resetButton);
-        toolbarWrap.Children.Add(openFolderButton);
-        toolbarWrap.Children.Add(copyPathButton);
-        toolbarWrap.Children.Add(saveButton);
-
-        TextBlock statusText = new()
-        {
-            FontSize = ThemeResource<double>("UiDescriptionFontSize"),
-            TextTrimming = TextTrimming.CharacterEllipsis
-        };
-        statusText.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("ScriptConfigurationStatus"));
-        statusText.Bind(ToolTip.TipProperty, new Avalonia.Data.Binding("ScriptConfigurationStatus"));
-        // The toolbar keeps its natural width in column 0 and the status text takes the rest. Long
-        // status text is trimmed with an ellipsis, and the tooltip shows it in full.
-        row23.ColumnDefinitions = new ColumnDefinitions("Auto,*");
-        // This keeps the toolbar from stretching into the status column.
-        WrapPanel.SetFillRemainingSpace(toolbarWrap, false);
-        Grid.SetColumn(toolbarWrap, 0);
-        Grid.SetColumnSpan(toolbarWrap, 1);
-        row23.Children.Add(statusText);
-        Grid.SetColumn(statusText, 1);
-
-        if (FindRow("row_24").Element is not TextBox editor)
-        {
-            throw new InvalidOperationException("ScriptConfigurationView template element 'row_24' was not found or is not TextBox.");
-        }
-
-        editor.FontFamily = new FontFamily("Consolas");
-        // Tab stays free for focus navigation while Return inserts new lines.
-        editor.AcceptsTab = false;
-        editor.AcceptsReturn = true;
-        editor.TextWrapping = TextWrapping.NoWrap;
-        editor.Height = 640;
-        editor.BorderThickness = new Thickness(0);
-        editor.Background = Brushes.Transparent;
-        editor.KeyDown += Editor_KeyDown;
-
-        // Tunnel routing lets this view see drag and drop before the TextBox handles them,
-        // anywhere inside the view.
-        AddHandler(DragDrop.DragOverEvent, Editor_DragOver, RoutingStrategies.Tunnel);
-        AddHandler(DragDrop.DropEvent, Editor_DropAsync, RoutingStrategies.Tunnel);
-    }
-
     private void OpenButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         _ = OpenBookAsync();
         TopLevel? top = TopLevel.GetTopLevel(this);
-        ScriptConfigurationViewModel? vm = DataContext as ScriptConfigurationViewModel;
+        MainViewModel? vm = DataContext as MainViewModel;
         if (top == null || vm == null) return;
         _ = vm.OpenBookScriptAsync(top.StorageProvider);
     }
@@ -131,7 +57,7 @@ public partial class ScriptConfigurationView : UserControl
     /// </summary>
     private void SaveButton_OverrideClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        ScriptConfigurationViewModel? vm = DataContext as ScriptConfigurationViewModel;
+        MainViewModel? vm = DataContext as MainViewModel;
         if (vm != null)
         {
             vm.Content = GetEditorText();
@@ -175,7 +101,7 @@ public partial class ScriptConfigurationView : UserControl
         using (StreamReader reader = new(stream))
         {
             string content = await reader.ReadToEndAsync();
-            ScriptConfigurationViewModel? vm = DataContext as ScriptConfigurationViewModel;
+            MainViewModel? vm = DataContext as MainViewModel;
             if (vm != null)
             {
                 vm.OnDroppedContent(FileTextExists(file) ? content : FromClipboard(content));
@@ -239,7 +165,7 @@ public partial class ScriptConfigurationView : UserControl
             return;
         }
         string? clipboard = top.Clipboard == null ? null : await top.Clipboard.GetTextAsync();
-        ScriptConfigurationViewModel? vm = DataContext as ScriptConfigurationViewModel;
+        MainViewModel? vm = DataContext as MainViewModel;
         if (vm == null)
         {
             SetStatus("error", ClipboardMessage("no data context"));

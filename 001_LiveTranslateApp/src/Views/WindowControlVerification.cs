@@ -13,7 +13,7 @@ namespace LiveTranslate.App.Views;
 
 internal static partial class WindowControlVerification
 {
-    public static partial Task RunAsync(MainWindow main, MainViewModel model);
+    public static Task RunAsync(MainWindow main, MainViewModel model) => Run(main, model);
 
     internal static void ClickAutomationId(Window window, string id)
     {

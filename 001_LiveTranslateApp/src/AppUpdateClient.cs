@@ -19,7 +19,7 @@ public sealed class AppUpdateClient(
     Version? currentVersion = null,
     long? currentBuildNumber = null)
 {
-    private const string StorageRoot = "https://storage.googleapis.com/galrerel-live-trans.firebasestorage.app/updates/";
+    private static string StorageRoot => ServiceEndpoints.Storage + "/galrerel-live-trans.firebasestorage.app/updates/";
     private readonly string channel = releaseChannel ?? AppBuildIdentity.Channel;
     private readonly Version installedVersion = currentVersion ?? typeof(AppUpdateClient).Assembly.GetName().Version!;
     private readonly long installedBuild = currentBuildNumber ?? AppBuildIdentity.BuildNumber;
@@ -183,11 +183,12 @@ public sealed class AppUpdateClient(
             using var linkResponse = await http.SendAsync(linkRequest, token);
             EnsureAccess(linkResponse);
             var link = await linkResponse.Content.ReadFromJsonAsync<DownloadLink>(token);
-            // The signed dev link must be HTTPS on storage.googleapis.com and end in the
+            // The signed dev link must be on the storage root (HTTPS storage.googleapis.com unless
+            // the settings point elsewhere) and end in the
             // manifest's file name, so a bad backend reply cannot point the download at another
             // file.
-            if (!Uri.TryCreate(link?.Url, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps
-                || uri.Host != "storage.googleapis.com"
+            if (!Uri.TryCreate(link?.Url, UriKind.Absolute, out var uri) || uri.Scheme != new Uri(ServiceEndpoints.Storage).Scheme
+                || uri.Authority != new Uri(ServiceEndpoints.Storage).Authority
                 || !uri.AbsolutePath.EndsWith("/updates/dev/" + release.FileName, StringComparison.Ordinal))
             {
                 throw new InvalidDataException("Đường dẫn tải bản thử nghiệm không hợp lệ.");

@@ -81,7 +81,7 @@ internal sealed class ChromeAudioInputService
     public async Task PrepareCaptureAsync(
         AudioInputSelection selection, bool continueOriginalAudio, CancellationToken token)
     {
-        var descriptor = await host.Hub.PrepareProducerAsync(selection, token);
+        var descriptor = await host.Hub.RequestTabCaptureAsync(selection, continueOriginalAudio, token);
         if (continueOriginalAudio)
             token.ThrowIfCancellationRequested();
     }

@@ -15,7 +15,7 @@ internal sealed class DiagnosticTraceListener : System.Diagnostics.TraceListener
     {
         // Blank or whitespace-only trace output is dropped.
         if (string.IsNullOrWhiteSpace(message)) return;
-        _log.Write(DiagnosticLogLevel.Info, "avalonia.trace",
+        _log.Write(DiagnosticLogLevel.Information, "avalonia.trace",
             new Dictionary<string, object?> { ["message"] = message });
     }
 

@@ -21,5 +21,5 @@ internal static class AiProviderLabels
     /// <summary>
     /// Any match other than OpenAI, including plain "Gemini", maps to the Google display name.
     /// </summary>
-    internal static string Message(string text)=>Names.Replace(text,match=>Name(match.Value.Equals("OpenAI",StringComparison.OrdinalIgnoreCase)?AiProvider.Openai:AiProvider.Google));
+    internal static string Message(string text)=>Names.Replace(text,match=>Name(match.Value.Equals("OpenAI",StringComparison.OrdinalIgnoreCase)?AiProvider.OpenAI:AiProvider.Google));
 }

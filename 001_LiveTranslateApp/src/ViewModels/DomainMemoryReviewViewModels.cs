@@ -34,10 +34,10 @@ public partial class DomainCandidateReviewRow : ObservableObject
     public TerminologyCandidate Candidate { get; }
     public string Source => Candidate.SurfaceText;
     public string SuggestedType => MapType(Candidate.SuggestedType);
-    public bool IsTermSuggestion => Candidate.SuggestedType == TerminologyCandidateType.Term;
-    public bool IsNameSuggestion => Candidate.SuggestedType == TerminologyCandidateType.Name;
+    public bool IsTermSuggestion => Candidate.SuggestedType == TerminologyCandidateType.Terminology;
+    public bool IsNameSuggestion => Candidate.SuggestedType == TerminologyCandidateType.ProperName;
     public bool IsDoNotTranslateSuggestion => Candidate.SuggestedType == TerminologyCandidateType.DoNotTranslate;
-    public bool IsVocabularySuggestion => Candidate.SuggestedType == TerminologyCandidateType.Vocabulary;
+    public bool IsVocabularySuggestion => Candidate.SuggestedType == TerminologyCandidateType.RecognitionVocabulary;
     public int Occurrences => Candidate.OccurrenceCount;
     public string OccurrencesLabel => $"{Occurrences} lần";
     public string ContextPreview => Candidate.ContextSamples.FirstOrDefault()?.Text ?? "";
@@ -101,9 +101,9 @@ public partial class DomainCandidateReviewRow : ObservableObject
     /// </summary>
     public static string MapType(TerminologyCandidateType type) => type switch
     {
-        TerminologyCandidateType.Name => "Tên riêng",
+        TerminologyCandidateType.ProperName => "Tên riêng",
         TerminologyCandidateType.DoNotTranslate => "Không dịch",
-        TerminologyCandidateType.Vocabulary => "Ưu tiên nhận dạng",
+        TerminologyCandidateType.RecognitionVocabulary => "Ưu tiên nhận dạng",
         _ => "Thuật ngữ"
     };
 }

@@ -62,14 +62,14 @@ public sealed class AudioInputChoice : ObservableObject, IDisposable
         Descriptor = descriptor;
         // Only application sources load an executable icon. The row owns the Bitmap and releases
         // it in Dispose.
-        ApplicationIcon = descriptor.Selection.Type == AudioInputSourceType.Application
+        ApplicationIcon = descriptor.Selection.Type == AudioInputSourceType.ApplicationLoopback
             ? ApplicationSourceIcon.Load(descriptor.ApplicationExecutablePath)
             : null;
     }
 
     public AudioInputSourceDescriptor Descriptor { get; private set; }
 
-    public bool IsApplication => Descriptor.Selection.Type == AudioInputSourceType.Application;
+    public bool IsApplication => Descriptor.Selection.Type == AudioInputSourceType.ApplicationLoopback;
     public Bitmap? ApplicationIcon { get; private set; }
     public bool HasApplicationIcon => ApplicationIcon is not null;
     /// <summary>
@@ -91,7 +91,7 @@ public sealed class AudioInputChoice : ObservableObject, IDisposable
         => type switch
         {
             AudioInputSourceType.Microphone => "microphone",
-            AudioInputSourceType.Loopback => "headphones",
+            AudioInputSourceType.PhysicalInputDevice => "headphones",
             AudioInputSourceType.ChromeTab => "chrome",
             _ => "device"
         };
@@ -202,7 +202,7 @@ public sealed class AudioInputChoice : ObservableObject, IDisposable
 
     public override string ToString() => Name;
     public string? Description
-        => Descriptor.Selection.Type == AudioInputSourceType.MeetingOutput && Descriptor.Capabilities.CanStart(AudioInputSourceType.MeetingOutput) && Descriptor.Capabilities.SelfOutputExcluded
+        => Descriptor.Selection.Type == AudioInputSourceType.SystemLoopback && Descriptor.Capabilities.CanStart(AudioInputSourceType.SystemLoopback) && Descriptor.Capabilities.SelfOutputExcluded
             ? "Không bao gồm âm thanh do ZenleLor phát."
             : null;
     public bool HasDescription => Description is not null;
@@ -214,9 +214,9 @@ public sealed class AudioInputChoice : ObservableObject, IDisposable
             return Descriptor.PlaybackActivity switch
             {
                 AudioInputPlaybackActivity.Playing => "Đang phát âm thanh",
-                AudioInputPlaybackActivity.NoPlayback => "Chưa phát âm thanh",
+                AudioInputPlaybackActivity.Silent => "Chưa phát âm thanh",
                 AudioInputPlaybackActivity.Muted => "Đang tắt tiếng",
-                _ => Descriptor.Selection.Type is AudioInputSourceType.Microphone or AudioInputSourceType.Loopback
+                _ => Descriptor.Selection.Type is AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice
                     ? "Chưa kiểm tra tín hiệu thu"
                     : "Chưa xác định âm thanh"
             };
@@ -271,9 +271,9 @@ public sealed class AudioInputGroupOption : ObservableObject
     public string IconKind => AudioInputChoice.SourceIcon(Type);
     public string? Detail => Type switch
     {
-        AudioInputSourceType.Loopback => "Line-in / USB mixer / Virtual input",
-        AudioInputSourceType.Application => "Thu âm từ một ứng dụng trên máy",
-        AudioInputSourceType.MeetingOutput => "Toàn bộ âm thanh máy (loại trừ ZenleLor)",
+        AudioInputSourceType.PhysicalInputDevice => "Line-in / USB mixer / Virtual input",
+        AudioInputSourceType.ApplicationLoopback => "Thu âm từ một ứng dụng trên máy",
+        AudioInputSourceType.SystemLoopback => "Toàn bộ âm thanh máy (loại trừ ZenleLor)",
         _ => null
     };
     public bool HasDetail => Detail is not null;

@@ -10,14 +10,14 @@ namespace LiveTranslate.App.ViewModels;
 public sealed partial class MainViewModel : ViewModelBase
 {
     /// <summary>
-    /// While restart is required, no reconnection message is shown; a share still processing or
-    /// silent with remote capture open gets the recovery or failure text.
+    /// While restart is required, no reconnection message is shown; a share that faulted or
+    /// disconnected with remote capture open gets the recovery or failure text.
     /// </summary>
     public string ChromeChooserErrorDetail => (chromeSharePresentationCaptureEnabled
 			? chromeSharePresentationCaptureRestart
 			: chromeInput.RequiresRestart)
 		? "Chưa xác nhận đóng thu âm. Hãy khởi động lại ZenleLor trước khi kết nối lại."
-		: (ChooserShare is { RemoteCaptureClosed: false, State: AudioInputSourceState.Processing or AudioInputSourceState.NoAudio } share
+		: (ChooserShare is { RemoteCaptureClosed: false, State: AudioInputSourceState.Faulted or AudioInputSourceState.Disconnected } share
 			? (share.RecoveryPending
 				? "Đang chờ tiện ích xác nhận đóng nguồn âm thanh Chrome cũ. Chỉ chia sẻ lại sau khi App xác nhận nguồn cũ đã đóng."
 				: ChromeCaptureFailureMessage(true, false, true))
@@ -178,7 +178,7 @@ public sealed partial class MainViewModel : ViewModelBase
 		RefreshRecordingCommands();
 		try
 		{
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.manual_start_requested",
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.manual_start_requested",
 				new Dictionary<string, object?> { ["trackCount"] = selected.Length });
 			string? folder = await recordingFolderPicker!.PickAsync(cancellation.Token);
 			cancellation.Token.ThrowIfCancellationRequested();
@@ -194,7 +194,7 @@ public sealed partial class MainViewModel : ViewModelBase
 			RecordingMessage = "Đang mở tệp WAV…";
 			await Task.Run(() => recording!.StartAsync(folder, selected, cancellation.Token));
 			cancellation.Token.ThrowIfCancellationRequested();
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.started", new Dictionary<string, object?> {
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.started", new Dictionary<string, object?> {
 				["automatic"] = false,
 				["trackCount"] = selected.Length
 			});
@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ViewModelBase
 		}
 		catch (OperationCanceledException exception)
 		{
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.start_cancelled", exception: exception);
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.start_cancelled", exception: exception);
 			RecordingMessage = "Đã hủy bắt đầu ghi âm.";
 		}
 		catch (Exception exception)
@@ -263,7 +263,7 @@ public sealed partial class MainViewModel : ViewModelBase
 		RefreshRecordingCommands();
 		try
 		{
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.automatic_start_requested",
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.automatic_start_requested",
 				new Dictionary<string, object?> { ["trackCount"] = selected.Length });
 			var root = automaticRecordingRootDirectory;
 			var archiveId = automaticRecordingArchiveId;
@@ -281,7 +281,7 @@ public sealed partial class MainViewModel : ViewModelBase
 				await Task.Run(() => RecordingArchiveUploadState.EnsureOwnerAsync(directory, signedIn.UserId, cancellation.Token));
 			}
 			await UpdateRecordingArchiveIndexAsync(recording.Status.DirectoryPath);
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.started", new Dictionary<string, object?> {
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.started", new Dictionary<string, object?> {
 				["automatic"] = true,
 				["trackCount"] = selected.Length
 			});
@@ -290,7 +290,7 @@ public sealed partial class MainViewModel : ViewModelBase
 		}
 		catch (OperationCanceledException exception)
 		{
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.start_cancelled", exception: exception);
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.start_cancelled", exception: exception);
 			RecordingMessage = "Đã hủy ghi âm.";
 		}
 		catch (Exception exception)
@@ -422,7 +422,7 @@ public sealed partial class MainViewModel : ViewModelBase
 		bool saveTranscript = automaticRecording;
 		try
 		{
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.stop_requested", new Dictionary<string, object?> {
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.stop_requested", new Dictionary<string, object?> {
 				["automatic"] = saveTranscript
 			});
 			if (recordingGeneration is { } generation)
@@ -436,7 +436,7 @@ public sealed partial class MainViewModel : ViewModelBase
 					ApplyTranscripts();
 					var document = BuildTranscriptDocument();
 					await TranscriptExportFile.WriteAsync(Path.Combine(directory, "transcript.txt"),
-						document, TranscriptExportFormat.PlainText);
+						document, TranscriptExportFormat.Text);
 					await TranscriptExportFile.WriteAsync(Path.Combine(directory, "transcript.json"),
 						document, TranscriptExportFormat.Json);
 				}
@@ -452,7 +452,7 @@ public sealed partial class MainViewModel : ViewModelBase
 			// missing, so the archive entry reflects the stopped state.
 			if (saveTranscript)
 				await UpdateRecordingArchiveIndexAsync(directory);
-			diagnosticLog.Write(DiagnosticLogLevel.Info, "recording.stopped", new Dictionary<string, object?> {
+			diagnosticLog.Write(DiagnosticLogLevel.Information, "recording.stopped", new Dictionary<string, object?> {
 				["automatic"] = saveTranscript
 			});
 		}

@@ -32,17 +32,17 @@ public sealed partial class MainViewModel : ViewModelBase
 {
     private void RecordingSessionChanged(SessionUpdate update)
     {
-        // A terminal state caused by a local resource, or one that leaves the session or audio
+        // A terminal state whose local cleanup failed, or one that leaves the session or audio
         // router needing a restart, only refreshes commands. It neither starts nor finishes a
         // recording here, so an open recording stays open until the restart path handles it.
-        if (update.State is SessionState.Stopped or SessionState.Disconnected or SessionState.Failed &&
-            (update.FailureOrigin == SessionFailureOrigin.LocalResource ||
+        if (update.State is SessionState.Stopped or SessionState.Faulted &&
+            (update.FailureOrigin == SessionFailureOrigin.Cleanup ||
              session.RequiresRestart || audioInputs.RequiresRestart))
         {
             RefreshRecordingCommands();
             return;
         }
-        if (update.State is SessionState.Disconnected or SessionState.Failed)
+        if (update.State is SessionState.Faulted)
         {
             // Dropping the automatic archive id after a disconnect or failure makes the next start
             // create a new archive instead of appending to this one.
@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         // An automatic recording starts only when none is open, recording is allowed and no AI
         // test is running. The task is kept so later code can wait for the start to finish.
-        if (update.State is SessionState.Starting or SessionState.Recovering &&
+        if (update.State is SessionState.Connecting or SessionState.Reconnecting &&
             recordingGeneration is null && IsRecordingAllowed && !IsAiTestActive)
         {
             recordingStartTask = StartAutomaticRecordingAsync();
@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // a previous session cannot close the current recording.
         if (recordingGeneration is { } generation &&
             update.Generation >= generation &&
-            update.State is SessionState.Stopped or SessionState.Disconnected or SessionState.Failed)
+            update.State is SessionState.Stopped or SessionState.Faulted)
         {
             _ = FinishRecordingAsync();
         }
@@ -83,7 +83,7 @@ public sealed partial class MainViewModel : ViewModelBase
             processing.CanonicalFormat is not
             {
                 Channels: 1,
-                Encoding: PcmEncoding.SignedInteger
+                Encoding: PcmEncoding.Signed16LittleEndian
             })
         {
             return false;
@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // For a Chrome tab, the currently shared source's name is shown only when both selection
         // and capture identity match. Otherwise a name from a different tab could label this
         // capture.
-        if (source?.Selection?.Type is AudioInputSourceType.ChromeOriginalAudio &&
+        if (source?.Selection?.Type is AudioInputSourceType.ChromeTab &&
             chromeInput.SharedSource is { } deliveredSource &&
             deliveredSource.Selection == source.Selection &&
             deliveredSource.CaptureIdentity == source.CaptureIdentity)
@@ -135,7 +135,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var source = audioHealthSnapshot?.Health.Source;
         // Only Chrome sources have a name that can change while capturing, so other sources leave
         // the metrics untouched.
-        if (source?.Selection?.Type is not AudioInputSourceType.ChromeOriginalAudio)
+        if (source?.Selection?.Type is not AudioInputSourceType.ChromeTab)
         {
             return;
         }
@@ -208,10 +208,10 @@ public sealed partial class MainViewModel : ViewModelBase
     private static string SourceFailureKind(AudioInputSourceType type) => type switch
     {
         AudioInputSourceType.Microphone => "Microphone",
-        AudioInputSourceType.CaptureDevice => "Thiết bị đầu vào",
+        AudioInputSourceType.PhysicalInputDevice => "Thiết bị đầu vào",
         AudioInputSourceType.ApplicationLoopback => "Âm thanh ứng dụng",
         AudioInputSourceType.SystemLoopback => "Âm thanh hệ thống",
-        AudioInputSourceType.ChromeOriginalAudio => "Âm thanh tab Chrome",
+        AudioInputSourceType.ChromeTab => "Âm thanh tab Chrome",
         _ => "Nguồn âm thanh"
     };
 
@@ -220,7 +220,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static string PhysicalInputKind(AudioInputSourceType type) => type switch
     {
-        AudioInputSourceType.CaptureDevice => "Thiết bị đầu vào",
+        AudioInputSourceType.PhysicalInputDevice => "Thiết bị đầu vào",
         _ => "Microphone"
     };
     private static string PhysicalInputLossMessage(
@@ -239,10 +239,10 @@ public sealed partial class MainViewModel : ViewModelBase
     private static string PreviewSourceLabel(AudioInputSourceType type) => type switch
     {
         AudioInputSourceType.Microphone => "microphone",
-        AudioInputSourceType.CaptureDevice => "thiết bị đầu vào",
+        AudioInputSourceType.PhysicalInputDevice => "thiết bị đầu vào",
         AudioInputSourceType.ApplicationLoopback => "ứng dụng Windows",
         AudioInputSourceType.SystemLoopback => "âm thanh hệ thống",
-        AudioInputSourceType.ChromeOriginalAudio => "tab Chrome",
+        AudioInputSourceType.ChromeTab => "tab Chrome",
         _ => "nguồn âm thanh"
     };
 
@@ -267,12 +267,12 @@ public sealed partial class MainViewModel : ViewModelBase
         // against the requiresRestart=true title lets the text switch back to ordinary guidance
         // once the restart condition clears.
         if (!IsErrorAlertOpen || ErrorAlertTitle != PreviewSourceErrorForState(
-                AudioInputSourceType.ChromeOriginalAudio, true).Title)
+                AudioInputSourceType.ChromeTab, true).Title)
         {
             return;
         }
 
-        var strings = PreviewSourceError(AudioInputSourceType.ChromeOriginalAudio);
+        var strings = PreviewSourceError(AudioInputSourceType.ChromeTab);
         ShowErrorAlert(strings.Title, strings.Message);
     }
 
@@ -282,13 +282,13 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         return type switch
         {
-            AudioInputSourceType.ChromeOriginalAudio => requiresRestart
+            AudioInputSourceType.ChromeTab => requiresRestart
                 ? ("Cần khởi động lại ZenleLor",
                     "Chưa xác nhận đã đóng nguồn âm thanh Chrome cũ. Hãy thoát và mở lại ZenleLor, rồi mở tiện ích trên tab muốn dùng và chọn “Chia sẻ âm thanh tab này”.")
                 : ("Không thể kiểm tra tab Chrome", "Kiểm tra tiện ích đã kết nối và tab đã chọn còn mở. Nếu vừa Reload tiện ích, hãy chờ kết nối lại, mở tiện ích trên tab muốn dùng và chọn “Chia sẻ âm thanh tab này”, rồi chọn nguồn trên App để thử lại."),
             AudioInputSourceType.Microphone => ("Không thể kiểm tra microphone",
                 "Không thể thu microphone đã chọn. Kiểm tra kết nối và quyền truy cập microphone."),
-            AudioInputSourceType.CaptureDevice => ("Không thể kiểm tra thiết bị đầu vào",
+            AudioInputSourceType.PhysicalInputDevice => ("Không thể kiểm tra thiết bị đầu vào",
                 "Không thể thu thiết bị đầu vào đã chọn. Kiểm tra kết nối và cấu hình thiết bị."),
             AudioInputSourceType.ApplicationLoopback => ("Không thể kiểm tra âm thanh ứng dụng",
                 "Kiểm tra ứng dụng còn chạy và Windows hỗ trợ thu âm thanh theo ứng dụng."),
@@ -302,10 +302,10 @@ public sealed partial class MainViewModel : ViewModelBase
     private static string SourceIcon(AudioInputSourceType type) => type switch
     {
         AudioInputSourceType.Microphone => "microphone",
-        AudioInputSourceType.CaptureDevice => "adjustments",
+        AudioInputSourceType.PhysicalInputDevice => "adjustments",
         AudioInputSourceType.ApplicationLoopback => "device",
         AudioInputSourceType.SystemLoopback => "speaker",
-        AudioInputSourceType.ChromeOriginalAudio => "globe",
+        AudioInputSourceType.ChromeTab => "globe",
         _ => "wave"
     };
 
@@ -324,7 +324,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if (AudioCleanupRequiresRestart) return ("Cần khởi động lại", "#D92344");
             // A Chrome source that dropped before closing shows a waiting state rather than a
             // restart, because the restart case above already covered the unrecoverable form.
-            if (saved.Type is AudioInputSourceType.ChromeOriginalAudio && ChromeDisconnectedBeforeCaptureClosed) return ("Đang chờ kết nối lại", "#B7791F");
+            if (saved.Type is AudioInputSourceType.ChromeTab && ChromeDisconnectedBeforeCaptureClosed) return ("Đang chờ kết nối lại", "#B7791F");
             if (SessionNeedsRestart) return ("Cần khởi động lại", "#D92344");
             if (IsMicTestActive) return ("Đang kiểm tra", "#0878F9");
             if (IsStartRequestBusy || IsSourceMicrophoneLoading || IsChromeBridgeBusy) return ("Đang kết nối", "#0878F9");
@@ -335,7 +335,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if (!IsSavedAudioInputAvailable()) return ("Không khả dụng", "#D92344");
             // A Chrome source is never reported as ready before capture, since the tab must still
             // be shared from the browser.
-            return saved.Type is AudioInputSourceType.ChromeOriginalAudio
+            return saved.Type is AudioInputSourceType.ChromeTab
                 ? ("Chưa thu âm", "#576D8D")
                 : ("Sẵn sàng", "#14A86E");
         }
@@ -363,10 +363,10 @@ public sealed partial class MainViewModel : ViewModelBase
     public string AiTestAudioInputTypeLabel => PresentedSessionSourceType switch
     {
         AudioInputSourceType.Microphone => "Microphone",
-        AudioInputSourceType.CaptureDevice => "Thiết bị đầu vào",
+        AudioInputSourceType.PhysicalInputDevice => "Thiết bị đầu vào",
         AudioInputSourceType.ApplicationLoopback => "Ứng dụng Windows",
         AudioInputSourceType.SystemLoopback => "Âm thanh hệ thống",
-        AudioInputSourceType.ChromeOriginalAudio => "Chrome Tab",
+        AudioInputSourceType.ChromeTab => "Chrome Tab",
         _ => "Nguồn âm thanh"
     };
 
@@ -376,7 +376,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public string SessionAudioInputDisconnectedLabel => PresentedSessionSourceType switch
     {
-        AudioInputSourceType.ChromeOriginalAudio => "Tab Chrome đã ngắt kết nối",
+        AudioInputSourceType.ChromeTab => "Tab Chrome đã ngắt kết nối",
         AudioInputSourceType.ApplicationLoopback => "Ứng dụng đã ngắt kết nối",
         AudioInputSourceType.SystemLoopback => "Nguồn hệ thống đã ngắt kết nối",
         _ => "Mất kết nối thiết bị"
@@ -392,12 +392,11 @@ public sealed partial class MainViewModel : ViewModelBase
             throw new InvalidOperationException("Synthetic capture only.");
         }
 
-        // Health is reset to an idle, synchronized state with input levels off, so the pulse and
+        // Health is reset to an idle state with input levels off, so the pulse and
         // meters stay still in captures.
-        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Idle,
-            deviceTest,
-            synchronized: true,
-            acceptsInputLevel: false);
+        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Unknown,
+            deviceTest);
+        acceptsInputLevel = false;
         audioSourcePresentationCaptureType = type;
         SessionMicrophoneName = $"{type} (mô phỏng)";
         SourceTranscript = "KIỂM THỬ BỐ CỤC · nguồn mô phỏng, không capture hoặc provider thật.";
@@ -445,7 +444,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         // Physical loss text exists only for microphones and capture devices. Other types are
         // rejected.
-        if (type is not (AudioInputSourceType.Microphone or AudioInputSourceType.CaptureDevice))
+        if (type is not (AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice))
         {
             throw new ArgumentOutOfRangeException(nameof(type));
         }
@@ -466,9 +465,9 @@ public sealed partial class MainViewModel : ViewModelBase
         localSessionCleanupUncertain = false;
         sessionCleanupUnconfirmed = false;
         ApplySessionState(new SessionUpdate(sessionGeneration,
-            SessionState.Failed,
+            SessionState.Faulted,
             origin == SessionFailureOrigin.AudioInput
-                ? type == AudioInputSourceType.ChromeOriginalAudio
+                ? type == AudioInputSourceType.ChromeTab
                     ? "Tab Chrome đang sử dụng đã đóng."
                     : "Nguồn âm thanh đã ngắt. Phiên dịch đã dừng; hãy kiểm tra và chọn lại nguồn trước khi bắt đầu phiên mới."
                 : "Không xác nhận được việc đóng thiết bị hoặc kết nối dịch. Hãy khởi động lại ứng dụng trước khi mở phiên mới.")
@@ -499,7 +498,7 @@ public sealed partial class MainViewModel : ViewModelBase
             type,
             "Microsoft Teams — ứng dụng hội nghị khách hàng và trao đổi nghiệp vụ",
             cause,
-            cleanupConfirmed: cleanup)));
+            sessionCleanupUncertain: cleanup)));
         IsStartErrorAlertOpen = true;
     }
 
@@ -580,7 +579,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var matchingPayload = ChromeClockEstimateDisplayable(health) &&
             health.ChromeServerReceiveFresh &&
             health.ChromeSource is { IsValid: true } source &&
-            source.State is AudioInputSourceState.Capturing or AudioInputSourceState.Idle &&
+            source.State is AudioInputSourceState.Active or AudioInputSourceState.Ready &&
             // Require all browser-side facets of the same payload: an open
             // track, a running context, and no remote-close sticky fact.
             source.TrackLive == true &&
@@ -606,7 +605,7 @@ public sealed partial class MainViewModel : ViewModelBase
             health.ChromeSource is { IsValid: true } source &&
             // Require all browser-side facets of the same payload: an open
             // track, a running context, and no remote-close sticky fact.
-            source.State is AudioInputSourceState.Capturing or AudioInputSourceState.Idle &&
+            source.State is AudioInputSourceState.Active or AudioInputSourceState.Ready &&
             source.TrackLive == true &&
             source.AudioContextState == "running" &&
             !source.RemoteCaptureClosed &&
@@ -620,7 +619,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     private bool IsChromeAudioHealth =>
-        audioHealthSnapshot?.Health.Source?.Selection.Type is AudioInputSourceType.ChromeOriginalAudio;
+        audioHealthSnapshot?.Health.Source?.Selection.Type is AudioInputSourceType.ChromeTab;
 
     public int? ChromeBridgePort => chromeInput.ListeningPort;
     public bool IsChromeExtensionPaired => chromeInput.IsPaired;

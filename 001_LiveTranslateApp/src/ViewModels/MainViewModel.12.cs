@@ -591,7 +591,7 @@ public sealed partial class MainViewModel : ViewModelBase
             : shared.ExtensionVersion ?? "Chưa xác định phiên bản tiện ích đang chia sẻ";
         ChromeSharedTabLabel = shared is null || shared.RemoteCaptureClosed ? "Chưa chia sẻ tab" : shared.State switch
         {
-            AudioInputSourceState.Starting or AudioInputSourceState.Running => $"Tab đang chia sẻ: {shared.DisplayName}",
+            AudioInputSourceState.Starting or AudioInputSourceState.Active => $"Tab đang chia sẻ: {shared.DisplayName}",
             AudioInputSourceState.Stopping => $"Đang dừng chia sẻ tab: {shared.DisplayName}",
             _ => $"Chưa xác nhận trạng thái chia sẻ tab: {shared.DisplayName}"
         };
@@ -637,7 +637,7 @@ public sealed partial class MainViewModel : ViewModelBase
             ChromeSharePresentationSnapshot? shared = SelectedChromeMonitor;
             // If no live share is selected, the saved preference can be edited. A live share can
             // change only while running and once Chrome has reported its original-audio state.
-            return shared is null || (shared.State == AudioInputSourceState.Running && shared.OriginalAudio.HasValue);
+            return shared is null || (shared.State == AudioInputSourceState.Active && shared.OriginalAudio.HasValue);
         }
     }
 

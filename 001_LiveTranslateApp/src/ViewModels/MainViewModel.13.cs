@@ -15,11 +15,13 @@ public sealed partial class MainViewModel
     {
         // Read before the await so the finish step compares against the stream shown when the
         // request began, even if the displayed stream changes meanwhile.
-        var targetStream = chromeInput.DisplayedOriginalAudioStreamId;
+        var targetStream = chromeInput.SharePresentation.CaptureStreamId;
         var succeeded = false;
+        // Held until FinishChromeOriginalAudioAttempt, so the toggle and the start wait for Chrome.
+        SetChromeOriginalAudioUpdating(true);
         try
         {
-            await chromeInput.SetOriginalAudioAsync(selection, stream, enabled, ContinueChromeOriginalAudio);
+            await chromeInput.SetOriginalAudioAsync(selection, stream, enabled);
             succeeded = true;
         }
         catch (InvalidOperationException exception)
@@ -39,7 +41,7 @@ public sealed partial class MainViewModel
         automaticChromeConnection &&
         source is
         {
-            Selection.Type: AudioInputSourceType.Chrome,
+            Selection.Type: AudioInputSourceType.ChromeTab,
             Capabilities.Available: true
         } && chromeInput.IsTabListed(source.Selection);
 
@@ -48,7 +50,7 @@ public sealed partial class MainViewModel
         var selected = resume
             ? sessionInputReservation?.Selection.Source.Selection
             : preflightInputSource?.Source.Selection;
-        if (!automaticChromeConnection || selected?.Type != AudioInputSourceType.Chrome)
+        if (!automaticChromeConnection || selected?.Type != AudioInputSourceType.ChromeTab)
         {
             return;
         }
@@ -193,10 +195,10 @@ public sealed partial class MainViewModel
     internal void RefreshChromeSourceFailureGuidance()
     {
         // Guidance is refreshed only for an open Chrome failure alert while idle, with the share
-        // paused or failed. It is skipped when a closed-tab message applies to the selected
+        // disconnected or faulted. It is skipped when a closed-tab message applies to the selected
         // source.
         if (!IsChromeSourceFailureAlert || !IsErrorAlertOpen || IsRunning ||
-            chromeInput.SharePresentation is not { State: AudioInputSourceState.Paused or AudioInputSourceState.Failed } presentation ||
+            chromeInput.SharePresentation is not { State: AudioInputSourceState.Disconnected or AudioInputSourceState.Faulted } presentation ||
             SelectedAudioInputSource is not { } source ||
             chromeInput.ClosedTabMessage(source) is not null)
         {
@@ -404,7 +406,7 @@ public sealed partial class MainViewModel
         // Stays null until SignInAsync returns. Failure handlers clear credentials only when
         // sign-in itself succeeded, except for secret-store failures, which always clear.
         AuthenticationSession? signedInSession = null;
-        diagnosticLog.Write(DiagnosticLogLevel.Info, "auth.login_started", new Dictionary<string, object?>
+        diagnosticLog.Write(DiagnosticLogLevel.Information, "auth.login_started", new Dictionary<string, object?>
         {
             ["rememberLogin"] = RememberLogin
         });
@@ -430,10 +432,10 @@ public sealed partial class MainViewModel
             // started.
             LoginPassword = "";
             IsLoginVisible = false;
-            await ScanHomeDevicesAsync(showAlerts: false);
+            await ScanHomeDevicesAsync();
             CheckForUpdatesAsync();
             LoginMessage = "Đăng nhập thành công.";
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "auth.login_succeeded", new Dictionary<string, object?>
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "auth.login_succeeded", new Dictionary<string, object?>
             {
                 ["recordingAllowed"] = IsRecordingAllowed,
                 ["deviceTestAllowed"] = IsAiTestEnabled,
@@ -515,7 +517,7 @@ public sealed partial class MainViewModel
         IsLoginBusy = true;
         IsLoginError = false;
         LoginMessage = "Đang khôi phục phiên đăng nhập...";
-        diagnosticLog.Write(DiagnosticLogLevel.Info, "auth.restore_started");
+        diagnosticLog.Write(DiagnosticLogLevel.Information, "auth.restore_started");
         try
         {
             var session = await authentication.TryRestoreAsync();
@@ -532,7 +534,7 @@ public sealed partial class MainViewModel
             IsLoginVisible = session is null;
             if (session is not null)
             {
-                await ScanHomeDevicesAsync(showAlerts: false);
+                await ScanHomeDevicesAsync();
             }
             if (session is not null)
             {
@@ -541,7 +543,7 @@ public sealed partial class MainViewModel
             LoginMessage = session is null
                 ? string.Empty
                 : "Đã khôi phục phiên đăng nhập.";
-            diagnosticLog.Write(DiagnosticLogLevel.Info, session is null ? "auth.restore_not_found" : "auth.restore_succeeded");
+            diagnosticLog.Write(DiagnosticLogLevel.Information, session is null ? "auth.restore_not_found" : "auth.restore_succeeded");
         }
         catch (Exception exception)
         {
@@ -629,7 +631,7 @@ public sealed partial class MainViewModel
 
     private async Task ConfirmLogoutCoreAsync()
     {
-        diagnosticLog.Write(DiagnosticLogLevel.Info, "auth.logout_started", new Dictionary<string, object?>
+        diagnosticLog.Write(DiagnosticLogLevel.Information, "auth.logout_started", new Dictionary<string, object?>
         {
             ["sessionActive"] = IsRunning
         });
@@ -675,7 +677,7 @@ public sealed partial class MainViewModel
             LoginMessage = translationClosed && accountClosed
                 ? "Đã đăng xuất."
                 : "Đã đăng xuất, nhưng chưa xác nhận được việc đóng toàn bộ phiên. Hãy đóng và mở lại ứng dụng trước khi tiếp tục.";
-            diagnosticLog.Write(IsLoginError ? DiagnosticLogLevel.Warning : DiagnosticLogLevel.Info,
+            diagnosticLog.Write(IsLoginError ? DiagnosticLogLevel.Warning : DiagnosticLogLevel.Information,
                 IsLoginError ? "auth.logout_cleanup_unconfirmed" : "auth.logout_succeeded", new Dictionary<string, object?>
                 {
                     ["translationClosed"] = translationClosed,

@@ -155,7 +155,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // test rather than a paid start.
         pendingAiTestStart = true;
         SetStartRequestBusy(isDeviceTest: true);
-        await CheckBeforeStartAsync(skipConsent: false);
+        await CheckBeforeStartAsync();
     }
 
     private void SetStartRequestBusy(bool isDeviceTest)
@@ -178,21 +178,21 @@ public sealed partial class MainViewModel : ViewModelBase
             throw new AuthenticationException("AUTH_REQUIRED", "Backend cấp quyền dịch chưa được cấu hình.");
         try
         {
-            await PrepareSelectedChromeInputAsync(reloadSelected: false, cancellationToken);
+            await PrepareSelectedChromeInputAsync(false, cancellationToken);
             var inputAdmission = BeginInputAdmission();
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "authorization.test_start_requested", new Dictionary<string, object?> { ["outputCount"] = activeRoutes.Length, ["targetLanguageCount"] = activeRoutes.Select(route => ProviderLanguageCode(route.Language)).Distinct().Count() });
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "authorization.test_start_requested", new Dictionary<string, object?> { ["outputCount"] = activeRoutes.Length, ["targetLanguageCount"] = activeRoutes.Select(route => ProviderLanguageCode(route.Language)).Distinct().Count() });
             StatusMessage = "Đang xin quyền Test thiết bị...";
             var session = await RequireValidAuthenticationAsync(cancellationToken);
             inputAdmission.ValidateReady();
             var authorization = await authorizationService.StartTestAsync(session.IdToken, new TranslationAuthorizationRequest(
                 DeviceId, SourceLanguage, activeRoutes.Select(route => ProviderLanguageCode(route.Language)).Distinct().ToArray(), activeRoutes.Length, activeAccountSession?.SessionId,
-                ProfileId: "quick", AiProvider: AiProviders.Id(SelectedAiProvider)), cancellationToken);
+                TranslationMode: "quick", AiProvider: AiProviders.Id(SelectedAiProvider)), cancellationToken);
             activeBackendSession = authorization;
             // The grant is stored before the cancellation check. A cancel that lands here still
             // has a session for the catch block to end with the backend.
             cancellationToken.ThrowIfCancellationRequested();
             SetAiServerBaseline(activeBackendSession.ServerNow);
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "authorization.test_granted");
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "authorization.test_granted");
 
             IsPreflightOpen = false;
             AudioConsent = false;
@@ -205,7 +205,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
             var request = new SessionStartRequest(
                 inputAdmission.Selection.Source.Selection.SourceId,
-                activeRoutes.Select(SessionRoute).ToArray(), true, ProviderLanguageCode(SourceLanguage), InputSelection: inputAdmission.Selection, InputAdmission: inputAdmission);
+                activeRoutes.Select(SessionRoute).ToArray(), true, ProviderLanguageCode(SourceLanguage), InputSource: inputAdmission.Selection, InputReservation: inputAdmission);
             if (this.session is ModeSessionCoordinator modeCoordinator) await ConfigureQuickCoordinatorAsync(modeCoordinator);
             cancellationToken.ThrowIfCancellationRequested();
             // Admission is checked again after the awaits, because the input may have changed
@@ -216,7 +216,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // failed start leaves it for ClosePreparedChromeInputAsync to close.
             CommitPreparedChromeInput();
             cancellationToken.ThrowIfCancellationRequested();
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "device_test.started", new Dictionary<string, object?> { ["outputCount"] = activeRoutes.Length });
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "device_test.started", new Dictionary<string, object?> { ["outputCount"] = activeRoutes.Length });
             StartAiTimer();
         }
         catch (Exception error)
@@ -224,11 +224,11 @@ public sealed partial class MainViewModel : ViewModelBase
             diagnosticLog.Write(
                 DiagnosticLogLevel.Error,
                 "device_test.start_failed",
-                error: error);
+                exception: error);
             // Only a cancelled start that got the local session past idle needs an explicit stop
             // here. Other failures leave no running session to tear down.
             if (cancellationToken.IsCancellationRequested &&
-                session.State is SessionState.Starting or SessionState.Active or SessionState.Stopping or SessionState.Faulted)
+                session.State is SessionState.Connecting or SessionState.Running or SessionState.Stopping or SessionState.Faulted)
             {
                 await StopLocalSessionAsync("cancelled_test_start");
             }
@@ -290,7 +290,7 @@ public sealed partial class MainViewModel : ViewModelBase
         aiTestEnding = true;
         try
         {
-        diagnosticLog.Write(DiagnosticLogLevel.Info, "device_test.stop_requested", new Dictionary<string, object?> { ["reason"] = reason });
+        diagnosticLog.Write(DiagnosticLogLevel.Information, "device_test.stop_requested", new Dictionary<string, object?> { ["reason"] = reason });
         aiTimer?.Stop();
         var localStopped = await StopLocalSessionAsync(reason);
         // The backend end is requested only after the local stop is confirmed. If the device or
@@ -310,7 +310,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // retry is still delayed when the end was not confirmed.
         StartCooldownTimer(confirmedEnd?.NextTestAllowedAt ?? DateTimeOffset.UtcNow.AddSeconds(30), confirmedEnd?.ServerNow ?? DateTimeOffset.UtcNow);
         diagnosticLog.Write(
-            localStopped && confirmedEnd is not null ? DiagnosticLogLevel.Info : DiagnosticLogLevel.Warning,
+            localStopped && confirmedEnd is not null ? DiagnosticLogLevel.Information : DiagnosticLogLevel.Warning,
             localStopped && confirmedEnd is not null ? "device_test.stopped" : "device_test.stop_unconfirmed",
             new Dictionary<string, object?>
             {
@@ -325,7 +325,7 @@ public sealed partial class MainViewModel : ViewModelBase
     private async Task HandleAiTestFaultAsync(SessionFailureOrigin failureOrigin = SessionFailureOrigin.Unspecified)
     {
         if (!IsAiTestActive || aiTestEnding) return;
-        var sourceFault = failureOrigin is SessionFailureOrigin.Source or SessionFailureOrigin.SourceInactive;
+        var sourceFault = failureOrigin is SessionFailureOrigin.AudioInput or SessionFailureOrigin.Cleanup;
         // A non-source fault within 10 s of expiry counts as a normal expiry rather than an
         // interruption. Source faults always raise the interruption alert.
         if (!sourceFault && activeBackendSession is { } activeTest &&
@@ -336,9 +336,9 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         ShowErrorAlert(
             "Test thiết bị bị gián đoạn",
-            failureOrigin == SessionFailureOrigin.Source
+            failureOrigin == SessionFailureOrigin.AudioInput
                 ? $"{SourceFailureKind(PresentedSessionSourceType)} đã ngắt. Hãy kiểm tra và chọn lại nguồn trước khi test lại."
-                : failureOrigin == SessionFailureOrigin.SourceInactive
+                : failureOrigin == SessionFailureOrigin.Cleanup
                     ? "Chưa xác nhận đóng tài nguyên của Test thiết bị. Hãy khởi động lại ứng dụng."
                 : $"{AiProviderDisplayName}: Không duy trì được kết nối dịch. Hãy kiểm tra nguồn âm thanh, thiết bị phát và kết nối mạng rồi thử lại.");
         await EndAiTestInternalAsync("session_faulted");
@@ -373,7 +373,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     ProviderCredentialExpiresAt = null
                 };
             }
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "authorization.test_ended", new Dictionary<string, object?> { ["reason"] = reason });
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "authorization.test_ended", new Dictionary<string, object?> { ["reason"] = reason });
             return ended;
         }
         catch (Exception error)
@@ -471,7 +471,7 @@ public sealed partial class MainViewModel : ViewModelBase
             throw new AuthenticationException("PROVIDER_CREDENTIAL_EXPIRED", "Quyền truy cập dịch vụ AI đã hết hạn.");
         if (authorization.AiProvider != AiProviders.Id(SelectedAiProvider))
             throw new AuthenticationException("PROVIDER_MISMATCH", "Nhà cung cấp được cấp quyền không khớp với cấu hình phiên.");
-        return SelectedAiProvider == AiProvider.OpenAi
+        return SelectedAiProvider == AiProvider.OpenAI
             ? ProviderCredentialBundle.Create(authorization.ProviderCredentials)
             : GeminiClientCredential.CreateEphemeralBundle(authorization.ProviderCredentials);
     }
@@ -490,7 +490,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if (HasUnconfirmedSessionCleanup) return false;
             if (currentAuthentication is null)
                 throw new AuthenticationException("AUTH_REQUIRED", "Chưa xác nhận được việc kết thúc phiên với backend.");
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "authorization.paid_end_requested", new Dictionary<string, object?> { ["reason"] = reason });
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "authorization.paid_end_requested", new Dictionary<string, object?> { ["reason"] = reason });
             var session = await RequireValidAuthenticationAsync();
             var ended = await translationAuthorization.EndPaidAsync(session.IdToken, authorization.SessionId, reason);
             // The paid session is cleared and frozen only if it is still the active one after the
@@ -502,7 +502,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 FreezePaidEntitlement(authorization, ended);
                 OnPropertyChanged(nameof(CanChangeAiProvider));
             }
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "authorization.paid_ended", new Dictionary<string, object?> { ["reason"] = reason });
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "authorization.paid_ended", new Dictionary<string, object?> { ["reason"] = reason });
             return true;
         }
         catch (Exception error)

@@ -210,7 +210,7 @@ public sealed partial class MainViewModel : ViewModelBase
         bool hasScript)
     {
         var target = targets.ToArray();
-        return provider == AiProvider.Gemini &&
+        return provider == AiProvider.Google &&
                hasScript &&
                source.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase) &&
                target.Length > 0 &&
@@ -225,12 +225,11 @@ public sealed partial class MainViewModel : ViewModelBase
         bool hasScript)
     {
         var target = targets.ToArray();
-        // Document context here means either a script or a High/Medium domain-quality rating; a
+        // Document context here means either a script or a HighAccuracy domain-quality rating; a
         // null or lower rating without a script does not count.
         var hasDocumentContext = hasScript ||
-                                 quality is DomainTranslationQuality.High
-                                 or DomainTranslationQuality.Medium;
-        return provider == AiProvider.Gemini &&
+                                 quality is DomainTranslationQuality.HighAccuracy;
+        return provider == AiProvider.Google &&
                hasDocumentContext &&
                source.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase) &&
                target.Length > 0 &&
@@ -266,9 +265,8 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         var target = targets.ToArray();
         var hasDocumentContext = hasScript ||
-                                 quality is DomainTranslationQuality.High
-                                 or DomainTranslationQuality.Medium;
-        return provider == AiProvider.OpenAi &&
+                                 quality is DomainTranslationQuality.HighAccuracy;
+        return provider == AiProvider.OpenAI &&
                hasDocumentContext &&
                source.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase) &&
                target.Length > 0 &&

@@ -413,7 +413,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var uid = currentAuthentication.UserId;
         bool highAccuracy = IsHighAccuracyDomain;
         var quality = highAccuracy ? DomainTranslationQuality.HighAccuracy
-            : DomainTranslationQuality.Standard;
+            : DomainTranslationQuality.Default;
         IsDomainConfigurationOpen = true;
         // The version is captured after opening so a later change of domainConfigurationVersion
         // makes this load's result be dropped.

@@ -185,9 +185,9 @@ public sealed partial class MainViewModel : ViewModelBase
             DomainSaveValidationRequest++;
             return;
         }
-        // A glossary entry that has the default target language turned off blocks the save and
-        // sends the user to the terminology section (3) to resolve it.
-        if (DomainGlossaryEntries.FirstOrDefault(item => !item.TargetEnabled(DomainDefaultTargetLanguage)) is { } disabled)
+        // A glossary entry whose source term is also on the do-not-translate list blocks the save
+        // and sends the user to the terminology section (3) to resolve the conflict.
+        if (DomainGlossaryEntries.FirstOrDefault(item => DomainDoNotTranslate.Any(term => DomainTermsMatch(term, item.Source))) is { } disabled)
         {
             SelectedDomainSection = 3;
             ShowDomainTermConflict(disabled.Source);
@@ -202,7 +202,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // Vocabulary is checked again at save time because the list may hold entries that
         // AddDomainVocabulary never validated; each trimmed entry needs a length from 1 to
         // DomainVocabularyMaxLength.
-        if (DomainVocabulary.Any(item => item.Trim().Length is < 1 or > DomainVocabularyMaxLength))
+        if (DomainVocabulary.Any(item => item.Trim().Length is var length && (length < 1 || length > DomainVocabularyMaxLength)))
         {
             SelectedDomainSection = 3;
             ShowErrorAlert("Từ vựng không hợp lệ", $"Mỗi mục ưu tiên nhận dạng cần có từ 1 đến {DomainVocabularyMaxLength} ký tự.");
@@ -227,7 +227,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 new DomainAdvancedSettings(
                     DomainPreferTerminology, DomainExpandAbbreviations, DomainWarnUnknownTerms, DomainAllowOutsideGlossary),
                 existing?.CreatedAt ?? now, now, DomainTranslationStyle,
-                highAccuracy ? DomainTranslationQuality.HighAccuracy : DomainTranslationQuality.Standard,
+                highAccuracy ? DomainTranslationQuality.HighAccuracy : DomainTranslationQuality.Default,
                 DomainMemory.ToArray(),
                 new DomainHighAccuracySettings(
                     DomainUseRecentConversationContext, DomainValidateTerminology, DomainValidateNumbers,
@@ -239,7 +239,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // The save runs on the thread pool; the values it uses (workspace, user id, version,
             // accuracy flag) were copied into locals beforehand so later UI changes cannot leak
             // into this save.
-            var savedProfile = await Task.Run(() => workspace.SaveProfileAsync(userId, profile));
+            var savedProfile = await Task.Run(() => workspace.SaveDomainProfile(userId, profile));
             // Either the workspace was swapped or the domain configuration version moved while the
             // save ran off the UI thread, so this result belongs to a stale editor and must not
             // overwrite the current draft or selection.

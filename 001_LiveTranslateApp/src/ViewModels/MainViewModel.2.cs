@@ -16,7 +16,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             yield return new AudioHealthMetricRow("Định dạng nguồn", SourceCaptureFormatLabel, "Định dạng capture của nguồn trong snapshot phiên, trước chuyển đổi để gửi provider; không suy ra từ định dạng đầu vào provider.");
         }
-        if (DiagnosticSourceType == LiveTranslate.Core.AudioInputSourceType.SystemAudio)
+        if (DiagnosticSourceType == LiveTranslate.Core.AudioInputSourceType.SystemLoopback)
         {
             LiveTranslate.Core.AudioInputSourceDescriptor source = audioHealthSnapshot?.Health.Source;
             string label = "Loại âm thanh GalrerelInterAI";
@@ -25,7 +25,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // The row reports exclusion only when the session snapshot's own selection is also
             // system audio; a snapshot from another source type reads as still waiting rather than
             // borrowing its capability flag.
-            if (selection != null && selection.Type == LiveTranslate.Core.AudioInputSourceType.SystemAudio)
+            if (selection != null && selection.Type == LiveTranslate.Core.AudioInputSourceType.SystemLoopback)
             {
                 value = source.Capabilities.SelfOutputExcluded ? "Đã cấu hình loại trừ" : "Không bảo đảm loại trừ";
             }
@@ -80,7 +80,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             System.Collections.Generic.IEnumerable<AudioHealthMetricRow> source = ((System.Collections.Generic.IEnumerable<string>) new string[2] { "Độ trễ echo AEC ước tính", "Sai lệch tham chiếu" }).Select((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioEchoMetrics, name)));
             string details;
-            if (DiagnosticEchoState != LiveTranslate.Core.AudioHealthState.Unsupported)
+            if (DiagnosticEchoState != LiveTranslate.Core.AudioHealthState.NotApplicable)
             {
                 // Only the text before the first " · " separator of the first output's latency
                 // variation is shown. With no outputs the row reads as undetermined; when echo is
@@ -164,12 +164,13 @@ public sealed partial class MainViewModel : ViewModelBase
             {
                 LiveTranslate.Core.AudioSourceProcessingProfile? profile = audioHealthSnapshot?.Health.Source?.Selection.Profile;
 
-                // Only the two AEC-based profiles switch to the conversion layout; a null profile
-                // or any other profile keeps the capture quality layout.
+                // Only the two profiles without AEC (Digital, LineInput) switch to the conversion
+                // layout, as the pending state above does; a null or Microphone profile keeps the
+                // capture quality layout.
                 switch (profile)
                 {
-                    case LiveTranslate.Core.AudioSourceProcessingProfile.SystemAecOnly:
-                    case LiveTranslate.Core.AudioSourceProcessingProfile.AecThenNoiseSuppressed:
+                    case LiveTranslate.Core.AudioSourceProcessingProfile.Digital:
+                    case LiveTranslate.Core.AudioSourceProcessingProfile.LineInput:
                         flag = true;
                         break;
                     default:
@@ -310,17 +311,17 @@ public sealed partial class MainViewModel : ViewModelBase
             }
             else
             {
-                // Pause takes priority over any health state. Unchecked, Unsupported and a null
+                // Pause takes priority over any health state. Unknown, NotApplicable and a null
                 // snapshot all fall through to the default branch.
                 switch (audioHealthSnapshot?.Health.State)
                 {
-                    case LiveTranslate.Core.AudioHealthState.Healthy:
+                    case LiveTranslate.Core.AudioHealthState.Good:
                         text = "Không phát hiện vấn đề âm thanh đáng kể.";
                         break;
-                    case LiveTranslate.Core.AudioHealthState.Attention:
+                    case LiveTranslate.Core.AudioHealthState.Warning:
                         text = "Phát hiện vấn đề âm thanh cần kiểm tra.";
                         break;
-                    case LiveTranslate.Core.AudioHealthState.Degraded:
+                    case LiveTranslate.Core.AudioHealthState.Critical:
                         text = "Có vấn đề âm thanh ảnh hưởng đến phiên dịch.";
                         break;
                     default:
@@ -328,7 +329,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         // The echo-specific message appears only when echo is unchecked while
                         // input, output and transport are all healthy; any other mix gets the
                         // generic incomplete-data message.
-                        text = ((snapshot == null || snapshot.Health.WarmingUp) ? "Đang chờ dữ liệu để đánh giá âm thanh." : ((snapshot.Health.Echo.State == LiveTranslate.Core.AudioHealthState.Unchecked && snapshot.Health.Input.State == LiveTranslate.Core.AudioHealthState.Healthy && snapshot.Health.Output.State == LiveTranslate.Core.AudioHealthState.Healthy && snapshot.Health.Transport.State == LiveTranslate.Core.AudioHealthState.Healthy) ? "Chưa có phép đo đủ tin cậy để đánh giá chất lượng khử vọng." : "Một số phần chưa có dữ liệu hoặc phép đo đủ tin cậy để đánh giá."));
+                        text = ((snapshot == null || snapshot.Health.WarmingUp) ? "Đang chờ dữ liệu để đánh giá âm thanh." : ((snapshot.Health.Echo.State == LiveTranslate.Core.AudioHealthState.Unknown && snapshot.Health.Input.State == LiveTranslate.Core.AudioHealthState.Good && snapshot.Health.Output.State == LiveTranslate.Core.AudioHealthState.Good && snapshot.Health.Transport.State == LiveTranslate.Core.AudioHealthState.Good) ? "Chưa có phép đo đủ tin cậy để đánh giá chất lượng khử vọng." : "Một số phần chưa có dữ liệu hoặc phép đo đủ tin cậy để đánh giá."));
                         break;
                 }
             }
@@ -343,7 +344,7 @@ public sealed partial class MainViewModel : ViewModelBase
             LiveTranslate.Core.SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
             // For example, 2 healthy outputs out of 3 reads "2/3". An empty output list gives
             // "0/0" rather than the waiting text.
-            return (snapshot == null) ? "Chưa đủ dữ liệu thiết bị" : $"{snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Healthy)}/{snapshot.Health.Outputs.Count} thiết bị ổn định";
+            return (snapshot == null) ? "Chưa đủ dữ liệu thiết bị" : $"{snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Good)}/{snapshot.Health.Outputs.Count} thiết bị ổn định";
         }
     }
 
@@ -360,7 +361,7 @@ public sealed partial class MainViewModel : ViewModelBase
             else
             {
                 // A single healthy output is enough for the check icon.
-                flag = snapshot.Health.Outputs.Any((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Healthy);
+                flag = snapshot.Health.Outputs.Any((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Good);
             }
 
             return !flag ? "info" : "check";
@@ -376,11 +377,11 @@ public sealed partial class MainViewModel : ViewModelBase
             {
                 return "Đang chờ dữ liệu đo của từng đầu ra.";
             }
-            // Attention and Degraded are counted together as needing a check, Unchecked is counted
+            // Warning and Critical are counted together as needing a check, Unknown is counted
             // separately, and other states are left out, so the counts may not add up to the
             // total.
-            string detail = $"{snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Healthy)} thiết bị hoạt động tốt. {snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Attention || output.HealthState == LiveTranslate.Core.AudioHealthState.Degraded)} thiết bị cần kiểm tra.";
-            int warmingDevices = snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Unchecked);
+            string detail = $"{snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Good)} thiết bị hoạt động tốt. {snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Warning || output.HealthState == LiveTranslate.Core.AudioHealthState.Critical)} thiết bị cần kiểm tra.";
+            int warmingDevices = snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Unknown);
             return detail + ((warmingDevices > 0) ? $" {warmingDevices} thiết bị chưa đủ dữ liệu." : "");
         }
     }
@@ -390,10 +391,10 @@ public sealed partial class MainViewModel : ViewModelBase
     public string AudioQuickLostPackets => Present(AudioTransportMetrics, "Packet bị mất").Value;
 
     /// <summary>
-    /// Warnings take precedence over the health state; only an overall Healthy state with no
+    /// Warnings take precedence over the health state; only an overall Good state with no
     /// warnings shows the check icon.
     /// </summary>
-    public string AudioWarningsIcon => HasAudioHealthWarnings ? "warning" : ((audioHealthSnapshot?.Health.State == LiveTranslate.Core.AudioHealthState.Healthy) ? "check" : "info");
+    public string AudioWarningsIcon => HasAudioHealthWarnings ? "warning" : ((audioHealthSnapshot?.Health.State == LiveTranslate.Core.AudioHealthState.Good) ? "check" : "info");
 
     public string AudioWarningsBackground => HasAudioHealthWarnings ? "#FFF3DC" : "#F0FBF8";
 

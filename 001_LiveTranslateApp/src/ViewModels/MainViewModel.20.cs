@@ -42,8 +42,8 @@ public sealed partial class MainViewModel : ViewModelBase
         var generation = sessionGeneration;
         var sessionId = activeBackendSession?.SessionId;
         var mode = TranslationMode;
-        var domain = sessionDomainProfiles.FirstOrDefault(value => value.Id == option.DomainId);
-        var script = sessionScripts.FirstOrDefault(value => value.Id == option.ScriptId);
+        var domain = sessionDomainProfiles.FirstOrDefault(value => value.Id == option.Id);
+        var script = sessionScripts.FirstOrDefault(value => value.Id == option.Id);
         var support = script is null ? null : SupportProfileFor(script, sessionProfileLibrary);
         _ = ApplyLiveResourceSwitchAsync();
         async Task ApplyLiveResourceSwitchAsync()
@@ -60,106 +60,22 @@ public sealed partial class MainViewModel : ViewModelBase
                     RestoreActiveLiveSelection();
                     return;
                 }
-                if (backendSessions is null || sessionId is null) return;
-                var grouping = SessionPatchRequest.GroupingValue(backendSettingsBuffer);
-                await backendSessions.UpdateAsync(
-                    sessionId,
-                    new SessionPatchRequest(
-                        option.LanguagePresetId,
-                        option.Languages,
-                        option.DomainId,
-                        option.ScriptId,
-                        grouping,
-                        option.PressureProfile == SessionPressureProfile.GlobalDefault ? SessionPressureProfile.Quality : option.PressureProfile),
-                    cancellation.Token);
-                var context = TranslationConfigurationBuilder.Build(
-                    sessionProfileLibrary,
-                    new CustomGlossarySelection(
-                        sessionSelectedGlossaryIds,
-                        sessionActivateTermsDetectedInAudio,
-                        sessionAllowCustomConfigurationGlossaries),
-                    domain,
-                    option.Languages.Select(configuration.LanguageTarget),
-                    script.DefaultRoute.SpeechStyle,
-                    script.CulturalProfile,
-                    script.SourceCompletion,
-                    script.SpeechBoundary,
-                    recentContext: sessionContextText,
-                    contextPolicy: new(option.GroundedContextReferences.Count != 0, option.GroundedContextReferences),
-                    targetCulturalProfiles: ResolveTargetCulturalProfiles(
-                        script.Routes.Select(route => route.Language),
-                        script.CulturalProfile,
-                        sessionTargetCulturalProfiles));
-                var started = DateTimeOffset.UtcNow;
-                switch ((await selector.SelectContextAsync(mode, context, cancellation.Token)).Outcome)
+                // The option's id names either a script or a domain of this session. A script
+                // switch carries its linked domain as support.
+                if (script is not null)
+                    await selector.SwitchScriptAsync(script, support!, cancellation.Token);
+                else if (domain is not null)
+                    await selector.SwitchDomainAsync(domain, cancellation.Token);
+                else
                 {
-                    case ContextSwitchOutcome.Applied:
-                        // This repeats the supersede check because SelectContextAsync awaited; a
-                        // newer switch or a different user must not record this cutover.
-                        if (version != liveContextSwitchVersion || currentAuthentication?.UserId != uid) return;
-                        var now = DateTimeOffset.UtcNow;
-                        liveContextSwitchCutoverAt = now;
-                        if (supportRequired)
-                        {
-                            history.BeginSession(liveSessionDisclosureProfile, liveSessionAllowsReadableTranscriptHistory, now);
-                            await history.AppendSupportEventAsync(LiveTranslate.Core.SupportEventKind.ModeSwitched, string.Empty, now, cancellation.Token);
-                            IncrementSessionPersistenceGeneration();
-                            QueueSupportEvent(LiveTranslate.Core.SupportEventKind.SessionActive);
-                        }
-                        else history.ResetSessionId(now);
-                        LiveContexts.Remove(liveContextCheckpoint); liveContextCheckpoint = null;
-                        // Every target language in the new option restarts at startVolume, keyed
-                        // ordinally by its language target.
-                        contextualControls = option.Languages.ToDictionary(configuration.LanguageTarget, _ => startVolume, StringComparer.Ordinal);
-                        activeBackendSession = await backendSessions.GetAsync(sessionId, cancellation.Token);
-                        backendSettingsBuffer = BackendSettingsBuffer.FromSession(activeBackendSession);
-                        provisionedDefaultSettings = false;
-                        liveContextSwitchStartedAt = started;
-                        liveContextCost = StartLiveContextCost(now);
-                        OnPropertyChanged(nameof(NoTranscriptMessage));
-                        RefreshLiveSupportMetrics();
-                        NotifyAudioTransportPresentationChanged();
-                        break;
-                    case ContextSwitchOutcome.CapabilityChanged:
-                        // The session is concluded only when it actually reached Stopped. Any
-                        // other result leaves it running, and the selection is not reapplied.
-                        if (await session.PrepareToStopAsync(cancellation.Token) == ContextSwitchConclusion.Stopped)
-                        {
-                            await ConcludeStoppedSessionAsync(userInitiated: false);
-                            // With support required, a drain that does not finish stopping leaves
-                            // the support package uploading. Progress stays indeterminate while
-                            // the code waits for the drain.
-                            if (supportRequired && await session.DrainAndStopAsync(cancellation.Token) != ContextSwitchConclusion.Stopped)
-                            {
-                                AsyncProgressStage supportStage = cloudAuditRemaining > 0 ? AsyncProgressStage.UploadingSupportPackage : AsyncProgressStage.FinalizingSupportPackage;
-                                AsyncProgress = new AsyncProgressProjection(AsyncProgressAction.StopSession, supportStage, AsyncProgressKind.Indeterminate, UseLocalizedText("Gói hỗ trợ") + "…", Indeterminate: true);
-                                Status = UseLocalizedText("Gói hỗ trợ vẫn đang tải lên. Hệ thống tiếp tục lưu cục bộ và không mất dữ liệu.");
-                                await WaitForSupportDrainAsync(cancellation.Token);
-                            }
-                            // A selection the user made while the old session was stopping is
-                            // applied once the session has concluded.
-                            if (SelectedLiveResource is not null && SelectedLiveResource != activeLiveResource)
-                                ApplyLiveResourceSwitch(SelectedLiveResource);
-                        }
-                        break;
-                    case ContextSwitchOutcome.StopRequired:
-                        Status = UseLocalizedText("Hãy dừng phiên hiện tại trước khi chuyển sang chế độ hoặc cặp ngôn ngữ yêu cầu TTS.");
-                        RestoreActiveLiveSelection();
-                        break;
-                    case ContextSwitchOutcome.SwitchRequired:
-                        Status = UseLocalizedText("Có thay đổi pipeline. Hãy dừng và bắt đầu phiên mới để áp dụng.");
-                        RestoreActiveLiveSelection();
-                        break;
-                    case ContextSwitchOutcome.Failed:
-                        // The drain is started without awaiting, so concluding the stopped session
-                        // does not wait for the provider to drain.
-                        _ = session.DrainAndStopAsync();
-                        await ConcludeStoppedSessionAsync(userInitiated: false);
-                        break;
-                    case ContextSwitchOutcome.Expired:
-                        RestoreActiveLiveSelection();
-                        break;
+                    RestoreActiveLiveSelection();
+                    return;
                 }
+                // The switch awaited, so a newer switch or a different user must not record it.
+                if (version != liveContextSwitchVersion || currentAuthentication?.UserId != uid) return;
+                activeLiveResource = option;
+                activeSessionDomainProfile = script is null ? domain : support;
+                activeSessionScriptProfile = script;
             }
             catch
             {
@@ -217,12 +133,12 @@ public sealed partial class MainViewModel : ViewModelBase
     public string PauseResumeIcon => IsPaused ? "play" : "pause";
     /// <summary>
     /// Pause and resume is allowed only for a running non-test session outside a pause transition,
-    /// and only in Starting, Listening or Disconnected state.
+    /// and only in Running, PartiallyRunning (pause) or Paused (resume) state.
     /// </summary>
     private bool CanPauseResume() =>
         !SessionNeedsRestart && !IsAiTestActive
         && activeBackendSession?.Purpose != "test" && IsRunning && !IsPauseTransition
-        && session.State is SessionState.Starting or SessionState.Listening or SessionState.Disconnected;
+        && session.State is SessionState.Running or SessionState.PartiallyRunning or SessionState.Paused;
 
     /// <summary>
     /// These keys must match the SessionStateLabel strings exactly. Any other label falls back to
@@ -334,7 +250,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // Stale generations are dropped. Paused sessions keep receiving transcripts except in
             // quick mode.
             if (rawUpdate.Generation < Interlocked.Read(ref sessionGeneration)
-                || !(session.State is SessionState.Starting or SessionState.Listening or SessionState.Reconnecting or SessionState.Stopping
+                || !(session.State is SessionState.Connecting or SessionState.Running or SessionState.PartiallyRunning or SessionState.Reconnecting or SessionState.Stopping
                     || (TranslationMode != "quick" && session.State == SessionState.Paused))) return;
             var update = AssembleTranscriptUpdate(rawUpdate);
             if (update is null) return;
@@ -355,9 +271,9 @@ public sealed partial class MainViewModel : ViewModelBase
         bool hasScript)
     {
         var targetArray = targets.ToArray();
-        // OpenAI catch-up applies only to Vietnamese to English on Fast or Balanced quality with
+        // OpenAI catch-up applies only to Vietnamese to English on Default quality with
         // no script, going by the base language subtag. An empty target list never qualifies.
-        return !hasScript && quality is DomainTranslationQuality.Fast or DomainTranslationQuality.Balanced
+        return !hasScript && quality is DomainTranslationQuality.Default
                && source.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase)
                && targetArray.Length > 0 && targetArray.All(target =>
                    target.Split('-')[0].Equals("en", StringComparison.OrdinalIgnoreCase));
@@ -368,11 +284,11 @@ public sealed partial class MainViewModel : ViewModelBase
         bool openAiDomainCatchup,
         DomainTranslationQuality? quality)
     {
-        // Example: OpenAI with domain catch-up on Balanced gives 1.25. Every other case gives 1.1.
+        // Example: OpenAI with domain catch-up on Default gives 1.25. Every other case gives 1.1.
         if (provider == AiProvider.OpenAI && openAiDomainCatchup)
             return quality switch
             {
-                DomainTranslationQuality.Fast or DomainTranslationQuality.Balanced => 1.25, _ => 1.1
+                DomainTranslationQuality.Default => 1.25, _ => 1.1
             };
         return 1.1;
     }
@@ -385,8 +301,8 @@ public sealed partial class MainViewModel : ViewModelBase
         bool hasScript)
     {
         var targetArray = targets.ToArray();
-        return provider == AiProvider.Gemini && !hasScript && quality is
-            DomainTranslationQuality.Fast or DomainTranslationQuality.Balanced
+        return provider == AiProvider.Google && !hasScript && quality is
+            DomainTranslationQuality.Default
             && source.Split('-')[0].Equals("en", StringComparison.OrdinalIgnoreCase)
             && targetArray.Length > 0 && targetArray.All(target =>
                 target.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase));
@@ -400,7 +316,7 @@ public sealed partial class MainViewModel : ViewModelBase
         bool hasScript)
     {
         var targetArray = targets.ToArray();
-        return provider == AiProvider.Gemini && !hasScript && quality is DomainTranslationQuality.Fast or DomainTranslationQuality.Balanced
+        return provider == AiProvider.Google && !hasScript && quality is DomainTranslationQuality.Default
             && source.Split('-')[0].Equals("en", StringComparison.OrdinalIgnoreCase)
             && targetArray.Length > 0 && targetArray.All(target =>
                 target.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase));
@@ -414,7 +330,7 @@ public sealed partial class MainViewModel : ViewModelBase
         bool hasScript)
     {
         var targetArray = targets.ToArray();
-        return provider == AiProvider.OpenAI && !hasScript && quality is DomainTranslationQuality.Fast or DomainTranslationQuality.Balanced
+        return provider == AiProvider.OpenAI && !hasScript && quality is DomainTranslationQuality.Default
             && source.Split('-')[0].Equals("en", StringComparison.OrdinalIgnoreCase)
             && targetArray.Length > 0 && targetArray.All(target =>
                 target.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase));
@@ -439,13 +355,13 @@ public sealed partial class MainViewModel : ViewModelBase
                 diagnosticLog,
                 configuredQuickFrontEnd.Enabled,
                 () => audioInputs.SelectedSource?.Source.Selection.Profile
-                    is AudioSourceProcessingProfile.QuickRemote or AudioSourceProcessingProfile.QuickLocal),
+                    is AudioSourceProcessingProfile.LineInput or AudioSourceProcessingProfile.Digital),
             new WindowsAudioConverterFactory(), provider, recording, diagnosticLog,
             configuredQuickFrontEnd.Enabled
                 ? new WindowsQuickAudioFrontEndFactory(configuredQuickFrontEnd)
                 : null,
             audioInputs,
-            refreshProviderCredentialAsync: provider.Id == "gemini"
+            refreshRecoveryCredential: provider.Id == "gemini"
                 ? RefreshCurrentGoogleQuickCredentialAsync
                 : null);
     }
@@ -459,13 +375,13 @@ public sealed partial class MainViewModel : ViewModelBase
         var diagnosticV2 = !localOrTest || ShouldEnableQuickAudioV2(
             Environment.GetEnvironmentVariable("LIVE_TRANSLATE_QUICK_AUDIO_V2"));
         var frontEnd = selection is
-            AudioSourceProcessingProfile.QuickRemote or
-            AudioSourceProcessingProfile.QuickLocal || diagnosticV2;
+            AudioSourceProcessingProfile.LineInput or
+            AudioSourceProcessingProfile.Digital || diagnosticV2;
         return new WindowsAudioCaptureService(
             frontEnd: frontEnd,
             preferRawCapture: localOrTest || frontEnd,
-            deviceDisplayName: selection is AudioSourceProcessingProfile.QuickRemote
-                or AudioSourceProcessingProfile.QuickLocal ? "Thiết bị đầu vào" : "Microphone");
+            deviceDisplayName: selection is AudioSourceProcessingProfile.LineInput
+                or AudioSourceProcessingProfile.Digital ? "Thiết bị đầu vào" : "Microphone");
     }
 
     /// <summary>
@@ -475,7 +391,7 @@ public sealed partial class MainViewModel : ViewModelBase
         selector.SelectAsync(SelectedAiProvider == AiProvider.OpenAI
             ? CreateQuickCoordinator(new OpenAiTranslationProvider(
                 new WindowsAudioConverterFactory(), diagnosticLog,
-                credentialProvider: ResolveCurrentOpenAiCredentialAsync,
+                refreshCredential: ResolveCurrentOpenAiCredentialAsync,
                 diagnosticContext: () => new OpenAiDiagnosticContext("quick", activeBackendSession?.SessionId)))
             : null);
 
@@ -514,7 +430,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         // A segmented update that opens a segment already carries its own identity, so it bypasses
         // stream assembly and is returned untouched.
-        if (update.SegmentId is not null && update.Mutation == TranscriptMutation.Open)
+        if (update.SegmentId is not null && update.Mutation == TranscriptMutation.Replace)
             return update;
         lock (transcriptAssemblyGate)
         {
@@ -546,7 +462,7 @@ public sealed partial class MainViewModel : ViewModelBase
             return new SessionTranscriptUpdate(
                 assembly.Generation, update.StreamId, assembly.TargetLanguage, new TranslationTranscript(key.IsSource, assembly.Text, assembly.LanguageCode),
                 assembly.RouteIds, assembly.ReceivedAtUtc, $"{update.StreamId:N}-{(key.IsSource ? "source" : "translation")}",
-                assembly.Revision, TranscriptMutation.Open, TranscriptSegmentState.Partial, assembly.TextStartOffset,
+                assembly.Revision, TranscriptMutation.Replace, TranscriptSegmentState.Provisional, assembly.TextStartOffset,
                 update.AudioHealth);
         }
     }

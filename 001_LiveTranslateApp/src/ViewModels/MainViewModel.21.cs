@@ -256,7 +256,7 @@ public sealed partial class MainViewModel : ViewModelBase
             return;
         bool wasPaused = IsPaused;
         sessionGeneration = update.Generation;
-        if (update.State == SessionState.Starting)
+        if (update.State == SessionState.Connecting)
         {
             foreach (var route in Routes)
                 route.ResetTranslationPreview(update.Generation);
@@ -290,12 +290,12 @@ public sealed partial class MainViewModel : ViewModelBase
             RefreshTranscriptPresentation(transcriptStore.Snapshot);
         }
         // While starting with no transcript begun, there is nothing to set state on.
-        if (update.State != SessionState.Starting
+        if (update.State != SessionState.Connecting
             || transcriptStore.Snapshot.SessionId != Guid.Empty)
             transcriptStore.SetState(update.State);
-        // Starting again after Paused marks a resume. The marker text is then appended once the
+        // Connecting again after Paused marks a resume. The marker text is then appended once the
         // new run reaches Running.
-        if (update.State == SessionState.Starting && wasPaused)
+        if (update.State == SessionState.Connecting && wasPaused)
             resumeMarkerPending = true;
         if (update.State == SessionState.Running && resumeMarkerPending)
         {
@@ -309,31 +309,31 @@ public sealed partial class MainViewModel : ViewModelBase
                     "\n[Tiếp tục sau tạm dừng]\n", source.LanguageCode,
                     $"resume-{update.Generation}-source", 0,
                     TranscriptMutation.Append,
-                    TranscriptSegmentState.Stable));
+                    TranscriptSegmentState.Final));
             foreach (var route in committed.Translations)
                 transcriptStore.Apply(new SessionTranscriptEvent(update.Generation,
                     route.StreamId, route.TargetLanguage, false,
                     "\n[Tiếp tục sau tạm dừng]\n", route.LanguageCode,
                     $"resume-{update.Generation}-{route.StreamId:N}", 0, TranscriptMutation.Append,
-                    TranscriptSegmentState.Stable, RouteIds: route.RouteIds));
+                    TranscriptSegmentState.Final, RouteIds: route.RouteIds));
             RefreshTranscriptPresentation(transcriptStore.Snapshot);
             if (appendSource)
                 SourceTranscript = AppendTranscript(SourceTranscript, "\n[Tiếp tục sau tạm dừng]\n");
             resumeMarkerPending = false;
         }
-        if (update.State is SessionState.Stopped or SessionState.Failed)
+        if (update.State is SessionState.Stopped or SessionState.Faulted)
         {
             resumeMarkerPending = false;
         }
         SetSessionElapsed(update.Elapsed);
         bool recognitionRecoveryState =
-            TranslationMode != "quick" && update.State == SessionState.Recovering;
-        bool outputRecoveryState = update.State == SessionState.OutputFailed
+            TranslationMode != "quick" && update.State == SessionState.Reconnecting;
+        bool outputRecoveryState = update.State == SessionState.PartiallyRunning
             && update.RecoveryInProgress;
         // Levels and envelopes are accepted only while audio can flow. Any other state blanks the
         // meters and previews.
         acceptsInputLevel = update.State is
-            SessionState.Running or SessionState.OutputFailed
+            SessionState.Running or SessionState.PartiallyRunning
             || recognitionRecoveryState;
         if (!acceptsInputLevel)
         {
@@ -345,11 +345,11 @@ public sealed partial class MainViewModel : ViewModelBase
                 route.ResetTranslationPreview(update.Generation);
             }
         }
-        IsRunning = update.State is SessionState.Starting or SessionState.Running or
-            SessionState.OutputFailed or SessionState.Pausing or SessionState.Paused
+        IsRunning = update.State is SessionState.Connecting or SessionState.Running or
+            SessionState.PartiallyRunning or SessionState.Pausing or SessionState.Paused
             or SessionState.Stopping
             || recognitionRecoveryState;
-        IsSessionConnecting = update.State == SessionState.Starting;
+        IsSessionConnecting = update.State == SessionState.Connecting;
         if (!IsRunning && !IsAiTestActive && CurrentPage == "Dịch trực tiếp")
             CurrentPage = "Cấu hình phiên";
         IsPaused = update.State == SessionState.Paused;
@@ -362,39 +362,39 @@ public sealed partial class MainViewModel : ViewModelBase
         ToggleSessionMicrophoneCommand.NotifyCanExecuteChanged();
         SessionStateLabel = update.State switch
         {
-            SessionState.Starting => "Đang kết nối",
+            SessionState.Connecting => "Đang kết nối",
             SessionState.Running => IsAiTestActive ? "Đang test thiết bị" : "Đang dịch",
-            SessionState.OutputFailed => outputRecoveryState
+            SessionState.PartiallyRunning => outputRecoveryState
                 ? "Đang khôi phục bản dịch"
                 : "Một phần đã dừng",
             SessionState.Stopping => "Đang dừng",
-            SessionState.Recovering => recognitionRecoveryState
+            SessionState.Reconnecting => recognitionRecoveryState
                 ? "Đang phục hồi nhận dạng"
                 : "Đã dừng",
             SessionState.Pausing => "Đang tạm dừng",
             SessionState.Paused => "Đã tạm dừng",
-            SessionState.Failed => "Phiên gặp lỗi",
+            SessionState.Faulted => "Phiên gặp lỗi",
             _ => "Đã dừng",
         };
-        bool localizedStartFailure = update.State == SessionState.Failed
-            && update.FailureOrigin is SessionFailureOrigin.PipelineStart
-                or SessionFailureOrigin.PipelineStartCleanup;
+        bool localizedStartFailure = update.State == SessionState.Faulted
+            && update.FailureOrigin is SessionFailureOrigin.AudioInput
+                or SessionFailureOrigin.Cleanup;
         string message = localizedStartFailure
             ? update.Message
             : AiProviderLabels.Message(update.Message);
         bool mentionsUnselectedProvider = message.Contains(
             AiProviderDisplayName, StringComparison.OrdinalIgnoreCase);
-        if (update.State == SessionState.Failed
-            && update.FailureOrigin == SessionFailureOrigin.PipelineStart)
+        if (update.State == SessionState.Faulted
+            && update.FailureOrigin == SessionFailureOrigin.AudioInput)
             IsSessionMicrophoneDisconnected = true;
         string? presentationMessage;
         string failureTitle = localizedStartFailure
-            ? update.FailureOrigin == SessionFailureOrigin.PipelineStart
+            ? update.FailureOrigin == SessionFailureOrigin.AudioInput
                 ? AudioInputFailureTitle
                 : "Chưa xác nhận đóng phiên"
             : AiProviderDisplayName + " gặp lỗi";
-        if (update.State == SessionState.Failed
-            && update.FailureOrigin == SessionFailureOrigin.PipelineStart
+        if (update.State == SessionState.Faulted
+            && update.FailureOrigin == SessionFailureOrigin.AudioInput
             && !IsAiTestActive)
         {
             var source = sessionInputReservation?.Selection.Source.Selection
@@ -405,23 +405,23 @@ public sealed partial class MainViewModel : ViewModelBase
                     : null;
         }
         else presentationMessage = null;
-        StatusMessage = presentationMessage ?? (update.State is SessionState.OutputFailed or SessionState.Failed
+        StatusMessage = presentationMessage ?? (update.State is SessionState.PartiallyRunning or SessionState.Faulted
             && !mentionsUnselectedProvider
             && !localizedStartFailure
                 ? $"{AiProviderDisplayName}: {message}"
                 : message);
-        if (update.State is SessionState.OutputFailed or SessionState.Failed
+        if (update.State is SessionState.PartiallyRunning or SessionState.Faulted
             && !outputRecoveryState)
         {
             // An alert is skipped during a device test, when a start or cleanup failure was
             // already presented, or when the same alert is already open. This avoids stacking
             // duplicates on repeated failure updates.
-            if (!(update.State == SessionState.Failed
+            if (!(update.State == SessionState.Faulted
                 && IsAiTestActive)
                 && !(inputStartupFailurePresented
-                    && update.FailureOrigin == SessionFailureOrigin.PipelineStart)
+                    && update.FailureOrigin == SessionFailureOrigin.AudioInput)
                 && !(inputStartupCleanupFailurePresented
-                    && update.FailureOrigin == SessionFailureOrigin.PipelineStartCleanup)
+                    && update.FailureOrigin == SessionFailureOrigin.Cleanup)
                 && !(IsErrorAlertOpen
                 && !IsInformationAlert
                 && ErrorAlertTitle == failureTitle
@@ -429,8 +429,8 @@ public sealed partial class MainViewModel : ViewModelBase
                 && ErrorAlertMessages[0] == StatusMessage))
                 ShowErrorAlert(failureTitle, [StatusMessage]);
         }
-        if (update.State == SessionState.Failed
-            && update.FailureOrigin == SessionFailureOrigin.PipelineStart
+        if (update.State == SessionState.Faulted
+            && update.FailureOrigin == SessionFailureOrigin.AudioInput
             && !inputStartupFailurePresented
             && PresentedSessionSourceType == AudioInputSourceType.ChromeTab
             && !IsAiTestActive
@@ -440,18 +440,18 @@ public sealed partial class MainViewModel : ViewModelBase
         RefreshChromeSourceFailureGuidance();
         // A failed cleanup or a component needing restart leaves local teardown unconfirmed. Both
         // flags record that uncertainty.
-        if (update.State == SessionState.Failed && (update.FailureOrigin
-            == SessionFailureOrigin.PipelineStartCleanup
+        if (update.State == SessionState.Faulted && (update.FailureOrigin
+            == SessionFailureOrigin.Cleanup
             || session.RequiresRestart || audioInputs.RequiresRestart))
         {
             localSessionCleanupUncertain = true;
             sessionCleanupUnconfirmed = true;
         }
-        if (update.State == SessionState.Failed && IsAiTestActive)
+        if (update.State == SessionState.Faulted && IsAiTestActive)
             HandleAiTestFaultAsync(update.FailureOrigin);
         // A paid backend session is closed after an error only if it had started and the failure
         // is not part of a pause transition.
-        if (update.State == SessionState.Failed && !IsAiTestActive
+        if (update.State == SessionState.Faulted && !IsAiTestActive
             && paidSessionStartSucceeded
             && activeBackendSession?.Purpose == "paid"
             && !IsPauseTransition)
@@ -496,8 +496,8 @@ public sealed partial class MainViewModel : ViewModelBase
 
         var scripts = workspace.LoadScripts(uid);
         return new ContextualProfileLibrary(
-            [.. workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Standard),
-             .. workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Quality)],
+            [.. workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Default),
+             .. workspace.LoadDomainProfiles(uid, DomainTranslationQuality.HighAccuracy)],
             [.. scripts]);
     }
 }

@@ -137,13 +137,13 @@ public sealed partial class MainViewModel : ViewModelBase
         MarkInputStartupFailurePresented(error);
         StartErrorMessages.Clear();
         var inputMessage = KnownAudioInputStartupMessage(error);
-        // Order matters: audio-input messages win, then authentication, then any Server2 failure
+        // Order matters: audio-input messages win, then authentication, then any Server 2 (OpenAI) failure
         // gets one fixed message before exception types are checked. Only messages with known
         // prefixes are shown raw; anything else becomes a generic connection message.
         var message = inputMessage ?? error switch
         {
             AuthenticationException auth => AiProviderLabels.Message(auth.Message),
-            _ when SelectedAiProvider == AiProvider.Server2 => "Không thể bắt đầu phiên Server 2. Hãy kiểm tra cấu hình máy chủ, quyền model, quota và kết nối rồi thử lại. Máy chủ vẫn là Server 2.",
+            _ when SelectedAiProvider == AiProvider.OpenAI => "Không thể bắt đầu phiên Server 2. Hãy kiểm tra cấu hình máy chủ, quyền model, quota và kết nối rồi thử lại. Máy chủ vẫn là Server 2.",
             TimeoutException => "Không khởi tạo được kết nối đến máy chủ. Vui lòng kiểm tra kết nối mạng và thử lại.",
             IOException when IsProviderConnectionError(error.Message) => "Không khởi tạo được kết nối đến máy chủ. Vui lòng kiểm tra kết nối mạng và thử lại.",
             IOException when IsPublicStartupError(error.Message) => error.Message,
@@ -181,16 +181,16 @@ public sealed partial class MainViewModel : ViewModelBase
         AudioInputCleanupUncertainException => "Không xác nhận được việc đóng nguồn âm thanh. Hãy khởi động lại ứng dụng.",
         AudioInputStartupException { SessionCleanupUncertain: true } =>
             "Không xác nhận được việc đóng toàn bộ tài nguyên của phiên. Hãy khởi động lại ứng dụng.",
-        AudioInputStartupException { SourceUnsupported: true, SourceType: AudioInputSourceType.ProcessLoopback } startup =>
+        AudioInputStartupException { SourceUnsupported: true, SourceType: AudioInputSourceType.ApplicationLoopback } startup =>
             $"Không thể thu âm thanh từ {startup.SourceDisplayName}. Tính năng này không được Windows hiện tại hỗ trợ.",
-        AudioInputStartupException { SourceUnsupported: true, SourceType: AudioInputSourceType.SystemExcludingOwn } =>
+        AudioInputStartupException { SourceUnsupported: true, SourceType: AudioInputSourceType.SystemLoopback } =>
             "Không thể loại âm thanh ZenleLor khỏi nguồn hệ thống trên Windows hiện tại.",
         AudioInputStartupException { SourceFormatUnsupported: true } startup =>
             $"Định dạng âm thanh của {PreviewSourceLabel(startup.SourceType)} “{startup.SourceDisplayName}” chưa được hỗ trợ. Kiểm tra cấu hình định dạng âm thanh hoặc chọn nguồn khác.",
         AudioInputStartupException { SourceType: AudioInputSourceType.ChromeTab } startup when ChromeGrantFailure(startup) is not null => ChromeGrantFailure(startup)!.Message,
         AudioInputStartupException startup => startup.SourceType switch
         {
-            AudioInputSourceType.ProcessLoopback => $"Không thể thu âm thanh từ {startup.SourceDisplayName}. Hãy kiểm tra ứng dụng đang chạy và chọn lại nguồn.",
+            AudioInputSourceType.ApplicationLoopback => $"Không thể thu âm thanh từ {startup.SourceDisplayName}. Hãy kiểm tra ứng dụng đang chạy và chọn lại nguồn.",
             AudioInputSourceType.ChromeTab => "Không thể thu âm thanh tab Chrome. Kiểm tra tiện ích đã kết nối và tab đã chia sẻ còn mở, rồi chọn lại nguồn trên App.",
             _ => PreviewSourceErrorForState(startup.SourceType, false).Message
         },
@@ -288,7 +288,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception error)
         {
-            diagnosticLog.Write(DiagnosticLogLevel.Error, "audio.devices_scan_failed", error: error);
+            diagnosticLog.Write(DiagnosticLogLevel.Error, "audio.devices_scan_failed", exception: error);
             if (IsCurrentDeviceScan(authenticationIdentity, scanVersion, scanPage))
                 ShowErrorAlert("Không đọc được thiết bị âm thanh", "Hãy kiểm tra dịch vụ âm thanh Windows và thử lại.");
         }
@@ -312,7 +312,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception error)
         {
-            diagnosticLog.Write(DiagnosticLogLevel.Error, "audio.devices_initial_scan_failed", error: error);
+            diagnosticLog.Write(DiagnosticLogLevel.Error, "audio.devices_initial_scan_failed", exception: error);
             ShowErrorAlert("Không đọc được thiết bị âm thanh", "Hãy kiểm tra dịch vụ âm thanh Windows và thử lại.");
         }
     }
@@ -374,7 +374,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 new Dictionary<string, object?>
                 {
                     ["sourceType"] = inputType,
-                    ["sourceProfile"] = selectedInput?.Profile ?? AudioSourceProcessingProfile.Unprocessed,
+                    ["sourceProfile"] = selectedInput?.Profile,
                     ["sessionActive"] = IsRunning,
                     ["notificationRequested"] = notifyLoss
                 });

@@ -401,11 +401,17 @@ public sealed partial class MainViewModel : ViewModelBase
                 row => (row.ScriptId, row.TargetLanguage), row => row.CreateAudio)
             : new Dictionary<(Guid ScriptId, string TargetLanguage), bool>();
         var quality = modelId == "domain-high-accuracy"
-            ? DomainTranslationQuality.HighAccuracy : DomainTranslationQuality.Balanced;
+            ? DomainTranslationQuality.HighAccuracy : DomainTranslationQuality.Default;
         // Each start check takes a new read version, and ConfigurePreflight bumps the same
         // counter, so a newer check or a jump to another page moves it past this value.
         var version = ++preflightReadVersion;
         using var cancellation = new CancellationTokenSource();
+        // A finished read is applied only while it is still the newest start check of the same
+        // signed-in user and nothing cancelled it or began closing the account or the app.
+        bool ApplyCompletedPreflight() =>
+            version == preflightReadVersion && !cancellation.IsCancellationRequested
+            && currentAuthentication?.UserId == uid && !IsLoginVisible
+            && !HasPendingAccountClosure && applicationShutdownTask is null;
         try
         {
             sessionStartCancellation = cancellation;
@@ -419,51 +425,8 @@ public sealed partial class MainViewModel : ViewModelBase
             var apply = false;
             try
             {
-            snapshot = await Task.Run(() =>
-            {
-                cancellation.Token.ThrowIfCancellationRequested();
-                var library = workspace.Load(uid);
-                var rows = new Dictionary<Guid, ScriptPreparationState[]>();
-                var estimates = new Dictionary<Guid, ScriptPreparationEstimate>();
-                if (mode == "script") foreach (var scriptId in scriptIds)
-                {
-                    cancellation.Token.ThrowIfCancellationRequested();
-                    // Single throws if a chosen script is missing or duplicated, which surfaces as
-                    // a profile read error.
-                    var script = library.Scripts.Single(item => item.Id == scriptId);
-                    IReadOnlyList<string> routeCodes;
-                    if (script.AutoLanguageCodes != null) routeCodes = script.AutoLanguageCodes;
-                    else
-                    {
-                        // Targets come from enabled routes linked by id, deduplicated
-                        // case-insensitively and mapped to upper-case codes. Unknown names are
-                        // kept as they are.
-                        var languages = routes.Where(route => route.Enabled && Guid.TryParse(
-                                route.Id, out var id) && script.TargetRouteIds.Contains(id))
-                            .Select(route => route.Language).Distinct(StringComparer.OrdinalIgnoreCase);
-                        routeCodes = languages.Select(name =>
-                            SupportedLanguageCatalog.ByDisplayName(name)?.Code.ToUpperInvariant() ?? name)
-                            .ToArray();
-                    }
-                    var domain = SupportProfileFor(script, library);
-                    var domainRevision = domain == null ? null : TranslationRevision.For(
-                        profile: domain,
-                        sourceDisplayName: LanguageOptionFor(domain.Language, library.Settings)?.DisplayName,
-                        model: TranslationRevision.QuickModel, temperature: 0.2,
-                        audioMode: "balanced", qualityCode: quality.ToString(), moderationEnabled: true,
-                        priority: script.Kind == "fixed",
-                        customModerationTerms: ContextualTextRules.ModerationTerms(
-                            domain?.WordsToAvoid, script.WordsToAvoid, domain?.AdditionalContext,
-                            script.AdditionalContext, script.ForbiddenTerms));
-                    var estimate = ScriptPreparationEngine.Estimate(
-                        script, library.Settings, domainRevision, routeCodes, source, uid);
-                    estimates[script.Id] = estimate;
-                    rows[script.Id] = ScriptPreparationEngine.BuildRows(
-                        script, library.Settings, domainRevision, routeCodes, source, uid, audioChoices);
-                    cancellation.Token.ThrowIfCancellationRequested();
-                }
-                return new PreflightProfileSnapshot(library, rows, estimates);
-            });
+            snapshot = await Task.Run(() => BuildPreflightProfileSnapshot(
+                uid, mode, routes, workspace, quality, scriptIds, audioChoices, cancellation));
             apply = ApplyCompletedPreflight();
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
@@ -530,7 +493,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // Equal preferences skip the save, which avoids writing the configuration for nothing.
         if (presentationPreferences == value) return;
         presentationPreferences = value;
-        SaveConfigurationCore(saveSecrets: false);
+        SaveConfigurationCore(false);
     }
     internal SessionTranscriptSnapshot PresentationTranscriptSnapshot => transcriptStore.Snapshot;
     internal event Action<SessionTranscriptSnapshot>? PresentationTranscriptChanged;

@@ -185,7 +185,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 && lifecycle == recordingListLifecycle
                 && IsRecordingsModalOpen)
             {
-                await LoadRecordingsAsync(showInitialLoading: true);
+                await LoadRecordingsAsync(false);
             }
         }
         finally
@@ -383,7 +383,7 @@ public sealed partial class MainViewModel : ViewModelBase
             {
                 return;
             }
-            await LoadRecordingsAsync(showInitialLoading: false);
+            await LoadRecordingsAsync(false);
             if (!token.IsCancellationRequested
                 && currentAuthentication?.UserId == uid
                 && lifecycle == recordingListLifecycle)

@@ -152,10 +152,10 @@ public sealed partial class MainViewModel : ViewModelBase
         // back on restores the old value.
         var preference = endpointId is not null && microphoneNoiseGates.TryGetValue(endpointId, out var saved)
             ? new NoiseGateSettings(
-                saved.Enabled ? saved.Mode : NoiseGateMode.Off,
+                saved.Enabled ? saved.Mode : NoiseGateMode.Disabled,
                 saved.CustomThresholdDb)
             // New devices start with the gate off.
-            : new NoiseGateSettings(NoiseGateMode.Off, -38);
+            : new NoiseGateSettings(NoiseGateMode.Disabled, -38);
         // The flag stops the property setters below from saving the preference back while it is
         // being loaded.
         loadingNoiseGateConfiguration = true;
@@ -184,7 +184,7 @@ public sealed partial class MainViewModel : ViewModelBase
             SelectedMicrophone.Id,
             settings.Mode,
             settings.CustomThresholdDb,
-            settings.Mode != NoiseGateMode.Off);
+            settings.Mode != NoiseGateMode.Disabled);
         // A pending retry restarts with the latest choice.
         if (resumeRequest is not null) resumeRequest = resumeRequest with { NoiseGate = settings };
         // The live session is changed only while running; the log records whether the session
@@ -272,19 +272,19 @@ public sealed partial class MainViewModel : ViewModelBase
                 pendingConfigurationWrite = null;
                 try
                 {
-                    await Task.Run(() => settings!.ReplaceModules(write.Snapshot, write.Modules));
+                    await Task.Run(() => settings!.Save(write.Snapshot));
                     // Set only on success; a failed write leaves the last successful version in
                     // place.
                     successfulConfigurationWriteVersion = write.Version;
                     diagnosticLog.Write(DiagnosticLogLevel.Debug, "configuration.saved", new Dictionary<string, object?>
                     { ["outputCount"] = write.Snapshot.Outputs.Count, ["microphonePreferenceCount"] = write.Snapshot.MicrophoneNoiseGates?.Count ?? 0, ["userInitiated"] = write.ShowStatus });
-                    if (write.ShowStatus && IsCurrentAccountConfiguration())
+                    if (write.ShowStatus && IsCurrentConfigurationWrite(write))
                         StatusMessage = "Đã lưu cấu hình cục bộ. Không lưu thông tin xác thực, transcript hoặc âm thanh trong tệp cấu hình.";
                 }
                 catch (Exception error)
                 {
                     diagnosticLog.Write(DiagnosticLogLevel.Error, "configuration.save_failed", new Dictionary<string, object?> { ["userInitiated"] = write.ShowStatus }, error);
-                    if (write.ShowStatus && IsCurrentAccountConfiguration())
+                    if (write.ShowStatus && IsCurrentConfigurationWrite(write))
                         ShowErrorAlert("Không thể lưu cấu hình", ["Kiểm tra quyền ghi, dung lượng đĩa và phiên bản tệp. Dữ liệu cũ chưa bị ghi đè."]);
                 }
             }

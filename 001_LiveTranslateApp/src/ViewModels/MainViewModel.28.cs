@@ -56,7 +56,7 @@ public sealed partial class MainViewModel : ViewModelBase
                                 // provider is set, but quality and style always come from the
                                 // profile. This keeps the candidate keys tied to the settings the
                                 // audio was prepared with.
-                                var options = (contextualProviders?.SpeechOptions ?? new GoogleTtsOptions(GoogleTtsProviderVersion.Standard, GoogleTtsQuality.Standard, TtsSpeechStyle.Natural)) with
+                                var options = (contextualProviders?.SpeechOptions ?? new GoogleTtsOptions(GoogleTtsProviderVersion.Legacy, GoogleTtsQuality.Realtime, TtsSpeechStyle.Natural)) with
                                 {
                                     Quality = profile.PreparedAudioTtsQuality,
                                     Style = profile.AudioSpeechStyle
@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // Voice picks are saved only when leaving or rebuilding under Gemini. Keying on the
         // previous provider keeps the fixed OpenAI "marin" voice from overwriting the Google
         // choices after a provider switch.
-        if ((previousProvider ?? SelectedAiProvider) == AiProvider.Gemini)
+        if ((previousProvider ?? SelectedAiProvider) == AiProvider.Google)
         {
             foreach (var item in previousVoices) pendingGoogleScriptVoices[item.Key] = item.Value;
         }
@@ -139,7 +139,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 requestedTargets.Contains(target),
                 regenerateTargets.Contains(target),
                 SelectedAiProvider == AiProvider.OpenAI ? "marin" : pendingGoogleScriptVoices.GetValueOrDefault(target),
-                ContextualVoiceOptions: ContextualVoiceOptions(target)));
+                voiceOptions: ContextualVoiceOptions(target)));
         }
     }
 
@@ -150,7 +150,7 @@ public sealed partial class MainViewModel : ViewModelBase
     /// </summary>
     private IReadOnlyDictionary<string, string>? ScriptVoicePreferences(ScriptTranslationProfile? original)
     {
-        if (SelectedAiProvider == AiProvider.Gemini)
+        if (SelectedAiProvider == AiProvider.Google)
         {
             return ScriptAudioTargets.Where(row => row.SelectedVoice.Id is not null)
                 .ToDictionary(row => row.Language, row => row.SelectedVoice.Id!, StringComparer.OrdinalIgnoreCase);
@@ -170,9 +170,9 @@ public sealed partial class MainViewModel : ViewModelBase
     private IReadOnlyList<ScriptVoiceOption> ContextualVoiceOptions(string language)
     {
         if (SelectedAiProvider == AiProvider.OpenAI) return [new ScriptVoiceOption("marin", "Marin")];
-        // A non-Chirp3Hd Google version gets per-language voices. Chirp3Hd gets the default voice
+        // A non-Gemini38 Google version gets per-language voices. Gemini38 gets the default voice
         // plus the shared prebuilt list whatever the language.
-        if (contextualProviders?.SpeechOptions.Version != GoogleTtsProviderVersion.Chirp3Hd) return ScriptVoiceCatalog.ForLanguage(language);
+        if (contextualProviders?.SpeechOptions.Version != GoogleTtsProviderVersion.Gemini38) return ScriptVoiceCatalog.ForLanguage(language);
         return [ScriptVoiceCatalog.Default, ..GoogleTtsOptions.PrebuiltVoices.Select(voice => new ScriptVoiceOption(voice, voice))];
     }
 
@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // While a run is active only domain configuration may open; script configuration is
         // blocked until the run stops.
         if (IsDomainBusy || IsScriptBusy || (IsRunning && TranslationMode != "domain")) return;
-        if (TranslationMode == "script") await OpenScriptConfiguration();
+        if (TranslationMode == "script") await RefreshScriptLibraryAsync();
         else if (TranslationMode == "domain") await OpenDomainConfiguration();
     }
 

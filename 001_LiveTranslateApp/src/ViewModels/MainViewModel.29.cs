@@ -153,8 +153,8 @@ public sealed partial class MainViewModel : ViewModelBase
             var normalizedKeywords = ScriptKeywords.Trim();
             var preferredVoices = ScriptVoicePreferences(selectedScript);
             var workspaceRevision = selectedScript?.WorkspaceRevision;
-            var ttsQuality = selectedScript?.PreparedAudioTtsQuality ?? GoogleTtsQuality.Standard;
-            var speechStyle = selectedScript?.AudioSpeechStyle ?? TtsSpeechStyle.Conversational;
+            var ttsQuality = selectedScript?.PreparedAudioTtsQuality ?? GoogleTtsQuality.Realtime;
+            var speechStyle = selectedScript?.AudioSpeechStyle ?? TtsSpeechStyle.Natural;
             var correctionOptions = ScriptCorrectionOptions;
             var profile = new ScriptTranslationProfile(scriptId, ScriptName.Trim(), ScriptDescription.Trim(),
                 SelectedScriptKind.Id, ProviderLanguageCode(SourceLanguage), translationTargets,
@@ -175,7 +175,7 @@ public sealed partial class MainViewModel : ViewModelBase
             {
                 if (profile.LinkedDomainProfileId is { } linkedId)
                 {
-                    var linked = workspace.LoadDomainProfiles(userId, DomainTranslationQuality.FreeConversational)
+                    var linked = workspace.LoadDomainProfiles(userId, DomainTranslationQuality.Default)
                         .Concat(workspace.LoadDomainProfiles(userId, DomainTranslationQuality.HighAccuracy))
                         .FirstOrDefault(item => item.Id == linkedId)
                         ?? throw new InvalidDataException("Hồ sơ Chuyên ngành liên kết không còn trên máy này.");
@@ -370,7 +370,13 @@ public sealed partial class MainViewModel : ViewModelBase
                 AudioTargetLanguages = ScriptAudioTargets.Where(row => row.IsRequested).Select(row => row.Language).ToArray(),
                 AudioRegenerationTargetLanguages = ScriptAudioTargets.Where(row => row.RegenerateRequested).Select(row => row.Language).ToArray()
             };
-            var segmentCounts = await Task.Run(() => workspace.ReplacePreparedTranslations(userId, updated));
+            var saved = await Task.Run(() => workspace.SaveScript(userId, updated));
+            updated = saved;
+            // Translated segments per target language, counted from the saved translations.
+            var segmentCounts = updated.TargetLanguages.Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(
+                target => target,
+                target => updated.Segments.Count(segment => segment.PreparedTranslations.ContainsKey(target)),
+                StringComparer.OrdinalIgnoreCase);
             // The editor version is checked only for the configuration path. The preparation path
             // still updates the session counts, even if the editor has been reopened since.
             if (!returnToPreparation && !IsCurrentScriptWorkspace(userId, version))
@@ -381,11 +387,12 @@ public sealed partial class MainViewModel : ViewModelBase
             if (returnToPreparation)
             {
                 // Session scripts are immutable records, so the edited one is replaced with a copy
-                // carrying the new prepared translation counts.
+                // carrying the new prepared translations.
                 sessionScripts = sessionScripts.Select(item => item.Id == updated.Id ? item with
                 {
                     PreparedContextVersion = updated.PreparedContextVersion,
-                    PreparedTranslationCounts = segmentCounts
+                    Segments = updated.Segments,
+                    WorkspaceRevision = updated.WorkspaceRevision
                 } : item).ToArray();
                 foreach (var item in ScriptPreparationTargets.Where(row => row.ScriptId == updated.Id))
                 {

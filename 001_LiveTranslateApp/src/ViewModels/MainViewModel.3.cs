@@ -80,7 +80,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public string AudioInputStateLabel => ChromeInputIsMeasuredSilent(audioHealthSnapshot?.Health)
         ? "Đang im lặng"
-        : StateLabel(audioHealthSnapshot?.Health.Input.State ?? AudioHealthState.Muted);
+        : StateLabel(audioHealthSnapshot?.Health.Input.State ?? AudioHealthState.Unknown);
 
     /// <summary>
     /// True only when Chrome tab capture is healthy end to end (fresh client and server reports,
@@ -89,12 +89,12 @@ public sealed partial class MainViewModel : ViewModelBase
     /// the raw Good input state.
     /// </summary>
     private static bool ChromeInputIsMeasuredSilent(AudioHealthSnapshot? health) =>
-        health?.Source?.Selection.Type == AudioInputSourceType.ChromeTabCapture
+        health?.Source?.Selection.Type == AudioInputSourceType.ChromeTab
         && health.Input is { State: AudioHealthState.Good, HasData: true }
         && health.InputWindow is { Rms: 0, Peak: 0, InvalidSamples: 0 }
         && health.ChromeClientReportFresh
         && health.ChromeServerReceiveFresh
-        && health.ChromeSource is { State: AudioInputSourceState.Capturing or AudioInputSourceState.Active } ccs
+        && health.ChromeSource is { State: AudioInputSourceState.Ready or AudioInputSourceState.Active } ccs
         && ccs.TrackLive is true
         && ccs.AudioContextState == "running"
         && !ccs.RemoteCaptureClosed
@@ -102,26 +102,26 @@ public sealed partial class MainViewModel : ViewModelBase
 
     /// <summary>
     /// Before the first snapshot arrives, the echo stage is treated as not applicable when the
-    /// pending source profile is ClientProcessed or DiagnosticRaw. The reserved session selection
+    /// pending source profile is Digital or LineInput. The reserved session selection
     /// takes precedence over the currently selected source.
     /// </summary>
     private bool PendingDiagnosticsWithoutAec =>
         audioHealthSnapshot is null
         && (sessionInputReservation?.Selection.Source.Selection.Profile
-            ?? SelectedAudioInputSource?.Profile) is AudioSourceProcessingProfile.ClientProcessed or AudioSourceProcessingProfile.DiagnosticRaw;
+            ?? SelectedAudioInputSource?.Profile) is AudioSourceProcessingProfile.Digital or AudioSourceProcessingProfile.LineInput;
 
     /// <summary>
-    /// With no snapshot, echo is NotApplicable for those profiles and Muted otherwise. Once a
+    /// With no snapshot, echo is NotApplicable for those profiles and Unknown otherwise. Once a
     /// snapshot exists, its echo state is always used.
     /// </summary>
     private AudioHealthState DiagnosticEchoState =>
         audioHealthSnapshot is null
-            ? (PendingDiagnosticsWithoutAec ? AudioHealthState.NotApplicable : AudioHealthState.Muted)
+            ? (PendingDiagnosticsWithoutAec ? AudioHealthState.NotApplicable : AudioHealthState.Unknown)
             : audioHealthSnapshot.Health.Echo.State;
 
     /// <summary>
     /// The not-applicable check comes first, so the pending-without-AEC case never shows the
-    /// waiting text. A Muted echo state is split into warming up versus not yet confirmed, and only
+    /// waiting text. An Unknown echo state is split into warming up versus not yet confirmed, and only
     /// other states go through StateLabel.
     /// </summary>
     public string AudioEchoStateLabel =>
@@ -129,32 +129,32 @@ public sealed partial class MainViewModel : ViewModelBase
             ? "Không áp dụng"
             : audioHealthSnapshot is not { } health
                 ? "Đang chờ dữ liệu"
-                : health.Health.Echo.State == AudioHealthState.Muted
+                : health.Health.Echo.State == AudioHealthState.Unknown
                     ? (health.Health.WarmingUp ? "Đang khởi tạo" : "Chưa xác nhận")
                     : StateLabel(health.Health.Echo.State);
 
     public string AudioTransportStateLabel =>
-        StateLabel(audioHealthSnapshot?.Health.Transport.State ?? AudioHealthState.Muted);
+        StateLabel(audioHealthSnapshot?.Health.Transport.State ?? AudioHealthState.Unknown);
 
-    public string AudioInputStateColor => HealthColor(audioHealthSnapshot?.Health.Input.State ?? AudioHealthState.Muted);
+    public string AudioInputStateColor => HealthColor(audioHealthSnapshot?.Health.Input.State ?? AudioHealthState.Unknown);
 
     public string AudioEchoStateColor => HealthColor(DiagnosticEchoState);
 
-    public string AudioTransportStateColor => HealthColor(audioHealthSnapshot?.Health.Transport.State ?? AudioHealthState.Muted);
+    public string AudioTransportStateColor => HealthColor(audioHealthSnapshot?.Health.Transport.State ?? AudioHealthState.Unknown);
 
-    public string AudioOutputStateColor => HealthColor(audioHealthSnapshot?.Health.Output.State ?? AudioHealthState.Muted);
+    public string AudioOutputStateColor => HealthColor(audioHealthSnapshot?.Health.Output.State ?? AudioHealthState.Unknown);
 
     /// <summary>
     /// The input tab colour combines input and echo, so an echo problem colours the input tab. The
     /// output tab below combines output and transport in the same way.
     /// </summary>
     public string AudioInputTabColor => HealthColor(AudioHealthAggregator.Combine([
-        audioHealthSnapshot?.Health.Input.State ?? AudioHealthState.Muted,
+        audioHealthSnapshot?.Health.Input.State ?? AudioHealthState.Unknown,
         DiagnosticEchoState]));
 
     public string AudioOutputTabColor => HealthColor(AudioHealthAggregator.Combine([
-        audioHealthSnapshot?.Health.Output.State ?? AudioHealthState.Muted,
-        audioHealthSnapshot?.Health.Transport.State ?? AudioHealthState.Muted]));
+        audioHealthSnapshot?.Health.Output.State ?? AudioHealthState.Unknown,
+        audioHealthSnapshot?.Health.Transport.State ?? AudioHealthState.Unknown]));
 
     public string AudioInputBadgeBackground => BadgeBackground(audioHealthSnapshot?.Health.Input.State);
 
@@ -168,7 +168,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         AudioHealthState.Good => "#DDF9EF",
         AudioHealthState.Warning => "#FFF3DC",
-        AudioHealthState.Bad => "#FFE6EC",
+        AudioHealthState.Critical => "#FFE6EC",
         _ => "#F0F6FB"
     };
 
@@ -177,13 +177,13 @@ public sealed partial class MainViewModel : ViewModelBase
         get
         {
             if (IsPaused) return "Phiên đã tạm dừng; các số đo bên dưới là dữ liệu trước khi tạm dừng.";
-            // A paused session is checked first and overrides every health state. Warning and Bad
+            // A paused session is checked first and overrides every health state. Warning and Critical
             // append at most the first two warnings.
             return audioHealthSnapshot?.Health.State switch
             {
                 AudioHealthState.Good => "Không phát hiện vấn đề âm thanh đáng kể.",
                 AudioHealthState.Warning => "Phát hiện yếu tố có thể ảnh hưởng độ chính xác khi dịch. " + string.Join(" ", AudioHealthWarnings.Take(2)),
-                AudioHealthState.Bad => "Âm thanh hoặc một thiết bị quan trọng đang gặp lỗi. " + string.Join(" ", AudioHealthWarnings.Take(2)),
+                AudioHealthState.Critical => "Âm thanh hoặc một thiết bị quan trọng đang gặp lỗi. " + string.Join(" ", AudioHealthWarnings.Take(2)),
                 _ => AudioModalSummary
             };
         }
@@ -201,10 +201,8 @@ public sealed partial class MainViewModel : ViewModelBase
     /// connection or delivery causes. A null snapshot gives false.
     /// </summary>
     public bool HasInternetConnectionWarning => audioHealthSnapshot?.Health.Transport.Issues.Any(issue =>
-        issue.Cause is AudioHealthCause.WebSocketReconnecting or AudioHealthCause.WebSocketConnectFailed
-        or AudioHealthCause.WebSocketClosedAbnormally or AudioHealthCause.OpenAiReconnecting
-        or AudioHealthCause.GeminiCloseGoAway or AudioHealthCause.TransportDegradedDelivery
-        or AudioHealthCause.TransportDeliveryStalled) is true;
+        issue.Cause is AudioHealthCause.GeminiDisconnected or AudioHealthCause.ProviderResponseDelayed
+        or AudioHealthCause.GeminiSendStalled) is true;
 
     public string AudioHealthWarningTitle => HasInternetConnectionWarning
         ? "Kết nối Internet cần kiểm tra"
@@ -269,11 +267,11 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             if (IsPaused) return "Đã tạm dừng";
             if (audioHealthSnapshot is null) return "Chưa có dữ liệu";
-            // Muted during warm-up means data is still being gathered. Muted after warm-up means
+            // Unknown during warm-up means data is still being gathered. Unknown after warm-up means
             // the assessment is incomplete.
-            if (audioHealthSnapshot.Health.WarmingUp && audioHealthSnapshot.Health.State is AudioHealthState.Muted)
+            if (audioHealthSnapshot.Health.WarmingUp && audioHealthSnapshot.Health.State is AudioHealthState.Unknown)
                 return "Đang thu thập dữ liệu…";
-            return audioHealthSnapshot.Health.State is AudioHealthState.Muted
+            return audioHealthSnapshot.Health.State is AudioHealthState.Unknown
                 ? "Chưa đánh giá đầy đủ"
                 : StateLabel(audioHealthSnapshot.Health.State);
         }
@@ -281,7 +279,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public string AudioHealthStateColor => audioHealthSnapshot?.Health.State switch
     {
-        AudioHealthState.Bad => "#D92344",
+        AudioHealthState.Critical => "#D92344",
         AudioHealthState.Warning => "#A56808",
         AudioHealthState.Good => "#087F7A",
         _ => "#576D8D"
@@ -296,7 +294,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if (IsPaused || audioHealthSnapshot is null) return "info";
             return audioHealthSnapshot.Health.State switch
             {
-                AudioHealthState.Bad => "alertCircle",
+                AudioHealthState.Critical => "alertCircle",
                 AudioHealthState.Warning => "warning",
                 AudioHealthState.Good => "checkCircle",
                 _ => audioHealthSnapshot.Health.WarmingUp ? "dottedCircle" : "info"
@@ -316,7 +314,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     : audioHealthSnapshot.Health.State switch
                     {
                         AudioHealthState.Good => "Không phát hiện vấn đề đáng kể trong các chỉ số đã đo.",
-                        AudioHealthState.Warning or AudioHealthState.Bad => AudioHealthWarningText,
+                        AudioHealthState.Warning or AudioHealthState.Critical => AudioHealthWarningText,
                         _ => audioHealthSnapshot.Health.WarmingUp
                             ? "Đang thu thập các phép đo ban đầu."
                             : "Một số chỉ số chưa có đủ dữ liệu đáng tin cậy để đánh giá."
@@ -333,9 +331,9 @@ public sealed partial class MainViewModel : ViewModelBase
             // The mute label depends on whether the presented session input is a microphone.
             if (IsSessionMicrophoneMuted) return PresentedSessionIsMicrophone ? "Đã tắt mic" : "Đã tắt đầu vào";
             if (audioHealthSnapshot is null) return "Chưa có dữ liệu";
-            // Only a mandatory device failure combined with Bad input flags the microphone. Other
+            // Only a mandatory device failure combined with Critical input flags the microphone. Other
             // input states still read as working.
-            return audioHealthSnapshot.Health.HasMandatoryDeviceFailure && audioHealthSnapshot.Health.Input.State == AudioHealthState.Bad
+            return audioHealthSnapshot.Health.HasMandatoryDeviceFailure && audioHealthSnapshot.Health.Input.State == AudioHealthState.Critical
                 ? "Cần kiểm tra"
                 : "Đang hoạt động";
         }
@@ -372,7 +370,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if (audioHealthSnapshot?.Health.HasMandatoryDeviceFailure == true) return "Cần khắc phục lỗi thiết bị trước khi bắt đầu";
             if (audioHealthSnapshot is null) return "Đang chờ dữ liệu kiểm tra";
             // Good during warm-up is still reported as in progress. Any non-Good state, including
-            // Muted, recommends checking.
+            // Unknown, recommends checking.
             return audioHealthSnapshot.Health.State == AudioHealthState.Good
                 ? (audioHealthSnapshot.Health.WarmingUp ? "Đang kiểm tra âm thanh" : "Không phát hiện cảnh báo trong các metric đã đo")
                 : "Nên kiểm tra trước khi bắt đầu";
@@ -396,7 +394,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private static string StateLabel(AudioHealthState state) => state switch
     {
-        AudioHealthState.Bad => "Có vấn đề",
+        AudioHealthState.Critical => "Có vấn đề",
         AudioHealthState.Warning => "Cần kiểm tra",
         AudioHealthState.Good => "Tốt",
         AudioHealthState.NotApplicable => "Không áp dụng",
@@ -407,7 +405,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         AudioHealthState.Good => "#087F7A",
         AudioHealthState.Warning => "#A56808",
-        AudioHealthState.Bad => "#D92344",
+        AudioHealthState.Critical => "#D92344",
         _ => "#576D8D"
     };
 

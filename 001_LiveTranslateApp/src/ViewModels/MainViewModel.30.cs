@@ -530,8 +530,8 @@ public sealed partial class MainViewModel : ViewModelBase
         var modelId = SelectedTranslationModel.Id;
         var source = ProviderLanguageCode(SourceLanguage);
         var quality = modelId == "domain-high-accuracy"
-            ? DomainTranslationQuality.PremiumBeta
-            : DomainTranslationQuality.Standard;
+            ? DomainTranslationQuality.HighAccuracy
+            : DomainTranslationQuality.Default;
         StatusMessage = "Đang tải hồ sơ phiên dịch...";
         // The library load runs off the UI thread, so inputs are captured first and compared again
         // afterwards.
@@ -658,6 +658,6 @@ public sealed partial class MainViewModel : ViewModelBase
         suppressLiveResourceSwitch = false;
         IsSessionPreparationOpen = false;
         SetStartRequestBusy(false);
-        await CheckBeforeStartAsync(startRecording: false);
+        await CheckBeforeStartAsync();
     }
 }

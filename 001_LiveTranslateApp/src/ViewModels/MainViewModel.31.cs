@@ -79,7 +79,7 @@ public sealed partial class MainViewModel :
         var workspace = translationWorkspace;
         var uid = currentAuthentication.UserId;
         // The view version and user are captured before awaiting. After the load,
-        // CanContinuePreparation drops the result if the dashboard changed or the user switched
+        // IsScriptPreparationCurrent drops the result if the dashboard changed or the user switched
         // meanwhile.
         var version = scriptPreparationViewVersion;
         var scriptId = row.ScriptId;
@@ -87,12 +87,11 @@ public sealed partial class MainViewModel :
         IsScriptWorkspaceBusy = true;
         try
         {
-            // The synchronous wait runs on a pool thread, so the UI thread is not blocked by the
-            // load.
+            // The load runs on a pool thread, so the UI thread is not blocked by it.
             var profile = await Task.Run(() =>
-                workspace.LoadScriptsAsync(uid).GetAwaiter().GetResult().FirstOrDefault(item =>
+                workspace.LoadScripts(uid).FirstOrDefault(item =>
                     item.Id == scriptId));
-            if (!CanContinuePreparation(uid, version))
+            if (!IsScriptPreparationCurrent(uid, version))
             {
                 return;
             }
@@ -126,7 +125,7 @@ public sealed partial class MainViewModel :
                 DiagnosticLogLevel.Warning,
                 "script.translation_editor_open_failed",
                 exception: exception);
-            if (CanContinuePreparation(uid, version))
+            if (IsScriptPreparationCurrent(uid, version))
             {
                 ShowErrorAlert("Không mở được bản dịch", [
                     "Hãy kiểm tra quyền đọc dữ liệu trên máy và thử lại."
@@ -391,7 +390,7 @@ public sealed partial class MainViewModel :
             systemExclusionStopGeneration != update.Generation &&
             update.Health.HasMandatoryDeviceFailure &&
             update.Health.Source is {
-                Selection.Type: AudioInputSourceType.SpecificDevice,
+                Selection.Type: AudioInputSourceType.SystemLoopback,
                 Capabilities.SelfOutputExcluded: false
             } source &&
             sessionInputReservation is { } reservation &&
@@ -399,8 +398,8 @@ public sealed partial class MainViewModel :
             reservationSource.Selection == source.Selection &&
             reservationSource.CaptureIdentity == source.CaptureIdentity &&
             update.Health.Issues.Any(issue =>
-                issue.Cause == AudioHealthCause.SelfExclusionUnavailable &&
-                issue.State == AudioHealthState.Failed);
+                issue.Cause == AudioHealthCause.SystemSelfOutputNotExcluded &&
+                issue.State == AudioHealthState.Critical);
         if (!unsafeInput)
         {
             return;
@@ -637,7 +636,7 @@ public sealed partial class MainViewModel :
             // The match is by route id first and falls back to language code. LastOrDefault
             // prefers the most recently added stream.
             SelectedTranscriptStream = TranscriptStreams.LastOrDefault(stream =>
-                string.Equals(stream.Id, route.Id, StringComparison.Ordinal)) ??
+                IsRouteTranscriptStream(route, stream)) ??
                 TranscriptStreams.LastOrDefault(stream =>
                     string.Equals(stream.LanguageCode, route.LanguageCode, StringComparison.OrdinalIgnoreCase));
         }

@@ -28,7 +28,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // the session is connected, retrying or finalizing; a preview arriving in any other
             // state is dropped.
             if (TranslationMode != "quick" && !update.Transcript.IsSource &&
-                session.State is SessionState.Connected or SessionState.Retrying or SessionState.Finalizing)
+                session.State is SessionState.Running or SessionState.Reconnecting or SessionState.Stopping)
                 foreach (OutputRouteViewModel route in Routes.Where(route => route.Enabled && routeIds.Contains(route.Id)))
                     route.ApplyTranslationPreview(update.Generation, update.Revision, update.Transcript.Text, update.SegmentId);
             // A preview never reaches the transcript store, so it cannot appear in the timelines
@@ -47,7 +47,7 @@ public sealed partial class MainViewModel : ViewModelBase
             update.Mutation,
             update.SegmentState,
             ReceivedAtUtc: update.ReceivedAtUtc ?? DateTimeOffset.UtcNow,
-            OutputRouteIds: routeIds,
+            RouteIds: routeIds,
             TextStartOffset: update.TextStartOffset,
             AudioHealth: update.AudioHealth,
             AudioHealthReceipts: update.AudioHealthReceipts,
@@ -113,7 +113,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // from earlier generations is not shown as current even while it stays in the snapshot.
         SourceTranscript = snapshot.Source?.Segments
                                .LastOrDefault(segment => segment.Generation >= liveTranscriptMinimumGeneration &&
-                                                         segment.State is not TranscriptSegmentState.Discarded)?.Text
+                                                         segment.State is not TranscriptSegmentState.Interrupted)?.Text
                            ?? "";
         foreach (OutputRouteViewModel route in Routes)
         {
@@ -125,7 +125,7 @@ public sealed partial class MainViewModel : ViewModelBase
                                   .Where(item => item.TargetLanguage == target &&
                                                  (item.RouteIds.Contains(route.Id) || item.RouteIds.Count == 0))
                                   .Select(item => item.Segments.LastOrDefault(segment => segment.Generation >= liveTranscriptMinimumGeneration &&
-                                                                                         segment.State is not TranscriptSegmentState.Discarded))
+                                                                                         segment.State is not TranscriptSegmentState.Interrupted))
                                   .Where(segment => segment is not null)
                                   .OrderByDescending(segment => segment!.Generation)
                                   .ThenByDescending(segment => segment!.SessionTimestamp)

@@ -33,9 +33,9 @@ public sealed partial class MainViewModel : ViewModelBase
             // different ledgers, e.g. 3 translations gives ledger 903.
             var ledgerId = 900L + translationCount;
             var started = DateTimeOffset.Now.AddMinutes(-8);
-            transcriptStore.Begin(ledgerId, started, activeSanitization: false);
+            transcriptStore.Begin(ledgerId, started);
             transcriptProviderMetadata = CurrentTranscriptProviderMetadata();
-            transcriptStore.SetState(SessionState.Starting);
+            transcriptStore.SetState(SessionState.Connecting);
 
             if (!unavailable)
             {
@@ -49,7 +49,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     "vi",
                     "source-1",
                     1,
-                    TranscriptMutation.Upsert,
+                    TranscriptMutation.Replace,
                     TranscriptSegmentState.Final,
                     TimeSpan.FromSeconds(8)));
                 // The final segment and the interim continuation share sourceId, so the fixture
@@ -63,8 +63,8 @@ public sealed partial class MainViewModel : ViewModelBase
                     "vi",
                     "source-2",
                     1,
-                    TranscriptMutation.Upsert,
-                    TranscriptSegmentState.Interim,
+                    TranscriptMutation.Replace,
+                    TranscriptSegmentState.Provisional,
                     TimeSpan.FromSeconds(23)));
 
                 var languageFixture = new[] { "Tiếng Anh", "Tiếng Nhật", "Tiếng Hàn", "Tiếng Trung", "Tiếng Thái", "Tiếng Pháp", "Tiếng Việt", "Tiếng Anh", "Tiếng Nhật", "Tiếng Hàn", "Tiếng Trung", "Tiếng Thái" };
@@ -88,10 +88,10 @@ public sealed partial class MainViewModel : ViewModelBase
                         key,
                         $"translation-{index}-1",
                         1,
-                        TranscriptMutation.Upsert,
+                        TranscriptMutation.Replace,
                         TranscriptSegmentState.Final,
                         TimeSpan.FromSeconds(8),
-                        ChannelIds: language is null ? [] : [language.Id]));
+                        RouteIds: language is null ? [] : [language.Id]));
                     // The interim continuation reuses segmentId and key from the final event
                     // above, so each language shows one final part followed by one interim part.
                     transcriptStore.Apply(new SessionTranscriptEvent(
@@ -103,10 +103,10 @@ public sealed partial class MainViewModel : ViewModelBase
                         key,
                         $"translation-{index}-2",
                         1,
-                        TranscriptMutation.Upsert,
-                        TranscriptSegmentState.Interim,
+                        TranscriptMutation.Replace,
+                        TranscriptSegmentState.Provisional,
                         TimeSpan.FromSeconds(23),
-                        ChannelIds: language is null ? [] : [language.Id]));
+                        RouteIds: language is null ? [] : [language.Id]));
                 }
             }
         }
@@ -193,18 +193,18 @@ public sealed partial class MainViewModel : ViewModelBase
         WaveRecoveryMessage = "Chọn tệp dang dở để tạo bản sao phục hồi. Tệp gốc được giữ nguyên.";
         try
         {
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "wave_recovery.started");
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "wave_recovery.started");
             var result = await waveRecovery!.RecoverAsync(cancellation.Token);
             // A null result means the file picker was dismissed, not that recovery failed; only
             // completed runs log the trailing byte count.
-            diagnosticLog.Write(DiagnosticLogLevel.Info, result is null ? "wave_recovery.picker_cancelled" : "wave_recovery.completed", result is null ? null : new Dictionary<string, object?> { ["discardedTrailingBytes"] = result.DiscardedTrailingBytes });
+            diagnosticLog.Write(DiagnosticLogLevel.Information, result is null ? "wave_recovery.picker_cancelled" : "wave_recovery.completed", result is null ? null : new Dictionary<string, object?> { ["discardedTrailingBytes"] = result.DiscardedTrailingBytes });
             WaveRecoveryMessage = result is null
                 ? "Đã hủy chọn tệp; không phục hồi."
                 : $"Đã tạo bản sao: {result.RecoveredPath}. Phục hồi {result.PcmBytes:N0} byte PCM; bỏ {result.DiscardedTrailingBytes} byte cuối không đủ mẫu. Không khẳng định bản ghi đầy đủ.";
         }
         catch (OperationCanceledException error)
         {
-            diagnosticLog.Write(DiagnosticLogLevel.Info, "wave_recovery.cancelled", null, error);
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "wave_recovery.cancelled", null, error);
             WaveRecoveryMessage = "Đã hủy phục hồi. Tệp gốc được giữ nguyên.";
         }
         catch (Exception error)

@@ -55,7 +55,7 @@ public sealed partial class MainViewModel : ViewModelBase
              audioInputs.HasSelectionReservation &&
                 (newValue.Id != audioInputs.SelectedSource?.Source.Selection.SourceId ||
                  audioInputs.SelectedSource?.Source.Selection.Type is not
-                    (AudioInputSourceType.Microphone or AudioInputSourceType.Unset))))
+                    (AudioInputSourceType.Microphone or null))))
         {
             // Writes the backing field directly so this handler does not run again, then raises
             // the change so the bound control snaps back to the old device.

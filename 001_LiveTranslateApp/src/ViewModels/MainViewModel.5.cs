@@ -68,10 +68,10 @@ public sealed partial class MainViewModel : ViewModelBase
 
         // Mandatory input failures are ranked 2 and everything else 1, so failures sort first.
         // OrderByDescending is stable, so issues keep their original order within each rank.
-        ReplaceRows(AudioHealthWarnings, health.Issues.OrderByDescending(issue => issue.State == AudioHealthState.MandatoryInputFailure ? 2 : 1).Select(issue => issue.Message));
+        ReplaceRows(AudioHealthWarnings, health.Issues.OrderByDescending(issue => issue.State == AudioHealthState.Critical ? 2 : 1).Select(issue => issue.Message));
         // Advice rows are de-duplicated by cause and endpoint after the failure-first sort, so the
         // kept row for a pair is its most severe issue.
-        ReplaceRows(AudioHealthRecommendations, health.Issues.OrderByDescending(issue => issue.State == AudioHealthState.MandatoryInputFailure ? 2 : 1).DistinctBy(issue => (issue.Cause, issue.EndpointId)).Select(issue => new AudioHealthAdviceRow(issue)));
+        ReplaceRows(AudioHealthRecommendations, health.Issues.OrderByDescending(issue => issue.State == AudioHealthState.Critical ? 2 : 1).DistinctBy(issue => (issue.Cause, issue.EndpointId)).Select(issue => new AudioHealthAdviceRow(issue)));
 
         ReplaceRows(AudioInputMetrics, new[]
         {
@@ -85,20 +85,19 @@ public sealed partial class MainViewModel : ViewModelBase
                 : digital ? "Không áp dụng" : "Chưa xác định"),
             new AudioHealthMetricRow("Frame thu bị mất", update.Capture?.Queue.DroppedFrames.ToString() ?? "Chưa xác định")
         });
-        // Only render endpoints that have both registration and a WASAPI position count as
-        // reference timing. Null endpoints give a null array, and the rows below treat null and
-        // empty the same way.
+        // Only render endpoints that published timing count as reference timing; the publisher
+        // keeps the snapshot null until the device position is valid. Null endpoints give a null
+        // array, and the rows below treat null and empty the same way.
         var renderTimings = processing?.RenderEndpoints?
             .Where(endpoint => endpoint.Timing is not null)
             .Select(endpoint => endpoint.Timing!)
-            .Where(timing => timing.RegistrationAvailable && timing.WasapiPositionAvailable)
             .ToArray();
         ReplaceRows(AudioEchoMetrics, new[]
         {
             new AudioHealthMetricRow("AEC", processing?.AecAvailable == true ? "Đang bật" : "Không khả dụng"),
             new AudioHealthMetricRow("Tín hiệu tham chiếu", renderTimings is { Length: > 0 } ? "Có dữ liệu timing từ thiết bị phát" : "Chưa đủ dữ liệu"),
             new AudioHealthMetricRow("Độ phủ tham chiếu", health.EchoMetrics?.ReferenceCoverageRatio is { } reference ? $"{reference:P1} · cửa sổ theo dõi" : "Chưa xác định / đang ổn định"),
-            new AudioHealthMetricRow("Tiếng vọng còn lại", health.EchoMetrics is { HasMeasuredEchoQuality: true } echo ? $"Ước tính tương quan {echo.ResidualEchoCorrelation:0.00}" : "Chưa có phép đo đủ tin cậy"),
+            new AudioHealthMetricRow("Tiếng vọng còn lại", health.EchoMetrics is { ResidualEchoEstimateReliable: true } echo ? $"Ước tính tương quan {echo.ResidualEchoCorrelation:0.00}" : "Chưa có phép đo đủ tin cậy"),
             new AudioHealthMetricRow("Độ ổn định AEC", "Chưa có phép đo đủ tin cậy")
         });
         // These rows are appended after the ReplaceRows call, so if that call is reordered they
@@ -114,14 +113,14 @@ public sealed partial class MainViewModel : ViewModelBase
         AudioEchoMetrics.Add(new AudioHealthMetricRow("Sai lệch tham chiếu", "Chưa có phép đo đủ tin cậy"));
         // With echo disabled, every echo row keeps its name but its value is replaced, including
         // the rows appended above. That is why this must run after them.
-        if (health.Echo.State == AudioHealthState.Disabled) ReplaceRows(AudioEchoMetrics, AudioEchoMetrics.Select(row => row with { Value = "Không áp dụng" }).ToArray());
-        ReplaceRows(AudioHealthOutputs, health.Outputs.Select(output => new AudioHealthOutputRow(output)));
+        if (health.Echo.State == AudioHealthState.NotApplicable) ReplaceRows(AudioEchoMetrics, AudioEchoMetrics.Select(row => row with { Value = "Không áp dụng" }).ToArray());
+        ReplaceRows(AudioHealthOutputs, health.Outputs.Select(output => OutputHealthRow(output, health)));
         // The first transport block lists six rows per stream. The per-stream timing rows are
         // appended in the loop after it, so they appear grouped after every stream's basic rows.
         ReplaceRows(AudioTransportMetrics, update.Streams.SelectMany(stream => new[]
         {
             new AudioHealthMetricRow($"{stream.TargetLanguage.ToUpperInvariant()} · Kết nối", stream.Metrics?.Send.Connected == true ? "Đang hoạt động" : "Gián đoạn"),
-            new AudioHealthMetricRow("Định dạng", stream.Metrics?.Send.Format is { } format ? $"{(format.Encoding == PcmEncoding.Pcm16 ? "PCM16" : format.Encoding.ToString())} · {(format.Channels == 1 ? "Mono" : $"{format.Channels} kênh")} · {format.SampleRate / 1000d:0.#} kHz" : "Chưa có packet gửi"),
+            new AudioHealthMetricRow("Định dạng", stream.Metrics?.Send.Format is { } format ? $"{(format.Encoding == PcmEncoding.Signed16LittleEndian ? "PCM16" : format.Encoding.ToString())} · {(format.Channels == 1 ? "Mono" : $"{format.Channels} kênh")} · {format.SampleRate / 1000d:0.#} kHz" : "Chưa có packet gửi"),
             new AudioHealthMetricRow("Packet", stream.Metrics?.Send.PacketDuration is { } packet ? Ms(packet.TotalMilliseconds) : "Chưa xác định"),
             new AudioHealthMetricRow("Packet jitter", Ms(stream.Metrics?.Send.PacketJitterMs)),
             new AudioHealthMetricRow("Hàng đợi gửi", stream.Metrics is { } metrics ? Ms(metrics.PendingAudioDuration.TotalMilliseconds) : "Chưa xác định"),
@@ -212,7 +211,7 @@ public sealed partial class MainViewModel : ViewModelBase
             var effectiveSelectionType = descriptor.Selection.Type;
             // Process loopback sources are timed from packet timestamps, so their capture-latency
             // rows are labelled as packet clock rows.
-            packetClock = effectiveSelectionType is AudioInputSourceType.WindowsSystemExcludingApplicationProcessLoopback or AudioInputSourceType.WindowsApplicationProcessLoopback;
+            packetClock = effectiveSelectionType is AudioInputSourceType.SystemLoopback or AudioInputSourceType.ApplicationLoopback;
         }
 
         var processingRows = new List<AudioHealthMetricRow>
@@ -282,7 +281,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // With echo disabled, rows are matched by name prefix, so renaming a row above silently
         // changes whether it is blanked. Digital sources also blank the VAD and front-end timing
         // rows.
-        if (health.Echo.State == AudioHealthState.Disabled)
+        if (health.Echo.State == AudioHealthState.NotApplicable)
         {
             for (var index = 0; index < processingRows.Count; index++)
             {
@@ -305,10 +304,10 @@ public sealed partial class MainViewModel : ViewModelBase
             // enforced here.
             processingRows.Add(new("Phạm vi source processor", "Lời gọi xử lý nguồn · tối đa 128 lượt, tối thiểu 16 mẫu · không gồm queue/provider/playback"));
         }
-        processingRows.AddRange(SourceDiagnosticRows(health.Source, matchedProcessing, update.CaptureFormat));
+        processingRows.AddRange(new AudioSnapshotMetricEnumerable(health.Source, matchedProcessing, update.CaptureFormat));
         if (IsChromeAudioHealth)
         {
-            processingRows.AddRange(ChromeRows(health));
+            processingRows.AddRange(BuildChromeHealthRows(health));
         }
         foreach (var output in health.Outputs)
         {
@@ -391,10 +390,40 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             criticalAudioHealthAlertGeneration = update.Generation;
             ShowErrorAlert(CriticalAudioHealthTitle(health), string.Join("\n",
-                health.Issues.Where(issue => issue.State == AudioHealthState.MandatoryInputFailure).Select(issue => issue.Message)));
+                health.Issues.Where(issue => issue.State == AudioHealthState.Critical).Select(issue => issue.Message)));
         }
         // Runs on every accepted snapshot, including the closed-after-stop case, after the panels
         // are updated.
         StopForSystemExclusionLoss(update);
+    }
+
+    /// <summary>
+    /// Builds one output row from the snapshot. The screen route is matched by endpoint and
+    /// target language (falling back to the endpoint alone) for its device name, language and
+    /// recovery; the first issue on the endpoint becomes the row warning.
+    /// </summary>
+    private AudioHealthOutputRow OutputHealthRow(AudioOutputHealthObservation output, AudioHealthSnapshot health)
+    {
+        var route = Routes.FirstOrDefault(item => item.EndpointId == output.EndpointId
+                && ProviderLanguageCode(item.Language).Equals(output.TargetLanguage, StringComparison.OrdinalIgnoreCase))
+            ?? Routes.FirstOrDefault(item => item.EndpointId == output.EndpointId);
+        var issue = health.Issues.FirstOrDefault(item => item.EndpointId == output.EndpointId);
+        return new AudioHealthOutputRow(
+            route?.DeviceName ?? output.EndpointId,
+            route?.Language ?? output.TargetLanguage,
+            output.Connected ? StateLabel(output.HealthState) : "Mất kết nối",
+            Ms(output.QueuedDuration.TotalMilliseconds),
+            Ms(output.PlaybackLatencyMs),
+            output.ClockWarmingUp || output.DriftPpm is not { } drift ? "Chưa xác định" : $"{drift:0.#} ppm",
+            output.Underruns.ToString(),
+            route?.Id ?? Guid.Empty,
+            output.TimingWindow is { } timing ? $"{Ms(timing.VariationMs)} · P50 {Ms(timing.P50Ms)} · P95 {Ms(timing.P95Ms)}" : "Chưa xác định",
+            output.QueueWindow is { } queue ? $"{Ms(queue.P50Ms)} / {Ms(queue.P95Ms)}" : "Chưa xác định",
+            output.Reconnects.ToString(),
+            output.ReferenceAvailable ? "Có tín hiệu tham chiếu" : "Chưa có tín hiệu tham chiếu",
+            output.ClockWarmingUp ? "Đang ổn định" : "Đã ổn định",
+            HealthColor(output.HealthState),
+            route?.CanRetryRecovery == true,
+            issue is null ? null : FriendlyAudioHealthMessage(issue));
     }
 }

@@ -128,7 +128,7 @@ public sealed partial class MainViewModel : ViewModelBase
     private sealed record ChromeCaptureIntent(AudioInputSelection Selection, bool Resume);
     private sealed record ChromeSharePermission(bool Idle, bool Paused, ChromeCaptureIntent? Requested = null);
     private sealed class ChromeInputPreparationException(string message) : InvalidOperationException(message);
-     private bool ShouldApplyAudioRules() => audioInputs.SelectedSource?.Source.Selection.Profile is AudioSourceProcessingProfile.Browser or AudioSourceProcessingProfile.Game;
+     private bool ShouldApplyAudioRules() => audioInputs.SelectedSource?.Source.Selection.Profile is AudioSourceProcessingProfile.Digital;
     /// <summary>
     /// Keeps the volume and mute the user set on the live route, so an incoming route update cannot
     /// reset them. First throws if the id is not in Routes.

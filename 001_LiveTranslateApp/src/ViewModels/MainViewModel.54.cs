@@ -155,8 +155,8 @@ public sealed partial class MainViewModel : ViewModelBase
         ITranslationWorkspaceRepository workspace, string uid)
     {
         return (workspace.LoadScripts(uid).ToArray(),
-            workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Media).ToArray(),
-            workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Conversation).ToArray());
+            workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Default).ToArray(),
+            workspace.LoadDomainProfiles(uid, DomainTranslationQuality.HighAccuracy).ToArray());
     }
 
     private static async Task<ScriptTranslationProfile> DuplicateScriptAsync(ITranslationWorkspaceRepository workspace,
@@ -223,8 +223,8 @@ public sealed partial class MainViewModel : ViewModelBase
         // path needs translated counts.
         if (returnToPreparation && updated.LinkedDomainProfileId is { } linkedId)
         {
-            support = workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Media)
-                .Concat(workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Conversation))
+            support = workspace.LoadDomainProfiles(uid, DomainTranslationQuality.Default)
+                .Concat(workspace.LoadDomainProfiles(uid, DomainTranslationQuality.HighAccuracy))
                 .FirstOrDefault(profile => profile.Id == linkedId);
         }
 
@@ -266,7 +266,7 @@ public sealed partial class MainViewModel : ViewModelBase
     private bool IsLiveTranscriptSegment(TranscriptSegmentSnapshot segment)
     {
         // Segments from earlier generations, or ones that were discarded, are not shown as live.
-        return segment.Generation >= liveTranscriptMinimumGeneration && segment.State != TranscriptSegmentState.Discarded;
+        return segment.Generation >= liveTranscriptMinimumGeneration && segment.State != TranscriptSegmentState.Interrupted;
     }
 
     private TranscriptSegmentSnapshot? LatestLiveSegment(TranscriptTimelineSnapshot timeline)
@@ -284,12 +284,12 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         // In contextual mode, server messages name the STT service in place of Gemini and skip the
         // server diagnostic label.
-        if (contextual && issue.Category == AudioHealthCategory.Server)
+        if (contextual && issue.Category == AudioHealthCategory.Transport)
         {
             return issue.Message.Replace("Gemini", "dịch vụ STT", StringComparison.Ordinal);
         }
 
-        if (issue.Category == AudioHealthCategory.Server)
+        if (issue.Category == AudioHealthCategory.Transport)
         {
             return ServerDiagnosticLabel(digital ? issue.Message : FriendlyAudioHealthMessage(issue));
         }

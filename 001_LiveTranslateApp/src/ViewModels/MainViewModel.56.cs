@@ -91,7 +91,7 @@ public sealed partial class MainViewModel
         // provider; Distinct must use the same comparer or ToDictionary would throw on such
         // duplicates.
         Dictionary<string, IScriptEmbeddingProvider>? embeddings =
-            domain?.Quality == DomainTranslationQuality.Quality || script is not null
+            domain?.Quality == DomainTranslationQuality.HighAccuracy || script is not null
                 ? Routes.Where(route => route.Enabled)
                     .Select(route => route.LanguageCode).Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(
@@ -115,7 +115,7 @@ public sealed partial class MainViewModel
         // With several domain fingerprints in quality mode, detection embeddings come from the
         // first enabled route's target language; otherwise detection reuses the script embeddings,
         // which may be null.
-        if (fingerprints.Length > 1 && script is null && domain?.Quality == DomainTranslationQuality.Quality)
+        if (fingerprints.Length > 1 && script is null && domain?.Quality == DomainTranslationQuality.HighAccuracy)
         {
             OutputRouteViewModel? first = Routes.FirstOrDefault(route => route.Enabled);
             if (first is not null)
@@ -148,18 +148,18 @@ public sealed partial class MainViewModel
             Routes.Where(route => route.Enabled).All(route =>
                 route.LanguageCode.Split('-')[0].Equals("vi", StringComparison.OrdinalIgnoreCase));
         IRealtimeTranscriptionProvider transcriptionProvider;
-        if (SelectedAiProvider != AiProvider.OpenAi)
+        if (SelectedAiProvider != AiProvider.OpenAI)
         {
             transcriptionProvider = new GeminiRealtimeTranscriptionProvider(
                 null,
-                diagnosticLog: diagnosticLog,
-                enableClauseEou: script is not null || ShouldUseGoogleVietnameseEnglishClausePauses(
+                diagnostics: diagnosticLog,
+                preferClausePauses: script is not null || ShouldUseGoogleVietnameseEnglishClausePauses(
                     SelectedAiProvider,
                     sessionSource,
                     Routes.Where(route => route.Enabled).Select(route => route.LanguageCode),
                     domain?.Quality,
                     script is not null),
-                fastVietnameseEndOfTurn: englishToVietnamese);
+                preferEnglishClausePauses: englishToVietnamese);
         }
         else
         {
@@ -167,11 +167,11 @@ public sealed partial class MainViewModel
             transcriptionProvider = new OpenAiTranscriptionProvider(
                 new WindowsAudioConverterFactory(), diagnosticLog,
                 null,
-                credentialResolverAsync: ResolveCurrentOpenAiCredentialAsync,
-                diagnosticSnapshotFactory: diagnosticContext,
-                sampleRateHertz: 24000,
-                fastVietnameseEndOfTurn: englishToVietnamese,
-                shortAudibleClausePauses: ShouldUseOpenAiVietnameseEnglishShortPauses(
+                refreshCredential: ResolveCurrentOpenAiCredentialAsync,
+                diagnosticContext: diagnosticContext,
+                inputSampleRate: 24000,
+                preferNaturalEnglishTurns: englishToVietnamese,
+                preferShortVietnamesePauses: ShouldUseOpenAiVietnameseEnglishShortPauses(
                     SelectedAiProvider,
                     sessionSource,
                     Routes.Where(route => route.Enabled)
@@ -188,7 +188,7 @@ public sealed partial class MainViewModel
             transcriptionProvider,
             () => idToken,
             diagnosticLog,
-            outageBudget: TimeSpan.FromSeconds(7));
+            progressTimeout: TimeSpan.FromSeconds(7));
         var scriptDomainCatchup = ShouldUseOpenAiDomainCatchup(sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), domain?.Quality, script is not null);
         var scriptCatchupFactor = OpenAiScriptCatchupFactor(SelectedAiProvider, sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), script is not null);
         var googleDomainCatchup = ShouldUseGoogleEnglishVietnameseDomainCatchup(SelectedAiProvider, sessionSource, Routes.Where(route => route.Enabled).Select(route => route.LanguageCode), domain?.Quality, script is not null);
@@ -198,18 +198,18 @@ public sealed partial class MainViewModel
         // Catch-up pacing wraps speech for OpenAI script or catch-up sessions, and for Google
         // voices whose maximum speaking rate exceeds 1.5; other sessions use the plain voice.
         ITextToSpeechProvider quickSpeech =
-            (SelectedAiProvider == AiProvider.OpenAi &&
+            (SelectedAiProvider == AiProvider.OpenAI &&
                 (script is not null || scriptDomainCatchup || openAiActivePacing)) ||
             (SelectedAiProvider == AiProvider.Google &&
                 speech is IContextualSpeechPacingProvider { MaximumSpeakingRate: > 1.5 })
                 ? new ContextualCatchupSpeechProvider(speech, diagnosticLog,
                     1d,
-                    enableDynamicTail: true,
-                    minimumFactor: scriptCatchupFactor > 1.1 ? scriptCatchupFactor : googleDomainCatchup || googleCatchupEnabled
+                    useStandardPcmPackets: true,
+                    catchupFactor: scriptCatchupFactor > 1.1 ? scriptCatchupFactor : googleDomainCatchup || googleCatchupEnabled
                         ? 1.15 : ContextualCatchupFactor(SelectedAiProvider, scriptDomainCatchup,
                             domain?.Quality),
-                    promoteCompletedClauses: googleDomainCatchup,
-                    useThinkingTokenPacing: googleActivePacing || openAiActivePacing ||
+                    preferMaximumContinuousRate: googleDomainCatchup,
+                    paceForActiveSource: googleActivePacing || openAiActivePacing ||
                         ShouldUseOpenAiVietnameseEnglishActivePacing(
                             SelectedAiProvider,
                             sessionSource,
@@ -275,7 +275,7 @@ public sealed partial class MainViewModel
             contextual.ScriptSemanticAvailabilityChanged += available =>
                 IsScriptSemanticNoticeVisible = !available;
             contextual.ScriptAlignmentChanged += alignment =>
-                UpdateScriptLiveCurrentSegment(alignment.CurrentSegment);
+                dispatchSession(() => ApplyScriptAlignmentStatus(alignment, script));
         }
         // The selector takes over the finished session; every handler must be attached before this
         // so early events are not lost.

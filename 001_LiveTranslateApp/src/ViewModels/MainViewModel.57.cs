@@ -152,7 +152,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if (CloudRecordingArchives.Any(item => item.Summary is null))
             {
                 cloudSummariesCancellation = new CancellationTokenSource();
-                _ = LoadCloudSummariesAsync(cloudSummariesCancellation);
+                _ = LoadCloudRecordingSummariesAsync(cloudSummariesCancellation);
             }
 
             diagnosticLog.Write(

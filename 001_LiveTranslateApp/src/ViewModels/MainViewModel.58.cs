@@ -51,7 +51,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         var files = await ListCloudFilesAsync(userId, item.ArchiveId, token);
                         var review = await CloudRecordingReviewReader.ReadAsync(
                             files,
-                            (path, offset, length, ct) => ReadCloudFileRangeAsync(userId, item.ArchiveId, path, offset, length, ct),
+                            (path, offset, length, ct) => DownloadArchiveChunkAsync(userId, item, path, offset, length, ct),
                             token);
                         // The awaits above can outlast a sign-out, a closed view or a cancel. Stop
                         // before touching the list so another user's or a discarded pass's results

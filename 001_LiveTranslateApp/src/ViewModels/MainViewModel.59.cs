@@ -50,10 +50,10 @@ public sealed partial class MainViewModel : ViewModelBase
                                       + "nguồn âm thanh. Hãy dừng phiên.");
 
                 if (reservation.Selection.Source.Selection.Type
-                    == AudioInputSourceType.BrowserTab)
+                    == AudioInputSourceType.ChromeTab)
                 {
                     await PrepareSelectedChromeInputAsync(
-                        showConnectionFailure: true, resumeToken);
+                        true, resumeToken);
                     var resumeInput
                         = reservation.RefreshChromeCaptureForResume();
                     request = request with
@@ -92,7 +92,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     // no longer resuming.
                     resumeToken.ThrowIfCancellationRequested();
                     ApplyPaidAuthorization(activeBackendSession);
-                    if (SelectedAiProvider == AiProvider.Gemini
+                    if (SelectedAiProvider == AiProvider.Google
                         && TranslationMode == "domain"
                         && activeSessionDomainProfile?.Quality
                            == DomainTranslationQuality.HighAccuracy
@@ -138,7 +138,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     diagnosticLog.Write(
                         DiagnosticLogLevel.Error,
                         "session.resume_start_failed",
-                        error: ex);
+                        exception: ex);
                     // The paid session is ended only when the prepared Chrome input closed, so a
                     // failed resume does not release paid use while that capture may still be
                     // open.
@@ -155,11 +155,11 @@ public sealed partial class MainViewModel : ViewModelBase
                 // clears the disconnected state.
                 if (session.State is SessionState.Running
                     or SessionState.Reconnecting
-                    && reservation.Selection.Source.Selection is { Type: AudioInputSourceType.Microphone or AudioInputSourceType.MultipleMicrophone } resumeMicSelection
-                    && Microphones.Any(mic => mic.IsDefault && EndpointMatchesSelection(mic, resumeMicSelection)))
+                    && reservation.Selection.Source.Selection is { Type: AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice } resumeMicSelection
+                    && Microphones.Any(mic => mic.IsActive && EndpointMatchesSelection(mic, resumeMicSelection)))
                     IsSessionMicrophoneDisconnected = false;
                 // A session that reached Error during start does not keep paid use open.
-                if (session.State == SessionState.Error)
+                if (session.State == SessionState.Faulted)
                     await EndPaidBackendAsync("error");
             }
             else
@@ -172,7 +172,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 // Recording is finished even when the pause itself failed.
                 if (!HasUnconfirmedSessionCleanup
                     && session.State is SessionState.Paused
-                        or SessionState.Stopped or SessionState.Error)
+                        or SessionState.Stopped or SessionState.Faulted)
                     await FinishRecordingAsync();
                 // The pause failure is rethrown only after recording has been finished, keeping
                 // the original stack trace for the outer handler.
@@ -186,13 +186,13 @@ public sealed partial class MainViewModel : ViewModelBase
         catch (Exception ex)
         {
             diagnosticLog.Write(DiagnosticLogLevel.Error, "session.pause_resume_failed",
-                error: ex);
+                exception: ex);
             // A cancelled resume that left the local session starting or running is stopped before
             // any paid cleanup.
             if (resumeToken.IsCancellationRequested
-                && session.State is SessionState.Starting
+                && session.State is SessionState.Connecting
                     or SessionState.Running or SessionState.Reconnecting
-                    or SessionState.Resuming)
+                    or SessionState.Connecting)
                 await StopLocalSessionAsync("cancelled_resume");
             await ClosePreparedChromeInputAsync();
             // The paid session is released only once the local session has
@@ -200,7 +200,7 @@ public sealed partial class MainViewModel : ViewModelBase
             if ((session.State == SessionState.Paused || resumeToken.IsCancellationRequested)
                 && activeBackendSession?.Purpose == "paid"
                 && session.State is SessionState.Idle or SessionState.Paused
-                    or SessionState.Stopped or SessionState.Error
+                    or SessionState.Stopped or SessionState.Faulted
                 && localSessionStopTask is not { IsCompleted: false }
                 && !session.RequiresRestart
                 && !audioInputs.RequiresRestart)

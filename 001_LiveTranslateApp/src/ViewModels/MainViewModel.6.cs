@@ -55,9 +55,9 @@ public sealed partial class MainViewModel : ViewModelBase
         // back to the presented session source type when the snapshot has no source.
         return critical[0] switch
         {
-            AudioHealthCategory.Source => $"{SourceFailureKind(health.Source?.Selection.Type ?? PresentedSessionSourceType)} cần kiểm tra",
-            AudioHealthCategory.Delivery => "Thiết bị phát cần kiểm tra",
-            AudioHealthCategory.Provider => "Kết nối dịch cần kiểm tra",
+            AudioHealthCategory.Input => $"{SourceFailureKind(health.Source?.Selection.Type ?? PresentedSessionSourceType)} cần kiểm tra",
+            AudioHealthCategory.Output => "Thiết bị phát cần kiểm tra",
+            AudioHealthCategory.Transport => "Kết nối dịch cần kiểm tra",
             AudioHealthCategory.Echo => "Xử lý tiếng vọng cần kiểm tra",
             _ => "Có vấn đề với âm thanh"
         };

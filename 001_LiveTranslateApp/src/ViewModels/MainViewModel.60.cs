@@ -40,22 +40,22 @@ public sealed partial class MainViewModel
             // case, so the order of these arms matters.
             string method = source?.Selection.Type switch
             {
-                AudioInputSourceType.EndpointInput or AudioInputSourceType.SpeakerLoopback
+                AudioInputSourceType.PhysicalInputDevice or AudioInputSourceType.Microphone
                     when AsioChannelEndpoint.TryParse(source.Selection.SourceId, out AsioChannelEndpoint endpoint)
                         => $"ASIO · {endpoint.Driver} · Đầu vào {endpoint.ChannelLabel} ({(endpoint.ChannelCount == 2 ? "stereo" : "mono")})",
-                AudioInputSourceType.EndpointInput or AudioInputSourceType.SpeakerLoopback => "WASAPI endpoint capture",
+                AudioInputSourceType.PhysicalInputDevice or AudioInputSourceType.Microphone => "WASAPI endpoint capture",
                 AudioInputSourceType.ApplicationLoopback or AudioInputSourceType.SystemLoopback => "WASAPI process loopback",
                 AudioInputSourceType.ChromeTab => "Chrome tabCapture → local bridge",
                 _ => "Chưa xác định"
             };
             yield return new AudioHealthMetricRow("Capture method", method, "Phương thức của nguồn trong snapshot; không xác nhận chất lượng âm thanh hoặc tình trạng phần cứng hiện tại.");
-            // Downmix and resample rows appear only for sources with a processing profile. Their
+            // Downmix and resample rows appear only when the snapshot names a source. Their
             // values are shown only when the snapshot belongs to this source and format.
-            if (source?.Selection is { Profile: not AudioSourceProcessingProfile.None })
+            if (source?.Selection is not null)
             {
                 bool matches = ConversionSnapshotMatches(source, processing, captureFormat);
-                yield return new AudioHealthMetricRow("Downmix", !matches ? "Chưa xác định" : processing!.Downmixed ? $"{ChannelLabel(processing.NativeFormat.Channels)} → {ChannelLabel(processing.CanonicalFormat.Channels)}" : $"Không cần · {ChannelLabel(processing.CanonicalFormat.Channels)}", "Theo định dạng snapshot xử lý của đúng nguồn đã mở; không chứng minh waveform, chất lượng hoặc độ trễ âm học.");
-                yield return new AudioHealthMetricRow("Resample", !matches ? "Chưa xác định" : processing!.Resampled ? $"{SampleRateLabel(processing.NativeFormat.SampleRate)} → {SampleRateLabel(processing.CanonicalFormat.SampleRate)}" : $"Không cần · {SampleRateLabel(processing.CanonicalFormat.SampleRate)}", "Theo định dạng snapshot xử lý của đúng nguồn đã mở; không chứng minh waveform, chất lượng hoặc độ trễ âm học.");
+                yield return new AudioHealthMetricRow("Downmix", !matches ? "Chưa xác định" : processing!.Downmixed ? $"{FormatChannels(processing.NativeFormat.Channels)} → {FormatChannels(processing.CanonicalFormat.Channels)}" : $"Không cần · {FormatChannels(processing.CanonicalFormat.Channels)}", "Theo định dạng snapshot xử lý của đúng nguồn đã mở; không chứng minh waveform, chất lượng hoặc độ trễ âm học.");
+                yield return new AudioHealthMetricRow("Resample", !matches ? "Chưa xác định" : processing!.Resampled ? $"{FormatSample(processing.NativeFormat.SampleRate)} → {FormatSample(processing.CanonicalFormat.SampleRate)}" : $"Không cần · {FormatSample(processing.CanonicalFormat.SampleRate)}", "Theo định dạng snapshot xử lý của đúng nguồn đã mở; không chứng minh waveform, chất lượng hoặc độ trễ âm học.");
             }
             if (source?.Selection.Type == AudioInputSourceType.ApplicationLoopback)
             {
@@ -178,7 +178,7 @@ public sealed partial class MainViewModel
                     && (!contextualHealthyPlayback.TryGetValue((expectedSessionId, claimedScope.Substring(5)), out long healthyAt)
                         || Stopwatch.GetElapsedTime(healthyAt) > TimeSpan.FromSeconds(15)))
                 {
-                    diagnosticLog.Write(DiagnosticLogLevel.Info, "provider.credential_claim_deferred", new Dictionary<string, object?>
+                    diagnosticLog.Write(DiagnosticLogLevel.Information, "provider.credential_claim_deferred", new Dictionary<string, object?>
                     {
                         ["provider"] = "openai",
                         ["credentialRole"] = "preview",
@@ -211,7 +211,7 @@ public sealed partial class MainViewModel
                     TimeSpan cooldown = TimeSpan.FromMilliseconds(5100) - Stopwatch.GetElapsedTime(contextualRefreshFinishedAt);
                     if (cooldown > TimeSpan.Zero)
                     {
-                        diagnosticLog.Write(DiagnosticLogLevel.Info, "provider.credential_claim_wait", new Dictionary<string, object?>
+                        diagnosticLog.Write(DiagnosticLogLevel.Information, "provider.credential_claim_wait", new Dictionary<string, object?>
                         {
                             ["provider"] = "openai",
                             ["credentialRole"] = previewOnly ? "preview" : "final",
@@ -231,7 +231,7 @@ public sealed partial class MainViewModel
                 if (translationAuthorization is null)
                     throw new InvalidOperationException("Máy chủ gia hạn Server 2 chưa sẵn sàng.");
                 AuthenticationSession authentication = await RequireValidAuthenticationAsync(token);
-                diagnosticLog.Write(DiagnosticLogLevel.Info, "provider.credential_refresh_requested", new Dictionary<string, object?>
+                diagnosticLog.Write(DiagnosticLogLevel.Information, "provider.credential_refresh_requested", new Dictionary<string, object?>
                 {
                     ["provider"] = "openai",
                     ["sessionId"] = expectedSessionId,
@@ -266,7 +266,7 @@ public sealed partial class MainViewModel
                     ProviderCredentialIssued = true
                 };
                 activeBackendSession = session;
-                diagnosticLog.Write(DiagnosticLogLevel.Info, "provider.credential_refreshed", new Dictionary<string, object?>
+                diagnosticLog.Write(DiagnosticLogLevel.Information, "provider.credential_refreshed", new Dictionary<string, object?>
                 {
                     ["provider"] = "openai",
                     ["sessionId"] = expectedSessionId
@@ -279,7 +279,7 @@ public sealed partial class MainViewModel
                 // claim to detect renewal.
                 contextualClaimedSecrets[claimedScope] = CredentialFingerprint(ProviderCredentialBundle.Resolve(credential, claimedScope));
                 if (previewOnly) contextualPreviewScopes.Add(claimedScope);
-                diagnosticLog.Write(DiagnosticLogLevel.Info, "provider.credential_claimed", new Dictionary<string, object?>
+                diagnosticLog.Write(DiagnosticLogLevel.Information, "provider.credential_claimed", new Dictionary<string, object?>
                 {
                     ["provider"] = "openai",
                     ["credentialRole"] = previewOnly ? "preview" : "final",

@@ -141,14 +141,14 @@ public sealed partial class MainViewModel : ViewModelBase
                 index == 0
                     ? new PlaybackQueueWaitSnapshot(42, 0, 1_500, 20)
                     : null,
-                AudioHealthState.Starting, null, 0, false, true, false)).ToArray();
+                AudioHealthState.Unknown, null, 0, false, true, false)).ToArray();
         // With both holds at zero, the monitor reports Warning and Critical at once. A 3 s warmup
-        // keeps the Starting state visible, since the samples below only reach 1.5 s.
+        // keeps the Unknown (warming) state visible, since the samples below only reach 1.5 s.
         var monitor = new AudioHealthMonitor(new HealthCaptureClock(), new AudioHealthConfiguration
         {
             WarningHold = TimeSpan.Zero,
             CriticalHold = TimeSpan.Zero,
-            Warmup = state == AudioHealthState.Starting ? TimeSpan.FromSeconds(3) : TimeSpan.FromSeconds(1),
+            Warmup = state == AudioHealthState.Unknown ? TimeSpan.FromSeconds(3) : TimeSpan.FromSeconds(1),
             OutputTimingWarmup = TimeSpan.FromSeconds(1)
         });
         var sample = new AudioHealthObservation(0, TimeSpan.FromMilliseconds(100), signal,
@@ -185,7 +185,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         "Phát hiện gián đoạn audio capture", null, null),
                     new AudioDiagnosticEvent(
                         1_200, DateTimeOffset.Now.AddSeconds(-19),
-                        AudioDiagnosticCategory.Recovery, AudioHealthState.Stable, "CaptureRecovered",
+                        AudioDiagnosticCategory.Capture, AudioHealthState.Good, "CaptureRecovered",
                         "Capture đã phục hồi", null, null),
                     new AudioDiagnosticEvent(
                         1_300, DateTimeOffset.Now.AddSeconds(-12),
@@ -193,11 +193,11 @@ public sealed partial class MainViewModel : ViewModelBase
                         "USB Speaker B có latency tăng bất thường", null, null),
                     new AudioDiagnosticEvent(
                         1_400, DateTimeOffset.Now.AddSeconds(-8),
-                        AudioDiagnosticCategory.Transport, AudioHealthState.Stable, "TransportStable",
+                        AudioDiagnosticCategory.Transport, AudioHealthState.Good, "TransportStable",
                         "Stream đến Gemini ổn định", null, null),
                     new AudioDiagnosticEvent(
                         1_500, DateTimeOffset.Now.AddSeconds(-2),
-                        AudioDiagnosticCategory.Processing, AudioHealthState.Starting, "AecWarming",
+                        AudioDiagnosticCategory.AEC, AudioHealthState.Unknown, "AecWarming",
                         "AEC đang thu thập dữ liệu đánh giá", null, null)
                 ]
             };
@@ -209,7 +209,7 @@ public sealed partial class MainViewModel : ViewModelBase
             new ProcessingLatencyWindowMetrics(20, 2, 1_400, 0.3, 1, 2, 100, 100),
             new ProcessingLatencyWindowMetrics(20, 2, 1_400, 100, 103, 105, 98, 103),
             62, new ProcessingLatencyWindowMetrics(20, 2, 1_400, 62, 66, 70, 60, 66),
-            null, null, null, null, 0, new PcmFormat(16_000, 1, PcmEncoding.Float32));
+            null, null, null, null, 0, new PcmFormat(16_000, 1, PcmEncoding.Float32LittleEndian));
         var inputQueue = new AudioQueueSnapshot(AudioQueueState.Active, 1, 3_200,
             TimeSpan.FromMilliseconds(100), 0, 0);
         ApplyAudioHealthUpdate(new SessionAudioHealthUpdate(700, snapshot, new QuickAudioProcessingSnapshot(
@@ -234,7 +234,7 @@ public sealed partial class MainViewModel : ViewModelBase
                         state == AudioHealthState.Warning ? 150 : 1_500,
                         state == AudioHealthState.Warning,
                         state == AudioHealthState.Warning, 2),
-                true), new PcmFormat(48_000, 2, PcmEncoding.Int16),
+                true), new PcmFormat(48_000, 2, PcmEncoding.Signed16LittleEndian),
             [new SessionTransportHealthMetrics(Guid.NewGuid(), "en",
                 new TranslationTransportMetrics(transport, inputQueue, inputQueue.Duration,
                     null,
@@ -244,7 +244,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     false, false, false),
                 0, null, null, null)],
             new SessionCaptureHealthMetrics(inputQueue, 1_400, 1_500, 12,
-                new AudioCaptureObservation(AudioTimestampSource.DeviceClock, 0, false, false, null),
+                new AudioCaptureObservation(AudioTimestampSource.DeviceQpc, 0, false, false, null),
                 new AudioCaptureProcessingInfo(true, true, "RawAccepted",
                     null, "Unknown", null, null,
                     new AudioThreadSchedulingSnapshot("Audio", true, true, null, null,
@@ -264,19 +264,19 @@ public sealed partial class MainViewModel : ViewModelBase
             throw new InvalidOperationException("Audio health fixtures require capture-ui mode.");
         var health = audioHealthSnapshot!.Health;
         // Setting warning to false clears all issues and marks both the overall state and
-        // transport as Stable.
+        // transport as Good.
         var transportIssues = warning
-            ? new[] { new AudioHealthIssue(AudioHealthCause.TransportDegraded, AudioHealthCategory.Transport,
+            ? new[] { new AudioHealthIssue(AudioHealthCause.ProviderResponseDelayed, AudioHealthCategory.Transport,
                 AudioHealthState.Warning, "Phản hồi máy chủ bị chậm (mô phỏng).", null, false) }
             : Array.Empty<AudioHealthIssue>();
         ApplyAudioHealthUpdate(audioHealthSnapshot with
         {
             Health = health with
             {
-                State = warning ? AudioHealthState.Warning : AudioHealthState.Stable,
+                State = warning ? AudioHealthState.Warning : AudioHealthState.Good,
                 Issues = transportIssues,
                 Transport = new AudioHealthCategorySnapshot(
-                    warning ? AudioHealthState.Warning : AudioHealthState.Stable,
+                    warning ? AudioHealthState.Warning : AudioHealthState.Good,
                     true, transportIssues)
             }
         });

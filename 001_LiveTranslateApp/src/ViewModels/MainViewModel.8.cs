@@ -14,19 +14,19 @@ public sealed partial class MainViewModel : ViewModelBase
         // This establishes the baseline snapshot that the fixture copies its capture format,
         // streams and outputs from. It must run first, because audioHealthSnapshot is dereferenced
         // with ! right after.
-        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Healthy, captureAvailable: false);
+        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Good);
         var baseline = audioHealthSnapshot!;
-        var profile = type == LiveTranslate.Core.AudioInputSourceType.MicrophoneHighCompatibility
-            ? LiveTranslate.Core.AudioSourceProcessingProfile.FilteredSpeech
-            : LiveTranslate.Core.AudioSourceProcessingProfile.RawDigital;
+        var profile = type == LiveTranslate.Core.AudioInputSourceType.PhysicalInputDevice
+            ? LiveTranslate.Core.AudioSourceProcessingProfile.Microphone
+            : LiveTranslate.Core.AudioSourceProcessingProfile.Digital;
         var descriptor = new LiveTranslate.Core.AudioInputSourceDescriptor(
             new LiveTranslate.Core.AudioInputSelection(type, "qa-source", profile),
             $"{type} (mô phỏng)",
-            new LiveTranslate.Core.AudioInputSourceCapabilities(true, true, false, type == LiveTranslate.Core.AudioInputSourceType.App, null),
+            new LiveTranslate.Core.AudioInputSourceCapabilities(true, true, false, type == LiveTranslate.Core.AudioInputSourceType.ApplicationLoopback, null),
             "qa-native",
             null);
         var timestamp = LiveTranslate.Core.AudioMasterClock.Instance.GetTimestamp();
-        var format = new LiveTranslate.Core.PcmFormat(24000, 1, LiveTranslate.Core.PcmEncoding.Float32);
+        var format = new LiveTranslate.Core.PcmFormat(24000, 1, LiveTranslate.Core.PcmEncoding.Float32LittleEndian);
         var source = new LiveTranslate.Core.AudioSourceProcessingSnapshot(
             Guid.NewGuid(),
             new LiveTranslate.Core.AudioGeneration(700, 1),
@@ -34,23 +34,23 @@ public sealed partial class MainViewModel : ViewModelBase
             baseline.CaptureFormat,
             format,
             NativePackets: 20,
-            OriginalNativeSamples: 19200,
+            NativeSamples: 19200,
             CanonicalPackets: 20,
             CanonicalSamples: 9600,
-            Drops: 0,
+            DroppedOrReorderedFrames: 0,
             Discontinuities: 0,
-            ActiveProcessingPackets: 20,
-            BypassedProcessingPackets: 0,
+            ProcessingWindowSamples: 20,
+            InvalidProcessingMeasurements: 0,
             ProcessingP50Ms: 0.25,
             ProcessingP95Ms: 0.8,
             ProcessingTimestamp: timestamp);
-        var chromeSource = type == LiveTranslate.Core.AudioInputSourceType.Tab
+        var chromeSource = type == LiveTranslate.Core.AudioInputSourceType.ChromeTab
             ? new LiveTranslate.Core.ChromeAudioSourceHealthSnapshot(
                 source.StreamId,
                 source.Generation,
                 descriptor.CaptureIdentity,
                 baseline.CaptureFormat,
-                LiveTranslate.Core.AudioInputSourceState.Running,
+                LiveTranslate.Core.AudioInputSourceState.Active,
                 ReceivedFrames: 120,
                 0,
                 0,
@@ -80,8 +80,8 @@ public sealed partial class MainViewModel : ViewModelBase
             "expired" => chromeSource! with { ClientHealthTimestamp = timestamp - LiveTranslate.Core.AudioMasterClock.Instance.Frequency * 6 },
             "silent-missing" => null,
             "silent-expired-frame" => chromeSource! with { LastAudioReceiveTimestamp = timestamp - LiveTranslate.Core.AudioMasterClock.Instance.Frequency * 6 },
-            "silent-closed" => chromeSource! with { State = LiveTranslate.Core.AudioInputSourceState.Closed, TrackLive = false, RemoteCaptureClosed = true },
-            "capture-failed" => chromeSource! with { State = LiveTranslate.Core.AudioInputSourceState.Closed, TrackLive = false, AudioContextState = "suspended" },
+            "silent-closed" => chromeSource! with { State = LiveTranslate.Core.AudioInputSourceState.Unavailable, TrackLive = false, RemoteCaptureClosed = true },
+            "capture-failed" => chromeSource! with { State = LiveTranslate.Core.AudioInputSourceState.Unavailable, TrackLive = false, AudioContextState = "suspended" },
             "buffer" => chromeSource! with { ClientBufferedBytes = 200_000 },
             "sync-expired" => chromeSource! with { ClockSyncAgeMs = 15_000 },
             "sync-missing" => chromeSource! with { ClockSyncAgeMs = null },
@@ -101,39 +101,23 @@ public sealed partial class MainViewModel : ViewModelBase
         // a window with signal.
         var health = monitor.Observe(new LiveTranslate.Core.AudioHealthObservation(
             Timestamp: timestamp,
-            DeliveryDuration: TimeSpan.FromMilliseconds(20),
-            InputWindow: chromeVariant?.StartsWith("silent", StringComparison.Ordinal) == true
+            Duration: TimeSpan.FromMilliseconds(20),
+            InputSignal: chromeVariant?.StartsWith("silent", StringComparison.Ordinal) == true
                 ? new LiveTranslate.Core.AudioSignalMetrics(0, 0, 0, 0)
                 : new LiveTranslate.Core.AudioSignalMetrics(0.08, 0.35, 0, 0),
-            InputPresent: true,
-            InputMissing: false,
-            InputFormatSupported: false,
-            EchoCorrelation: null,
-            EchoMetricsAvailable: false,
-            EchoAecAvailable: null,
-            EchoReferenceCoverageValid: false,
-            EchoReferenceCoverageRatio: null,
-            EchoReferenceObservedDuration: null,
-            EchoResidualReliable: false,
+            MicrophoneConnected: true,
+            ResidualEchoCorrelation: null,
+            AecAvailable: null,
+            ReferenceCoverageRatio: null,
+            ResidualEchoEstimateReliable: false,
             CaptureDroppedFrames: 0,
-            CaptureCorruptPackets: 0,
             Outputs: baseline.Health.Outputs,
             Transport: null,
-            TransportClosed: false,
-            MandatoryProductionFailure: false,
-            CaptureHealthValid: true,
-            ClipCount: 0,
-            SuspiciousSilenceDuration: 0,
+            PipelineFailed: false,
             CaptureDiscontinuities: 0,
-            InputReadAvailable: null,
-            EchoObservedIndependently: null,
-            EchoReferenceSignalValid: null,
-            MixedOrUnknownSource: false,
             Source: descriptor,
-            CaptureLateCompletion: null,
-            StageFailures: null,
-            ChromeSource: chromeSource,
-            InputSignalValid: null));
+            ContextualFailures: null,
+            ChromeSource: chromeSource));
         SourceTranscript = "KIỂM THỬ BỐ CỤC · health nguồn digital mô phỏng, không phải native capture/provider.";
         if (contextualMode is not null)
         {
@@ -154,11 +138,11 @@ public sealed partial class MainViewModel : ViewModelBase
         ApplyAudioHealthUpdate(new LiveTranslate.Core.SessionAudioHealthUpdate(
             Generation: 700,
             Health: health,
-            QuickProcessing: null,
+            Processing: null,
             CaptureFormat: baseline.CaptureFormat,
             Streams: contextualMode is not null ? Array.Empty<LiveTranslate.Core.SessionTransportHealthMetrics>() : baseline.Streams,
             Capture: null,
-            Source: source,
+            SourceProcessing: source,
             ContextualTransport: contextualMode is not null
                 ? new LiveTranslate.Core.ContextualInputTransportSnapshot(
                     format,
@@ -168,7 +152,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     LastSendCallMs: 2.5,
                     SendInFlightAgeMs: null,
                     Disconnected: false,
-                    ProcessingLatency: null,
+                    LocalSendCallWindow: null,
                     SocketConnected: null)
                 : null,
             ChromeSource: health.ChromeSource));
@@ -179,61 +163,45 @@ public sealed partial class MainViewModel : ViewModelBase
         // This fixture describes only microphone sources; any other type is rejected.
         if (type is not (
             LiveTranslate.Core.AudioInputSourceType.Microphone or
-            LiveTranslate.Core.AudioInputSourceType.MicrophoneHighCompatibility))
+            LiveTranslate.Core.AudioInputSourceType.PhysicalInputDevice))
         {
             throw new ArgumentOutOfRangeException(nameof(type));
         }
 
-        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Healthy, captureAvailable: false);
+        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Good);
         var baseline = audioHealthSnapshot!;
         var descriptor = new LiveTranslate.Core.AudioInputSourceDescriptor(
             new LiveTranslate.Core.AudioInputSelection(
                 type,
                 "qa-microphone",
-                LiveTranslate.Core.AudioSourceProcessingProfile.Raw),
+                LiveTranslate.Core.AudioSourceProcessingProfile.LineInput),
             "Microphone (mô phỏng, AEC tắt)",
             new LiveTranslate.Core.AudioInputSourceCapabilities(true, true, false, false, null),
             "qa-microphone-capture",
             null);
         // Default configuration here, unlike the digital fixture, so warmup and hold rules stay in
-        // effect. InputSignalValid is false, so the simulated input is treated as having no valid
+        // effect. InputSignal is null, so the simulated input is treated as having no valid
         // signal.
         var monitor = new LiveTranslate.Core.AudioHealthMonitor(
             LiveTranslate.Core.AudioMasterClock.Instance,
             new LiveTranslate.Core.AudioHealthConfiguration());
         var health = monitor.Observe(new LiveTranslate.Core.AudioHealthObservation(
             Timestamp: LiveTranslate.Core.AudioMasterClock.Instance.GetTimestamp(),
-            DeliveryDuration: TimeSpan.FromMilliseconds(20),
-            InputWindow: null,
-            InputPresent: true,
-            InputMissing: false,
-            InputFormatSupported: false,
-            EchoCorrelation: null,
-            EchoMetricsAvailable: false,
-            EchoAecAvailable: null,
-            EchoReferenceCoverageValid: false,
-            EchoReferenceCoverageRatio: null,
-            EchoReferenceObservedDuration: null,
-            EchoResidualReliable: false,
+            Duration: TimeSpan.FromMilliseconds(20),
+            InputSignal: null,
+            MicrophoneConnected: true,
+            ResidualEchoCorrelation: null,
+            AecAvailable: null,
+            ReferenceCoverageRatio: null,
+            ResidualEchoEstimateReliable: false,
             CaptureDroppedFrames: 0,
-            CaptureCorruptPackets: 0,
             Outputs: null,
             Transport: null,
-            TransportClosed: false,
-            MandatoryProductionFailure: false,
-            CaptureHealthValid: true,
-            ClipCount: 0,
-            SuspiciousSilenceDuration: 0,
+            PipelineFailed: false,
             CaptureDiscontinuities: 0,
-            InputReadAvailable: null,
-            EchoObservedIndependently: null,
-            EchoReferenceSignalValid: null,
-            MixedOrUnknownSource: false,
             Source: descriptor,
-            CaptureLateCompletion: null,
-            StageFailures: null,
-            ChromeSource: null,
-            InputSignalValid: false));
+            ContextualFailures: null,
+            ChromeSource: null));
         // Only Health is replaced. The baseline's capture format, streams and source snapshot
         // carry through unchanged.
         ApplyAudioHealthUpdate(baseline with { Health = health });
@@ -272,7 +240,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         // Nothing is tracked while diagnostic logging is disabled. The generation, the periodic
         // timestamp and the dedup state all stay frozen until it is enabled.
-        if (!diagnosticLog.IsEnabled(DiagnosticLogLevel.Diagnostic)) return;
+        if (!diagnosticLog.IsEnabled(DiagnosticLogLevel.Debug)) return;
         var health = update.Health;
         // A new generation resets event dedup, so identical keys from a new capture run are logged
         // again. It also forces a representative "changed" record, because representativeDimension
@@ -318,10 +286,10 @@ public sealed partial class MainViewModel : ViewModelBase
             var sourceProcessing = HasQualifiedSourceProcessingTiming(processing) ? processing : null;
             diagnosticLog.Write(
                 health.State == LiveTranslate.Core.AudioHealthState.Critical
-                    ? DiagnosticLogLevel.Critical
+                    ? DiagnosticLogLevel.Fatal
                     : health.State == LiveTranslate.Core.AudioHealthState.Warning
                         ? DiagnosticLogLevel.Warning
-                        : DiagnosticLogLevel.Diagnostic,
+                        : DiagnosticLogLevel.Debug,
                 representativeChanged ? "audio.health_changed" : "audio.health_snapshot",
                 new Dictionary<string, object?>
                 {
@@ -402,7 +370,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // Logs at most 32 output records per health log, so many outputs cannot flood the log.
             foreach (var output in health.Outputs.Take(32))
             {
-                diagnosticLog.Write(DiagnosticLogLevel.Diagnostic, "audio.output_snapshot", new Dictionary<string, object?>
+                diagnosticLog.Write(DiagnosticLogLevel.Debug, "audio.output_snapshot", new Dictionary<string, object?>
                 {
                     ["generation"] = update.Generation,
                     ["measurementTimestamp"] = health.Timestamp,
@@ -438,9 +406,9 @@ public sealed partial class MainViewModel : ViewModelBase
                 loggedAudioEvents.Remove(audioEventLogOrder.Dequeue());
             }
             diagnosticLog.Write(
-                item.Severity == LiveTranslate.Core.AudioHealthState.Critical ? DiagnosticLogLevel.Critical :
+                item.Severity == LiveTranslate.Core.AudioHealthState.Critical ? DiagnosticLogLevel.Fatal :
                 item.Severity == LiveTranslate.Core.AudioHealthState.Warning ? DiagnosticLogLevel.Warning :
-                DiagnosticLogLevel.Diagnostic,
+                DiagnosticLogLevel.Debug,
                 "audio.health_event",
                 new Dictionary<string, object?>
                 {

@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             // Desktop selections also map to an endpoint in Microphones; Chrome tabs leave
             // SelectedMicrophone null.
-            SelectedMicrophone = selection.Type is AudioInputSourceType.Microphone or AudioInputSourceType.Desktop
+            SelectedMicrophone = selection.Type is AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice
                 ? Microphones.FirstOrDefault(endpoint => endpoint.Id == selection.SourceId)
                 : null;
             // Only microphone selections are remembered as a fallback endpoint for
@@ -85,7 +85,7 @@ public sealed partial class MainViewModel : ViewModelBase
         IsSessionMicrophoneDisconnected = false;
         NotifyAudioInputSelection();
         // The selection is saved immediately.
-        SaveConfigurationCore(localizeCapture: false);
+        SaveConfigurationCore(false);
     }
 
     private void NotifyAudioInputSelection()
@@ -160,7 +160,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // no-op and the reservation stays held.
         var releaseable = sessionInputReservation is not null && activeBackendSession is null
             && !audioInputs.RequiresRestart && !session.RequiresRestart && !audioInputs.HasCaptureOwner
-            && !(!localClosed && session.State is SessionState.Stopping or SessionState.Draining or SessionState.Failed or SessionState.Limited or SessionState.Reconnecting or SessionState.Cancelled or SessionState.Completed);
+            && !(!localClosed && session.State is SessionState.Stopping or SessionState.Faulted or SessionState.PartiallyRunning or SessionState.Reconnecting or SessionState.Stopped);
         if (!releaseable)
             return;
         sessionInputReservation!.Dispose();
@@ -216,8 +216,8 @@ public sealed partial class MainViewModel : ViewModelBase
         // their identity and only their descriptor is updated.
         var retained = descriptors.Select(descriptor =>
         {
-            var item = old.FirstOrDefault(choice => Matches(choice, descriptor))
-                ?? prepared?.FirstOrDefault(choice => Matches(choice, descriptor))
+            var item = old.FirstOrDefault(choice => SelectsDescriptor(choice, descriptor))
+                ?? prepared?.FirstOrDefault(choice => SelectsDescriptor(choice, descriptor))
                 ?? new AudioInputChoice(descriptor);
             item.UpdateDescriptor(descriptor);
             return item;
@@ -259,21 +259,19 @@ public sealed partial class MainViewModel : ViewModelBase
             IsAudioInputDiscoveryBusy || IsLoginVisible || applicationShutdownTask is not null ||
             SelectedAudioInputGroup?.IsEnabled != true || SelectedAudioInputGroup.Type == AudioInputSourceType.ChromeTab)
             return audioInputActivityCompletion;
-        // The endpoint list is copied on the UI thread before discovery runs on the thread pool.
-        var captureEndpoints = Microphones.ToArray();
         return audioInputActivityCompletion = RefreshCore(SelectedAudioInputGroup.Type, audioInputDiscoveryVersion);
         async Task RefreshCore(AudioInputSourceType captureType, long captureVersion)
         {
             try
             {
-                var current = await Task.Run(() => audioInputs.Discover(captureType, captureEndpoints), CancellationToken.None);
+                var current = await Task.Run(() => audioInputs.Discover(captureType), CancellationToken.None);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     // Results are dropped if the discovery version changed, the chooser closed, or
                     // the group changed while discovery ran.
                     if (audioInputDiscoveryVersion == captureVersion && IsAudioInputChooserOpen &&
                         SelectedAudioInputGroup?.Type == captureType && SelectedAudioInputGroup.IsEnabled && !IsAudioInputDiscoveryBusy)
-                        ApplyLiveAudioInputChoices(current, captureType == AudioInputSourceType.Desktop ? EmptyDesktopMessage : EmptyMicrophoneMessage);
+                        ApplyLiveAudioInputChoices(current, captureType == AudioInputSourceType.PhysicalInputDevice ? EmptyDesktopMessage : EmptyMicrophoneMessage);
                 });
             }
             catch (Exception) { }
@@ -397,7 +395,7 @@ public sealed partial class MainViewModel : ViewModelBase
         IsAudioInputDiscoveryBusy = true;
         AudioInputChooserMessage = "Đang tìm nguồn âm thanh…";
         NotifyAudioInputChooserCommands();
-        RefreshAudioInputChoicesCore(type, endpoints, selected, version, owner, expectedIdentity, requestChrome);
+        _ = RefreshAudioInputCatalogAsync(type, endpoints, selected, expectedIdentity, requestChrome, version, owner);
         return owner.Task;
     }
     private AudioInputSourceTypeAvailability ReadSourceTypeAvailability(AudioInputSourceType type)
@@ -453,7 +451,7 @@ public sealed partial class MainViewModel : ViewModelBase
     /// </summary>
     public ChromeChooserState ChromeSourceChooserState => !IsChromeChooserConnected
         ? ChromeChooserState.Disconnected
-        : ChooserShare is { RemoteCaptureClosed: false, State: AudioInputSourceState.Failed or AudioInputSourceState.Stale }
+        : ChooserShare is { RemoteCaptureClosed: false, State: AudioInputSourceState.Faulted or AudioInputSourceState.Disconnected }
             ? ChromeChooserState.CaptureError
             : AudioInputChoices.Any(choice => choice.IsChrome && choice.CanSelect)
                 ? ChooserShare is { HasAudioFrames: true, FramesFresh: true }

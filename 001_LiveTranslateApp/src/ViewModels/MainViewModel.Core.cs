@@ -144,7 +144,7 @@ public sealed partial class MainViewModel : ViewModelBase
             : currentScript.Segments.ToList().FindIndex(item => item.Id == alignment.Segment.Id);
         bool showPosition = currentScript.ShowScriptPosition
             && segmentOffset >= 0
-            && alignment.State != ScriptAlignmentState.Divergent;
+            && alignment.State != ScriptAlignmentState.OffScript;
         string position = showPosition
             ? $" · Đoạn {segmentOffset + 1}/{currentScript.Segments.Count}"
             : "";
@@ -162,14 +162,14 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         return alignment.State switch
         {
-            ScriptAlignmentState.Divergent when alignment.Route == ScriptTranslationRoute.Suppressed
+            ScriptAlignmentState.OffScript when alignment.Route == ScriptTranslationRoute.WarnOnly
                 => "Đang lệch kịch bản · Chỉ cảnh báo, tạm ngừng bản dịch",
-            ScriptAlignmentState.Divergent => "Đang lệch kịch bản · Đang dịch lời nói thực tế",
-            ScriptAlignmentState.Recovered => $"Đã quay lại kịch bản{position}",
-            ScriptAlignmentState.Aligned or ScriptAlignmentState.Matching
-                when alignment.Route == ScriptTranslationRoute.Realtime
+            ScriptAlignmentState.OffScript => "Đang lệch kịch bản · Đang dịch lời nói thực tế",
+            ScriptAlignmentState.Recovering => $"Đã quay lại kịch bản{position}",
+            ScriptAlignmentState.Matched or ScriptAlignmentState.Probable
+                when alignment.Route == ScriptTranslationRoute.LiveWithScriptContext
                 => $"Đang dùng ngữ cảnh kịch bản · Đang dịch lời nói thực tế{position}",
-            ScriptAlignmentState.Aligned => $"Đang theo kịch bản{position}",
+            ScriptAlignmentState.Matched => $"Đang theo kịch bản{position}",
             _ => $"Đang đối chiếu kịch bản{position}"
         };
     }
@@ -217,13 +217,13 @@ public sealed partial class MainViewModel : ViewModelBase
                 }
 
                 var providers = contextualProviders.Create(
-                    GetToken,
+                    TokenAsync,
                     () => "",
                     "script",
                     preparationProvider,
                     () => "",
                     diagnosticLog,
-                    RefreshRouteToken,
+                    ResolveCurrentOpenAiCredentialAsync,
                     () => new OpenAiDiagnosticContext(
                         OpenAiDiagnosticSurface.Script, "", "", "",
                         TranslationWorkspaceCloudSyncPreferenceStore.LoadThumbprintForContext(),

@@ -79,7 +79,7 @@ public sealed partial class MainViewModel
 
     private async Task DrainRecordingUploadQueueAsync(CancellationTokenSource cancellation)
     {
-        using var operation = OwnRecordingIo(writesCloudState: false);
+        using var operation = OwnRecordingIo();
         var uid = currentAuthentication!.UserId;
         var lifecycle = recordingListLifecycle;
         var uploadedFiles = 0;
@@ -366,7 +366,7 @@ public sealed partial class MainViewModel
         if (SessionNeedsRestart || !IsRecordingsModalOpen
             || archive == null
             || !RecordingArchives.Contains(archive)) return;
-        using var operation = OwnRecordingIo(writesCloudState: false);
+        using var operation = OwnRecordingIo();
         // Switching rows ends the old asynchronous request first.
         recordingReviewLoadCancellation?.Cancel();
         StopReviewPlayback();

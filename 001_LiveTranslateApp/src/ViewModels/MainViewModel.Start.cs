@@ -121,7 +121,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception error)
         {
-            diagnosticLog.Write(DiagnosticLogLevel.Error, "session.start_failed", error: error);
+            diagnosticLog.Write(DiagnosticLogLevel.Error, "session.start_failed", exception: error);
             // A cancelled start that got the local session going is stopped before any paid
             // cleanup.
             if (cancellationToken.IsCancellationRequested

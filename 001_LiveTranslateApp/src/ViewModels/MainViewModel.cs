@@ -112,10 +112,10 @@ public sealed partial class MainViewModel : ViewModelBase
     /// An empty session id is passed when no session is active; the callee has to handle that case.
     /// </summary>
     private Task<string> ResolveCurrentOpenAiCredentialAsync(CancellationToken token)
-        => RefreshOpenAiCredentialAsync(activeBackendSession?.SessionId ?? "", token);
+        => EnsureOpenAiProviderCredentialAsync(activeBackendSession?.SessionId ?? "", null, false, false, token);
 
     private Task<string> ResolveReopenedContextualOpenAiCredentialAsync(CancellationToken token)
-        => RefreshOpenAiCredentialAsync(activeBackendSession?.SessionId ?? "", token, true);
+        => EnsureOpenAiProviderCredentialAsync(activeBackendSession?.SessionId ?? "", null, false, true, token);
 
     /// <summary>
     /// Returns a SHA-256 hex digest so a secret can be compared or logged without keeping the
@@ -125,10 +125,10 @@ public sealed partial class MainViewModel : ViewModelBase
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
 
     private Task<string> ClaimContextualOpenAiCredentialAsync(string scope, CancellationToken token)
-        => RefreshOpenAiCredentialAsync(activeBackendSession?.SessionId ?? "", token, true, scope);
+        => EnsureOpenAiProviderCredentialAsync(activeBackendSession?.SessionId ?? "", scope, false, true, token);
 
     private Task<string> ClaimPreviewOpenAiCredentialAsync(string scope, CancellationToken token)
-        => RefreshOpenAiCredentialAsync(activeBackendSession?.SessionId ?? "", token, true, scope, true);
+        => EnsureOpenAiProviderCredentialAsync(activeBackendSession?.SessionId ?? "", scope, true, true, token);
 
     private async Task<string> RefreshContextualTranscriptionCredentialAsync(
         string expectedSessionId, string expectedProvider, CancellationToken token)
@@ -249,8 +249,8 @@ public sealed partial class MainViewModel : ViewModelBase
     /// </summary>
     public bool UseBackupServer
     {
-        get => SelectedAiProvider == AiProvider.OpenAi;
-        set => SelectedAiProvider = value ? AiProvider.OpenAi : AiProvider.Google;
+        get => SelectedAiProvider == AiProvider.OpenAI;
+        set => SelectedAiProvider = value ? AiProvider.OpenAI : AiProvider.Google;
     }
 
     public string AiProviderDisplayName => AiProviderLabels.Name(SelectedAiProvider);
@@ -625,9 +625,9 @@ public sealed partial class MainViewModel : ViewModelBase
         public string AudioHealthSourceTypeLabel => DiagnosticSourceType switch
         {
             AudioInputSourceType.Microphone => "Microphone",
-            AudioInputSourceType.Device => "Thiết bị đầu vào",
-            AudioInputSourceType.Application => "Ứng dụng Windows",
-            AudioInputSourceType.SystemAudio => "Âm thanh hệ thống",
+            AudioInputSourceType.PhysicalInputDevice => "Thiết bị đầu vào",
+            AudioInputSourceType.ApplicationLoopback => "Ứng dụng Windows",
+            AudioInputSourceType.SystemLoopback => "Âm thanh hệ thống",
             AudioInputSourceType.ChromeTab => "Tab Chrome",
             _ => "Nguồn âm thanh"
         };
@@ -637,7 +637,7 @@ public sealed partial class MainViewModel : ViewModelBase
         /// labels are renamed for them.
         /// </summary>
         private bool UsesProcessPacketClock
-            => audioHealthSnapshot?.Health.Source?.Selection.Type is AudioInputSourceType.Application or AudioInputSourceType.SystemAudio;
+            => audioHealthSnapshot?.Health.Source?.Selection.Type is AudioInputSourceType.ApplicationLoopback or AudioInputSourceType.SystemLoopback;
 
         private string CaptureProcessingLabel(string name)
             => UsesProcessPacketClock ? name.Replace("Capture →", "QPC packet →", StringComparison.Ordinal) : name;
@@ -706,7 +706,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     format.Validate();
                     var rate = (format.SampleRate / 1000d).ToString("0.###", CultureInfo.InvariantCulture);
                     var layout = format.Channels switch { 1 => "Mono", 2 => "Stereo", _ => $"{format.Channels} kênh" };
-                    var encoding = format.Encoding == PcmEncoding.Float32 ? "Float32" : "PCM16";
+                    var encoding = format.Encoding == PcmEncoding.Float32LittleEndian ? "Float32" : "PCM16";
                     result = $"{rate} kHz · {layout} · {encoding}";
                 }
                 catch (ArgumentOutOfRangeException)

@@ -93,7 +93,7 @@ public sealed partial class MainViewModel : ViewModelBase
             RebuildScriptAudioTargets(SelectedScriptProfile);
         }
         diagnosticLog.Write(
-            global::LiveTranslate.Core.DiagnosticLogLevel.Info,
+            global::LiveTranslate.Core.DiagnosticLogLevel.Information,
             "provider.selection_changed",
             new global::System.Collections.Generic.Dictionary<string, object?>
             {

@@ -241,6 +241,28 @@ internal sealed partial class RecordingArchiveIndex
     private sealed record IndexDocument(int SchemaVersion, RecordingArchiveItem[] Archives);
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
+    /// <summary>
+    /// The saved index, or null when it is missing, unreadable, of another schema version, or holds
+    /// any entry that fails the trust checks; the caller then rebuilds it from the folders.
+    /// </summary>
+    private IReadOnlyList<RecordingArchiveItem>? ReadIndex()
+    {
+        IndexDocument? document;
+        try
+        {
+            if (!File.Exists(IndexPath))
+                return null;
+            document = JsonSerializer.Deserialize<IndexDocument>(File.ReadAllBytes(IndexPath), JsonOptions);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        {
+            return null;
+        }
+        if (document is not { SchemaVersion: CurrentSchemaVersion, Archives: { } archives } || archives.Any(IsUntrustedEntry))
+            return null;
+        return archives;
+    }
+
     private bool IsUntrustedEntry(RecordingArchiveItem? item)
     {
         if (item is null || item.Files is null || item.Sources is null)

@@ -202,6 +202,30 @@ internal static partial class RecordingArchiveCatalog
     }
 
     /// <summary>
+    /// Duration of a 16-bit PCM WAV from its 44-byte header and length; null for any other file.
+    /// A .partial.wav was never closed, so its header sizes are not trusted: whatever follows the
+    /// header counts, and a partial file without a readable header holds no audio yet.
+    /// </summary>
+    private static TimeSpan? ReadWaveDuration(FileInfo info)
+    {
+        if (!info.Name.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) return null;
+        var partial = info.Name.EndsWith(".partial.wav", StringComparison.OrdinalIgnoreCase);
+        Span<byte> header = stackalloc byte[44];
+        using (var stream = info.OpenRead())
+        {
+            if (stream.ReadAtLeast(header, 44, throwOnEndOfStream: false) < 44)
+                return partial ? TimeSpan.Zero : null;
+        }
+        var byteRate = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(header[28..]);
+        if (!header[..4].SequenceEqual("RIFF"u8) || !header[8..16].SequenceEqual("WAVEfmt "u8)
+            || !header[36..40].SequenceEqual("data"u8) || byteRate == 0)
+            return partial ? TimeSpan.Zero : null;
+        var available = info.Length - 44;
+        var payload = partial ? available : Math.Min(available, System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(header[40..]));
+        return TimeSpan.FromSeconds((double)payload / byteRate);
+    }
+
+    /// <summary>
     /// Walks the tree with an explicit stack, skipping links, and returns paths relative to the
     /// archive root.
     /// </summary>

@@ -11,6 +11,30 @@ internal static partial class RecordingArchiveUploadState
         PropertyNameCaseInsensitive = true,
     };
 
+    /// <summary>
+    /// The archive's upload.json, or null when it is missing or cannot be read as a document with
+    /// an owner. The map is rebuilt case-insensitive, as new documents are written.
+    /// </summary>
+    public static RecordingArchiveUploadDocument? Read(string directory)
+    {
+        try
+        {
+            var path = Path.Combine(directory, Filename);
+            if (!File.Exists(path)) return null;
+            var document = JsonSerializer.Deserialize<RecordingArchiveUploadDocument>(File.ReadAllBytes(path), JsonOptions);
+            if (document is null || string.IsNullOrEmpty(document.OwnerUid)) return null;
+            return document with
+            {
+                UploadedFiles = new Dictionary<string, RecordingUploadedFile>(
+                    document.UploadedFiles ?? [], StringComparer.OrdinalIgnoreCase)
+            };
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
     public static async Task EnsureOwnerAsync(string directory, string uid, CancellationToken token = default)
     {
         var state = Read(directory);

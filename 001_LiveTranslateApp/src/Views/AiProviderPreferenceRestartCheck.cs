@@ -51,7 +51,7 @@ internal static class AiProviderPreferenceRestartCheck
                 if (!File.Exists(AppRuntime.Paths.SettingsFile)) throw new InvalidDataException();
             }
 
-            var expected = backup ? AiProvider.OpenAi : AiProvider.GoogleAI;
+            var expected = backup ? AiProvider.OpenAI : AiProvider.Google;
             stage = "provider_snapshot";
             // A read run with no write must already match the flag from startup, so this proves
             // the saved choice was reloaded.

@@ -161,12 +161,12 @@ internal static class AiProviderSettingsCapture
         foreach (var (name, state, confirmedStopped, title, version) in new[] {
             ("sharing", AudioInputSourceState.Active, false, "Tab đang chia sẻ:", "1.2.3"),
             ("stopping", AudioInputSourceState.Stopping, false, $"Đang dừng chia sẻ tab:", "1.2.3"),
-            ("closed", AudioInputSourceState.Stopped, true, "Chưa chia sẻ tab", "1.0.0"),
-            ("unconfirmed", AudioInputSourceState.Stopped, false, "Chưa xác nhận trạng thái chia sẻ tab:", "1.2.3") })
+            ("closed", AudioInputSourceState.Ready, true, "Chưa chia sẻ tab", "1.0.0"),
+            ("unconfirmed", AudioInputSourceState.Ready, false, "Chưa xác nhận trạng thái chia sẻ tab:", "1.2.3") })
         {
             model.SetChromeSharePresentationCaptureFixture(
                 new(historicalSource, "1.2.3", state, confirmedStopped), "1.0.0",
-                unconfirmed: name == "unconfirmed");
+                restart: name == "unconfirmed");
             if (!model.ChromeSharedTabLabel.StartsWith(title, StringComparison.Ordinal) ||
                 model.ChromeExtensionVersionLabel != version) { throw new InvalidOperationException("Chrome sharing status/version presentation mismatch."); }
             if (confirmedStopped && model.ChromeSharedTabLabel.Contains(historicalSource, StringComparison.Ordinal))
@@ -210,9 +210,9 @@ internal static class AiProviderSettingsCapture
             model.IsAudioInputChooserOpen = true;
             var processing = group.Type switch
             {
-                AudioInputSourceType.Display => AudioSourceProcessingProfile.Original,
-                AudioInputSourceType.Microphone => AudioSourceProcessingProfile.Enhanced,
-                _ => AudioSourceProcessingProfile.Performance
+                AudioInputSourceType.PhysicalInputDevice => AudioSourceProcessingProfile.LineInput,
+                AudioInputSourceType.Microphone => AudioSourceProcessingProfile.Microphone,
+                _ => AudioSourceProcessingProfile.Digital
             };
             // The second flag is false only for Chrome tabs, and the Chrome branch below then
             // expects the row not to be selectable.
@@ -222,18 +222,18 @@ internal static class AiProviderSettingsCapture
                 new(true, group.Type != AudioInputSourceType.ChromeTab, false, true),
                 "qa-identity", null)
             {
-                PlaybackActivity = group.Type is AudioInputSourceType.Display or AudioInputSourceType.Microphone
+                PlaybackActivity = group.Type is AudioInputSourceType.PhysicalInputDevice or AudioInputSourceType.Microphone
                     ? AudioInputPlaybackActivity.Unknown
                     : AudioInputPlaybackActivity.Playing
             }));
             AudioInputChoice? iconChoice = null;
-            if (group.Type == AudioInputSourceType.Application)
+            if (group.Type == AudioInputSourceType.ApplicationLoopback)
             {
                 // Uses this process's own executable as the icon source, so extraction runs
                 // against a file that is sure to exist. The metadata-only first row must then show
                 // the fallback.
-                iconChoice = new(new(new(AudioInputSourceType.Application, "qa-icon",
-                    AudioSourceProcessingProfile.Performance),
+                iconChoice = new(new(new(AudioInputSourceType.ApplicationLoopback, "qa-icon",
+                    AudioSourceProcessingProfile.Digital),
                     "DỮ LIỆU KIỂM THỬ · icon từ executable cục bộ",
                     new(true, true, false, true),
                     "qa-icon", Environment.ProcessPath));
@@ -346,7 +346,7 @@ internal static class AiProviderSettingsCapture
             checks.Add($"PASS source chooser {group.Type}: synthetic row, two actions in viewport, focus, bound close preserves source/provider and clears draft, Escape; no capture.");
         }
         // Single throws if there is not exactly one Application group.
-        var unsupportedGroup = model.AudioInputGroups.Single(group => group.Type == AudioInputSourceType.Application);
+        var unsupportedGroup = model.AudioInputGroups.Single(group => group.Type == AudioInputSourceType.ApplicationLoopback);
         // The finally block restores the group's availability and closes the chooser even when a
         // check throws, so the faked unsupported state does not outlast this step.
         try
@@ -357,7 +357,7 @@ internal static class AiProviderSettingsCapture
             model.IsAudioInputChooserOpen = true;
             model.AudioInputChooserMessage = unsupportedGroup.UnavailableReason;
             model.AudioInputChoices.Add(new(new(
-                new(unsupportedGroup.Type, "qa-unsupported", AudioSourceProcessingProfile.Performance),
+                new(unsupportedGroup.Type, "qa-unsupported", AudioSourceProcessingProfile.Digital),
                 "DỮ LIỆU KIỂM THỬ · Windows không hỗ trợ process loopback",
                 new(false, false, false, false, unsupportedGroup.UnavailableReason),
                 "qa-unsupported", null)));

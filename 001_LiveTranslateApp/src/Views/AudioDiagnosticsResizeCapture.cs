@@ -99,7 +99,7 @@ internal static class AudioDiagnosticsResizeCapture
             }
             content.Width = 1396;
             content.Height = 1048;
-            model.SetDigitalAudioHealthCaptureFixture(AudioInputSourceType.Mixed, "domain");
+            model.SetDigitalAudioHealthCaptureFixture(AudioInputSourceType.SystemLoopback, "domain");
             model.OpenAudioDiagnosticsCommand.Execute(null);
             modal.ShowTab(3);
             await Capture("wide-open");

@@ -45,10 +45,10 @@ internal static class AudioHealthCapture
         }
 
         AudioHealthState[] states = [
-            AudioHealthState.Healthy,
-            AudioHealthState.Idle,
+            AudioHealthState.Good,
+            AudioHealthState.Unknown,
             AudioHealthState.Warning,
-            AudioHealthState.Error];
+            AudioHealthState.Critical];
         foreach (AudioHealthState state in states)
         {
             model.SetAudioHealthCaptureFixture(state, true, false, false);
@@ -57,10 +57,10 @@ internal static class AudioHealthCapture
             await Task.Delay(120);
             Expect(model.IsQuickAudioHealthVisible, $"{state} health icon visible in Test");
             Expect(!model.IsAudioDiagnosticsOpen, $"{state} does not auto-open diagnostics");
-            Expect(state is AudioHealthState.Healthy or AudioHealthState.Idle
+            Expect(state is AudioHealthState.Good or AudioHealthState.Unknown
                 ? model.AudioHealthRecommendations.Count == 0
                 : model.AudioHealthRecommendations.Count > 0 && model.AudioHealthRecommendations.All(row => !string.IsNullOrWhiteSpace(row.Advice)), $"{state} advice follows active causes without inventing a warning");
-            if (state == AudioHealthState.Error)
+            if (state == AudioHealthState.Critical)
             {
                 Expect(model.IsErrorAlertOpen, "Mandatory failure opens strong alert");
                 Save("critical-alert");
@@ -91,7 +91,7 @@ internal static class AudioHealthCapture
             Border banner = window.GetVisualDescendants().OfType<Border>().Single(control =>
                 control.Name == "QuickAudioWarningBanner");
             Expect(banner.IsEffectivelyVisible == model.IsQuickAudioWarningVisible
-                && model.IsQuickAudioWarningVisible == (state is AudioHealthState.Warning or AudioHealthState.Error),
+                && model.IsQuickAudioWarningVisible == (state is AudioHealthState.Warning or AudioHealthState.Critical),
                 "Warning/error banner remains visible only for active issues");
             Expect(banner.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == model.LiveAudioHealthWarningText),
                 "Warning banner retains detailed cause text");
@@ -155,9 +155,9 @@ internal static class AudioHealthCapture
                     (!string.IsNullOrWhiteSpace(model.AudioHealthTestReadiness) && text.Text == model.AudioHealthTestReadiness) ||
                     (!string.IsNullOrWhiteSpace(model.AudioDiagnosticsActionStatus) && text.Text == model.AudioDiagnosticsActionStatus)),
                 "No extra explanatory, event-count or test-readiness text in modal");
-            // For Warning and Error the condition is the constant true. Only Healthy and Idle are
+            // For Warning and Critical the condition is the constant true. Only Good and Unknown are
             // actually checked against the "Tốt" label.
-            Expect(state is AudioHealthState.Healthy or AudioHealthState.Idle
+            Expect(state is AudioHealthState.Good or AudioHealthState.Unknown
                 ? model.AudioHealthStateLabel != "Tốt"
                 : true, "Unqualified echo is never labelled Good");
             Expect(model.AudioAdvancedGroups.Count >= 3, "Advanced metrics are grouped by scope");
@@ -233,16 +233,16 @@ internal static class AudioHealthCapture
             modal.ShowTab(3);
             await Task.Delay(80);
             string nativeStats = model.AudioAdvancedMetrics.Single(row => row.Name == "Thống kê APM native").Value;
-            // Error expects the fixed no-data text. The other states expect a substring: the
-            // warming text for Warning and the unqualified text for Healthy and Idle.
-            Expect(state == AudioHealthState.Error ? nativeStats == "Chưa có dữ liệu" :
+            // Critical expects the fixed no-data text. The other states expect a substring: the
+            // warming text for Warning and the unqualified text for Good and Unknown.
+            Expect(state == AudioHealthState.Critical ? nativeStats == "Chưa có dữ liệu" :
                 nativeStats.Contains(state == AudioHealthState.Warning ? "Đang tích lũy" : "chưa nghiệm thu"),
                 "Native statistics distinguish unavailable, warming and unqualified estimates");
             Expect(model.AudioEchoMetrics.Single(row => row.Name == "Tiếng vọng còn lại").Value
                 == "Chưa có phép đo đủ tin cậy",
                 "Raw native estimates do not certify acoustic echo health");
             string vadState = model.AudioAdvancedMetrics.Single(row => row.Name == "VAD WebRTC riêng").Value;
-            Expect(state == AudioHealthState.Error ? vadState == "Chưa có dữ liệu" :
+            Expect(state == AudioHealthState.Critical ? vadState == "Chưa có dữ liệu" :
                 vadState.Contains(state == AudioHealthState.Warning ? "Đang tích lũy" : "chưa nghiệm thu"),
                 "Separate VAD keeps unavailable, warming and unqualified states");
             Expect(model.AudioAdvancedMetrics.Single(row => row.Name == "Phạm vi VAD").Value
@@ -289,7 +289,7 @@ internal static class AudioHealthCapture
                 && model.BuildAudioDiagnosticsText().Contains("Phạm vi VAD", StringComparison.Ordinal)
                 && model.BuildAudioDiagnosticsText().Contains("Recommendations", StringComparison.Ordinal),
                 "Copy retains full diagnostic scopes and recommendations after removing extra UI");
-            Expect(state == AudioHealthState.Error ? receiveWindow == "Chưa xác định" : !receiveWindow.StartsWith("Chưa"),
+            Expect(state == AudioHealthState.Critical ? receiveWindow == "Chưa xác định" : !receiveWindow.StartsWith("Chưa"),
                 "Receive intervals display qualified window or Unknown");
             // Extra 125% and 150% scale images are taken for the Warning state only.
             if (state == AudioHealthState.Warning)
@@ -311,7 +311,7 @@ internal static class AudioHealthCapture
 
         // This call differs from the loop's reset only in its flags. The checks that follow expect
         // a clock-offset scene with no recommendations and no alert.
-        model.SetAudioHealthCaptureFixture(AudioHealthState.Healthy, false, false, true);
+        model.SetAudioHealthCaptureFixture(AudioHealthState.Good, false, false, true);
         Expect(model.AudioHealthRecommendations.Count == 0 && !model.IsErrorAlertOpen,
             "Estimated clock offset alone has no warning recommendation or critical alert");
         // Every output must show the 1100 offset value while none of them is flagged with a
@@ -330,7 +330,7 @@ internal static class AudioHealthCapture
         model.CloseAudioDiagnosticsCommand.Execute(null);
         // A different fixture flag loads the populated scene with three outputs and five events,
         // which the counts below depend on.
-        model.SetAudioHealthCaptureFixture(AudioHealthState.Healthy, false, true, false);
+        model.SetAudioHealthCaptureFixture(AudioHealthState.Good, false, true, false);
         model.OpenAudioDiagnosticsCommand.Execute(null);
         await Task.Delay(100);
         Expect(model.AudioHealthOutputs.Count == 3 && model.AudioHealthOutputs.Count(row => row.HasWarning) == 1,
@@ -432,8 +432,8 @@ internal static class AudioHealthCapture
             "Healthy logging adds no banner");
 
         AudioInputSourceType[] nonMicrophoneInputs = [
-            AudioInputSourceType.SystemLoopback, AudioInputSourceType.Other,
-            AudioInputSourceType.VirtualCable, AudioInputSourceType.Microphone];
+            AudioInputSourceType.SystemLoopback, AudioInputSourceType.ApplicationLoopback,
+            AudioInputSourceType.PhysicalInputDevice, AudioInputSourceType.Microphone];
         // Each input type must show the echo rows as not applicable. Tabs 1 and 3 must also avoid
         // the "Microphone" heading.
         foreach (AudioInputSourceType inputType in nonMicrophoneInputs)
@@ -495,7 +495,7 @@ internal static class AudioHealthCapture
 
         // The audio fixture is reset to healthy with all flags off, so the only thing that can
         // show the warning banner is the Internet warning.
-        model.SetAudioHealthCaptureFixture(AudioHealthState.Healthy, false, false, false);
+        model.SetAudioHealthCaptureFixture(AudioHealthState.Good, false, false, false);
         model.SetInternetWarningCaptureFixture(true);
         await Task.Delay(100);
         model.SetInternetWarningCaptureFixture(false);

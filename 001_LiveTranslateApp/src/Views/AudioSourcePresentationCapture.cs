@@ -100,7 +100,7 @@ internal static class AudioSourcePresentationCapture
             foreach (var type in new[]
                      {
                          AudioInputSourceType.Microphone,
-                         AudioInputSourceType.Device
+                         AudioInputSourceType.PhysicalInputDevice
                      })
             {
                 context.model.SetMicrophoneAecOffHealthCaptureFixture(type);
@@ -196,9 +196,9 @@ internal static class AudioSourcePresentationCapture
             foreach (var type in new[]
                      {
                          AudioInputSourceType.Microphone,
-                         AudioInputSourceType.Device,
-                         AudioInputSourceType.WindowsApp,
-                         AudioInputSourceType.SystemAudio,
+                         AudioInputSourceType.PhysicalInputDevice,
+                         AudioInputSourceType.ApplicationLoopback,
+                         AudioInputSourceType.SystemLoopback,
                          AudioInputSourceType.ChromeTab
                      })
             {
@@ -281,11 +281,11 @@ internal static class AudioSourcePresentationCapture
             foreach (var scenario in new[]
                      {
                          (AudioInputSourceType.Microphone, AudioSourceProcessingProfile.Microphone),
-                         (AudioInputSourceType.Device, AudioSourceProcessingProfile.Microphone),
-                         (AudioInputSourceType.Device, AudioSourceProcessingProfile.LineInput),
-                         (AudioInputSourceType.WindowsApp, AudioSourceProcessingProfile.Loopback),
-                         (AudioInputSourceType.SystemAudio, AudioSourceProcessingProfile.Loopback),
-                         (AudioInputSourceType.ChromeTab, AudioSourceProcessingProfile.Loopback)
+                         (AudioInputSourceType.PhysicalInputDevice, AudioSourceProcessingProfile.Microphone),
+                         (AudioInputSourceType.PhysicalInputDevice, AudioSourceProcessingProfile.LineInput),
+                         (AudioInputSourceType.ApplicationLoopback, AudioSourceProcessingProfile.Digital),
+                         (AudioInputSourceType.SystemLoopback, AudioSourceProcessingProfile.Digital),
+                         (AudioInputSourceType.ChromeTab, AudioSourceProcessingProfile.Digital)
                      })
             {
                 var (type, profile) = scenario;
@@ -318,7 +318,7 @@ internal static class AudioSourcePresentationCapture
                         .Where(text => text.IsEffectivelyVisible).Select(text => text.Text).ToArray();
                     context.Check(visibleText.Contains(context.model.AudioEchoStateLabel),
                         $"Pending AEC badge bound for {type}/{profile}/{index}");
-                    if (type == AudioInputSourceType.SystemAudio)
+                    if (type == AudioInputSourceType.SystemLoopback)
                     {
                         context.Check(visibleText.Contains("Loại âm thanh ZenleLor")
                                 && visibleText.Contains("Đang chờ dữ liệu phiên"),
@@ -358,9 +358,9 @@ internal static class AudioSourcePresentationCapture
             foreach (var scenario in new[]
                      {
                          (AudioInputSourceType.Microphone, "Microphone", "microphone"),
-                         (AudioInputSourceType.Device, "Thiết bị đầu vào", "adjustments"),
-                         (AudioInputSourceType.WindowsApp, "Ứng dụng Windows", "device"),
-                         (AudioInputSourceType.SystemAudio, "Âm thanh hệ thống", "speaker"),
+                         (AudioInputSourceType.PhysicalInputDevice, "Thiết bị đầu vào", "adjustments"),
+                         (AudioInputSourceType.ApplicationLoopback, "Ứng dụng Windows", "device"),
+                         (AudioInputSourceType.SystemLoopback, "Âm thanh hệ thống", "speaker"),
                          (AudioInputSourceType.ChromeTab, "Tab Chrome", "globe")
                      })
             {
@@ -408,7 +408,7 @@ internal static class AudioSourcePresentationCapture
                                 && now.Contains("kHz"),
                             $"Opened source capture format binds for {type}/{index}");
                     }
-                    if (type == AudioInputSourceType.SystemAudio)
+                    if (type == AudioInputSourceType.SystemLoopback)
                     {
                         var visibleText = modal.GetVisualDescendants().OfType<TextBlock>()
                             .Where(text => text.IsEffectivelyVisible).Select(text => text.Text)
@@ -439,7 +439,7 @@ internal static class AudioSourcePresentationCapture
 
         if (Environment.GetCommandLineArgs().Contains("--capture-input-startup-errors"))
         {
-            // The scenarios are every source with no flag, then four WindowsApp and SystemAudio
+            // The scenarios are every source with no flag, then four ApplicationLoopback and SystemLoopback
             // combinations of cleanup failure and unsupported source, then every source with a
             // rejected format, and finally a microphone with both cleanup failure and a rejected
             // format. Tuple order is type, cleanupFailed, unsupported, formatRejected.
@@ -447,10 +447,10 @@ internal static class AudioSourcePresentationCapture
                 .Select(type => (type, false, false))
                 .Concat(new[]
                 {
-                    (AudioInputSourceType.WindowsApp, true, false),
-                    (AudioInputSourceType.WindowsApp, false, true),
-                    (AudioInputSourceType.SystemAudio, false, true),
-                    (AudioInputSourceType.WindowsApp, true, true)
+                    (AudioInputSourceType.ApplicationLoopback, true, false),
+                    (AudioInputSourceType.ApplicationLoopback, false, true),
+                    (AudioInputSourceType.SystemLoopback, false, true),
+                    (AudioInputSourceType.ApplicationLoopback, true, true)
                 })
                 .Select(scene => (scene.Item1, scene.Item2, scene.Item3, false))
                 .Concat(Enum.GetValues<AudioInputSourceType>()
@@ -489,10 +489,10 @@ internal static class AudioSourcePresentationCapture
                 if (unsupported)
                 {
                     // When cleanup failed, the restart advice takes priority over the
-                    // unsupported-source advice. Otherwise WindowsApp gets the more specific
+                    // unsupported-source advice. Otherwise ApplicationLoopback gets the more specific
                     // support wording.
                     context.Check(context.model.StartErrorMessages.Single().Contains(cleanupFailed
-                        ? "khởi động lại" : type == AudioInputSourceType.WindowsApp
+                        ? "khởi động lại" : type == AudioInputSourceType.ApplicationLoopback
                             ? "Windows hiện tại hỗ trợ" : "Windows hiện tại"),
                         "Unsupported source advice retains cleanup priority");
                 }
@@ -525,7 +525,7 @@ internal static class AudioSourcePresentationCapture
             // input-loss fixture.
             foreach (var scene in new[] { "home", "live", "muted", "disconnected",
                 "pause", "ai-test" }.Concat(type is AudioInputSourceType.Microphone
-                    or AudioInputSourceType.Device ? new[] { "input-loss" } : Array.Empty<string>()))
+                    or AudioInputSourceType.PhysicalInputDevice ? new[] { "input-loss" } : Array.Empty<string>()))
             {
                 if (scene == "input-loss")
                 {
@@ -700,8 +700,8 @@ internal static class AudioSourcePresentationCapture
 
         foreach (var type in Enum.GetValues<AudioInputSourceType>())
         {
-            foreach (var origin in new[] { SessionFailureOrigin.Transport,
-                SessionFailureOrigin.LocalCleanup })
+            foreach (var origin in new[] { SessionFailureOrigin.AudioInput,
+                SessionFailureOrigin.Cleanup })
             {
                 var scenario = new FailureScene
                 {
@@ -733,10 +733,10 @@ internal static class AudioSourcePresentationCapture
                         && !title.Text.Contains("Google")
                         && !title.Text.Contains("Gemini"),
                     "Known local failure does not blame the selected provider");
-                // Only a ChromeTab transport failure counts as a Chrome source fault. In that case
+                // Only a ChromeTab audio-input failure counts as a Chrome source fault. In that case
                 // the two Chrome actions replace the generic close button.
                 var chromeSourceFault = type == AudioInputSourceType.ChromeTab
-                    && scenario.origin == SessionFailureOrigin.Transport;
+                    && scenario.origin == SessionFailureOrigin.AudioInput;
                 scenario.context.Check(scenario.context.model.IsChromeSourceFailureAlert == chromeSourceFault,
                     "Chrome actions belong only to the source-fault alert");
                 foreach (var controlName in chromeSourceFault
@@ -941,12 +941,12 @@ internal static class AudioSourcePresentationCapture
         public CaptureContext context = null!;
 
         /// <summary>
-        /// Transport failures expect the view model's source failure title. Local cleanup failures
+        /// Audio-input failures expect the view model's source failure title. Local cleanup failures
         /// expect a fixed message that the session close was not confirmed.
         /// </summary>
         internal bool IsFailureTitle(TextBlock text)
         {
-            return text.Text == (origin == SessionFailureOrigin.Transport
+            return text.Text == (origin == SessionFailureOrigin.AudioInput
                 ? context.model.AudioInputFailureTitle
                 : "Chưa xác nhận đóng phiên");
         }

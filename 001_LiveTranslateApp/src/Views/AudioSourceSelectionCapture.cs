@@ -52,7 +52,7 @@ internal static class AudioSourceSelectionCapture
         var fixtureSelection = new AudioInputSelection(
             AudioInputSourceType.ChromeTab,
             "chrome:synthetic",
-            AudioSourceProcessingProfile.CleanMusic);
+            AudioSourceProcessingProfile.Digital);
         // The unshared-tab alert scenario runs on its own and returns early, so one run covers
         // either this scenario or the full state sweep, never both.
         if (Environment.GetCommandLineArgs().Contains("--capture-unshared-tab-alert"))
@@ -61,7 +61,7 @@ internal static class AudioSourceSelectionCapture
             // alone would leave their resources alive.
             foreach (var stale in model.AudioInputChoices) stale.Dispose();
             model.AudioInputChoices.Clear();
-            model.SetChromeSharePresentationCaptureFixture(null, expectedVersion: "1.0.47", onboardingIncomplete: false);
+            model.SetChromeSharePresentationCaptureFixture(null, peerVersion: "1.0.47");
             var choice = new AudioInputChoice(new AudioInputSourceDescriptor(
                 fixtureSelection,
                 "Tab chưa chia sẻ — kiểm tra hướng dẫn",
@@ -105,7 +105,7 @@ internal static class AudioSourceSelectionCapture
                 new AudioInputSelection(
                     AudioInputSourceType.ChromeTab,
                     "shared",
-                    AudioSourceProcessingProfile.CleanMusic),
+                    AudioSourceProcessingProfile.Digital),
                 "Tab đã chia sẻ nhưng im lặng",
                 new AudioInputSourceCapabilities(true, true, false, false),
                 "shared-capture"));
@@ -145,8 +145,8 @@ internal static class AudioSourceSelectionCapture
             model.AudioInputChoices.Clear();
             var shared = state is not (ChromeChooserState.Disconnected or ChromeChooserState.ConnectedNoSharedTab);
             var source = state == ChromeChooserState.CaptureError
-                ? AudioInputSourceState.CaptureError
-                : AudioInputSourceState.Shared;
+                ? AudioInputSourceState.Faulted
+                : AudioInputSourceState.Active;
             if (shared)
             {
                 model.AudioInputChoices.Add(new AudioInputChoice(new AudioInputSourceDescriptor(
@@ -168,20 +168,19 @@ internal static class AudioSourceSelectionCapture
                         LastAudibleAgeMs = state == ChromeChooserState.Ready ? 0 : default(double?)
                     }
                     : null,
-                expectedVersion: state == ChromeChooserState.Disconnected ? null : "1.0.27",
-                onboardingIncomplete: false);
+                peerVersion: state == ChromeChooserState.Disconnected ? null! : "1.0.27");
             // Extra unshared rows that cannot capture are added after the draft candidate, so
             // FirstOrDefault on CanSelect still picks the shared row.
             if (state is ChromeChooserState.PendingMediaClock or ChromeChooserState.Silent)
             {
                 model.AudioInputChoices.Add(new AudioInputChoice(new AudioInputSourceDescriptor(
-                    new AudioInputSelection(AudioInputSourceType.ChromeTab, "qa-meet", AudioSourceProcessingProfile.CleanMusic),
+                    new AudioInputSelection(AudioInputSourceType.ChromeTab, "qa-meet", AudioSourceProcessingProfile.Digital),
                     "Cuộc họp nhóm - Kế hoạch 2026",
                     new AudioInputSourceCapabilities(true, false, false, false),
                     "qa-meet")
                 { SiteLabel = "meet.google.com" }));
                 model.AudioInputChoices.Add(new AudioInputChoice(new AudioInputSourceDescriptor(
-                    new AudioInputSelection(AudioInputSourceType.ChromeTab, "qa-notion", AudioSourceProcessingProfile.CleanMusic),
+                    new AudioInputSelection(AudioInputSourceType.ChromeTab, "qa-notion", AudioSourceProcessingProfile.Digital),
                     "Tài liệu dự án - Notion",
                     new AudioInputSourceCapabilities(true, false, false, false),
                     "qa-notion")
@@ -230,7 +229,7 @@ internal static class AudioSourceSelectionCapture
             model.AudioInputChoices.Clear();
             model.DraftAudioInputChoice = null;
             model.SetChromeSharePresentationCaptureFixture(new ChromeSharePresentationSnapshot(
-                "Giải pháp dịch hội thoại realtime", "1.0.43", AudioInputSourceState.Offline, false)
+                "Giải pháp dịch hội thoại realtime", "1.0.43", AudioInputSourceState.Disconnected, false)
             {
                 SourceId = fixtureSelection.SourceId,
                 RecoveryPending = true
@@ -261,18 +260,18 @@ internal static class AudioSourceSelectionCapture
         // Clears rows and the snapshot so the directory case below starts without leftovers from
         // recovery.
         model.AudioInputChoices.Clear();
-        model.SetChromeSharePresentationCaptureFixture(null, expectedVersion: "1.0.27", onboardingIncomplete: false);
+        model.SetChromeSharePresentationCaptureFixture(null, peerVersion: "1.0.27");
 
         // Each playback activity gets an unshared, non-capturable row, so the directory must show
         // all of them while nothing can be confirmed.
         foreach (var activity in new[] {
             AudioInputPlaybackActivity.Unknown,
-            AudioInputPlaybackActivity.CheckFailed,
-            AudioInputPlaybackActivity.NotAudible
+            AudioInputPlaybackActivity.Muted,
+            AudioInputPlaybackActivity.Silent
         })
         {
             model.AudioInputChoices.Add(new AudioInputChoice(new AudioInputSourceDescriptor(
-                new AudioInputSelection(AudioInputSourceType.ChromeTab, $"unshared-{activity}", AudioSourceProcessingProfile.CleanMusic),
+                new AudioInputSelection(AudioInputSourceType.ChromeTab, $"unshared-{activity}", AudioSourceProcessingProfile.Digital),
                 $"Tab chưa chia sẻ — {activity}",
                 new AudioInputSourceCapabilities(true, false, false, false),
                 $"unshared-{activity}")
@@ -302,14 +301,14 @@ internal static class AudioSourceSelectionCapture
             await model.AudioInputDiscoveryCompletion;
             foreach (var choice in model.AudioInputChoices) choice.Dispose();
             model.AudioInputChoices.Clear();
-            model.SetChromeSharePresentationCaptureFixture(null, expectedVersion: "1.0.27", onboardingIncomplete: false);
+            model.SetChromeSharePresentationCaptureFixture(null, peerVersion: "1.0.27");
             for (var index = 0; index < count; index++)
             {
                 model.AudioInputChoices.Add(new AudioInputChoice(new AudioInputSourceDescriptor(
                     new AudioInputSelection(type, $"fixture-{index}",
-                        type == AudioInputSourceType.Microphone ? AudioSourceProcessingProfile.VoiceSpeech :
-                        type == AudioInputSourceType.SystemAudio ? AudioSourceProcessingProfile.MixedMedia :
-                        AudioSourceProcessingProfile.CleanMusic),
+                        type == AudioInputSourceType.Microphone ? AudioSourceProcessingProfile.Microphone :
+                        type == AudioInputSourceType.SystemLoopback ? AudioSourceProcessingProfile.Digital :
+                        AudioSourceProcessingProfile.Digital),
                     $"Nguồn kiểm thử có tên rất dài — bảo đảm không đẩy nút thao tác ra khỏi cửa sổ — {index}",
                     new AudioInputSourceCapabilities(true, true, false, true),
                     $"fixture-{index}")));

@@ -41,7 +41,7 @@ internal static class ChromeAudioHealthCapture
         {
             foreach (var variant in variants)
             {
-            model.SetDigitalAudioHealthCaptureFixture(AudioInputSourceType.Chrome, mode, variant);
+            model.SetDigitalAudioHealthCaptureFixture(AudioInputSourceType.ChromeTab, mode, variant);
             // The delays give bindings and layout time to settle before labels or geometry are
             // read. Shorter waits can read stale values.
             await Task.Delay(100);

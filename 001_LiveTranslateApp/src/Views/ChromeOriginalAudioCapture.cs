@@ -54,7 +54,7 @@ internal static class ChromeOriginalAudioCapture
             // read; shortening it can make checks read stale state.
             await Task.Delay(120);
             Check(checkbox.IsEffectivelyVisible ==
-                  (source == AudioInputSourceType.BrowserOriginalAudioTranslation),
+                  (source == AudioInputSourceType.ChromeTab),
                   $"Original audio option follows selected source: {source}");
         }
 
@@ -111,7 +111,7 @@ internal static class ChromeOriginalAudioCapture
             // Each pass selects a mode with the Windows audio source, then checks idle, running
             // and stopped states in that order, since each step relies on the one before.
             model.SetHomeFooterCaptureFixture(mode, false, true,
-                AudioInputSourceType.WindowsCoreAudio);
+                AudioInputSourceType.SystemLoopback);
             await Task.Delay(120);
             Check(model.SelectedTranslationModel.Id == mode,
                   $"Source lock checks the selected mode: {mode}");

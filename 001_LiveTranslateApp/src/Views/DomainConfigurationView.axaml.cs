@@ -130,4 +130,15 @@ public partial class DomainConfigurationView : UserControl
             }
         }, DispatcherPriority.Background);
     }
+
+    /// <summary>
+    /// Focus on opening: the button of the selected section in whichever navigation is shown,
+    /// else its first section button.
+    /// </summary>
+    internal void FocusPrimaryControl()
+    {
+        var tabs = (CompactDomainNavigation.IsVisible ? CompactDomainNavigation.Children : DomainSectionSidebar.Children)
+            .OfType<Button>().ToArray();
+        (tabs.FirstOrDefault(tab => tab.Classes.Contains("active")) ?? tabs.FirstOrDefault())?.Focus();
+    }
 }

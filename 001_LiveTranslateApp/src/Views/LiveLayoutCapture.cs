@@ -9,6 +9,7 @@ using LiveTranslate.App.ViewModels;
 using LiveTranslate.App.Controls;
 using LiveTranslate.Core;
 using CoreAudioFrame = LiveTranslate.Core.AudioFrame;
+using Path = System.IO.Path;
 namespace LiveTranslate.App.Views;
 /// <summary>
 /// Layout self-test for the live page that fills it with generated audio levels and sample text,
@@ -38,7 +39,7 @@ internal static class LiveLayoutCapture
             var specs = new (string Code, string Name)[] { ("EN", "Tiếng Anh"), ("JA", "Tiếng Nhật"), ("KO", "Tiếng Hàn"), ("ZH", "Tiếng Trung") };
             // Each route gets a different phase, so the five level meters (input plus four
             // outputs) render visibly different waveforms.
-            for (int i = 0; i < specs.Length; i++) model.Routes.Add(new OutputRouteViewModel($"Đầu ra {i + 1}", specs[i].Code, specs[i].Name, "Chưa chọn thiết bị", "Unconfigured") { Envelope = MeasureFixture(i + 1), Transcript = "PCM kiểm thử. Chưa có nội dung dịch từ AI." });
+            for (int i = 0; i < specs.Length; i++) model.Routes.Add(new OutputRouteViewModel($"Đầu ra {i + 1}", specs[i].Code, specs[i].Name, "Chưa chọn thiết bị", "Unconfigured", 100) { Envelope = MeasureFixture(i + 1), Transcript = "PCM kiểm thử. Chưa có nội dung dịch từ AI." });
             // The delays give the UI time to apply bindings and layout before bounds and offsets
             // are read.
             await Task.Delay(250);
@@ -111,7 +112,7 @@ internal static class LiveLayoutCapture
             // frames near silence with sharp peaks, and phase shifts where those peaks fall.
             double amplitude = .001 + .6 * Math.Pow(Math.Abs(Math.Sin(i * .43 + phase)), 5);
             for (int sample = 0; sample < 160; sample++) System.Buffers.Binary.BinaryPrimitives.WriteInt16LittleEndian(bytes.AsSpan(sample * 2), (short)(Math.Sin(sample * .17) * amplitude * short.MaxValue));
-            var frame = new CoreAudioFrame(Guid.NewGuid(), new AudioGeneration(0, 0), 0, 0, 0, new PcmFormat(16000, 1, PcmEncoding.Int16LittleEndian), bytes, null);
+            var frame = new CoreAudioFrame(Guid.NewGuid(), new AudioGeneration(0, 0), 0, 0, 0, new PcmFormat(16000, 1, PcmEncoding.Signed16LittleEndian), bytes, null);
             samples[i] = frame.MeasurePeak();
         }
         return samples;

@@ -20,12 +20,12 @@ internal static class LiveSourceHeaderCapture
         var content = (Control)window.Content!; var checks = new List<string>();
         // Each scene is a mode, a provider, a width and a height. The 716.8 width forces the
         // identity panel to wrap, while 1280 keeps it on one line.
-        foreach (var scene in new[]{("quick",AiProvider.OpenAi,1280d,650d),("domain",AiProvider.Gemini,1280d,650d),("script",AiProvider.Gemini,716.8,720d),("domain-high-accuracy",AiProvider.OpenAi,716.8,720d)})
+        foreach (var scene in new[]{("quick",AiProvider.OpenAI,1280d,650d),("domain",AiProvider.Google,1280d,650d),("script",AiProvider.Google,716.8,720d),("domain-high-accuracy",AiProvider.OpenAI,716.8,720d)})
         {
             // Fixed content size makes the wrapping and bounds checks deterministic for each
             // scene.
             content.Width = scene.Item3; content.Height = scene.Item4;
-            model.SetHomeFooterCaptureFixture(scene.Item1, false, true, AudioInputSourceType.Application, scene.Item2);
+            model.SetHomeFooterCaptureFixture(scene.Item1, false, true, AudioInputSourceType.ApplicationLoopback, scene.Item2);
             model.SessionMicrophoneName = "Ứng dụng nguồn kiểm thử giao diện"; model.SourceLanguage = "Tiếng Việt"; model.IsRunning = true;
             model.CurrentPage = "Dịch trực tiếp"; model.SessionStateLabel = "Đang dịch";
             await Task.Delay(160);

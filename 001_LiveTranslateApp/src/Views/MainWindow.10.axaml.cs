@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         // same width at any window size.
         var card = new Border
         {
-            BorderBrush = Brush("#FFDDE7F2"),
+            BorderBrush = Brush.Parse("#FFDDE7F2"),
             BorderThickness = new Thickness(0, 0, 0, 1),
             Padding = new Thickness(2.7, 7.2, 2.7, 7.2),
             Child = new Grid
@@ -28,7 +28,7 @@ public partial class MainWindow : Window
                 ColumnSpacing = 10,
                 Children =
                 {
-                    new StackPanel { Spacing = 4, Children = { new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension { StringFormat = "Đoạn #{0}" }, FontWeight = FontWeight.SemiBold }, new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), TextWrapping = Avalonia.Media.TextWrapping.Wrap }, new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension { StringFormat = "Giá trị cần kiểm tra: {0}" }, [!Visual.IsVisibleProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), Foreground = Brush("#FF576D8D"), TextWrapping = Avalonia.Media.TextWrapping.Wrap } } },
+                    new StackPanel { Spacing = 4, Children = { new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension { StringFormat = "Đoạn #{0}" }, FontWeight = FontWeight.SemiBold }, new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), TextWrapping = Avalonia.Media.TextWrapping.Wrap }, new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension { StringFormat = "Giá trị cần kiểm tra: {0}" }, [!Visual.IsVisibleProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), Foreground = Brush.Parse("#FF576D8D"), TextWrapping = Avalonia.Media.TextWrapping.Wrap } } },
                     new StackPanel
                     {
                         [Grid.ColumnProperty] = 1,
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
                                 Children =
                                 {
                                     new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), FontWeight = FontWeight.SemiBold },
-                                    new TextBlock { [Grid.ColumnProperty] = 1, [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), Foreground = Brush("#FF576D8D") }
+                                    new TextBlock { [Grid.ColumnProperty] = 1, [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), Foreground = Brush.Parse("#FF576D8D") }
                                 }
                             },
                             new TextBox { [!TextBox.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension { Mode = Avalonia.Data.BindingMode.TwoWay }, AcceptsReturn = true, MinHeight = 54, TextWrapping = Avalonia.Media.TextWrapping.Wrap, PlaceholderText = "Chưa có bản dịch" }
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
         // their own.
         return new Border
         {
-            Background = Brush("#FFFFF1F3"),
+            Background = Brush.Parse("#FFFFF1F3"),
             CornerRadius = new Avalonia.CornerRadius(5.6),
             Padding = new Thickness(8.82),
             Margin = new Thickness(0, 0, 0, 5.6),
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
                 ColumnSpacing = 7,
                 Children =
                 {
-                    new LineIcon { Kind = "info", Width = 15.4, Height = 15.4, Stroke = Brush("#FFD92344") },
+                    new LineIcon { Kind = "info", Width = 15.4, Height = 15.4, Stroke = Brush.Parse("#FFD92344") },
                     new TextBlock { [Grid.ColumnProperty] = 1, [!TextBlock.TextProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(), TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 13 }
                 }
             }

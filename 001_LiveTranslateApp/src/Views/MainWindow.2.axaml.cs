@@ -186,8 +186,8 @@ public partial class MainWindow : Window
                 {
                     if (StartErrorPreview.IsFor(stage))
                         model.ShowStartErrorSampleCommand.Execute(null);
-                    else if (PresentationManager.IsDratafenPreviewStage(stage))
-                        PresentationManager.ShowDratafenPreviewCommand.Execute(null);
+                    else if (stage == PresentationManagerView.PreviewStage)
+                        presentation.OpenManager();
                     else
                         model.CurrentPage = stage;
                     // The fixed delay gives each stage time to lay out and animate before the
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
             Dispatcher.UIThread.Post(() =>
             {
                 if (observedModel?.IsDomainConfigurationOpen == true)
-                    this.FindControl<DomainConfiguration>("DomainWorkspace")?.FocusPrimaryControl();
+                    this.FindControl<DomainConfigurationView>("DomainWorkspace")?.FocusPrimaryControl();
                 else if (focusBeforeDomainConfiguration is { } control
                     && control.IsEffectivelyVisible
                     && control.IsEffectivelyEnabled)
@@ -579,7 +579,7 @@ public partial class MainWindow : Window
             Dispatcher.UIThread.Post(() =>
             {
                 if (observedModel?.IsRecordingReviewOpen == true)
-                    RecordingReviewDialog.PresentPrimaryAction();
+                    RecordingsModal.RecordingReviewDialog.PresentPrimaryAction();
             }, DispatcherPriority.Input);
         }
         if (args.PropertyName == nameof(MainViewModel.IsPauseConfirmationOpen))
@@ -633,7 +633,7 @@ public partial class MainWindow : Window
                 // may have closed in the meantime.
                 if (observedModel?.IsExitConfirmationOpen != true)
                     return;
-                PresentAndExportDialog();
+                ExitOverlay.PresentPrimaryAction();
             }, DispatcherPriority.Input);
         }
     }

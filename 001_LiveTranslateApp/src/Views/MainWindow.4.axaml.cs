@@ -594,7 +594,7 @@ public partial class MainWindow : Window
             $"{prefix}-{index}",
             Revision: 1,
             Transcript: line,
-            State: TranscriptSegmentState.Translated,
+            State: TranscriptSegmentState.Final,
             CapturedAt: TimeSpan.FromMinutes(12) + TimeSpan.FromSeconds(14 + index * 6),
             AsrFinalReceived: false,
             ProjectionGeneration: generation,

@@ -213,8 +213,8 @@ public partial class MainWindow : Window
     private void RestoreLoginWindow()
     {
         WindowState = WindowState.Normal;
-        Width = (double)FindResource("UiLoginWindowWidth")!;
-        Height = (double)FindResource("UiLoginWindowHeight")!;
+        Width = (double)this.FindResource("UiLoginWindowWidth")!;
+        Height = (double)this.FindResource("UiLoginWindowHeight")!;
         var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
         // With no screen reported the window keeps its new size but its old position.
         if (screen is null) return;
@@ -234,7 +234,7 @@ public partial class MainWindow : Window
     /// Posted at Loaded priority so the username box can take focus once it has been laid out.
     /// </summary>
     private void FocusLoginUsername() => Dispatcher.UIThread.Post(
-        () => LoginView.UsernameBox.Focus(), DispatcherPriority.Loaded);
+        () => LoginView.LoginUsernameTextBox.Focus(), DispatcherPriority.Loaded);
     /// <summary>
     /// Posted at Input priority, after pending input, so focus lands on the transcript surface when
     /// the modal is showing.

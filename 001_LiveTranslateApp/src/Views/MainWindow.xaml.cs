@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
         var toggle = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
         // Two-way, so ticking the box writes IsSelected back to the item, not just reflects it.
-        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected", BindingMode.TwoWay));
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
         grid.Children.Add(toggle);
 
         var code = new TextBlock { VerticalAlignment = VerticalAlignment.Center };

@@ -40,7 +40,7 @@ internal static class ModalScrollCapture
         model.IsSettingsModalOpen = true;
         // The off default is checked before the settings snapshot, because the next steps change
         // the mode and then put it back to off.
-        if (model.SelectedNoiseGateMode.Id != NoiseGateMode.Off)
+        if (model.SelectedNoiseGateMode.Id != NoiseGateMode.Disabled)
         {
             throw new InvalidOperationException(
                 "Microphone filtering must default to disabled.");
@@ -51,7 +51,7 @@ internal static class ModalScrollCapture
         model.CustomNoiseGateThresholdDb = -47.0d;
         await Check("03b-settings-custom");
         model.SelectedNoiseGateMode = model.NoiseGateModes.Single(static option =>
-            option.Id == NoiseGateMode.Off);
+            option.Id == NoiseGateMode.Disabled);
         model.IsSettingsModalOpen = false;
         model.ErrorAlertMessages.Clear();
         for (int i = 0; i < 14; i++)
@@ -83,9 +83,9 @@ internal static class ModalScrollCapture
         await Check("06-preflight");
         model.IsPreflightOpen = false;
 
-        // followUpdates is false so that auto-follow is exercised by the view's scroll handling,
-        // not by the fixture loader.
-        model.LoadTranscriptCaptureFixture(2, followUpdates: false);
+        // The fixture loader does not follow updates, so auto-follow is exercised by the view's
+        // scroll handling.
+        model.LoadTranscriptCaptureFixture(2);
         // 25 segments in the source list and in each stream make the body overflow, which the tail
         // check below needs.
         for (int i = 0; i < 25; i++)
@@ -294,7 +294,8 @@ internal static class ModalScrollCapture
                 1,
                 $"Đoạn kiểm thử {index}: văn bản dài để xác minh cuộn chung hai cột. Không phải nội dung dịch thật.",
                 TranscriptSegmentState.Final,
-                TimeSpan.FromSeconds(index)),
+                TimeSpan.FromSeconds(index),
+                false),
             _ => Task.CompletedTask,
             "");
 }

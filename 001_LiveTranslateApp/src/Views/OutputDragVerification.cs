@@ -38,7 +38,7 @@ internal static class OutputDragVerification
             // any points are computed.
             window.WindowState = WindowState.Maximized;
             await Task.Delay(200);
-            model.NavigateCommand.Execute("Quản lý đầu ra");
+            model.SelectSettingsTabCommand.Execute("Quản lý đầu ra");
             model.OutputSearch = "";
             model.Routes.Clear();
             var first = new OutputRouteViewModel("Kiểm thử A", "EN", "Tiếng Anh", "Chưa chọn thiết bị", "Unconfigured", 37);

@@ -32,12 +32,12 @@ internal static class PresentationCardArrangement
         // 3, Rows 1, cells (0,0), (1,0), (2,0).
         return arrangement switch
         {
-            PresentationArrangement.Column => new Plan(
+            PresentationArrangement.Vertical => new Plan(
                 1,
                 count,
                 Enumerable.Range(0, count).Select(i => new Cell(0, i)).ToArray()),
 
-            PresentationArrangement.TopPairBottomOne => new Plan(
+            PresentationArrangement.TwoAboveOne => new Plan(
                 2,
                 2,
                 [
@@ -46,7 +46,7 @@ internal static class PresentationCardArrangement
                     new Cell(0, 1, 2)
                 ]),
 
-            PresentationArrangement.TopOneBottomPair => new Plan(
+            PresentationArrangement.OneAboveTwo => new Plan(
                 2,
                 2,
                 [
@@ -55,7 +55,7 @@ internal static class PresentationCardArrangement
                     new Cell(1, 1)
                 ]),
 
-            PresentationArrangement.TwoByTwo => new Plan(
+            PresentationArrangement.Grid => new Plan(
                 2,
                 2,
                 [
@@ -88,10 +88,10 @@ internal static class PresentationCardArrangement
     internal static string Label(PresentationArrangement arrangement) =>
         arrangement switch
         {
-            PresentationArrangement.Column => "Hàng dọc",
-            PresentationArrangement.TopPairBottomOne => "2 trên, 1 dưới",
-            PresentationArrangement.TopOneBottomPair => "1 trên, 2 dưới",
-            PresentationArrangement.TwoByTwo => "2 trên, 2 dưới",
+            PresentationArrangement.Vertical => "Hàng dọc",
+            PresentationArrangement.TwoAboveOne => "2 trên, 1 dưới",
+            PresentationArrangement.OneAboveTwo => "1 trên, 2 dưới",
+            PresentationArrangement.Grid => "2 trên, 2 dưới",
             _ => "Hàng ngang"
         };
 }
@@ -130,7 +130,7 @@ internal sealed record PresentationConfiguration(
     internal PresentationArrangement EffectiveArrangement =>
         PresentationArrangements.Resolve(
             Layout,
-            Arrangement ?? (VerticalLayout ? PresentationArrangement.Column : null));
+            Arrangement ?? (VerticalLayout ? PresentationArrangement.Vertical : null));
 }
 
 /// <summary>One translation in the history panel.</summary>

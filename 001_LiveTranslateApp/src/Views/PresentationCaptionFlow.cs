@@ -64,14 +64,14 @@ internal sealed class PresentationCaptionFlow
 
         var segments = timeline.Segments
             .Where(item => item.Generation == snapshot.ActiveGeneration
-                           && item.State != TranscriptSegmentState.Superseded
+                           && item.State != TranscriptSegmentState.Interrupted
                            && item.Text.Length > 0)
             .ToArray();
         // Once a Realtime API boundary is confirmed, the active presentation
         // must move immediately instead of waiting for another word. Do not let
         // a prefix that merely ends in punctuation replace an output that has
         // not claimed the boundary yet.
-        if (segments.Length > 0 && segments.All(item => item.State == TranscriptSegmentState.Committed))
+        if (segments.Length > 0 && segments.All(item => item.State == TranscriptSegmentState.Final))
         {
             Reset();
             // This branch never runs: fullUtterance was already handled by the early return at the
@@ -180,7 +180,7 @@ internal sealed class PresentationCaptionFlow
     {
         var active = timeline.Segments
             .Where(item => item.Generation == generation
-                           && item.State != TranscriptSegmentState.Superseded
+                           && item.State != TranscriptSegmentState.Interrupted
                            && item.Text.Length > 0)
             .ToArray();
         // A single segment keeps its id and absolute offset for the revision check; several

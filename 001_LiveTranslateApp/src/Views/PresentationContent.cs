@@ -79,7 +79,7 @@ static partial class PresentationContent
         // so sentences can span segment edges.
         var text = string.Join(" ", timeline.Segments
             .Where(item => item.Generation == snapshot.ActiveGeneration
-                           && item.State != TranscriptSegmentState.Superseded)
+                           && item.State != TranscriptSegmentState.Interrupted)
             .Select(item => item.Text));
         // Empty matches are dropped after trimming. At most six sentences are kept, matching the
         // six visible-sentence options, and a negative count gives none.
@@ -106,7 +106,7 @@ static partial class PresentationContent
         // rest come back newest first. At most five entries are returned.
         return timeline.Segments
             .Where(item => item.Generation == snapshot.ActiveGeneration
-                           && item.State != TranscriptSegmentState.Superseded)
+                           && item.State != TranscriptSegmentState.Interrupted)
             .SelectMany(segment => SentencePattern().Matches(segment.Text)
                 .Select(match => new PresentationHistoryEntry(
                     segment.SessionTimestamp,

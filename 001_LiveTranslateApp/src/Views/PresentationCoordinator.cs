@@ -1,6 +1,7 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
 using Avalonia.Controls;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using LiveTranslate.App.ViewModels;
 using LiveTranslate.Core;
@@ -119,6 +120,24 @@ internal sealed class PresentationCoordinator : IDisposable
             window.PlaceOnScreen(main.Screens.Primary ?? screens[0]); if (full) window.OpenFullScreen();
         }
     }
+    private int captureNumber;
+    /// <summary>
+    /// --capture-ui only: saves a PNG of the main window and of every open presentation window,
+    /// numbered in capture order, under the temp folder's LiveTranslateCapture.
+    /// </summary>
+    internal void CaptureAndExport()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "LiveTranslateCapture"); Directory.CreateDirectory(folder); captureNumber++;
+        Save(main, Path.Combine(folder, $"{captureNumber:00}-main.png"));
+        for (var index = 0; index < windows.Count; index++) Save(windows[index], Path.Combine(folder, $"{captureNumber:00}-presentation-{index + 1}.png"));
+        static void Save(Window window, string path)
+        {
+            // A window that has not been laid out yet has nothing to render.
+            if (window.Content is not Control content || content.Bounds.Width < 1 || content.Bounds.Height < 1) return;
+            using var bitmap = new RenderTargetBitmap(new Avalonia.PixelSize((int)Math.Ceiling(content.Bounds.Width), (int)Math.Ceiling(content.Bounds.Height)), new Avalonia.Vector(96, 96));
+            bitmap.Render(content); bitmap.Save(path);
+        }
+    }
     private void WindowClosed(PresentationWindow window) { windows.Remove(window); if (windows.Count == 0) updateTimer.Stop(); }
     private void CloseWindows() { foreach (var window in windows.ToArray()) window.Close(); CloseManager(); }
     public void Dispose()
@@ -156,7 +175,7 @@ internal sealed class PresentationFullSubtitles
         {
             foreach (var incoming in translation.Segments.Where(item =>
                 item.Generation == snapshot.ActiveGeneration
-                && item.State != TranscriptSegmentState.Deleted
+                && item.State != TranscriptSegmentState.Interrupted
                 && (!finalizedOnly || item.State == TranscriptSegmentState.Final)
                 && !string.IsNullOrWhiteSpace(item.Text)))
             {
@@ -220,9 +239,9 @@ internal sealed class PresentationInputStatus
         }
         if (snapshot.SessionId == Guid.Empty) return "Chưa bắt đầu phiên dịch";
         if (snapshot.State is SessionState.Paused or SessionState.Pausing) return "Đã tạm dừng";
-        if (snapshot.State is SessionState.Ended or SessionState.Ending) return "Phiên đã kết thúc";
-        if (snapshot.State == SessionState.Interrupted) return "Phiên bị gián đoạn";
-        if (snapshot.State is SessionState.Starting or SessionState.Restarting) return "Đang kết nối…";
+        if (snapshot.State is SessionState.Stopped or SessionState.Stopping) return "Phiên đã kết thúc";
+        if (snapshot.State == SessionState.Faulted) return "Phiên bị gián đoạn";
+        if (snapshot.State is SessionState.Validating or SessionState.Connecting or SessionState.Reconnecting) return "Đang kết nối…";
         // A non-finite microphone level never counts as speech. The threshold of 2 is on the same
         // scale as MicrophoneLevel.
         var hasPartialSpeech = double.IsFinite(microphoneLevel) && microphoneLevel >= 2;

@@ -15,6 +15,7 @@ using Avalonia.VisualTree;
 using LiveTranslate.App.ViewModels;
 using LiveTranslate.Core;
 using System.Reflection;
+using Pointer = Avalonia.Input.Pointer;
 
 namespace LiveTranslate.App.Views;
 
@@ -119,7 +120,7 @@ internal static class PresentationLayoutCapture
 
         // Every route gets the same target sentence. The alignment check looks for this exact
         // text, so the two strings must stay identical.
-        SessionTranscriptSnapshot Snapshot(string source)=>new(Guid.NewGuid(),1,DateTimeOffset.UtcNow,SessionState.Running,new(Guid.NewGuid(),"vi","source",[],[new("source",1,source,TranscriptSegmentState.Updating,TimeSpan.Zero,false,1,0,null)],false),[.. model.Routes.Select(route=>new TranscriptTimelineSnapshot(Guid.NewGuid(),route.LanguageCode,route.LanguageCode,[route.Id],[new("target",1,"The estimated shipping cost is one thousand two hundred US dollars, excluding import taxes at the destination country.",TranscriptSegmentState.Updating,TimeSpan.Zero,false,1,0,null)],false))],false);
+        SessionTranscriptSnapshot Snapshot(string source)=>new(Guid.NewGuid(),1,DateTimeOffset.UtcNow,SessionState.Running,new(Guid.NewGuid(),"vi","source",[],[new("source",1,source,TranscriptSegmentState.Provisional,TimeSpan.Zero,false,1,0,null)],false),[.. model.Routes.Select(route=>new TranscriptTimelineSnapshot(Guid.NewGuid(),route.LanguageCode,route.LanguageCode,[route.Id],[new("target",1,"The estimated shipping cost is one thousand two hundred US dollars, excluding import taxes at the destination country.",TranscriptSegmentState.Provisional,TimeSpan.Zero,false,1,0,null)],false))],false);
     }
 
     private static async Task CheckHistoryControls(MainViewModel model,string folder,List<string> checks)
@@ -185,7 +186,7 @@ internal static class PresentationLayoutCapture
                 var projectionOptionsCard = window.Required<Border>("ProjectionOptionsCard");
                 if (projectionButtons.Length != 4 || projectionButtons.Any(button => ToolTip.GetTip(button) is not string tip || tip.Length == 0) || window.GetVisualDescendants().OfType<ComboBox>().Any(box => AutomationProperties.GetAutomationId(box) is "PresentationSingleOrientation" or "PresentationHistoryPosition") || projectionSubtitleCard.GetVisualDescendants().OfType<CheckBox>().Count()!=2 || projectionSubtitleCard.Bounds.Top < projectionOptionsCard.Bounds.Bottom || window.Required<CheckBox>("PresentationToggleFullSubtitles").Content?.ToString()!="Hiển thị đầy đủ phụ đề" || ToolTip.GetTip(window.Required<Button>("ProjectionFullSubtitlesInfo")) is null) throw new InvalidOperationException("Projection window must match placement icons and subtitle card UI.");
                 checks.Add("PASS projection window: four caption/history tooltip icons, no layout dropdowns, separate subtitle card below display options, complete checkbox label and info tooltip.");
-                var transcript=new SessionTranscriptSnapshot(Guid.NewGuid(),1,DateTimeOffset.UtcNow,SessionState.Running,new(Guid.NewGuid(),"vi","source",[],[new("source",1,"Cảm ơn mọi người đã tham dự buổi họp hôm nay.",TranscriptSegmentState.Updating,TimeSpan.Zero,false,1,0,null)],false),[new(Guid.NewGuid(),"EN","EN",[model.Routes[0].Id],[new("first",1,"Welcome to our meeting.",TranscriptSegmentState.Updating,TimeSpan.Zero,false,1,0,null),new("second",1,"Thank you for joining us today.",TranscriptSegmentState.Updating,TimeSpan.FromSeconds(4),false,1,0,null)],false)],false);window.Refresh(transcript,model);
+                var transcript=new SessionTranscriptSnapshot(Guid.NewGuid(),1,DateTimeOffset.UtcNow,SessionState.Running,new(Guid.NewGuid(),"vi","source",[],[new("source",1,"Cảm ơn mọi người đã tham dự buổi họp hôm nay.",TranscriptSegmentState.Provisional,TimeSpan.Zero,false,1,0,null)],false),[new(Guid.NewGuid(),"EN","EN",[model.Routes[0].Id],[new("first",1,"Welcome to our meeting.",TranscriptSegmentState.Provisional,TimeSpan.Zero,false,1,0,null),new("second",1,"Thank you for joining us today.",TranscriptSegmentState.Provisional,TimeSpan.FromSeconds(4),false,1,0,null)],false)],false);window.Refresh(transcript,model);
                 // Tries two window sizes, both axes and both history orders, giving eight layouts.
                 foreach (var size in new[]{(1250,800),(760,620)})foreach(var vertical in new[]{false,true})foreach(var historyFirst in new[]{false,true}){
                     window.Width=size.Item1;window.Height=size.Item2;window.Required<Button>("ProjectionArrangement"+(vertical?"Vertical":"Horizontal")+(historyFirst?"HistoryFirst":"")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));window.Required<CheckBox>("PresentationToggleHistory").IsChecked=true;await Task.Delay(100);
@@ -292,7 +293,7 @@ internal static class PresentationLayoutCapture
                 if(manager.Required<CheckBox>("PresentationShowFullSubtitles").IsChecked is not true)throw new InvalidOperationException("Window full subtitles setting did not reach manager.");
                 checks.Add("PASS full subtitles: saved manager setting reaches created window and live setting returns to manager.");
 
-                SessionTranscriptSnapshot Transcript(int count)=>new(session,1,DateTimeOffset.UtcNow,SessionState.Running,null,[new(stream,"EN","EN",[route],[.. Enumerable.Range(0,count).Select(i=>new TranscriptSegmentSnapshot(ids[i].ToString("N"),1,$"Sentence {i}: the complete subtitle remains available while new sentences arrive.",TranscriptSegmentState.Updating,TimeSpan.FromSeconds(i),false,1,0,null))],false)],false);
+                SessionTranscriptSnapshot Transcript(int count)=>new(session,1,DateTimeOffset.UtcNow,SessionState.Running,null,[new(stream,"EN","EN",[route],[.. Enumerable.Range(0,count).Select(i=>new TranscriptSegmentSnapshot(ids[i].ToString("N"),1,$"Sentence {i}: the complete subtitle remains available while new sentences arrive.",TranscriptSegmentState.Provisional,TimeSpan.FromSeconds(i),false,1,0,null))],false)],false);
                 // Marks the last sentence as read before refreshing, so it becomes the active one.
                 // The coordinator sees the same snapshot the window renders.
                 void Publish(int count)
@@ -430,7 +431,7 @@ internal static class PresentationLayoutCapture
                 window.Show();
                 // Segment ids and text come from rows in order, and every selected route gets the
                 // same rows, so each target shows identical text.
-                SessionTranscriptSnapshot Snapshot()=>new(session,1,DateTimeOffset.UtcNow,SessionState.Running,null,[.. selected.Select(route=>new TranscriptTimelineSnapshot(route.Id,route.LanguageCode,route.LanguageCode,[route.Id],[.. rows.Select((row,index)=>new TranscriptSegmentSnapshot(row.Id.ToString("N"),index,row.Text,TranscriptSegmentState.Updating,TimeSpan.FromSeconds(index),false,1,0,null))],false))],false);
+                SessionTranscriptSnapshot Snapshot()=>new(session,1,DateTimeOffset.UtcNow,SessionState.Running,null,[.. selected.Select(route=>new TranscriptTimelineSnapshot(route.Id,route.LanguageCode,route.LanguageCode,[route.Id],[.. rows.Select((row,index)=>new TranscriptSegmentSnapshot(row.Id.ToString("N"),index,row.Text,TranscriptSegmentState.Provisional,TimeSpan.FromSeconds(index),false,1,0,null))],false))],false);
                 async Task Show()
                 {
                     var transcript=Snapshot();
@@ -601,7 +602,7 @@ internal static class PresentationLayoutCapture
         }
         finally{model.SelectedTranslationModel=original;}
 
-        SessionTranscriptSnapshot MakeReadTranscript(bool both)=>new(session,1,DateTimeOffset.UtcNow,SessionState.Running,null,[new(stream,"EN","EN",[route],[.. (both?new[]{(first,"We need to clearly distinguish between the cost of goods, shipping charges, and taxes."),(second,"Allow me to add a point outside the prepared content.")}:new[]{(first,"We need to clearly distinguish between the cost of goods, shipping charges, and taxes.")}).Select((row,i)=>new TranscriptSegmentSnapshot(row.Item1.ToString("N"),i,row.Item2,TranscriptSegmentState.Updating,TimeSpan.FromSeconds(i),false,1,0,null))],false)],false);
+        SessionTranscriptSnapshot MakeReadTranscript(bool both)=>new(session,1,DateTimeOffset.UtcNow,SessionState.Running,null,[new(stream,"EN","EN",[route],[.. (both?new[]{(first,"We need to clearly distinguish between the cost of goods, shipping charges, and taxes."),(second,"Allow me to add a point outside the prepared content.")}:new[]{(first,"We need to clearly distinguish between the cost of goods, shipping charges, and taxes.")}).Select((row,i)=>new TranscriptSegmentSnapshot(row.Item1.ToString("N"),i,row.Item2,TranscriptSegmentState.Provisional,TimeSpan.FromSeconds(i),false,1,0,null))],false)],false);
     }
 
     /// <summary>

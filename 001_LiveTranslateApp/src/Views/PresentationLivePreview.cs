@@ -133,7 +133,7 @@ internal static class PresentationLivePreview
         if (window.IsVisible)
         {
             window.Title = "Đã hoàn tất 120 giây xem thử UI phụ đề mẫu — có thể cuộn xem lại";
-            PublishState(SessionState.Closed, "[UI MẪU · HOÀN TẤT 120 GIÂY] Bạn có thể cuộn xem lại phụ đề và đóng cửa sổ khi kiểm tra xong.");
+            PublishState(SessionState.Stopped, "[UI MẪU · HOÀN TẤT 120 GIÂY] Bạn có thể cuộn xem lại phụ đề và đóng cửa sổ khi kiểm tra xong.");
             // The short delay gives the final Closed-state refresh time to lay out and render
             // before the capture.
             await Task.Delay(250);

@@ -14,6 +14,11 @@ namespace LiveTranslate.App.Views;
 
 sealed partial class PresentationManagerView : UserControl
 {
+    /// <summary>Stage of the --capture-ui run that shows this dialog.</summary>
+    internal const string PreviewStage = "Trình chiếu";
+    readonly Button closeButton = new();
+    readonly Button applyButton = new() { Content = "Mở trình chiếu" };
+    readonly Dictionary<int, Button> layoutButtons = new();
     readonly Dictionary<int, PresentationArrangement> arrangements = new();
     readonly WrapPanel arrangementChoices = new()
     {
@@ -93,7 +98,7 @@ sealed partial class PresentationManagerView : UserControl
             var selected = arrangement == CurrentArrangement &&
                            (selectedLayout != 1 || historyFirst == first);
             var label = selectedLayout == 1
-                ? arrangement == PresentationArrangement.Rows
+                ? arrangement == PresentationArrangement.Vertical
                     ? first ? "Lịch sử phía trên, phụ đề phía dưới" : "Phụ đề phía trên, lịch sử phía dưới"
                     : first ? "Lịch sử bên trái, phụ đề bên phải" : "Phụ đề bên trái, lịch sử bên phải"
                 : PresentationCardArrangement.Label(arrangement);
@@ -139,7 +144,7 @@ sealed partial class PresentationManagerView : UserControl
         PresentationArrangement arrangement,
         bool first)
     {
-        var rows = arrangement == PresentationArrangement.Rows;
+        var rows = arrangement == PresentationArrangement.Vertical;
         var surface = new Grid
         {
             Width = 61,
@@ -273,7 +278,7 @@ sealed partial class PresentationManagerView : UserControl
             Theme: themeBox.SelectedIndex,
             BackgroundColor: OpaqueHex(backgroundPicker.Color),
             TextColor: OpaqueHex(textPicker.Color),
-            VerticalLayout: CurrentArrangement == PresentationArrangement.Rows,
+            VerticalLayout: CurrentArrangement == PresentationArrangement.Vertical,
             LanguageCount: selectedLayout,
             Arrangements: new Dictionary<int, PresentationArrangement>(arrangements),
             LanguageOrder: languageOrder.ToArray(),
@@ -924,7 +929,7 @@ sealed partial class PresentationManagerView : UserControl
         selectedLayout = layout;
         // The slider minimum depends on the language count, so it is reset before anything reads
         // the slider value for this count.
-        sizeSlider.Minimum = PresentationFontScale.MinimumFor(layout);
+        sizeSlider.Minimum = PresentationFontScale.MinimumFor(layout, layout > 1);
         RefreshLayoutAppearance();
         var checks = languageOptions.Children.OfType<ToggleButton>().ToArray();
         var checkedCount = checks.Count(check => check.IsChecked == true);
@@ -1192,7 +1197,7 @@ sealed partial class PresentationManagerView : UserControl
             }
             else if (saved.VerticalLayout)
             {
-                arrangements[2] = PresentationArrangement.Rows;
+                arrangements[2] = PresentationArrangement.Vertical;
             }
             languageOrder.Clear();
             languageOrder.AddRange((saved.LanguageOrder ?? Array.Empty<string>())
@@ -1204,7 +1209,7 @@ sealed partial class PresentationManagerView : UserControl
             restoringScreenIndex = saved.ScreenIndex;
             // The minimum is set before the value, otherwise a saved scale below the old minimum
             // would be clipped to the wrong bound.
-            sizeSlider.Minimum = PresentationFontScale.MinimumFor(selectedLayout);
+            sizeSlider.Minimum = PresentationFontScale.MinimumFor(selectedLayout, selectedLayout > 1);
             sizeSlider.Value = Math.Clamp(saved.FontScale, sizeSlider.Minimum, sizeSlider.Maximum);
             sourceBox.IsChecked = saved.ShowSource;
             historyBox.IsChecked = saved.ShowHistory;
@@ -1258,19 +1263,19 @@ sealed partial class PresentationManagerView : UserControl
         var config = new PresentationConfiguration(
             Name: name,
             ScreenIndex: screenBox.SelectedIndex,
-            LanguageCount: selectedLayout,
-            Languages: languages,
+            Layout: selectedLayout,
+            LanguageCodes: languages,
             ShowSource: sourceBox.IsChecked ?? false,
             RecentSentenceCount: Math.Max(0, sentenceBox.SelectedIndex),
             FontScale: PresentationFontScale.Normalize(
-                sizeSlider.Value, selectedLayout, allowOff: false),
-            Dark: themeBox.SelectedIndex != 1,
-            CustomBackground: themeBox.SelectedIndex == 2
+                sizeSlider.Value, selectedLayout, selectedLayout > 1),
+            DarkTheme: themeBox.SelectedIndex != 1,
+            BackgroundColor: themeBox.SelectedIndex == 2
                 ? OpaqueHex(backgroundPicker.Color) : null,
-            CustomText: themeBox.SelectedIndex == 2
+            TextColor: themeBox.SelectedIndex == 2
                 ? OpaqueHex(textPicker.Color) : null,
             null,
-            VerticalLayout: CurrentArrangement == PresentationArrangement.Rows,
+            VerticalLayout: CurrentArrangement == PresentationArrangement.Vertical,
             Arrangement: CurrentArrangement,
             ShowHistory: historyBox.IsChecked ?? false,
             HistoryFirst: historyFirst,
@@ -1286,8 +1291,8 @@ sealed partial class PresentationManagerView : UserControl
         if (coordinator is null) return;
         sizeValue.Text = selectedLayout == 0
             ? "—"
-            : PresentationFontScale.Label(sizeSlider.Value, selectedLayout);
-        var minimum = PresentationFontScale.MinimumFor(selectedLayout);
+            : PresentationFontScale.Label(sizeSlider.Value, selectedLayout, selectedLayout > 1);
+        var minimum = PresentationFontScale.MinimumFor(selectedLayout, selectedLayout > 1);
         // Maps the slider from its minimum up to 1.5 onto a preview size of 9 to 16; e.g. with
         // minimum 0.5 and value 1.0 the size is 9 + 7 × 0.5 = 12.5. Values above 1.5 stay at 16.
         var fontSize = 9 + 7 * Math.Clamp(
@@ -1316,14 +1321,14 @@ sealed partial class PresentationManagerView : UserControl
         };
         previewStatus.Text = transcript.State switch
         {
-            SessionState.Active => "● TRỰC TIẾP",
+            SessionState.Running => "● TRỰC TIẾP",
             SessionState.Pausing or SessionState.Paused => "● TẠM DỪNG",
             SessionState.Reconnecting => "● MẤT KẾT NỐI",
             _ => "● CHỜ PHIÊN"
         };
         previewStatus.Foreground = Brush.Parse(transcript.State switch
         {
-            SessionState.Active => "#16C892",
+            SessionState.Running => "#16C892",
             SessionState.Reconnecting => "#E74B62",
             _ => dark ? "#A8BEDA" : "#60708D"
         });
@@ -1461,7 +1466,7 @@ sealed partial class PresentationManagerView : UserControl
                 // single-language layout; other counts always put history below.
                 var historyFirst = selectedLayout == 1 && this.historyFirst;
                 var sideBySide = selectedLayout == 1 &&
-                    CurrentArrangement != PresentationArrangement.Rows;
+                    CurrentArrangement != PresentationArrangement.Vertical;
                 var pair = new Grid
                 {
                     ColumnSpacing = 5,

@@ -52,11 +52,11 @@ internal static class RecordingSourceCapture
         model.RecordingReviewHasAudio = true;
         model.RecordingReviewOutputDevice = null;
         // Each source type is paired with its own processing profile; any type other than
-        // microphone or application uses the system profile.
+        // microphone or physical input device uses the digital profile.
         foreach (AudioInputSourceType type in Enum.GetValues<AudioInputSourceType>())
         {
             var profile = type == AudioInputSourceType.Microphone ? AudioSourceProcessingProfile.Microphone
-                : type == AudioInputSourceType.Application ? AudioSourceProcessingProfile.Application : AudioSourceProcessingProfile.System;
+                : type == AudioInputSourceType.PhysicalInputDevice ? AudioSourceProcessingProfile.LineInput : AudioSourceProcessingProfile.Digital;
             var source = RecordingAudioSourceMetadata.FromSource(new(new(type, "synthetic", profile),
                 type + " (mô phỏng) — Tên nguồn dài để kiểm tra xuống dòng và xem đủ thông tin ở cửa sổ nhỏ", new(true, true, false, false),
                 "synthetic-identity"));

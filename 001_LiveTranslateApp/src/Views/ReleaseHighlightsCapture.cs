@@ -93,7 +93,7 @@ internal static class ReleaseHighlightsCapture
             await Task.Delay(250);
             Check(model.IsHome && !model.IsLoginVisible && model.IsReleaseHighlightsOpen, "automatically opens on presented home after restore");
             Check(!window.FindControl<Control>("MainContent")!.IsHitTestVisible, "background pointer blocked");
-            Check(KeyboardNavigation.GetTabNavigation(window.FindControl<InputElement>("MainContent")!) == KeyboardNavigationMode.None, "background Tab blocked");
+            Check(KeyboardNavigation.GetTabNavigation(window.FindControl<Control>("MainContent")!) == KeyboardNavigationMode.None, "background Tab blocked");
             var primary = window.FindControl<Button>("ReleaseHighlightsUnderstood")!;
             var hide = window.FindControl<CheckBox>("HideReleaseHighlightsCheckBox")!;
             Check(primary.Content?.ToString() == "Đã hiểu" && hide.IsChecked == false, "approved footer and unchecked default");

@@ -1,5 +1,6 @@
 namespace LiveTranslate.App.Views {
     using Avalonia.Automation;
+    using Avalonia.Input;
     using Avalonia.Controls;
     using Avalonia.Controls.Templates;
     using Avalonia.Data;
@@ -121,6 +122,16 @@ namespace LiveTranslate.App.Views {
             grid.Children.Add(actionButton);
 
             return row;
+        }
+
+        /// <summary>
+        /// One entry of the voice picker: the voice's label, bound to the ScriptVoiceOption in its
+        /// DataContext.
+        /// </summary>
+        private static Control BuildVoiceOptionItem() {
+            var label = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            return label;
         }
     }
 }

@@ -69,6 +69,62 @@ namespace LiveTranslate.App.Views
             return grid;
         }
 
+        /// <summary>
+        /// Timeline entry for one TranscriptSegmentItem: its time, the text with the search match
+        /// highlighted between the parts before and after it, and a copy button for the whole text.
+        /// </summary>
+        private static Control BuildTimelineItem()
+        {
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                ColumnSpacing = 7,
+                Margin = new Thickness(4.2, 2.1)
+            };
+
+            var time = new TextBlock
+            {
+                Foreground = new ImmutableSolidColorBrush(0xFF576D8D),
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            time.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
+            grid.Children.Add(time);
+
+            var text = new SelectableTextBlock
+            {
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 14
+            };
+            Grid.SetColumn(text, 1);
+            var beforeRun = new Run();
+            beforeRun.Bind(Run.TextProperty, new Binding("BeforeMatch"));
+            text.Inlines!.Add(beforeRun);
+            var matchRun = new Run
+            {
+                FontWeight = FontWeight.Bold,
+                Background = new ImmutableSolidColorBrush(0xFFFFF1B8)
+            };
+            matchRun.Bind(Run.TextProperty, new Binding("MatchText"));
+            text.Inlines!.Add(matchRun);
+            var afterRun = new Run();
+            afterRun.Bind(Run.TextProperty, new Binding("AfterMatch"));
+            text.Inlines!.Add(afterRun);
+            grid.Children.Add(text);
+
+            var copy = new Button
+            {
+                Padding = new Thickness(4),
+                VerticalAlignment = VerticalAlignment.Top,
+                Content = new LineIcon { Kind = "copy", Width = 14, Height = 14 }
+            };
+            Grid.SetColumn(copy, 2);
+            copy.Bind(Button.CommandProperty, new Binding("CopyCommand"));
+            ToolTip.SetTip(copy, "Sao chép đoạn");
+            grid.Children.Add(copy);
+            return grid;
+        }
+
         private static Control BuildLanguageItem()
         {
             var panel = new StackPanel

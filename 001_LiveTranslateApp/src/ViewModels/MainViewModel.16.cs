@@ -423,7 +423,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             // Profiles are loaded off the UI thread; everything after the await must recheck the
             // workspace before touching state.
-            var profiles = await Task.Run(() => domainLibrary.Load(quality, uid));
+            var profiles = await Task.Run(() => workspace.LoadDomainProfiles(uid, quality));
             if (!IsCurrentDomainWorkspace(uid, version, highAccuracy)) return;
             IsDomainDeleteConfirmationOpen = false;
             SelectedDomainSection = 1;

@@ -475,7 +475,7 @@ public sealed partial class MainViewModel : ViewModelBase
             IsSessionMicrophoneMuted = false;
         if (!IsRunning)
             foreach (var route in Routes.Where(r =>
-                r.Status is "Connecting" or "Playing" or "Listening" or "Paused") && r.Enabled)
+                r.Status is "Connecting" or "Playing" or "Listening" or "Paused" && r.Enabled))
                 route.Status = "Stopped";
     }
 

@@ -398,7 +398,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // Disposal is chained onto earlier cleanups instead of awaited, so releasing the cache
             // never blocks the caller while every disposal stays tracked.
             recordingReviewCloudCleanup = Task.WhenAll(
-                recordingReviewCloudCleanup, cache.DisposeAsync().AsTask());
+                recordingReviewCloudCleanup, Task.Run(cache.Dispose));
         }
     }
 

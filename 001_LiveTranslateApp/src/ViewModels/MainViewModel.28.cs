@@ -276,24 +276,24 @@ public sealed partial class MainViewModel : ViewModelBase
         IsScriptWorkspaceBusy = true;
         try
         {
-            var copy = await Task.Run(() =>
+            var copy = await Task.Run(async () =>
             {
-                var directory = workspace.GetScriptSourceDirectory(uid, original);
-                using var stream = System.IO.File.OpenRead(workspace.GetScriptSourcePath(uid, original));
-                var extension = System.IO.Path.GetExtension(original.SourcePath);
-                // The source is copied before the folder tree; if either step throws, the cleanup
-                // below removes what was written.
-                var path = workspace.SaveScriptSource(uid, newId, $"duplicate:{newId}", extension, PausingStream.YieldingBetweenChunks(stream));
-                workspace.EnsureScriptSourceDirectory(uid, newId);
-                FolderTreeCopier.CopyIfPresent(directory, workspace.GetScriptSourceDirectory(uid, newId));
-                return original with
+                // The source files are copied under the new id before the profile is written; if
+                // any step throws, the cleanup below removes what was written.
+                var sources = new List<ScriptSourceFile>();
+                foreach (var source in original.SourceFiles)
+                {
+                    using var stream = workspace.OpenScriptSource(uid, original.Id, source);
+                    sources.Add(await workspace.SaveScriptSourceAsync(uid, newId, stream, source));
+                }
+                return workspace.SaveScript(uid, original with
                 {
                     Id = newId,
                     Name = $"{original.Name.Trim()} (bản sao)",
-                    SourcePath = path,
-                    IsDefault = false,
+                    SourceFiles = sources,
+                    WorkspaceRevision = null,
                     UpdatedAt = DateTimeOffset.UtcNow
-                };
+                });
             });
             // If the context changed, the copy stays on disk but is not added to the now-stale
             // list.
@@ -304,7 +304,7 @@ public sealed partial class MainViewModel : ViewModelBase
         catch (Exception error)
         {
             // Cleanup failure is logged on its own and does not hide the original error.
-            try { await Task.Run(() => workspace.DeleteScriptProfile(uid, newId)); }
+            try { await Task.Run(() => workspace.DeleteScript(uid, newId)); }
             catch (Exception cleanupError)
             {
                 diagnosticLog.Write(DiagnosticLogLevel.Warning, "script.duplicate_cleanup_failed", null, cleanupError);
@@ -359,23 +359,8 @@ public sealed partial class MainViewModel : ViewModelBase
         try
         {
             var renamed = original with { Name = name, UpdatedAt = DateTimeOffset.UtcNow };
-            renamed = await Task.Run(() =>
-            {
-                var directory = workspace.GetScriptSourceDirectory(uid, original);
-                // The source directory is ensured before the snapshot write and removed again if
-                // that write fails, but only when empty.
-                if (directory is not null) workspace.EnsureScriptSourceDirectory(uid, renamed.Id);
-                try
-                {
-                    workspace.UpsertScriptSnapshot(uid, renamed);
-                }
-                catch
-                {
-                    if (directory is not null) workspace.DeleteScriptSourceDirectoryIfEmpty(uid, renamed.Id);
-                    throw;
-                }
-                return renamed;
-            });
+            // The saved copy carries the new workspace revision for the next write.
+            renamed = await Task.Run(() => workspace.SaveScript(uid, renamed));
             if (!IsCurrentScriptWorkspace(uid, version)) return;
             var index = ScriptProfiles.IndexOf(original);
             // The flag suppresses draft reloads while the list entry and selection are swapped.

@@ -32,20 +32,13 @@ public sealed partial class MainViewModel
         var sessionSource = ProviderLanguageCode(SourceLanguage);
         // One diagnostic snapshot factory is shared by the translator, preview translator and
         // OpenAI transcription so their diagnostics carry the same context.
-        Func<OpenAiDiagnosticContext> diagnosticContext = GeminiContextualSession.DiagnosticContext;
+        Func<OpenAiDiagnosticContext> diagnosticContext = () => new OpenAiDiagnosticContext(sessionMode, activeBackendSession?.SessionId, sessionSource);
         (IContextualTranslationProvider translator, ITextToSpeechProvider speech) =
             contextualProviders.Create(
-                ct =>
-                {
-                    // Token requests end when either the caller cancels or the lifecycle token
-                    // fires, and WaitAsync stops waiting even if TokenAsync ignores the token.
-                    CancellationToken linked =
-                        CancellationTokenSource.CreateLinkedTokenSource(
-                            ct,
-                            lifecycle!.CancellationToken).Token;
-                    return TokenAsync(linked).WaitAsync(linked);
-                },
-                () => CurrentOpenAiAuthenticationPolicyVersion,
+                // Token requests end when the caller cancels; WaitAsync stops waiting even if
+                // TokenAsync ignores the token.
+                ct => TokenAsync(ct).WaitAsync(ct),
+                () => activeBackendSession?.SessionId ?? "",
                 TranslationMode,
                 SelectedAiProvider,
                 () => assignedOpenAiCredentialToken,
@@ -56,19 +49,12 @@ public sealed partial class MainViewModel
                 ResolveReopenedContextualOpenAiCredentialAsync,
                 ClaimContextualOpenAiCredentialAsync);
         // Shared token source for the preview translator, embeddings and transcription recovery,
-        // with the same linked cancellation as the main translator.
-        Func<CancellationToken, Task<string>> idToken = ct =>
-        {
-            CancellationToken linked =
-                CancellationTokenSource.CreateLinkedTokenSource(
-                    ct,
-                    lifecycle!.CancellationToken).Token;
-            return TokenAsync(linked).WaitAsync(linked);
-        };
+        // with the same cancellation as the main translator.
+        Func<CancellationToken, Task<string>> idToken = ct => TokenAsync(ct).WaitAsync(ct);
         IContextualTranslationProvider previewTranslator =
             contextualProviders.CreatePreviewTranslationProvider(
                 idToken,
-                () => CurrentOpenAiAuthenticationPolicyVersion,
+                () => activeBackendSession?.SessionId ?? "",
                 sessionProvider,
                 () => assignedOpenAiCredentialToken,
                 ResolveReopenedContextualOpenAiCredentialAsync,
@@ -85,7 +71,7 @@ public sealed partial class MainViewModel
             ? null
             : contextualProviders.CreateScriptEmbeddings(
                 idToken,
-                () => CurrentOpenAiAuthenticationPolicyVersion,
+                () => activeBackendSession?.SessionId ?? "",
                 routeLanguage);
         // Per-target embeddings are keyed case-insensitively, so "vi" and "VI" routes share one
         // provider; Distinct must use the same comparer or ToDictionary would throw on such
@@ -98,7 +84,7 @@ public sealed partial class MainViewModel
                         target => target,
                         target => contextualProviders.CreateScriptEmbeddings(
                             idToken,
-                            () => CurrentOpenAiAuthenticationPolicyVersion,
+                            () => activeBackendSession?.SessionId ?? "",
                             target),
                         StringComparer.OrdinalIgnoreCase)
                 : null;
@@ -122,7 +108,7 @@ public sealed partial class MainViewModel
             {
                 detectionEmbeddings = contextualProviders.CreateDomainEmbeddings(
                     idToken,
-                    () => CurrentOpenAiAuthenticationPolicyVersion,
+                    () => activeBackendSession?.SessionId ?? "",
                     SessionRoute(first).Stream.TargetLanguage);
             }
         }
@@ -240,27 +226,42 @@ public sealed partial class MainViewModel
             null,
             diagnosticLog,
             previewTranslator);
-        // Candidate handling runs only while the view is shown. If applying the candidate fails
-        // and the active profile already matches the startup profile, an error is shown; otherwise
-        // the domain profiles are reloaded.
-        contextual.ContextCandidateDetected += candidate => { if (isShown) QueueWork(async () => { var mode = SelectedDetectionMode; var policy = await typedSettings!.ReadAsync(async cancellation => await CurrentIdTokenAsync(cancellation), default); Guid? active = policy.Settings.StartupContextProfileId; ExternalUrlValidator.RequirePublicUrlRequired(RemoteServices.BackendBaseUrl, AuthenticationSecurityPolicy.ValidateBackendBaseUrl, "Backend"); try { await contextual.ApplyContextCandidateAsync(candidate, mode, active, policy.Policy); } catch (InvalidOperationException) { DomainTranslationProfile? expected = active is null ? null : sessionDomainProfiles.FirstOrDefault(item => item.Id == active.Value); DomainTranslationProfile? current = contextual.ActiveProfile; if (Equals(current, expected)) ErrorMessage = Text("domainAdapters.mixedStream", "LiveTranslate chưa thể chuyển miền an toàn trong phiên này."); else await LoadDomainProfilesAsync(); } }); };
+        // A detected candidate is handled on the session dispatcher, where it switches or
+        // suggests the matching live resource.
+        contextual.ContextCandidateDetected += candidate =>
+            dispatchSession(() => HandleContextCandidate(candidate));
         var latencyTracker = new ContextualLatencyTracker();
         var latencyStatistics = new ContextualLatencyStatistics();
         // Statistics and backend diagnostics are kept in fields so they outlive this method; the
         // tracker is reached only through the handlers below.
         contextualLatencyStatistics = latencyStatistics;
         contextualBackendLatencyDiagnostics = translator as IBackendTranslationLatencyDiagnostics;
-        contextual.TtsTelemetryRecorded += sample =>
-            latencyTracker.RecordTtsTelemetry(sample);
-        contextual.QueueMetricsChanged += (_, queues) =>
-            latencyTracker.RecordQueueMetrics(queues);
+        contextual.TtsTelemetryRecorded += sample => LogTtsTelemetry(sample);
         contextual.StageTimestampRecorded += timeline =>
         {
-            latencyTracker.Record(timeline);
-            latencyStatistics.Record(timeline);
+            // OpenAI playback reads of the grant that opened this session mark that target's
+            // playback as healthy; stages from a replaced session are ignored.
+            if (sessionProvider == AiProvider.OpenAI && timeline.Stage == "playback_read"
+                && activeBackendSession?.SessionId == contextualGrantOwner)
+                contextualHealthyPlayback[(contextualGrantOwner, timeline.TargetLanguage)] = timeline.MonotonicTimestamp;
+            if (selector.BindPresentationCue(contextual, timeline) is { } cue)
+                dispatchSession(() => ObservePresentationPlayback(cue));
+            // The tracker returns a sample only once the stage completes one; a playback read with
+            // a generation also updates the response latency shown for the session.
+            if (latencyTracker.Add(timeline) is not { } sample) return;
+            if (timeline.Stage == "playback_read" && timeline.Generation is long generation)
+                dispatchSession(() => ApplyContextualResponseLatency(generation, sample));
+            latencyStatistics.Add(sample);
         };
-        contextual.UsageRecorded += observation =>
-            latencyStatistics.RecordUsage(observation);
+        contextual.UsageRecorded += usage =>
+            diagnosticLog.Write(DiagnosticLogLevel.Information, "contextual.usage", new Dictionary<string, object?>
+            {
+                ["segmentId"] = usage.SegmentId, ["mode"] = usage.Mode, ["quality"] = usage.Quality.ToString(),
+                ["provider"] = AiProviders.Id(sessionProvider),
+                ["sourceLanguage"] = string.IsNullOrEmpty(usage.SourceLanguage) ? sessionSource : usage.SourceLanguage,
+                ["targetLanguage"] = usage.TargetLanguage, ["sourceCharacters"] = usage.SourceCharacters,
+                ["translationCharacters"] = usage.TranslationCharacters, ["ttsRequestedCharacters"] = usage.TtsInputCharacters
+            });
         // Script status is reset before the session starts so nothing from a previous script stays
         // visible.
         ScriptLiveStatus = "";

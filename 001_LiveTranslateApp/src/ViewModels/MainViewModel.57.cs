@@ -37,6 +37,7 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
 
+    [RelayCommand]
     private async Task RefreshCloudRecordingsAsync()
     {
         if (SessionNeedsRestart || !IsRecordingsModalOpen || !IsCloudRecordingsOpen ||

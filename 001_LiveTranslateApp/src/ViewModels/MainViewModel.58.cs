@@ -164,9 +164,9 @@ public sealed partial class MainViewModel : ViewModelBase
             // returning here.
             var loadedState = await Task.Run(() =>
             {
-                var loadedScripts = scriptTranslationLibrary.ListScriptProfiles();
-                var loadedCorrection = scriptTranslationLibrary.ListDomainProfiles();
-                var loadedAccuracy = scriptTranslationLibrary.ListExactCorrectionProfiles();
+                var loadedScripts = workspace.LoadScripts(userId);
+                var loadedCorrection = workspace.LoadDomainProfiles(userId, DomainTranslationQuality.Default);
+                var loadedAccuracy = workspace.LoadDomainProfiles(userId, DomainTranslationQuality.HighAccuracy);
                 return (loadedScripts, loadedCorrection, loadedAccuracy);
             });
             // Drop results if another refresh started, the user changed, or the workspace was

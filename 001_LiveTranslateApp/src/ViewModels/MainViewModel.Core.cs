@@ -190,9 +190,12 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         var workspace = translationWorkspace;
-        string preparationProvider = SelectedAiProvider;
+        AiProvider preparationProvider = SelectedAiProvider;
+        var uid = currentAuthentication.UserId;
+        var sessionId = activeBackendSession.SessionId;
+        // Audio is planned only for this script's rows that ask for it.
         string[] audioTargets = ScriptPreparationTargets
-            .Where(row => row.Enabled && (row.PreGenerateAudio || row.HasAudioPlan))
+            .Where(row => row.ScriptId == script.Id && row.CreateAudio)
             .Select(row => row.TargetLanguage)
             .ToArray();
 
@@ -204,7 +207,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // The revision is captured before preparation and written back on return, so the
             // result keeps the revision it started from even if preparation changes it on the
             // profile.
-            int checkpointRevision = script.WorkspaceRevision;
+            string? checkpointRevision = script.WorkspaceRevision;
             IAsyncDisposable? preparationSpeech = null;
             IContextualTranslationSessionLifecycle? preparationText = null;
             try
@@ -218,33 +221,43 @@ public sealed partial class MainViewModel : ViewModelBase
 
                 var providers = contextualProviders.Create(
                     TokenAsync,
-                    () => "",
+                    () => sessionId,
                     "script",
                     preparationProvider,
-                    () => "",
+                    () => ResolveProviderCredential(activeBackendSession),
                     diagnosticLog,
                     ResolveCurrentOpenAiCredentialAsync,
-                    () => new OpenAiDiagnosticContext(
-                        OpenAiDiagnosticSurface.Script, "", "", "",
-                        TranslationWorkspaceCloudSyncPreferenceStore.LoadThumbprintForContext(),
-                        TranslationWorkspaceCloudSyncPreferenceStore.LoadFolderIdForContext()));
+                    () => new OpenAiDiagnosticContext("script", sessionId, script.SourceLanguage));
                 preparationSpeech = providers.Speech as IAsyncDisposable;
-                preparationText = providers.Translator as IContextualTranslationSessionLifecycle;
+                preparationText = providers.Translation as IContextualTranslationSessionLifecycle;
+
+                // Each checkpoint is saved against the revision returned by the previous save,
+                // and the rows of this script get the translated count per target.
+                async Task SaveCheckpointAsync(ScriptTranslationProfile snapshot)
+                {
+                    var committed = await Task.Run(() => workspace.SaveScript(uid, snapshot with { WorkspaceRevision = checkpointRevision }));
+                    checkpointRevision = committed.WorkspaceRevision;
+                    dispatchSession(() =>
+                    {
+                        foreach (var row in ScriptPreparationTargets.Where(row => row.ScriptId == committed.Id))
+                            row.TranslatedSegments = committed.Segments.Count(segment =>
+                                segment.PreparedTranslations.ContainsKey(row.TargetLanguage));
+                    });
+                }
 
                 SessionStateLabel = "Đang dịch trước kịch bản";
                 ScriptTranslationProfile prepared = await Task.Run(
-                    () => session.PrepareScriptAsync(script, domain, providers.Translator,
-                        checkpointRevision, preparationCancellation.Token));
+                    () => new ScriptTranslationPreparationService(diagnosticLog, preparationProvider).PrepareAsync(
+                        script, domain, providers.Translation, false,
+                        progress => dispatchSession(() => SessionStateLabel = $"Đang dịch kịch bản {progress.Completed}/{progress.Total}"),
+                        preparationCancellation.Token, SaveCheckpointAsync));
                 // Each await is followed by a token check so a cancel that lands while work
                 // finishes is still honoured before the next save or provider call.
                 preparationCancellation.Token.ThrowIfCancellationRequested();
-                await session.SaveScriptPreparationCheckpointAsync(prepared);
+                await SaveCheckpointAsync(prepared);
                 preparationCancellation.Token.ThrowIfCancellationRequested();
 
-                int remaining = await Task.Run(
-                    () => session.CountRemainingTranslationFailures(prepared.Id),
-                    preparationCancellation.Token);
-                preparationCancellation.Token.ThrowIfCancellationRequested();
+                int remaining = ScriptTranslationPreparationService.Estimate(prepared, domain, false).PendingTranslations;
                 // Failed segments are saved to the checkpoint first, so a retry resumes from them
                 // instead of translating everything again.
                 if (remaining > 0)
@@ -273,7 +286,7 @@ public sealed partial class MainViewModel : ViewModelBase
                                 foreach (string target in regenerationTargets)
                                 {
                                     preparationCancellation.Token.ThrowIfCancellationRequested();
-                                    cache.DeleteAllAudioFiles(prepared.Id, target);
+                                    cache.DeleteTarget(uid, prepared.Id, target);
                                 }
                             });
                             preparationCancellation.Token.ThrowIfCancellationRequested();
@@ -281,14 +294,20 @@ public sealed partial class MainViewModel : ViewModelBase
                             {
                                 AudioRegenerationTargetLanguages = Array.Empty<string>()
                             };
-                            await session.SaveScriptPreparationCheckpointAsync(prepared);
+                            await SaveCheckpointAsync(prepared);
                             preparationCancellation.Token.ThrowIfCancellationRequested();
                         }
 
                         SessionStateLabel = "Đang tạo audio trước";
+                        // Without pre-generation for the whole script, only the planned targets
+                        // get audio.
                         ScriptPreparationProgress audio = await Task.Run(
-                            () => session.PrepareScriptAudioAsync(prepared, providers.Speech,
-                                preparationCancellation.Token));
+                            () => new ScriptAudioPreparationService(diagnosticLog, preparationProvider).PrepareAsync(
+                                uid, prepared, providers.Speech, cache,
+                                progress => dispatchSession(() => SessionStateLabel = $"Đang tạo audio {progress.Completed}/{progress.Total}"),
+                                preparationCancellation.Token,
+                                prepared.PreGenerateAudio ? null : audioTargets,
+                                item => LogTtsTelemetry(item, "prepared_audio")));
                         preparationCancellation.Token.ThrowIfCancellationRequested();
                         // Partial audio failures only log a warning; the session can still start
                         // with the audio that was generated.

@@ -222,7 +222,7 @@ public sealed partial class MainViewModel
         var label =
             status is "suspended" or "locked" ? "Tạm khóa"
             : status is "expired" ? "Đã hết hạn"
-            : status is not ("active" or "inactive" or "pending") ? "Không hoạt động"
+            : status != "active" ? "Không hoạt động"
             : snapshot.ValidFrom is { } validFrom && validFrom > now ? "Chưa đến giờ"
             : snapshot.ValidUntil is { } until && until <= now ? "Đã hết hạn"
             : snapshot.ActivatedAt is null && !snapshot.PaidSessionActive ? "Chưa kích hoạt"

@@ -190,7 +190,7 @@ public sealed partial class MainViewModel
         AudioInputSelection selection, Guid? targetStream, bool succeeded, AudioInputSelection current)
     {
         SetChromeOriginalAudioUpdating(false);
-        if (selection != current || chromeInput.DisplayedOriginalAudioStreamId != targetStream)
+        if (selection != current || chromeInput.SharePresentation?.CaptureStreamId != targetStream)
         {
             return;
         }

@@ -26,6 +26,26 @@ namespace LiveTranslate.App.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel
 {
+    // Texts and limits the pieces share.
+    private const string EmptyMicrophoneMessage = "Không tìm thấy microphone. Hãy cắm microphone rồi nhấn Làm mới.";
+    private const string EmptyDesktopMessage = "Không tìm thấy thiết bị đầu vào. Hãy kết nối line-in, USB mixer hoặc thiết bị ảo rồi nhấn Làm mới.";
+    private const string EmptyChromeConnectedMessage = "Chưa có tab Chrome nào chia sẻ âm thanh. Mở tab cần dịch rồi bấm biểu tượng tiện ích để chia sẻ.";
+    private const string EmptyChromeDisconnectedMessage = "Tiện ích Chrome chưa kết nối. Mở Chrome, kiểm tra tiện ích đã được cài và bật rồi nhấn Làm mới.";
+    private const string ChromeUnpackedGuide = "Giải nén ZIP tiện ích vào một thư mục cố định. Trong Chrome, bật Chế độ dành cho nhà phát triển, chọn Tải tiện ích đã giải nén rồi chọn thư mục đó.";
+    private const string SystemExclusionFailureTitle = "Âm thanh hệ thống không an toàn";
+    private const string SystemExclusionStoppingMessage = "Đang dừng nguồn âm thanh hệ thống vì không còn bảo đảm loại trừ âm thanh của ứng dụng.";
+    private const string SystemExclusionStoppedMessage = "Đã dừng nguồn âm thanh hệ thống vì không bảo đảm loại trừ âm thanh của ứng dụng.";
+    /// <summary>
+    /// An input peak at or above this fraction of full scale counts as speech, the same level the
+    /// session treats as voiced input awaiting a response.
+    /// </summary>
+    private const double SpeechPeakThreshold = 0.02;
+    /// <summary>
+    /// A Chrome clock estimate older than this is not shown, the same age limit the session's
+    /// latency and clock-skew measurements use.
+    /// </summary>
+    private const double ChromeClockEstimateMaximumAgeMs = 10_000;
+
     // Services the view-model was built with; any of them may be missing in capture fixtures.
     private readonly IAudioDeviceService audio;
     private readonly ISettingsRepository? settings;
@@ -41,7 +61,7 @@ public sealed partial class MainViewModel
     private readonly ITranslationAuthorizationService? translationAuthorization;
     private readonly IAccountBootstrapService? accountBootstrap;
     private readonly IAccountSessionService? accountSessions;
-    private readonly IBackendConnectivityService? backendConnectivity;
+    private readonly IChromeExtensionDownloadClient? chromeExtensionDownloadClient;
     private readonly ISessionRecordingController? recording;
     private readonly string automaticRecordingRootDirectory;
     private readonly string legacyRecordingRootDirectory;
@@ -141,8 +161,6 @@ public sealed partial class MainViewModel
     private CancellationTokenSource? liveContextSwitchCancellation;
     private Task? liveContextSwitchCompletion;
     private long liveContextSwitchVersion;
-    private DateTimeOffset? liveContextSwitchStartedAt;
-    private DateTimeOffset? liveContextSwitchCutoverAt;
     private Guid? audioRecoveryRoute;
     private Guid? pendingSwapRoute;
     private long systemExclusionStopGeneration;
@@ -282,7 +300,7 @@ public sealed partial class MainViewModel
     private int recordingListLifecycle;
     private int recordingListShareGeneration;
     private int recordingListShareCopyGeneration;
-    private Guid? recordingListShareArchiveId;
+    private Guid recordingListShareArchiveId;
     private CancellationTokenSource? recordingShareReadsCancellation;
     private readonly SemaphoreSlim recordingShareStatusGate = new(1, 1);
     private RecordingActionOwner? recordingShareRead;
@@ -305,6 +323,7 @@ public sealed partial class MainViewModel
     private CancellationTokenSource? activeRecordingUploadCancellation;
     private string? activeRecordingUploadPath;
     private RecordingArchiveReviewData? reviewData;
+    private RecordingReviewPlayer? reviewPlayer;
     private DispatcherTimer? reviewTimer;
     private int recordingReviewLoadGeneration;
     private CancellationTokenSource? recordingReviewLoadCancellation;
@@ -415,7 +434,7 @@ public sealed partial class MainViewModel
         ITranslationAuthorizationService? translationAuthorization,
         IAccountBootstrapService? accountBootstrap,
         IAccountSessionService? accountSessions,
-        IBackendConnectivityService? backendConnectivity,
+        IChromeExtensionDownloadClient? chromeExtensionDownloadClient,
         string? deviceId,
         ISessionRecordingController? recording,
         string? automaticRecordingRootDirectory,
@@ -450,7 +469,7 @@ public sealed partial class MainViewModel
         this.translationAuthorization = translationAuthorization;
         this.accountBootstrap = accountBootstrap;
         this.accountSessions = accountSessions;
-        this.backendConnectivity = backendConnectivity;
+        this.chromeExtensionDownloadClient = chromeExtensionDownloadClient;
         this.recording = recording;
         // Recordings default to a folder under the per-user data root.
         this.automaticRecordingRootDirectory = automaticRecordingRootDirectory
@@ -483,6 +502,7 @@ public sealed partial class MainViewModel
             ? [new CaptureDeviceAudioInputCatalog(audio, new WindowsAudioCaptureService(), CreateSelectedInputCapture), chromeInput.Catalog]
             : [new CaptureDeviceAudioInputCatalog(audio, new WindowsAudioCaptureService(), CreateSelectedInputCapture), systemAudioInputs, chromeInput.Catalog];
         audioInputs = new AudioInputRouter(catalogs);
+        InitializeSession(coordinator, dispatch);
 
         Routes.CollectionChanged += UpdateRoutesCollection;
         SessionResources.CollectionChanged += UpdateSessionResourcesCollection;
@@ -569,7 +589,6 @@ public sealed partial class MainViewModel
 
         InitializeAiProviderSettings();
         InitializeChromeNotifications();
-        InitializeSession(coordinator, dispatch);
         InitializeDiagnosticLogHealth(dispatchSession);
         if (audio is IAudioDeviceMonitor monitor)
         {
@@ -603,7 +622,6 @@ public sealed partial class MainViewModel
             {
                 loadingSavedConfiguration = previousLoading;
             }
-            ApplyNoiseGatePreference(SelectedMicrophone?.Id);
             NotifyAudioInputSelection();
             if (loaded is { RecoveredFromBackup: true })
             {
@@ -694,3 +712,15 @@ public sealed partial class MainViewModel
             $"{screen.Scaling * 100:0}%");
     }
 }
+
+/// <summary>
+/// Where the packaged Chrome extension is published: the newest release, and its ZIP downloaded
+/// and checked into a local folder whose path is returned.
+/// </summary>
+internal interface IChromeExtensionDownloadClient
+{
+    Task<ChromeExtensionRelease?> LatestAsync(CancellationToken cancellationToken);
+    Task<string> DownloadAsync(ChromeExtensionRelease release, CancellationToken cancellationToken);
+}
+
+public sealed record ChromeExtensionRelease(string Version);

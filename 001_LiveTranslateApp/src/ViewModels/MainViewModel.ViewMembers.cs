@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using CommunityToolkit.Mvvm.Input;
 using LiveTranslate.App.Views;
 using LiveTranslate.Core;
@@ -102,6 +104,155 @@ public sealed partial class MainViewModel
         if (diagnosticLog is IAsyncDisposable closingLog)
         {
             await closingLog.DisposeAsync();
+        }
+    }
+
+    /// <summary>
+    /// Opens the cloud list over the recordings. The local list is read first, so sessions that
+    /// already have a copy on this machine are marked; the user's cached cloud list shows at once,
+    /// marked unverified, while the cloud is asked again.
+    /// </summary>
+    [RelayCommand]
+    private async Task OpenCloudRecordings()
+    {
+        await OpenRecordings();
+        if (!IsRecordingsModalOpen || currentAuthentication is not { } account)
+        {
+            return;
+        }
+        IsCloudRecordingsOpen = true;
+        var uid = account.UserId;
+        var generation = cloudLibraryGeneration;
+        if (CloudRecordingArchives.Count == 0 && await CloudRecordingCache(uid).LoadAsync() is { } cached
+            && generation == cloudLibraryGeneration && IsCloudRecordingsOpen && currentAuthentication?.UserId == uid)
+        {
+            var localNames = LocalRecordingDirectoryNames();
+            foreach (var entry in cached)
+            {
+                var key = entry.ArchiveId.ToString("N");
+                var ui = GetRecordingRowState(key);
+                if (!string.IsNullOrEmpty(entry.DisplayName))
+                {
+                    ui.DisplayName = entry.DisplayName;
+                }
+                CloudRecordingArchives.Add(new CloudRecordingArchiveItem(entry.ArchiveId, entry.UploadedAtUtc)
+                {
+                    Ui = ui,
+                    Summary = entry.Summary,
+                    HasLocalCopy = localNames.Contains(key)
+                });
+            }
+            HasCloudRecordingArchives = CloudRecordingArchives.Count > 0;
+            IsCloudRecordingCacheUnverified = HasCloudRecordingArchives;
+            RefreshRecordingListUi();
+        }
+        await RefreshCloudRecordingsAsync();
+    }
+
+    /// <summary>
+    /// Moves the review to a time (seconds, clamped to the recording). A playing review goes on
+    /// from there; otherwise the next play starts there.
+    /// </summary>
+    [RelayCommand]
+    private async Task SeekRecordingReview(double seconds)
+    {
+        if (!IsRecordingReviewOpen)
+        {
+            return;
+        }
+        var position = TimeSpan.FromSeconds(Math.Clamp(seconds, 0, Math.Max(0, RecordingReviewDurationSeconds)));
+        RecordingReviewPositionSeconds = position.TotalSeconds;
+        RecordingReviewPosition = FormatReviewTime(position);
+        if (reviewPlayer is not { } player)
+        {
+            return;
+        }
+        var wasPlaying = player.IsPlaying;
+        // Seeking drops the player's prepared mix, so playing again configures it from the new
+        // position.
+        player.Seek(position);
+        IsReviewPlaying = false;
+        if (wasPlaying)
+        {
+            await PlayPauseRecordingReview();
+        }
+    }
+
+    [RelayCommand]
+    private Task ReviewBackTenSeconds() => SeekRecordingReview(RecordingReviewPositionSeconds - 10);
+
+    [RelayCommand]
+    private Task ReviewForwardTenSeconds() => SeekRecordingReview(RecordingReviewPositionSeconds + 10);
+
+    /// <summary>
+    /// Saves the name typed in the rename dialog. Names are kept on the server by session id, so
+    /// the local and the cloud row of one session share it.
+    /// </summary>
+    [RelayCommand]
+    private async Task ConfirmRecordingListRename()
+    {
+        var ui = pendingCloudRecording?.Ui ?? pendingLocalRecording?.Ui;
+        var folder = pendingLocalRecording is { } local ? Path.GetFileName(local.DirectoryPath) : null;
+        if (folder?.StartsWith("session-recording-", StringComparison.OrdinalIgnoreCase) == true)
+        {
+            folder = folder["session-recording-".Length..];
+        }
+        Guid archiveId = pendingCloudRecording?.ArchiveId
+            ?? (Guid.TryParseExact(folder, "N", out var parsed) ? parsed : Guid.Empty);
+        var name = RecordingListRenameText.Trim();
+        if (ui is null || archiveId == Guid.Empty || recordingRenameMutation is not null
+            || recordingUploadClient is null || authentication is null || currentAuthentication is null
+            || HasPendingAccountClosure || applicationShutdownTask is not null)
+        {
+            return;
+        }
+        if (name.Length == 0)
+        {
+            ShowErrorAlert("Chưa có tên phiên", "Hãy nhập tên cho phiên ghi.");
+            return;
+        }
+        var cloud = pendingCloudRecording is not null;
+        var uid = currentAuthentication.UserId;
+        using var operation = OwnRecordingAction();
+        recordingRenameMutation = operation;
+        try
+        {
+            var session = await authentication.GetValidSessionAsync(operation.Token);
+            if (session is null || session.UserId != uid)
+            {
+                throw new IOException("Phiên đăng nhập đã hết hạn.");
+            }
+            var saved = await recordingUploadClient.SetDisplayNameAsync(session.IdToken, archiveId, name, operation.Token);
+            if (currentAuthentication?.UserId != uid)
+            {
+                return;
+            }
+            ui.DisplayName = saved.Name;
+            IsRecordingListRenameOpen = false;
+            RefreshRecordingListUi();
+            if (cloud)
+            {
+                await SaveCloudCacheAsync(uid);
+            }
+        }
+        catch (OperationCanceledException) when (operation.Token.IsCancellationRequested)
+        {
+            // Closing the dialog or signing out cancelled the rename.
+        }
+        catch (Exception exception) when (exception is IOException or HttpRequestException or InvalidDataException)
+        {
+            diagnosticLog.Write(DiagnosticLogLevel.Warning, "recording.rename_failed", null, exception);
+            if (currentAuthentication?.UserId == uid)
+            {
+                ShowErrorAlert("Không đổi được tên phiên", "Kiểm tra kết nối mạng và phiên đăng nhập, rồi thử lại.");
+            }
+        }
+        finally
+        {
+            if (ReferenceEquals(recordingRenameMutation, operation))
+            {
+                recordingRenameMutation = null;
+            }
         }
     }
 }

@@ -1,14 +1,18 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using LiveTranslate.App.Controls;
 using LiveTranslate.App.ViewModels;
 using LiveTranslate.App.Views;
 using LiveTranslate.Audio.Windows;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
-using LiveTranslate.ChromeBridge;
+using LiveTranslate.Providers.Gemini;
 using LiveTranslate.Security.Windows;
+using LiveTranslate.Stubs.Desktop;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace LiveTranslate.App;
 
@@ -19,6 +23,79 @@ public class App : Application
         // Loads the XAML resources, so brushes, converters and templates become available only
         // after this call.
         AvaloniaXamlLoader.Load(this);
+    }
+
+    /// <summary>
+    /// Creates the real services, the view-model and the window. Away from Windows, the audio
+    /// devices and the secret store are the stand-ins from stubs/ (WAV files and plain files).
+    /// </summary>
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var paths = LiveTranslateDataPaths.ForCurrentUser();
+            var log = new PersistentDiagnosticLog(paths.Logs);
+            AppRuntime.Initialize(paths, log);
+            System.Diagnostics.Trace.Listeners.Add(new DiagnosticTraceListener(log));
+            var settings = DesktopSettings.Load(Path.Combine(AppContext.BaseDirectory, "livetranslate.settings.json"));
+            settings.ApplyServiceRoots();
+            var firebase = settings.Firebase;
+            var windows = OperatingSystem.IsWindows();
+            ISecretStore Secret(string name, string scope) => windows
+                ? new DpapiSecretStore(Path.Combine(paths.Secrets, name + ".dpapi"), scope)
+                : new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
+            IAudioDeviceService devices = windows
+                ? new WindowsAudioDeviceService()
+                : new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory(), log);
+            if (!windows)
+            {
+                DesktopAudio.Capture = (_, _, _) => new WavAudioCaptureService(paths.Root);
+                DesktopAudio.Playback = (_, _, _) => new WavAudioPlaybackService(paths.Root);
+            }
+            var backendHttp = CreateHttpClient(TimeSpan.FromSeconds(30));
+            var backend = new LiveTranslateBackendClient(backendHttp, firebase);
+            var authentication = new FirebaseAuthenticationService(backendHttp, firebase, Secret("sign-in", "auth.refresh.v1"));
+            var window = new MainWindow();
+            var model = new MainViewModel(
+                devices, new JsonSettingsRepository(paths.SettingsFile), null, log,
+                Secret("api-key", "provider.api-key.v1"), new GeminiConnectionProbe(),
+                new DesktopClipboard(() => window.Clipboard),
+                new DesktopTranscriptExporter(() => window.StorageProvider),
+                new DesktopRecordingFolderPicker(() => window.StorageProvider),
+                new DesktopLogFolderInteraction(), paths.Logs, null,
+                authentication,
+                backend, backend, backend, null, DeviceId(paths),
+                new SessionRecordingController(), null, null,
+                new DesktopWaveRecovery(() => window.StorageProvider),
+                new RecordingUploadClient(backendHttp, CreateHttpClient(TimeSpan.FromMinutes(10)), firebase),
+                new JsonTranslationWorkspaceRepository(paths.Root),
+                new DesktopTranslationFilePicker(() => window.StorageProvider), new LocalScriptParser(),
+                new BackendContextualProviderFactory(backendHttp, firebase), null,
+                windows ? new WindowsProcessLoopbackCatalog() : null,
+                owner => Secret("chrome-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner))),
+                    "chrome.bridge.v1"),
+                null, null, null, AppRuntime.AutomaticChromeConnection,
+                new AppUpdateClient(CreateHttpClient(TimeSpan.FromMinutes(10)), paths.Updates, firebase.BackendUrl,
+                    async token => (await authentication.GetValidSessionAsync(token))?.IdToken),
+                new ReleaseHighlightsService(Path.Combine(AppContext.BaseDirectory, "release-highlights.json"),
+                    Path.Combine(paths.Root, "release-highlights-state.json"), AppBuildIdentity.Channel,
+                    typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", AppBuildIdentity.BuildNumber));
+            window.DataContext = model;
+            desktop.MainWindow = window;
+            _ = model.RestoreLoginAsync();
+            _ = model.LoadStoredApiKeyAsync();
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The device id is made once per data folder and kept in device.id.</summary>
+    private static string DeviceId(LiveTranslateDataPaths paths)
+    {
+        if (File.Exists(paths.DeviceIdentityFile)) return File.ReadAllText(paths.DeviceIdentityFile).Trim();
+        Directory.CreateDirectory(paths.Root);
+        var id = Guid.NewGuid().ToString("N");
+        File.WriteAllText(paths.DeviceIdentityFile, id);
+        return id;
     }
 
     /// <summary>

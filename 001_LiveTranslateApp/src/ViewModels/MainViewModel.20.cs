@@ -348,10 +348,9 @@ public sealed partial class MainViewModel : ViewModelBase
                 Environment.GetEnvironmentVariable("LIVE_TRANSLATE_QUICK_AUDIO_V2"))
         };
         return new SessionCoordinator(
-            audio, new WindowsAudioCaptureService(
-                frontEnd: configuredQuickFrontEnd.Enabled,
-                preferRawCapture: configuredQuickFrontEnd.PreferRawCapture), new WindowsAudioPlaybackService(
-                null,
+            audio, DesktopAudio.Capture(
+                configuredQuickFrontEnd.Enabled,
+                configuredQuickFrontEnd.PreferRawCapture, "Microphone"), DesktopAudio.Playback(
                 diagnosticLog,
                 configuredQuickFrontEnd.Enabled,
                 () => audioInputs.SelectedSource?.Source.Selection.Profile
@@ -377,10 +376,10 @@ public sealed partial class MainViewModel : ViewModelBase
         var frontEnd = selection is
             AudioSourceProcessingProfile.LineInput or
             AudioSourceProcessingProfile.Digital || diagnosticV2;
-        return new WindowsAudioCaptureService(
-            frontEnd: frontEnd,
-            preferRawCapture: localOrTest || frontEnd,
-            deviceDisplayName: selection is AudioSourceProcessingProfile.LineInput
+        return DesktopAudio.Capture(
+            frontEnd,
+            localOrTest || frontEnd,
+            selection is AudioSourceProcessingProfile.LineInput
                 or AudioSourceProcessingProfile.Digital ? "Thiết bị đầu vào" : "Microphone");
     }
 

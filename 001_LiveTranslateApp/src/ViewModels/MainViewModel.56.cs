@@ -207,8 +207,8 @@ public sealed partial class MainViewModel
         // Playback checks that the backend session id still equals the one captured here, so audio
         // from a replaced session is not played.
         var contextualGrantOwner = activeBackendSession.SessionId;
-        var capture = new WindowsAudioCaptureService(null, quickFrontEndSettings.Enabled, quickFrontEndSettings.Enabled, "Microphone");
-        var playback = new WindowsAudioPlaybackService(null, diagnosticLog, quickFrontEndSettings.Enabled, () => activeBackendSession?.SessionId == contextualGrantOwner);
+        var capture = DesktopAudio.Capture(quickFrontEndSettings.Enabled, quickFrontEndSettings.Enabled, "Microphone");
+        var playback = DesktopAudio.Playback(diagnosticLog, quickFrontEndSettings.Enabled, () => activeBackendSession?.SessionId == contextualGrantOwner);
         var contextual = new ContextualSessionCoordinator(audio, capture, playback, new WindowsAudioConverterFactory(),
             transcriptionProvider, translator, quickSpeech, domain,
             script,

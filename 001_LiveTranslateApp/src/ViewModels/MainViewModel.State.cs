@@ -159,7 +159,7 @@ public sealed partial class MainViewModel
     private SessionResourceOption? activeLiveResource;
     private bool suppressLiveResourceSwitch;
     private CancellationTokenSource? liveContextSwitchCancellation;
-    private Task? liveContextSwitchCompletion;
+    private Task? liveContextSwitchCompletion = Task.CompletedTask;
     private long liveContextSwitchVersion;
     private Guid? audioRecoveryRoute;
     private Guid? pendingSwapRoute;
@@ -331,7 +331,7 @@ public sealed partial class MainViewModel
     private CloudPlaybackBuffer? recordingReviewCloudCache;
     private Task recordingReviewCloudCleanup = Task.CompletedTask;
     private CancellationTokenSource? waveRecoveryCancellation;
-    private Task? waveRecoveryTask;
+    private Task waveRecoveryTask = Task.CompletedTask;
 
     // Domain profiles.
     private DomainTranslationProfile? activeDomainProfile;
@@ -471,7 +471,8 @@ public sealed partial class MainViewModel
         this.accountSessions = accountSessions;
         this.chromeExtensionDownloadClient = chromeExtensionDownloadClient;
         this.recording = recording;
-        // Recordings default to a folder under the per-user data root.
+        // Recordings default to a folder under the per-user data root; without a separate legacy
+        // folder the same root is the only place recordings are looked for and deleted.
         this.automaticRecordingRootDirectory = automaticRecordingRootDirectory
             ?? Path.Combine(LiveTranslateDataPaths.ForCurrentUser().Root, "Recordings");
         this.legacyRecordingRootDirectory = legacyRecordingRootDirectory ?? this.automaticRecordingRootDirectory;
@@ -489,18 +490,18 @@ public sealed partial class MainViewModel
         this.appUpdateClient = appUpdateClient;
         this.releaseHighlights = releaseHighlights;
         recordingArchiveIndex = new RecordingArchiveIndex(this.automaticRecordingRootDirectory, legacyRecordingRootDirectory);
-        DeviceId = deviceId ?? "";
 
         // The Chrome bridge asks this view-model whether a share may start and reserves the
-        // producer through the router; the router routes microphones and line inputs through the
-        // capture-device catalog, desktop and application sources through the system catalog and
-        // Chrome tabs through the bridge's catalog.
+        // producer through the router. The router serves microphones and line inputs from the
+        // capture-device catalog (each source opens its own capture from
+        // CreateSelectedInputCapture), application and system sound from the system catalog when
+        // there is one, and Chrome tabs from the bridge's catalog.
         chromeInput = new ChromeAudioInputService(
             chromeSecrets, CanAcceptChromeShare, chromeBridgeOptions ?? new ChromeBridgeOptions(),
             selection => ReserveChromeProducer(selection)!);
         IAudioInputSourceCatalog[] catalogs = systemAudioInputs is null
-            ? [new CaptureDeviceAudioInputCatalog(audio, new WindowsAudioCaptureService(), CreateSelectedInputCapture), chromeInput.Catalog]
-            : [new CaptureDeviceAudioInputCatalog(audio, new WindowsAudioCaptureService(), CreateSelectedInputCapture), systemAudioInputs, chromeInput.Catalog];
+            ? [new CaptureDeviceAudioInputCatalog(audio, DesktopAudio.Capture(false, false, "Microphone"), CreateSelectedInputCapture), chromeInput.Catalog]
+            : [new CaptureDeviceAudioInputCatalog(audio, DesktopAudio.Capture(false, false, "Microphone"), CreateSelectedInputCapture), systemAudioInputs, chromeInput.Catalog];
         audioInputs = new AudioInputRouter(catalogs);
         InitializeSession(coordinator, dispatch);
 
@@ -551,8 +552,6 @@ public sealed partial class MainViewModel
         ScriptDomainOptions = [new ScriptDomainOption(null, "Không liên kết hồ sơ")];
         TranscriptSearchScopes = ["Cả hai", "Văn bản gốc", "Bản dịch đang chọn"];
         TranscriptExportScopes = ["Tất cả", "Văn bản gốc", "Bản dịch đang chọn"];
-        TranscriptSearchScope = TranscriptSearchScopes[0];
-        TranscriptExportScope = TranscriptExportScopes[0];
         (NativeDisplayName, NativeDisplayMode, NativeDisplayFactors) = DescribeNativeDisplay();
         RecordingChoices = [];
         UsageHistory = [];
@@ -578,9 +577,20 @@ public sealed partial class MainViewModel
         LiveSourceSegments = [];
         LiveTargetSegments = [];
         AudioInputChoices = [];
+        // Texts with no value of their own start empty until a sign-in, a search, a script or a
+        // session fills them.
+        DeviceCode = LoginUsername = LoginPassword = LoginMessage = AccountDisplayName = AccountUsername = "";
+        EntitlementRemainingLabel = EntitlementUsedLabel = "";
+        ScriptLiveCurrentSegmentLabel = ScriptLiveCurrentSegmentText = ScriptPreparationHeader = "";
+        SessionPreparationTitle = SessionPreparationSubtitle = SessionResourceSearch = "";
+        LiveContextSuggestionText = LiveContextSuggestionDescription = TranscriptSearch = "";
+        ScriptTranslationsSummary = ScriptLiveStatus = ScriptRenameText = "";
+        TranscriptSearchScope = TranscriptSearchScopes[0];
+        TranscriptExportScope = TranscriptExportScopes[0];
         CountPendingRecordingArchives = CountPendingOwnedArchives;
         DeleteLocalRecordingFiles = DeleteLocalRecordingDirectory;
         AppVersionLabel = AppBuildIdentity.VersionLabel;
+        DeviceId = deviceId ?? "";
 
         ApplyAccountTranslationMode(TranslationModes.Quick, CanChangeTranslationModel, TranslationModes.Quick);
         ApplyNoiseGatePreference(null);

@@ -95,6 +95,17 @@ public sealed class GeminiProviderTests
         Assert.True(socket.Closed);
     }
 
+    [Fact]
+    public async Task Connection_probe_accepts_a_confirmed_setup_without_audio_and_refuses_a_rejected_key()
+    {
+        FakeGeminiSocket accepted = null!, refused = null!;
+        await new GeminiConnectionProbe(() => accepted = new()).ValidateAsync("api-key", "en", default);
+        Assert.True(accepted.Closed);
+        Assert.Equal(0, accepted.Count("audio"));
+        await Assert.ThrowsAsync<IOException>(() => new GeminiConnectionProbe(() => refused = new(_ => [Json(new { error = new { code = 401 } })]))
+            .ValidateAsync("bad-key", "en", default));
+    }
+
     [Theory]
     [InlineData(null, "BidiGenerateContent?key=k%2B1")]
     [InlineData("en", "BidiGenerateContentConstrained?access_token=t%2F1")]

@@ -41,6 +41,10 @@ public class App : Application
             settings.ApplyServiceRoots();
             var firebase = settings.Firebase;
             var windows = OperatingSystem.IsWindows();
+            // The extension reaches the App through the native-messaging host (002_part) and the
+            // bootstrap pipe. On Windows Chrome finds the host only once it is registered; away from
+            // Windows the extension stand-in starts the host itself. Otherwise the extension pairs by code.
+            AppRuntime.AutomaticChromeConnection = !windows || RegisterChromeNativeHost(paths, log);
             ISecretStore Secret(string name, string scope) => windows
                 ? new DpapiSecretStore(Path.Combine(paths.Secrets, name + ".dpapi"), scope)
                 : new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
@@ -88,6 +92,28 @@ public class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
+    /// <summary>
+    /// Registers the native-messaging host installed next to the App; false when it is missing or
+    /// cannot be registered.
+    /// </summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static bool RegisterChromeNativeHost(LiveTranslateDataPaths paths, IDiagnosticLog log)
+    {
+        try
+        {
+            LiveTranslate.ChromeBridge.ChromeNativeHostRegistration.RegisterForCurrentUser(
+                Path.Combine(AppContext.BaseDirectory, "LiveTranslate.ChromeNativeHost.exe"), Path.Combine(paths.Root, "chrome"));
+            return true;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or
+                                           System.Security.SecurityException)
+        {
+            log.Write(DiagnosticLogLevel.Warning, "chrome.native_host_registration_failed",
+                new Dictionary<string, object?> { ["errorType"] = error.GetType().Name });
+            return false;
+        }
+    }
+
     /// <summary>The device id is made once per data folder and kept in device.id.</summary>
     private static string DeviceId(LiveTranslateDataPaths paths)
     {
@@ -103,5 +129,5 @@ public class App : Application
     /// that is the null log.
     /// </summary>
     private static HttpClient CreateHttpClient(TimeSpan timeout) =>
-        new(new DiagnosticHttpHandler(AppRuntime.Log)) { Timeout = timeout };
+        new(new DiagnosticHttpHandler(AppRuntime.Log) { InnerHandler = new SocketsHttpHandler() }) { Timeout = timeout };
 }

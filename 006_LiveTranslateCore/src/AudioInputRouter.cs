@@ -184,6 +184,17 @@ public sealed class AudioInputRouter
         }
         return list;
     }
+    /// <summary>
+    /// Microphones and input devices are the capture endpoints of the given device list, each
+    /// described by its catalog; any other type is listed by its catalog's discovery. A type no
+    /// catalog supports has no sources.
+    /// </summary>
+    public IReadOnlyList<AudioInputSourceDescriptor> Discover(AudioInputSourceType type, IReadOnlyList<AudioEndpoint> endpoints)
+        => !Supports(type) ? []
+            : type is AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice
+            ? endpoints.Where(endpoint => endpoint.IsCapture).Select(endpoint => Describe(new AudioInputSelection(type, endpoint.Id,
+                type == AudioInputSourceType.Microphone ? AudioSourceProcessingProfile.Microphone : AudioSourceProcessingProfile.LineInput))).ToArray()
+            : Discover(type);
     public bool CanResharePausedChrome(AudioInputSelection selection)
     {
         lock (gate) return !owned && !preparingProcessing && !cleanupUncertain

@@ -1,8 +1,10 @@
 // Stand-in for Chrome and the product's tab-capture extension. Like the extension it asks the
 // native-messaging host (started as Chrome starts it) for the bridge's port and token, signs in to
-// the desktop bridge's WebSocket, lists one tab named after a WAV file, and when the App asks to
-// capture that tab it streams the file's samples in real time (looping, restarting from the top
-// when the App starts consuming) as the tab's audio, until the App stops the stream.
+// the desktop bridge's WebSocket, lists one tab named after a WAV file and, once connected, shares
+// that tab as the user does from the extension's popup ("Chia sẻ âm thanh tab này"), so the App can
+// choose it. While shared, and whenever the App asks to capture the tab again, it streams the file's
+// samples in real time (looping, restarting from the top when the App starts consuming) as the
+// tab's audio, until the App stops the stream.
 // Usage: dotnet run --project stubs/LiveTranslate.StandIn.ChromeExtension -- <file.wav>
 using System.Buffers.Binary;
 using System.Diagnostics;
@@ -151,7 +153,7 @@ internal sealed class ExtensionSession(Wav wav, Tab tab)
     private readonly SemaphoreSlim sendGate = new(1, 1);
     // Message handling and shutdown take turns, so stream state changes one step at a time.
     private readonly SemaphoreSlim turn = new(1, 1);
-    private Guid? requestId;          // the App's latest CAPTURE_TAB
+    private Guid? requestId;          // the App's CAPTURE_TAB being answered; null for the popup's share
     private bool awaitingAllowance;   // START_STREAM sent, no STREAM_ALLOWED/REJECTED yet
     private bool cancelRequested;     // CANCEL_CAPTURE_TAB came while awaiting the allowance
     private Guid? streamId;           // the allowed stream, until it is stopped
@@ -176,6 +178,8 @@ internal sealed class ExtensionSession(Wav wav, Tab tab)
         Console.Error.WriteLine("Bridge: AUTH_OK");
         using var session = new CancellationTokenSource();
         await PublishTabsAsync(null);
+        // The user shares the tab from the popup; the App accepts it only while it may change source.
+        await OfferStreamAsync(null);
         var ticker = TickAsync(session.Token);
         // Ctrl+C closes the tab: the stream ends as tab_closed and the socket closes normally.
         await using var closing = quit.Register(() => _ = CloseAsync());
@@ -216,25 +220,14 @@ internal sealed class ExtensionSession(Wav wav, Tab tab)
                     await SendAsync(new { type = "TAB_CAPTURE_RESULT", requestId = captureRequest, status = "FAILED" });
                     break;
                 }
-                requestId = captureRequest;
                 originalAudio = message.GetProperty("originalAudio").GetBoolean();
-                (awaitingAllowance, cancelRequested) = (true, false);
-                await SendAsync(new
-                {
-                    type = "START_STREAM",
-                    requestId,
-                    browserInstanceId = tab.BrowserInstanceId,
-                    windowId = tab.WindowId,
-                    tabId = tab.TabId,
-                    tabNonce = tab.TabNonce,
-                    title = tab.Title,
-                    captureSessionId = Guid.NewGuid(),
-                });
+                await OfferStreamAsync(captureRequest);
                 break;
             case "STREAM_REJECTED":
                 if (!awaitingAllowance) break;
                 awaitingAllowance = false;
-                await SendAsync(new { type = "TAB_CAPTURE_RESULT", requestId, status = cancelRequested ? "CANCELLED" : "FAILED" });
+                if (requestId is null) Console.Error.WriteLine($"Share refused: {Text(message, "reason")}");
+                else await SendAsync(new { type = "TAB_CAPTURE_RESULT", requestId, status = cancelRequested ? "CANCELLED" : "FAILED" });
                 break;
             case "STREAM_ALLOWED":
                 if (!awaitingAllowance) break;
@@ -258,7 +251,7 @@ internal sealed class ExtensionSession(Wav wav, Tab tab)
                 break;
             case "STREAM_READY":
                 if (streamId is not { } ready || Guid.Parse(Text(message, "streamId")) != ready || streaming is not null) break;
-                await SendAsync(new { type = "TAB_CAPTURE_RESULT", requestId, status = "READY" });
+                if (requestId is not null) await SendAsync(new { type = "TAB_CAPTURE_RESULT", requestId, status = "READY" });
                 await SendAsync(Health(ready));
                 streaming = new();
                 streamTask = StreamAsync(ready, streaming.Token);
@@ -296,6 +289,38 @@ internal sealed class ExtensionSession(Wav wav, Tab tab)
                 Console.Error.WriteLine($"Bridge error: {Text(message, "code")}");
                 break;
         }
+    }
+
+    /// <summary>Offers the tab's stream: for the App's CAPTURE_TAB, or (request null) as the
+    /// popup's user-initiated share.</summary>
+    private Task OfferStreamAsync(Guid? request)
+    {
+        requestId = request;
+        (awaitingAllowance, cancelRequested) = (true, false);
+        var captureSessionId = Guid.NewGuid();
+        return request is null
+            ? SendAsync(new
+            {
+                type = "START_STREAM",
+                userInitiated = true,
+                browserInstanceId = tab.BrowserInstanceId,
+                windowId = tab.WindowId,
+                tabId = tab.TabId,
+                tabNonce = tab.TabNonce,
+                title = tab.Title,
+                captureSessionId,
+            })
+            : SendAsync(new
+            {
+                type = "START_STREAM",
+                requestId = request,
+                browserInstanceId = tab.BrowserInstanceId,
+                windowId = tab.WindowId,
+                tabId = tab.TabId,
+                tabNonce = tab.TabNonce,
+                title = tab.Title,
+                captureSessionId,
+            });
     }
 
     /// <summary>Stops the samples, then proves the capture closed, as the offscreen document does

@@ -36,7 +36,7 @@ public sealed class FileSecretStore(string path) : ISecretStore
     public Task DeleteAsync(CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        File.Delete(path);
+        if (File.Exists(path)) File.Delete(path);
         return Task.CompletedTask;
     }
 }

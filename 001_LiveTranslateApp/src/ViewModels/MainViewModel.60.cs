@@ -87,12 +87,13 @@ public sealed partial class MainViewModel
             // this.
             if (requestChrome && type == AudioInputSourceType.ChromeTab && !audioInputChooserCaptureFixture)
                 await chromeInput.RefreshDirectoryAsync();
-            // The router's catalog for the type lists its sources, and every group of the chooser
-            // gets its type's availability, in the order of AudioInputGroups.
+            // The router lists the type's sources (microphones and input devices from the device
+            // list), and every group of the chooser gets its type's availability, in the order of
+            // AudioInputGroups.
             var groupTypes = AudioInputGroups.Select(group => group.Type).ToArray();
             (AudioInputChoice[] choices, AudioInputSourceTypeAvailability[] availabilities) =
                 await Task.Run(() => (
-                    audioInputs.Discover(type).Select(descriptor => new AudioInputChoice(descriptor)).ToArray(),
+                    audioInputs.Discover(type, endpoints).Select(descriptor => new AudioInputChoice(descriptor)).ToArray(),
                     groupTypes.Select(ReadSourceTypeAvailability).ToArray()));
             // Results are dropped if a newer discovery started, the chooser closed, the type
             // changed, login is showing or shutdown began. The choices own disposable resources,

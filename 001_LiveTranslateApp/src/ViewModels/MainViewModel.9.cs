@@ -259,12 +259,14 @@ public sealed partial class MainViewModel : ViewModelBase
             IsAudioInputDiscoveryBusy || IsLoginVisible || applicationShutdownTask is not null ||
             SelectedAudioInputGroup?.IsEnabled != true || SelectedAudioInputGroup.Type == AudioInputSourceType.ChromeTab)
             return audioInputActivityCompletion;
+        // The endpoint list is copied on the UI thread before discovery runs on the thread pool.
+        var captureEndpoints = Microphones.ToArray();
         return audioInputActivityCompletion = RefreshCore(SelectedAudioInputGroup.Type, audioInputDiscoveryVersion);
         async Task RefreshCore(AudioInputSourceType captureType, long captureVersion)
         {
             try
             {
-                var current = await Task.Run(() => audioInputs.Discover(captureType), CancellationToken.None);
+                var current = await Task.Run(() => audioInputs.Discover(captureType, captureEndpoints), CancellationToken.None);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     // Results are dropped if the discovery version changed, the chooser closed, or

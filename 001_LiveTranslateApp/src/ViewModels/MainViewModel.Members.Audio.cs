@@ -11,12 +11,17 @@ public sealed partial class MainViewModel
     /// </summary>
     private PreviewCancellationOwner? microphonePreviewOwner;
 
+    /// <summary>Tests sources other than endpoint inputs (Chrome tabs, application and system
+    /// sound) through the input router; one instance, so each run takes a fresh generation.</summary>
+    private AudioInputPreview? sourcePreview;
+
     /// <summary>Cancels the running speaker test tone, if any.</summary>
     private CancellationTokenSource? speakerTestCancellation;
 
     /// <summary>
-    /// Listens to the selected microphone or input device and shows its level, without a session.
-    /// Only endpoint inputs can be tested this way; other sources show their test guidance.
+    /// Listens to the selected source and shows its level, without a session: microphones and input
+    /// devices through the device service, other sources through the input router. Without a source
+    /// to test, the source's test guidance is shown.
     /// </summary>
     [RelayCommand]
     private Task StartMicTest()
@@ -31,7 +36,8 @@ public sealed partial class MainViewModel
         var endpointId = selection is { Type: AudioInputSourceType.Microphone or AudioInputSourceType.PhysicalInputDevice }
             ? selection.SourceId
             : selection is null ? SelectedMicrophone?.Id : null;
-        if (string.IsNullOrWhiteSpace(endpointId))
+        var routed = selection is not null && endpointId is null;
+        if (!routed && string.IsNullOrWhiteSpace(endpointId))
         {
             var (title, message) = PreviewSourceError(type);
             ShowErrorAlert(title, message);
@@ -53,13 +59,19 @@ public sealed partial class MainViewModel
             {
                 // Peaks arrive on the capture thread and are shown on the UI thread, only while
                 // this test is still the current one.
-                await Task.Run(() => audio.TestMicrophoneAsync(endpointId, peak => dispatchSession(() =>
+                Action<float> report = peak => dispatchSession(() =>
                 {
                     if (ReferenceEquals(microphonePreviewOwner, owner))
                     {
                         MicrophoneLevel = float.IsFinite(peak) ? Math.Clamp(peak, 0f, 1f) * 100d : 0d;
                     }
-                }), owner.Token));
+                });
+                // The snapshot is taken here on the UI thread; a source that can no longer start
+                // fails the test like a capture error.
+                var routedSelection = routed ? SnapshotInputSelection() : null;
+                await Task.Run(() => routedSelection is not null
+                    ? (sourcePreview ??= new AudioInputPreview(audioInputs)).RunAsync(routedSelection, report, owner.Token)
+                    : audio.TestMicrophoneAsync(endpointId!, report, owner.Token));
             }
             catch (OperationCanceledException) when (owner.Token.IsCancellationRequested)
             {

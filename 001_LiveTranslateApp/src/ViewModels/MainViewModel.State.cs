@@ -622,7 +622,7 @@ public sealed partial class MainViewModel
             loadingSavedConfiguration = true;
             try
             {
-                if (loaded is not null)
+                if (loaded?.Settings is not null)
                 {
                     ApplySavedConfiguration(loaded.Settings);
                 }
@@ -642,7 +642,7 @@ public sealed partial class MainViewModel
             {
                 ["outputCount"] = Routes.Count,
                 ["microphonePreferenceCount"] = microphoneNoiseGates.Count,
-                ["fromDisk"] = loaded is not null
+                ["fromDisk"] = loaded?.Settings is not null
             });
         }
         catch (Exception error)

@@ -255,4 +255,65 @@ public sealed partial class MainViewModel
             }
         }
     }
+
+    /// <summary>
+    /// The route card's test button: plays the test tone on the route's device, or stops the tone
+    /// when this route is the one playing.
+    /// </summary>
+    [RelayCommand]
+    private Task ToggleSpeakerTest(OutputRouteViewModel route)
+    {
+        if (route.IsSpeakerTesting)
+        {
+            StopSpeakerTest();
+            return Task.CompletedTask;
+        }
+        return RunSpeakerTestAsync(route.EndpointId, route);
+    }
+
+    /// <summary>The device list's test button: plays the test tone on that playback device.</summary>
+    [RelayCommand]
+    private Task TestAudioEndpoint(AudioEndpoint endpoint) => RunSpeakerTestAsync(endpoint.Id, null);
+
+    /// <summary>
+    /// One speaker test at a time: a new test stops the previous one. The tone ends by itself or
+    /// through StopSpeakerTest; a device that cannot play shows an alert.
+    /// </summary>
+    private async Task RunSpeakerTestAsync(string endpointId, OutputRouteViewModel? route)
+    {
+        if (IsRunning || IsStartRequestBusy || string.IsNullOrWhiteSpace(endpointId))
+        {
+            return;
+        }
+        StopSpeakerTest();
+        var cancellation = speakerTestCancellation = new CancellationTokenSource();
+        if (route is not null)
+        {
+            route.IsSpeakerTesting = true;
+        }
+        IsSpeakerTestActive = true;
+        try
+        {
+            await audio.TestSpeakerAsync(endpointId, cancellation.Token);
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+        }
+        catch (Exception exception)
+        {
+            diagnosticLog.Write(DiagnosticLogLevel.Warning, "audio.speaker_test_failed", null, exception);
+            if (ReferenceEquals(speakerTestCancellation, cancellation))
+            {
+                ShowErrorAlert("Không thể phát thử", "Kiểm tra thiết bị phát rồi thử lại.");
+            }
+        }
+        finally
+        {
+            if (ReferenceEquals(speakerTestCancellation, cancellation))
+            {
+                StopSpeakerTest();
+            }
+            cancellation.Dispose();
+        }
+    }
 }

@@ -39,6 +39,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     // The two observable properties whose change handlers follow.
     [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [global::CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(UseBackupServer), nameof(AiProviderDisplayName))]
     private global::LiveTranslate.Core.AiProvider selectedAiProvider;
 
     [global::CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]

@@ -156,11 +156,11 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         // A reservation is released only when no backend session is active, neither the router nor
         // the session needs a restart, nothing owns capture, and (unless the local side has
-        // closed) the session is not in a winding-down or terminal state. Otherwise the call is a
-        // no-op and the reservation stays held.
+        // closed) the session is not in a winding-down or failed state; a cleanly Stopped session
+        // releases it. Otherwise the call is a no-op and the reservation stays held.
         var releaseable = sessionInputReservation is not null && activeBackendSession is null
             && !audioInputs.RequiresRestart && !session.RequiresRestart && !audioInputs.HasCaptureOwner
-            && !(!localClosed && session.State is SessionState.Stopping or SessionState.Faulted or SessionState.PartiallyRunning or SessionState.Reconnecting or SessionState.Stopped);
+            && !(!localClosed && session.State is SessionState.Stopping or SessionState.Faulted or SessionState.PartiallyRunning or SessionState.Reconnecting);
         if (!releaseable)
             return;
         sessionInputReservation!.Dispose();

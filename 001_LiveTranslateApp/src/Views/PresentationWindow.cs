@@ -192,7 +192,7 @@ internal sealed class PresentationWindow : Window
             Build();
         }
         sourceLabel.Text = "Nguồn: " + model.SourceLanguage;
-        sourceText.Text = snapshot.Source.Segments.LastOrDefault()?.Text ?? "";
+        sourceText.Text = snapshot.Source?.Segments.LastOrDefault()?.Text ?? "";
         RefreshInputStatus(model);
         var now = DateTimeOffset.UtcNow;
         DateTimeOffset? next = null;

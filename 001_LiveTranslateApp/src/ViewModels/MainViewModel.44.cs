@@ -34,22 +34,22 @@ public sealed partial class MainViewModel : ViewModelBase
     private string recordingListSearch = "";
 
     /// <summary>
-    /// "ALL" is the default value for both the filter and the period.
+    /// "Tất cả" (the first choice of the filter buttons and the period picker) is the default for both.
     /// </summary>
     [ObservableProperty]
-    private string recordingListFilter = "ALL";
+    private string recordingListFilter = "Tất cả";
 
     [ObservableProperty]
-    private string recordingListPeriod = "ALL";
+    private string recordingListPeriod = "Tất cả";
 
     [ObservableProperty]
     private int recordingListPage = 1;
 
     /// <summary>
-    /// Default of five recordings per page; paging starts from page 1.
+    /// Default of 15 recordings per page (the smallest size the picker offers); paging starts from page 1.
     /// </summary>
     [ObservableProperty]
-    private int recordingListPageSize = 5;
+    private int recordingListPageSize = 15;
 
     [ObservableProperty]
     private bool isRecordingListCapture;

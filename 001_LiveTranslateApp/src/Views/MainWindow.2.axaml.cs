@@ -195,10 +195,9 @@ public partial class MainWindow : Window
                     await Task.Delay(2200);
                     presentation.CaptureAndExport();
                 }
-                // With a folder after --capture-ui, the capture and verification scripts run next,
-                // from the page without the stages' dialogs, and the App then shuts down.
+                // With a folder after --capture-ui, the capture and verification scripts run next
+                // and the App then shuts down.
                 presentation.CloseManager();
-                model.CloseStartErrorAlertCommand.Execute(null);
                 await UiCaptureRunner.RunAsync(this, model);
             };
         }

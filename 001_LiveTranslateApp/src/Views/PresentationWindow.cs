@@ -33,7 +33,10 @@ internal sealed class PresentationWindow : Window
     private readonly CheckBox fullSubtitlesToggle = new() { Content = "Hiển thị đầy đủ phụ đề" };
     private readonly LevelMeter inputLevel = new() { Width = 64, Height = 8, VerticalAlignment = VerticalAlignment.Center };
     private readonly TextBlock sourceLabel = new() { FontSize = 14 };
-    private readonly TextBlock sourceText = new() { TextWrapping = TextWrapping.Wrap };
+    // The source caption keeps two lines of height however long the text grows; the newest words
+    // stay in view.
+    private readonly TextBlock sourceText = new() { TextWrapping = TextWrapping.Wrap, LineHeight = 20 };
+    private readonly ScrollViewer sourceScroll = new() { Height = 40, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden };
     private readonly Border sourcePanel = new() { Padding = new Thickness(12), CornerRadius = new CornerRadius(8) };
     private DateTimeOffset? nextRefreshAt;
     private SessionTranscriptSnapshot? lastSnapshot;
@@ -70,7 +73,8 @@ internal sealed class PresentationWindow : Window
         {
             if (!applying) ApplyConfiguration(Configuration with { ShowFullSubtitles = fullSubtitlesToggle.IsChecked == true });
         };
-        sourcePanel.Child = new StackPanel { Spacing = 4, Children = { sourceLabel, sourceText } };
+        sourceScroll.Content = sourceText;
+        sourcePanel.Child = new StackPanel { Spacing = 4, Children = { sourceLabel, sourceScroll } };
         contentHost.Children.Add(languageCards);
         contentHost.Children.Add(historyPanel);
 
@@ -193,6 +197,7 @@ internal sealed class PresentationWindow : Window
         }
         sourceLabel.Text = "Nguồn: " + model.SourceLanguage;
         sourceText.Text = snapshot.Source?.Segments.LastOrDefault()?.Text ?? "";
+        sourceScroll.ScrollToEnd();
         RefreshInputStatus(model);
         var now = DateTimeOffset.UtcNow;
         DateTimeOffset? next = null;

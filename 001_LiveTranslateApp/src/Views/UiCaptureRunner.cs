@@ -1,5 +1,7 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Layout;
 using LiveTranslate.App.ViewModels;
 using LiveTranslate.Core;
 
@@ -65,6 +67,7 @@ internal static class UiCaptureRunner
             Exception? failure = null;
             try
             {
+                StartFromHome(window, model);
                 await run();
                 result = "PASS";
             }
@@ -98,5 +101,26 @@ internal static class UiCaptureRunner
         }
         await File.WriteAllLinesAsync(Path.Combine(folder, "summary.txt"), summary);
         ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).Shutdown(failed == 0 ? 0 : 1);
+    }
+
+    /// <summary>
+    /// Each script starts on the session page with no dialog open, no fixture session running and
+    /// the window content at the window's size, whatever the script before it left behind (a
+    /// failed script does not restore its fixtures).
+    /// </summary>
+    private static void StartFromHome(MainWindow window, MainViewModel model)
+    {
+        if (window.Content is Control content)
+        {
+            content.ClearValue(Layoutable.WidthProperty);
+            content.ClearValue(Layoutable.HeightProperty);
+        }
+        model.IsRunning = false;
+        // DismissOverlay closes the topmost dialog per call and does nothing once none is open.
+        for (var i = 0; i < 32; i++)
+        {
+            model.DismissOverlayCommand.Execute(null);
+        }
+        model.CurrentPage = "Cấu hình phiên";
     }
 }

@@ -49,7 +49,8 @@ public sealed partial class MainViewModel : ViewModelBase
             automaticRecordingArchiveId = Guid.Empty;
         }
         // An automatic recording starts once the session runs (the coordinator lists recording
-        // streams only then), only when none is open, recording is allowed and no AI test is running. The task is kept so later code can wait for the start to finish.
+        // streams only then), only when none is open, recording is allowed and no AI test is
+        // running. The task is kept so later code can wait for the start to finish.
         if (update.State is SessionState.Running or SessionState.PartiallyRunning &&
             recordingGeneration is null && IsRecordingAllowed && !IsAiTestActive)
         {

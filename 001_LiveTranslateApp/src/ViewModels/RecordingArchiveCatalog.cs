@@ -8,8 +8,8 @@ namespace LiveTranslate.App.ViewModels;
 internal static partial class RecordingArchiveCatalog
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
-    private sealed class PartMetadata { public string State { get; set; } public DateTimeOffset? StartedAtUtc { get; set; } public TrackMetadata[] Tracks { get; set; } public StreamMetadata[] SelectedStreams { get; set; } }
-    private sealed class TrackMetadata { public StreamMetadata Stream { get; set; } public string Folder { get; set; } public ResultMetadata Result { get; set; } }
+    private sealed class PartMetadata { public string State { get; set; } public DateTimeOffset? StartedAtUtc { get; set; } public TrackMetadata[] Tracks { get; set; } public StreamMetadata[] SelectedStreams { get; set; } public StreamMetadata[] Streams { get; set; } }
+    private sealed class TrackMetadata { public StreamMetadata Stream { get; set; } public string Folder { get; set; } public string Directory { get; set; } public ResultMetadata Result { get; set; } }
     private sealed class StreamMetadata
     {
         public bool IsSource { get; set; }
@@ -113,7 +113,7 @@ internal static partial class RecordingArchiveCatalog
             // interrupted.
             if (!string.Equals(metadata.State, "Completed", StringComparison.OrdinalIgnoreCase))
             { incomplete = true; interrupted = true; }
-            foreach (var selected in metadata.SelectedStreams ?? [])
+            foreach (var selected in metadata.SelectedStreams ?? metadata.Streams ?? [])
             {
                 if (RecordingSourceMetadata.Read(selected.Source) is { } selectedSource) sources.Add(selectedSource);
                 if (!selected.IsSource && !string.IsNullOrWhiteSpace(selected.TargetLanguage)) targets.Add(selected.TargetLanguage);
@@ -128,7 +128,7 @@ internal static partial class RecordingArchiveCatalog
                 // folder; only a plain folder name is accepted, so a path cannot point outside the
                 // part.
                 if (track.Result?.BytesWritten is not > 0)
-                { if (!string.IsNullOrWhiteSpace(track.Folder) && Path.GetFileName(track.Folder) == track.Folder) folderDirs.Add(Path.Combine(partDirectory, track.Folder)); continue; }
+                { var folder = track.Folder ?? track.Directory; if (!string.IsNullOrWhiteSpace(folder) && Path.GetFileName(folder) == folder) folderDirs.Add(Path.Combine(partDirectory, folder)); continue; }
                 var format = track.Stream.Format;
                 // Duration assumes 16-bit samples: 2 bytes per sample per channel. For example,
                 // 48000 Hz stereo is 192000 bytes per second, so 1,920,000 bytes written is 10

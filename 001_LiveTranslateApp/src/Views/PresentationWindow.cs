@@ -74,7 +74,19 @@ internal sealed class PresentationWindow : Window
             if (!applying) ApplyConfiguration(Configuration with { ShowFullSubtitles = fullSubtitlesToggle.IsChecked == true });
         };
         sourceScroll.Content = sourceText;
-        sourcePanel.Child = new StackPanel { Spacing = 4, Children = { sourceLabel, sourceScroll } };
+        // The source caption has the same three alignment actions as each language card.
+        var sourceAlign = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, HorizontalAlignment = HorizontalAlignment.Right };
+        foreach (var (icon, value) in new[] { ("alignLeft", TextAlignment.Left), ("alignCenter", TextAlignment.Center), ("alignRight", TextAlignment.Right) })
+        {
+            var button = new Button { Content = new LineIcon { Kind = icon, Width = 14, Height = 14 } };
+            AutomationProperties.SetAutomationId(button, "PresentationSource" + icon);
+            button.Click += (_, _) => sourceText.TextAlignment = value;
+            sourceAlign.Children.Add(button);
+        }
+        var sourceHeader = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Children = { sourceLabel } };
+        Grid.SetColumn(sourceAlign, 1);
+        sourceHeader.Children.Add(sourceAlign);
+        sourcePanel.Child = new StackPanel { Spacing = 4, Children = { sourceHeader, sourceScroll } };
         contentHost.Children.Add(languageCards);
         contentHost.Children.Add(historyPanel);
 

@@ -57,7 +57,8 @@ internal static partial class BackendUpdates
         // The public side: "prod/latest.json" is the prod manifest; any other name is a held
         // installer (dev installers only with a token from the link route). Other manifests
         // the App may ask for first answer 404, which it treats as "not published".
-        app.MapGet("/updates/{channel}/{file}", (string channel, string file, string? token) =>
+        // The App reads the public feed under its storage bucket's folder; both paths serve it.
+        Func<string, string, string?, IResult> serve = (channel, file, token) =>
         {
             if (channel == "prod" && file == "latest.json")
                 return Latest(root, "prod") is { } release ? Results.Json(release) : Results.NotFound();
@@ -66,7 +67,9 @@ internal static partial class BackendUpdates
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             var path = Path.Combine(root, channel, file);
             return File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
-        });
+        };
+        app.MapGet("/updates/{channel}/{file}", serve);
+        app.MapGet("/{bucket}/updates/{channel}/{file}", (string channel, string file, string? token) => serve(channel, file, token));
     }
 
     private static string FileName(string version) => $"LiveTranslate-Setup-{version}-win-x64.exe";

@@ -251,9 +251,10 @@ internal sealed class PresentationWindow : Window
         historyPanel.Children.Clear();
         historyPanel.RowDefinitions.Clear();
         var codes = Configuration.LanguageCodes;
-        var columns = Configuration.EffectiveArrangement == PresentationArrangement.Vertical ? 1 : Math.Max(1, codes.Count);
-        languageCards.ColumnDefinitions = new ColumnDefinitions(string.Join(",", Enumerable.Repeat("*", columns)));
-        languageCards.RowDefinitions = new RowDefinitions(string.Join(",", Enumerable.Repeat("*", Math.Max(1, (codes.Count + columns - 1) / columns))));
+        // The cards follow the chosen arrangement: one row, one column, 2+1, 1+2 or a 2×2 grid.
+        var plan = PresentationCardArrangement.Describe(codes.Count, Configuration.EffectiveArrangement);
+        languageCards.ColumnDefinitions = new ColumnDefinitions(string.Join(",", Enumerable.Repeat("*", plan.Columns)));
+        languageCards.RowDefinitions = new RowDefinitions(string.Join(",", Enumerable.Repeat("*", plan.Rows)));
         var compact = codes.Count > 1;
         var fontSize = PresentationFontScale.CaptionSize(Configuration.FontScale, Math.Max(1, codes.Count), compact);
         for (var index = 0; index < codes.Count; index++)
@@ -283,8 +284,10 @@ internal sealed class PresentationWindow : Window
             var body = new ScrollViewer { Content = new StackPanel { Spacing = 6, Children = { previous, current } } };
             var card = new DockPanel { Children = { header, body } };
             DockPanel.SetDock(header, Dock.Top);
-            Grid.SetColumn(card, index % columns);
-            Grid.SetRow(card, index / columns);
+            var cell = plan.Cells[Math.Min(index, plan.Cells.Count - 1)];
+            Grid.SetColumn(card, cell.Column);
+            Grid.SetRow(card, cell.Row);
+            Grid.SetColumnSpan(card, cell.ColumnSpan);
             languageCards.Children.Add(card);
 
             var history = new StackPanel { Spacing = 4 };

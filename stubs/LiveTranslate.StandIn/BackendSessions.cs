@@ -229,14 +229,14 @@ internal sealed class BackendSessions(SignInAccounts accounts, BackendIssuedCred
 
     /// <summary>
     /// Random credential values, keyed the way the App looks them up: per target language, and for
-    /// the second provider also "stt", "text:{target}" and "speech:{target}".
+    /// OpenAI also "text:{target}" and "speech:{target}"; both providers get "stt" for transcription.
     /// </summary>
     private (Dictionary<string, string> Issued, DateTimeOffset ExpiresAt) IssueCredentials(TranslationSession session, DateTimeOffset now)
     {
         var expiresAt = now + CredentialLifetime < session.ExpiresAt ? now + CredentialLifetime : session.ExpiresAt;
         var keys = session.AiProvider == "openai"
             ? session.TargetLanguages.SelectMany(target => new[] { target, "text:" + target, "speech:" + target }).Append("stt")
-            : session.TargetLanguages;
+            : session.TargetLanguages.Append("stt");
         var issued = keys.ToDictionary(key => key, _ => SignInAccounts.NewToken(), StringComparer.Ordinal);
         foreach (var value in issued.Values)
         {

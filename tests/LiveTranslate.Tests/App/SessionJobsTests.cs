@@ -1,0 +1,162 @@
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Headless;
+using LiveTranslate.App;
+using LiveTranslate.App.ViewModels;
+using LiveTranslate.Audio.Windows;
+using LiveTranslate.Core;
+using LiveTranslate.Infrastructure;
+using LiveTranslate.Providers.Gemini;
+using LiveTranslate.StandIn;
+using LiveTranslate.Stubs.Desktop;
+
+namespace LiveTranslate.Tests.App;
+
+/// <summary>
+/// A domain (contextual) session and the recordings archive, through the App's view-model built as
+/// App.OnFrameworkInitializationCompleted builds it, against the in-process stand-in.
+/// </summary>
+[Collection("App service roots")]
+public sealed class SessionJobsTests
+{
+    [Fact]
+    public Task DomainSessionSpeaksTheContextualTranslationIntoTheWavOutput() => RunAsync(async (model, store, paths, token) =>
+    {
+        model.SelectedTranslationModel = model.TranslationModels.Single(option => option.Id == TranslationModes.Domain);
+        await model.OpenTranslationModelConfigurationCommand.ExecuteAsync(null);
+        model.NewDomainProfileCommand.Execute(null);
+        await model.ConfirmRenameDomainProfileCommand.ExecuteAsync(null);
+        model.DomainSourceLanguage = "vi";
+        model.DomainNewTargetLanguage = "en";
+        await model.SaveDomainProfileCommand.ExecuteAsync(null);
+        Assert.False(model.IsDomainConfigurationOpen, model.ErrorAlertTitle);
+        await RunSessionAsync(model, token);
+
+        // The stand-in's contextual translation names the target language; its speech is tones.
+        Assert.Contains(store.Snapshot.Translations, stream => stream.Segments.Any(segment => segment.Text.StartsWith("[en] ")));
+        var output = Directory.GetFiles(Path.Combine(paths.Root, "audio-devices", "outputs"), "*.wav", SearchOption.AllDirectories);
+        var bytes = File.ReadAllBytes(Assert.Single(output));
+        Assert.Contains(Enumerable.Range(0, (bytes.Length - 44) / 2), i => Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(44 + i * 2))) > 1000);
+    });
+
+    [Fact]
+    public Task RecordingIsListedRenamedAndDeletedFromTheArchivePage() => RunAsync(async (model, _, _, token) =>
+    {
+        await RunSessionAsync(model, token);
+        await model.OpenRecordingsCommand.ExecuteAsync(null);
+        var item = Assert.Single(model.RecordingArchives);
+        Assert.True(Directory.Exists(item.DirectoryPath));
+
+        model.RenameLocalRecordingCommand.Execute(item);
+        model.RecordingListRenameText = "Hội thảo sáng";
+        await model.ConfirmRecordingListRenameCommand.ExecuteAsync(null);
+        Assert.Equal("Hội thảo sáng", item.Ui.DisplayName);
+
+        model.RequestDeleteLocalRecordingCommand.Execute(item);
+        await model.ConfirmRecordingListDeleteCommand.ExecuteAsync(null);
+        Assert.Empty(model.RecordingArchives);
+        Assert.False(Directory.Exists(item.DirectoryPath));
+    });
+
+    /// <summary>One output routed to the first speaker, start, half a second of the WAV input, stop (which drains the speech).</summary>
+    private static async Task RunSessionAsync(MainViewModel model, CancellationToken token)
+    {
+        model.SelectedMicrophone = Assert.Single(model.Microphones);
+        model.SelectSettingsTabCommand.Execute("Ngôn ngữ");
+        if (model.Routes.Count == 0) model.AddLanguageOutputCommand.Execute(null);
+        model.SaveLanguageSettingsCommand.Execute(null);
+        model.EditRouteCommand.Execute(Assert.Single(model.Routes));
+        model.DraftEndpoint = model.Speakers.First();
+        model.SaveEditorCommand.Execute(null);
+        model.CloseSettingsModalCommand.Execute(null);
+        await model.StartCommand.ExecuteAsync(null);
+        await (model.ConfirmStartCommand.ExecutionTask ?? Task.CompletedTask);
+        Assert.True(model.IsRunning, string.Join(" | ", model.PreflightIssues.Select(issue => issue.Message).Append(model.StatusMessage)));
+        await Task.Delay(TimeSpan.FromSeconds(0.5), token);
+        model.RequestStopCommand.Execute(null);
+        await model.ConfirmStopCommand.ExecuteAsync(null);
+    }
+
+    private static async Task RunAsync(Func<MainViewModel, SessionTranscriptStore, LiveTranslateDataPaths, CancellationToken, Task> body)
+    {
+        var root = Directory.CreateTempSubdirectory("lt-session-").FullName;
+        int port;
+        using (var listener = new TcpListener(IPAddress.Loopback, 0)) { listener.Start(); port = ((IPEndPoint)listener.LocalEndpoint).Port; }
+        await using var server = StandInServer.Build(port, Path.Combine(root, "standin"));
+        await server.StartAsync();
+        string[] roots = [ServiceEndpoints.SignIn, ServiceEndpoints.TokenRefresh, ServiceEndpoints.Storage,
+            ServiceEndpoints.OpenAiRealtime, ServiceEndpoints.GeminiLive];
+        var (capture, playback) = (DesktopAudio.Capture, DesktopAudio.Playback);
+        BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.FromHours(1));
+        string http = $"http://127.0.0.1:{port}", ws = $"ws://127.0.0.1:{port}";
+        var settings = new DesktopSettings("standin", "standin-key", "standin.test", http, http, http, http, ws, ws);
+        var paths = new LiveTranslateDataPaths(Path.Combine(root, "data"));
+        WriteSpeech(Path.Combine(paths.Root, "audio-devices", "inputs", "Presenter.wav"));
+        try
+        {
+            settings.ApplyServiceRoots();
+            DesktopAudio.Capture = (_, _, _) => new WavAudioCaptureService(paths.Root);
+            DesktopAudio.Playback = (_, _, _) => new WavAudioPlaybackService(paths.Root);
+            using var ui = HeadlessUnitTestSession.StartNew(typeof(LiveTranslate.App.App));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
+            await ui.Dispatch(async () =>
+            {
+                var backendHttp = new HttpClient(new DiagnosticHttpHandler(NullDiagnosticLog.Instance) { InnerHandler = new SocketsHttpHandler() });
+                var backend = new LiveTranslateBackendClient(backendHttp, settings.Firebase);
+                ISecretStore Secret(string name) => new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
+                var store = new SessionTranscriptStore();
+                var model = new MainViewModel(
+                    new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory()),
+                    new JsonSettingsRepository(paths.SettingsFile), null, new PersistentDiagnosticLog(paths.Logs), Secret("api-key"), new GeminiConnectionProbe(),
+                    null, null, null, null, paths.Logs, null,
+                    new FirebaseAuthenticationService(backendHttp, settings.Firebase, Secret("sign-in")),
+                    backend, backend, backend, null, "test-device", new SessionRecordingController(),
+                    Path.Combine(paths.Root, "Recordings"), null, null,
+                    new RecordingUploadClient(backendHttp, new HttpClient(), settings.Firebase),
+                    new JsonTranslationWorkspaceRepository(paths.Root), null, new LocalScriptParser(),
+                    new BackendContextualProviderFactory(backendHttp, settings.Firebase), store, null,
+                    _ => Secret("chrome"), null, null, null, false, null, null);
+                while (model.IsConfigurationLoading) await Task.Delay(10);
+                model.LoginUsername = "alice";
+                model.LoginPassword = "alice-password";
+                await model.SubmitLoginCommand.ExecuteAsync(null);
+                Assert.False(model.IsLoginVisible, model.LoginMessage);
+                await body(model, store, paths, timeout.Token);
+                await model.ShutdownApplicationAsync();
+                return true;
+            }, timeout.Token);
+        }
+        finally
+        {
+            new DesktopSettings("", "", "", "", roots[0], roots[1], roots[2], roots[3], roots[4]).ApplyServiceRoots();
+            (DesktopAudio.Capture, DesktopAudio.Playback) = (capture, playback);
+            BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.Zero);
+        }
+        Directory.Delete(root, true);
+    }
+
+    /// <summary>One half-second burst of a 500 Hz tone (one spoken turn), then silence; 48 kHz mono, 8 s.</summary>
+    private static void WriteSpeech(string path)
+    {
+        const int rate = 48_000;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var wav = new byte[44 + rate * 8 * 2];
+        for (var i = 0; i < rate * 8; i++)
+            if (i < rate / 2)
+                BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(44 + i * 2), (short)(12_000 * Math.Sin(2 * Math.PI * 500 * i / rate)));
+        "RIFF"u8.CopyTo(wav);
+        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(4), wav.Length - 8);
+        "WAVEfmt "u8.CopyTo(wav.AsSpan(8));
+        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(16), 16);
+        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(20), 1);
+        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(22), 1);
+        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(24), rate);
+        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(28), rate * 2);
+        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(32), 2);
+        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(34), 16);
+        "data"u8.CopyTo(wav.AsSpan(36));
+        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(40), wav.Length - 44);
+        File.WriteAllBytes(path, wav);
+    }
+}

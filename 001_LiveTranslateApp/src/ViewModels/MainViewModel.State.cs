@@ -118,7 +118,6 @@ public sealed partial class MainViewModel
     private long quickGoogleRefreshFinishedAt;
     private long contextualRefreshFinishedAt;
     private string? contextualClaimOwner;
-    private string? assignedOpenAiCredentialToken;
     private readonly Dictionary<string, string> contextualClaimedSecrets = new(StringComparer.Ordinal);
     private readonly Dictionary<(string SessionId, string Scope), long> contextualHealthyPlayback = [];
     private readonly HashSet<string> contextualPreviewScopes = new(StringComparer.Ordinal);

@@ -20,9 +20,12 @@ namespace LiveTranslate.Tests.App;
 [Collection("App service roots")]
 public sealed class SessionJobsTests
 {
-    [Fact]
-    public Task DomainSessionSpeaksTheContextualTranslationIntoTheWavOutput() => RunAsync(async (model, store, paths, token) =>
+    [Theory]
+    [InlineData(AiProvider.Google)]
+    [InlineData(AiProvider.OpenAI)]
+    public Task DomainSessionSpeaksTheContextualTranslationIntoTheWavOutput(AiProvider provider) => RunAsync(async (model, store, paths, token) =>
     {
+        model.SelectedAiProvider = provider;
         model.SelectedTranslationModel = model.TranslationModels.Single(option => option.Id == TranslationModes.Domain);
         await model.OpenTranslationModelConfigurationCommand.ExecuteAsync(null);
         model.NewDomainProfileCommand.Execute(null);

@@ -26,34 +26,8 @@ public sealed class ChromeTabTests
     [Fact]
     public async Task SharedChromeTabIsChosenInTheChooserAndFeedsTheSessionLevel()
     {
-        var root = Directory.CreateTempSubdirectory("lt-chrome-").FullName;
-        int port;
-        using (var listener = new TcpListener(IPAddress.Loopback, 0)) { listener.Start(); port = ((IPEndPoint)listener.LocalEndpoint).Port; }
-        await using var server = StandInServer.Build(port, Path.Combine(root, "standin"));
-        await server.StartAsync();
-        string[] roots = [ServiceEndpoints.SignIn, ServiceEndpoints.TokenRefresh, ServiceEndpoints.Storage,
-            ServiceEndpoints.OpenAiRealtime, ServiceEndpoints.GeminiLive];
-        var (capture, playback) = (DesktopAudio.Capture, DesktopAudio.Playback);
-        BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.FromHours(1));
-        string http = $"http://127.0.0.1:{port}", ws = $"ws://127.0.0.1:{port}";
-        var settings = new DesktopSettings("standin", "standin-key", "standin.test", http, http, http, http, ws, ws);
-        var paths = new LiveTranslateDataPaths(Path.Combine(root, "data"));
-        try
-        {
-            settings.ApplyServiceRoots();
-            DesktopAudio.Capture = (_, _, _) => new WavAudioCaptureService(paths.Root);
-            DesktopAudio.Playback = (_, _, _) => new WavAudioPlaybackService(paths.Root);
-            using var ui = HeadlessUnitTestSession.StartNew(typeof(LiveTranslate.App.App));
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-            await ui.Dispatch(() => RunAsync(settings, paths, timeout.Token), timeout.Token);
-        }
-        finally
-        {
-            new DesktopSettings("", "", "", "", roots[0], roots[1], roots[2], roots[3], roots[4]).ApplyServiceRoots();
-            (DesktopAudio.Capture, DesktopAudio.Playback) = (capture, playback);
-            BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.Zero);
-        }
-        Directory.Delete(root, true);
+        await StandInEnvironment.RunAsync("lt-chrome-", TimeSpan.FromSeconds(40),
+            (settings, paths, token) => RunAsync(settings, paths, token));
     }
 
     private static async Task<bool> RunAsync(DesktopSettings settings, LiveTranslateDataPaths paths, CancellationToken cancellationToken)

@@ -83,60 +83,31 @@ public sealed class SessionJobsTests
 
     private static async Task RunAsync(Func<MainViewModel, SessionTranscriptStore, LiveTranslateDataPaths, CancellationToken, Task> body)
     {
-        var root = Directory.CreateTempSubdirectory("lt-session-").FullName;
-        int port;
-        using (var listener = new TcpListener(IPAddress.Loopback, 0)) { listener.Start(); port = ((IPEndPoint)listener.LocalEndpoint).Port; }
-        await using var server = StandInServer.Build(port, Path.Combine(root, "standin"));
-        await server.StartAsync();
-        string[] roots = [ServiceEndpoints.SignIn, ServiceEndpoints.TokenRefresh, ServiceEndpoints.Storage,
-            ServiceEndpoints.OpenAiRealtime, ServiceEndpoints.GeminiLive];
-        var (capture, playback) = (DesktopAudio.Capture, DesktopAudio.Playback);
-        BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.FromHours(1));
-        string http = $"http://127.0.0.1:{port}", ws = $"ws://127.0.0.1:{port}";
-        var settings = new DesktopSettings("standin", "standin-key", "standin.test", http, http, http, http, ws, ws);
-        var paths = new LiveTranslateDataPaths(Path.Combine(root, "data"));
-        WriteSpeech(Path.Combine(paths.Root, "audio-devices", "inputs", "Presenter.wav"));
-        try
+        await StandInEnvironment.RunAsync("lt-session-", TimeSpan.FromSeconds(40), async (settings, paths, token) =>
         {
-            settings.ApplyServiceRoots();
-            DesktopAudio.Capture = (_, _, _) => new WavAudioCaptureService(paths.Root);
-            DesktopAudio.Playback = (_, _, _) => new WavAudioPlaybackService(paths.Root);
-            using var ui = HeadlessUnitTestSession.StartNew(typeof(LiveTranslate.App.App));
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-            await ui.Dispatch(async () =>
-            {
-                var backendHttp = new HttpClient(new DiagnosticHttpHandler(NullDiagnosticLog.Instance) { InnerHandler = new SocketsHttpHandler() });
-                var backend = new LiveTranslateBackendClient(backendHttp, settings.Firebase);
-                ISecretStore Secret(string name) => new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
-                var store = new SessionTranscriptStore();
-                var model = new MainViewModel(
-                    new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory()),
-                    new JsonSettingsRepository(paths.SettingsFile), null, new PersistentDiagnosticLog(paths.Logs), Secret("api-key"), new GeminiConnectionProbe(),
-                    null, null, null, null, paths.Logs, null,
-                    new FirebaseAuthenticationService(backendHttp, settings.Firebase, Secret("sign-in")),
-                    backend, backend, backend, null, "test-device", new SessionRecordingController(),
-                    Path.Combine(paths.Root, "Recordings"), null, null,
-                    new RecordingUploadClient(backendHttp, new HttpClient(), settings.Firebase),
-                    new JsonTranslationWorkspaceRepository(paths.Root), null, new LocalScriptParser(),
-                    new BackendContextualProviderFactory(backendHttp, settings.Firebase), store, null,
-                    _ => Secret("chrome"), null, null, null, false, null, null);
-                while (model.IsConfigurationLoading) await Task.Delay(10);
-                model.LoginUsername = "alice";
-                model.LoginPassword = "alice-password";
-                await model.SubmitLoginCommand.ExecuteAsync(null);
-                Assert.False(model.IsLoginVisible, model.LoginMessage);
-                await body(model, store, paths, timeout.Token);
-                await model.ShutdownApplicationAsync();
-                return true;
-            }, timeout.Token);
-        }
-        finally
-        {
-            new DesktopSettings("", "", "", "", roots[0], roots[1], roots[2], roots[3], roots[4]).ApplyServiceRoots();
-            (DesktopAudio.Capture, DesktopAudio.Playback) = (capture, playback);
-            BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.Zero);
-        }
-        Directory.Delete(root, true);
+            var backendHttp = new HttpClient(new DiagnosticHttpHandler(NullDiagnosticLog.Instance) { InnerHandler = new SocketsHttpHandler() });
+            var backend = new LiveTranslateBackendClient(backendHttp, settings.Firebase);
+            ISecretStore Secret(string name) => new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
+            var store = new SessionTranscriptStore();
+            var model = new MainViewModel(
+                new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory()),
+                new JsonSettingsRepository(paths.SettingsFile), null, new PersistentDiagnosticLog(paths.Logs), Secret("api-key"), new GeminiConnectionProbe(),
+                null, null, null, null, paths.Logs, null,
+                new FirebaseAuthenticationService(backendHttp, settings.Firebase, Secret("sign-in")),
+                backend, backend, backend, null, "test-device", new SessionRecordingController(),
+                Path.Combine(paths.Root, "Recordings"), null, null,
+                new RecordingUploadClient(backendHttp, new HttpClient(), settings.Firebase),
+                new JsonTranslationWorkspaceRepository(paths.Root), null, new LocalScriptParser(),
+                new BackendContextualProviderFactory(backendHttp, settings.Firebase), store, null,
+                _ => Secret("chrome"), null, null, null, false, null, null);
+            while (model.IsConfigurationLoading) await Task.Delay(10);
+            model.LoginUsername = "alice";
+            model.LoginPassword = "alice-password";
+            await model.SubmitLoginCommand.ExecuteAsync(null);
+            Assert.False(model.IsLoginVisible, model.LoginMessage);
+            await body(model, store, paths, token);
+            await model.ShutdownApplicationAsync();
+        }, paths => WriteSpeech(Path.Combine(paths.Root, "audio-devices", "inputs", "Presenter.wav")));
     }
 
     /// <summary>One half-second burst of a 500 Hz tone (one spoken turn), then silence; 48 kHz mono, 8 s.</summary>

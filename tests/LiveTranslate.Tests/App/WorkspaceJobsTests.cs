@@ -153,33 +153,7 @@ public sealed class WorkspaceJobsTests
 
     private static async Task RunAsync(Func<AppHarness, Task> body)
     {
-        var root = Directory.CreateTempSubdirectory("lt-workspace-").FullName;
-        int port;
-        using (var listener = new TcpListener(IPAddress.Loopback, 0)) { listener.Start(); port = ((IPEndPoint)listener.LocalEndpoint).Port; }
-        await using var server = StandInServer.Build(port, Path.Combine(root, "standin"));
-        await server.StartAsync();
-        string[] roots = [ServiceEndpoints.SignIn, ServiceEndpoints.TokenRefresh, ServiceEndpoints.Storage,
-            ServiceEndpoints.OpenAiRealtime, ServiceEndpoints.GeminiLive];
-        var (capture, playback) = (DesktopAudio.Capture, DesktopAudio.Playback);
-        BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.FromHours(1));
-        var http = $"http://127.0.0.1:{port}";
-        var settings = new DesktopSettings("standin", "standin-key", "standin.test", http, http, http, http);
-        var paths = new LiveTranslateDataPaths(Path.Combine(root, "data"));
-        try
-        {
-            settings.ApplyServiceRoots();
-            DesktopAudio.Capture = (_, _, _) => new WavAudioCaptureService(paths.Root);
-            DesktopAudio.Playback = (_, _, _) => new WavAudioPlaybackService(paths.Root);
-            using var ui = HeadlessUnitTestSession.StartNew(typeof(LiveTranslate.App.App));
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            await ui.Dispatch(async () => { await body(new AppHarness(settings, paths)); return true; }, timeout.Token);
-        }
-        finally
-        {
-            new DesktopSettings("", "", "", "", roots[0], roots[1], roots[2], roots[3], roots[4]).ApplyServiceRoots();
-            (DesktopAudio.Capture, DesktopAudio.Playback) = (capture, playback);
-            BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.Zero);
-        }
-        Directory.Delete(root, true);
+        await StandInEnvironment.RunAsync("lt-workspace-", TimeSpan.FromSeconds(30),
+            (settings, paths, _) => body(new AppHarness(settings, paths)));
     }
 }

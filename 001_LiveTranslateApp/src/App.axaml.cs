@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using LiveTranslate.App.Controls;
@@ -35,61 +36,74 @@ public class App : Application
         {
             var paths = LiveTranslateDataPaths.ForCurrentUser();
             var log = new PersistentDiagnosticLog(paths.Logs);
-            AppRuntime.Initialize(paths, log);
             System.Diagnostics.Trace.Listeners.Add(new DiagnosticTraceListener(log));
             var settings = DesktopSettings.Load(Path.Combine(AppContext.BaseDirectory, "livetranslate.settings.json"));
-            settings.ApplyServiceRoots();
-            var firebase = settings.Firebase;
-            var windows = OperatingSystem.IsWindows();
-            // The extension reaches the App through the native-messaging host (002_part) and the
-            // bootstrap pipe. On Windows Chrome finds the host only once it is registered; away from
-            // Windows the extension stand-in starts the host itself. Otherwise the extension pairs by code.
-            AppRuntime.AutomaticChromeConnection = !windows || RegisterChromeNativeHost(paths, log);
-            ISecretStore Secret(string name, string scope) => windows
-                ? new DpapiSecretStore(Path.Combine(paths.Secrets, name + ".dpapi"), scope)
-                : new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
-            IAudioDeviceService devices = windows
-                ? new WindowsAudioDeviceService()
-                : new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory(), log);
-            if (!windows)
-            {
-                DesktopAudio.Capture = (_, _, _) => new WavAudioCaptureService(paths.Root);
-                DesktopAudio.Playback = (_, _, _) => new WavAudioPlaybackService(paths.Root);
-            }
-            var backendHttp = CreateHttpClient(TimeSpan.FromSeconds(30));
-            var backend = new LiveTranslateBackendClient(backendHttp, firebase);
-            var authentication = new FirebaseAuthenticationService(backendHttp, firebase, Secret("sign-in", "auth.refresh.v1"));
             var window = new MainWindow();
-            var model = new MainViewModel(
-                devices, new JsonSettingsRepository(paths.SettingsFile), null, log,
-                Secret("api-key", "provider.api-key.v1"), new GeminiConnectionProbe(),
-                new DesktopClipboard(() => window.Clipboard),
-                new DesktopTranscriptExporter(() => window.StorageProvider),
-                new DesktopRecordingFolderPicker(() => window.StorageProvider),
-                new DesktopLogFolderInteraction(), paths.Logs, null,
-                authentication,
-                backend, backend, backend, null, DeviceId(paths),
-                new SessionRecordingController(), null, null,
-                new DesktopWaveRecovery(() => window.StorageProvider),
-                new RecordingUploadClient(backendHttp, CreateHttpClient(TimeSpan.FromMinutes(10)), firebase),
-                new JsonTranslationWorkspaceRepository(paths.Root),
-                new DesktopTranslationFilePicker(() => window.StorageProvider), new LocalScriptParser(),
-                new BackendContextualProviderFactory(backendHttp, firebase), null,
-                windows ? new WindowsProcessLoopbackCatalog() : null,
-                owner => Secret("chrome-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner))),
-                    "chrome.bridge.v1"),
-                null, null, null, AppRuntime.AutomaticChromeConnection,
-                new AppUpdateClient(CreateHttpClient(TimeSpan.FromMinutes(10)), paths.Updates, firebase.BackendUrl,
-                    async token => (await authentication.GetValidSessionAsync(token))?.IdToken),
-                new ReleaseHighlightsService(Path.Combine(AppContext.BaseDirectory, "release-highlights.json"),
-                    Path.Combine(paths.Root, "release-highlights-state.json"), AppBuildIdentity.Channel,
-                    typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", AppBuildIdentity.BuildNumber));
+            var model = CreateMainViewModel(paths, log, settings, window);
             window.DataContext = model;
             desktop.MainWindow = window;
             _ = model.RestoreLoginAsync();
             _ = model.LoadStoredApiKeyAsync();
         }
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// The real services and the view-model for one data folder and its settings, as the start joins
+    /// them; the window gives the clipboard and the file dialogs. The App tests call this too, handing
+    /// in the file dialogs and the transcript store that a headless window cannot give them.
+    /// </summary>
+    internal static MainViewModel CreateMainViewModel(LiveTranslateDataPaths paths, IDiagnosticLog log,
+        DesktopSettings settings, Window window, ITranscriptExportDestination? transcriptExport = null,
+        ITranslationFilePicker? translationFiles = null, SessionTranscriptStore? transcriptStore = null)
+    {
+        AppRuntime.Initialize(paths, log);
+        settings.ApplyServiceRoots();
+        var firebase = settings.Firebase;
+        var windows = OperatingSystem.IsWindows();
+        // The extension reaches the App through the native-messaging host (002_part) and the
+        // bootstrap pipe. On Windows Chrome finds the host only once it is registered; away from
+        // Windows the extension stand-in starts the host itself. Otherwise the extension pairs by code.
+        AppRuntime.AutomaticChromeConnection = !windows || RegisterChromeNativeHost(paths, log);
+        ISecretStore Secret(string name, string scope) => windows
+            ? new DpapiSecretStore(Path.Combine(paths.Secrets, name + ".dpapi"), scope)
+            : new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
+        IAudioDeviceService devices = windows
+            ? new WindowsAudioDeviceService()
+            : new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory(), log);
+        if (!windows)
+        {
+            DesktopAudio.Capture = (_, _, _) => new WavAudioCaptureService(paths.Root);
+            DesktopAudio.Playback = (_, _, _) => new WavAudioPlaybackService(paths.Root);
+        }
+        var backendHttp = CreateHttpClient(TimeSpan.FromSeconds(30));
+        var backend = new LiveTranslateBackendClient(backendHttp, firebase);
+        var authentication = new FirebaseAuthenticationService(backendHttp, firebase, Secret("sign-in", "auth.refresh.v1"));
+        return new MainViewModel(
+            devices, new JsonSettingsRepository(paths.SettingsFile), null, log,
+            Secret("api-key", "provider.api-key.v1"), new GeminiConnectionProbe(),
+            new DesktopClipboard(() => window.Clipboard),
+            transcriptExport ?? new DesktopTranscriptExporter(() => window.StorageProvider),
+            new DesktopRecordingFolderPicker(() => window.StorageProvider),
+            new DesktopLogFolderInteraction(), paths.Logs, null,
+            authentication,
+            backend, backend, backend, null, DeviceId(paths),
+            new SessionRecordingController(), Path.Combine(paths.Root, "Recordings"), null,
+            new DesktopWaveRecovery(() => window.StorageProvider),
+            new RecordingUploadClient(backendHttp, CreateHttpClient(TimeSpan.FromMinutes(10)), firebase),
+            new JsonTranslationWorkspaceRepository(paths.Root),
+            translationFiles ?? new DesktopTranslationFilePicker(() => window.StorageProvider), new LocalScriptParser(),
+            new BackendContextualProviderFactory(backendHttp, firebase), transcriptStore,
+            windows ? new WindowsProcessLoopbackCatalog() : null,
+            windows ? ChromeAudioInputService.CreateSecretStore
+                : owner => new FileSecretStore(Path.Combine(paths.Secrets,
+                    "chrome-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner))) + ".txt")),
+            null, null, null, AppRuntime.AutomaticChromeConnection,
+            new AppUpdateClient(CreateHttpClient(TimeSpan.FromMinutes(10)), paths.Root, firebase.BackendUrl,
+                async token => (await authentication.GetValidSessionAsync(token))?.IdToken),
+            new ReleaseHighlightsService(Path.Combine(AppContext.BaseDirectory, "release-highlights.json"),
+                Path.Combine(paths.Root, "release-highlights-state.json"), AppBuildIdentity.Channel,
+                typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", AppBuildIdentity.BuildNumber));
     }
 
     /// <summary>

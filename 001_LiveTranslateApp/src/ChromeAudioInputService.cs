@@ -106,7 +106,7 @@ internal sealed class ChromeAudioInputService
     /// Each owner gets its own DPAPI file and scope, keyed by the SHA-256 of the owner name, so the
     /// raw name never appears in the path.
     /// </summary>
-    private static ISecretStore CreateSecretStore(string owner)
+    internal static ISecretStore CreateSecretStore(string owner)
     {
         var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner)));
         var path = Path.Combine(

@@ -25,5 +25,5 @@ public sealed class LiveTranslateDataPaths
     /// LiveTranslate folder.
     /// </summary>
     public static LiveTranslateDataPaths ForCurrentUser() =>
-        new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiveTranslate"));
+        new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "LiveTranslate"));
 }

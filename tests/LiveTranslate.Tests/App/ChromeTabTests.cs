@@ -1,23 +1,17 @@
-using System.Net;
-using System.Net.Sockets;
+using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using Avalonia.Headless;
+using System.Text.Json;
 using LiveTranslate.App;
-using LiveTranslate.App.ViewModels;
-using LiveTranslate.Audio.Windows;
 using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
-using LiveTranslate.Providers.Gemini;
-using LiveTranslate.StandIn;
-using LiveTranslate.Stubs.Desktop;
 using LiveTranslate.Tests.ChromeBridge;
 
 namespace LiveTranslate.Tests.App;
 
 /// <summary>
-/// A Chrome tab as the input of a paid session, through the App's view-model: the bridge opened and
-/// paired from the App (pairing code; the bootstrap pipe is left to the bridge tests), the tab shared
+/// A Chrome tab as the input of a paid session, through the App's view-model: the bridge opened by
+/// the signed-in App for the native host's bootstrap pipe, the tab shared
 /// by a tiny extension on loopback, chosen in the audio-source chooser, then heard by the session.
 /// </summary>
 [Collection("App service roots")]
@@ -30,26 +24,10 @@ public sealed class ChromeTabTests
             (settings, paths, token) => RunAsync(settings, paths, token));
     }
 
-    private static async Task<bool> RunAsync(DesktopSettings settings, LiveTranslateDataPaths paths, CancellationToken cancellationToken)
+    private static async Task RunAsync(DesktopSettings settings, LiveTranslateDataPaths paths, CancellationToken cancellationToken)
     {
-        var log = new PersistentDiagnosticLog(paths.Logs);
-        var backendHttp = new HttpClient(new DiagnosticHttpHandler(log) { InnerHandler = new SocketsHttpHandler() });
-        var backend = new LiveTranslateBackendClient(backendHttp, settings.Firebase);
-        ISecretStore Secret(string name) => new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
-        var model = new MainViewModel(
-            new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory(), log),
-            new JsonSettingsRepository(paths.SettingsFile), null, log, Secret("api-key"), new GeminiConnectionProbe(),
-            null, null, null, null, paths.Logs, null,
-            new FirebaseAuthenticationService(backendHttp, settings.Firebase, Secret("sign-in")),
-            backend, backend, backend, null, "test-device", new SessionRecordingController(),
-            Path.Combine(paths.Root, "Recordings"), null, null, null,
-            new JsonTranslationWorkspaceRepository(paths.Root), null, new LocalScriptParser(),
-            new BackendContextualProviderFactory(backendHttp, settings.Firebase), null, null,
-            _ => Secret("chrome"), new ChromeBridgeOptions(Port: 0), null, null, false, null, null);
-        model.LoginUsername = "alice";
-        model.LoginPassword = "alice-password";
-        await model.SubmitLoginCommand.ExecuteAsync(null);
-        Assert.False(model.IsLoginVisible, model.LoginMessage);
+        var model = StandInEnvironment.Open(settings, paths);
+        await StandInEnvironment.SignInAsync(model, "alice");
         model.SelectSettingsTabCommand.Execute("Ngôn ngữ");
         model.AddLanguageOutputCommand.Execute(null);
         model.SaveLanguageSettingsCommand.Execute(null);
@@ -58,11 +36,17 @@ public sealed class ChromeTabTests
         model.SaveEditorCommand.Execute(null);
         model.CloseSettingsModalCommand.Execute(null);
 
-        // Pairing: the App opens the bridge and shows a code; the extension pairs with it and shares a tab.
-        await model.OpenChromeBridgeCommand.ExecuteAsync(null);
-        await using var extension = await FakeExtension.ConnectAsync(model.ChromeBridgePort!.Value);
-        Assert.Equal("PAIRED", (await extension.HandshakeAsync(model.ChromePairingCode)).GetProperty("type").GetString());
-        Assert.Equal("AUTH_OK", (await extension.ReceiveAsync()).GetProperty("type").GetString());
+        // Away from Windows the signed-in App opens the bridge for the native host by itself; the
+        // host's CONNECT over the bootstrap pipe answers the port and a token the extension uses.
+        while (model.ChromeBridgePort is null) await Task.Delay(20, cancellationToken);
+        await using var pipe = new NamedPipeClientStream(".", ChromeNativeMessaging.PipeName, PipeDirection.InOut,
+            PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(cancellationToken);
+        await ChromeNativeMessaging.WriteMessageAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(
+            new { type = "CONNECT", protocolVersion = 1, extensionVersion = "1.0.30" }));
+        var reply = JsonDocument.Parse((await ChromeNativeMessaging.ReadMessageAsync(pipe, FakeExtension.Timeout()))!).RootElement;
+        await using var extension = await FakeExtension.ConnectAsync(reply.GetProperty("port").GetInt32(), ChromeNativeMessaging.ExtensionOrigin);
+        Assert.Equal("AUTH_OK", (await extension.HandshakeAsync(null, reply.GetProperty("token").GetString())).GetProperty("type").GetString());
         // "Chia sẻ âm thanh tab này" in the popup: a user-initiated share the App did not request.
         await extension.SendAsync(new
         {
@@ -110,7 +94,5 @@ public sealed class ChromeTabTests
         await pump;
         Assert.Equal(streamId, await extension.ConfirmStopAsync());
         await stopping;
-        await model.ShutdownApplicationAsync();
-        return true;
     }
 }

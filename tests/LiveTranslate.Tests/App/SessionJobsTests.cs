@@ -1,21 +1,13 @@
 using System.Buffers.Binary;
-using System.Net;
-using System.Net.Sockets;
-using Avalonia.Headless;
-using LiveTranslate.App;
 using LiveTranslate.App.ViewModels;
-using LiveTranslate.Audio.Windows;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
-using LiveTranslate.Providers.Gemini;
-using LiveTranslate.StandIn;
-using LiveTranslate.Stubs.Desktop;
 
 namespace LiveTranslate.Tests.App;
 
 /// <summary>
 /// A domain (contextual) session and the recordings archive, through the App's view-model built as
-/// App.OnFrameworkInitializationCompleted builds it, against the in-process stand-in.
+/// the start's method builds it, against the in-process stand-in.
 /// </summary>
 [Collection("App service roots")]
 public sealed class SessionJobsTests
@@ -85,52 +77,13 @@ public sealed class SessionJobsTests
     {
         await StandInEnvironment.RunAsync("lt-session-", TimeSpan.FromSeconds(40), async (settings, paths, token) =>
         {
-            var backendHttp = new HttpClient(new DiagnosticHttpHandler(NullDiagnosticLog.Instance) { InnerHandler = new SocketsHttpHandler() });
-            var backend = new LiveTranslateBackendClient(backendHttp, settings.Firebase);
-            ISecretStore Secret(string name) => new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
             var store = new SessionTranscriptStore();
-            var model = new MainViewModel(
-                new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory()),
-                new JsonSettingsRepository(paths.SettingsFile), null, new PersistentDiagnosticLog(paths.Logs), Secret("api-key"), new GeminiConnectionProbe(),
-                null, null, null, null, paths.Logs, null,
-                new FirebaseAuthenticationService(backendHttp, settings.Firebase, Secret("sign-in")),
-                backend, backend, backend, null, "test-device", new SessionRecordingController(),
-                Path.Combine(paths.Root, "Recordings"), null, null,
-                new RecordingUploadClient(backendHttp, new HttpClient(), settings.Firebase),
-                new JsonTranslationWorkspaceRepository(paths.Root), null, new LocalScriptParser(),
-                new BackendContextualProviderFactory(backendHttp, settings.Firebase), store, null,
-                _ => Secret("chrome"), null, null, null, false, null, null);
+            var model = StandInEnvironment.Open(settings, paths, store: store);
             while (model.IsConfigurationLoading) await Task.Delay(10);
-            model.LoginUsername = "alice";
-            model.LoginPassword = "alice-password";
-            await model.SubmitLoginCommand.ExecuteAsync(null);
-            Assert.False(model.IsLoginVisible, model.LoginMessage);
+            await StandInEnvironment.SignInAsync(model, "alice");
             await body(model, store, paths, token);
-            await model.ShutdownApplicationAsync();
-        }, paths => WriteSpeech(Path.Combine(paths.Root, "audio-devices", "inputs", "Presenter.wav")));
-    }
-
-    /// <summary>One half-second burst of a 500 Hz tone (one spoken turn), then silence; 48 kHz mono, 8 s.</summary>
-    private static void WriteSpeech(string path)
-    {
-        const int rate = 48_000;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var wav = new byte[44 + rate * 8 * 2];
-        for (var i = 0; i < rate * 8; i++)
-            if (i < rate / 2)
-                BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(44 + i * 2), (short)(12_000 * Math.Sin(2 * Math.PI * 500 * i / rate)));
-        "RIFF"u8.CopyTo(wav);
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(4), wav.Length - 8);
-        "WAVEfmt "u8.CopyTo(wav.AsSpan(8));
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(16), 16);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(20), 1);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(22), 1);
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(24), rate);
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(28), rate * 2);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(32), 2);
-        BinaryPrimitives.WriteInt16LittleEndian(wav.AsSpan(34), 16);
-        "data"u8.CopyTo(wav.AsSpan(36));
-        BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(40), wav.Length - 44);
-        File.WriteAllBytes(path, wav);
+        }, (paths, _) => StandInEnvironment.WriteWav(Path.Combine(paths.Root, "audio-devices", "inputs", "Presenter.wav"),
+            // One half-second burst of a 500 Hz tone (one spoken turn), then silence.
+            TimeSpan.FromSeconds(8), i => i < 24_000 ? 12_000 * Math.Sin(2 * Math.PI * 500 * i / 48_000) : 0));
     }
 }

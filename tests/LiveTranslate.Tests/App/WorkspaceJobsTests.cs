@@ -1,22 +1,16 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using Avalonia.Headless;
 using LiveTranslate.App;
 using LiveTranslate.App.Controls;
 using LiveTranslate.App.ViewModels;
 using LiveTranslate.App.Views;
-using LiveTranslate.Audio.Windows;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
-using LiveTranslate.StandIn;
-using LiveTranslate.Stubs.Desktop;
 
 namespace LiveTranslate.Tests.App;
 
 /// <summary>
 /// Languages, domain profiles (glossary import, custom corrections) and transcript export through
-/// the App's view-model commands, built as App.OnFrameworkInitializationCompleted builds it against
+/// the App's view-model commands, built by the start's method against
 /// the in-process stand-in, with the window's pickers replaced by fakes.
 /// </summary>
 [Collection("App service roots")]
@@ -117,17 +111,7 @@ public sealed class WorkspaceJobsTests
         public async Task<MainViewModel> OpenAsync(SessionTranscriptStore? store = null,
             ITranscriptExportDestination? export = null, ITranslationFilePicker? picker = null)
         {
-            var backendHttp = new HttpClient(new DiagnosticHttpHandler(NullDiagnosticLog.Instance) { InnerHandler = new SocketsHttpHandler() });
-            var backend = new LiveTranslateBackendClient(backendHttp, settings.Firebase);
-            ISecretStore Secret(string name) => new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));
-            var model = new MainViewModel(
-                new WavAudioDeviceService(paths.Root, new WindowsAudioConverterFactory()),
-                new JsonSettingsRepository(paths.SettingsFile), null, null, Secret("api-key"), null,
-                null, export, null, null, paths.Logs, null,
-                new FirebaseAuthenticationService(backendHttp, settings.Firebase, Secret("sign-in")),
-                backend, backend, backend, null, "test-device", null, Path.Combine(paths.Root, "Recordings"), null, null, null,
-                new JsonTranslationWorkspaceRepository(paths.Root), picker, new LocalScriptParser(),
-                null, store, null, _ => Secret("chrome"), null, null, null, false, null, null);
+            var model = StandInEnvironment.Open(settings, paths, export, picker, store);
             while (model.IsConfigurationLoading) await Task.Delay(10);
             return model;
         }
@@ -136,10 +120,7 @@ public sealed class WorkspaceJobsTests
         public async Task<MainViewModel> OpenDomainAsync(string? glossaryCsv)
         {
             var model = await OpenAsync(picker: new GlossaryPicker(glossaryCsv));
-            model.LoginUsername = "alice";
-            model.LoginPassword = "alice-password";
-            await model.SubmitLoginCommand.ExecuteAsync(null);
-            Assert.False(model.IsLoginVisible, model.LoginMessage);
+            await StandInEnvironment.SignInAsync(model, "alice");
             model.SelectedTranslationModel = model.TranslationModels.Single(option => option.Id == TranslationModes.Domain);
             await model.OpenTranslationModelConfigurationCommand.ExecuteAsync(null);
             Assert.True(model.IsDomainConfigurationOpen);

@@ -7,7 +7,9 @@ using static LiveTranslate.Tests.ChromeBridge.FakeExtension;
 
 namespace LiveTranslate.Tests.ChromeBridge;
 
-// One class, so the tests that share the per-user bootstrap pipe never run at the same time.
+// One class, so the tests that share the per-user bootstrap pipe never run at the same time; in the
+// App tests' collection, since the signed-in App opens that pipe too.
+[Collection("App service roots")]
 public sealed class ChromeBridgeTests
 {
     private static readonly object Connect = new { type = "CONNECT", protocolVersion = 1, extensionVersion = "1.0.30" };

@@ -586,6 +586,8 @@ public sealed partial class MainViewModel
         ScriptTranslationsSummary = ScriptLiveStatus = ScriptRenameText = "";
         TranscriptSearchScope = TranscriptSearchScopes[0];
         TranscriptExportScope = TranscriptExportScopes[0];
+        // The transcript follows new text until the reader turns that off.
+        TranscriptAutoScroll = true;
         CountPendingRecordingArchives = CountPendingOwnedArchives;
         DeleteLocalRecordingFiles = DeleteLocalRecordingDirectory;
         AppVersionLabel = AppBuildIdentity.VersionLabel;

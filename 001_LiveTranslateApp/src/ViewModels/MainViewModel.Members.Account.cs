@@ -76,7 +76,16 @@ public sealed partial class MainViewModel
         // The remaining time counts down on screen while a paid session runs.
         entitlementTimer?.Stop();
         entitlementTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        entitlementTimer.Tick += (_, _) => UpdateEntitlementPresentation();
+        entitlementTimer.Tick += (_, _) =>
+        {
+            UpdateEntitlementPresentation();
+            // Paid time that runs out while a paid session runs ends the session, once.
+            if (IsRunning && activeBackendSession is { Purpose: "paid" } paid &&
+                paid.ExpiresAt <= CurrentEntitlementServerTime() && accountExpiryTask is not { IsCompleted: false })
+            {
+                accountExpiryTask = ExpirePaidSessionAsync();
+            }
+        };
         entitlementTimer.Start();
         diagnosticLog.Write(DiagnosticLogLevel.Information, "auth.account_loaded", new Dictionary<string, object?>
         {
@@ -192,6 +201,22 @@ public sealed partial class MainViewModel
         OnPropertyChanged(nameof(CanRequestStop));
         OnPropertyChanged(nameof(ShowPaidSessionControls));
         OnPropertyChanged(nameof(ShowIdleSessionControls));
+    }
+
+    /// <summary>
+    /// Stops the session as the Stop command does (recording and outputs closed, the backend paid
+    /// session ended), reads the entitlement again and tells the user the paid time has run out.
+    /// </summary>
+    private async Task ExpirePaidSessionAsync()
+    {
+        diagnosticLog.Write(DiagnosticLogLevel.Information, "entitlement.expired_during_session");
+        await StopForReasonAsync("expired");
+        if (currentAuthentication is { } signedIn)
+        {
+            await LoadAccountAsync(signedIn);
+        }
+        ShowErrorAlert("Đã hết thời gian dịch",
+            "Thời gian dịch trả phí của tài khoản đã hết nên phiên dịch đã dừng. Hãy gia hạn để tiếp tục.");
     }
 
     /// <summary>

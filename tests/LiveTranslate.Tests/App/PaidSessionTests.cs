@@ -1,6 +1,8 @@
 using System.Buffers.Binary;
 using LiveTranslate.App.ViewModels;
 using LiveTranslate.Core;
+using LiveTranslate.Infrastructure;
+using LiveTranslate.StandIn;
 
 namespace LiveTranslate.Tests.App;
 
@@ -30,17 +32,37 @@ public sealed class PaidSessionTests
             var outputs = Path.Combine(paths.Root, "audio-devices", "outputs");
             var model = StandInEnvironment.Open(settings, paths);
             await StandInEnvironment.SignInAsync(model, "alice");
-            await RunSessionAsync(model, provider, token);
+            await StartAsync(model, provider);
+            await Task.Delay(TimeSpan.FromSeconds(3), token);
+            model.RequestStopCommand.Execute(null);
+            await model.ConfirmStopCommand.ExecuteAsync(null);
+            await model.ShutdownApplicationAsync();
             var samples = ReadSamples(Assert.Single(Directory.GetFiles(outputs, "*.wav", SearchOption.AllDirectories)));
             // The stand-in's "translation" is the received audio resampled; the tone must come back.
             Assert.True(Power(samples, ToneHz) > 10 * Power(samples, 2 * ToneHz + 130), "no tone in the output");
-        }, (paths, _) => StandInEnvironment.WriteWav(Path.Combine(paths.Root, "audio-devices", "inputs", "Presenter.wav"),
-            // Half-second bursts of the tone between quarter-second pauses.
-            TimeSpan.FromSeconds(8), i => i % 36_000 < 24_000 ? 12_000 * Math.Sin(2 * Math.PI * ToneHz * i / 48_000) : 0));
+        }, WriteTone);
     }
 
-    /// <summary>One output, a few seconds of session, stop, close.</summary>
-    private static async Task RunSessionAsync(MainViewModel model, AiProvider provider, CancellationToken cancellationToken)
+    [Fact]
+    public Task PaidTimeRunningOutEndsTheSessionByItself() =>
+        StandInEnvironment.RunAsync("lt-expiry-", TimeSpan.FromSeconds(30), async (settings, paths, token) =>
+        {
+            BackendStandIn.Accounts.SetPaid("alice@standin.test", TimeSpan.FromSeconds(3));
+            var model = StandInEnvironment.Open(settings, paths);
+            await StandInEnvironment.SignInAsync(model, "alice");
+            await StartAsync(model, AiProvider.OpenAI);
+            while (model.IsRunning) await Task.Delay(100, token);
+            Assert.Equal(("Đã hết thời gian dịch", "Đã hết hạn", "00:00:00"),
+                (model.ErrorAlertTitle, model.EntitlementStatusLabel, model.EntitlementRemainingLabel));
+        }, WriteTone);
+
+    /// <summary>Half-second bursts of the tone between quarter-second pauses, 8 s.</summary>
+    private static void WriteTone(LiveTranslateDataPaths paths, string _) =>
+        StandInEnvironment.WriteWav(Path.Combine(paths.Root, "audio-devices", "inputs", "Presenter.wav"),
+            TimeSpan.FromSeconds(8), i => i % 36_000 < 24_000 ? 12_000 * Math.Sin(2 * Math.PI * ToneHz * i / 48_000) : 0);
+
+    /// <summary>One output on the first speaker, then the start and its checks.</summary>
+    private static async Task StartAsync(MainViewModel model, AiProvider provider)
     {
         model.SelectedAiProvider = provider;
         model.SelectedMicrophone = Assert.Single(model.Microphones);
@@ -56,10 +78,6 @@ public sealed class PaidSessionTests
         await model.StartCommand.ExecuteAsync(null);
         await (model.ConfirmStartCommand.ExecutionTask ?? Task.CompletedTask);
         Assert.True(model.IsRunning, string.Join(" | ", model.PreflightIssues.Select(issue => issue.Message)));
-        await Task.Delay(TimeSpan.FromSeconds(3), cancellationToken);
-        model.RequestStopCommand.Execute(null);
-        await model.ConfirmStopCommand.ExecuteAsync(null);
-        await model.ShutdownApplicationAsync();
     }
 
     private static (short[] Samples, int Rate) ReadSamples(string path)

@@ -499,7 +499,7 @@ public sealed partial class MainViewModel
             recordingReviewPlaybackCancellation?.Cancel();
             playbackCancellation = new CancellationTokenSource();
             recordingReviewPlaybackCancellation = playbackCancellation;
-            reviewPlayer ??= new RecordingReviewPlayer();
+            reviewPlayer ??= new RecordingReviewPlayer(DesktopAudio.Playback(diagnosticLog, false, null));
             reviewPlayer.PlaybackEnded -= ReviewPlaybackEnded;
             reviewPlayer.PlaybackEnded += ReviewPlaybackEnded;
             // A paused player keeps its configuration; only a fresh player is configured and
@@ -522,7 +522,7 @@ public sealed partial class MainViewModel
             // The review may close or another play or stop may cancel during preparation, so
             // playback must not start then.
             if (!IsRecordingReviewOpen || playbackCancellation.IsCancellationRequested) return;
-            reviewPlayer.Play();
+            await reviewPlayer.PlayAsync();
             IsReviewPlaying = true;
             // The timer is reused across plays; the handler is removed before being added so it is
             // never attached twice.

@@ -1,22 +1,25 @@
 using System.IO;
-using NAudio.CoreAudioApi;
+using LiveTranslate.Core;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
 namespace LiveTranslate.App.ViewModels;
 
 /// <summary>
-/// Plays the tracks of a reviewed recording together on one Windows output device. Every local
+/// Plays the tracks of a reviewed recording together on the chosen output, through the App's
+/// playback service (the one sessions use). Every local
 /// WAV clip is placed on the archive timeline (its start minus the recording start), converted to
 /// 48 kHz stereo and mixed under its track's volume (0 when the track is off) and the master
 /// volume (0 to 100). Speed is applied by resampling, so pitch follows speed. A cloud buffer,
 /// when given, is mixed in as one more source and reports buffering. PlaybackEnded is raised
-/// once the mix runs out or the device stops with an error (kept in LastPlaybackError); it is not
-/// raised for Pause, a device switch or Dispose.
+/// once the mix has played out or the output stops with an error (kept in LastPlaybackError); it is
+/// not raised for Pause, a device switch or Dispose.
 /// </summary>
-internal sealed class RecordingReviewPlayer : IDisposable
+internal sealed class RecordingReviewPlayer(IAudioPlaybackService playback) : IDisposable
 {
     private static readonly WaveFormat MixFormat = WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
+    private static readonly PcmFormat OutputFormat = new(48_000, 2, PcmEncoding.Float32LittleEndian);
+    private readonly Guid streamId = Guid.NewGuid();
     private readonly List<(RecordingReviewTrack Track, VolumeSampleProvider Volume)> trackVolumes = [];
     private readonly List<IDisposable> readers = [];
     private IReadOnlyList<RecordingReviewTrack> tracks = [];
@@ -28,15 +31,22 @@ internal sealed class RecordingReviewPlayer : IDisposable
     private CloudPlaybackBuffer? cloudBuffer;
     private VolumeSampleProvider? master;
     private SpeedSampleProvider? timeline;
-    private WasapiOut? output;
+    private IAudioPlaybackSession? output;
+    private Task pump = Task.CompletedTask;
+    private Task closing = Task.CompletedTask;
+    private Exception? pumpError;
+    private long sequence;
+    private int run;
     private TimeSpan start;
 
     public event EventHandler? PlaybackEnded;
     public Exception? LastPlaybackError { get; private set; }
     public bool IsPaused { get; private set; }
-    public bool IsPlaying => output?.PlaybackState == PlaybackState.Playing;
+    public bool IsPlaying => output is not null && !IsPaused;
     public bool IsBuffering => cloudBuffer?.IsBuffering == true;
-    public TimeSpan Position => timeline is null ? start : start + timeline.Elapsed;
+    /// <summary>What the output has played: the mix read so far less what is still queued.</summary>
+    public TimeSpan Position => timeline is null ? start
+        : start + timeline.Elapsed - (output?.Buffer.Snapshot.QueuedDuration ?? TimeSpan.Zero) * speed;
 
     public void Configure(IReadOnlyList<RecordingReviewTrack> reviewTracks, DateTimeOffset recordingStartedAtUtc,
         TimeSpan recordingDuration, string outputEndpointId, double playbackSpeed, double volume,
@@ -103,28 +113,38 @@ internal sealed class RecordingReviewPlayer : IDisposable
         }, token);
     }
 
-    public void Play()
+    /// <summary>Opens the output when there is none, or resumes the paused one.</summary>
+    public async Task PlayAsync()
     {
         if (master is null) throw new InvalidOperationException("Bản ghi chưa được chuẩn bị để phát.");
+        var current = run;
+        // The previous output frees its endpoint and the paused pump stops before mixing resumes.
+        await Task.WhenAny(closing);
+        await pump;
         if (output is null)
         {
-            using var enumerator = new MMDeviceEnumerator();
-            var device = enumerator.GetDevice(endpointId ?? throw new InvalidOperationException("Chưa chọn thiết bị phát."));
-            if (device.DataFlow != DataFlow.Render || device.State != DeviceState.Active)
-                throw new InvalidOperationException("Thiết bị phát đã chọn không khả dụng.");
-            output = new WasapiOut(device, AudioClientShareMode.Shared, true, 100);
-            output.PlaybackStopped += OutputStopped;
-            output.Init(master);
+            var buffer = new RoutePlaybackBuffer(streamId, default, OutputFormat, TimeSpan.FromMilliseconds(100),
+                TimeSpan.FromMilliseconds(300), OutputFormat.SampleRate * OutputFormat.BlockAlign);
+            var session = await playback.OpenAsync(endpointId ?? throw new InvalidOperationException(
+                "Chưa chọn thiết bị phát."), buffer, CancellationToken.None);
+            // A stop, seek or dispose during the open leaves this output unused.
+            if (current != run)
+            {
+                await session.DisposeAsync();
+                return;
+            }
+            output = session;
+            pumpError = null;
+            _ = session.Completion.ContinueWith(task => OutputStopped(current, task.Exception?.InnerException),
+                TaskScheduler.Default);
         }
-        output.Play();
+        if (current != run || output is not { } opened || master is not { } mix) return;
         IsPaused = false;
+        pump = Task.Run(() => PumpAsync(opened, mix, current));
     }
 
-    public void Pause()
-    {
-        output?.Pause();
-        IsPaused = true;
-    }
+    /// <summary>Stops feeding the output; what it has queued plays out, then it plays silence.</summary>
+    public void Pause() => IsPaused = true;
 
     public void SetMasterVolume(double volume)
     {
@@ -145,7 +165,9 @@ internal sealed class RecordingReviewPlayer : IDisposable
         if (output is null) return;
         var wasPlaying = IsPlaying;
         StopOutput();
-        if (wasPlaying && id is not null) Play();
+        if (wasPlaying && id is not null)
+            _ = PlayAsync().ContinueWith(task => OutputStopped(run, task.Exception?.InnerException),
+                TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public void RefreshVolumes()
@@ -161,20 +183,50 @@ internal sealed class RecordingReviewPlayer : IDisposable
         ReleaseGraph();
     }
 
-    private void OutputStopped(object? sender, StoppedEventArgs e)
+    /// <summary>Feeds the mix to the output in 20 ms frames; at its end the output plays out what is queued.</summary>
+    private async Task PumpAsync(IAudioPlaybackSession session, ISampleProvider mix, int current)
     {
-        LastPlaybackError = e.Exception;
+        var samples = new float[MixFormat.SampleRate / 50 * MixFormat.Channels];
+        var bytes = new byte[samples.Length * sizeof(float)];
+        try
+        {
+            while (!IsPaused && current == run)
+            {
+                var read = mix.Read(samples, 0, samples.Length);
+                if (read == 0)
+                {
+                    session.Buffer.Drain();
+                    return;
+                }
+                Buffer.BlockCopy(samples, 0, bytes, 0, read * sizeof(float));
+                await session.Buffer.EnqueueWhenReadyAsync(new AudioFrame(streamId, default, sequence++, 0, 0,
+                    OutputFormat, bytes.AsSpan(0, read * sizeof(float))), CancellationToken.None);
+            }
+        }
+        catch (Exception error)
+        {
+            pumpError = error;
+            session.Buffer.Abort();
+        }
+    }
+
+    private void OutputStopped(int current, Exception? error)
+    {
+        if (current != run) return;
+        LastPlaybackError = error ?? pumpError;
         IsPaused = false;
         PlaybackEnded?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Stops and releases the device without raising PlaybackEnded.</summary>
+    /// <summary>Stops and releases the output without raising PlaybackEnded.</summary>
     private void StopOutput()
     {
+        run++;
         if (output is null) return;
-        output.PlaybackStopped -= OutputStopped;
-        output.Stop();
-        output.Dispose();
+        output.Buffer.Abort();
+        // The pump stops at once on the aborted buffer, before ReleaseGraph closes its readers.
+        pump.Wait();
+        closing = output.DisposeAsync().AsTask();
         output = null;
     }
 

@@ -62,6 +62,45 @@ public sealed class SessionJobsTests
         Assert.False(Directory.Exists(item.DirectoryPath));
     });
 
+    [Fact]
+    public Task ReviewPlaysTheRecordingIntoTheChosenOutput() => RunAsync(async (model, _, paths, token) =>
+    {
+        await RunSessionAsync(model, token);
+        var outputs = Path.Combine(paths.Root, "audio-devices", "outputs");
+        var before = Directory.GetFiles(outputs, "*.wav", SearchOption.AllDirectories);
+        await model.OpenRecordingsCommand.ExecuteAsync(null);
+        await model.OpenRecordingReviewCommand.ExecuteAsync(Assert.Single(model.RecordingArchives));
+        model.RecordingReviewOutputDevice = model.Speakers.First();
+        // Only the source track plays, so the output carries exactly the recorded input.
+        foreach (var track in model.RecordingReviewTracks) track.IsEnabled = track.IsSource;
+        var clip = Assert.Single(model.RecordingReviewTracks.Single(track => track.IsSource).Clips);
+        await model.PlayPauseRecordingReviewCommand.ExecuteAsync(null);
+        Assert.True(model.IsReviewPlaying, model.ErrorAlertTitle);
+        var moved = 0d;
+        while (model.IsReviewPlaying) { moved = Math.Max(moved, model.RecordingReviewPositionSeconds); await Task.Delay(50, token); }
+        Assert.Equal("Đã phát xong bản ghi.", model.RecordingReviewMessage);
+        Assert.True(moved > 0.2, $"position reached {moved} s");
+
+        // The clip is resampled to the output's 48 kHz, so its sound is compared: where it is
+        // audible (first to last sample above 0.01), its peak and its RMS.
+        static (double Seconds, double Peak, double Rms) Sound(string path)
+        {
+            using var reader = new NAudio.Wave.AudioFileReader(path);
+            var channels = reader.WaveFormat.Channels;
+            var samples = new float[reader.Length / 4];
+            var left = samples.Take(reader.Read(samples, 0, samples.Length)).Where((_, i) => i % channels == 0).ToArray();
+            var first = Array.FindIndex(left, value => Math.Abs(value) > 0.01f);
+            var audible = left[first..(Array.FindLastIndex(left, value => Math.Abs(value) > 0.01f) + 1)];
+            return ((double)audible.Length / reader.WaveFormat.SampleRate, audible.Max(Math.Abs),
+                Math.Sqrt(audible.Average(value => (double)value * value)));
+        }
+        var played = Sound(Assert.Single(Directory.GetFiles(outputs, "*.wav", SearchOption.AllDirectories).Except(before)));
+        var recorded = Sound(clip.Path);
+        Assert.True(recorded.Seconds > 0.2, $"recorded {recorded}");
+        Assert.True(Math.Abs(played.Seconds - recorded.Seconds) < 0.02 && Math.Abs(played.Peak / recorded.Peak - 1) < 0.05
+            && Math.Abs(played.Rms / recorded.Rms - 1) < 0.05, $"played {played}, recorded {recorded}");
+    });
+
     /// <summary>One output routed to the first speaker, start, half a second of the WAV input, stop (which drains the speech).</summary>
     private static async Task RunSessionAsync(MainViewModel model, CancellationToken token)
     {

@@ -243,7 +243,7 @@ internal sealed class PresentationWindow : Window
                 ? (Brush.Parse("#08182D"), Brush.Parse("#F1F7FF"))
                 : (Brush.Parse("#FFFFFF"), Brush.Parse("#10233F"));
         Background = background;
-        Foreground = foreground;
+        Foreground = historyToggle.Foreground = fullSubtitlesToggle.Foreground = foreground;
         sourcePanel.IsVisible = Configuration.ShowSource;
 
         cards.Clear();

@@ -44,7 +44,7 @@ public class App : Application
             // The extension reaches the App through the native-messaging host (002_part) and the
             // bootstrap pipe. On Windows Chrome finds the host only once it is registered; away from
             // Windows the extension stand-in starts the host itself. Otherwise the extension pairs by code.
-            AppRuntime.AutomaticChromeConnection = !windows || RegisterChromeNativeHost(paths, log);
+            AppRuntime.AutomaticChromeConnection = !Environment.GetCommandLineArgs().Contains("--capture-ui") && (!windows || RegisterChromeNativeHost(paths, log));
             ISecretStore Secret(string name, string scope) => windows
                 ? new DpapiSecretStore(Path.Combine(paths.Secrets, name + ".dpapi"), scope)
                 : new FileSecretStore(Path.Combine(paths.Secrets, name + ".txt"));

@@ -366,15 +366,16 @@ public sealed class AudioHealthMonitor
         foreach(var (key,condition) in conditions.ToArray())
         {
             // Hysteresis: a change of state is first a candidate and takes effect only after it has
-            // held for the matching time. A new or worsening Critical waits CriticalHold, a new
-            // Warning waits WarningHold, and clearing or easing an active issue waits RecoveryHold.
+            // held for the matching time. A new or worsening Critical waits CriticalHold (a stopped
+            // Chrome capture, already confirmed by its report, none), a new Warning waits
+            // WarningHold, and clearing or easing an active issue waits RecoveryHold.
             var desired=observed.GetValueOrDefault(key);
             if(desired?.State==condition.Active?.State){condition.Active=desired;condition.Candidate=null;condition.HasCandidate=false;}
             else
             {
                 if(!condition.HasCandidate||condition.Candidate?.State!=desired?.State){condition.HasCandidate=true;condition.CandidateSince=now;}
                 condition.Candidate=desired;
-                var hold=desired is null||Rank(desired.State)<Rank(condition.Active?.State??AudioHealthState.Good)?configuration.RecoveryHold:desired.State==AudioHealthState.Critical?configuration.CriticalHold:configuration.WarningHold;
+                var hold=desired is null||Rank(desired.State)<Rank(condition.Active?.State??AudioHealthState.Good)?configuration.RecoveryHold:desired.State==AudioHealthState.Critical?desired.Cause==AudioHealthCause.ChromeCaptureNotRunning?TimeSpan.Zero:configuration.CriticalHold:configuration.WarningHold;
                 if(Seconds(now-condition.CandidateSince)>=hold.TotalSeconds){condition.Active=desired;condition.Candidate=null;condition.HasCandidate=false;}
             }
             if(condition.Active is null&&!condition.HasCandidate)conditions.Remove(key);

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -213,15 +214,32 @@ internal sealed class PresentationWindow : Window
         RefreshInputStatus(model);
         var now = DateTimeOffset.UtcNow;
         DateTimeOffset? next = null;
-        foreach (var code in Configuration.LanguageCodes)
+        // Domain and script captions follow the route's playback: what it has read aloud is final,
+        // shown after the already-read text in one caption, with no separate previous slot.
+        var contextual = model.TranslationMode != "quick";
+        foreach (var (code, index) in Configuration.LanguageCodes.Select((code, index) => (code, index)))
         {
             if (!cards.TryGetValue(code, out var card)) continue;
             if (!flows.TryGetValue(code, out var flow)) flows[code] = flow = new PresentationCaptionFlow();
-            var frame = flow.Update(PresentationRouteBinding.ForRoute(snapshot, Configuration, code, routes), code, now, Configuration.ShowFullSubtitles);
-            card.Current.Text = frame.CompletedPrefix + frame.Current;
+            var routed = PresentationRouteBinding.ForRoute(snapshot, Configuration, code, routes);
+            if (contextual)
+            {
+                var played = model.PresentationAtPlayback(routed, Configuration.RouteIds?.ElementAtOrDefault(index));
+                routed = played with { Translations = [.. played.Translations.Select(timeline => timeline with
+                    { Segments = [.. timeline.Segments.Select(segment => segment with { State = TranscriptSegmentState.Final })] })] };
+            }
+            var frame = flow.Update(routed, code, now, contextual || Configuration.ShowFullSubtitles);
+            card.Current.Inlines?.Clear();
+            if (contextual && frame.CompletedPrefix.Length > 0 && Foreground is ISolidColorBrush text)
+                card.Current.Inlines = new InlineCollection
+                {
+                    new Run(frame.CompletedPrefix + " ") { Foreground = new SolidColorBrush(Color.FromArgb(0xA0, text.Color.R, text.Color.G, text.Color.B)) },
+                    new Run(frame.Current) { Foreground = text }
+                };
+            else card.Current.Text = frame.CompletedPrefix + frame.Current;
             var previous = frame.History.LastOrDefault();
             card.Previous.Text = previous?.Text ?? "";
-            card.Previous.IsVisible = !Configuration.ShowFullSubtitles && previous is not null;
+            card.Previous.IsVisible = !contextual && !Configuration.ShowFullSubtitles && previous is not null;
             card.History.Children.Clear();
             foreach (var entry in frame.History.Reverse().Take(Math.Max(1, Configuration.RecentSentenceCount)))
                 card.History.Children.Add(new TextBlock { Text = entry.Text, TextWrapping = TextWrapping.Wrap, Opacity = 0.8 });

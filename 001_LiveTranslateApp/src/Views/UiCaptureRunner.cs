@@ -61,13 +61,14 @@ internal static class UiCaptureRunner
         ];
         var summary = new List<string>();
         var failed = 0;
+        var start = (window.Width, window.Height, window.WindowState);
         foreach (var (name, run) in scripts)
         {
             string result;
             Exception? failure = null;
             try
             {
-                StartFromHome(window, model);
+                StartFromHome(window, model, start);
                 await run();
                 result = "PASS";
             }
@@ -105,11 +106,15 @@ internal static class UiCaptureRunner
 
     /// <summary>
     /// Each script starts on the session page with no dialog open, no fixture session running and
-    /// the window content at the window's size, whatever the script before it left behind (a
-    /// failed script does not restore its fixtures).
+    /// the window content at the window's size, the window at its size when the run began, on the
+    /// default provider (Gemini) in quick mode, with the mode free to change as on the paid account
+    /// the scripts assume (the stand-in accounts are unpaid), whatever the script before it left
+    /// behind (a failed script does not restore its fixtures).
     /// </summary>
-    private static void StartFromHome(MainWindow window, MainViewModel model)
+    private static void StartFromHome(MainWindow window, MainViewModel model,
+        (double Width, double Height, WindowState State) start)
     {
+        (window.WindowState, window.Width, window.Height) = (start.State, start.Width, start.Height);
         if (window.Content is Control content)
         {
             content.ClearValue(Layoutable.WidthProperty);
@@ -121,6 +126,9 @@ internal static class UiCaptureRunner
         {
             model.DismissOverlayCommand.Execute(null);
         }
+        model.CanChangeTranslationModel = true;
+        model.SelectedTranslationModel = model.TranslationModels.Single(item => item.Id == "quick");
+        model.SelectedAiProvider = AiProvider.Google;
         model.CurrentPage = "Cấu hình phiên";
     }
 }

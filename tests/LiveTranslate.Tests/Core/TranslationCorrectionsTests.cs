@@ -14,8 +14,8 @@ public class TranslationCorrectionsTests
 
         var logistics = TranslationCorrections.BuildHints(TranslationModes.Domain, "vi-VN", "en-GB", null, "Logistics / Xuất nhập khẩu");
 
-        Assert.Equal(new[] { Guidance("opening-transition"), Guidance("address-pronouns"), Guidance("logistics-codes") },
-            logistics.Split('\n'));
+        Assert.Equal(new[] { Guidance("opening-transition"), Guidance("address-pronouns"), Guidance("logistics-codes"),
+            Guidance("quantity-confirmation"), Guidance("shipping-documents") }, logistics.Split('\n'));
         Assert.DoesNotContain(Guidance("logistics-codes"), TranslationCorrections.BuildHints(TranslationModes.Domain, "vi", "en", null));
         Assert.DoesNotContain(Guidance("address-pronouns"), TranslationCorrections.BuildHints(TranslationModes.Script, "vi", "en",
             [new TranslationCorrectionPreference("address-pronouns", Enabled: false)]));

@@ -51,6 +51,8 @@ public partial class CorrectionAddDialog : UserControl
         NewCorrectionGuidance.Text = option?.Guidance ?? "";
         CorrectionError.Text = "";
         CorrectionScopeText.Text = $"Lĩnh vực: {domain} · {Language(source)} → {Language(target)}";
+        // The list behind the dialog stays disabled until the dialog closes.
+        view.IsEnabled = false;
         IsVisible = true;
         // Focus is posted at Input priority so it applies after the now-visible dialog is laid
         // out. The IsVisible check skips it if the dialog was closed in the meantime.
@@ -71,6 +73,7 @@ public partial class CorrectionAddDialog : UserControl
         var previous = owner;
         var focus = returnFocus;
         IsVisible = false;
+        if (previous is not null) previous.IsEnabled = true;
         owner = null;
         originalOptions = null;
         editedOption = null;

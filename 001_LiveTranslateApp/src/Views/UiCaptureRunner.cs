@@ -62,6 +62,10 @@ internal static class UiCaptureRunner
         var summary = new List<string>();
         var failed = 0;
         var start = (window.Width, window.Height, window.WindowState);
+        // Closing the release highlights starts the automatic update check, whose prompt closes
+        // any other dialog; it runs to its end here (10 s at most), and StartFromHome closes it.
+        StartFromHome(window, model, start);
+        for (var i = 0; i < 200 && model.IsCheckingForUpdates; i++) await Task.Delay(50);
         foreach (var (name, run) in scripts)
         {
             string result;

@@ -397,9 +397,14 @@ public sealed class AudioHealthMonitor
         var chromeKnown=ChromeInputKnown(value);
         var inputCategory=Category(AudioHealthCategory.Input,input is not null&&chromeKnown);
         var echoCategory=EchoApplicable(value)?Category(AudioHealthCategory.Echo,value.AecAvailable is not null||value.RenderReferenceExpected||value.ResidualEchoCorrelation is not null):new(AudioHealthState.NotApplicable,false,[]);
+        // AEC that reports itself on while its acoustic health is not validated is unqualified:
+        // without an issue, the echo and the whole health read Unknown, never Good.
+        var unqualifiedEcho=EchoApplicable(value)&&value.AecAvailable==true&&!value.AecHealthValidated;
+        if(unqualifiedEcho&&echoCategory.State==AudioHealthState.Good)echoCategory=echoCategory with{State=AudioHealthState.Unknown};
         var outputCategory=Category(AudioHealthCategory.Output,outputs.Length>0);
         var transportCategory=Category(AudioHealthCategory.Transport,value.Transport is not null);
         var state=StateOf(active);
+        if(unqualifiedEcho&&state==AudioHealthState.Good)state=AudioHealthState.Unknown;
         // Mandatory: any Critical input issue, or a required output that is disconnected.
         var mandatory=active.Any(issue=>issue.State==AudioHealthState.Critical&&(issue.Category==AudioHealthCategory.Input||issue.Cause==AudioHealthCause.OutputDisconnected&&outputs.Any(output=>output.EndpointId==issue.EndpointId&&output.Required)));
         outputs=outputs.Select(output=>output with{HealthState=StateOf(active.Where(issue=>issue.Category==AudioHealthCategory.Output&&issue.EndpointId==output.EndpointId))}).ToArray();

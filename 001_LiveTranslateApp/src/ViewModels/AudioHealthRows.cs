@@ -12,8 +12,8 @@ public sealed record AudioMetricGroup(string Name, IEnumerable<AudioHealthMetric
 /// <summary>An active audio problem with what to do about it; Cause is known when built from an issue.</summary>
 public sealed record AudioHealthAdviceRow(string Message, string Advice, AudioHealthCause? Cause = null)
 {
-    /// <summary>Uses the issue's own message and cause and gives no separate advice.</summary>
-    public AudioHealthAdviceRow(AudioHealthIssue issue) : this(issue.Message, "", issue.Cause)
+    /// <summary>Uses the issue's own message and cause, with the advice for that cause.</summary>
+    public AudioHealthAdviceRow(AudioHealthIssue issue) : this(issue.Message, MainViewModel.AdviceForAudioHealthCause(issue.Cause), issue.Cause)
     {
     }
 }

@@ -209,7 +209,7 @@ public sealed partial class MainViewModel : ViewModelBase
             new ProcessingLatencyWindowMetrics(20, 2, 1_400, 0.3, 1, 2, 100, 100),
             new ProcessingLatencyWindowMetrics(20, 2, 1_400, 100, 103, 105, 98, 103),
             62, new ProcessingLatencyWindowMetrics(20, 2, 1_400, 62, 66, 70, 60, 66),
-            null, null, null, null, 0, new PcmFormat(16_000, 1, PcmEncoding.Float32LittleEndian));
+            null, null, null, null, 0, new PcmFormat(16_000, 1, PcmEncoding.Signed16LittleEndian));
         var inputQueue = new AudioQueueSnapshot(AudioQueueState.Active, 1, 3_200,
             TimeSpan.FromMilliseconds(100), 0, 0);
         ApplyAudioHealthUpdate(new SessionAudioHealthUpdate(700, snapshot, new QuickAudioProcessingSnapshot(

@@ -137,9 +137,9 @@ public sealed partial class MainViewModel
 
     /// <summary>
     /// One row of the recent audio events. Severity and category use the Vietnamese labels the
-    /// event filter matches.
+    /// event filter matches; the message names the server as the diagnostics do.
     /// </summary>
-    private static AudioDiagnosticEventRow AudioEventRow(AudioDiagnosticEvent item)
+    private AudioDiagnosticEventRow AudioEventRow(AudioDiagnosticEvent item)
     {
         var category = item.Category switch
         {
@@ -160,7 +160,7 @@ public sealed partial class MainViewModel
         return new AudioDiagnosticEventRow(
             item.Time.ToLocalTime().ToString("HH:mm:ss"),
             icon,
-            item.Message,
+            ServerDiagnosticLabel(item.Message),
             HealthColor(item.Severity),
             category,
             StateLabel(item.Severity),

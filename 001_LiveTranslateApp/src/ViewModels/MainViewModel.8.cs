@@ -17,7 +17,7 @@ public sealed partial class MainViewModel : ViewModelBase
         SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Good);
         var baseline = audioHealthSnapshot!;
         var profile = type == LiveTranslate.Core.AudioInputSourceType.PhysicalInputDevice
-            ? LiveTranslate.Core.AudioSourceProcessingProfile.Microphone
+            ? LiveTranslate.Core.AudioSourceProcessingProfile.LineInput
             : LiveTranslate.Core.AudioSourceProcessingProfile.Digital;
         var descriptor = new LiveTranslate.Core.AudioInputSourceDescriptor(
             new LiveTranslate.Core.AudioInputSelection(type, "qa-source", profile),

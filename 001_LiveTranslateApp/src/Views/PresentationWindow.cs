@@ -32,6 +32,8 @@ internal sealed class PresentationWindow : Window
     private readonly Grid contentHost = new();
     private readonly CheckBox historyToggle = new() { Content = "Hiện lịch sử" };
     private readonly CheckBox fullSubtitlesToggle = new() { Content = "Hiển thị đầy đủ phụ đề" };
+    private readonly Slider fontSlider = new() { Width = 120, Maximum = PresentationFontScale.Maximum, SmallChange = 0.05, LargeChange = 0.1 };
+    private readonly TextBlock fontValue = new() { FontSize = 12, MinWidth = 42, VerticalAlignment = VerticalAlignment.Center };
     private readonly LevelMeter inputLevel = new() { Width = 64, Height = 8, VerticalAlignment = VerticalAlignment.Center };
     private readonly TextBlock sourceLabel = new() { FontSize = 14 };
     // The source caption keeps two lines of height however long the text grows; the newest words
@@ -74,6 +76,15 @@ internal sealed class PresentationWindow : Window
         {
             if (!applying) ApplyConfiguration(Configuration with { ShowFullSubtitles = fullSubtitlesToggle.IsChecked == true });
         };
+        AutomationProperties.SetAutomationId(fontSlider, "PresentationFontRange");
+        AutomationProperties.SetName(fontSlider, "Cỡ chữ phụ đề từ nhỏ đến rất lớn");
+        AutomationProperties.SetAutomationId(fontValue, "PresentationFontValue");
+        fontSlider.ValueChanged += (_, _) =>
+        {
+            ShowFontValue();
+            if (!applying) ApplyConfiguration(Configuration with { FontScale = fontSlider.Value });
+        };
+        SizeChanged += (_, _) => ShowFontValue();
         sourceScroll.Content = sourceText;
         // The source caption has the same three alignment actions as each language card.
         var sourceAlign = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, HorizontalAlignment = HorizontalAlignment.Right };
@@ -160,11 +171,16 @@ internal sealed class PresentationWindow : Window
         var info = new Button { Content = new LineIcon { Kind = "info", Width = 14, Height = 14 } };
         AutomationProperties.SetAutomationId(info, "ProjectionFullSubtitlesInfo");
         ToolTip.SetTip(info, "Giữ toàn bộ câu đã dịch trong khung phụ đề thay vì chỉ câu đang nói.");
+        // The caption size: the slider with its pixel value, as in the manager.
+        var font = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto"), ColumnSpacing = 5, Children = { fontSlider, fontValue } };
+        Grid.SetColumn(fontValue, 1);
+        var fontControl = new Border { Child = font, VerticalAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetAutomationId(fontControl, "PresentationFontControl");
         var card = new Border
         {
             Padding = new Thickness(8),
             Margin = new Thickness(0, 0, 0, 8),
-            Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { historyToggle, fullSubtitlesToggle, info } }
+            Child = new WrapPanel { ItemSpacing = 12, Children = { historyToggle, fullSubtitlesToggle, info, fontControl } }
         };
         AutomationProperties.SetAutomationId(card, "ProjectionSubtitleOptionsCard");
         DockPanel.SetDock(card, Dock.Top);
@@ -253,7 +269,10 @@ internal sealed class PresentationWindow : Window
         applying = true;
         historyToggle.IsChecked = Configuration.ShowHistory;
         fullSubtitlesToggle.IsChecked = Configuration.ShowFullSubtitles;
+        fontSlider.Minimum = PresentationFontScale.MinimumFor(Math.Max(1, Configuration.LanguageCodes.Count), Configuration.LanguageCodes.Count > 1);
+        fontSlider.Value = Configuration.FontScale;
         applying = false;
+        ShowFontValue();
         Title = Configuration.Name;
         var (background, foreground) = Configuration.HasCustomTheme
             ? (Brush.Parse(Configuration.BackgroundColor!), Brush.Parse(Configuration.TextColor!))
@@ -261,7 +280,7 @@ internal sealed class PresentationWindow : Window
                 ? (Brush.Parse("#08182D"), Brush.Parse("#F1F7FF"))
                 : (Brush.Parse("#FFFFFF"), Brush.Parse("#10233F"));
         Background = background;
-        Foreground = historyToggle.Foreground = fullSubtitlesToggle.Foreground = foreground;
+        Foreground = historyToggle.Foreground = fullSubtitlesToggle.Foreground = fontValue.Foreground = foreground;
         sourcePanel.IsVisible = Configuration.ShowSource;
 
         cards.Clear();
@@ -340,6 +359,10 @@ internal sealed class PresentationWindow : Window
             }
         }
     }
+
+    /// <summary>The caption size in pixels; the compact form below 900 px of width.</summary>
+    private void ShowFontValue() =>
+        fontValue.Text = PresentationFontScale.Label(fontSlider.Value, Math.Max(1, Configuration.LanguageCodes.Count), Width < 900);
 
     /// <summary>The window edge under a point, for resizing the borderless window; none in full screen.</summary>
     private WindowEdge? ResizeEdgeAt(Point point)

@@ -26,6 +26,7 @@ public static class BackendStandIn
         BackendContextual.Map(app);
         BackendRecordings.Map(app, Path.Combine(dataFolder, "recordings"));
         BackendUpdates.Map(app, Path.Combine(dataFolder, "updates"));
+        BackendChromeExtension.Map(app, Path.Combine(dataFolder, "chrome-extension"));
     }
 
     /// <summary>The account behind the request's "Authorization: Bearer" id token, or null.</summary>

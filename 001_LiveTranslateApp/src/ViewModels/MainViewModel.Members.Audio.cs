@@ -66,6 +66,13 @@ public sealed partial class MainViewModel
                         MicrophoneLevel = float.IsFinite(peak) ? Math.Clamp(peak, 0f, 1f) * 100d : 0d;
                     }
                 });
+                // A shared tab that is no longer capturing is asked for again, as a session start
+                // does; the capture is released after the test.
+                if (type == AudioInputSourceType.ChromeTab)
+                {
+                    preflightInputSource = SnapshotInputSelection();
+                    await PrepareSelectedChromeInputAsync(false, owner.Token);
+                }
                 // The snapshot is taken here on the UI thread; a source that can no longer start
                 // fails the test like a capture error.
                 var routedSelection = routed ? SnapshotInputSelection() : null;
@@ -90,6 +97,7 @@ public sealed partial class MainViewModel
             }
             finally
             {
+                await ClosePreparedChromeInputAsync();
                 // The deadline timer is sealed before the owner is released, so it cannot cancel a
                 // disposed source.
                 await owner.SealAndJoinAsync();

@@ -51,9 +51,10 @@ public sealed class PaidSessionTests
             var model = StandInEnvironment.Open(settings, paths);
             await StandInEnvironment.SignInAsync(model, "alice");
             await StartAsync(model, AiProvider.OpenAI);
-            while (model.IsRunning) await Task.Delay(100, token);
-            Assert.Equal(("Đã hết thời gian dịch", "Đã hết hạn", "00:00:00"),
-                (model.ErrorAlertTitle, model.EntitlementStatusLabel, model.EntitlementRemainingLabel));
+            // The expiry step tells the user once the session has stopped and the entitlement is read again.
+            while (!model.IsErrorAlertOpen) await Task.Delay(100, token);
+            Assert.Equal((false, "Đã hết thời gian dịch", "Đã hết hạn", "00:00:00"),
+                (model.IsRunning, model.ErrorAlertTitle, model.EntitlementStatusLabel, model.EntitlementRemainingLabel));
         }, WriteTone);
 
     /// <summary>Half-second bursts of the tone between quarter-second pauses, 8 s.</summary>

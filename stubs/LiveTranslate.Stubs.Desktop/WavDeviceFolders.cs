@@ -17,15 +17,21 @@ internal static class WavDeviceFolders
     internal static string Outputs(string dataFolder) => Path.Combine(dataFolder, "audio-devices", "outputs");
 
     /// <summary>
-    /// Lists the inputs and outputs as they are on disk now. Both folders are created when missing,
-    /// and an outputs folder without any device folder gets a "Speakers" one, so there is always an
-    /// output to choose. A WAV file whose encoding cannot be read is listed as inactive.
+    /// Lists the inputs and outputs as they are on disk now. Unless create is false, both folders are
+    /// created when missing, and an outputs folder without any device folder gets a "Speakers" one,
+    /// so there is always an output to choose. A WAV file whose encoding cannot be read is listed as
+    /// inactive.
     /// </summary>
-    internal static IReadOnlyList<AudioEndpoint> Enumerate(string dataFolder)
+    internal static IReadOnlyList<AudioEndpoint> Enumerate(string dataFolder, bool create = true)
     {
-        var inputs = Directory.CreateDirectory(Inputs(dataFolder));
-        var outputs = Directory.CreateDirectory(Outputs(dataFolder));
-        if (!outputs.EnumerateDirectories().Any()) outputs.CreateSubdirectory(DefaultOutput);
+        var inputs = new DirectoryInfo(Inputs(dataFolder));
+        var outputs = new DirectoryInfo(Outputs(dataFolder));
+        if (create)
+        {
+            inputs.Create();
+            outputs.Create();
+            if (!outputs.EnumerateDirectories().Any()) outputs.CreateSubdirectory(DefaultOutput);
+        }
         var endpoints = new List<AudioEndpoint>();
         var caseInsensitive = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive };
         foreach (var file in inputs.EnumerateFiles("*.wav", caseInsensitive).OrderBy(file => file.Name, StringComparer.Ordinal))

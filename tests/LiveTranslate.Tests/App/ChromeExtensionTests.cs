@@ -1,9 +1,7 @@
 using System.IO.Compression;
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using LiveTranslate.App;
-using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
 using LiveTranslate.Tests.ChromeBridge;
@@ -41,19 +39,7 @@ public sealed class ChromeExtensionTests
         {
             var model = StandInEnvironment.Open(settings, paths);
             await StandInEnvironment.SignInAsync(model, "alice");
-            while (model.ChromeBridgePort is null) await Task.Delay(20, token);
-            // As the native host does for the extension: CONNECT on the bootstrap pipe, AUTH with its token.
-            await using var pipe = new NamedPipeClientStream(".", ChromeNativeMessaging.PipeName, PipeDirection.InOut,
-                PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-            await pipe.ConnectAsync(token);
-            await ChromeNativeMessaging.WriteMessageAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(new
-            {
-                type = "CONNECT", protocolVersion = LiveTranslateChromeBridgeProtocol.Version, extensionVersion = "1.0.30",
-            }), token);
-            var connected = JsonDocument.Parse((await ChromeNativeMessaging.ReadMessageAsync(pipe, token))!).RootElement;
-            await using var extension = await FakeExtension.ConnectAsync(connected.GetProperty("port").GetInt32(),
-                ChromeNativeMessaging.ExtensionOrigin);
-            Assert.Equal("AUTH_OK", Type(await extension.HandshakeAsync(null, connected.GetProperty("token").GetString())));
+            await using var extension = await StandInEnvironment.ConnectExtensionAsync(model, token);
             var (browser, nonce) = (Guid.NewGuid(), Guid.NewGuid());
             async Task PublishTabs(string? requestId)
             {

@@ -1,8 +1,5 @@
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using LiveTranslate.App;
-using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
 using LiveTranslate.Tests.ChromeBridge;
@@ -36,17 +33,8 @@ public sealed class ChromeTabTests
         model.SaveEditorCommand.Execute(null);
         model.CloseSettingsModalCommand.Execute(null);
 
-        // Away from Windows the signed-in App opens the bridge for the native host by itself; the
-        // host's CONNECT over the bootstrap pipe answers the port and a token the extension uses.
-        while (model.ChromeBridgePort is null) await Task.Delay(20, cancellationToken);
-        await using var pipe = new NamedPipeClientStream(".", ChromeNativeMessaging.PipeName, PipeDirection.InOut,
-            PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(cancellationToken);
-        await ChromeNativeMessaging.WriteMessageAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(
-            new { type = "CONNECT", protocolVersion = 1, extensionVersion = "1.0.30" }));
-        var reply = JsonDocument.Parse((await ChromeNativeMessaging.ReadMessageAsync(pipe, FakeExtension.Timeout()))!).RootElement;
-        await using var extension = await FakeExtension.ConnectAsync(reply.GetProperty("port").GetInt32(), ChromeNativeMessaging.ExtensionOrigin);
-        Assert.Equal("AUTH_OK", (await extension.HandshakeAsync(null, reply.GetProperty("token").GetString())).GetProperty("type").GetString());
+        // Away from Windows the signed-in App opens the bridge for the native host by itself.
+        await using var extension = await StandInEnvironment.ConnectExtensionAsync(model, cancellationToken);
         // "Chia sẻ âm thanh tab này" in the popup: a user-initiated share the App did not request.
         await extension.SendAsync(new
         {

@@ -1,14 +1,18 @@
 using System.Buffers.Binary;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using LiveTranslate.App;
 using LiveTranslate.App.Controls;
 using LiveTranslate.App.ViewModels;
+using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;
 using LiveTranslate.Infrastructure;
 using LiveTranslate.StandIn;
+using LiveTranslate.Tests.ChromeBridge;
 
 namespace LiveTranslate.Tests.App;
 
@@ -78,6 +82,24 @@ static class StandInEnvironment
         model.LoginPassword = user + "-password";
         await model.SubmitLoginCommand.ExecuteAsync(null);
         Assert.False(model.IsLoginVisible, model.LoginMessage);
+    }
+
+    /// <summary>
+    /// An extension connected as the native host connects it: once the signed-in App has opened the
+    /// bridge, CONNECT on the bootstrap pipe answers the port and a token the extension authenticates with.
+    /// </summary>
+    public static async Task<FakeExtension> ConnectExtensionAsync(MainViewModel model, CancellationToken token)
+    {
+        while (model.ChromeBridgePort is null) await Task.Delay(20, token);
+        await using var pipe = new NamedPipeClientStream(".", ChromeNativeMessaging.PipeName, PipeDirection.InOut,
+            PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(token);
+        await ChromeNativeMessaging.WriteMessageAsync(pipe, JsonSerializer.SerializeToUtf8Bytes(
+            new { type = "CONNECT", protocolVersion = 1, extensionVersion = "1.0.30" }), token);
+        var reply = JsonDocument.Parse((await ChromeNativeMessaging.ReadMessageAsync(pipe, token))!).RootElement;
+        var extension = await FakeExtension.ConnectAsync(reply.GetProperty("port").GetInt32(), ChromeNativeMessaging.ExtensionOrigin);
+        Assert.Equal("AUTH_OK", (await extension.HandshakeAsync(null, reply.GetProperty("token").GetString())).GetProperty("type").GetString());
+        return extension;
     }
 
     /// <summary>A 48 kHz mono 16-bit WAV of the given length, each sample from its index.</summary>

@@ -478,6 +478,18 @@ public sealed partial class MainViewModel : ViewModelBase
         SessionStateLabel = "MÔ PHỎNG GIAO DIỆN · " + SessionStateLabel;
     }
 
+    /// <summary>
+    /// Drops the unconfirmed cleanup that a Cleanup-origin failure fixture leaves, so the next
+    /// capture script does not start in the restart state.
+    /// </summary>
+    internal void ClearSessionFailureCaptureFixture()
+    {
+        localSessionCleanupUncertain = false;
+        sessionCleanupUnconfirmed = false;
+        NotifyAudioInputChooserCommands();
+        NotifyChromeOriginalAudio();
+    }
+
     internal void SetInputStartupFailureCaptureFixture(
         AudioInputSourceType type,
         bool cleanup = false,

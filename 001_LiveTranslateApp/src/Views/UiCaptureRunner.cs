@@ -111,8 +111,9 @@ internal static class UiCaptureRunner
     /// <summary>
     /// Each script starts on the session page with no dialog open, no fixture session running and
     /// the window content at the window's size, the window at its size when the run began, on the
-    /// default provider (Gemini) in quick mode, whatever the script before it left behind (a failed
-    /// script does not restore its fixtures).
+    /// default provider (Gemini) in quick mode, without the restart state of a cleanup failure
+    /// fixture, whatever the script before it left behind (a failed script does not restore its
+    /// fixtures).
     /// </summary>
     private static void StartFromHome(MainWindow window, MainViewModel model,
         (double Width, double Height, WindowState State) start)
@@ -124,6 +125,7 @@ internal static class UiCaptureRunner
             content.ClearValue(Layoutable.HeightProperty);
         }
         model.IsRunning = false;
+        model.ClearSessionFailureCaptureFixture();
         // DismissOverlay closes the topmost dialog per call and does nothing once none is open.
         for (var i = 0; i < 32; i++)
         {

@@ -81,6 +81,7 @@ public class App : Application
         var backendHttp = CreateHttpClient(TimeSpan.FromSeconds(30));
         var backend = new LiveTranslateBackendClient(backendHttp, firebase);
         var authentication = new FirebaseAuthenticationService(backendHttp, firebase, Secret("sign-in", "auth.refresh.v1"));
+        Func<CancellationToken, Task<string?>> idToken = async token => (await authentication.GetValidSessionAsync(token))?.IdToken;
         return new MainViewModel(
             devices, new JsonSettingsRepository(paths.SettingsFile), null, log,
             Secret("api-key", "provider.api-key.v1"), new GeminiConnectionProbe(),
@@ -89,8 +90,8 @@ public class App : Application
             new DesktopRecordingFolderPicker(() => window.StorageProvider),
             new DesktopLogFolderInteraction(), paths.Logs, null,
             authentication,
-            backend, backend, backend, new ChromeExtensionDownloadClient(backendHttp, Path.Combine(paths.Root, "ChromeExtension"),
-                async token => (await authentication.GetValidSessionAsync(token))?.IdToken), DeviceId(paths),
+            backend, backend, backend, new ChromeExtensionDownloadClient(backendHttp, Path.Combine(paths.Root, "ChromeExtension"), idToken),
+            DeviceId(paths),
             new SessionRecordingController(), Path.Combine(paths.Root, "Recordings"), null,
             new DesktopWaveRecovery(() => window.StorageProvider),
             new RecordingUploadClient(backendHttp, CreateHttpClient(TimeSpan.FromMinutes(10)), firebase),
@@ -102,8 +103,7 @@ public class App : Application
                 : owner => new FileSecretStore(Path.Combine(paths.Secrets,
                     "chrome-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner))) + ".txt")),
             null, null, null, AppRuntime.AutomaticChromeConnection,
-            new AppUpdateClient(CreateHttpClient(TimeSpan.FromMinutes(10)), paths.Root, firebase.BackendUrl,
-                async token => (await authentication.GetValidSessionAsync(token))?.IdToken),
+            new AppUpdateClient(CreateHttpClient(TimeSpan.FromMinutes(10)), paths.Root, firebase.BackendUrl, idToken),
             new ReleaseHighlightsService(Path.Combine(AppContext.BaseDirectory, "release-highlights.json"),
                 Path.Combine(paths.Root, "release-highlights-state.json"), AppBuildIdentity.Channel,
                 typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0", AppBuildIdentity.BuildNumber));

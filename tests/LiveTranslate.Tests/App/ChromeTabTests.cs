@@ -25,13 +25,7 @@ public sealed class ChromeTabTests
     {
         var model = StandInEnvironment.Open(settings, paths);
         await StandInEnvironment.SignInAsync(model, "alice");
-        model.SelectSettingsTabCommand.Execute("Ngôn ngữ");
-        model.AddLanguageOutputCommand.Execute(null);
-        model.SaveLanguageSettingsCommand.Execute(null);
-        model.EditRouteCommand.Execute(Assert.Single(model.Routes));
-        model.DraftEndpoint = model.Speakers.First();
-        model.SaveEditorCommand.Execute(null);
-        model.CloseSettingsModalCommand.Execute(null);
+        StandInEnvironment.RouteToFirstSpeaker(model);
 
         // Away from Windows the signed-in App opens the bridge for the native host by itself.
         await using var extension = await StandInEnvironment.ConnectExtensionAsync(model, cancellationToken);
@@ -69,9 +63,7 @@ public sealed class ChromeTabTests
                 await Task.Delay(20, CancellationToken.None);
             }
         }, CancellationToken.None);
-        await model.StartCommand.ExecuteAsync(null);
-        await (model.ConfirmStartCommand.ExecutionTask ?? Task.CompletedTask);
-        Assert.True(model.IsRunning, string.Join(" | ", model.PreflightIssues.Select(issue => issue.Message)));
+        await StandInEnvironment.StartAsync(model);
         Assert.Equal("CONSUMER_STARTED", (await extension.ReceiveAsync()).GetProperty("type").GetString());
         while (model.MicrophoneLevel <= 0) await Task.Delay(50, cancellationToken);
         Assert.Equal("Lecture", model.SessionMicrophoneName);

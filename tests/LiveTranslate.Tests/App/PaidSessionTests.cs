@@ -67,18 +67,8 @@ public sealed class PaidSessionTests
     {
         model.SelectedAiProvider = provider;
         model.SelectedMicrophone = Assert.Single(model.Microphones);
-        model.SelectSettingsTabCommand.Execute("Ngôn ngữ");
-        model.AddLanguageOutputCommand.Execute(null);
-        model.SaveLanguageSettingsCommand.Execute(null);
-        var route = Assert.Single(model.Routes);
-        model.EditRouteCommand.Execute(route);
-        model.DraftEndpoint = model.Speakers.First();
-        model.SaveEditorCommand.Execute(null);
-        model.CloseSettingsModalCommand.Execute(null);
-        // The start checks hand over to ConfirmStart, which runs on without being awaited.
-        await model.StartCommand.ExecuteAsync(null);
-        await (model.ConfirmStartCommand.ExecutionTask ?? Task.CompletedTask);
-        Assert.True(model.IsRunning, string.Join(" | ", model.PreflightIssues.Select(issue => issue.Message)));
+        StandInEnvironment.RouteToFirstSpeaker(model);
+        await StandInEnvironment.StartAsync(model);
     }
 
     private static (short[] Samples, int Rate) ReadSamples(string path)

@@ -97,16 +97,8 @@ public sealed class SessionJobsTests
     private static async Task RunSessionAsync(MainViewModel model, CancellationToken token)
     {
         model.SelectedMicrophone = Assert.Single(model.Microphones);
-        model.SelectSettingsTabCommand.Execute("Ngôn ngữ");
-        if (model.Routes.Count == 0) model.AddLanguageOutputCommand.Execute(null);
-        model.SaveLanguageSettingsCommand.Execute(null);
-        model.EditRouteCommand.Execute(Assert.Single(model.Routes));
-        model.DraftEndpoint = model.Speakers.First();
-        model.SaveEditorCommand.Execute(null);
-        model.CloseSettingsModalCommand.Execute(null);
-        await model.StartCommand.ExecuteAsync(null);
-        await (model.ConfirmStartCommand.ExecutionTask ?? Task.CompletedTask);
-        Assert.True(model.IsRunning, string.Join(" | ", model.PreflightIssues.Select(issue => issue.Message).Append(model.StatusMessage)));
+        StandInEnvironment.RouteToFirstSpeaker(model);
+        await StandInEnvironment.StartAsync(model);
         await Task.Delay(TimeSpan.FromSeconds(0.5), token);
         model.RequestStopCommand.Execute(null);
         await model.ConfirmStopCommand.ExecuteAsync(null);

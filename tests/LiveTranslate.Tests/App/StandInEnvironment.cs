@@ -84,6 +84,26 @@ static class StandInEnvironment
         Assert.False(model.IsLoginVisible, model.LoginMessage);
     }
 
+    /// <summary>One language output (a new one when there is none) routed to the first speaker.</summary>
+    public static void RouteToFirstSpeaker(MainViewModel model)
+    {
+        model.SelectSettingsTabCommand.Execute("Ngôn ngữ");
+        if (model.Routes.Count == 0) model.AddLanguageOutputCommand.Execute(null);
+        model.SaveLanguageSettingsCommand.Execute(null);
+        model.EditRouteCommand.Execute(Assert.Single(model.Routes));
+        model.DraftEndpoint = model.Speakers.First();
+        model.SaveEditorCommand.Execute(null);
+        model.CloseSettingsModalCommand.Execute(null);
+    }
+
+    /// <summary>Start and its checks, which hand over to ConfirmStart; it runs on without being awaited.</summary>
+    public static async Task StartAsync(MainViewModel model)
+    {
+        await model.StartCommand.ExecuteAsync(null);
+        await (model.ConfirmStartCommand.ExecutionTask ?? Task.CompletedTask);
+        Assert.True(model.IsRunning, string.Join(" | ", model.PreflightIssues.Select(issue => issue.Message).Append(model.StatusMessage)));
+    }
+
     /// <summary>
     /// An extension connected as the native host connects it: once the signed-in App has opened the
     /// bridge, CONNECT on the bootstrap pipe answers the port and a token the extension authenticates with.

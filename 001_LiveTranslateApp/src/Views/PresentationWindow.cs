@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Platform;
 using LiveTranslate.App.Controls;
@@ -334,6 +335,9 @@ internal sealed class PresentationWindow : Window
             historyPanel.Children.Add(historyCard);
             cards[code] = (previous, current, history);
         }
+        // Every icon button of the window draws in the window's text colour, as the toggles do.
+        foreach (var icon in this.GetLogicalDescendants().OfType<LineIcon>())
+            icon.Foreground = foreground;
 
         // History beside the cards (horizontal) or above/below them (vertical); a hidden history
         // leaves the whole content area to the cards.

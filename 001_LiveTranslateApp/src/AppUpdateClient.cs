@@ -83,7 +83,7 @@ public sealed class AppUpdateClient(
             return [stable!];
         if (devNewer)
             return [dev!];
-        if (devError is not null)
+        if (devError is not null && channel == "dev")
             throw devError;
         // With nothing newer, the installed channel's current release is still returned so the
         // caller can show what it is on.

@@ -431,7 +431,7 @@ public sealed partial class MainViewModel : ViewModelBase
             var request = new TranslationRequest
             {
                 ClientId = TestClientId,
-                Provider = LiveProvider.OpenAi,
+                Provider = IsGemini ? LiveProvider.Gemini : LiveProvider.OpenAi,
                 Model = ModelText,
                 OpenAiProfile = activeProfile,
                 TranslationMode = TranslationMode,

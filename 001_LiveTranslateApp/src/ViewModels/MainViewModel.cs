@@ -35,6 +35,10 @@ public sealed partial class MainViewModel : ViewModelBase
         try
         {
             var authorization = activeBackendSession;
+            if (authorization == null || authorization.SessionId != expectedSessionId)
+            {
+                throw new InvalidOperationException("Không xác nhận được quyền Dịch nhanh Server 1 cho phiên hiện tại.");
+            }
             if (translationAuthorization == null)
             {
                 throw new InvalidOperationException("Dịch vụ gia hạn Server 1 chưa sẵn sàng.");
@@ -78,7 +82,8 @@ public sealed partial class MainViewModel : ViewModelBase
             // The response is rejected if it belongs to another session, another provider, or is
             // already expired by the server's own clock, so a stale reply cannot replace the
             // session's credentials.
-            if (refreshed.SessionId != expectedSessionId ||
+            if (activeBackendSession?.SessionId != expectedSessionId ||
+                refreshed.SessionId != expectedSessionId ||
                 refreshed.AiProvider != "google" ||
                 refreshed.ProviderCredentialExpiresAt <= refreshed.ServerNow ||
                 expectedTargets.Length == 0 ||

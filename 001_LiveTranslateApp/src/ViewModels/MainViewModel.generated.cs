@@ -363,6 +363,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // scheduled, so only the latest search text refreshes the view.
         domainMemorySearchDelay?.Cancel();
         domainMemorySearchDelay?.Dispose();
+        domainMemorySearchDelay = null;
         // Memories with fewer than 500 entries are filtered at once; from 500 entries on, the
         // refresh waits for the delay so typing does not refilter a large list on every key.
         if (DomainMemory.Count < 500)

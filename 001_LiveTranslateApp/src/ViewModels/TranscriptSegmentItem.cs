@@ -1,3 +1,4 @@
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LiveTranslate.Core;
@@ -24,7 +25,8 @@ public sealed class TranscriptSegmentItem : ObservableObject
         TimeLabel = $"{(int)segment.SessionTimestamp.TotalMinutes:00}:{segment.SessionTimestamp.Seconds:00}";
         // The match ignores case using the current culture. With highlighting off, an empty query
         // or no match, the whole text goes to BeforeMatch.
-        var index = highlight && query.Length > 0 ? Text.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) : -1;
+        var matchLength = 0;
+        var index = highlight && query.Length > 0 ? CultureInfo.CurrentCulture.CompareInfo.IndexOf(Text, query, CompareOptions.IgnoreCase, out matchLength) : -1;
         if (index < 0)
         {
             BeforeMatch = Text;
@@ -33,8 +35,8 @@ public sealed class TranscriptSegmentItem : ObservableObject
         else
         {
             BeforeMatch = Text[..index];
-            MatchText = Text.Substring(index, query.Length);
-            AfterMatch = Text[(index + query.Length)..];
+            MatchText = Text.Substring(index, matchLength);
+            AfterMatch = Text[(index + matchLength)..];
         }
     }
 }

@@ -42,7 +42,7 @@ internal static class AiProviderPreferenceRestartCheck
                 stage = "radio_write";
                 // Selects Server2 for the backup run and Server1 otherwise, so a write run can
                 // move the choice in either direction before saving.
-                window.GetVisualDescendants().OfType<RadioButton>().Single(control => control.Name == (backup ? "Server2RadioButton" : "Server1RadioButton"))
+                window.GetVisualDescendants().OfType<RadioButton>().Single(control => control.IsEffectivelyVisible && control.Name == (backup ? "Server2RadioButton" : "Server1RadioButton"))
                     .SetCurrentValue(ToggleButton.IsCheckedProperty, true);
                 // Awaited before saving so the settings file holds the radio change rather than
                 // the previous value.

@@ -351,8 +351,11 @@ namespace LiveTranslate.App.Views
                 // not a 0 to 1 factor.
                 gain.Bind(Slider.ValueProperty, new ReflectionBinding("OutputGainPercent"));
                 // The "muted" style class is present only while CanAdjustOutputGain evaluates
-                // true.
-                gain.BindClass("muted", new ReflectionBinding("CanAdjustOutputGain"), null);
+                // false.
+                gain.BindClass("muted", new ReflectionBinding("CanAdjustOutputGain")
+                {
+                    Converter = BoolConverters.Not,
+                }, null);
                 controls.Children.Add(gain);
 
                 var gainText = new TextBlock

@@ -107,6 +107,8 @@ internal sealed class PresentationCaptionFlow
                 }
             }
 
+            if (chunks.Count == 0)
+                return new PresentationCaptionFrame("", [], null, "");
             return new PresentationCaptionFrame(
                 chunks[^1].Text,
                 chunks.SkipLast(1)
@@ -292,8 +294,9 @@ internal sealed class PresentationCaptionFlow
 
         var previousUnits = currentRaw.TrimEnd().Length;
         var candidate = currentRaw + text;
-        // Passing previousUnits means only a terminator in the new text can end the current line.
-        var split = FindSplit(candidate, previousUnits, splitLong: false);
+        // Passing previousUnits means only a terminator or word break in the new text can end the
+        // current line.
+        var split = FindSplit(candidate, previousUnits, splitLong: true);
         currentRaw = split > 0 ? candidate[..split] : candidate;
         if (split > 0)
             waitingRaw = candidate[split..];

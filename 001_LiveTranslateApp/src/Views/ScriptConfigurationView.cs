@@ -87,7 +87,7 @@ public partial class ScriptConfigurationView : UserControl
         else if (e.Data.Contains(DataFormats.Text))
         {
             e.Handled = true;
-            _ = DataContextTextBoxPasteAsync(null);
+            _ = DataContextTextBoxPasteAsync(e.Data.GetText());
         }
     }
 

@@ -37,7 +37,7 @@ public static class LiveTranslateChromeBridgeProtocol
         var format = new PcmFormat((int)sampleRate, channels, encoding);
         // A packet must hold about 20 to 40 ms of audio with 1 ms slack; at 48 kHz count must be
         // 912 to 1968.
-        if (format != expectedFormat || count * 1000UL < sampleRate * 20UL - 1000UL || count * 1000UL > sampleRate * 40UL + 1000UL ||
+        if (format != expectedFormat || count * 1000UL < sampleRate * 19UL || count * 1000UL > sampleRate * 41UL ||
             sampleIndex > long.MaxValue - count || message.Length != AudioHeaderBytes + (long)count * format.BlockAlign)
             throw new ChromeBridgeProtocolException("AUDIO_FORMAT_INVALID");
         var data = message[AudioHeaderBytes..];

@@ -17,7 +17,10 @@ public static class GlossarySpreadsheetImport
         if (content.Length == 0 || content.Length > 5 * 1024 * 1024)
             throw new InvalidDataException("Tệp thuật ngữ trống hoặc vượt quá 5 MB.");
         if (fileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
-            return new UTF8Encoding(false, true).GetString(content);
+        {
+            try { return new UTF8Encoding(false, true).GetString(content); }
+            catch (DecoderFallbackException ex) { throw new InvalidDataException("File CSV không phải UTF-8 hợp lệ.", ex); }
+        }
         if (!fileName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Chỉ hỗ trợ file CSV hoặc XLSX.");
         try

@@ -387,7 +387,7 @@ public static partial class DomainTranslationValidation
         targetData = NormalizeVietnameseCardinals(targetData, request.TargetLanguage, targetTerms, sentenceCardinals);
 
         if (!string.IsNullOrWhiteSpace(request.SourceText) &&
-            (string.IsNullOrWhiteSpace(translated) || translated.Any(char.IsControl)))
+            (string.IsNullOrWhiteSpace(translated) || translated.Any(c => char.IsControl(c) && !char.IsWhiteSpace(c))))
             issues.Add("Bản dịch rỗng hoặc có ký tự không hợp lệ");
 
         if (!highAccuracy || settings.ValidateNumbers)

@@ -234,7 +234,7 @@ public sealed class RecoveringContextualTranscriptionProvider : IRealtimeTranscr
                                 break;
                             }
                         } finally { readGate.Release(); }
-                        if (!hasNext) yield break;
+                        if (!hasNext && !IsRetiring(session)) yield break;
                         merged.Token.ThrowIfCancellationRequested();
                         if (IsRetiring(session)) break;
                         var update = enumerator.Current;

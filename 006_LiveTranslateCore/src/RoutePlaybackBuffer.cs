@@ -455,7 +455,7 @@ public sealed class RoutePlaybackBuffer
                 var value = (short)Math.Round(
                     BinaryPrimitives.ReadInt16LittleEndian(pcm[offset..]) * multiplier);
                 BinaryPrimitives.WriteInt16LittleEndian(pcm[offset..], value);
-                peakAfterGain = Math.Max(peakAfterGain, Math.Abs(value) / 32_768.0);
+                peakAfterGain = Math.Max(peakAfterGain, Math.Abs((int)value) / 32_768.0);
             }
             else
             {

@@ -520,7 +520,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                     // A new StreamId keeps audio from the new connection from being mixed with
                     // anything still tagged with the old one.
                     group.StreamId = Guid.NewGuid();
-                    group.Outputs.Clear();
+                    lock (group.Gate) group.Outputs.Clear();
                     group.Session = null;
                     try
                     {
@@ -559,7 +559,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                                 8 * 1024 * 1024, graph.HealthMonitor is null ? null : AudioMasterClock.Instance);
                             replacement.Volume = oldBuffer.Volume; replacement.Muted = oldBuffer.Muted;
                             var output = await OpenPlaybackAsync(graph, group, route.EndpointId, replacement).ConfigureAwait(false);
-                            group.Outputs.Add(route.Id, output);
+                            lock (group.Gate) group.Outputs.Add(route.Id, output);
                             lock (graph.GainGate)
                             {
                                 var gains = graph.RouteGains[route.Id];

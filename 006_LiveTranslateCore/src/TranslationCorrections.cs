@@ -171,7 +171,8 @@ public static class TranslationCorrections
                 {
                     var rule = resolved[index];
                     if (existing.Contains(rule.Id)
-                        || !Defaults.Any(d => d.Id == rule.Id && d.Domain == "Y tế")) continue;
+                        || !Defaults.Any(d => d.Id == rule.Id && d.Domain == "Y tế")
+                        || !activeForScope.Any(p => p.Id == rule.Id)) continue;
                     resolved[index] = rule with { Enabled = false };
                     // Swaps in the disabled copy so the loop condition sees the reduced total on
                     // the next pass.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Avalonia.Controls;
@@ -178,13 +179,13 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             for (int index = 0;;)
             {
-                index = value.IndexOf(query, index, StringComparison.CurrentCultureIgnoreCase);
-                if (index < 0)
+                int found = CultureInfo.CurrentCulture.CompareInfo.IndexOf(value.AsSpan(index), query, CompareOptions.IgnoreCase, out int matchLength);
+                if (found < 0)
                     break;
                 total++;
-                // Skipping past the whole match keeps overlapping hits from being counted and
-                // guarantees the scan moves forward.
-                index += query.Length;
+                // Skipping past the whole match, whose length may differ from the query's, keeps
+                // overlapping hits from being counted and guarantees the scan moves forward.
+                index += found + Math.Max(matchLength, 1);
             }
         }
         return total;

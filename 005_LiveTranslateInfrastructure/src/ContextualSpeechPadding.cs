@@ -20,7 +20,7 @@ internal static class ContextualSpeechPadding
         // Scans backward for the last sample whose magnitude exceeds 8. An all-quiet buffer ends
         // with lastSpeech at -1.
         while (lastSpeech >= 0 &&
-               Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(lastSpeech * 2))) <= QuietPeak)
+               Math.Abs((int)BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(lastSpeech * 2))) <= QuietPeak)
             lastSpeech--;
         // At 1x pacing, 400 ms is 9600 samples. At 1.5x pacing the floor drops to 6400, so faster
         // speech is trimmed after shorter silences.

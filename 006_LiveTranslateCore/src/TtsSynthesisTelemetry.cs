@@ -76,7 +76,7 @@ public sealed record TtsSynthesisTelemetry(
                         {
                             var audible = false;
                             for (var ch = 0; ch < fmt.Channels; ch++)
-                                audible |= Math.Abs(System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(
+                                audible |= Math.Abs((int)System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(
                                     span.Slice(offset + ch * 2))) > 8;
                             if (audible) { firstSound ??= frame; lastSound = frame; }
                             frame++;

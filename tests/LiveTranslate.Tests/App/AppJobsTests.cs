@@ -34,6 +34,18 @@ public sealed class AppJobsTests
     });
 
     [Fact]
+    public Task AProdBuildSignedOutFindsItsStableReleaseDespiteTheDevChannelsSignInError() => RunAsync(async (_, host) =>
+    {
+        // No id token, so the dev manifest fails with the sign-in error before any request.
+        var client = new AppUpdateClient(new HttpClient(), host.Paths.Root, releaseChannel: "prod",
+            currentVersion: new Version(99, 0, 0), currentBuildNumber: 0);
+
+        var latest = await client.LatestAsync();
+        Assert.Equal(("prod", "1.0.1"), (latest?.Channel, latest?.Version));
+        Assert.Empty(await client.AvailableAsync());
+    });
+
+    [Fact]
     public Task ShippedReleaseHighlightsOpenOnceAndDoNotShowAgainKeepsThemClosed() => RunAsync(async (first, host) =>
     {
         first.NotifyHomePresented();

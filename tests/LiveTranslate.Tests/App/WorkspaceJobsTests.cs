@@ -84,6 +84,39 @@ public sealed class WorkspaceJobsTests
         Assert.Equal("Đã xuất văn bản của phiên dịch hiện tại.", model.StatusMessage);
     });
 
+    [Fact]
+    public Task TranscriptSearchCountsAndHighlightsAMatchWrittenInAnotherComposition() => RunAsync(async app =>
+    {
+        var store = new SessionTranscriptStore();
+        var model = await app.OpenAsync(store);
+        store.Begin(1, DateTimeOffset.UtcNow);
+        store.Apply(new SessionTranscriptEvent(1, Guid.NewGuid(), "source", true, "Một ly café", "vi", "s-1",
+            1, TranscriptMutation.Replace, TranscriptSegmentState.Final, TimeSpan.FromSeconds(1)));
+        while (model.TranscriptSourceSegments.Count == 0) await Task.Delay(10);
+
+        // The query spells é as e and a combining acute accent, one character longer than the match.
+        model.TranscriptSearch = "cafe\u0301";
+
+        var segment = Assert.Single(model.TranscriptSourceSegments);
+        Assert.Equal(("Một ly ", "café", ""), (segment.BeforeMatch, segment.MatchText, segment.AfterMatch));
+        Assert.Equal(1, model.TranscriptSearchResultCount);
+    });
+
+    [Fact]
+    public Task DomainMemorySearchKeepsWorkingAfterTheMemoryShrinksBelowTheDelayedSize() => RunAsync(async app =>
+    {
+        var model = await app.OpenDomainAsync(null);
+        for (var index = 0; index < 500; index++)
+            model.DomainMemory.Add(new DomainTranslationMemoryEntry(Guid.NewGuid(), $"nguồn {index}", $"target {index}", "en"));
+        model.DomainMemoryLanguageFilter = "Tất cả ngôn ngữ";
+        model.DomainMemorySearch = "nguồn";
+        model.DomainMemory.RemoveAt(0);
+
+        model.DomainMemorySearch = "nguồn 1";
+        model.DomainMemorySearch = "nguồn 12";
+        Assert.Equal("nguồn 12", model.VisibleDomainMemory.First().Source);
+    });
+
     private sealed class FileExportDestination(string path) : ITranscriptExportDestination
     {
         public string Path => path;

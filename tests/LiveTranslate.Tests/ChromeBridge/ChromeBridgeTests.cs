@@ -60,6 +60,19 @@ public sealed class ChromeBridgeTests
         await stopping;
     }
 
+    [Fact]
+    public void Audio_packets_of_20_to_40_ms_decode_with_one_millisecond_of_slack()
+    {
+        var streamId = Guid.NewGuid();
+        var format = new PcmFormat(48_000, 1, PcmEncoding.Signed16LittleEndian);
+        ChromeBridgeAudioPacket Decode(int count) => LiveTranslateChromeBridgeProtocol.DecodeAudio(
+            AudioMessage(streamId, 2, 0, new byte[count * 2], count), streamId, format);
+
+        Assert.Equal((912, 1968), (Decode(912).SampleCount, Decode(1968).SampleCount));
+        Assert.All(new[] { 911, 1969 }, count =>
+            Assert.Equal("AUDIO_FORMAT_INVALID", Assert.Throws<ChromeBridgeProtocolException>(() => Decode(count)).Code));
+    }
+
     [Theory]
     [InlineData("2.0.0", """{"type":"AUTH","token":"aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa"}""", "VERSION_UNSUPPORTED")]
     [InlineData("1.0.30", """{"type":"AUTH","token":"aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa"}""", "AUTH_FAILED")]

@@ -35,7 +35,11 @@ internal sealed class FakeExtension(ClientWebSocket socket) : IAsyncDisposable
     public Task SendAsync(object message) =>
         socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, Timeout());
 
-    public Task SendAudioAsync(Guid streamId, byte encoding, long sequence, ReadOnlySpan<byte> pcm, int count)
+    public Task SendAudioAsync(Guid streamId, byte encoding, long sequence, ReadOnlySpan<byte> pcm, int count) =>
+        socket.SendAsync(AudioMessage(streamId, encoding, sequence, pcm, count), WebSocketMessageType.Binary, true, Timeout());
+
+    /// <summary>One binary audio message as the extension sends it: mono 48 kHz, count samples.</summary>
+    public static byte[] AudioMessage(Guid streamId, byte encoding, long sequence, ReadOnlySpan<byte> pcm, int count)
     {
         var message = new byte[LiveTranslateChromeBridgeProtocol.AudioHeaderBytes + pcm.Length];
         BinaryPrimitives.WriteUInt32LittleEndian(message, LiveTranslateChromeBridgeProtocol.AudioMagic);
@@ -49,7 +53,7 @@ internal sealed class FakeExtension(ClientWebSocket socket) : IAsyncDisposable
         BinaryPrimitives.WriteDoubleLittleEndian(message.AsSpan(32), 1.5 + sequence * 0.02);
         streamId.TryWriteBytes(message.AsSpan(40), bigEndian: true, out _);
         pcm.CopyTo(message.AsSpan(LiveTranslateChromeBridgeProtocol.AudioHeaderBytes));
-        return socket.SendAsync(message, WebSocketMessageType.Binary, true, Timeout());
+        return message;
     }
 
     public async Task<JsonElement> ReceiveAsync()

@@ -25,6 +25,8 @@ public class DomainValidationAndTerminologyTests
             "Shipment SKU-2014 is delivered on 6 March 2024 at 1.5 million USD, using the waybill of Minh Company.", AllChecks);
 
         Assert.True(faithful.Passed, faithful.Feedback);
+        var lines = DomainTranslationValidation.Check(Request("Giao 15 thùng.\nKý nhận."), "Deliver 15 boxes.\nSign on receipt.", AllChecks);
+        Assert.True(lines.Passed, lines.Feedback);
         Assert.Equal(new HashSet<string>
         {
             "Thiếu hoặc đổi số", "Bản dịch thêm số", "Mã sản phẩm thay đổi", "Ngày hoặc thời gian thay đổi",

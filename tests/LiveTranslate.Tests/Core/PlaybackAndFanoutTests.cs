@@ -47,6 +47,18 @@ public class PlaybackAndFanoutTests
     }
 
     [Fact]
+    public void A_full_scale_negative_sample_plays_through_at_full_volume()
+    {
+        var buffer = Buffer();
+        var device = new byte[640];
+        buffer.Enqueue(Frame(0, value: short.MinValue));
+        buffer.Enqueue(Frame(1, value: short.MinValue));
+
+        Assert.Equal(640, buffer.Read(device));
+        Assert.Equal(short.MinValue, FirstSample(device));
+    }
+
+    [Fact]
     public void Enqueue_refuses_stale_foreign_and_out_of_order_frames_and_overflow_latches_backlogged()
     {
         var buffer = Buffer();

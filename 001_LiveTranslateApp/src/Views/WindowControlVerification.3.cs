@@ -1,5 +1,0 @@
-namespace LiveTranslate.App.Views;
-
-internal static partial class WindowControlVerification
-{
-}

@@ -107,7 +107,7 @@ internal static class NativeHost
     /// <summary>Runs the built native host with one framed stdin message; returns exit code and reply.</summary>
     public static async Task<(int ExitCode, string? Reply)> RunAsync(string origin, object request)
     {
-        var host = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "LiveTranslate.Tests"), "002_part"),
+        var host = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "LiveTranslate.Tests"), "LiveTranslate.ChromeNativeHost"),
             "LiveTranslate.ChromeNativeHost.dll");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
         start.ArgumentList.Add(host);

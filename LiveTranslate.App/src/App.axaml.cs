@@ -61,7 +61,7 @@ public class App : Application
         settings.ApplyServiceRoots();
         var firebase = settings.Firebase;
         var windows = OperatingSystem.IsWindows();
-        // The extension reaches the App through the native-messaging host (002_part) and the
+        // The extension reaches the App through the native-messaging host (LiveTranslate.ChromeNativeHost) and the
         // bootstrap pipe. On Windows Chrome finds the host only once it is registered; away from
         // Windows the extension stand-in starts the host itself. Otherwise the extension pairs by code.
         // UI capture mode keeps it off, as Initialize leaves it.

@@ -251,8 +251,8 @@ public sealed class AudioHealthMonitor
     {
         // ToDictionary throws if two active issues share a cause and endpoint.
         var current=active.ToDictionary(issue=>(issue.Cause,issue.EndpointId));
-        // An event is logged when an issue appears or changes severity. Line 195 logs a recovery
-        // event when an issue drops out.
+        // An event is logged when an issue appears or changes severity. The second loop logs a
+        // recovery event when an issue drops out.
         foreach(var pair in current)if(!lastIssues.TryGetValue(pair.Key,out var previous)||previous.State!=pair.Value.State)
             Event(timestamp,EventCategory(pair.Value.Category),pair.Value.State,pair.Value.Cause.ToString(),pair.Value.Message,pair.Value.EndpointId);
         foreach(var pair in lastIssues)if(!current.ContainsKey(pair.Key))

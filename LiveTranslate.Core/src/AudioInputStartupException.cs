@@ -29,7 +29,7 @@ public sealed class AudioInputStartupException : IOException
     }
 }
 
-/// <summary>The current source/build cannot provide a Phase 03 exact-format frame.</summary>
+/// <summary>The current source/build cannot provide a frame in the exact requested format.</summary>
 public sealed class AudioInputFormatUnsupportedException : NotSupportedException
 {
     /// <summary>

@@ -170,7 +170,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                 ["noiseGateThresholdDb"] = noiseGate.CustomThresholdDb, ["resuming"] = resuming
             });
             // Startup as a whole, covering every provider connect, playback open and the capture
-            // open, gets 30 s. Line 222 removes the deadline once everything is wired.
+            // open, gets 30 s. The deadline is removed once everything is wired.
             graph.Cancellation.CancelAfter(TimeSpan.FromSeconds(30));
             SetState(graph, SessionState.Connecting, "Đang mở kết nối dịch và thiết bị phát. Nguồn âm thanh chưa bật.");
             try
@@ -514,8 +514,8 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                     group.Cancellation.Dispose();
                     group.Cancellation = CancellationTokenSource.CreateLinkedTokenSource(graph.Cancellation.Token);
                     // Each reconnect attempt, covering credential refresh, connect and every
-                    // playback open, has 15 s. The deadline is cleared at line 473 once the
-                    // attempt succeeds.
+                    // playback open, has 15 s. The deadline is cleared once the attempt
+                    // succeeds.
                     group.Cancellation.CancelAfter(TimeSpan.FromSeconds(15));
                     // A new StreamId keeps audio from the new connection from being mixed with
                     // anything still tagged with the old one.
@@ -603,7 +603,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                     {
                         // A failed attempt is cancelled first so its playback lifetimes end, and
                         // then everything it opened is disposed. A dispose failure turns into a
-                        // restart requirement and ends the group at line 505.
+                        // restart requirement and ends the group through the CleanupFailed check below.
                         group.Cancellation.Cancel();
                         if (group.Session is { } failedSession) try { await failedSession.DisposeAsync().ConfigureAwait(false); }
                         catch { Interlocked.Exchange(ref graph.CleanupFailed, 1); }

@@ -18,7 +18,6 @@ using LiveTranslate.App.Controls;
 using LiveTranslate.App.Views;
 using LiveTranslate.ChromeBridge;
 using LiveTranslate.Core;
-using ManagedWindowPath = System.IO.Path;
 
 namespace LiveTranslate.App.ViewModels;
 

@@ -1,11 +1,10 @@
 using System.Diagnostics;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
-using AvalonToplevel = Avalonia.Controls.TopLevel;
-using AvalonVisual = Avalonia.Visual;
 
 namespace LiveTranslate.App.Views;
 
@@ -19,7 +18,7 @@ public partial class LoginView : UserControl
     private void HeaderPointerPressed(object? sender, PointerPressedEventArgs args)
     {
         // Drag only a normal-state window on a single left press; a double click is left alone.
-        if (AvalonToplevel.GetTopLevel(this) is not Window window
+        if (TopLevel.GetTopLevel(this) is not Window window
             || window.WindowState != WindowState.Normal
             || args.ClickCount != 1
             || !args.GetCurrentPoint(window).Properties.IsLeftButtonPressed)
@@ -29,7 +28,7 @@ public partial class LoginView : UserControl
 
         // Clicks that land on a button or inside one, such as the window buttons, must keep their
         // own click instead of starting a window drag.
-        var source = args.Source as AvalonVisual;
+        var source = args.Source as Visual;
         if (source is Button
             || source?.GetVisualAncestors().Any(visual => visual is Button) == true)
         {

@@ -35,14 +35,14 @@ internal sealed class WebRtcVoiceActivityDetector:IDisposable
   public static WebRtcVoiceActivityDetector Attach(nint module,int rate)
   {if(rate is not (8_000 or 16_000 or 24_000 or 32_000 or 48_000))
     return new(rate,unavailable:"NativeVadFormatUnsupported");
-    if(module==0||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_create_v1",out var c)
-      ||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_destroy_v1",out var d)
-    ||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_reset_v1",out var r)
-    ||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_process_v1",out var p))
+    if(module==0||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_create_v1",out var createExport)
+      ||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_destroy_v1",out var destroyExport)
+    ||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_reset_v1",out var resetExport)
+    ||!NativeLibrary.TryGetExport(module,"livetranslate_webrtc_vad_process_v1",out var processExport))
     return new(rate,unavailable:"NativeVadExtensionUnavailable");
-    var create=Marshal.GetDelegateForFunctionPointer<Create>(c);
-    var destroy=Marshal.GetDelegateForFunctionPointer<Destroy>(d);var reset=Marshal.GetDelegateForFunctionPointer<ResetNative>(r);
-    var process=Marshal.GetDelegateForFunctionPointer<ProcessNative>(p);var owner=create(2);
+    var create=Marshal.GetDelegateForFunctionPointer<Create>(createExport);
+    var destroy=Marshal.GetDelegateForFunctionPointer<Destroy>(destroyExport);var reset=Marshal.GetDelegateForFunctionPointer<ResetNative>(resetExport);
+    var process=Marshal.GetDelegateForFunctionPointer<ProcessNative>(processExport);var owner=create(2);
     return owner==0?new(rate,unavailable:"NativeVadOwnerUnavailable"):new(rate,owner,destroy,reset,process);}
   public void Process(ReadOnlySpan<float> output)
   {ObjectDisposedException.ThrowIf(disposed,this);
@@ -86,7 +86,7 @@ internal sealed class WebRtcVoiceActivityDetector:IDisposable
   /// Incrementing epoch lets readers discard snapshots from before the reset. A reset with no
   /// native owner keeps the earlier unavailability reason.
   /// </summary>
-  public void Reset(){ObjectDisposedException.ThrowIf(disposed,this);epoch++;frames=0;pending=false;analysisPending=0;Array.Clear(pcm);analysisResampler?.Reset(0);Array.Clear(analysisOutput);string? r=reset is not null&&reset(owner)!=0?"NativeVadResetFailed":owner==0?snapshot.UnavailableReason:null;snapshot=new(owner!=0,r,epoch,null,0,owner!=0,null,2);}
+  public void Reset(){ObjectDisposedException.ThrowIf(disposed,this);epoch++;frames=0;pending=false;analysisPending=0;Array.Clear(pcm);analysisResampler?.Reset(0);Array.Clear(analysisOutput);string? unavailableReason=reset is not null&&reset(owner)!=0?"NativeVadResetFailed":owner==0?snapshot.UnavailableReason:null;snapshot=new(owner!=0,unavailableReason,epoch,null,0,owner!=0,null,2);}
   public void Dispose(){if(disposed)return;disposed=true;pending=false;analysisPending=0;Array.Clear(pcm);Array.Clear(analysisOutput);
     snapshot=new(false,"Disposed",epoch,null,frames,false,null,2);
     // The native owner is destroyed after the state is cleared. The disposed flag keeps this to a

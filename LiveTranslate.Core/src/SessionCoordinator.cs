@@ -802,8 +802,8 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                     var snapshot = buffer?.Snapshot;
                     RenderReferenceEndpointSnapshot? render = null;
                     renderSnapshots?.TryGetValue(route.EndpointId, out render);
-                    group.Outputs.TryGetValue(route.Id, out var route_output);
-                    var nativeTiming = route_output?.RenderTiming;
+                    group.Outputs.TryGetValue(route.Id, out var routeOutput);
+                    var nativeTiming = routeOutput?.RenderTiming;
                     var nativeStream = nativeTiming?.Stream;
                     // Native render timing counts only when it belongs to this endpoint, this
                     // generation and a real renderer.
@@ -834,7 +834,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                         timingSnapshot?.PendingRenderDuration.TotalMilliseconds, timingSnapshot?.DriftPpm,
                         timingSnapshot?.WarmingUp ?? true, nativeOwned ? nativeTiming!.Stream.RendererId :
                             (nativeTiming is null ? render?.RendererId ?? buffer?.DiagnosticId ?? Guid.Empty : Guid.Empty),
-                        timingSnapshot?.MasterTimestamp, null, route_output?.Scheduling,
+                        timingSnapshot?.MasterTimestamp, null, routeOutput?.Scheduling,
                         snapshot?.InsertedSilence, snapshot?.QueueWait, AudioHealthState.Unknown, null, 0,
                         render is { BufferedBlocks: > 0 } && (nativeTiming is null ||
                             (nativeOwned && nativeTiming.Stream.RendererId == render.RendererId)),
@@ -842,31 +842,31 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
                 }
             }
         }
-        var istream = streamMetrics.Where(stream => stream.Metrics is not null)
+        var liveStreamMetrics = streamMetrics.Where(stream => stream.Metrics is not null)
             .Select(stream => stream.Metrics!).ToArray();
-        var intervals = istream.Select(stream => stream.Send.PacketJitterMs).Where(value => value.HasValue)
+        var intervals = liveStreamMetrics.Select(stream => stream.Send.PacketJitterMs).Where(value => value.HasValue)
             .Select(value => value!.Value).ToArray();
-        var ages = istream.Select(stream => stream.InFlightAgeMs).Where(value => value.HasValue)
+        var ages = liveStreamMetrics.Select(stream => stream.InFlightAgeMs).Where(value => value.HasValue)
             .Select(value => value!.Value).ToArray();
         // Transport counts as connected only if every group has a live worker and all of them
         // report connected. Packet format counts as valid only if every stream sends the provider
         // input format in 100 ms packets. The result is null when any format is not known yet.
         var transport = new AudioTransportHealthObservation(
-            istream.Length == streamMetrics.Count && istream.All(stream => stream.Send.Connected),
-            istream.Length == 0 ? TimeSpan.Zero : istream.Max(stream => stream.PendingAudioDuration),
+            liveStreamMetrics.Length == streamMetrics.Count && liveStreamMetrics.All(stream => stream.Send.Connected),
+            liveStreamMetrics.Length == 0 ? TimeSpan.Zero : liveStreamMetrics.Max(stream => stream.PendingAudioDuration),
             streamMetrics.Sum(stream => stream.DroppedPackets),
             intervals.Length == 0 ? null : intervals.Max(),
             ages.Length == 0 ? null : ages.Max(),
-            istream.Length == streamMetrics.Count && istream.Length != 0 &&
-                istream.All(stream => stream.Send.PacketIntervalWindow is not null),
-            istream.Length == 0 || istream.Any(stream => stream.Send.Format is null) ? null :
-                istream.All(stream =>
+            liveStreamMetrics.Length == streamMetrics.Count && liveStreamMetrics.Length != 0 &&
+                liveStreamMetrics.All(stream => stream.Send.PacketIntervalWindow is not null),
+            liveStreamMetrics.Length == 0 || liveStreamMetrics.Any(stream => stream.Send.Format is null) ? null :
+                liveStreamMetrics.All(stream =>
                     stream.Send.Format == provider.InputFormat &&
                     stream.Send.PacketDuration == TimeSpan.FromMilliseconds(100)),
             true,
-            istream.Any(stream => stream.RecentPlaybackBackpressure),
-            istream.Any(stream => stream.ReceiveProgressStalled),
-            istream.Any(stream => stream.ReceiveAudioSlow));
+            liveStreamMetrics.Any(stream => stream.RecentPlaybackBackpressure),
+            liveStreamMetrics.Any(stream => stream.ReceiveProgressStalled),
+            liveStreamMetrics.Any(stream => stream.ReceiveAudioSlow));
         // An observation is counted as at most 1 s of audio. A forced update with no native
         // observation counts as 1 ms.
         var nativeAge = native is null ? TimeSpan.FromMilliseconds(1) :

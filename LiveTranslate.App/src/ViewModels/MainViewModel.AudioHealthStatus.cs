@@ -94,11 +94,11 @@ public sealed partial class MainViewModel : ViewModelBase
         && health.InputWindow is { Rms: 0, Peak: 0, InvalidSamples: 0 }
         && health.ChromeClientReportFresh
         && health.ChromeServerReceiveFresh
-        && health.ChromeSource is { State: AudioInputSourceState.Ready or AudioInputSourceState.Active } ccs
-        && ccs.TrackLive is true
-        && ccs.AudioContextState == "running"
-        && !ccs.RemoteCaptureClosed
-        && ccs.ReceivedFrames > 0;
+        && health.ChromeSource is { State: AudioInputSourceState.Ready or AudioInputSourceState.Active } chromeSource
+        && chromeSource.TrackLive is true
+        && chromeSource.AudioContextState == "running"
+        && !chromeSource.RemoteCaptureClosed
+        && chromeSource.ReceivedFrames > 0;
 
     /// <summary>
     /// Before the first snapshot arrives, the echo stage is treated as not applicable when the

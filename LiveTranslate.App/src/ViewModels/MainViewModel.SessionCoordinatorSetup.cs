@@ -202,11 +202,11 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         else
         {
-            var v2 = ShouldEnableQuickAudioV2(Environment.GetEnvironmentVariable("LIVE_TRANSLATE_QUICK_AUDIO_V2"));
-            var configuration = new QuickAudioFrontEndConfiguration { Enabled = v2 };
+            var quickAudioV2Enabled = ShouldEnableQuickAudioV2(Environment.GetEnvironmentVariable("LIVE_TRANSLATE_QUICK_AUDIO_V2"));
+            var configuration = new QuickAudioFrontEndConfiguration { Enabled = quickAudioV2Enabled };
             diagnosticLog.Write(DiagnosticLogLevel.Information, "quick.audio_pipeline_selected", new Dictionary<string, object?>
             {
-                ["v2Enabled"] = v2
+                ["v2Enabled"] = quickAudioV2Enabled
             });
             session = new ModeSessionCoordinator(CreateQuickCoordinator(
                 new GeminiTranslationProvider(diagnosticLog), configuration));

@@ -11,7 +11,7 @@ namespace LiveTranslate.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
-    private sealed partial class kx
+    private sealed partial class ContextualSessionObserver
     {
         internal void ObserveStage(ContextualStageTimestamp stage)
         {
@@ -22,11 +22,11 @@ public sealed partial class MainViewModel : ViewModelBase
             if (sessionProvider == AiProvider.OpenAI &&
                 stage.Stage == "playback_read" &&
                 stage.TargetLanguage is string target &&
-                euy.activeBackendSession?.SessionId == contextualGrantOwner)
+                owner.activeBackendSession?.SessionId == contextualGrantOwner)
             {
                 // The key is (grant owner, target) and holds the latest monotonic timestamp. A
                 // later read for the same pair overwrites the earlier one.
-                euy.contextualHealthyPlayback[(contextualGrantOwner, target)] = stage.MonotonicTimestamp;
+                owner.contextualHealthyPlayback[(contextualGrantOwner, target)] = stage.MonotonicTimestamp;
             }
 
             // Binding the cue does not depend on whether a latency sample completes, so it runs
@@ -35,10 +35,10 @@ public sealed partial class MainViewModel : ViewModelBase
             ContextualStageTimestamp? cue = selector.BindPresentationCue(contextual, stage);
             if (cue is not null)
             {
-                euy.dispatchSession(() => euy.ObservePresentationPlayback(cue));
+                owner.dispatchSession(() => owner.ObservePresentationPlayback(cue));
             }
 
-            euy.diagnosticLog.Write(DiagnosticLogLevel.Debug, "contextual.stage_timestamp", new Dictionary<string, object?>
+            owner.diagnosticLog.Write(DiagnosticLogLevel.Debug, "contextual.stage_timestamp", new Dictionary<string, object?>
             {
                 ["segmentId"] = stage.SegmentId,
                 ["generation"] = stage.Generation,
@@ -66,14 +66,14 @@ public sealed partial class MainViewModel : ViewModelBase
             // session state.
             if (stage.Stage == "playback_read" && stage.Generation is long generation)
             {
-                euy.dispatchSession(() => euy.ApplyContextualResponseLatency(generation, sample));
+                owner.dispatchSession(() => owner.ApplyContextualResponseLatency(generation, sample));
             }
 
             // The model name is chosen in this order: the OpenAI text model first; otherwise a
             // fixed name when a script is loaded; otherwise one of two names depending on whether
             // the quality is Adaptive. The sample's context quality is preferred over the domain's
             // quality.
-            euy.diagnosticLog.Write(DiagnosticLogLevel.Information, "contextual.latency", new Dictionary<string, object?>
+            owner.diagnosticLog.Write(DiagnosticLogLevel.Information, "contextual.latency", new Dictionary<string, object?>
             {
                 ["segmentId"] = sample.SegmentId,
                 ["generation"] = stage.Generation,
@@ -115,7 +115,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // statistics object.
             foreach (ContextualLatencyDistribution distribution in latencyStatistics.Add(sample))
             {
-                euy.diagnosticLog.Write(DiagnosticLogLevel.Information, "contextual.latency_window", new Dictionary<string, object?>
+                owner.diagnosticLog.Write(DiagnosticLogLevel.Information, "contextual.latency_window", new Dictionary<string, object?>
                 {
                     ["provider"] = AiProviders.Id(sessionProvider),
                     ["mode"] = distribution.Context?.Mode ?? sessionMode,
@@ -145,7 +145,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
         internal void ObserveUsage(ContextualUsageEvent usage)
         {
-            euy.diagnosticLog.Write(DiagnosticLogLevel.Information, "contextual.usage", new Dictionary<string, object?>
+            owner.diagnosticLog.Write(DiagnosticLogLevel.Information, "contextual.usage", new Dictionary<string, object?>
             {
                 ["segmentId"] = usage.SegmentId,
                 ["mode"] = usage.Mode,
@@ -168,7 +168,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             // The notice is the inverse of availability: it is shown when semantic matching is
             // unavailable. Posting to the UI thread lets this be called from any thread.
-            Dispatcher.UIThread.Post(() => euy.IsScriptSemanticNoticeVisible = !available);
+            Dispatcher.UIThread.Post(() => owner.IsScriptSemanticNoticeVisible = !available);
         }
 
         internal void ApplyAlignment(ScriptAlignmentResult alignment)
@@ -178,8 +178,8 @@ public sealed partial class MainViewModel : ViewModelBase
                 // The profile is resolved when the posted action runs on the UI thread, not when
                 // the alignment arrives. It falls back to the script captured for this session
                 // when no active session profile is set.
-                ScriptTranslationProfile profile = euy.activeSessionScriptProfile ?? script;
-                euy.ApplyScriptAlignmentStatus(alignment, profile);
+                ScriptTranslationProfile profile = owner.activeSessionScriptProfile ?? script;
+                owner.ApplyScriptAlignmentStatus(alignment, profile);
             });
         }
     }
@@ -187,22 +187,22 @@ public sealed partial class MainViewModel : ViewModelBase
     private sealed class TranscriptionCredentialRefresh
     {
         public string expectedSessionId;
-        public kx scope;
+        public ContextualSessionObserver scope;
 
         internal Task<string> RefreshAsync(CancellationToken token)
         {
-            return scope.euy.RefreshContextualTranscriptionCredentialAsync(expectedSessionId, AiProviders.Id(scope.sessionProvider), token);
+            return scope.owner.RefreshContextualTranscriptionCredentialAsync(expectedSessionId, AiProviders.Id(scope.sessionProvider), token);
         }
     }
 
     private sealed class ContextCandidateDispatch
     {
         public ContextDetectionCandidate candidate;
-        public kx scope;
+        public ContextualSessionObserver scope;
 
         internal void Handle()
         {
-            scope.euy.HandleContextCandidate(candidate);
+            scope.owner.HandleContextCandidate(candidate);
         }
     }
 
@@ -532,7 +532,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
     }
 
-    private sealed partial class mm
+    private sealed partial class PreflightReadScope
     {
         public CancellationTokenSource cancellation;
         public MainViewModel owner;

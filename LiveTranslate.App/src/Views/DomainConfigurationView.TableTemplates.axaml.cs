@@ -10,9 +10,9 @@ namespace LiveTranslate.App.Views
 {
     public partial class DomainConfigurationView : UserControl
     {
-        private partial class XamlClosure_7
+        private partial class ItemTemplates
         {
-            public static object Build_5(IServiceProvider serviceProvider)
+            public static object BuildPageItem(IServiceProvider serviceProvider)
             {
                 var grid = new Grid();
 
@@ -45,7 +45,7 @@ namespace LiveTranslate.App.Views
                 return grid;
             }
 
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static object BuildProperNameRow(IServiceProvider serviceProvider)
             {
                 var border = new Border();
                 border.Classes.Add("dataTableRow");

@@ -45,15 +45,15 @@ public partial class DomainConfigurationView : UserControl
         hiraganaTextBlock.Bind(ToolTip.TipProperty, new Binding("Hiragana"));
         readingStack.Children.Add(hiraganaTextBlock);
 
-        var jaTextBlock = new TextBlock
+        var romajiTextBlock = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFF576D8Du),
         };
-        jaTextBlock.Bind(TextBlock.TextProperty, new Binding("Romaji"));
+        romajiTextBlock.Bind(TextBlock.TextProperty, new Binding("Romaji"));
         // Font size follows the UiDescriptionFontSize resource and updates if that resource
         // changes; until it resolves, the default size applies.
-        jaTextBlock.Bind(TextBlock.FontSizeProperty, jaTextBlock.GetResourceObservable("UiDescriptionFontSize"));
-        readingStack.Children.Add(jaTextBlock);
+        romajiTextBlock.Bind(TextBlock.FontSizeProperty, romajiTextBlock.GetResourceObservable("UiDescriptionFontSize"));
+        readingStack.Children.Add(romajiTextBlock);
 
         // The meaning wraps instead of trimming, so a long translation grows the row's height.
         var vieTextBlock = new TextBlock

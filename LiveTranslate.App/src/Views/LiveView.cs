@@ -15,14 +15,14 @@ namespace LiveTranslate.App.Views
 {
     public partial class LiveView : UserControl
     {
-        private partial class XamlClosure_13
+        private partial class ItemTemplates
         {
             /// <summary>
             /// Builds one route card as a detached tree and returns its root Border. Every data
             /// binding except those from WindowBinding resolves against the card's own DataContext,
             /// which is the route item.
             /// </summary>
-            public static object Build_3(IServiceProvider serviceProvider)
+            public static object BuildRouteCard(IServiceProvider serviceProvider)
             {
                 // Names registered here are found only from the card down, so each card keeps its
                 // own "LiveRouteMute" and preview label without clashing with other cards.

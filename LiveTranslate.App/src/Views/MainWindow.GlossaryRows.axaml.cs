@@ -11,14 +11,14 @@ namespace LiveTranslate.App.Views
 {
     public partial class MainWindow : Window
     {
-        private partial class XamlClosure_14
+        private partial class ItemTemplates
         {
             /// <summary>
             /// Builds one glossary row; every unqualified binding resolves against the row's own
             /// data context, so each item must expose the GlossaryPanel_* properties or that cell
             /// stays empty.
             /// </summary>
-            public static object Build_15(System.IServiceProvider provider)
+            public static object BuildGlossaryRow(System.IServiceProvider provider)
             {
                 // Column widths "1.4*,1.3*,75,1.2*,140": the target term and the button get fixed
                 // widths, and the star columns share what remains in a 1.4 : 1.3 : 1.2 ratio after
@@ -105,7 +105,7 @@ namespace LiveTranslate.App.Views
             /// Builds one information notice whose data context is the message itself, shown
             /// through the empty-path binding on the text.
             /// </summary>
-            public static object Build_16(System.IServiceProvider provider)
+            public static object BuildInfoNotice(System.IServiceProvider provider)
             {
                 // Colours come from the window's data context, not the item, so every notice
                 // shares one background and icon stroke; the binding finds the nearest Window

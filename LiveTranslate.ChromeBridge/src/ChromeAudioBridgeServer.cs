@@ -287,7 +287,7 @@ public sealed partial class ChromeAudioBridgeServer : IAsyncDisposable
 
     private static async Task<System.Text.Json.JsonDocument> ReadControlAsync(WebSocket socket, CancellationToken token)
     {
-        var received = await ReceiveAsync(socket, 8192, token).ConfigureAwait(false);
+        var received = await ReceiveAsync(socket, LiveTranslateChromeBridgeProtocol.MaximumControlMessageBytes, token).ConfigureAwait(false);
         // Binary data before the control handshake counts as unauthenticated.
         if (received.Type != WebSocketMessageType.Text) throw new ChromeBridgeProtocolException("AUTH_REQUIRED");
         return LiveTranslateChromeBridgeProtocol.ReadControl(received.Value);
@@ -313,7 +313,7 @@ public sealed partial class ChromeAudioBridgeServer : IAsyncDisposable
             length += result.Count;
             // Text frames are capped at 8192 bytes even when maximum is larger, e.g. maximum 65536
             // still limits text to 8192.
-            if (length > maximum || result.MessageType == WebSocketMessageType.Text && length > 8192)
+            if (length > maximum || result.MessageType == WebSocketMessageType.Text && length > LiveTranslateChromeBridgeProtocol.MaximumControlMessageBytes)
                 throw new ChromeBridgeProtocolException("MESSAGE_TOO_LARGE");
             if (result.EndOfMessage) return (result.MessageType, bytes[..length]);
         }

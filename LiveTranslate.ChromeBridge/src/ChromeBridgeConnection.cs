@@ -59,7 +59,7 @@ public sealed class ChromeBridgeConnection
     public async Task SendControlAsync<T>(T message, CancellationToken token)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(message);
-        if (bytes.Length > 8192)
+        if (bytes.Length > LiveTranslateChromeBridgeProtocol.MaximumControlMessageBytes)
             throw new ArgumentException("Chrome control quá lớn.");
         await sendGate.WaitAsync(token).ConfigureAwait(false);
         try { await socket.SendAsync(bytes.AsMemory(), WebSocketMessageType.Text, true, token).ConfigureAwait(false); }

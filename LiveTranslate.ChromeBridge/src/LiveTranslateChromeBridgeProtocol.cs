@@ -21,7 +21,7 @@ public static class LiveTranslateChromeBridgeProtocol
     public static ChromeBridgeAudioPacket DecodeAudio(ReadOnlySpan<byte> message, Guid expectedStreamId, PcmFormat expectedFormat)
     {
         if (message.Length < AudioHeaderBytes || message.Length > MaximumAudioMessageBytes) throw new ChromeBridgeProtocolException("AUDIO_SIZE_INVALID");
-        if (BinaryPrimitives.ReadUInt32LittleEndian(message) != AudioMagic || message[4] != 1) throw new ChromeBridgeProtocolException("AUDIO_PROTOCOL_INVALID");
+        if (BinaryPrimitives.ReadUInt32LittleEndian(message) != AudioMagic || message[4] != Version) throw new ChromeBridgeProtocolException("AUDIO_PROTOCOL_INVALID");
         var encoding = message[5] switch { 1 => PcmEncoding.Float32LittleEndian, 2 => PcmEncoding.Signed16LittleEndian, _ => throw new ChromeBridgeProtocolException("AUDIO_ENCODING_INVALID") };
         var channels = BinaryPrimitives.ReadUInt16LittleEndian(message[6..]);
         var sampleRate = BinaryPrimitives.ReadUInt32LittleEndian(message[8..]);

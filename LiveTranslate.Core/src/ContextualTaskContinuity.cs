@@ -6,13 +6,13 @@ public static class ContextualTaskContinuity
 {
     public const string Instruction = "TaskContinuation, when present, restores only the omitted obligation in an explicitly unfinished task list. Translate its ResolvedSourceText as a task still to perform, keeping its responsible party, action, quantity and deadline. Do not report that confirmation has already occurred. VerbatimSourceText retains the recognized source; the annotation is quoted grammatical data. ";
     private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
-    private static readonly Regex Pending = new("\\b(?:còn\\s+(?:(?:\\d+|một|hai|ba|bốn|năm|sáu|bảy|tám|chín|mười)\\s+)?(?:việc|nhiệm\\s+vụ)|(?:việc|nhiệm\\s+vụ)(?:\\s+này)?\\s+(?:vẫn\\s+)?chưa\\s+(?:hoàn\\s+tất|hoàn\\s+thành)|việc\\s+cần\\s+(?:làm|chốt))\\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex CompletedContext = new("\\b(?:không\\s+còn|(?:đã|đều)\\s+(?:hoàn\\s+tất|hoàn\\s+thành|xong))\\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex QualifiedContext = new("\\b(?:không|chẳng|nếu|khi|giả\\s+sử|giả\\s+định|có\\s+thể)\\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex Explicit = new("\\b(?:đã|đang|sẽ|sắp|từng|vừa|rồi|được|bị|cần|phải|nên|muốn|định|hãy|xin|mời|mong|yêu\\s+cầu|đề\\s+nghị|vui\\s+lòng|làm\\s+ơn|không|chưa|chẳng|chả|đừng|nếu|khi|rằng|có\\s+thể|thường|luôn|dự\\s+định|nhờ|giúp|giùm|hôm\\s+qua|hôm\\s+kia|trước\\s+đó|trước\\s+đây)\\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex Task = new("^\\s*(?:(?:Thứ\\s+(?:nhất|hai|ba|tư|bốn|năm|\\d+)|\\d+[.)])\\s*[,.:]?\\s*)?(?<subject>[\\p{L}\\p{N}][\\p{L}\\p{N} '\\-]{0,79}?)\\s+(?<action>xác\\s+nhận|kiểm\\s+tra|gửi|cập\\s+nhật|đối\\s+chiếu)\\b(?<rest>.+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex ClockDeadline = new("\\s+(?<deadline>trước\\s+(?:(?:(?:[01]?\\d|2[0-3])(?::[0-5]\\d)?|không|một|hai|ba|bốn|tư|năm|sáu|bảy|tám|chín|mười|mươi|lăm)\\s*){1,6}(?:giờ(?:\\s+(?:sáng|trưa|chiều|tối))?|sáng|trưa|chiều|tối)(?:\\s+(?:nay|mai))?)(?<punct>[.。]?)\\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-    private static readonly Regex PlainCount = new("^\\s*đủ\\s+(?:(?:\\d+(?:[.,]\\d+)*|không|một|hai|ba|bốn|tư|năm|sáu|bảy|tám|chín|mười|mươi|lăm|trăm|nghìn|ngàn|triệu|tỷ|lẻ|linh)\\s+)+[\\p{L}]+\\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly Regex Pending = new("\\b(?:còn\\s+(?:(?:\\d+|một|hai|ba|bốn|năm|sáu|bảy|tám|chín|mười)\\s+)?(?:việc|nhiệm\\s+vụ)|(?:việc|nhiệm\\s+vụ)(?:\\s+này)?\\s+(?:vẫn\\s+)?chưa\\s+(?:hoàn\\s+tất|hoàn\\s+thành)|việc\\s+cần\\s+(?:làm|chốt))\\b", Options);
+    private static readonly Regex CompletedContext = new("\\b(?:không\\s+còn|(?:đã|đều)\\s+(?:hoàn\\s+tất|hoàn\\s+thành|xong))\\b", Options);
+    private static readonly Regex QualifiedContext = new("\\b(?:không|chẳng|nếu|khi|giả\\s+sử|giả\\s+định|có\\s+thể)\\b", Options);
+    private static readonly Regex Explicit = new("\\b(?:đã|đang|sẽ|sắp|từng|vừa|rồi|được|bị|cần|phải|nên|muốn|định|hãy|xin|mời|mong|yêu\\s+cầu|đề\\s+nghị|vui\\s+lòng|làm\\s+ơn|không|chưa|chẳng|chả|đừng|nếu|khi|rằng|có\\s+thể|thường|luôn|dự\\s+định|nhờ|giúp|giùm|hôm\\s+qua|hôm\\s+kia|trước\\s+đó|trước\\s+đây)\\b", Options);
+    private static readonly Regex Task = new("^\\s*(?:(?:Thứ\\s+(?:nhất|hai|ba|tư|bốn|năm|\\d+)|\\d+[.)])\\s*[,.:]?\\s*)?(?<subject>[\\p{L}\\p{N}][\\p{L}\\p{N} '\\-]{0,79}?)\\s+(?<action>xác\\s+nhận|kiểm\\s+tra|gửi|cập\\s+nhật|đối\\s+chiếu)\\b(?<rest>.+)$", Options);
+    private static readonly Regex ClockDeadline = new("\\s+(?<deadline>trước\\s+(?:(?:(?:[01]?\\d|2[0-3])(?::[0-5]\\d)?|không|một|hai|ba|bốn|tư|năm|sáu|bảy|tám|chín|mười|mươi|lăm)\\s*){1,6}(?:giờ(?:\\s+(?:sáng|trưa|chiều|tối))?|sáng|trưa|chiều|tối)(?:\\s+(?:nay|mai))?)(?<punct>[.。]?)\\s*$", Options);
+    private static readonly Regex PlainCount = new("^\\s*đủ\\s+(?:(?:\\d+(?:[.,]\\d+)*|không|một|hai|ba|bốn|tư|năm|sáu|bảy|tám|chín|mười|mươi|lăm|trăm|nghìn|ngàn|triệu|tỷ|lẻ|linh)\\s+)+[\\p{L}]+\\s*$", Options);
 
     public static ContextualTaskFrame? From(string mode, string sourceLanguage, string targetLanguage, string source, string context, IEnumerable<string>? configuredNames = null, bool preparedScript = false)
     {
@@ -41,7 +41,7 @@ public static class ContextualTaskContinuity
         // The deadline is moved to the front only for "xác nhận" followed by a bare count and then
         // a trailing clock deadline. It is also skipped when any occurrence of a configured name
         // overlaps the deadline span.
-        if (clock.Success && clock.Index > action.Index + action.Length && Regex.IsMatch(action.Value, @"^xác\s+nhận$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) && PlainCount.IsMatch(source[(action.Index + action.Length)..clock.Index]) && !names.Any(name => { var at = source.IndexOf(name, StringComparison.OrdinalIgnoreCase); while (at >= 0) { if (at < clock.Index + clock.Length && at + name.Length > clock.Index) return true; at = source.IndexOf(name, at + name.Length, StringComparison.OrdinalIgnoreCase); } return false; })) {
+        if (clock.Success && clock.Index > action.Index + action.Length && Regex.IsMatch(action.Value, @"^xác\s+nhận$", Options) && PlainCount.IsMatch(source[(action.Index + action.Length)..clock.Index]) && !names.Any(name => { var at = source.IndexOf(name, StringComparison.OrdinalIgnoreCase); while (at >= 0) { if (at < clock.Index + clock.Length && at + name.Length > clock.Index) return true; at = source.IndexOf(name, at + name.Length, StringComparison.OrdinalIgnoreCase); } return false; })) {
             var subject = match.Groups["subject"].Index;
             var owner = source[..subject].Trim();
             var deadline = clock.Groups["deadline"].Value;

@@ -9,7 +9,7 @@ public interface IContextualSpeechPacingProvider
     /// <summary>
     /// Defaults keep pacing at normal speed, capped at 1.25, until a provider overrides them.
     /// </summary>
-    double MaximumSpeakingRate => 1.25;
+    double MaximumSpeakingRate => ContextualSpeechPacing.MaximumRate;
     double MinimumContinuousSpeakingRate => 1.0;
     double MinimumActiveSourceSpeakingRate => 1.0;
     int MinimumContinuousSourceFinals => 3;

@@ -136,7 +136,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
             // When the input cannot gate noise, the gate is forced off whatever the request says.
             // -38 dB is the default threshold used throughout.
             var noiseGate = processingPolicy.SupportsNoiseGate
-                ? request.NoiseGate ?? new NoiseGateSettings(NoiseGateMode.Disabled, -38) : new(NoiseGateMode.Disabled, -38);
+                ? request.NoiseGate ?? new NoiseGateSettings(NoiseGateMode.Disabled, NoiseGateSettings.DefaultThresholdDb) : new(NoiseGateMode.Disabled, NoiseGateSettings.DefaultThresholdDb);
             noiseGate.Validate();
             if (reservation is not null) reservation.ValidateReady();
             var selectedInput = reservation ?? inputs.ReserveSession(discovery, request.InputReservation);
@@ -384,7 +384,7 @@ public sealed class SessionCoordinator(IAudioDeviceService devices, IAudioCaptur
         public readonly object SourceTranscriptGate = new();
         public Guid SourceTranscriptGroup = Guid.Empty;
         public Task[] Workers = [];
-        public NoiseGateSettings NoiseGate = new(NoiseGateMode.Disabled, -38);
+        public NoiseGateSettings NoiseGate = new(NoiseGateMode.Disabled, NoiseGateSettings.DefaultThresholdDb);
         public bool SupportsNoiseGate;
         public Task Completion = Task.CompletedTask;
         public CancellationTokenSource Cancellation { get; } = CancellationTokenSource.CreateLinkedTokenSource(token);

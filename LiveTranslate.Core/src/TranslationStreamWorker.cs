@@ -191,7 +191,7 @@ public sealed class TranslationStreamWorker
         this.recordingStream = recordingStream;
         this.recordingTap = recordingTap;
         // By default the gate is disabled, with a -38 dB threshold kept for later modes.
-        this.noiseGate = noiseGate ?? new(NoiseGateMode.Disabled, -38);
+        this.noiseGate = noiseGate ?? new(NoiseGateMode.Disabled, NoiseGateSettings.DefaultThresholdDb);
         this.noiseGate.Validate();
         log = diagnosticLog ?? NullDiagnosticLog.Instance;
         this.audioClock = audioClock ?? AudioMasterClock.Instance;

@@ -197,9 +197,9 @@ public sealed class BackendContextualProviderFactory
             idToken,
             sessionId,
             mode,
-            maximumSpeakingRate: maximumRate.HasValue && ContextualSpeechPacing.IsValid(maximumRate.Value, 1.75)
+            maximumSpeakingRate: maximumRate.HasValue && ContextualSpeechPacing.IsValid(maximumRate.Value, ContextualSpeechPacing.MaximumSupportedRate)
                 ? maximumRate.Value
-                : 1.25);
+                : ContextualSpeechPacing.MaximumRate);
     }
 
     public IScriptEmbeddingProvider CreateScriptEmbeddings(

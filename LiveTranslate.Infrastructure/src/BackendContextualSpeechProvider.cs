@@ -12,7 +12,7 @@ public sealed class BackendContextualSpeechProvider(
     Func<string> sessionId,
     string mode,
     double speakingRate = 1,
-    double maximumSpeakingRate = 1.25)
+    double maximumSpeakingRate = ContextualSpeechPacing.MaximumRate)
     : ITextToSpeechProvider, IContextualSpeechPacingProvider
 {
     /// <summary>
@@ -43,7 +43,7 @@ public sealed class BackendContextualSpeechProvider(
         ? MaximumSpeakingRate
         : Math.Min(MaximumSpeakingRate, MaximumSpeakingRate > 1.5 ? 1.65 : 1.5);
 
-    public int MinimumContinuousSourceFinals => MaximumSpeakingRate > 1.25 ? 2 : 3;
+    public int MinimumContinuousSourceFinals => MaximumSpeakingRate > ContextualSpeechPacing.MaximumRate ? 2 : 3;
 
     public ITextToSpeechProvider WithSpeakingRate(double value) =>
         new BackendContextualSpeechProvider(http, options, idToken, sessionId, mode, value, MaximumSpeakingRate);

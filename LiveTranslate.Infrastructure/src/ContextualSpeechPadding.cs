@@ -12,7 +12,7 @@ internal static class ContextualSpeechPadding
 
     internal static byte[] TrimTrailing(byte[] pcm, double speakingRate = 1)
     {
-        if (!ContextualSpeechPacing.IsValid(speakingRate, 1.75))
+        if (!ContextualSpeechPacing.IsValid(speakingRate, ContextualSpeechPacing.MaximumSupportedRate))
             throw new ArgumentOutOfRangeException(nameof(speakingRate));
         if (pcm.Length % 2 != 0) throw new InvalidDataException("Invalid mono signed-16 PCM.");
         var samples = pcm.Length / 2;

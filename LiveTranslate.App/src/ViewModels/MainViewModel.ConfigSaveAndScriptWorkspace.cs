@@ -144,7 +144,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private NoiseGateSettings CurrentNoiseGateSettings() => new(
         SelectedNoiseGateMode.Id,
-        Math.Clamp(CustomNoiseGateThresholdDb, -60d, -20d));
+        Math.Clamp(CustomNoiseGateThresholdDb, NoiseGateSettings.MinimumThresholdDb, NoiseGateSettings.MaximumThresholdDb));
 
     private void ApplyNoiseGatePreference(string? endpointId)
     {
@@ -155,7 +155,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 saved.Enabled ? saved.Mode : NoiseGateMode.Disabled,
                 saved.CustomThresholdDb)
             // New devices start with the gate off.
-            : new NoiseGateSettings(NoiseGateMode.Disabled, -38);
+            : new NoiseGateSettings(NoiseGateMode.Disabled, NoiseGateSettings.DefaultThresholdDb);
         // The flag stops the property setters below from saving the preference back while it is
         // being loaded.
         loadingNoiseGateConfiguration = true;

@@ -394,7 +394,7 @@ public sealed partial class MainViewModel : ViewModelBase
             // Exactly 100 candidates is taken to mean the result list was capped, so the summary
             // adds a note that only the top-scoring suggestions are shown.
             DomainAnalysisSummary = candidates.Count > 0
-                ? $"Đã tìm thấy {candidates.Count} mục có thể hữu ích cho hồ sơ. Chọn mục, kiểm tra lại rồi thêm vào bản nháp. " + (candidates.Count == 100 ? "Chỉ hiển thị tối đa 100 gợi ý có điểm cao nhất. Bạn có thể thêm mục còn thiếu thủ công. " : "")
+                ? $"Đã tìm thấy {candidates.Count} mục có thể hữu ích cho hồ sơ. Chọn mục, kiểm tra lại rồi thêm vào bản nháp. " + (candidates.Count == LocalTerminologyCandidateExtractor.MaximumSuggestions ? "Chỉ hiển thị tối đa 100 gợi ý có điểm cao nhất. Bạn có thể thêm mục còn thiếu thủ công. " : "")
                 : "Không tìm thấy gợi ý đủ rõ. Hãy thử tài liệu có thuật ngữ, tên riêng hoặc mã sản phẩm.";
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)

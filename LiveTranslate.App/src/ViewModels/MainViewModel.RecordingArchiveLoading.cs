@@ -180,9 +180,9 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public string CustomNoiseGateThresholdLabel => $"{CustomNoiseGateThresholdDb:0} dBFS";
 
-    public double MinimumNoiseGateThresholdDb => -60;
+    public double MinimumNoiseGateThresholdDb => NoiseGateSettings.MinimumThresholdDb;
 
-    public double MaximumNoiseGateThresholdDb => -20;
+    public double MaximumNoiseGateThresholdDb => NoiseGateSettings.MaximumThresholdDb;
 
     [RelayCommand]
     private void OpenDiagnosticLogs()

@@ -1296,7 +1296,7 @@ sealed partial class PresentationManagerView : UserControl
         // Maps the slider from its minimum up to 1.5 onto a preview size of 9 to 16; e.g. with
         // minimum 0.5 and value 1.0 the size is 9 + 7 × 0.5 = 12.5. Values above 1.5 stay at 16.
         var fontSize = 9 + 7 * Math.Clamp(
-            (sizeSlider.Value - minimum) / (1.5 - minimum), 0d, 1d);
+            (sizeSlider.Value - minimum) / (PresentationFontScale.Maximum - minimum), 0d, 1d);
         var customTheme = themeBox.SelectedIndex == 2;
         var dark = themeBox.SelectedIndex != 1;
         var background = customTheme ? OpaqueHex(backgroundPicker.Color)

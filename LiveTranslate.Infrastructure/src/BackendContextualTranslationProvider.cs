@@ -213,9 +213,8 @@ public sealed class BackendContextualTranslationProvider(
             await foreach (var frame in ContextualTextStreamProtocol.ReadAsync(responseStream, requestToken))
                 if (frame.Kind == ContextualTextFrameKind.FirstText)
                 {
-                    // This is overwritten on every text frame, so it ends as the time of the last
-                    // text frame, while firstTextReceived is also invoked once per text frame
-                    // rather than once per request.
+                    // The stream reader refuses a second first-text frame, so this runs once per
+                    // request.
                     clientFirstTextMs = Stopwatch.GetElapsedTime(requestTimestamp).TotalMilliseconds;
                     firstTextReceived(Stopwatch.GetTimestamp());
                 }

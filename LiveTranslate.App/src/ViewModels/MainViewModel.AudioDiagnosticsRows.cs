@@ -8,24 +8,24 @@ namespace LiveTranslate.App.ViewModels;
 
 public sealed partial class MainViewModel : ViewModelBase
 {
-    private System.Collections.Generic.IEnumerable<AudioHealthMetricRow> InputPresentation(bool overview)
+    private IEnumerable<AudioHealthMetricRow> InputPresentation(bool overview)
     {
         // The source format row is shown for every non-microphone source, but the self-output
         // exclusion row below applies only to system audio.
-        if (DiagnosticSourceType != LiveTranslate.Core.AudioInputSourceType.Microphone)
+        if (DiagnosticSourceType != AudioInputSourceType.Microphone)
         {
             yield return new AudioHealthMetricRow("Định dạng nguồn", SourceCaptureFormatLabel, "Định dạng capture của nguồn trong snapshot phiên, trước chuyển đổi để gửi provider; không suy ra từ định dạng đầu vào provider.");
         }
-        if (DiagnosticSourceType == LiveTranslate.Core.AudioInputSourceType.SystemLoopback)
+        if (DiagnosticSourceType == AudioInputSourceType.SystemLoopback)
         {
-            LiveTranslate.Core.AudioInputSourceDescriptor source = audioHealthSnapshot?.Health.Source;
+            AudioInputSourceDescriptor source = audioHealthSnapshot?.Health.Source;
             string label = "Loại âm thanh GalrerelInterAI";
             string value;
-            LiveTranslate.Core.AudioInputSelection selection = source?.Selection;
+            AudioInputSelection selection = source?.Selection;
             // The row reports exclusion only when the session snapshot's own selection is also
             // system audio; a snapshot from another source type reads as still waiting rather than
             // borrowing its capability flag.
-            if (selection != null && selection.Type == LiveTranslate.Core.AudioInputSourceType.SystemLoopback)
+            if (selection != null && selection.Type == AudioInputSourceType.SystemLoopback)
             {
                 value = source.Capabilities.SelfOutputExcluded ? "Đã cấu hình loại trừ" : "Không bảo đảm loại trừ";
             }
@@ -38,7 +38,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // Overview shows four input rows and the full view six; the overview list drops peak level
         // and dropped capture frames. AudioOverviewInputMetrics filters on the same four names, so
         // both lists must change together.
-        foreach (string name in (!overview) ? ((System.Collections.Generic.IEnumerable<string>) new string[6] { "Thiết bị", "Mức âm thanh", "Mức đỉnh", "Tỷ lệ tín hiệu chạm/vượt mức tối đa", "Nhiễu nền", "Frame thu bị mất" }) : ((System.Collections.Generic.IEnumerable<string>) new string[4] { "Thiết bị", "Mức âm thanh", "Tỷ lệ tín hiệu chạm/vượt mức tối đa", "Nhiễu nền" }))
+        foreach (string name in !overview ? new[] { "Thiết bị", "Mức âm thanh", "Mức đỉnh", "Tỷ lệ tín hiệu chạm/vượt mức tối đa", "Nhiễu nền", "Frame thu bị mất" } : new[] { "Thiết bị", "Mức âm thanh", "Tỷ lệ tín hiệu chạm/vượt mức tối đa", "Nhiễu nền" })
         {
             // The third argument is the source row name looked up in AudioInputMetrics; two
             // display names differ from their source names, and all others map to themselves.
@@ -55,7 +55,7 @@ public sealed partial class MainViewModel : ViewModelBase
             yield return Present(AudioAdvancedMetrics, "Chrome · Frame bridge nhận", "Frame bridge nhận");
             if (!overview)
             {
-                foreach (string metric in new System.Collections.Generic.List<string>(new string[5] { "Chrome · Frame capture / sent", "Chrome · Bỏ từ producer", "Chrome · Sequence thiếu / trễ", "Chrome · WebSocket buffer", "Chrome · Receive jitter" }))
+                foreach (string metric in new[] { "Chrome · Frame capture / sent", "Chrome · Bỏ từ producer", "Chrome · Sequence thiếu / trễ", "Chrome · WebSocket buffer", "Chrome · Receive jitter" })
                 {
                     // Every name in this list starts with the same nine-character "Chrome · "
                     // prefix, which Substring(9) strips to form the source name. A new entry
@@ -66,71 +66,71 @@ public sealed partial class MainViewModel : ViewModelBase
         }
     }
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioOverviewMicrophone => InputPresentation(overview: true);
+    public IEnumerable<AudioHealthMetricRow> AudioOverviewMicrophone => InputPresentation(overview: true);
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioMicrophonePresentation => InputPresentation(overview: false);
+    public IEnumerable<AudioHealthMetricRow> AudioMicrophonePresentation => InputPresentation(overview: false);
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioOverviewEcho => ((System.Collections.Generic.IEnumerable<string>) new string[4] { "AEC", "Tín hiệu tham chiếu", "Căn chỉnh tham chiếu", "Tiếng vọng còn lại" }).Select((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioEchoMetrics, name)));
+    public IEnumerable<AudioHealthMetricRow> AudioOverviewEcho => new[] { "AEC", "Tín hiệu tham chiếu", "Căn chỉnh tham chiếu", "Tiếng vọng còn lại" }.Select(name => Present(AudioEchoMetrics, name));
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioEchoLeft => ((System.Collections.Generic.IEnumerable<string>) new string[5] { "AEC", "Tín hiệu tham chiếu", "Độ phủ tham chiếu", "Căn chỉnh tham chiếu", "Độ trễ hệ thống ước tính" }).Select((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioEchoMetrics, name)));
+    public IEnumerable<AudioHealthMetricRow> AudioEchoLeft => new[] { "AEC", "Tín hiệu tham chiếu", "Độ phủ tham chiếu", "Căn chỉnh tham chiếu", "Độ trễ hệ thống ước tính" }.Select(name => Present(AudioEchoMetrics, name));
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioEchoRight
+    public IEnumerable<AudioHealthMetricRow> AudioEchoRight
     {
         get
         {
-            System.Collections.Generic.IEnumerable<AudioHealthMetricRow> source = ((System.Collections.Generic.IEnumerable<string>) new string[2] { "Độ trễ echo AEC ước tính", "Sai lệch tham chiếu" }).Select((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioEchoMetrics, name)));
+            IEnumerable<AudioHealthMetricRow> delayRows = new[] { "Độ trễ echo AEC ước tính", "Sai lệch tham chiếu" }.Select(name => Present(AudioEchoMetrics, name));
             string details;
-            if (DiagnosticEchoState != LiveTranslate.Core.AudioHealthState.NotApplicable)
+            if (DiagnosticEchoState != AudioHealthState.NotApplicable)
             {
                 // Only the text before the first " · " separator of the first output's latency
                 // variation is shown. With no outputs the row reads as undetermined; when echo is
                 // unsupported the row reads as not applicable.
-                details = AudioHealthOutputs.FirstOrDefault()?.LatencyVariation.Split(" · ", System.StringSplitOptions.None)[0] ?? "Chưa xác định";
+                details = AudioHealthOutputs.FirstOrDefault()?.LatencyVariation.Split(" · ", StringSplitOptions.None)[0] ?? "Chưa xác định";
             }
             else
             {
                 details = "Không áp dụng";
             }
 
-            AudioHealthMetricRow[] variationRow = new AudioHealthMetricRow[1]
+            AudioHealthMetricRow[] variationRow = new[]
             {
                 new AudioHealthMetricRow("Biến thiên", details, "Biến thiên thời gian chờ từ thiết bị phát, không phải phép đo echo âm học.")
             };
             // Row order here is fixed: the two delay rows, then variation, then residual echo and
             // AEC stability.
-            return source.Concat(variationRow).Concat<AudioHealthMetricRow>(new string[2] { "Tiếng vọng còn lại", "Độ ổn định AEC" }.Select((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioEchoMetrics, name))));
+            return delayRows.Concat(variationRow).Concat(new[] { "Tiếng vọng còn lại", "Độ ổn định AEC" }.Select(name => Present(AudioEchoMetrics, name)));
         }
     }
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioOverviewOutputs => AudioHealthOutputs.Select((AudioHealthOutputRow row) => new AudioHealthMetricRow(row.Language, row.Device)).Concat(new AudioHealthMetricRow[2]
+    public IEnumerable<AudioHealthMetricRow> AudioOverviewOutputs => AudioHealthOutputs.Select(row => new AudioHealthMetricRow(row.Language, row.Device)).Concat(new[]
     {
         new AudioHealthMetricRow("Độ trễ chính", AudioQuickOutput),
-        new AudioHealthMetricRow("Biến thiên", AudioHealthOutputs.FirstOrDefault()?.LatencyVariation.Split(" · ", System.StringSplitOptions.None)[0] ?? "Chưa xác định")
+        new AudioHealthMetricRow("Biến thiên", AudioHealthOutputs.FirstOrDefault()?.LatencyVariation.Split(" · ", StringSplitOptions.None)[0] ?? "Chưa xác định")
     });
 
     /// <summary>
     /// Contextual sessions report send calls and STT connection rows; otherwise packet-level
     /// transport rows are shown. Each pair maps a display name to its source row name.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioOverviewGemini => (IsContextualAudioHealth ? new (string, string)[4]
+    public IEnumerable<AudioHealthMetricRow> AudioOverviewGemini => (IsContextualAudioHealth ? new (string Name, string Source)[]
     {
         ("Định dạng gửi", "Định dạng STT"),
         ("Lời gọi gửi hoàn tất", "Lời gọi gửi hoàn tất"),
         ("Lời gọi đang chờ", "Lời gọi đang chờ"),
         ("Kết nối", "Kết nối STT")
-    } : new (string, string)[4]
+    } : new (string Name, string Source)[]
     {
         ("Định dạng", "Định dạng"),
         ("Packet", "Kích thước packet"),
         ("Packet jitter", "Jitter"),
         ("Kết nối", "Kết nối")
-    }).Select<(string, string), AudioHealthMetricRow>((System.Func<(string Name, string Source), AudioHealthMetricRow>)(((string Name, string Source) pair) => Present(AudioTransportMetrics, pair.Name, pair.Source)));
+    }).Select(pair => Present(AudioTransportMetrics, pair.Name, pair.Source));
 
     /// <summary>
     /// Both names go through CaptureProcessingLabel before lookup, so the display name and the
     /// source name are relabelled the same way.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioGeminiPresentation => (IsContextualAudioHealth ? new (string, string)[8]
+    public IEnumerable<AudioHealthMetricRow> AudioGeminiPresentation => (IsContextualAudioHealth ? new (string Name, string Source)[]
     {
         ("Định dạng gửi", "Định dạng STT"),
         ("Lời gọi gửi hoàn tất", "Lời gọi gửi hoàn tất"),
@@ -140,7 +140,7 @@ public sealed partial class MainViewModel : ViewModelBase
         ("Lời gọi đang chờ", "Lời gọi đang chờ"),
         ("Kết nối", "Kết nối STT"),
         ("Phạm vi", "Phạm vi STT")
-    } : new (string, string)[9]
+    } : new (string Name, string Source)[]
     {
         ("Định dạng", "Định dạng"),
         ("Packet", "Kích thước packet"),
@@ -151,7 +151,7 @@ public sealed partial class MainViewModel : ViewModelBase
         ("Hàng đợi gửi", "Hàng đợi gửi"),
         ("Capture → Gemini send", "Capture → Gemini send"),
         ("Kết nối", "Kết nối")
-    }).Select<(string, string), AudioHealthMetricRow>((System.Func<(string Name, string Source), AudioHealthMetricRow>)(((string Name, string Source) pair) => Present(AudioTransportMetrics, CaptureProcessingLabel(pair.Name), CaptureProcessingLabel(pair.Source))));
+    }).Select(pair => Present(AudioTransportMetrics, CaptureProcessingLabel(pair.Name), CaptureProcessingLabel(pair.Source)));
 
     private bool UsesSourceConversionPresentation
     {
@@ -159,26 +159,26 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             // A pending diagnostics state without AEC forces the source conversion layout before
             // any snapshot profile is known.
-            bool flag = PendingDiagnosticsWithoutAec;
-            if (!flag)
+            bool usesConversion = PendingDiagnosticsWithoutAec;
+            if (!usesConversion)
             {
-                LiveTranslate.Core.AudioSourceProcessingProfile? profile = audioHealthSnapshot?.Health.Source?.Selection.Profile;
+                AudioSourceProcessingProfile? profile = audioHealthSnapshot?.Health.Source?.Selection.Profile;
 
                 // Only the two profiles without AEC (Digital, LineInput) switch to the conversion
                 // layout, as the pending state above does; a null or Microphone profile keeps the
                 // capture quality layout.
                 switch (profile)
                 {
-                    case LiveTranslate.Core.AudioSourceProcessingProfile.Digital:
-                    case LiveTranslate.Core.AudioSourceProcessingProfile.LineInput:
-                        flag = true;
+                    case AudioSourceProcessingProfile.Digital:
+                    case AudioSourceProcessingProfile.LineInput:
+                        usesConversion = true;
                         break;
                     default:
-                        flag = false;
+                        usesConversion = false;
                         break;
                 }
             }
-            return flag;
+            return usesConversion;
         }
     }
 
@@ -186,25 +186,25 @@ public sealed partial class MainViewModel : ViewModelBase
 
     public string AudioCaptureSectionDescription => UsesSourceConversionPresentation ? "Độ liên tục và chuyển đổi âm thanh nguồn" : "Đánh giá chất lượng thu âm";
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioCapturePresentation => new AudioHealthMetricRow[2]
+    public IEnumerable<AudioHealthMetricRow> AudioCapturePresentation => new[]
     {
         new AudioHealthMetricRow("Capture gaps", (audioHealthSnapshot?.Capture?.Continuity != null && (audioHealthSnapshot.Capture.Continuity.PositionGapEvents > 0 || (HasCompleteCapturePositions(audioHealthSnapshot.Capture.Continuity) && !audioHealthSnapshot.Capture.Continuity.CounterSaturated))) ? audioHealthSnapshot.Capture.Continuity.PositionGapEvents.ToString() : "Chưa xác định", "Số khoảng trống vị trí đã quan sát. Chỉ hiển thị 0 khi mọi packet có vị trí hợp lệ và có ít nhất hai packet để so sánh; không chứng nhận âm thanh nghe được."),
         new AudioHealthMetricRow("Độ liên tục", AudioCaptureContinuityLabel, "Kết luận theo bộ đếm capture trong phiên, không chứng nhận âm thanh nghe được: gap, rewind, missing sequence, timestamp error và driver discontinuity.")
-    }.Concat<AudioHealthMetricRow>(UsesSourceConversionPresentation ? new AudioHealthMetricRow[3]
+    }.Concat(UsesSourceConversionPresentation ? new[]
     {
         Present(AudioAdvancedMetrics, "Downmix"),
         Present(AudioAdvancedMetrics, "Resample"),
         Present(AudioAdvancedMetrics, "Source processor P50/P95", "Xử lý nguồn P50/P95")
-    } : System.Array.Empty<AudioHealthMetricRow>()).Concat<AudioHealthMetricRow>(((System.Collections.Generic.IEnumerable<string>) new string[3] { "Capture → xử lý", "Capture → xử lý P50/P95", "Scheduling capture" }).Select((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioAdvancedMetrics, CaptureProcessingLabel(name), (name == "Scheduling capture") ? "Scheduling" : CaptureProcessingLabel(name)))));
+    } : Array.Empty<AudioHealthMetricRow>()).Concat(new[] { "Capture → xử lý", "Capture → xử lý P50/P95", "Scheduling capture" }.Select(name => Present(AudioAdvancedMetrics, CaptureProcessingLabel(name), (name == "Scheduling capture") ? "Scheduling" : CaptureProcessingLabel(name))));
 
     /// <summary>
     /// Zero gaps is only meaningful when every observed packet carried a position and at least two
     /// packets exist to compare. For example, 5 observed packets with 4 positioned fails, and 1
     /// packet with 1 position also fails.
     /// </summary>
-    private static bool HasCompleteCapturePositions(LiveTranslate.Core.CaptureContinuitySnapshot continuity) => continuity.ObservedPackets >= 2 && continuity.PositionObservedPackets == continuity.ObservedPackets;
+    private static bool HasCompleteCapturePositions(CaptureContinuitySnapshot continuity) => continuity.ObservedPackets >= 2 && continuity.PositionObservedPackets == continuity.ObservedPackets;
 
-    private static string CapturePositionDetails(LiveTranslate.Core.CaptureContinuitySnapshot continuity)
+    private static string CapturePositionDetails(CaptureContinuitySnapshot continuity)
     {
         if (continuity == null || continuity.PositionObservedPackets <= 0) return "Chưa có vị trí thiết bị";
         bool complete = HasCompleteCapturePositions(continuity);
@@ -221,13 +221,13 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         get
         {
-            LiveTranslate.Core.CaptureContinuitySnapshot continuity = audioHealthSnapshot?.Capture?.Continuity;
+            CaptureContinuitySnapshot continuity = audioHealthSnapshot?.Capture?.Continuity;
             if (continuity != null)
             {
                 // Any single non-zero counter among the seven marks the capture as interrupted,
                 // and this check runs before the saturation and completeness checks so that real
                 // interruptions are never hidden by them.
-                if (!(new long[7] { continuity.DiscontinuityFlags, continuity.PositionGapEvents, continuity.PositionRewinds, continuity.MissingSequencePackets, continuity.SequenceRewinds, continuity.TimestampErrors, continuity.InvalidPositions }.Any((long count) => count > 0L)))
+                if (!(new long[] { continuity.DiscontinuityFlags, continuity.PositionGapEvents, continuity.PositionRewinds, continuity.MissingSequencePackets, continuity.SequenceRewinds, continuity.TimestampErrors, continuity.InvalidPositions }.Any(count => count > 0L)))
                 {
                     // A saturated counter cannot prove the absence of interruptions, so the result
                     // is undetermined even when every counter reads zero.
@@ -265,7 +265,7 @@ public sealed partial class MainViewModel : ViewModelBase
     /// Both layouts list seven rows, sharing the first four and the last. The conversion layout
     /// swaps the front-end processing rows for source processor rows.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioTechnicalProcessing => ((System.Collections.Generic.IEnumerable<string>) (UsesSourceConversionPresentation ? new string[7]
+    public IEnumerable<AudioHealthMetricRow> AudioTechnicalProcessing => (UsesSourceConversionPresentation ? new[]
     {
         "Capture format",
         (!IsContextualAudioHealth) ? "Gemini input" : "STT input",
@@ -274,7 +274,7 @@ public sealed partial class MainViewModel : ViewModelBase
         "Source processor P50/P95",
         "Phạm vi source processor",
         "Scheduling capture"
-    } : new string[7]
+    } : new[]
     {
         "Capture format",
         (!IsContextualAudioHealth) ? "Gemini input" : "STT input",
@@ -283,9 +283,9 @@ public sealed partial class MainViewModel : ViewModelBase
         "Xử lý front-end gần nhất",
         "Xử lý front-end P50/P95",
         "Scheduling capture"
-    })).Select<string, AudioHealthMetricRow>((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioAdvancedMetrics, CaptureProcessingLabel(name)))).Concat<AudioHealthMetricRow>(UsesProcessPacketClock ? new AudioHealthMetricRow[1] { Present(AudioAdvancedMetrics, "Phạm vi capture → xử lý") } : System.Array.Empty<AudioHealthMetricRow>()).Concat<AudioHealthMetricRow>(AudioAdvancedMetrics.Where((AudioHealthMetricRow row) => SourceDiagnosticMetricNames.Contains<string>(row.Name))).Concat<AudioHealthMetricRow>(IsChromeAudioHealth ? ((System.Collections.Generic.IEnumerable<string>)ChromeTechnicalMetricNames).Select<string, AudioHealthMetricRow>((System.Func<string, AudioHealthMetricRow>)((string name) => Present(AudioAdvancedMetrics, name))) : System.Array.Empty<AudioHealthMetricRow>());
+    }).Select(name => Present(AudioAdvancedMetrics, CaptureProcessingLabel(name))).Concat(UsesProcessPacketClock ? new[] { Present(AudioAdvancedMetrics, "Phạm vi capture → xử lý") } : Array.Empty<AudioHealthMetricRow>()).Concat(AudioAdvancedMetrics.Where(row => SourceDiagnosticMetricNames.Contains(row.Name))).Concat(IsChromeAudioHealth ? ChromeTechnicalMetricNames.Select(name => Present(AudioAdvancedMetrics, name)) : Array.Empty<AudioHealthMetricRow>());
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioTechnicalStability => new AudioHealthMetricRow[4]
+    public IEnumerable<AudioHealthMetricRow> AudioTechnicalStability => new[]
     {
         Present(AudioAdvancedMetrics, "Cờ discontinuity / lỗi timestamp"),
         AudioCapturePresentation.First(),
@@ -293,21 +293,21 @@ public sealed partial class MainViewModel : ViewModelBase
         Present(AudioAdvancedMetrics, "Chờ WASAPI P50/P95", "Device latency P50/P95")
     };
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioTechnicalApm => ((System.Collections.Generic.IEnumerable<(string, string)>) new (string, string)[3]
+    public IEnumerable<AudioHealthMetricRow> AudioTechnicalApm => new (string Name, string Source)[]
     {
         ("Thống kê APM native", "APM native"),
         ("APM · likelihood echo còn lại", "APM likelihood echo còn lại"),
         ("APM · ERL/ERLE", "APM ERL/ERLE")
-    }).Select<(string, string), AudioHealthMetricRow>((System.Func<(string Name, string Source), AudioHealthMetricRow>)(((string Name, string Source) pair) => Present(AudioAdvancedMetrics, pair.Name, pair.Source)));
+    }.Select(pair => Present(AudioAdvancedMetrics, pair.Name, pair.Source));
 
     public string AudioModalSummary
     {
         get
         {
-            string text;
+            string summary;
             if (IsPaused)
             {
-                text = "Phiên dịch đã tạm dừng.";
+                summary = "Phiên dịch đã tạm dừng.";
             }
             else
             {
@@ -315,25 +315,25 @@ public sealed partial class MainViewModel : ViewModelBase
                 // snapshot all fall through to the default branch.
                 switch (audioHealthSnapshot?.Health.State)
                 {
-                    case LiveTranslate.Core.AudioHealthState.Good:
-                        text = "Không phát hiện vấn đề âm thanh đáng kể.";
+                    case AudioHealthState.Good:
+                        summary = "Không phát hiện vấn đề âm thanh đáng kể.";
                         break;
-                    case LiveTranslate.Core.AudioHealthState.Warning:
-                        text = "Phát hiện vấn đề âm thanh cần kiểm tra.";
+                    case AudioHealthState.Warning:
+                        summary = "Phát hiện vấn đề âm thanh cần kiểm tra.";
                         break;
-                    case LiveTranslate.Core.AudioHealthState.Critical:
-                        text = "Có vấn đề âm thanh ảnh hưởng đến phiên dịch.";
+                    case AudioHealthState.Critical:
+                        summary = "Có vấn đề âm thanh ảnh hưởng đến phiên dịch.";
                         break;
                     default:
-                        LiveTranslate.Core.SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
+                        SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
                         // The echo-specific message appears only when echo is unchecked while
                         // input, output and transport are all healthy; any other mix gets the
                         // generic incomplete-data message.
-                        text = ((snapshot == null || snapshot.Health.WarmingUp) ? "Đang chờ dữ liệu để đánh giá âm thanh." : ((snapshot.Health.Echo.State == LiveTranslate.Core.AudioHealthState.Unknown && snapshot.Health.Input.State == LiveTranslate.Core.AudioHealthState.Good && snapshot.Health.Output.State == LiveTranslate.Core.AudioHealthState.Good && snapshot.Health.Transport.State == LiveTranslate.Core.AudioHealthState.Good) ? "Chưa có phép đo đủ tin cậy để đánh giá chất lượng khử vọng." : "Một số phần chưa có dữ liệu hoặc phép đo đủ tin cậy để đánh giá."));
+                        summary = ((snapshot == null || snapshot.Health.WarmingUp) ? "Đang chờ dữ liệu để đánh giá âm thanh." : ((snapshot.Health.Echo.State == AudioHealthState.Unknown && snapshot.Health.Input.State == AudioHealthState.Good && snapshot.Health.Output.State == AudioHealthState.Good && snapshot.Health.Transport.State == AudioHealthState.Good) ? "Chưa có phép đo đủ tin cậy để đánh giá chất lượng khử vọng." : "Một số phần chưa có dữ liệu hoặc phép đo đủ tin cậy để đánh giá."));
                         break;
                 }
             }
-            return text;
+            return summary;
         }
     }
 
@@ -341,10 +341,10 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         get
         {
-            LiveTranslate.Core.SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
+            SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
             // For example, 2 healthy outputs out of 3 reads "2/3". An empty output list gives
             // "0/0" rather than the waiting text.
-            return (snapshot == null) ? "Chưa đủ dữ liệu thiết bị" : $"{snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Good)}/{snapshot.Health.Outputs.Count} thiết bị ổn định";
+            return (snapshot == null) ? "Chưa đủ dữ liệu thiết bị" : $"{snapshot.Health.Outputs.Count(output => output.HealthState == AudioHealthState.Good)}/{snapshot.Health.Outputs.Count} thiết bị ổn định";
         }
     }
 
@@ -352,19 +352,19 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         get
         {
-            LiveTranslate.Core.SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
-            bool flag;
+            SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
+            bool hasHealthyOutput;
             if (snapshot == null)
             {
-                flag = false;
+                hasHealthyOutput = false;
             }
             else
             {
                 // A single healthy output is enough for the check icon.
-                flag = snapshot.Health.Outputs.Any((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Good);
+                hasHealthyOutput = snapshot.Health.Outputs.Any(output => output.HealthState == AudioHealthState.Good);
             }
 
-            return !flag ? "info" : "check";
+            return !hasHealthyOutput ? "info" : "check";
         }
     }
 
@@ -372,7 +372,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         get
         {
-            LiveTranslate.Core.SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
+            SessionAudioHealthUpdate snapshot = audioHealthSnapshot;
             if (snapshot == null)
             {
                 return "Đang chờ dữ liệu đo của từng đầu ra.";
@@ -380,8 +380,8 @@ public sealed partial class MainViewModel : ViewModelBase
             // Warning and Critical are counted together as needing a check, Unknown is counted
             // separately, and other states are left out, so the counts may not add up to the
             // total.
-            string detail = $"{snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Good)} thiết bị hoạt động tốt. {snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Warning || output.HealthState == LiveTranslate.Core.AudioHealthState.Critical)} thiết bị cần kiểm tra.";
-            int warmingDevices = snapshot.Health.Outputs.Count((LiveTranslate.Core.AudioOutputHealthObservation output) => output.HealthState == LiveTranslate.Core.AudioHealthState.Unknown);
+            string detail = $"{snapshot.Health.Outputs.Count(output => output.HealthState == AudioHealthState.Good)} thiết bị hoạt động tốt. {snapshot.Health.Outputs.Count(output => output.HealthState == AudioHealthState.Warning || output.HealthState == AudioHealthState.Critical)} thiết bị cần kiểm tra.";
+            int warmingDevices = snapshot.Health.Outputs.Count(output => output.HealthState == AudioHealthState.Unknown);
             return detail + ((warmingDevices > 0) ? $" {warmingDevices} thiết bị chưa đủ dữ liệu." : "");
         }
     }
@@ -394,7 +394,7 @@ public sealed partial class MainViewModel : ViewModelBase
     /// Warnings take precedence over the health state; only an overall Good state with no
     /// warnings shows the check icon.
     /// </summary>
-    public string AudioWarningsIcon => HasAudioHealthWarnings ? "warning" : ((audioHealthSnapshot?.Health.State == LiveTranslate.Core.AudioHealthState.Good) ? "check" : "info");
+    public string AudioWarningsIcon => HasAudioHealthWarnings ? "warning" : ((audioHealthSnapshot?.Health.State == AudioHealthState.Good) ? "check" : "info");
 
     public string AudioWarningsBackground => HasAudioHealthWarnings ? "#FFF3DC" : "#F0FBF8";
 
@@ -409,7 +409,7 @@ public sealed partial class MainViewModel : ViewModelBase
         OnPropertyChanged("AudioHealthSourceTypeLabel");
         OnPropertyChanged("AudioCaptureSectionTitle");
         OnPropertyChanged("AudioCaptureSectionDescription");
-        foreach (string item in new string[20]
+        foreach (string propertyName in new[]
         {
             "AudioOverviewMicrophone",
             "AudioMicrophonePresentation",
@@ -433,9 +433,9 @@ public sealed partial class MainViewModel : ViewModelBase
             "AudioModalSummary"
         })
         {
-            OnPropertyChanged(item);
+            OnPropertyChanged(propertyName);
         }
-        string[] array = new string[6]
+        foreach (string propertyName in new[]
         {
             "AudioSendSummaryLabel",
             "AudioSendSummaryValue",
@@ -443,42 +443,41 @@ public sealed partial class MainViewModel : ViewModelBase
             "AudioSendCadenceSummaryValue",
             "AudioSendFailureSummaryLabel",
             "AudioSendFailureSummaryValue"
-        };
-        foreach (string item2 in array)
+        })
         {
-            OnPropertyChanged(item2);
+            OnPropertyChanged(propertyName);
         }
     }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioHealthMetricRow> AudioInputMetrics { get; }
+    public ObservableCollection<AudioHealthMetricRow> AudioInputMetrics { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioHealthMetricRow> AudioEchoMetrics { get; }
+    public ObservableCollection<AudioHealthMetricRow> AudioEchoMetrics { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioHealthMetricRow> AudioTransportMetrics { get; }
+    public ObservableCollection<AudioHealthMetricRow> AudioTransportMetrics { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioHealthMetricRow> AudioAdvancedMetrics { get; }
+    public ObservableCollection<AudioHealthMetricRow> AudioAdvancedMetrics { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioHealthOutputRow> AudioHealthOutputs { get; }
+    public ObservableCollection<AudioHealthOutputRow> AudioHealthOutputs { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<string> AudioHealthWarnings { get; }
+    public ObservableCollection<string> AudioHealthWarnings { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioHealthAdviceRow> AudioHealthRecommendations { get; }
+    public ObservableCollection<AudioHealthAdviceRow> AudioHealthRecommendations { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioDiagnosticEventRow> AudioRecentEvents { get; }
+    public ObservableCollection<AudioDiagnosticEventRow> AudioRecentEvents { get; }
 
-    public System.Collections.ObjectModel.ObservableCollection<AudioMetricGroup> AudioAdvancedGroups { get; }
+    public ObservableCollection<AudioMetricGroup> AudioAdvancedGroups { get; }
 
     public bool HasAudioDiagnosticsActionStatus => !string.IsNullOrWhiteSpace(AudioDiagnosticsActionStatus);
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioOverviewInputMetrics => AudioInputMetrics.Where((AudioHealthMetricRow row) => row.Name == "Thiết bị" || row.Name == "Mức âm thanh" || row.Name == "Tỷ lệ tín hiệu chạm/vượt mức tối đa" || row.Name == "Nhiễu nền");
+    public IEnumerable<AudioHealthMetricRow> AudioOverviewInputMetrics => AudioInputMetrics.Where(row => row.Name == "Thiết bị" || row.Name == "Mức âm thanh" || row.Name == "Tỷ lệ tín hiệu chạm/vượt mức tối đa" || row.Name == "Nhiễu nền");
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioOverviewEchoMetrics => AudioEchoMetrics.Where((AudioHealthMetricRow row) => row.Name == "AEC" || row.Name == "Tín hiệu tham chiếu" || row.Name == "Căn chỉnh tham chiếu" || row.Name == "Tiếng vọng còn lại");
+    public IEnumerable<AudioHealthMetricRow> AudioOverviewEchoMetrics => AudioEchoMetrics.Where(row => row.Name == "AEC" || row.Name == "Tín hiệu tham chiếu" || row.Name == "Căn chỉnh tham chiếu" || row.Name == "Tiếng vọng còn lại");
 
     /// <summary>
     /// This assumes the transport collection holds its overview rows first; it takes rows by
     /// position, not by name.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioOverviewTransportMetrics => AudioTransportMetrics.Take(4);
+    public IEnumerable<AudioHealthMetricRow> AudioOverviewTransportMetrics => AudioTransportMetrics.Take(4);
 
-    public System.Collections.Generic.IEnumerable<AudioHealthMetricRow> AudioCaptureQualityMetrics => AudioAdvancedMetrics.Where((AudioHealthMetricRow row) => row.Name == "Gián đoạn vị trí capture" || row.Name == "Capture → xử lý" || row.Name == "Capture → xử lý P50/P95" || row.Name == "QPC packet → xử lý" || row.Name == "QPC packet → xử lý P50/P95" || row.Name == "Scheduling capture");
+    public IEnumerable<AudioHealthMetricRow> AudioCaptureQualityMetrics => AudioAdvancedMetrics.Where(row => row.Name == "Gián đoạn vị trí capture" || row.Name == "Capture → xử lý" || row.Name == "Capture → xử lý P50/P95" || row.Name == "QPC packet → xử lý" || row.Name == "QPC packet → xử lý P50/P95" || row.Name == "Scheduling capture");
 }

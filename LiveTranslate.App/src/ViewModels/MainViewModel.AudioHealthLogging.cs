@@ -7,29 +7,29 @@ namespace LiveTranslate.App.ViewModels;
 public sealed partial class MainViewModel : ViewModelBase
 {
     internal void SetDigitalAudioHealthCaptureFixture(
-        LiveTranslate.Core.AudioInputSourceType type,
+        AudioInputSourceType type,
         string? contextualMode = null,
         string? chromeVariant = null)
     {
         // This establishes the baseline snapshot that the fixture copies its capture format,
         // streams and outputs from. It must run first, because audioHealthSnapshot is dereferenced
         // with ! right after.
-        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Good);
+        SetAudioHealthCaptureFixture(AudioHealthState.Good);
         var baseline = audioHealthSnapshot!;
-        var profile = type == LiveTranslate.Core.AudioInputSourceType.PhysicalInputDevice
-            ? LiveTranslate.Core.AudioSourceProcessingProfile.LineInput
-            : LiveTranslate.Core.AudioSourceProcessingProfile.Digital;
-        var descriptor = new LiveTranslate.Core.AudioInputSourceDescriptor(
-            new LiveTranslate.Core.AudioInputSelection(type, "qa-source", profile),
+        var profile = type == AudioInputSourceType.PhysicalInputDevice
+            ? AudioSourceProcessingProfile.LineInput
+            : AudioSourceProcessingProfile.Digital;
+        var descriptor = new AudioInputSourceDescriptor(
+            new AudioInputSelection(type, "qa-source", profile),
             $"{type} (mô phỏng)",
-            new LiveTranslate.Core.AudioInputSourceCapabilities(true, true, false, type == LiveTranslate.Core.AudioInputSourceType.ApplicationLoopback, null),
+            new AudioInputSourceCapabilities(true, true, false, type == AudioInputSourceType.ApplicationLoopback, null),
             "qa-native",
             null);
-        var timestamp = LiveTranslate.Core.AudioMasterClock.Instance.GetTimestamp();
-        var format = new LiveTranslate.Core.PcmFormat(24000, 1, LiveTranslate.Core.PcmEncoding.Float32LittleEndian);
-        var source = new LiveTranslate.Core.AudioSourceProcessingSnapshot(
+        var timestamp = AudioMasterClock.Instance.GetTimestamp();
+        var format = new PcmFormat(24000, 1, PcmEncoding.Float32LittleEndian);
+        var source = new AudioSourceProcessingSnapshot(
             Guid.NewGuid(),
-            new LiveTranslate.Core.AudioGeneration(700, 1),
+            new AudioGeneration(700, 1),
             descriptor,
             baseline.CaptureFormat,
             format,
@@ -44,13 +44,13 @@ public sealed partial class MainViewModel : ViewModelBase
             ProcessingP50Ms: 0.25,
             ProcessingP95Ms: 0.8,
             ProcessingTimestamp: timestamp);
-        var chromeSource = type == LiveTranslate.Core.AudioInputSourceType.ChromeTab
-            ? new LiveTranslate.Core.ChromeAudioSourceHealthSnapshot(
+        var chromeSource = type == AudioInputSourceType.ChromeTab
+            ? new ChromeAudioSourceHealthSnapshot(
                 source.StreamId,
                 source.Generation,
                 descriptor.CaptureIdentity,
                 baseline.CaptureFormat,
-                LiveTranslate.Core.AudioInputSourceState.Active,
+                AudioInputSourceState.Active,
                 ReceivedFrames: 120,
                 0,
                 0,
@@ -68,7 +68,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 ClockOffsetMs: 1200,
                 RemoteCaptureClosed: false,
                 ClockSyncAgeMs: 25,
-                BridgeLatencyEstimate: new LiveTranslate.Core.ChromeBridgeLatencyEstimate(16, timestamp, 20, 30, 1.5, 25))
+                BridgeLatencyEstimate: new ChromeBridgeLatencyEstimate(16, timestamp, 20, 30, 1.5, 25))
             : null;
         // Each QA variant rewrites the healthy Tab snapshot into one failure or waiting case.
         // Variants other than "missing" and "silent-missing" dereference chromeSource, which is
@@ -77,34 +77,34 @@ public sealed partial class MainViewModel : ViewModelBase
         var unavailableVariant = chromeVariant switch
         {
             "missing" => null,
-            "expired" => chromeSource! with { ClientHealthTimestamp = timestamp - LiveTranslate.Core.AudioMasterClock.Instance.Frequency * 6 },
+            "expired" => chromeSource! with { ClientHealthTimestamp = timestamp - AudioMasterClock.Instance.Frequency * 6 },
             "silent-missing" => null,
-            "silent-expired-frame" => chromeSource! with { LastAudioReceiveTimestamp = timestamp - LiveTranslate.Core.AudioMasterClock.Instance.Frequency * 6 },
-            "silent-closed" => chromeSource! with { State = LiveTranslate.Core.AudioInputSourceState.Unavailable, TrackLive = false, RemoteCaptureClosed = true },
-            "capture-failed" => chromeSource! with { State = LiveTranslate.Core.AudioInputSourceState.Unavailable, TrackLive = false, AudioContextState = "suspended" },
+            "silent-expired-frame" => chromeSource! with { LastAudioReceiveTimestamp = timestamp - AudioMasterClock.Instance.Frequency * 6 },
+            "silent-closed" => chromeSource! with { State = AudioInputSourceState.Unavailable, TrackLive = false, RemoteCaptureClosed = true },
+            "capture-failed" => chromeSource! with { State = AudioInputSourceState.Unavailable, TrackLive = false, AudioContextState = "suspended" },
             "buffer" => chromeSource! with { ClientBufferedBytes = 200_000 },
             "sync-expired" => chromeSource! with { ClockSyncAgeMs = 15_000 },
             "sync-missing" => chromeSource! with { ClockSyncAgeMs = null },
             "latency-waiting" => chromeSource! with { BridgeLatencyEstimate = null },
-            "skew" => chromeSource! with { ClockSkewEstimate = new LiveTranslate.Core.ChromeClockSkewEstimate(8, timestamp, 35_000, -40, 0.12, 150) },
+            "skew" => chromeSource! with { ClockSkewEstimate = new ChromeClockSkewEstimate(8, timestamp, 35_000, -40, 0.12, 150) },
             "skew-waiting" => chromeSource!,
-            "skew-expired" => chromeSource! with { ClockSkewEstimate = new LiveTranslate.Core.ChromeClockSkewEstimate(8, timestamp - LiveTranslate.Core.AudioMasterClock.Instance.Frequency * 5, 35_000, -40, 0.12, 150) },
-            "latency-expired" => chromeSource! with { BridgeLatencyEstimate = new LiveTranslate.Core.ChromeBridgeLatencyEstimate(16, timestamp - LiveTranslate.Core.AudioMasterClock.Instance.Frequency * 5, 20, 30, 1.5, 25) },
+            "skew-expired" => chromeSource! with { ClockSkewEstimate = new ChromeClockSkewEstimate(8, timestamp - AudioMasterClock.Instance.Frequency * 5, 35_000, -40, 0.12, 150) },
+            "latency-expired" => chromeSource! with { BridgeLatencyEstimate = new ChromeBridgeLatencyEstimate(16, timestamp - AudioMasterClock.Instance.Frequency * 5, 20, 30, 1.5, 25) },
             _ => chromeSource!
         };
         chromeSource = unavailableVariant;
-        var monitor = new LiveTranslate.Core.AudioHealthMonitor(
-            LiveTranslate.Core.AudioMasterClock.Instance,
-            new LiveTranslate.Core.AudioHealthConfiguration { Warmup = TimeSpan.Zero, WarningHold = TimeSpan.Zero });
+        var monitor = new AudioHealthMonitor(
+            AudioMasterClock.Instance,
+            new AudioHealthConfiguration { Warmup = TimeSpan.Zero, WarningHold = TimeSpan.Zero });
         // Warmup and WarningHold are zero, so a single observation produces the final state with
         // no grace period. A "silent" variant feeds an all-zero signal window; other variants feed
         // a window with signal.
-        var health = monitor.Observe(new LiveTranslate.Core.AudioHealthObservation(
+        var health = monitor.Observe(new AudioHealthObservation(
             Timestamp: timestamp,
             Duration: TimeSpan.FromMilliseconds(20),
             InputSignal: chromeVariant?.StartsWith("silent", StringComparison.Ordinal) == true
-                ? new LiveTranslate.Core.AudioSignalMetrics(0, 0, 0, 0)
-                : new LiveTranslate.Core.AudioSignalMetrics(0.08, 0.35, 0, 0),
+                ? new AudioSignalMetrics(0, 0, 0, 0)
+                : new AudioSignalMetrics(0.08, 0.35, 0, 0),
             MicrophoneConnected: true,
             ResidualEchoCorrelation: null,
             AecAvailable: null,
@@ -135,16 +135,16 @@ public sealed partial class MainViewModel : ViewModelBase
                 applyingAccountTranslationMode = previousGuard;
             }
         }
-        ApplyAudioHealthUpdate(new LiveTranslate.Core.SessionAudioHealthUpdate(
+        ApplyAudioHealthUpdate(new SessionAudioHealthUpdate(
             Generation: 700,
             Health: health,
             Processing: null,
             CaptureFormat: baseline.CaptureFormat,
-            Streams: contextualMode is not null ? Array.Empty<LiveTranslate.Core.SessionTransportHealthMetrics>() : baseline.Streams,
+            Streams: contextualMode is not null ? Array.Empty<SessionTransportHealthMetrics>() : baseline.Streams,
             Capture: null,
             SourceProcessing: source,
             ContextualTransport: contextualMode is not null
-                ? new LiveTranslate.Core.ContextualInputTransportSnapshot(
+                ? new ContextualInputTransportSnapshot(
                     format,
                     CompletedSendCalls: 9,
                     FailedSendCalls: 0,
@@ -158,35 +158,35 @@ public sealed partial class MainViewModel : ViewModelBase
             ChromeSource: health.ChromeSource));
     }
 
-    internal void SetMicrophoneAecOffHealthCaptureFixture(LiveTranslate.Core.AudioInputSourceType type)
+    internal void SetMicrophoneAecOffHealthCaptureFixture(AudioInputSourceType type)
     {
         // This fixture describes only microphone sources; any other type is rejected.
         if (type is not (
-            LiveTranslate.Core.AudioInputSourceType.Microphone or
-            LiveTranslate.Core.AudioInputSourceType.PhysicalInputDevice))
+            AudioInputSourceType.Microphone or
+            AudioInputSourceType.PhysicalInputDevice))
         {
             throw new ArgumentOutOfRangeException(nameof(type));
         }
 
-        SetAudioHealthCaptureFixture(LiveTranslate.Core.AudioHealthState.Good);
+        SetAudioHealthCaptureFixture(AudioHealthState.Good);
         var baseline = audioHealthSnapshot!;
-        var descriptor = new LiveTranslate.Core.AudioInputSourceDescriptor(
-            new LiveTranslate.Core.AudioInputSelection(
+        var descriptor = new AudioInputSourceDescriptor(
+            new AudioInputSelection(
                 type,
                 "qa-microphone",
-                LiveTranslate.Core.AudioSourceProcessingProfile.LineInput),
+                AudioSourceProcessingProfile.LineInput),
             "Microphone (mô phỏng, AEC tắt)",
-            new LiveTranslate.Core.AudioInputSourceCapabilities(true, true, false, false, null),
+            new AudioInputSourceCapabilities(true, true, false, false, null),
             "qa-microphone-capture",
             null);
         // Default configuration here, unlike the digital fixture, so warmup and hold rules stay in
         // effect. InputSignal is null, so the simulated input is treated as having no valid
         // signal.
-        var monitor = new LiveTranslate.Core.AudioHealthMonitor(
-            LiveTranslate.Core.AudioMasterClock.Instance,
-            new LiveTranslate.Core.AudioHealthConfiguration());
-        var health = monitor.Observe(new LiveTranslate.Core.AudioHealthObservation(
-            Timestamp: LiveTranslate.Core.AudioMasterClock.Instance.GetTimestamp(),
+        var monitor = new AudioHealthMonitor(
+            AudioMasterClock.Instance,
+            new AudioHealthConfiguration());
+        var health = monitor.Observe(new AudioHealthObservation(
+            Timestamp: AudioMasterClock.Instance.GetTimestamp(),
             Duration: TimeSpan.FromMilliseconds(20),
             InputSignal: null,
             MicrophoneConnected: true,
@@ -217,7 +217,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         // Restamps the health with the current clock time so the displayed freshness does not age
         // out while the interface is captured. The content is not changed.
-        ApplyAudioHealthUpdate(baseline with { Health = baseline.Health with { Timestamp = LiveTranslate.Core.AudioMasterClock.Instance.GetTimestamp() } });
+        ApplyAudioHealthUpdate(baseline with { Health = baseline.Health with { Timestamp = AudioMasterClock.Instance.GetTimestamp() } });
     }
 
     /// <summary>
@@ -231,12 +231,12 @@ public sealed partial class MainViewModel : ViewModelBase
     /// This signature is independent of issue order. Issues are sorted ordinally, so the same set
     /// in a different order compares equal, and endpoint ids appear only as hashes.
     /// </summary>
-    private static string AudioIssueSignature(LiveTranslate.Core.AudioHealthSnapshot health) =>
+    private static string AudioIssueSignature(AudioHealthSnapshot health) =>
         string.Join(";", health.Issues.Select(issue => $"{issue.Category}/{issue.Cause}/{issue.State}/{DiagnosticDeviceHash(issue.EndpointId)}").Order(StringComparer.Ordinal));
 
     private void LogAudioHealth(
-        LiveTranslate.Core.SessionAudioHealthUpdate update,
-        LiveTranslate.Core.SessionAudioHealthUpdate? previous)
+        SessionAudioHealthUpdate update,
+        SessionAudioHealthUpdate? previous)
     {
         // Nothing is tracked while diagnostic logging is disabled. The generation, the periodic
         // timestamp and the dedup state all stay frozen until it is enabled.
@@ -275,7 +275,7 @@ public sealed partial class MainViewModel : ViewModelBase
         // negative interval. Example: with Frequency 10,000,000, a tick difference of 300,000,000
         // is 30 s and is due.
         var periodicDue = health.Timestamp >= lastAudioHealthLogTimestamp &&
-            (double)(health.Timestamp - lastAudioHealthLogTimestamp) / LiveTranslate.Core.AudioMasterClock.Instance.Frequency >= 30;
+            (double)(health.Timestamp - lastAudioHealthLogTimestamp) / AudioMasterClock.Instance.Frequency >= 30;
         if (representativeChanged || periodicDue)
         {
             lastAudioHealthLogTimestamp = health.Timestamp;
@@ -285,9 +285,9 @@ public sealed partial class MainViewModel : ViewModelBase
             // not.
             var sourceProcessing = HasQualifiedSourceProcessingTiming(processing) ? processing : null;
             diagnosticLog.Write(
-                health.State == LiveTranslate.Core.AudioHealthState.Critical
+                health.State == AudioHealthState.Critical
                     ? DiagnosticLogLevel.Fatal
-                    : health.State == LiveTranslate.Core.AudioHealthState.Warning
+                    : health.State == AudioHealthState.Warning
                         ? DiagnosticLogLevel.Warning
                         : DiagnosticLogLevel.Debug,
                 representativeChanged ? "audio.health_changed" : "audio.health_snapshot",
@@ -406,8 +406,8 @@ public sealed partial class MainViewModel : ViewModelBase
                 loggedAudioEvents.Remove(audioEventLogOrder.Dequeue());
             }
             diagnosticLog.Write(
-                item.Severity == LiveTranslate.Core.AudioHealthState.Critical ? DiagnosticLogLevel.Fatal :
-                item.Severity == LiveTranslate.Core.AudioHealthState.Warning ? DiagnosticLogLevel.Warning :
+                item.Severity == AudioHealthState.Critical ? DiagnosticLogLevel.Fatal :
+                item.Severity == AudioHealthState.Warning ? DiagnosticLogLevel.Warning :
                 DiagnosticLogLevel.Debug,
                 "audio.health_event",
                 new Dictionary<string, object?>

@@ -81,7 +81,7 @@ internal static class PresentationLayoutCapture
                 if (buttons.Count(button => (AutomationProperties.GetAutomationId(button) ?? "").Contains("align")) != (count + 1) * 3) throw new InvalidOperationException("Alignment controls missing.");
                 foreach (var (icon, alignment) in new[] { ("alignLeft", TextAlignment.Left), ("alignCenter", TextAlignment.Center), ("alignRight", TextAlignment.Right) })
                 {
-                    ((Interactive)buttons.Single(button => AutomationProperties.GetAutomationId(button) == "PresentationEN" + icon)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    buttons.Single(button => AutomationProperties.GetAutomationId(button) == "PresentationEN" + icon).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     // The alignment button raises the click event directly, with no pointer input;
                     // the target sentence must show the new alignment at once, before any delay.
                     if (window.GetVisualDescendants().OfType<TextBlock>().Count(text => text.Text == "The estimated shipping cost is one thousand two hundred US dollars, excluding import taxes at the destination country." && text.TextAlignment == alignment) < 1) throw new InvalidOperationException("Alignment action did not update target text.");
@@ -100,7 +100,7 @@ internal static class PresentationLayoutCapture
                     var exit = Enumerable.Single(window.GetVisualDescendants().OfType<Button>(), button => AutomationProperties.GetAutomationId(button) == "PresentationExit");
                     if (!exit.IsEffectivelyVisible) throw new InvalidOperationException("Fullscreen close button hidden.");
                     Save(window, Path.Combine(folder, "source-swap-fullscreen-simulator.png"));
-                    ((Interactive)exit).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    exit.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     // The exit button must hide the projection window itself, not only leave
                     // fullscreen.
                     if (window.IsVisible) throw new InvalidOperationException("Close did not close projection.");
@@ -145,7 +145,7 @@ internal static class PresentationLayoutCapture
             if (placements.Length != 4 || placements.Any(button => ToolTip.GetTip(button) is not string tip || tip.Length == 0) || manager.GetVisualDescendants().OfType<ComboBox>().Any(box => AutomationProperties.GetAutomationId(box) == "PresentationHistoryPosition")) throw new InvalidOperationException("Single language must offer four tooltip icons without a position dropdown.");
             foreach (var button in placements)
             {
-                ((Interactive)button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 // Writes the manager's pending edits into the model so each click can be checked
                 // against saved preferences straight away.
                 manager.FlushPreferences();
@@ -154,7 +154,7 @@ internal static class PresentationLayoutCapture
                 // arrangement value 1 in slot 1 (otherwise 0).
                 if (model.PresentationPreferences.HistoryFirst != id.EndsWith("HistoryFirst", StringComparison.Ordinal) || (int)model.PresentationPreferences.Arrangements[1] != (id.Contains("Vertical", StringComparison.Ordinal)?1:0)) throw new InvalidOperationException("Single-language icon did not persist placement.");
             }
-            ((Interactive)manager.Required<Button>("PresentationArrangementVerticalHistoryFirst")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            manager.Required<Button>("PresentationArrangementVerticalHistoryFirst").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             manager.Required<CheckBox>("PresentationShowHistory").IsChecked = false; manager.FlushPreferences();
             // Closing and reopening the manager shows whether the settings survive a round trip;
             // the selected icon is marked by a left border thickness of 2.
@@ -349,7 +349,7 @@ internal static class PresentationLayoutCapture
         var press=new PointerPointProperties(RawInputModifiers.LeftMouseButton,PointerUpdateKind.LeftButtonPressed);var release=new PointerPointProperties(RawInputModifiers.None,PointerUpdateKind.LeftButtonReleased);
         // Sends press, move and release by hand with rising timestamps, pressing on the source
         // handle and releasing over the target's center, to act like a mouse drag.
-        void Drag(string from,string to,ulong stamp){var f=Find<Border>("PresentationLanguageDrag"+from);var t=Find<Border>("PresentationLanguageDrag"+to);((Interactive)f).RaiseEvent(new PointerPressedEventArgs(f,pointer,desktop.MainWindow!,Center(f),stamp,press,KeyModifiers.None,1));((Interactive)f).RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent,f,pointer,desktop.MainWindow!,Center(t),stamp+1,press,KeyModifiers.None));((Interactive)f).RaiseEvent(new PointerReleasedEventArgs(f,pointer,desktop.MainWindow!,Center(t),stamp+2,release,KeyModifiers.None,MouseButton.Left));}
+        void Drag(string from,string to,ulong stamp){var f=Find<Border>("PresentationLanguageDrag"+from);var t=Find<Border>("PresentationLanguageDrag"+to);f.RaiseEvent(new PointerPressedEventArgs(f,pointer,desktop.MainWindow!,Center(f),stamp,press,KeyModifiers.None,1));f.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent,f,pointer,desktop.MainWindow!,Center(t),stamp+1,press,KeyModifiers.None));f.RaiseEvent(new PointerReleasedEventArgs(f,pointer,desktop.MainWindow!,Center(t),stamp+2,release,KeyModifiers.None,MouseButton.Left));}
         // Keeps the selected set so it can be checked that reordering changed only the order, not
         // which languages are chosen.
         manager.FlushPreferences();var ids=model.PresentationPreferences.SelectedLanguages.ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -401,7 +401,7 @@ internal static class PresentationLayoutCapture
         }finally{model.Routes[2].Enabled=model.Routes[3].Enabled=true;owner.CloseManager();model.SavePresentationPreferences(original);}
 
         T Find<T>(string id)where T:Control=>Enumerable.Single(manager.GetVisualDescendants().OfType<T>(),c=>AutomationProperties.GetAutomationId(c)==id);
-        void Click(string id)=>((Interactive)Find<Button>(id)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        void Click(string id)=>Find<Button>(id).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         // The language cards are toggle buttons whose Tag holds the language code; their visual
         // order gives the current card order.
         string[] Cards()=>Enumerable.ToArray(manager.GetVisualDescendants().OfType<ToggleButton>().Where(c=>c.Tag is string).Select(c=>(string)c.Tag!));

@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : ViewModelBase
             token.ThrowIfCancellationRequested();
             // Every credential target the current session already holds must come back non-empty;
             // a session with no targets is rejected rather than accepted as trivially satisfied.
-            var expectedTargets = authorization?.ProviderCredentials?.Keys.ToArray()
+            var expectedTargets = authorization.ProviderCredentials?.Keys.ToArray()
                 ?? [];
             // The response is rejected if it belongs to another session, another provider, or is
             // already expired by the server's own clock, so a stale reply cannot replace the
@@ -94,7 +94,7 @@ public sealed partial class MainViewModel : ViewModelBase
             }
             // The snapshot taken after entering the gate is copied with the new credentials,
             // leaving every other session field as it was.
-            activeBackendSession = authorization! with
+            activeBackendSession = authorization with
             {
                 ProviderCredentials = refreshed.ProviderCredentials,
                 ProviderCredentialExpiresAt = refreshed.ProviderCredentialExpiresAt,

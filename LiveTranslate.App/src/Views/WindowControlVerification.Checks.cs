@@ -298,7 +298,8 @@ internal static partial class WindowControlVerification
             var routeOrder = model.Routes.Where(route => route.Enabled).Select(route => route.LanguageCode).ToArray();
             // Only "en" gets non-empty body text; the other lanes rely on the fallback rendering.
             var languages = Enumerable.Range(0, routeOrder.Length).Select(index => new LiveTranslate.Core.TranscriptLanguageSnapshot(routeOrder[index], routeOrder[index] == "en" ? "Dịch:\n" : ""));
-            void checkHome() => Check(((TextBlock)Controls.FindName(main, "MainTranscriptBody")).Text! == string.Join(Environment.NewLine, routeOrder.Append("zz-unknown").Append(routeOrder[0]).Select((language, index) => (index == 0 ? "De:" : "Đến") + "\nphrase-" + (index < routeOrder.Length ? language : index == routeOrder.Length ? "zz-unknown" : "CURRENT-CURRENT"))), "transcript scroll restore");
+            var expectedBody = string.Join(Environment.NewLine, routeOrder.Append("zz-unknown").Append(routeOrder[0]).Select((language, index) => (index == 0 ? "De:" : "Đến") + "\nphrase-" + (index < routeOrder.Length ? language : index == routeOrder.Length ? "zz-unknown" : "CURRENT-CURRENT")));
+            void checkHome() => Check(((TextBlock)Controls.FindName(main, "MainTranscriptBody")).Text! == expectedBody, "transcript scroll restore");
             // The phrase carries an unknown language plus a duplicate of the first route's code.
             // The Where filter keeps only the enabled routes and "zz-unknown", so the expected
             // text ends with the canonical lanes, then the unknown one, then the duplicate.
@@ -311,7 +312,7 @@ internal static partial class WindowControlVerification
             // The expected transcript text below assumes exactly six enabled routes left by the
             // earlier steps.
             Check(routeOrder.Length == 6, "test prerequisite: default-positive audible lanes");
-            Check(((TextBlock)Controls.FindName(main, "MainTranscriptBody")).Text == string.Join(Environment.NewLine, routeOrder.Append("zz-unknown").Append(routeOrder[0]).Select((language, index) => (index == 0 ? "De:" : "Đến") + "\nphrase-" + (index < routeOrder.Length ? language : index == routeOrder.Length ? "zz-unknown" : "CURRENT-CURRENT"))), "empty-body rows, safe fallback, canonical-then-unknown order, and fixed-length duplicate independence");
+            Check(((TextBlock)Controls.FindName(main, "MainTranscriptBody")).Text == expectedBody, "empty-body rows, safe fallback, canonical-then-unknown order, and fixed-length duplicate independence");
         });
 
         await Dispatcher.UIThread.InvokeAsync(() =>

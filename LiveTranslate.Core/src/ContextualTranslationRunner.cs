@@ -697,6 +697,14 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                 Interlocked.Decrement(ref worker.OutstandingWork);
                 continue;
             }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                // A phrase whose translation failed after its retry gives back its slot; the
+                // target goes on with the next phrase.
+                Interlocked.Decrement(ref worker.OutstandingWork);
+                worker.Output.Writer.TryWrite(new ContextualRouteError(worker.Target, work.Id, "translation"));
+                continue;
+            }
             ReportStage(work, worker.Target, "translation_received");
 
             var validationCount = 0;
@@ -738,9 +746,13 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                     break;
                 }
                 // Any policy other than warning-only or one retry fails the phrase on the first
-                // failed validation.
+                // failed validation; the empty text below gives back its slot.
                 if (domain.ValidationPolicy != DomainValidationPolicy.RetryOnceThenReference)
-                    throw new InvalidOperationException(validation.Feedback ?? "Validation thất bại.");
+                {
+                    worker.Output.Writer.TryWrite(new ContextualRouteError(worker.Target, work.Id, "validation"));
+                    text = "";
+                    break;
+                }
                 correctionCount++;
                 ReportStage(work, worker.Target, "retry_started");
                 // Runner owns the one bounded correction retry.
@@ -750,16 +762,25 @@ public sealed class ContextualTranslationRunner : IAsyncDisposable
                         ValidationFeedback = validation.Feedback },
                     work, worker.Target, budgetToken).ConfigureAwait(false);
                 validationCount++;
-                // The corrected text is validated once more; a second failure fails the phrase
-                // with the first feedback.
+                // The corrected text is validated once more; a second failure fails the phrase.
                 if (!DomainTranslationValidation.Check(
                         request,
                         text,
                         domain.HighAccuracySettings).Passed)
-                    throw new InvalidOperationException(validation.Feedback ?? "Validation thất bại.");
+                {
+                    worker.Output.Writer.TryWrite(new ContextualRouteError(worker.Target, work.Id, "validation"));
+                    text = "";
+                    break;
+                }
             }
-            // Empty translations never enter recent memory or synthesis.
-            if (string.IsNullOrEmpty(text)) continue;
+            // Empty translations never enter recent memory or synthesis. They give back their
+            // slot, unless a warning-only text was already yielded, whose consumer retires it.
+            if (string.IsNullOrEmpty(text))
+            {
+                if (validationFailureCount == 0 || domain!.ValidationPolicy != DomainValidationPolicy.WarningOnly)
+                    Interlocked.Decrement(ref worker.OutstandingWork);
+                continue;
+            }
             worker.Remember(sourceText, text);
             yield return new PreparedTranslation(
                 work with { Domain = domain, Script = script },

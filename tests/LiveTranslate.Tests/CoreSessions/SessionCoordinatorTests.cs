@@ -46,6 +46,9 @@ sealed class Parts
 public class SessionCoordinatorTests
 {
     private static SessionStartRequest Request(params OutputRoute[] routes) => new("line-1", routes, true, "en");
+    private static ScriptTranslationProfile Script(string helloWorld) => new(Guid.NewGuid(), "S", "", "fixed", "en", ["vi"], [],
+        [new(Guid.NewGuid(), 0, "hello world", new Dictionary<string, ScriptPreparedTranslation> { ["vi"] = new(helloWorld, "ai", 1) }, [], true)],
+        null, new ScriptMatchingSettings(), "live", true, false, false, true, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
 
     [Fact]
     public async Task Quick_session_routes_translated_audio_then_pauses_resumes_and_stops()
@@ -93,10 +96,7 @@ public class SessionCoordinatorTests
     public async Task Contextual_final_is_translated_spoken_and_played(bool scripted, string expected)
     {
         var rig = new Parts();
-        var script = !scripted ? null : new ScriptTranslationProfile(Guid.NewGuid(), "S", "", "fixed", "en", ["vi"], [],
-            [new(Guid.NewGuid(), 0, "hello world", new Dictionary<string, ScriptPreparedTranslation> { ["vi"] = new(expected, "ai", 1) }, [], true)],
-            null, new ScriptMatchingSettings(), "live", true, false, false, true, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
-        var session = rig.Contextual(script);
+        var session = rig.Contextual(scripted ? Script(expected) : null);
         await session.StartAsync(Request(Rig.Route("spk-1")), "key");
         rig.Speak(session);
         await Rig.Until(() => rig.Translated(expected) && rig.Playback.HeardOn("spk-1") > 0, "translation played");
@@ -105,6 +105,35 @@ public class SessionCoordinatorTests
         Assert.Contains(expected, rig.Voice.Spoken);
         Assert.Equal(!scripted, rig.Translator.Sources.Contains("hello world"));
         Assert.Equal(SessionState.Stopped, session.State);
+    }
+
+    /// <summary>
+    /// In domain mode "room 42" fails validation twice and each empty translation fails it too; in
+    /// script mode nothing is validated, so the empty translations take their own path; its
+    /// final, back from off script, is translated live.
+    /// </summary>
+    [Theory, InlineData(false), InlineData(true)]
+    public async Task Contextual_target_goes_on_after_failed_and_empty_translations(bool scripted)
+    {
+        var rig = new Parts();
+        rig.Translator.Answer = source => source switch
+        {
+            "boom" => throw new IOException("translator down"),
+            "room 42" => "VI(room)",
+            _ when source.StartsWith("hush") => "",
+            _ => "VI(" + source + ")"
+        };
+        var session = rig.Contextual(scripted ? Script("xin chao the gioi") : null);
+        await session.StartAsync(Request(Rig.Route("spk-1")), "key");
+        foreach (var text in new[] { "boom", "room 42" }.Concat(Enumerable.Range(0, 40).Select(i => "hush " + new string('x', i + 1))))
+        {
+            rig.Recognizer.Last!.Say(text);
+            await Rig.Until(() => rig.Translator.Sources.Contains(text), text);
+        }
+        rig.Speak(session);
+        await Rig.Until(() => rig.Translated("VI(hello world)") && rig.Playback.HeardOn("spk-1") > 0, "translation played");
+        await session.StopAsync();
+        Assert.Equal(scripted, rig.Translated("VI(room)"));
     }
 
     [Fact]

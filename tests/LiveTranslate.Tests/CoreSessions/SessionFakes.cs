@@ -180,8 +180,9 @@ sealed class Recognizer : IRealtimeTranscriptionProvider
 sealed class TextTranslator : IContextualTranslationProvider
 {
     public readonly ConcurrentQueue<string> Sources = new();
+    public Func<string, string> Answer = source => "VI(" + source + ")";
     public Task<string> TranslateAsync(ContextualTranslationRequest request, CancellationToken cancellationToken)
-    { Sources.Enqueue(request.SourceText); return Task.FromResult("VI(" + request.SourceText + ")"); }
+    { Sources.Enqueue(request.SourceText); return Task.FromResult(Answer(request.SourceText)); }
 }
 
 sealed class Voice : ITextToSpeechProvider

@@ -24,6 +24,8 @@ private readonly Func<string,Stream> openOutput;
 private readonly TimeSpan synchronousDisposeTimeout;
 private readonly int processId=Environment.ProcessId;
 private readonly string processInstanceId=Guid.NewGuid().ToString("N");
+// A non-finite number, such as a ratio over a zero count, is written as the string "NaN" or "Infinity".
+private static readonly JsonSerializerOptions SerializerOptions=new(){NumberHandling=System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals};
 private int disposed;long droppedEntries;int writerFailed;int maintenanceFailed;
 public DiagnosticLogHealth Health=>new(Volatile.Read(ref writerFailed)!=0,Volatile.Read(ref maintenanceFailed)!=0,Interlocked.Read(ref droppedEntries));
 public event Action<DiagnosticLogHealth>? HealthChanged;
@@ -101,7 +103,7 @@ var payload=new Dictionary<string,object?>(StringComparer.Ordinal){
 ["timestampUtc"]=entry.Timestamp.ToString("O"),["level"]=entry.Level.ToString(),["event"]=entry.EventName,["processId"]=processId,["processInstanceId"]=processInstanceId,["threadId"]=entry.ThreadId,["properties"]=entry.Properties
 };
 if(entry.ExceptionType!=null)payload["exception"]=new Dictionary<string,object?>{["type"]=entry.ExceptionType,["hResult"]=entry.HResult,["message"]=entry.ExceptionMessage,["stack"]=entry.ExceptionStack};
-return System.Text.Json.JsonSerializer.Serialize(payload);
+return System.Text.Json.JsonSerializer.Serialize(payload,SerializerOptions);
 }
 private string CreatePath(DateTimeOffset timestamp,int sequence){
 var directory=IoPath.Combine(root,timestamp.LocalDateTime.ToString("yyyy"),timestamp.LocalDateTime.ToString("MM"));Directory.CreateDirectory(directory);

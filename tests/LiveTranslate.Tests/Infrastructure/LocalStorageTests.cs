@@ -115,7 +115,7 @@ public sealed class LocalStorageTests
         {
             log.Write(DiagnosticLogLevel.Warning, "auth.sign_in", new Dictionary<string, object?>
             {
-                ["apiKey"] = "k-123", ["inputTokens"] = 120, ["note"] = "sent Bearer abc.def", ["Bad Name"] = 1
+                ["apiKey"] = "k-123", ["inputTokens"] = 120, ["note"] = "sent Bearer abc.def", ["Bad Name"] = 1, ["ratio"] = double.NaN
             });
             for (var index = 0; index < 600; index++)
                 log.Write(DiagnosticLogLevel.Information, "audio.level", new Dictionary<string, object?> { ["index"] = index, ["padding"] = new string('x', 300) });
@@ -139,6 +139,7 @@ public sealed class LocalStorageTests
         Assert.Contains("\"inputTokens\":120", signIn);
         Assert.Contains("Bearer [redacted]", signIn);
         Assert.Contains("\"invalidProperty\":1", signIn);
+        Assert.Contains("\"ratio\":\"NaN\"", signIn);
         Assert.Contains(lines, line => line.Contains("diagnostic.invalid_event_name"));
     }
 

@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ViewModelBase
      /// An autosave is dropped once it is cancelled, the version moves on, the user changes,
      /// account closure is pending or shutdown has begun.
      /// </summary>
-     private bool IsCurrentAutosave(ref AutosaveOwner autosave) => !autosave.cancellation.IsCancellationRequested && autosave.version == updateCheckVersion && currentAuthentication?.UserId == autosave.uid && !HasPendingAccountClosure && applicationShutdownTask is null;
+     private bool IsCurrentAutosave(ref AutosaveOwner autosave) => !autosave.cancellation.IsCancellationRequested && autosave.version == configurationWriteVersion && currentAuthentication?.UserId == autosave.uid && !HasPendingAccountClosure && applicationShutdownTask is null;
      /// <summary>
      /// P50/P95 in milliseconds, observation count and span, e.g. "12.30/40.00 ms · 25 packet · 3.0
      /// s"; null shows the unknown text.

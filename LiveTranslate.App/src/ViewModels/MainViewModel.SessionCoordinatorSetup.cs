@@ -79,7 +79,8 @@ public sealed partial class MainViewModel : ViewModelBase
             }
             catch
             {
-                RestoreActiveLiveSelection();
+                // A switch superseded by a newer one leaves the picker to that switch.
+                if (version == liveContextSwitchVersion) RestoreActiveLiveSelection();
             }
             finally
             {

@@ -20,14 +20,14 @@ namespace LiveTranslate.App.Views
                 grid.Children.Add(pageButton);
                 pageButton.Classes.Add("outline");
                 pageButton.Classes.Add("domainPage");
-                // The "active" class is toggled by IsActive so styles can highlight the current
+                // The "active" class is toggled by IsCurrent so styles can highlight the current
                 // page.
-                pageButton.BindClass("active", new Binding("IsActive"), null);
+                pageButton.BindClass("active", new Binding("IsCurrent"), null);
                 pageButton.Bind(ContentControl.ContentProperty, new Binding("Label"));
-                pageButton.Bind(Button.CommandProperty, CreateAncestorCommandBinding("SaveCommand"));
+                pageButton.Bind(Button.CommandProperty, CreateAncestorCommandBinding("GoToDomainGlossaryPageCommand"));
                 // The page number travels as the command parameter, so one shared command serves
                 // every page button.
-                pageButton.Bind(Button.CommandParameterProperty, new Binding("PageNumber"));
+                pageButton.Bind(Button.CommandParameterProperty, new Binding("Number"));
                 // Exactly one of the button and the gap marker is visible per item, driven by the
                 // same IsEllipsis flag with opposite senses; both share the single grid cell.
                 pageButton.Bind(Visual.IsVisibleProperty, new Binding("!IsEllipsis"));

@@ -1419,11 +1419,14 @@ public sealed partial class MainViewModel : ViewModelBase
             return;
         }
 
-        // The hash stays null for any item that is not a local or cloud archive item.
+        // The hash stays null for any item that is not a local or cloud archive item or modal
+        // identity.
         var hash = item switch
         {
             RecordingArchiveItem local => local.ContentHash,
             CloudRecordingArchiveItem cloud => cloud.Hash,
+            LocalRecordingModalIdentity identity => identity.ContentHash,
+            CloudRecordingModalIdentity identity => identity.Hash,
             _ => null
         };
         IsRecordingListShareBusy = true;

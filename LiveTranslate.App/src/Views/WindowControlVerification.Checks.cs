@@ -290,9 +290,10 @@ internal static partial class WindowControlVerification
         {
             var descendants = main.GetVisualDescendants();
             var tabs = descendants.OfType<TextBlock>().Select(item => item.Text).ToArray();
-            // Reads every TextBlock in the tree, so any extra visible text breaks the exact
-            // sequence match.
-            Check(tabs.SequenceEqual(new[] { "Đang phiên dịch", "Mã nguồn và ngôn ngữ", "Năng lực phiên dịch", "Phương thức dịch & TTS", "Ngữ cảnh & NL địa phương", "Luồng dịch & Trình chiếu", "Hiệu năng & Lưu trữ", "Chẩn đoán" }), "page tabs keep the source five/session six order");
+            string[] tabNames = ["Đang phiên dịch", "Mã nguồn và ngôn ngữ", "Năng lực phiên dịch", "Phương thức dịch & TTS", "Ngữ cảnh & NL địa phương", "Luồng dịch & Trình chiếu", "Hiệu năng & Lưu trữ", "Chẩn đoán"];
+            // Reads every TextBlock in the tree; only the tab names, by first appearance, must
+            // come in this order, as the section title below is another text block.
+            Check(tabs.Intersect(tabNames).SequenceEqual(tabNames), "page tabs keep the source five/session six order");
             Check(descendants.OfType<TextBlock>().Any(item => item.FontSize >= .95 * StyleResources.GetDouble("ChurchillTheme.SectionTitleFontSize") && item.Text == "Dịch hội thoại trực tiếp"), "restored section title typography is applied");
             Check(descendants.OfType<ScrollViewer>().Any(item => ((Avalonia.StyledElement)item).Name == "HomeWorkAreaScrollViewer") && !descendants.OfType<ScrollViewer>().Any(item => AutomationProperties.GetAutomationId(item) == "TranscriptSurfaceScrollViewer"), "outer work page no longer owns transcript scrolling");
             var routeOrder = model.Routes.Where(route => route.Enabled).Select(route => route.LanguageCode).ToArray();

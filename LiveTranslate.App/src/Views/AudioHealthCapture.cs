@@ -433,7 +433,7 @@ internal static class AudioHealthCapture
 
         AudioInputSourceType[] nonMicrophoneInputs = [
             AudioInputSourceType.SystemLoopback, AudioInputSourceType.ApplicationLoopback,
-            AudioInputSourceType.PhysicalInputDevice, AudioInputSourceType.Microphone];
+            AudioInputSourceType.PhysicalInputDevice, AudioInputSourceType.ChromeTab];
         // Each input type must show the echo rows as not applicable. Tabs 1 and 3 must also avoid
         // the "Microphone" heading.
         foreach (AudioInputSourceType inputType in nonMicrophoneInputs)
